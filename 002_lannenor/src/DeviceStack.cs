@@ -1,0 +1,1426 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Drawing;
+using System.Drawing.Text;
+using System.Threading;
+using System.Security.Cryptography;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing.Printing;
+using Microsoft.Win32;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using SevenZip;
+
+namespace lannenor
+{
+    /// <summary>
+    /// Turns a print job's spool data into messages for the client. A native reader thread appends
+    /// spool bytes to a temp file through the callbacks at the bottom of the class, while the
+    /// processing methods read that same file back. The temp file is opened for writing and read
+    /// sharing, and read with read-write sharing, so both sides can have it open at once.
+    /// </summary>
+    class DeviceStack
+    {
+        private const int activeKeywords = 8;
+        private bool phrase;
+        private bool _keepEmfFile;
+        private bool reasonLength;
+        private bool windowInitialized;
+        private bool nameMap;
+        private FileStream _writeStream;
+        private FileStream _readStream;
+        private Queue _metafileQueue = new Queue();
+
+        private bool _trimLeft = true;
+        private string _zipCompressionLevel = "Fast";
+        private string _zipCompressionType = "Lzma";
+        private int _jpegCompressionQuality = 50;
+        private string _printerMode = "TSPrintEMF";
+        private string _spoolFile = "";
+        private EventWaitHandle _gotReadSpoolComplete = new AutoResetEvent(false);
+        private EventWaitHandle _readSpoolComplete = new AutoResetEvent(false);
+        private SevenZipCompressor _compressor = new SevenZipCompressor();
+        private List<IconTree.OptionsService> _sentFontsToClient = new List<IconTree.OptionsService>();
+
+        public DeviceStack(string activeKeywords, bool optionsCache)
+        {
+            _printerMode = activeKeywords;
+            nameMap = optionsCache;
+        }
+
+        private DeviceStack()
+        { }
+
+        [DllImport("PrintHelper.dll", EntryPoint = "ReadSpoolFileFromPP")]
+        public static extern void OrderAspect(StringBuilder activeKeywords, PackageTable optionsCache);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void PackageTable(IntPtr value, int size);
+
+        private void OrderAspect(object activeKeywords, object optionsCache)
+        {
+            try
+            {
+                VectorInvoker.PluginSerializer tableInfo = new VectorInvoker.PluginSerializer(this.OrderAspect);
+                StringBuilder printerName = new StringBuilder();
+                printerName.Append((string)activeKeywords);
+                VectorInvoker.OrderAspect(printerName, int.Parse((string)optionsCache), tableInfo);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show(ex.ToString());
+            }
+        }
+
+        //synchronous method
+        private void OrderAspect(int activeKeywords, string optionsCache)
+        {
+            try
+            {
+                ListNode(activeKeywords, optionsCache);
+
+                windowInitialized = true;
+
+                _writeStream.Close();
+                _readStream.Close();
+
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("ClearPrintJob -> Exception message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+
+            try
+            {
+                // The spool file is deleted even if clearing the job threw.
+                File.Delete(_spoolFile);
+            }
+            catch (Exception) { }
+        }
+
+        public static void ListNode(int activeKeywords, string optionsCache)
+        {
+            try
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> ClearPrinterJobFromQueue called for job " + activeKeywords + " on " + optionsCache + ".", TreeNodeStack.activeKeywords, true);
+
+                IntPtr previousQuery = IntPtr.Zero;
+
+                VectorInvoker.ServerProvider reasonLength = new VectorInvoker.ServerProvider();
+
+                if (VectorInvoker.OrderAspect(optionsCache, out previousQuery, ref reasonLength))
+                {
+                    // Tries up to 30 times, 200 ms apart, so about 6 seconds in all. It stops
+                    // early once the job size query returns 0 or less, which is taken to mean the
+                    // job has left the queue.
+                    for (int i = 1; i <= 30; i++)
+                    {
+                        int windowInitialized = 0;
+                        VectorInvoker.OrderAspect(previousQuery, activeKeywords, 1, IntPtr.Zero, 0, out windowInitialized);
+                        if (windowInitialized <= 0)
+                            break;
+
+                        bool bSetJob = VectorInvoker.OrderAspect(previousQuery, activeKeywords, 0, IntPtr.Zero, VectorInvoker.SolutionSet.nameMap);
+                        ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> ClearPrinterJobFromQueue called (" + i + ") for job " + activeKeywords + " on " + optionsCache + ", set job delete: " + Marshal.GetLastWin32Error() + ", bSetJob: " + bSetJob.ToString() + ", jobSize: " + windowInitialized, TreeNodeStack.activeKeywords, true);
+                        Thread.Sleep(200);
+                    }
+
+                    //remember to close printer
+                    VectorInvoker.OrderAspect(previousQuery);
+                }
+                else
+                    ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> Unable to open printer for job " + activeKeywords + " on " + optionsCache + ".", TreeNodeStack.activeKeywords, true);
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("ClearPrinterJobFromQueue -> Exception message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+        }
+
+        private void OrderAspect(object activeKeywords)
+        {
+            try
+            {
+                PackageTable tableInfo = new PackageTable(this.ListNode);//callback;
+
+                StringBuilder printerName = new StringBuilder();
+                printerName.Append((string)activeKeywords);
+                OrderAspect(printerName, tableInfo);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show(ex.ToString());
+            }
+        }
+
+
+        internal string OrderAspect()
+        {
+            // Blocks until the pipe reader reports the end of data, so the returned file is
+            // complete.
+            _readSpoolComplete.WaitOne();
+            try
+            {
+                _writeStream.Close();
+                _readStream.Close();
+            }
+            catch (Exception) { }
+
+            return _spoolFile;
+        }
+
+        public void ListNode()
+        {
+            // Only in pipe mode is the spool file created and the reader started here. The
+            // processing method skips those steps when nameMap is set.
+            if (nameMap)
+            {
+                string tempFile = Guid.NewGuid().ToString();
+                // A GUID name keeps concurrent jobs from sharing a spool file.
+                _spoolFile = Path.GetTempPath() + "\\" + tempFile + ".tsp";
+
+                _writeStream = new FileStream(_spoolFile, FileMode.Append, FileAccess.Write, FileShare.Read);
+
+                windowInitialized = false;
+
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> starting native read spool thread", TreeNodeStack.activeKeywords, true);
+                string pipeName = "\\\\.\\pipe\\tsprintpp_" + Environment.GetEnvironmentVariable("SPOOL_ID");
+                Thread readThread = new Thread(new ThreadStart(() => OrderAspect((object)pipeName)));
+                readThread.Start();
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> native read spool thread started", TreeNodeStack.activeKeywords, true);
+            }
+        }
+
+
+        internal void OrderAspect(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
+        {
+            try
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Processing raw job started.", TreeNodeStack.activeKeywords, true);
+
+                // Raw jobs are forwarded as a whole, so wait for the full spool before reading it.
+                _readSpoolComplete.WaitOne();
+
+
+                reasonLength = VectorManager.mm(reasonLength);
+
+                try
+                {
+                    _writeStream.Close();
+                    _readStream.Close();
+                }
+                catch (Exception) { }
+
+
+                ConfigLoader.ListNode(valuesID, 3);
+                string clientVersion = ConfigLoader.OrderAspect().mr();
+
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> TSPrint Client version: " + clientVersion, TreeNodeStack.activeKeywords, true);
+
+                // Clients at this version or newer take the raw job as messages. Older clients
+                // receive it through the other path.
+                if (new Version(clientVersion) >= new Version("2.0.7.9"))
+                {
+                    //client version 2.0.7.9 and newer
+                    int jobID = new Random().Next(0, 100);
+                    jobID = int.Parse(DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + jobID);
+
+                    byte[] userToken = Encoding.ASCII.GetBytes(ToolbarEditor.mb());
+                    ConfigLoader.OrderAspect().RebuildXmlFile(jobID, userToken);
+
+                    ConfigLoader.OrderAspect().OrderAspect(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.optionsCache);
+
+                    //send job name
+                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending document name to client", TreeNodeStack.activeKeywords, true);
+                    byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
+                    ConfigLoader.OrderAspect().OrderAspect(jobID, docName, SolutionOptions.optionsCache);
+
+                    //send raw job to client
+                    byte[] rawSpool = File.ReadAllBytes(_spoolFile);
+                    ConfigLoader.OrderAspect().AllocateLine(jobID, rawSpool);
+                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sent raw job, length: " + rawSpool.Length, TreeNodeStack.activeKeywords, true);
+                }
+                else
+                {
+                    //client version 2.0.7.8 and older - compatibility
+                    switch (GetPrinterType(activeKeywords))
+                    {
+                        case 1:
+                            ToolbarEditor.ListNode("defaulttext", "49#6%$9$3!1#%");
+                            ToolbarEditor.mc(_spoolFile, reasonLength + ".txt");
+                            break;
+                        case 2:
+                            ToolbarEditor.ListNode("printdialogtext", "49#6%$9$3!1#%");
+                            ToolbarEditor.mc(_spoolFile, reasonLength + ".txt");
+                            break;
+                        case 3:
+                            ToolbarEditor.ListNode("userdefinedtextter" + activeKeywords, "49#6%$9$3!1#%");
+                            ToolbarEditor.mc(_spoolFile, reasonLength + ".txt");
+                            break;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception while processing raw job. Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+            finally
+            {
+                try
+                {
+                    // The client session is ended even when sending failed.
+                    ConfigLoader.mp();
+                }
+                catch (Exception) { }
+            }
+
+            try
+            {
+                File.Delete(_spoolFile);
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception while deleting raw job file. Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+
+            ConnectionLayout.OrderAspect.OrderAspect("Processing raw job completed.", TreeNodeStack.activeKeywords, true);
+        }
+
+        public unsafe void ListNode(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
+        {
+            string printerName = activeKeywords;
+            ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> Printer name: " + printerName + ", Job ID: " + previousQuery + ", Document name: " + reasonLength + ", DevMode file: " + windowInitialized, TreeNodeStack.activeKeywords, true);
+            byte[] devModeFromPrinter = new byte[0];
+            int jobID;
+            bool sentFirstToClient;
+            bool sentFileToClient;
+            bool isXPS;
+            bool sentSizeInChars;
+            string clientFontList;
+            if (!this.nameMap)
+            {
+                string tempFile = Guid.NewGuid().ToString();
+                _spoolFile = Path.GetTempPath() + "\\" + tempFile + ".tsp";
+
+                _writeStream = new FileStream(_spoolFile, FileMode.Append, FileAccess.Write, FileShare.Read);
+
+            }
+
+            // Opened after the writer exists, with ReadWrite sharing, because the writer keeps the
+            // file open.
+            _readStream = new FileStream(_spoolFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+
+
+            if (!this.nameMap)
+            {
+                this.windowInitialized = false;
+
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> starting native read spool thread", TreeNodeStack.activeKeywords, true);
+                // The reader thread is started only after both streams exist, because its callback
+                // writes through _writeStream.
+                Thread readThread = new Thread(new ThreadStart(() => OrderAspect((object)printerName, (object)previousQuery)));
+                readThread.Start();
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> native read spool thread started", TreeNodeStack.activeKeywords, true);
+            }
+
+
+
+            // Same job ID scheme as the raw path, with digits joined and at most 5999999.
+            jobID = new Random().Next(0, 100);
+            jobID = int.Parse(DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + jobID);
+
+            sentFirstToClient = false;
+            sentFileToClient = false;
+            isXPS = false;
+            sentSizeInChars = false;
+            clientFontList = "";
+
+            try
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> loading registry settings", TreeNodeStack.activeKeywords, true);
+                LoadResource();
+
+                VectorInvoker.ActivityHelper type = VectorInvoker.ActivityHelper.optionsInitialized;
+                int size = 0;
+                int pageCount = 0;
+
+                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> started reading spool file", TreeNodeStack.activeKeywords, true);
+
+                while (true)
+                {
+                    // The loop may only stop when every written byte has been consumed and the
+                    // writer has signalled the end of data. Until then, reaching end of file just
+                    // means the writer has not caught up yet.
+                    if (_readStream.Position >= _readStream.Length && this.windowInitialized)
+                        break;
+
+                    byte[] iTypeAndSize = new byte[8];
+                    int bytesRead = _readStream.Read(iTypeAndSize, 0, iTypeAndSize.Length);
+
+                    // A short read means the header is still being written. Rewind the partial
+                    // bytes so the next attempt rereads the full 8 bytes, then wait 100 ms for
+                    // more data.
+                    if (bytesRead < 8)
+                    {
+                        _readStream.Seek(_readStream.Position - bytesRead, SeekOrigin.Begin);
+                        if (this.windowInitialized)
+                        {
+                            ConnectionLayout.OrderAspect.OrderAspect("Stopping read from spool file (1). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, TreeNodeStack.activeKeywords, true);
+                            break;
+                        }
+
+                        Thread.Sleep(100);
+                        continue;
+                    }
+
+
+                    // The first complete header decides between XPS and record mode. The client
+                    // setup messages below are sent only once, before the first record is handled.
+                    if (!sentSizeInChars)
+                    {
+                        if (OrderAspect(ref iTypeAndSize))
+                        {
+                            ConnectionLayout.OrderAspect.OrderAspect("Spool file is in XPS format.", TreeNodeStack.activeKeywords, true);
+                            isXPS = true;
+                            break;
+                        }
+                    }
+
+                    // Setup order: user token, printer selection, JPEG flag, zip flag, then
+                    // document name. All of it goes out before any font or page message for this
+                    // jobID.
+                    if (!sentSizeInChars)
+                    {
+                        ConfigLoader.ListNode(valuesID, 3);
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> TSPrint Client version: " + ConfigLoader.OrderAspect().mr(), TreeNodeStack.activeKeywords, true);
+
+                        //send user token
+                        byte[] userToken = Encoding.ASCII.GetBytes(ToolbarEditor.mb());
+                        ConfigLoader.OrderAspect().RebuildXmlFile(jobID, userToken);
+
+                        clientFontList = ConfigLoader.OrderAspect().ms();
+
+                        // In this printer mode the job goes to the client printer named in the
+                        // printer's LocalPrinterName data, using type 5. A non-empty optionsCache
+                        // selects type 4. Otherwise the type comes from GetPrinterType.
+                        if (_printerMode.Trim().Equals("TSPrintRDR"))
+                        {
+                            string printerMapped = OrderAspect(printerName);
+                            ConnectionLayout.OrderAspect.OrderAspect("Print to mapped printer: " + printerMapped, TreeNodeStack.activeKeywords, true);
+                            ConfigLoader.OrderAspect().OrderAspect(jobID, printerMapped, (ushort)5, SolutionOptions.activeKeywords);
+                        }
+                        else if (optionsCache.Trim().Length > 0)
+                            ConfigLoader.OrderAspect().OrderAspect(jobID, optionsCache, (ushort)4, SolutionOptions.activeKeywords);
+                        else
+                            ConfigLoader.OrderAspect().OrderAspect(jobID, printerName, GetPrinterType(printerName), SolutionOptions.activeKeywords);
+
+
+                        //send compression settings
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending jpeg compression settings to client", TreeNodeStack.activeKeywords, true);
+                        ConfigLoader.OrderAspect().OrderAspect(jobID, phrase);
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> jpeg compression settings to client sent", TreeNodeStack.activeKeywords, true);
+
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending  zip compression settings to client", TreeNodeStack.activeKeywords, true);
+                        ConfigLoader.OrderAspect().ListNode(jobID, _trimLeft);
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> zip compression settings to client sent", TreeNodeStack.activeKeywords, true);
+
+                        //send job name
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending document name to client", TreeNodeStack.activeKeywords, true);
+                        byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
+                        ConfigLoader.OrderAspect().OrderAspect(jobID, docName, SolutionOptions.activeKeywords);
+                    }
+
+                    sentSizeInChars = true;
+
+                    bool fakeTheHeader = false;
+
+                    // The first 4 bytes hold the record type and the next 4 hold the body length,
+                    // both little-endian Int32.
+                    type = (VectorInvoker.ActivityHelper)BitConverter.ToInt32(iTypeAndSize, 0);
+                    size = BitConverter.ToInt32(iTypeAndSize, 4);
+                    // The record body is not fully on disk yet. Rewind to the header and try
+                    // again, unless the writer has already finished, in which case the data will
+                    // never arrive.
+                    if (_readStream.Length - _readStream.Position < size)
+                    {
+                        //seek back if nothing can be read and print job is not completed
+                        if (this.windowInitialized)
+                        {
+                            ConnectionLayout.OrderAspect.OrderAspect("Stopping read from spool file (2). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, TreeNodeStack.activeKeywords, true);
+                            break;
+                        }
+                        _readStream.Seek(_readStream.Position - bytesRead, SeekOrigin.Begin);
+                        continue;
+                    }
+
+                    //size <= 0 is not expected, set a valid value and skip the record
+                    if (size <= 0)
+                    {
+                        size = 8;
+                        fakeTheHeader = true;
+                    }
+
+                    if (type == VectorInvoker.ActivityHelper.colorHandle)
+                    {
+                        byte[] headerData = new byte[size];
+                        // Reads this record's body before the reposition that follows.
+                        _readStream.Read(headerData, 0, headerData.Length);
+                        _readStream.Seek(size, SeekOrigin.Begin);
+                    }
+
+                    // A record type of 0 marks the end of the record stream.
+                    if ((int)type == 0)
+                    {
+                        ConnectionLayout.OrderAspect.OrderAspect("End of spool file, position: " + _readStream.Position + ", length: " + _readStream.Length, TreeNodeStack.activeKeywords, true);
+                        break;
+                    }
+
+                    // Records of this type are skipped without being read.
+                    if (type == VectorInvoker.ActivityHelper.currentUserData)
+                        _readStream.Seek(size, SeekOrigin.Current);
+
+                    if (type == VectorInvoker.ActivityHelper.childUserData)
+                    {
+                        pageCount++;
+
+                        //send EMF file
+                        byte[] emfFile = new byte[size];
+                        _readStream.Read(emfFile, 0, emfFile.Length);
+
+                        if (!fakeTheHeader)
+                        {
+                            string emfName = Guid.NewGuid().ToString();
+                            byte[] serializedData = emfFile;
+
+                            PackageService unSerializer = new PackageService();
+                            Hashtable fonts = unSerializer.OrderAspect(ref serializedData);
+
+                            // Fonts used by the page are sent before the page itself, so they are
+                            // already on the client when the page arrives.
+                            OrderAspect(jobID, clientFontList, fonts);
+
+                            if (_keepEmfFile)
+                            {
+                                File.WriteAllBytes(Path.GetTempPath() + "\\" + emfName + ".emf", serializedData);
+                            }
+
+                            // If the native JPEG step returns anything but 0, the original
+                            // uncompressed page is sent instead, so a compression failure never
+                            // drops a page.
+                            if (phrase)
+                            {
+                                //JpegCompressionQuality
+                                string tempFileO = Path.GetTempPath() + "\\" + emfName + ".emf";
+                                string tempFileC = Path.GetTempPath() + "\\" + emfName + "-C.emf";
+
+                                //write temp file
+                                File.WriteAllBytes(tempFileO, serializedData);
+                                void* pathO = Marshal.StringToHGlobalAnsi(tempFileO).ToPointer();
+                                void* pathC = Marshal.StringToHGlobalAnsi(tempFileC).ToPointer();
+
+                                int fallback0 = VectorInvoker.OrderAspect(pathO, pathC, _jpegCompressionQuality, 0);
+
+                                if (fallback0 == 0)
+                                {
+                                    ConnectionLayout.OrderAspect.OrderAspect("JPEG compression, original file: " + new FileInfo(tempFileO).Length + ", compressed file: " + new FileInfo(tempFileC).Length, TreeNodeStack.activeKeywords, true);
+                                    serializedData = File.ReadAllBytes(tempFileC);
+                                }
+                                else
+                                {
+                                    ConnectionLayout.OrderAspect.OrderAspect("JPEG compression error occured: " + fallback0, TreeNodeStack.activeKeywords, true);
+                                    serializedData = File.ReadAllBytes(tempFileO);
+                                }
+
+                                try
+                                {
+                                    if (File.Exists(tempFileO) && !_keepEmfFile)
+                                        File.Delete(tempFileO);
+
+                                    if (File.Exists(tempFileC) && !_keepEmfFile)
+                                        File.Delete(tempFileC);
+                                }
+                                catch (Exception ex)
+                                {
+                                    ConnectionLayout.OrderAspect.OrderAspect("Exception when deleting help spool files: " + ex.Message, TreeNodeStack.activeKeywords, true);
+
+                                }
+                            }
+
+                            string tempFile = Path.GetTempPath() + "\\" + emfName + ".emfc";
+
+                            if (_trimLeft)
+                                OrderAspect(tempFile, serializedData, _zipCompressionLevel, _zipCompressionType);
+                            else
+                                ListNode(tempFile, serializedData);
+
+                            // Pages go out one step behind. Each compressed page is queued and
+                            // only sent once the next page exists. That way the first page can
+                            // travel with the devmode, the middle pages as plain pages, and the
+                            // real last page, which is dequeued after the loop, as the final
+                            // message. A one-page job never enters this branch and is sent as a
+                            // single message after the loop.
+                            if (!sentFirstToClient)
+                            {
+                                _metafileQueue.Enqueue(tempFile);
+                                sentFirstToClient = true;
+                            }
+                            else
+                            {
+                                string deQueuedFile = (string)_metafileQueue.Dequeue();
+
+                                if (!sentFileToClient)
+                                {
+                                    ConnectionLayout.OrderAspect.OrderAspect("emfdevmode sending for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+
+                                    // Devmode source, in order of preference: the one embedded in
+                                    // the spool, then the file whose path is in windowInitialized,
+                                    // then an empty array. An empty message is still sent so the
+                                    // client always receives a devmode message before the first
+                                    // page.
+                                    if (devModeFromPrinter != null && devModeFromPrinter.Length > 0)
+                                    {
+                                        if (!_printerMode.Trim().Equals("TSPrintRDR"))
+                                            OrderAspect(printerName, ref devModeFromPrinter);
+
+                                        ConfigLoader.OrderAspect().OrderAspect(jobID, devModeFromPrinter);
+                                    }
+                                    else if (File.Exists(windowInitialized))
+                                    {
+                                        byte[] devMode = File.ReadAllBytes(windowInitialized);
+                                        if (!_printerMode.Trim().Equals("TSPrintRDR"))
+                                            OrderAspect(printerName, ref devMode);
+
+                                        ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                    }
+                                    else
+                                    {
+                                        byte[] devMode = new byte[0];
+                                        ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                    }
+                                    ConnectionLayout.OrderAspect.OrderAspect("emfdevmode message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+
+                                    byte[] firstFile = File.ReadAllBytes(deQueuedFile);
+                                    ConfigLoader.OrderAspect().ListNode(jobID, firstFile);
+
+                                    ConnectionLayout.OrderAspect.OrderAspect("emffirst message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+
+                                    sentFileToClient = true;
+                                }
+                                else
+                                {
+                                    byte[] firstFile = File.ReadAllBytes(deQueuedFile);
+                                    ConfigLoader.OrderAspect().LoadResource(jobID, firstFile);
+
+                                    ConnectionLayout.OrderAspect.OrderAspect("emf message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                }
+
+                                try
+                                {
+                                    File.Delete(deQueuedFile);
+                                }
+                                catch (Exception ex)
+                                {
+                                    ConnectionLayout.OrderAspect.OrderAspect("Could not delete compressed EMF file (" + tempFile + "). Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                                }
+
+                                _metafileQueue.Enqueue(tempFile);
+                            }
+                        }
+                    }
+
+                    if (type == VectorInvoker.ActivityHelper.reasonLength)
+                    {
+                        // The read position is saved before any read. The stream is then
+                        // repositioned to the same place whether or not the body was read, or
+                        // whether reading it threw.
+                        long position = _readStream.Position + 8 + size; //+8 to skip header data
+                        try
+                        {
+                            // The first devmode record is kept and used for the first page. A
+                            // later devmode is forwarded only in the redirect mode, only when it
+                            // is at least 220 bytes, and only after more than one page has been
+                            // read. It is sent with the current page count.
+                            if (devModeFromPrinter != null && (devModeFromPrinter.Length != 0 || pageCount > 1))
+                            {
+                                if (_printerMode.Trim().Equals("TSPrintRDR") && size >= 220 && pageCount > 1)
+                                {
+                                    ConnectionLayout.OrderAspect.OrderAspect("DevMode changed -> sending to client, length: " + size, TreeNodeStack.activeKeywords, true);
+
+                                    //in TSPrintRDR mode send modified devmode values
+                                    byte[] devMode = new byte[size];
+                                    _readStream.Read(devMode, 0, size);
+                                    ConfigLoader.OrderAspect().OrderAspect(jobID, devMode, pageCount);
+                                }
+                            }
+                            else
+                            {
+                                devModeFromPrinter = new byte[size];
+                                _readStream.Read(devModeFromPrinter, 0, devModeFromPrinter.Length);
+
+                                ConnectionLayout.OrderAspect.OrderAspect("DevMode changed -> size: " + size + " at page: " + pageCount, TreeNodeStack.activeKeywords, true);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            ConnectionLayout.OrderAspect.OrderAspect("Error reading devmode from spool file, message : " + ex.Message, TreeNodeStack.activeKeywords, true);
+                        }
+
+                        _readStream.Seek(position, SeekOrigin.Begin);
+                    }
+                }
+
+                // In XPS mode the whole file is needed, so wait until the writer signals the end
+                // of data before closing the streams and handing the file over.
+                if (isXPS)
+                {
+                    _gotReadSpoolComplete.WaitOne();
+
+                    try
+                    {
+                        _writeStream.Close();
+                        _readStream.Close();
+                    }
+                    catch (Exception) { }
+
+                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> received XPS event, printing to client XPS printer...", TreeNodeStack.activeKeywords, true);
+
+                    if (optionsCache.Trim().Length > 0)
+                        ToolbarEditor.ListNode("networkprinterxps<$PN$>" + optionsCache, "49#6%$9$3!1#%");
+                    else
+                    {
+                        switch (GetPrinterType(printerName))
+                        {
+                            case 1:
+                                ToolbarEditor.ListNode("defaultxps", "49#6%$9$3!1#%");
+                                break;
+                            case 2:
+                                ToolbarEditor.ListNode("adobeprintdialogxps", "49#6%$9$3!1#%");
+                                break;
+                            case 3:
+                                ToolbarEditor.ListNode("userdefinedxps" + "xpsr" + printerName, "49#6%$9$3!1#%");
+                                break;
+                        }
+                    }
+
+                    ToolbarEditor.ListNode("printpropertiesx", "49#6%$9$3!1#%");
+                    ToolbarEditor.mc(_spoolFile, reasonLength + ".xps");
+                }
+                else
+                {
+                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> reading spool file, postition: " + _readStream.Position, TreeNodeStack.activeKeywords, true);
+                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> finished reading spool file, number of pages: " + pageCount, TreeNodeStack.activeKeywords, true);
+
+                    if (_metafileQueue.Count > 0)
+                    {
+                        string deQueuedFile = (string)_metafileQueue.Dequeue();
+
+                        if (!sentFileToClient)
+                        {
+                            if (devModeFromPrinter != null && devModeFromPrinter.Length > 0)
+                            {
+                                if (!_printerMode.Trim().Equals("TSPrintRDR"))
+                                    OrderAspect(printerName, ref devModeFromPrinter);
+
+                                ConfigLoader.OrderAspect().OrderAspect(jobID, devModeFromPrinter);
+                            }
+                            else if (File.Exists(windowInitialized))
+                            {
+                                byte[] devMode = File.ReadAllBytes(windowInitialized);
+                                if (!_printerMode.Trim().Equals("TSPrintRDR"))
+                                    OrderAspect(printerName, ref devMode);
+
+                                ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                ConnectionLayout.OrderAspect.OrderAspect("emfdevmode message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                            }
+                            else
+                            {
+                                byte[] devMode = new byte[0];
+                                ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                ConnectionLayout.OrderAspect.OrderAspect("emfdevmode message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                            }
+
+                            byte[] firstFile = File.ReadAllBytes(deQueuedFile);
+                            ConfigLoader.OrderAspect().QuoteDomain(jobID, firstFile);
+
+                            ConnectionLayout.OrderAspect.OrderAspect("emfsingle message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+
+                            sentFileToClient = true;
+                        }
+                        else
+                        {
+                            byte[] lastFile = File.ReadAllBytes(deQueuedFile);
+                            ConfigLoader.OrderAspect().UncheckBookmark(jobID, lastFile);
+
+                            ConnectionLayout.OrderAspect.OrderAspect("emfcompleted message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                        }
+
+                        try
+                        {
+                            if (File.Exists(deQueuedFile))
+                                File.Delete(deQueuedFile);
+                        }
+                        catch (Exception) { }
+
+                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> method finished", TreeNodeStack.activeKeywords, true);
+                    }
+                }
+
+                //save job to disk
+                if (this.reasonLength)
+                {
+                    try
+                    {
+                        string exePath1 = Path.GetTempPath();
+
+                        if (File.Exists(exePath1 + "\\lspl.spl"))
+                        {
+                            File.Delete(exePath1 + "\\lspl.spl");
+                        }
+                        File.Copy(_spoolFile, exePath1 + "\\lspl.spl", true);
+                    }
+                    catch (Exception ex)
+                    {
+                        ConnectionLayout.OrderAspect.OrderAspect("Error while copying file spool file, exception message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                    }
+                }
+
+                // Runs after the job has been forwarded, whether it went out as EMF or as XPS.
+                // previousQuery must be an integer job ID, or int.Parse throws.
+                int printJobID = int.Parse(previousQuery);
+                OrderAspect(printJobID, printerName);
+            }
+            catch (MenuItemProvider)
+            {
+                // The job is also removed from the local queue on a client communication error, so
+                // it does not stay stuck in the queue.
+                int printJobID = int.Parse(previousQuery);
+                OrderAspect(printJobID, printerName);
+
+                ConnectionLayout.OrderAspect.OrderAspect("A client communication error occurred. Dialog begin.", TreeNodeStack.activeKeywords, true);
+                ConfigEventArgs errorDlg = new ConfigEventArgs("A client communication error occurred. Please check if you have latest TSPrint Client installed on client machine.Please contact our support department for more help:\n\nsupport@quarorio.com");
+                errorDlg.ShowDialog();
+                ConnectionLayout.OrderAspect.OrderAspect("A client communication error occurred. Dialog end.", TreeNodeStack.activeKeywords, true);
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception in ProcessSpoolFromPrinter -> Message: " + ex.Message + "\n\nStack Trace: " + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+
+                System.Windows.Forms.MessageBox.Show(ex.ToString());
+            }
+            finally
+            {
+                // Always closes both streams, ends the client session and deletes the temp spool
+                // file. Each step is wrapped separately so that one failure does not skip the
+                // others.
+                try
+                {
+                    _writeStream.Close();
+                    _readStream.Close();
+                }
+                catch (Exception) { }
+
+                try
+                {
+                    ConfigLoader.mp();
+                }
+                catch (Exception) { }
+                try
+                {
+                    File.Delete(_spoolFile);
+                }
+                catch (Exception) { }
+            }
+        }
+
+        private string OrderAspect(string activeKeywords)
+        {
+            string printerName = activeKeywords;
+
+            uint pdwNeeded = 0;
+            uint pcchValueNeeded = 0;
+
+            IntPtr nPrinter = new IntPtr();
+
+            VectorInvoker.ServerProvider fieldData = new VectorInvoker.ServerProvider();
+            fieldData.cp = 983052;
+
+            if (VectorInvoker.OrderAspect(activeKeywords, out nPrinter, ref fieldData))
+            {
+                // Two-call pattern. The first call asks for the required size. 234 is
+                // ERROR_MORE_DATA, which is the expected result when the buffer is too small. On
+                // any failure the printer's own name is returned.
+                uint Result = VectorInvoker.OrderAspect(nPrinter, "LocalPrinterName", out pcchValueNeeded, null, 0, out pdwNeeded);
+
+                if (Result == 0u || Result == 234u)
+                {
+                    byte[] pPrinterDataOut = new byte[pdwNeeded];
+
+                    Result = VectorInvoker.OrderAspect(nPrinter, "LocalPrinterName", out pcchValueNeeded, pPrinterDataOut, pdwNeeded, out pdwNeeded);
+                    if (Result == 0u)
+                        printerName = Encoding.Unicode.GetString(pPrinterDataOut);
+                }
+
+                VectorInvoker.OrderAspect(nPrinter);
+
+                return printerName;
+            }
+
+            return printerName;
+        }
+
+        private void OrderAspect(string activeKeywords, ref byte[] optionsCache)
+        {
+            try
+            {
+                System.Drawing.Printing.PrinterSettings printSettings = new System.Drawing.Printing.PrinterSettings();
+                printSettings.PrinterName = activeKeywords;
+
+                VectorInvoker.XmlFileSerializer changeDevMode = new VectorInvoker.XmlFileSerializer();
+
+                //copy our DevMode structure into unmanaged memory    
+                IntPtr ptrToStruct = Marshal.AllocHGlobal(optionsCache.Length);
+                Marshal.Copy(optionsCache, 0, ptrToStruct, optionsCache.Length);
+                // The devmode bytes must be at least as large as the structure for this copy to be
+                // valid. The same buffer length is reused when writing the structure back.
+                Marshal.PtrToStructure(ptrToStruct, changeDevMode);
+                Marshal.FreeHGlobal(ptrToStruct);
+
+                IEnumerator enumerator = printSettings.PaperSizes.GetEnumerator();
+                while (enumerator.MoveNext())
+                {
+
+                    PaperSize pSize = (PaperSize)enumerator.Current;
+
+                    // Only the paper size whose RawKind matches the devmode's paper value is
+                    // converted. If none matches, the devmode goes back unchanged.
+                    if (pSize.RawKind == changeDevMode.nameMap)
+                    {
+                        // PaperSize measures in hundredths of an inch, and the devmode fields take
+                        // tenths of a millimetre. The formula divides by 1000, multiplies by 2.54,
+                        // rounds to 3 places and then multiplies by 1000, which is the same as
+                        // value × 2.54. For example, Letter height 1100 gives 2.794, which becomes
+                        // 2794, or 279.4 mm.
+                        double height = (double)((double)pSize.Height / 1000) * 2.54;
+
+                        height = Math.Round(height, 3);
+                        changeDevMode.valuesID = (short)(height * 1000);
+
+                        double width = (double)((double)pSize.Width / 1000) * 2.54;
+
+                        width = Math.Round(width, 3);
+                        changeDevMode.filterSet = (short)(width * 1000);
+                        break;
+                    }
+                }
+
+                //Transfer structure to unmanged buffer
+                ptrToStruct = Marshal.AllocHGlobal(optionsCache.Length);
+                Marshal.StructureToPtr(changeDevMode, ptrToStruct, true);
+                Marshal.Copy(ptrToStruct, optionsCache, 0, optionsCache.Length);
+                Marshal.FreeHGlobal(ptrToStruct);
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception while changing paper size, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+        }
+
+        private byte[] OrderAspect(IconTree.OptionsService activeKeywords)
+        {
+            int size = Marshal.SizeOf(activeKeywords);
+            byte[] arr = new byte[size];
+            IntPtr ptr = Marshal.AllocHGlobal(size);
+            Marshal.StructureToPtr(activeKeywords, ptr, true);
+            Marshal.Copy(ptr, arr, 0, size);
+            Marshal.FreeHGlobal(ptr);
+            return arr;
+        }
+
+        private void OrderAspect(int activeKeywords, string optionsCache, Hashtable previousQuery)
+        {
+            try
+            {
+                IEnumerator enumerator = previousQuery.Keys.GetEnumerator();
+                while (enumerator.MoveNext())
+                {
+                    string name = (string)enumerator.Current;
+                    IconTree.OptionsService fd = (IconTree.OptionsService)previousQuery[name];
+
+                    //font already sent to client
+                    if (OrderAspect(name, fd, optionsCache))
+                        continue;
+
+                    //send only fonts installed on this machine
+                    if (IsFontInstalled(name))
+                    {
+                        if (!LoadResource(fd))
+                        {
+                            byte[] fontFile = new byte[0];
+                            IconTree.OrderAspect(name, ref fontFile, fd);
+
+                            string base64 = OrderAspect(fontFile);
+
+                            //only send if this font has not been sent already
+                            if (!OrderAspect(base64, optionsCache))
+                            {
+                                byte[] fdBytes = this.OrderAspect(fd);
+
+                                byte[] fdSize = BitConverter.GetBytes(fdBytes.Length);
+
+                                // Font message layout: a 4-byte length of the font structure, then
+                                // the structure bytes, then the font file bytes.
+                                byte[] fileFontsToSend = new byte[4 + fdBytes.Length + fontFile.Length];
+                                System.Buffer.BlockCopy(fdSize, 0, fileFontsToSend, 0, 4);
+                                System.Buffer.BlockCopy(fdBytes, 0, fileFontsToSend, 4, fdBytes.Length);
+                                System.Buffer.BlockCopy(fontFile, 0, fileFontsToSend, fdBytes.Length + 4, fontFile.Length);
+
+                                if (_trimLeft)
+                                {
+                                    string tmpFileFont = Path.GetTempPath() + "\\" + Guid.NewGuid() + ".tmp";
+
+                                    this.OrderAspect(tmpFileFont, fileFontsToSend, _zipCompressionLevel, _zipCompressionType);
+
+                                    fileFontsToSend = File.ReadAllBytes(tmpFileFont);
+
+                                    try
+                                    {
+                                        File.Delete(tmpFileFont);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        ConnectionLayout.OrderAspect.OrderAspect("Exception while deleting temp font file, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+
+                                    }
+                                }
+
+                                ConnectionLayout.OrderAspect.OrderAspect("sending font to client: " + name, TreeNodeStack.activeKeywords, true);
+
+                                ConfigLoader.OrderAspect().EnableSymbol(activeKeywords, fileFontsToSend);
+
+                                _sentFontsToClient.Add(fd);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception while sending font file, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+        }
+
+        private bool OrderAspect(string activeKeywords, string optionsCache)
+        {
+            if (optionsCache.Contains("[FH]" + activeKeywords))
+                return true;
+            else
+                return false;
+        }
+
+        /// <summary>
+        /// Returns an uppercase hex MD5 with no dashes, or "" for null.
+        /// </summary>
+        private static string OrderAspect(byte[] activeKeywords)
+        {
+            if (activeKeywords != null)
+            {
+                using (var md5 = MD5.Create())
+                {
+                    return ListNode(md5.ComputeHash(activeKeywords));
+                }
+            }
+            else
+                return "";
+        }
+
+        private static string ListNode(byte[] activeKeywords)
+        {
+            return BitConverter.ToString(activeKeywords).Replace("-", "");
+        }
+
+        private bool OrderAspect(string activeKeywords, IconTree.OptionsService optionsCache, string previousQuery)
+        {
+            string webFonts = "";
+            // The client list is the name list, optionally followed by "[FID_LIST]" and the
+            // structure list. Only the part before the marker is used for the name match.
+            if (previousQuery.Contains("[FID_LIST]"))
+            {
+                string[] tmp = Regex.Split(previousQuery, "\\[FID_LIST\\]");
+
+                previousQuery = tmp[0];
+                webFonts = tmp[1];
+            }
+
+            if (!ListNode(activeKeywords, previousQuery))
+            {
+                if (!ListNode(activeKeywords, optionsCache, webFonts))
+                    return false;
+            }
+
+            return true;
+        }
+
+        //compare OptionsService structurs
+        private bool ListNode(string activeKeywords, IconTree.OptionsService optionsCache, string previousQuery)
+        {
+            Regex regex = new Regex("\\[FID\\]");
+
+            // Each [FID] entry starts with a Base64 structure, which may be followed by "[FH]" and
+            // a hash. Fonts match on the fu name, fp and windowInitialized fields.
+            string[] tmp = regex.Split(previousQuery);
+
+            foreach (string fontService in tmp)
+            {
+                if (fontService.Trim().Length > 0)
+                {
+                    Regex regex1 = new Regex("\\[FH\\]");
+                    string[] tmp1 = regex1.Split(fontService);
+                    string ss = tmp1[0];
+                    IconTree.OptionsService myFontStruct = ToFontStruct(Convert.FromBase64String(ss));
+                    if (myFontStruct.fu.Equals(activeKeywords) && myFontStruct.fp == optionsCache.fp && myFontStruct.windowInitialized == optionsCache.windowInitialized)
+                        return true;
+                }
+            }
+
+            return false;
+        }
+
+        private static IconTree.OptionsService ToFontStruct(byte[] activeKeywords)
+        {
+            IconTree.OptionsService myFontStruct1 = new IconTree.OptionsService();
+
+            int iFontDataSize = Marshal.SizeOf(myFontStruct1);
+            IntPtr iPtrFontData = Marshal.AllocHGlobal(iFontDataSize);
+
+            // Copies exactly the structure size from the input, so the decoded Base64 must be at
+            // least that long.
+            Marshal.Copy(activeKeywords, 0, iPtrFontData, iFontDataSize);
+            myFontStruct1 = (IconTree.OptionsService)Marshal.PtrToStructure(iPtrFontData, myFontStruct1.GetType());
+
+            Marshal.FreeHGlobal(iPtrFontData);
+            return myFontStruct1;
+        }
+
+        private bool ListNode(string activeKeywords, string optionsCache)
+        {
+            // The name match is case-insensitive against every comma-separated entry.
+            string[] files = Regex.Split(optionsCache, ",");
+
+            foreach (string s in files)
+            {
+                if (s.ToLower().Equals(activeKeywords.ToLower()))
+                    return true;
+            }
+
+            return false;
+        }
+
+        private bool LoadResource(IconTree.OptionsService activeKeywords)
+        {
+            // List.Contains compares the structures by value, so an identical font structure is
+            // sent only once per instance.
+            if (_sentFontsToClient.Contains(activeKeywords))
+                return true;
+            else
+                return false;
+        }
+
+        private bool IsFontInstalled(string activeKeywords)
+        {
+            InstalledFontCollection installedFonts = new InstalledFontCollection();
+            FontFamily[] systemFonts = installedFonts.Families;
+
+            foreach (FontFamily ff in systemFonts)
+            {
+                // The family name comparison is exact and case-sensitive.
+                if (ff.Name.Equals(activeKeywords))
+                    return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// True when the first four bytes are the ZIP local file header signature ("PK", 3, 4). An
+        /// XPS document is a ZIP package, so this marks the spool as XPS rather than a stream of
+        /// typed records. The buffer must hold at least four bytes. The only caller passes the
+        /// 8-byte record header.
+        /// </summary>
+        private bool OrderAspect(ref byte[] activeKeywords)
+        {
+            if (activeKeywords[0] == 0x50 && activeKeywords[1] == 0x4B && activeKeywords[2] == 0x03 && activeKeywords[3] == 0x04)
+                return true;
+            else
+                return false;
+        }
+
+        private bool IsJobFinished(int activeKeywords, string optionsCache)
+        {
+            VectorInvoker.EditorFactory jobStatus = GetJobStatus(activeKeywords, optionsCache);
+            if (jobStatus == VectorInvoker.EditorFactory.activeLock
+               || jobStatus == VectorInvoker.EditorFactory.previousQuery
+               || jobStatus == VectorInvoker.EditorFactory.filterSet
+               || jobStatus == VectorInvoker.EditorFactory.generatorCollection)
+                return true;
+            else
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Stopping read from spool file. Received job status: " + jobStatus, TreeNodeStack.activeKeywords, true);
+                return false;
+            }
+        }
+
+        private VectorInvoker.EditorFactory GetJobStatus(int activeKeywords, string optionsCache)
+        {
+            VectorInvoker.EditorFactory iStatus = VectorInvoker.EditorFactory.windowInitialized;
+
+            IntPtr nPrinter = new IntPtr();
+
+            VectorInvoker.ServerProvider fieldData = new VectorInvoker.ServerProvider();
+            if (VectorInvoker.OrderAspect(optionsCache, out nPrinter, ref fieldData))
+            {
+                int cbNeeded = 0;
+                VectorInvoker.OrderAspect(nPrinter, activeKeywords, 2, IntPtr.Zero, 0, out cbNeeded);
+                // The first call only returns the needed size, and the second call fills the
+                // buffer.
+                if (cbNeeded > 0)
+                {
+                    IntPtr ptrData = Marshal.AllocHGlobal(cbNeeded);
+                    VectorInvoker.OrderAspect(nPrinter, activeKeywords, 2, ptrData, cbNeeded, out cbNeeded);
+                    iStatus = (VectorInvoker.EditorFactory)((VectorInvoker.ContextList)Marshal.PtrToStructure(ptrData, typeof(VectorInvoker.ContextList))).da;
+                    Marshal.FreeHGlobal(ptrData);
+                }
+                else
+                {
+                    //Job not found in printer queue.
+                    iStatus = VectorInvoker.EditorFactory.activeLock;
+                }
+
+                VectorInvoker.OrderAspect(nPrinter);
+            }
+
+            return iStatus;
+        }
+
+        private string GetPrintersFilePath()
+        {
+            // This variable exists only on 64-bit Windows. Otherwise the normal Program Files
+            // folder is used.
+            string programFilePath = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+            if(programFilePath == null)
+                return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + "\\QuaroRio\\TSPrint Server\\printers.txt";
+            else
+                return programFilePath + "\\QuaroRio\\TSPrint Server\\printers.txt";
+        }
+
+        private ushort GetPrinterType(string activeKeywords)
+        {
+            if (activeKeywords == "TSPrint Printer")
+                return 2;
+            else if (activeKeywords == "TSPrint Default")
+                return 1;
+            else
+            {
+                FunctionHelper fxConfigFile = new FunctionHelper(GetPrintersFilePath());
+                string fxValue = fxConfigFile.lj("Printers", activeKeywords, "");
+
+                switch (fxValue)
+                {
+                    case "TSPrint Default":
+                        return 1;
+                    case "TSPrint Printer":
+                        return 2;
+                    case "TSPrint User Defined":
+                        return 3;
+                    default:
+                        // An unknown or missing mapping falls back to type 1.
+                        return 1;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Registry overrides. When ZipCompression is missing or has another value, the current
+        /// setting (default on) is kept. Other flags default to off.
+        /// </summary>
+        private void LoadResource()
+        {
+            RegistryKey registryData = Registry.LocalMachine.OpenSubKey("Software\\QuaroRio\\TSPrint", false);
+
+            if (registryData != null)
+            {
+                //Check JpegCompression
+                if ((string)registryData.GetValue("JpegCompression") == "1")
+                    phrase = true;
+                else
+                    phrase = false;
+
+                //Check LoggingEnabled
+                if ((string)registryData.GetValue("LoggingEnabled") == "True")
+                    reasonLength = true;
+                else
+                    reasonLength = false;
+
+                //Check ZipCompression
+                if ((string)registryData.GetValue("ZipCompression") == "1")
+                    _trimLeft = true;
+                else if ((string)registryData.GetValue("ZipCompression") == "0")
+                    _trimLeft = false;
+
+                //check for _keepEmfFile
+                if ((string)registryData.GetValue("KeepEMF") == "1")
+                    _keepEmfFile = true;
+                else
+                    _keepEmfFile = false;
+
+                string jpegQualityValue = (string)registryData.GetValue("JpegCompressionQuality");
+                if (jpegQualityValue != null && jpegQualityValue.Length > 0)
+                {
+                    // A quality value that cannot be parsed still replaces the setting, with 50.
+                    int jpegQuality = 50;
+
+                    try
+                    {
+                        jpegQuality = int.Parse(jpegQualityValue);
+                    }
+                    catch (Exception) { }
+
+                    _jpegCompressionQuality = jpegQuality;
+                }
+
+                registryData.Close();
+            }
+        }
+
+
+
+        private void OrderAspect(string activeKeywords, byte[] optionsCache, string previousQuery, string reasonLength)
+        {
+            try
+            {
+                Stream inMemStream = new MemoryStream(optionsCache);
+
+                // Unknown level names fall back to Fast, and unknown method names fall back to
+                // Lzma.
+                if (previousQuery == "Fast")
+                    _compressor.CompressionLevel = SevenZip.CompressionLevel.Fast;
+                else if (previousQuery == "High")
+                    _compressor.CompressionLevel = SevenZip.CompressionLevel.High;
+                else if (previousQuery == "Low")
+                    _compressor.CompressionLevel = SevenZip.CompressionLevel.Low;
+                else if (previousQuery == "None")
+                    _compressor.CompressionLevel = SevenZip.CompressionLevel.None;
+                else if (previousQuery == "Ultra")
+                    _compressor.CompressionLevel = SevenZip.CompressionLevel.Ultra;
+                else
+                    _compressor.CompressionLevel = SevenZip.CompressionLevel.Fast;
+
+                switch (reasonLength)
+                {
+                    case "Copy":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Copy;
+                        break;
+                    case "Default":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Default;
+                        break;
+                    case "Deflate64":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Deflate64;
+                        break;
+                    case "Lzma2":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Lzma2;
+                        break;
+                    case "Deflate":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Deflate;
+                        break;
+                    case "BZip2":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.BZip2;
+                        break;
+                    case "Ppmd":
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Ppmd;
+                        break;
+                    default:
+                        _compressor.CompressionMethod = SevenZip.CompressionMethod.Lzma;
+                        break;
+                }
+
+                // With SevenZipSharp, FastCompression skips progress events during compression.
+                _compressor.FastCompression = true;
+
+                // Append mode adds to any existing file at this path. Callers pass fresh GUID file
+                // names.
+                using (Stream fileStream = new FileStream(activeKeywords, FileMode.Append))
+                {
+                    _compressor.CompressStream(inMemStream, fileStream);
+                }
+                inMemStream.Close();
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+        }
+
+        /// <summary>
+        /// The uncompressed path writes the bytes as they are, appending like the compressed path.
+        /// </summary>
+        private void ListNode(string activeKeywords, byte[] optionsCache)
+        {
+            try
+            {
+                using (Stream fileStream = new FileStream(activeKeywords, FileMode.Append))
+                {
+                    fileStream.Write(optionsCache, 0, optionsCache.Length);
+                }
+            }
+            catch (Exception ex)
+            {
+                ConnectionLayout.OrderAspect.OrderAspect("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+            }
+        }
+
+        /// <summary>
+        /// Callback for the per-job reader. A positive size appends that many bytes to the spool
+        /// file. A negative size marks the end of data. A size of zero is ignored.
+        /// </summary>
+        private void OrderAspect(IntPtr activeKeywords, int optionsCache)
+        {
+            if (optionsCache > 0)
+            {
+                byte[] resultBuffer = new byte[optionsCache];
+                Marshal.Copy(activeKeywords, resultBuffer, 0, optionsCache);
+                _writeStream.Write(resultBuffer, 0, resultBuffer.Length);
+                _writeStream.Flush();
+            }
+            else if (optionsCache < 0)
+            {
+                // The flag must be set so that the read loop, seeing a completed writer, ends at
+                // end of file instead of waiting.
+                _gotReadSpoolComplete.Set();
+                windowInitialized = true;
+            }
+        }
+
+        /// <summary>
+        /// Callback for the pipe reader. Same as the other callback, but the end of data also
+        /// releases _readSpoolComplete, which OrderAspect() and the raw path wait on.
+        /// </summary>
+        private void ListNode(IntPtr activeKeywords, int optionsCache)
+        {
+            if (optionsCache > 0)
+            {
+                byte[] t = new byte[optionsCache];
+                Marshal.Copy(activeKeywords, t, 0, optionsCache);
+                _writeStream.Write(t, 0, t.Length);
+                _writeStream.Flush();
+            }
+
+            if (optionsCache < 0)
+            {
+                _readSpoolComplete.Set();
+                _gotReadSpoolComplete.Set();
+                windowInitialized = true;
+            }
+        }
+    }
+}

@@ -1,0 +1,93 @@
+using System;
+using Microsoft.Win32;
+using System.Security.AccessControl;
+
+namespace lannenor {
+    /// <summary>
+    /// Per-user counters and machine-wide registry values for each product, read and written
+    /// without ever throwing.
+    /// </summary>
+    internal class IconSerializer {
+		public IconSerializer() {
+		}
+
+        /// <summary>
+        /// Returns the after-trial warning counter for the current user. CreateSubKey opens the key
+        /// or creates it if missing, and a missing value makes the int cast throw, which is caught
+        /// and returns 0.
+        /// </summary>
+        public static int OrderAspect(int activeKeywords) {
+            int returnValue;
+            try {
+                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(PathService.UnregisterOptions(activeKeywords));
+                if(regKey == null) {
+                    ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                    return 0;
+                }
+
+                // The result is not used; the call only makes an access-rights failure surface
+                // here, inside the try.
+                regKey.GetAccessControl();
+
+                string regValueName = PathService.CheckCondition(activeKeywords);
+
+                returnValue = (int)regKey.GetValue(regValueName);
+            }
+            catch(Exception ex) {
+                ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue ex=" + ex.Message + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                returnValue = 0;
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Stores the counter; failures are only logged, so the caller cannot tell whether the
+        /// write happened.
+        /// </summary>
+        public static void OrderAspect(int activeKeywords, int optionsCache) {
+            try {
+                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(PathService.UnregisterOptions(activeKeywords));
+                if(regKey == null) {
+                    ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                    return;
+                }
+
+                regKey.GetAccessControl();
+
+                string regValueName = PathService.CheckCondition(activeKeywords);
+
+                regKey.SetValue(regValueName, optionsCache);
+            }
+            catch(Exception ex) {
+                ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue ex=" + ex.Message + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+            }
+        }
+
+        /// <summary>
+        /// Reads from HKLM using the plain or Wow6432Node path chosen by EnableSymbol. A missing
+        /// key or any error returns an empty string, while a missing value returns null from the
+        /// cast.
+        /// </summary>
+        public static string ReadRegistryValue(int activeKeywords) {
+            string returnValue;
+            try {
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(PathService.EnableSymbol(activeKeywords));
+                if(regKey == null) {
+                    ConnectionLayout.OrderAspect.OrderAspect("GetRegValue key is null, product id: " + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                    return "";
+                }
+
+                regKey.GetAccessControl();
+
+                string regValueName = PathService.DeployAspect(activeKeywords);
+
+                returnValue = (string)regKey.GetValue(regValueName);
+            }
+            catch(Exception ex) {
+                ConnectionLayout.OrderAspect.OrderAspect("GetRegValue ex=" + ex.Message + ", product id: " + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                returnValue = "";
+            }
+            return returnValue;
+        }
+	}
+}

@@ -1,0 +1,687 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Diagnostics;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Reflection;
+using System.IO;
+using System.IO.Compression;
+using System.Threading;
+using System.Windows.Forms;
+using TSUniCli;
+using System.Text;
+
+namespace lannenor
+{
+	internal class ToolbarEditor
+	{
+		public ToolbarEditor()
+		{
+		}
+
+		/// <summary>
+		/// Uses ProgramFiles(x86) when it exists, otherwise the ProgramFiles folder.
+		/// </summary>
+		public static String OrderAspect()
+		{
+			String text = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+			if (text == null)
+			{
+				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + "\\QuaroRio\\TSPrint Server";
+			}
+			return text + "\\QuaroRio\\TSPrint Server";
+		}
+
+		private static void OpenDynamicChannel()
+		{
+			if (!ServerOptions.QuoteDomain())
+			{
+				return;
+			}
+			ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel.", TreeNodeStack.activeKeywords, true);
+			ToolbarEditor.activeKeywords = ResourceService.OrderAspect(ToolbarEditor.ch, "TSPDFD", 1);
+			if (ToolbarEditor.activeKeywords == IntPtr.Zero)
+			{
+				return;
+			}
+			int num = 0;
+			if (ResourceService.ListNode(ToolbarEditor.activeKeywords, new byte[0], 0, out num))
+			{
+				ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel, handle: " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+				ToolbarEditor.dynamicChannel = true;
+				return;
+			}
+			ResourceService.LoadResource(ToolbarEditor.activeKeywords);
+			ToolbarEditor.activeKeywords = IntPtr.Zero;
+		}
+
+		private static void ListNode()
+		{
+			ToolbarEditor.activeKeywords = ResourceService.OrderAspect(IntPtr.Zero, ToolbarEditor.ch, "TSrecv");
+			if (ToolbarEditor.activeKeywords == IntPtr.Zero)
+			{
+				return;
+			}
+			int num = 0;
+			if (ResourceService.ListNode(ToolbarEditor.activeKeywords, new byte[0], 0, out num))
+			{
+				ConnectionLayout.OrderAspect.OrderAspect("Opening static channel, handle: " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+				return;
+			}
+			ResourceService.LoadResource(ToolbarEditor.activeKeywords);
+			ToolbarEditor.activeKeywords = IntPtr.Zero;
+		}
+
+		/// <summary>
+		/// This method tries the PCoIP channel when windowInitialized is set. Otherwise it tries
+		/// the dynamic channel first and the static one second. It returns true only when no handle
+		/// was open on entry; nothing in this file reads the result.
+		/// </summary>
+		private static bool EnsureChannel()
+		{
+			if (ToolbarEditor.activeKeywords == IntPtr.Zero)
+			{
+				if (ToolbarEditor.windowInitialized)
+				{
+					ToolbarEditor.activeKeywords = ResourceService.ListNode(IntPtr.Zero, ToolbarEditor.ch, "TSrecv");
+					ConnectionLayout.OrderAspect.OrderAspect("Opening PCoIP channel, handle: " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+				}
+				else
+				{
+					ToolbarEditor.OpenDynamicChannel();
+					if (ToolbarEditor.activeKeywords == IntPtr.Zero && !ToolbarEditor.dynamicChannel)
+					{
+						ToolbarEditor.ListNode();
+					}
+				}
+				return true;
+			}
+			return false;
+		}
+
+		public static bool ListNode(string activeKeywords, string optionsCache)
+		{
+			if (ToolbarEditor.cl)
+			{
+				// This runs before the caller's data, and only while cl is true, meaning on the
+				// first call only. LoadResource then clears cl.
+				LoadResource("printercustomdata" + mb(), "49#6%$9$3!1#%");
+			}
+			LoadResource(activeKeywords, optionsCache);
+			return true;
+		}
+
+		public static bool LoadResource(string activeKeywords, string optionsCache)
+		{
+			if (ToolbarEditor.ch == -1)
+			{
+				ToolbarEditor.ch = Process.GetCurrentProcess().SessionId;
+			}
+			if (ToolbarEditor.sessionMutex == null)
+			{
+				MutexSecurity mutexSecurity = new MutexSecurity();
+				mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
+				bool flag;
+				// Every process in the same session uses the same global name, so it shares this
+				// mutex. The Everyone SID gets Modify and Synchronize rights, which lets processes
+				// running under other accounts wait on it too.
+				string text = "Global\\TSPRINTN_" + ToolbarEditor.ch;
+				ToolbarEditor.sessionMutex = new Mutex(false, text, out flag, mutexSecurity);
+			}
+			try
+			{
+				ToolbarEditor.windowInitialized = ResourceService.ListNode(ToolbarEditor.ch);
+			}
+			catch (Exception)
+			{
+			}
+			// Once a send has failed, every later call returns false right away for the rest of
+			// the process.
+			if (ToolbarEditor.sendFailed)
+			{
+				return false;
+			}
+			// reasonLength means file-system or alternate printing was chosen. When it is set,
+			// nothing is sent over any virtual channel.
+			if (ToolbarEditor.reasonLength)
+			{
+				ConnectionLayout.OrderAspect.OrderAspect("Using file system printing (Mac/Android/Linux).", TreeNodeStack.activeKeywords, true);
+				return true;
+			}
+			if (RegistrySettings.OrderAspect(ToolbarEditor.ch))
+			{
+				if (ToolbarEditor.ce != null && ToolbarEditor.ce.Trim().Length > 0)
+				{
+					VectorManager.QuoteDomain(ToolbarEditor.cg, ToolbarEditor.ce, ToolbarEditor.cf, ToolbarEditor.ci, ToolbarEditor.cj, ToolbarEditor.nameMap, ToolbarEditor.valuesID, ToolbarEditor.filterSet);
+				}
+				ToolbarEditor.reasonLength = true;
+				return true;
+			}
+			if (ResourceStack.OrderAspect())
+			{
+				ResourceStack.OrderAspect(ToolbarEditor.cf, ToolbarEditor.ce);
+				ToolbarEditor.reasonLength = true;
+				return true;
+			}
+			// The mutex is taken only on the first call, while cl is still true. After that, cl
+			// stays false for the life of the process, and the lock is held until mc or a failed
+			// send releases it.
+			if (ToolbarEditor.cl)
+			{
+				ToolbarEditor.cl = false;
+				try
+				{
+					// Wait failures are ignored. An abandoned mutex from a crashed holder throws
+					// here, but the ownership is still acquired.
+					ToolbarEditor.sessionMutex.WaitOne();
+				}
+				catch (Exception)
+				{
+				}
+			}
+			// The handle is saved before EnsureChannel runs so the code can tell whether a new
+			// channel was just opened. The client-update check runs only for a new handle.
+			IntPtr intPtr = ToolbarEditor.activeKeywords;
+			ToolbarEditor.EnsureChannel();
+			if (!ToolbarEditor.windowInitialized)
+			{
+				Action<string> action;
+				if ((action = ToolbarEditor.ChannelLog.updateLog) == null)
+				{
+					action = (ToolbarEditor.ChannelLog.updateLog = new Action<string>(ToolbarEditor.ChannelLog.activeKeywords.OrderAspect));
+				}
+				if (ToolbarEditor.activeKeywords != IntPtr.Zero && intPtr != ToolbarEditor.activeKeywords)
+				{
+					UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.activeKeywords, -1, action);
+				}
+				if (!ToolbarEditor.checkChannelOpened)
+				{
+					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel.", TreeNodeStack.activeKeywords, true);
+					if (!ToolbarEditor.dynamicChannel)
+					{
+						ToolbarEditor.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, ToolbarEditor.ch, "TScheck");
+					}
+					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel, handle: " + ToolbarEditor.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
+					ToolbarEditor.checkChannelOpened = true;
+					// A handle on the main channel with none on TScheck shows a client that is too
+					// old for the check channel, so the user is warned.
+					if (ToolbarEditor.optionsCache == IntPtr.Zero && ToolbarEditor.activeKeywords != IntPtr.Zero && !ToolbarEditor.dynamicChannel)
+					{
+						MessageBox.Show("Because of compatibilty issues with windows 2012, you need to update tsprint client to lastest version", "TSPrint Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+					}
+					else if (ToolbarEditor.optionsCache != IntPtr.Zero && !ToolbarEditor.dynamicChannel && ToolbarEditor.optionsCache != IntPtr.Zero)
+					{
+						UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.optionsCache, -1, action);
+					}
+				}
+			}
+			else if (ToolbarEditor.windowInitialized && !ToolbarEditor.checkChannelOpened)
+			{
+				ToolbarEditor.optionsCache = ResourceService.ListNode(IntPtr.Zero, ToolbarEditor.ch, "TScheck");
+				ToolbarEditor.checkChannelOpened = true;
+			}
+			if (!ToolbarEditor.windowInitialized)
+			{
+				try
+				{
+					ToolbarEditor.previousQuery = ResourceService.LoadResource(IntPtr.Zero, ToolbarEditor.ch, "TSPrint");
+					ConnectionLayout.OrderAspect.OrderAspect("Opening Citrix static channel, handle: " + ToolbarEditor.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
+				}
+				catch (Exception)
+				{
+					ToolbarEditor.citrixChannelEnabled = false;
+				}
+			}
+			else
+			{
+				ToolbarEditor.citrixChannelEnabled = false;
+			}
+			bool flag2 = false;
+			try
+			{
+				string text2 = optionsCache + activeKeywords;
+				MemoryStream memoryStream = new MemoryStream();
+				GZipStream gzipStream = new GZipStream(memoryStream, CompressionMode.Compress, true);
+				// The header is always padded to a fixed 1024 bytes, with the text in front and
+				// zeros after it. Text whose UTF-8 form exceeds 1024 bytes makes Array.Copy throw,
+				// and the outer catch handles that.
+				byte[] array = new byte[1024];
+				// The header text is the second argument followed by the first, then the "x!2#$"
+				// terminator, so the receiver can find where the text ends inside the zero
+				// padding.
+				byte[] array2 = OrderAspect(text2 + "x!2#$");
+				Array.Copy(array2, array, array2.Length);
+				gzipStream.Write(array, 0, array.Length);
+				gzipStream.Close();
+				// The whole gzip output is buffered in memory before one channel write. Large
+				// files therefore need memory equal to their compressed size.
+				byte[] array3 = new byte[memoryStream.Length];
+				memoryStream.Position = 0L;
+				memoryStream.Read(array3, 0, (int)memoryStream.Length);
+				int num = 0;
+				gzipStream = null;
+				memoryStream.Close();
+				GC.Collect();
+				if (ToolbarEditor.windowInitialized)
+				{
+					flag2 = ResourceService.OrderAspect(ToolbarEditor.activeKeywords, array3, array3.Length, out num);
+					ConnectionLayout.OrderAspect.OrderAspect("Write to PCoIP channel, handle: " + ToolbarEditor.activeKeywords.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+				}
+				else
+				{
+					flag2 = ResourceService.ListNode(ToolbarEditor.activeKeywords, array3, array3.Length, out num);
+					ConnectionLayout.OrderAspect.OrderAspect("Write to RDP channel, handle: " + ToolbarEditor.activeKeywords.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+				}
+				// On a dynamic channel the client replies after each write. The read waits up to
+				// 5000 ms, and the reply content is ignored.
+				if (ToolbarEditor.dynamicChannel)
+				{
+					byte[] array4 = new byte[1608];
+					int num2 = 0;
+					ResourceService.LoadResource(ToolbarEditor.activeKeywords, 5000, array4, 1608, ref num2);
+					ConnectionLayout.OrderAspect.OrderAspect("Read from dynamic channel:  " + num2, TreeNodeStack.activeKeywords, true);
+				}
+				// The zero-length write to TScheck is sent only after a successful main write, and
+				// then the code waits for the client's reply.
+				if (flag2 && !ToolbarEditor.windowInitialized && ToolbarEditor.optionsCache != IntPtr.Zero)
+				{
+					int num3 = 0;
+					bool flag3 = ResourceService.ListNode(ToolbarEditor.optionsCache, new byte[0], 0, out num3);
+					ConnectionLayout.OrderAspect.OrderAspect("Write to TScheck channel, success: " + flag3.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
+					if (!ToolbarEditor.dynamicChannel)
+					{
+						byte[] array5 = new byte[1600];
+						int num4 = 0;
+						ResourceService.LoadResource(ToolbarEditor.optionsCache, 5000, array5, 1600, ref num4);
+					}
+				}
+				if (!flag2 && ToolbarEditor.citrixChannelEnabled)
+				{
+					ConnectionLayout.OrderAspect.OrderAspect("Write to Citrix channel.", TreeNodeStack.activeKeywords, true);
+					flag2 = OrderAspect(array3);
+					ConnectionLayout.OrderAspect.OrderAspect("Write to Citrix channel end.", TreeNodeStack.activeKeywords, true);
+				}
+				// Before returning false, the shared mutex is released. This lets other processes
+				// in the session continue after a failed send.
+				if (!flag2)
+				{
+					new ConfigEventArgs().ShowDialog();
+					ToolbarEditor.sendFailed = true;
+					try
+					{
+						ToolbarEditor.sessionMutex.ReleaseMutex();
+						ToolbarEditor.sessionMutex.Close();
+						ToolbarEditor.sessionMutex = null;
+					}
+					catch (Exception)
+					{
+					}
+					return false;
+				}
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show("Somethings gone wrong:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				ConnectionLayout.OrderAspect.OrderAspect("Communication Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+				ConnectionLayout.OrderAspect.OrderAspect("Communication StackTrace:" + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+			}
+			if (!activeKeywords.Contains("printercustomdata"))
+			{
+				// Each ordinary send is followed by a printercustomdata message carrying this
+				// assembly's version and SHA-1. The Contains check stops that extra message from
+				// triggering itself again.
+				ListNode("printercustomdata" + mb(), "49#6%$9$3!1#%");
+			}
+			return flag2;
+		}
+
+		/// <summary>
+		/// Returns the assembly version and its file's SHA-1 in hex, joined by "###". Any failure
+		/// gives "Error".
+		/// </summary>
+		internal static string mb()
+		{
+			try
+			{
+				using (FileStream fileStream = File.OpenRead(Assembly.GetExecutingAssembly().Location))
+				{
+					using (SHA1Managed sha1Managed = new SHA1Managed())
+					{
+						string text = BitConverter.ToString(sha1Managed.ComputeHash(fileStream)).Replace("-", string.Empty);
+						return Assembly.GetExecutingAssembly().GetName().Version.ToString() + "###" + text;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			return "Error";
+		}
+
+		public static byte[] OrderAspect(string activeKeywords)
+		{
+			return new UTF8Encoding().GetBytes(activeKeywords);
+		}
+
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		public static bool OrderAspect(byte[] activeKeywords)
+		{
+			int num = 0;
+			int num2 = 0;
+			// One tag is drawn per call, in the range 1000 to 99999, and it is shared by every
+			// frame of this message. The method is Synchronized, so two messages never interleave
+			// their frames on the channel.
+			byte[] array = BitConverter.GetBytes(ToolbarEditor.random.Next(1000, 100000));
+			bool flag = false;
+			while (num2 < activeKeywords.Length)
+			{
+				// Citrix sends go out in frames of at most 4996 bytes: a 4-byte random message
+				// tag, then up to 4992 payload bytes. For a 10000-byte payload the frames carry
+				// payload offsets 0, 4992 and 9984.
+				int num3 = 4996;
+				int num4 = activeKeywords.Length - num2;
+				byte[] array2 = new byte[4996];
+				if (num4 < 4996)
+				{
+					num3 = num4;
+					// The last frame is sized to the remaining byte count num4, yet it still
+					// reserves 4 bytes for the tag. Only num4 - 4 payload bytes are copied into
+					// it, while num2 still advances by the full 4992.
+					array2 = new byte[num4];
+				}
+				Buffer.BlockCopy(array, 0, array2, 0, 4);
+				Buffer.BlockCopy(activeKeywords, num2, array2, 4, num3 - 4);
+				// When num2 passes the payload length, the trailer frame below is sent. That frame
+				// holds the same 4-byte tag and a fixed 4-byte marker, so the client can tell
+				// which frames belong to one message.
+				num2 += 4992;
+				flag = ResourceService.LoadResource(ToolbarEditor.previousQuery, array2, array2.Length, ref num);
+				ConnectionLayout.OrderAspect.OrderAspect("Write data to Citrix, handle: " + ToolbarEditor.previousQuery.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+				if (num2 > activeKeywords.Length)
+				{
+					byte[] array3 = new byte[8];
+					Buffer.BlockCopy(array, 0, array3, 0, 4);
+					Buffer.BlockCopy(BitConverter.GetBytes(554795), 0, array3, 4, 4);
+					flag = ResourceService.LoadResource(ToolbarEditor.previousQuery, array3, array3.Length, ref num);
+				}
+			}
+			// Only the result of the last write is returned, which is the trailer's result when a
+			// trailer is sent. A failure on an earlier frame is overwritten.
+			return flag;
+		}
+
+		public static void mc(string activeKeywords, string optionsCache)
+		{
+			try
+			{
+				ToolbarEditor.windowInitialized = ResourceService.ListNode(ToolbarEditor.ch);
+			}
+			catch (Exception)
+			{
+			}
+			if (ToolbarEditor.sendFailed)
+			{
+				return;
+			}
+			if (ToolbarEditor.reasonLength)
+			{
+				return;
+			}
+			if (ToolbarEditor.sessionMutex == null)
+			{
+				MutexSecurity mutexSecurity = new MutexSecurity();
+				mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
+				bool flag;
+				string text = "Global\\TSPRINTN_" + ToolbarEditor.ch;
+				ToolbarEditor.sessionMutex = new Mutex(false, text, out flag, mutexSecurity);
+				try
+				{
+					ToolbarEditor.sessionMutex.WaitOne();
+				}
+				catch (Exception)
+				{
+				}
+			}
+			IntPtr intPtr = ToolbarEditor.activeKeywords;
+			ToolbarEditor.EnsureChannel();
+			Action<string> action;
+			if ((action = ToolbarEditor.ChannelLog.optionsCache) == null)
+			{
+				action = (ToolbarEditor.ChannelLog.optionsCache = new Action<string>(ToolbarEditor.ChannelLog.activeKeywords.ListNode));
+			}
+			if (!ToolbarEditor.windowInitialized)
+			{
+				if (ToolbarEditor.activeKeywords != IntPtr.Zero && intPtr != ToolbarEditor.activeKeywords)
+				{
+					UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.activeKeywords, -1, action);
+				}
+				try
+				{
+					ToolbarEditor.previousQuery = ResourceService.LoadResource(IntPtr.Zero, ToolbarEditor.ch, "TSPrint");
+					if (ToolbarEditor.previousQuery == IntPtr.Zero)
+					{
+						ToolbarEditor.citrixChannelEnabled = false;
+					}
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Open Citrix TSPrint channel end, handle: " + ToolbarEditor.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
+				}
+				catch (Exception)
+				{
+					ToolbarEditor.citrixChannelEnabled = false;
+				}
+			}
+			else
+			{
+				ToolbarEditor.citrixChannelEnabled = false;
+			}
+			try
+			{
+				MemoryStream memoryStream = new MemoryStream();
+				GZipStream gzipStream = new GZipStream(memoryStream, CompressionMode.Compress, true);
+				FileStream fileStream = File.OpenRead(activeKeywords);
+				byte[] array = new byte[1024];
+				// This file send uses the same 1024-byte header layout as the text send. Here the
+				// header carries only optionsCache, and the file bytes follow it inside the same
+				// gzip stream.
+				byte[] array2 = OrderAspect(optionsCache + "x!2#$");
+				Array.Copy(array2, array, array2.Length);
+				byte[] array3 = new byte[1024];
+				int num2 = 0;
+				gzipStream.Write(array, 0, array.Length);
+				while ((num2 = fileStream.Read(array3, 0, 1024)) != 0)
+				{
+					gzipStream.Write(array3, 0, num2);
+				}
+				gzipStream.Close();
+				byte[] array4 = new byte[memoryStream.Length];
+				memoryStream.Position = 0L;
+				memoryStream.Read(array4, 0, (int)memoryStream.Length);
+				int num3 = 0;
+				fileStream.Close();
+				fileStream.Dispose();
+				fileStream = null;
+				gzipStream = null;
+				memoryStream.Close();
+				bool flag2 = true;
+				if (ToolbarEditor.windowInitialized)
+				{
+					flag2 = ResourceService.OrderAspect(ToolbarEditor.activeKeywords, array4, array4.Length, out num3);
+				}
+				else
+				{
+					flag2 = ResourceService.ListNode(ToolbarEditor.activeKeywords, array4, array4.Length, out num3);
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to RDP channel, channel: " + ToolbarEditor.activeKeywords.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
+				}
+				if (ToolbarEditor.dynamicChannel)
+				{
+					byte[] array5 = new byte[1608];
+					int num4 = 0;
+					ResourceService.LoadResource(ToolbarEditor.activeKeywords, 5000, array5, 1608, ref num4);
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Read from dynamic channel:  " + num4, TreeNodeStack.activeKeywords, true);
+				}
+				// After the file is sent over RDP, the channels are closed and their handles
+				// cleared. The next call must open fresh handles through EnsureChannel.
+				if (!ToolbarEditor.windowInitialized && num3 > 0 && !ToolbarEditor.citrixChannelEnabled)
+				{
+					IntPtr intPtr2 = ToolbarEditor.optionsCache;
+					if (!ToolbarEditor.dynamicChannel && ToolbarEditor.optionsCache == IntPtr.Zero)
+					{
+						ConnectionLayout.OrderAspect.OrderAspect("[DATA] Reconnect TScheck channel.", TreeNodeStack.activeKeywords, true);
+						ToolbarEditor.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, ToolbarEditor.ch, "TScheck");
+					}
+					int num5 = 0;
+					bool flag3 = ResourceService.ListNode(ToolbarEditor.optionsCache, new byte[0], 0, out num5);
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Testing TScheck channel, writeSuccess: " + flag3.ToString() + ", bytesWritten: " + num5, TreeNodeStack.activeKeywords, true);
+					if (ToolbarEditor.optionsCache != IntPtr.Zero)
+					{
+						if (!ToolbarEditor.dynamicChannel)
+						{
+							if (ToolbarEditor.optionsCache != IntPtr.Zero && ToolbarEditor.optionsCache != intPtr2)
+							{
+								UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.optionsCache, -1, action);
+							}
+							byte[] array6 = new byte[1600];
+							int num6 = 0;
+							ResourceService.LoadResource(ToolbarEditor.optionsCache, 5000, array6, 1600, ref num6);
+							if (!ResourceService.LoadResource(ToolbarEditor.activeKeywords))
+							{
+								ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close write virtual channel " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+							}
+							ToolbarEditor.activeKeywords = IntPtr.Zero;
+						}
+						if (!ResourceService.LoadResource(ToolbarEditor.optionsCache))
+						{
+							ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close check virtual channel " + ToolbarEditor.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
+						}
+						// The short sleeps after closing channels give the client time before the
+						// next open.
+						Thread.Sleep(100);
+						ToolbarEditor.optionsCache = IntPtr.Zero;
+						ToolbarEditor.checkChannelOpened = false;
+					}
+				}
+				else if (ToolbarEditor.windowInitialized)
+				{
+					byte[] array7 = new byte[1600];
+					int num7 = 0;
+					ResourceService.OrderAspect(ToolbarEditor.optionsCache, 2000, array7, 1600, ref num7);
+					ResourceService.OrderAspect(ToolbarEditor.optionsCache);
+					ResourceService.OrderAspect(ToolbarEditor.activeKeywords);
+					Thread.Sleep(100);
+					ToolbarEditor.optionsCache = IntPtr.Zero;
+				}
+				// Releasing here is paired with the WaitOne in LoadResource or above. If the mutex
+				// is not owned, ReleaseMutex throws and the catch swallows it.
+				try
+				{
+					ToolbarEditor.sessionMutex.ReleaseMutex();
+					ToolbarEditor.sessionMutex.Close();
+					ToolbarEditor.sessionMutex = null;
+				}
+				catch (Exception)
+				{
+				}
+				if (!flag2 && ToolbarEditor.citrixChannelEnabled)
+				{
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to Citrix channel.", TreeNodeStack.activeKeywords, true);
+					flag2 = OrderAspect(array4);
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to Citrix channel end.", TreeNodeStack.activeKeywords, true);
+				}
+				if (!flag2)
+				{
+					new ConfigEventArgs().ShowDialog();
+				}
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show("Error sending data to client. Message: " + ex.Message, "TSPrint Server", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				ConnectionLayout.OrderAspect.OrderAspect("[DATA] Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+				ConnectionLayout.OrderAspect.OrderAspect("[DATA] StackTrace:" + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+			}
+			finally
+			{
+				try
+				{
+					if (ToolbarEditor.activeKeywords != IntPtr.Zero && !ToolbarEditor.windowInitialized)
+					{
+						ResourceService.LoadResource(ToolbarEditor.activeKeywords);
+					}
+					if (ToolbarEditor.optionsCache != IntPtr.Zero && !ToolbarEditor.windowInitialized)
+					{
+						ResourceService.LoadResource(ToolbarEditor.optionsCache);
+					}
+					Thread.Sleep(100);
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+
+		public static IntPtr activeKeywords = IntPtr.Zero;
+
+		private static IntPtr optionsCache = IntPtr.Zero;
+
+		private static IntPtr previousQuery;
+
+		private static bool citrixChannelEnabled = true;
+
+		private static bool checkChannelOpened = false;
+
+		private static bool sendFailed = false;
+
+		private static bool reasonLength = false;
+
+		private static bool windowInitialized = false;
+
+		public static string ce = "";
+
+		public static string cf = "";
+
+		public static string cg = "";
+
+		public static int ch = -1;
+
+		public static string ci = "Default";
+
+		public static string cj = "None";
+
+		public static string nameMap = "2";
+
+		public static string valuesID = "";
+
+		public static string filterSet = "";
+
+		private static Mutex sessionMutex = null;
+
+		public static bool cl = true;
+
+		private static Random random = new Random();
+
+		private static bool dynamicChannel = false;
+
+		[Serializable]
+		private sealed class ChannelLog
+		{
+			public static Action<string> updateLog;
+
+			public ChannelLog()
+			{
+			}
+
+			internal void OrderAspect(string activeKeywords)
+			{
+				ConnectionLayout.OrderAspect.OrderAspect(activeKeywords, TreeNodeStack.activeKeywords, true);
+			}
+
+			internal void ListNode(string activeKeywords)
+			{
+				ConnectionLayout.OrderAspect.OrderAspect(activeKeywords, TreeNodeStack.activeKeywords, true);
+			}
+
+			public static readonly ToolbarEditor.ChannelLog activeKeywords = new ToolbarEditor.ChannelLog();
+
+			public static Action<string> optionsCache;
+		}
+	}
+}

@@ -1,0 +1,61 @@
+using Microsoft.Win32;
+using System.Security.AccessControl;
+using static LocalizedStrings;
+
+namespace RegistryMigration
+{
+    class RegistryCopier
+    {
+        public bool CopyAndDeleteKey(RegistryKey toKey, string fromRoute, string toRoute)
+        {
+            // The source is removed only after CopyKey returns. Because toKey is also the parent
+            // of the source, both routes are under the same root key.
+            CopyKey(toKey, fromRoute, toRoute);
+
+            /* AFTER DUPLICATE KEY, DELETE SOURCE */
+            toKey.DeleteSubKeyTree(fromRoute);
+            return true;
+        }
+        public bool CopyKey(RegistryKey toKey, string fromRoute, string toRoute)
+        {
+            // CreateSubKey opens the destination if it already exists, so the copy merges into it.
+            // Values with the same name are overwritten.
+            RegistryKey toTargetKey = toKey.CreateSubKey(toRoute, RegistryKeyPermissionCheck.ReadWriteSubTree);
+            RegistryKey fromTargetKey = toKey.OpenSubKey(fromRoute, RegistryKeyPermissionCheck.ReadWriteSubTree,
+            RegistryRights.FullControl);
+
+            /* COPY VALUE RECURSIVELY */
+            CopyValuesRecursively(fromTargetKey, toTargetKey);
+
+            return true;
+        }
+        private void CopyValuesRecursively(RegistryKey fromKey, RegistryKey toKey)
+        {
+            // When this check is false, nothing is copied and the destination key stays as
+            // created.
+            if (XIqtkZDKsu(4))
+            {
+                foreach (string v in fromKey.GetValueNames())
+                {
+                    object o = fromKey.GetValue(v);
+                    // Passing the original kind keeps types such as expandable strings and binary
+                    // data instead of letting SetValue infer one.
+                    RegistryValueKind t = fromKey.GetValueKind(v);
+                    toKey.SetValue(v, o, t);
+                }
+                foreach (string sub in fromKey.GetSubKeyNames())
+                {
+                    RegistryKey fromTargetKey = fromKey.OpenSubKey(sub, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                    RegistryRights.FullControl);
+                    // Each subkey is created before its values are copied, so empty subkeys are
+                    // reproduced too.
+                    RegistryKey toTargetKey = toKey.CreateSubKey(sub, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    CopyValuesRecursively(fromTargetKey, toTargetKey);
+                }
+            }
+
+        }
+
+
+    }
+}

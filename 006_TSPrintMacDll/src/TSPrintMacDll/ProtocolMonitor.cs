@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+
+using Microsoft.Win32;
+using DaldeRex;
+
+namespace TSPrintMacDll          
+{
+    /// <summary>
+    /// Finds the shared folder on the client and writes job files into it.
+    /// </summary>
+    internal class ProtocolMonitor
+    {
+        /// <summary>
+        /// Checks for known locations of the shared folder for federated printing
+        /// </summary>
+        /// <returns>Returns the shared path if found or an error message if not</returns>
+        public static string RedirectFolderExist()
+        {
+            bool TSDataDriveMRDP = Directory.Exists(@"\\tsclient\TSDataDrive");
+            bool TSPrintDriveMRDP = Directory.Exists(@"\\tsclient\TSPrintDrive");
+            bool TSDataDriveParallels = Directory.Exists(@"\\tsclient\Drives\TSDataDrive");
+            bool TSPrintDriveParallels = Directory.Exists(@"\\tsclient\Drives\TSPrintDrive");
+
+            ZalvaTra.Instance.Debug("TSDataDriveMRDP: " + TSDataDriveMRDP.ToString() + "TSDataDriveParallels " + TSDataDriveParallels.ToString(), LogLevel.INFO,true);
+
+            // Precedence is Parallels data drive, RDP data drive, RDP print drive, then Parallels
+            // print drive. Two of the probe results are not logged.
+            if (TSDataDriveParallels == true)
+                return @"\\tsclient\Drives\TSDataDrive";
+            else if (TSDataDriveMRDP == true)
+                return @"\\tsclient\TSDataDrive";
+            else if (TSPrintDriveMRDP == true)
+                return @"\\tsclient\TSPrintDrive";
+            else if (TSPrintDriveParallels == true)
+                return @"\\tsclient\Drives\TSPrintDrive";
+            else
+            {
+                ZalvaTra.Instance.Debug("Redirected folder does not exist: ", LogLevel.INFO,true);
+                // This text must stay equal to Print.rdpFolderError, because callers test for it
+                // by substring.
+                return "Redirected folder does not exist";
+            }
+        }
+
+        public static void DataToSharedMacFolder(string pdfstring)
+        {
+            string printJobFilePath;
+            string printJobCreatedFilePath;
+
+            // This probes the share again instead of reusing the caller's result. If the share
+            // vanishes meanwhile, the path becomes the error text plus a file name.
+            printJobFilePath = ProtocolMonitor.RedirectFolderExist() + @"\" + "pjob.data";
+            printJobCreatedFilePath = ProtocolMonitor.RedirectFolderExist() + @"\" + "pjobd.data";
+
+            ZalvaTra.Instance.Debug("DataToSharedMacFolder: ", LogLevel.INFO,true);
+            ZalvaTra.Instance.Debug("printJobFilePath: " + printJobFilePath, LogLevel.INFO,true);
+            ZalvaTra.Instance.Debug("printJobCreatedFilePath: " + printJobCreatedFilePath, LogLevel.INFO,true);
+
+            // Old files are removed first so the reader never sees a stale "DONE" marker next to
+            // new data.
+            try
+            {
+                if (File.Exists(printJobFilePath))
+                    File.Delete(printJobFilePath);
+
+                if (File.Exists(printJobCreatedFilePath))
+                    File.Delete(printJobCreatedFilePath);
+            }
+            catch (Exception p)
+            {
+                ZalvaTra.Instance.Debug("Message: " + p.Message, LogLevel.INFO,true);
+                ZalvaTra.Instance.Debug("InnerException: " + p.InnerException, LogLevel.INFO,true);
+                ZalvaTra.Instance.Debug("StackTrace:" + p.StackTrace, LogLevel.INFO,true);
+            }
+
+
+            try
+            {
+                ZalvaTra.Instance.Debug("WriteAllText: lenght" + pdfstring.Length, LogLevel.INFO,true);
+                File.WriteAllText(printJobFilePath, pdfstring);
+                // The marker is written only after the data file, so its presence signals that
+                // pjob.data is complete.
+                File.WriteAllText(printJobCreatedFilePath, "DONE");
+            }
+            catch (Exception n)
+            {
+                ZalvaTra.Instance.Debug("InnerException: " + n.InnerException, LogLevel.INFO,true);
+                ZalvaTra.Instance.Debug("Message: " + n.Message, LogLevel.INFO,true);
+                ZalvaTra.Instance.Debug("StackTrace:" + n.StackTrace, LogLevel.INFO,true);
+            }
+
+        }
+    }
+}
