@@ -184,9 +184,9 @@ namespace PrintManagment
 			string programFilesPath = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
 			if (programFilesPath == null)
 			{
-				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + @"\TerminalWorks\TSPrint Server\" + file;
+				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + @"\QuaroRio\TSPrint Server\" + file;
 			}
-			return programFilesPath + @"\TerminalWorks\TSPrint Server\" + file;
+			return programFilesPath + @"\QuaroRio\TSPrint Server\" + file;
 		}
 
 		/// <summary>
@@ -583,7 +583,7 @@ namespace PrintManagment
 		[DllImport("winspool.drv", EntryPoint = "GetPrinter", CharSet = CharSet.Auto, SetLastError = true)]
 		public static extern bool GetPrinter(IntPtr hPrinter, int dwLevel, IntPtr pPrinter, int dwBuf, out int dwNeeded);
 
-		[DllImport("KERNEL32.dll", EntryPoint = "ZeroMemory")]
+		[DllImport("KERNEL32.dll", EntryPoint = "RtlZeroMemory")]
 		public static extern void ZeroMemory(ref PRINTER_INFO_2 pPrinter, int length);
 
 		/// <summary>

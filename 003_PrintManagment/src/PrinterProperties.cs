@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using static PrintManagment.PrintSpoolerAPI;
 
 namespace PrintManagment
 {
@@ -51,6 +52,16 @@ namespace PrintManagment
 		public static extern int ClosePrinter(IntPtr hPrinter);
 
 		#endregion
+
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+		public struct PRINTER_INFO_5
+		{
+			public string pPrinterName;
+			public string pPortName;
+			public PRINTER_ATTRIBUTES Attributes;
+			public uint DeviceNotSelectedTimeout;
+			public uint TransmissionRetryTimeout;
+		}
 
 		/// <summary>
 		/// Any failure is swallowed, so callers get no signal when attributes were not changed.
