@@ -13,7 +13,8 @@ namespace TSPrintDynamicRedirection.Tests
 {
     /// <summary>
     /// Job 21: ClientCommunication and UniCliUpdate over the wtsapi32 stand-in and its client.
-    /// Session 2 has a client, session 3 has none.
+    /// Session 2 has a client (not a UniCli one unless a test says so), session 3 has none; the
+    /// server holds a UniCli component update.
     /// </summary>
     public class ClientChannelTests
     {
@@ -28,6 +29,10 @@ namespace TSPrintDynamicRedirection.Tests
             File.WriteAllText(Path.Combine(client, "version.txt"), "2.6.1.0\n");
             File.WriteAllText(Path.Combine(client, "printers.txt"), "Office Laser\nLabel Printer\n");
             File.WriteAllBytes(Path.Combine(client, "devmode", "Office Laser"), new byte[] { 1, 2, 3, 4 });
+            string install = Path.Combine(dir, "TerminalWorks", "TSPrint Server", "clientInstall");
+            Directory.CreateDirectory(install);
+            File.WriteAllText(Path.Combine(install, "config.txt"), "version=2.0\nmain=C:\\unicli\\main2.dll\nfile=main2.dll\n");
+            File.WriteAllText(Path.Combine(install, "main2.dll"), "component");
             Environment.SetEnvironmentVariable("WTS_STUB_DIR", dir);
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", dir);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\QuaroRio\UniCli\2", false);
@@ -92,10 +97,6 @@ namespace TSPrintDynamicRedirection.Tests
         public void UniCliClientWithAnOldComponentGetsTheFullUpdate()
         {
             File.WriteAllText(Path.Combine(client, "unicli.txt"), "version=1.0\nmain=C:\\unicli\\main.dll\n");
-            string install = Path.Combine(dir, "TerminalWorks", "TSPrint Server", "clientInstall");
-            Directory.CreateDirectory(install);
-            File.WriteAllText(Path.Combine(install, "config.txt"), "version=2.0\nmain=C:\\unicli\\main2.dll\nfile=main2.dll\n");
-            File.WriteAllText(Path.Combine(install, "main2.dll"), "component");
             IntPtr channel = UniCliUpdate.WTSVirtualChannelOpenEx(2, "TSEMFD", 1);
 
             Assert.True(UniCliUpdate.TsPrint_CheckAndUpdateUnicli(channel, 2));

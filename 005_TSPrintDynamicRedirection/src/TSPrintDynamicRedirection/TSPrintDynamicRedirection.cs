@@ -578,7 +578,7 @@ namespace TSPrintDynamicRedirection
             return ret;
         }
 
-        private void MapLocalPrinters(object parameters)
+        internal void MapLocalPrinters(object parameters)
         {
             string userName = (string)((List<object>)parameters)[0];
             int sessionid = (int)((List<object>)parameters)[1];
@@ -911,7 +911,7 @@ namespace TSPrintDynamicRedirection
             return false;
         }
 
-        private void UnMapLocalPrinters(object sessionId)
+        internal void UnMapLocalPrinters(object sessionId)
         {
             DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
                                     "UnMapLocalPrinters started for session: " + sessionId, DaldeRex.LogLevel.INFO, true);
@@ -1052,7 +1052,7 @@ namespace TSPrintDynamicRedirection
             this.CanHandleSessionChangeEvent = true;
             this.CanPauseAndContinue = true;
             this.ServiceName = "TSPrint Dynamic Redirection";
-        } static List<String> _activeConnections = new List<String>();
+        } internal static List<String> _activeConnections = new List<String>();
 
         internal static bool _isServiceStop = false;
     } 

@@ -143,9 +143,8 @@ namespace TSUniCli
                 }
                 else
                 {
-                    // ToInt32 truncates pointers in a 64-bit process.
-                    IntPtr head_size = new IntPtr(mem_buffer.ToInt32() + 4);
-                    IntPtr pdu_pointer = new IntPtr(mem_buffer.ToInt32() + SIZEOF_PDU_HEADDER);
+                    IntPtr head_size = mem_buffer + 4;
+                    IntPtr pdu_pointer = mem_buffer + SIZEOF_PDU_HEADDER;
                     IntPtr last_data_size = new IntPtr(bytes_readed.ToInt32() - SIZEOF_PDU_HEADDER);
                     if (!UniCliReportAnswer(updater, pdu_pointer, last_data_size)) break;
                 }
@@ -243,7 +242,7 @@ namespace TSUniCli
             }
             else
             {
-                pTarget = new IntPtr(mem_buffer.ToInt32()+SIZEOF_PDU_HEADDER);
+                pTarget = mem_buffer + SIZEOF_PDU_HEADDER;
             }
 
             string resStr = Marshal.PtrToStringAnsi(pTarget);
