@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using TWUIFramework.Controls;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrintManagment.Tests
+{
+    /// <summary>
+    /// The printer manager's jobs, run through its window, editor and ImportExport over the
+    /// winspool stand-in (CUPS must run) with printers.txt under a temporary install folder.
+    /// </summary>
+    public class PrinterManagerTests : IDisposable
+    {
+        private const string Sddl = "D:(A;;LCSWSDRCWDWO;;;BA)(A;;SWRC;;;S-1-1-0)(A;CIIO;RC;;;S-1-1-0)";
+        private readonly string root = Path.Combine(Path.GetTempPath(), "pm-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly List<string> printers = new List<string>();
+
+        public PrinterManagerTests()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "QuaroRio", "TSPrint Server"));
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", root);
+        }
+
+        public void Dispose()
+        {
+            foreach (string printer in printers)
+            {
+                PrintManagerForm.DeletePrinter(printer);
+            }
+            Directory.Delete(root, true);
+        }
+
+        private string Printer(string name)
+        {
+            string unique = name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            printers.Add(unique);
+            return unique;
+        }
+
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        /// <summary>Runs act on the first visible form that matches, once it is open (a modal dialog included).</summary>
+        private static void WhenOpen(Func<Form, bool> match, Action<Form> act)
+        {
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+                if (form != null)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                    act(form);
+                }
+            };
+            timer.Start();
+        }
+
+        private static void ClickMenu(Control owner, string name)
+        {
+            owner.Controls.Find(name, true).OfType<Button>().First().PerformClick();
+        }
+
+        private static PrintManagerForm OpenWindow()
+        {
+            PrintManagerForm window = new PrintManagerForm();
+            window.Show();
+            Application.DoEvents();
+            return window;
+        }
+
+        private static string[] Row(PrintManagerForm window, string printer)
+        {
+            ListViewItem item = Field<TwListViewEx>(window, "printerDriverFunctionList").Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == printer);
+            return item == null ? null : item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
+        }
+
+        private static void Select(PrintManagerForm window, string printer)
+        {
+            TwListViewEx list = Field<TwListViewEx>(window, "printerDriverFunctionList");
+            list.SelectedItems.Clear();
+            list.Items.Cast<ListViewItem>().First(i => i.Text == printer).Selected = true;
+            Application.DoEvents();
+        }
+
+        private static void Edit(Form editor, string name, string function, string driver)
+        {
+            if (name != null)
+            {
+                Field<TwTextBox>(editor, "printerNameTextBox").Text = name;
+            }
+            Field<TwComboBox>(editor, "tsprintFunctionComboBox").SelectedItem = function;
+            Field<TwComboBox>(editor, "printerDriverComboBox").SelectedItem = driver;
+            Field<TwButton>(editor, "applyButton").PerformClick();
+        }
+
+        private string Function(string printer)
+        {
+            return new IniPdfwriter.IniFile(PrintManagerForm.GetInstallDir("printers.txt")).IniReadValue("Printers", printer);
+        }
+
+        [Fact]
+        public void Job13_WindowListsProductPrintersWithFunctionDriverAndUsers()
+        {
+            string pdf = Printer("pm13pdf"), text = Printer("pm13text"), other = Printer("pm13other");
+            PrintManagerForm.CreatePrinters(Sddl, pdf, "TSPRINTPort:", "TSPrintXPS", "TSPrint PDF");
+            PrintManagerForm.CreatePrinters(Sddl.Replace("S-1-1-0", "BU"), text, "TSPrintPrt01:", "Generic / Text Only", "TSPrint TEXT");
+            PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintXPS", "");
+            IniPdfwriter.IniFile ini = new IniPdfwriter.IniFile(PrintManagerForm.GetInstallDir("printers.txt"));
+            ini.IniWriteValue("Printers", pdf, "TSPrint PDF");
+            ini.IniWriteValue("Printers", text, "TSPrint TEXT");
+
+            using (PrintManagerForm window = OpenWindow())
+            {
+                Assert.Equal(new[] { pdf, "TSPrint PDF", "TSPrintXPS" }, Row(window, pdf));
+                Assert.Equal(new[] { text, "TSPrint TEXT", "Generic / Text Only" }, Row(window, text));
+                Assert.Null(Row(window, other));
+
+                Select(window, text);
+                Assert.Equal(new[] { @"BUILTIN\Administrators", @"BUILTIN\Users" }, Field<TwListBox>(window, "usersListBox").Items);
+            }
+        }
+
+        [Fact]
+        public void Job14_EditorCreatesAndRecreatesPrintersAndRefusesAnEmptyName()
+        {
+            string printer = Printer("pm14");
+            using (PrintManagerForm window = OpenWindow())
+            {
+                WhenOpen(f => f is Editor, editor => Edit(editor, printer, "TSPrint PDF", "TSPrintXPS"));
+                ClickMenu(window, "Add");
+                Assert.Equal(new[] { printer, "TSPrint PDF", "TSPrintXPS" }, Row(window, printer));
+                Assert.Equal("TSPrint PDF", Function(printer));
+
+                Select(window, printer);
+                Assert.Equal(new[] { @"BUILTIN\Administrators", "Everyone" }, Field<TwListBox>(window, "usersListBox").Items);
+                WhenOpen(f => f is Editor, editor => Edit(editor, null, "Windows Driver", "Generic PostScript Printer"));
+                ClickMenu(window, "Settings");
+                Assert.Equal(new[] { printer, "Windows Driver", "Generic PostScript Printer" }, Row(window, printer));
+                Assert.Equal("Windows Driver", Function(printer));
+
+                int count = Field<TwListViewEx>(window, "printerDriverFunctionList").Items.Count;
+                string caption = null;
+                WhenOpen(f => f is Editor, editor =>
+                {
+                    WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
+                    Edit(editor, "", "TSPrint Default", "TSPrintEMF");
+                    editor.Close();
+                });
+                ClickMenu(window, "Add");
+                Assert.Equal("Printer Editor", caption);
+                Assert.Equal(count, Field<TwListViewEx>(window, "printerDriverFunctionList").Items.Count);
+            }
+        }
+
+        [Fact]
+        public void Job15_RemoveAsksThenDeletesThePrinter()
+        {
+            string keep = Printer("pm15keep"), remove = Printer("pm15remove");
+            PrintManagerForm.CreatePrinters(Sddl, keep, "TSPRINTPort:", "TSPrintDRV", "TSPrint Default");
+            PrintManagerForm.CreatePrinters(Sddl, remove, "TSPRINTPort:", "TSPrintDRV", "TSPrint Default");
+            using (PrintManagerForm window = OpenWindow())
+            {
+                Select(window, remove);
+                string caption = null;
+                WhenOpen(f => !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.No; });
+                ClickMenu(window, "Remove");
+                Assert.Equal("Delete Printer", caption);
+                Assert.NotNull(Row(window, remove));
+
+                WhenOpen(f => !(f is PrintManagerForm), box => box.DialogResult = DialogResult.Yes);
+                ClickMenu(window, "Remove");
+                Assert.Null(Row(window, remove));
+                Assert.NotNull(Row(window, keep));
+                Assert.Equal("", PrintManagerForm.GetPrinterDriverName(remove));
+            }
+        }
+
+        [Fact]
+        public void Job16_ExportedPrintersAreImportedBackOnAnEmptySpooler()
+        {
+            string first = Printer("pm16first"), second = Printer("pm16second");
+            PrintManagerForm.CreatePrinters(Sddl, first, "TSPRINTPort:", "TSPrintEMF", "TSPrint Printer");
+            PrintManagerForm.CreatePrinters(Sddl.Replace("S-1-1-0", "BU"), second, "TSPRINTPort:", "TSPrintXPS", "TSPrint Network");
+            IniPdfwriter.IniFile ini = new IniPdfwriter.IniFile(PrintManagerForm.GetInstallDir("printers.txt"));
+            ini.IniWriteValue("Printers", first, "TSPrint Printer");
+            ini.IniWriteValue("Printers", second, "TSPrint Network");
+            string xml = Path.Combine(root, "printers.xml"), log = Path.Combine(root, "importexport.log");
+
+            new ImportExport(log).ExportPrinters(xml);
+            PrintManagerForm.DeletePrinter(first);
+            PrintManagerForm.DeletePrinter(second);
+            File.Delete(PrintManagerForm.GetInstallDir("printers.txt"));
+            Assert.Equal("", PrintManagerForm.GetPrinterDriverName(first));
+            new ImportExport(log).ImportPrinters(xml);
+
+            Assert.Equal("TSPrintEMF", PrintManagerForm.GetPrinterDriverName(first));
+            Assert.Equal("TSPrintXPS", PrintManagerForm.GetPrinterDriverName(second));
+            Assert.Equal("TSPrint Printer", Function(first));
+            Assert.Equal("TSPrint Network", Function(second));
+            string[] exported = File.ReadAllLines(xml);
+            Assert.Contains(exported, l => l.Contains("name=\"" + second + "\"") && l.Contains("driver=\"TSPrintXPS\""));
+            Assert.Contains("Printer \"" + second + "\" created...", File.ReadAllText(log));
+        }
+    }
+}
