@@ -12,29 +12,29 @@ using System.Threading;
 using Microsoft.Win32;
 
 
-namespace lannenor
+namespace DaldeRex
 {
     /// <summary>
     /// 日志记录器
     /// </summary>
-    internal class TreeNodeConverter
+    internal class TWLog
     {
         /// <summary>
         /// Created lazily by Instance; the constructor loads the settings file before the first Log
         /// call can read them.
         /// </summary>
-        private static TreeNodeConverter instance = null;
+        private static TWLog instance = null;
 
-        private TreeNodeConverter()
+        private TWLog()
         {
             LoadParameter();
         }
        
         private static object syncRoot = new System.Object();
 
-        private LineContext configLocation;
+        private RegistryLocation configLocation;
 
-        internal LineContext ConfigLocation
+        internal RegistryLocation ConfigLocation
         {
             get { return configLocation; }
             // Setting a new registry location reloads the settings at once, so a registry-only
@@ -43,19 +43,19 @@ namespace lannenor
         }
 
 
-        private DirectorySerializer settings = new DirectorySerializer();
+        private Settings settings = new Settings();
 
         /// <summary>
         /// The null check runs outside any lock, so two threads making the first call together can
         /// each build an instance and each load the settings.
         /// </summary>
-        public static TreeNodeConverter Instance
+        public static TWLog Instance
         {
             get
             {
                 if (instance == null)
                 {
-                    instance = new TreeNodeConverter();
+                    instance = new TWLog();
                 }
                 return instance;
             }
@@ -129,14 +129,14 @@ namespace lannenor
         /// The opening and closing markers are always logged at the currentContainer level, while
         /// the body lines use the level passed in.
         /// </summary>
-        public void LogEnvironmentInfo(TemplateSite level)
+        public void LogEnvironmentInfo(LogLevel level)
         {
-            Instance.Log(StubList.SelectVector(5636), TemplateSite.currentContainer);
+            Instance.Log(StubList.SelectVector(5636), LogLevel.currentContainer);
             foreach (string line in GetEnvironmentInfo())
             {
                 Instance.Log(line, level);
             }
-            Instance.Log(StubList.SelectVector(5693), TemplateSite.currentContainer);
+            Instance.Log(StubList.SelectVector(5693), LogLevel.currentContainer);
         }
 
         /// <summary>
@@ -204,18 +204,18 @@ namespace lannenor
                 {
                     return result;
                 }
-                switch (this.ConfigLocation.SelectVector)
+                switch (this.ConfigLocation.Hive)
                 {
                     case RegistryHive.CurrentUser:
-                        key = Registry.CurrentUser.OpenSubKey(this.ConfigLocation.SelectVector, false);
+                        key = Registry.CurrentUser.OpenSubKey(this.ConfigLocation.Path, false);
                         break;
                     case RegistryHive.LocalMachine:
-                        key = Registry.LocalMachine.OpenSubKey(this.ConfigLocation.SelectVector, false);
+                        key = Registry.LocalMachine.OpenSubKey(this.ConfigLocation.Path, false);
                         break;
                 }
                 if (key != null)
                 {
-                    object value = key.GetValue(this.ConfigLocation.FindAssistant);
+                    object value = key.GetValue(this.ConfigLocation.Value);
                     if (value != null)
                     {
                         result = value as string;
@@ -241,22 +241,22 @@ namespace lannenor
                 string configFile = this.FindConfigFile();
                 if (File.Exists(configFile))
                 {
-                    PathDesigner reader = new PathDesigner(configFile);
-                    settings.FindAssistant = reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5818), settings.FindAssistant);
-                    settings.SelectVector = reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5849), settings.SelectVector);
-                    settings.TestBitmap = reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5880), settings.TestBitmap);
-                    settings.SearchPackage = reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5897), settings.SearchPackage);
-                    settings.SelectVector = int.Parse(reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5910), settings.SelectVector.ToString()));
-                    settings.FindAssistant = int.Parse(reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5937), settings.FindAssistant.ToString()));
-                    settings.SelectVector = bool.Parse(reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5960), settings.SelectVector.ToString() ?? ""));
-                    settings.FindAssistant = bool.Parse(reader.ng(StubList.SelectVector(5811), StubList.SelectVector(5989), settings.FindAssistant.ToString() ?? ""));
-                    settings.SelectVector = ParseLevel(reader.ng(StubList.SelectVector(5811), StubList.SelectVector(6016), this.LevelToString(settings.SelectVector)));
-                    settings.Change = reader.ng(StubList.SelectVector(5811), StubList.SelectVector(6027), settings.Change);
-                    settings.SearchPackage = bool.Parse(reader.ng(StubList.SelectVector(5811), StubList.SelectVector(6064), StubList.SelectVector(6079)));
+                    IniFile reader = new IniFile(configFile);
+                    settings.IncludedModules = reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5818), settings.IncludedModules);
+                    settings.ExcludedModules = reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5849), settings.ExcludedModules);
+                    settings.LogFileName = reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5880), settings.LogFileName);
+                    settings.LogFolder = reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5897), settings.LogFolder);
+                    settings.MaxFileNumber = int.Parse(reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5910), settings.MaxFileNumber.ToString()));
+                    settings.MaxFileSize = int.Parse(reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5937), settings.MaxFileSize.ToString()));
+                    settings.ShowThreadInfo = bool.Parse(reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5960), settings.ShowThreadInfo.ToString() ?? ""));
+                    settings.ShowInConsoleProp = bool.Parse(reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(5989), settings.ShowInConsoleProp.ToString() ?? ""));
+                    settings.LogLevel = ParseLevel(reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(6016), this.LevelToString(settings.LogLevel)));
+                    settings.PrivateKeyLocationProp = reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(6027), settings.PrivateKeyLocationProp);
+                    settings.IsLoggingEnabled = bool.Parse(reader.IniReadValue(StubList.SelectVector(5811), StubList.SelectVector(6064), StubList.SelectVector(6079)));
                     // Variables are expanded after all values are read, so the paths can refer to
                     // environment variables.
-                    settings.SearchPackage = ExpandEnvironmentVariables(settings.SearchPackage);
-                    settings.TestBitmap = ExpandEnvironmentVariables(settings.TestBitmap);
+                    settings.LogFolder = ExpandEnvironmentVariables(settings.LogFolder);
+                    settings.LogFileName = ExpandEnvironmentVariables(settings.LogFileName);
                     // Runs last so the cap applies to the final file count and size.
                     LimitFileSizes();
                 }
@@ -272,21 +272,21 @@ namespace lannenor
         /// </summary>
         private void LimitFileSizes()
         {
-            if (settings.SelectVector > 0)
+            if (settings.MaxFileNumber > 0)
             {
-                if (settings.FindAssistant > 0)
+                if (settings.MaxFileSize > 0)
                 {
                     // The product is int arithmetic; very large values can overflow and skip the
                     // cap.
-                    if (settings.SelectVector * settings.FindAssistant > 2000)
+                    if (settings.MaxFileNumber * settings.MaxFileSize > 2000)
                     {
-                        if (settings.SelectVector == 1)
+                        if (settings.MaxFileNumber == 1)
                         {
-                            settings.FindAssistant = 2000;
+                            settings.MaxFileSize = 2000;
                             return;
                         }
-                        int maxSize = 2000 / settings.SelectVector;
-                        settings.FindAssistant = maxSize;
+                        int maxSize = 2000 / settings.MaxFileNumber;
+                        settings.MaxFileSize = maxSize;
                     }
                 }
             }
@@ -317,36 +317,36 @@ namespace lannenor
         /// <summary>
         /// Any text that matches none of the three known names falls back to propStoreAvailable.
         /// </summary>
-        private TemplateSite ParseLevel(string text)
+        private LogLevel ParseLevel(string text)
         {
             if (text == StubList.SelectVector(6114))
             {
-                return TemplateSite.currentContainer;
+                return LogLevel.currentContainer;
             }
             if (text == StubList.SelectVector(6123))
             {
-                return TemplateSite.caption;
+                return LogLevel.caption;
             }
             if (text == StubList.SelectVector(6136))
             {
-                return TemplateSite.sessionCollection;
+                return LogLevel.sessionCollection;
             }
-            return TemplateSite.propStoreAvailable;
+            return LogLevel.propStoreAvailable;
         }
 
-        private string LevelToString(TemplateSite level)
+        private string LevelToString(LogLevel level)
         {
             switch (level)
             {
-                case TemplateSite.currentContainer:
+                case LogLevel.currentContainer:
                     {
                         return StubList.SelectVector(6114);
                     }
-                case TemplateSite.caption:
+                case LogLevel.caption:
                     {
                         return StubList.SelectVector(6123);
                     }
-                case TemplateSite.sessionCollection:
+                case LogLevel.sessionCollection:
                     {
                         return StubList.SelectVector(6136);
                     }
@@ -414,7 +414,7 @@ namespace lannenor
         /// Writes in plain text by default, while Log encrypts by default unless plain text is set
         /// in the settings.
         /// </summary>
-        public void Write(string message, TemplateSite level = TemplateSite.currentContainer, bool plainText = true)
+        public void Write(string message, LogLevel level = LogLevel.currentContainer, bool plainText = true)
         {
             Log(message, defaultCategory, level, plainText);
         }
@@ -423,12 +423,19 @@ namespace lannenor
 
         public string DefaultCategory { get { return defaultCategory; } set { defaultCategory = value; } }
 
-        public void Log(string message, TemplateSite level = TemplateSite.currentContainer)
+        // The names the other parts call Write and LoadParameter by.
+        public void Debug(string message, LogLevel level, bool plainText) { Write(message, level, plainText); }
+
+        public void WriteLogEntry(string message, LogLevel level, bool plainText) { Write(message, level, plainText); }
+
+        public void Initialize() { LoadParameter(); }
+
+        public void Log(string message, LogLevel level = LogLevel.currentContainer)
         {
             Log(message, defaultCategory, level, false);
         }
 
-        public void Log(string message, string category, TemplateSite level = TemplateSite.currentContainer, bool plainText = false)
+        public void Log(string message, string category, LogLevel level = LogLevel.currentContainer, bool plainText = false)
         {
             StreamWriter writer = null;
             // One static lock serializes all writers, so rotation checks and appends never
@@ -437,13 +444,13 @@ namespace lannenor
             {
                 try
                 {
-                    if (!settings.SearchPackage)
+                    if (!settings.IsLoggingEnabled)
                     {
                         return;
                     }
-                    // Relies on TemplateSite ordering: lower values are treated as less severe and
+                    // Relies on LogLevel ordering: lower values are treated as less severe and
                     // filtered out.
-                    if (level < settings.SelectVector)
+                    if (level < settings.LogLevel)
                     {
                         return;
                     }
@@ -458,7 +465,7 @@ namespace lannenor
                     DateTime now = DateTime.Now;
                     string filePath = "";
                     // Plain and encrypted lines go to files with different extensions.
-                    if (settings.TestBitmap || plainText)
+                    if (settings.IsDebug || plainText)
                     {
                         filePath = this.GetLogFilePath(true);
                     }
@@ -476,21 +483,21 @@ namespace lannenor
                     // The line is built in full before encryption so the timestamp, process id,
                     // level and category are encrypted along with the message.
                     string line = now.ToString(StubList.SelectVector(8034)) + StubList.SelectVector(8083) + processText + levelText + StubList.SelectVector(1421) + category + StubList.SelectVector(8086) + message + GetThreadInfo();
-                    if (!settings.TestBitmap && !plainText)
+                    if (!settings.IsDebug && !plainText)
                     {
                         line = Encrypt(line);
                         // A key path in the settings takes precedence over the environment
                         // variable of the same name.
-                        if (!string.IsNullOrEmpty(settings.Change))
+                        if (!string.IsNullOrEmpty(settings.PrivateKeyLocationProp))
                         {
-                            line = Decrypt(line, settings.Change);
+                            line = Decrypt(line, settings.PrivateKeyLocationProp);
                         }
                         else if (Environment.GetEnvironmentVariable(StubList.SelectVector(6027)) != null)
                         {
                             line = Decrypt(line, Environment.GetEnvironmentVariable(StubList.SelectVector(6027)));
                         }
                     }
-                    if (settings.FindAssistant)
+                    if (settings.ShowInConsoleProp)
                     {
                         Console.WriteLine(line);
                     }
@@ -522,7 +529,7 @@ namespace lannenor
         {
             // Thread details are added only when that setting is on; otherwise nothing is
             // appended.
-            if (!settings.SelectVector)
+            if (!settings.ShowThreadInfo)
             {
                 return "";
             }
@@ -597,17 +604,17 @@ namespace lannenor
             {
                 // An empty folder setting logs beside the program. If the folder cannot be
                 // created, the program directory is used as well.
-                if (settings.SearchPackage == null || settings.SearchPackage.Equals(""))
+                if (settings.LogFolder == null || settings.LogFolder.Equals(""))
                 {
                     return AppDomain.CurrentDomain.BaseDirectory;
                 }
-                if (settings.SearchPackage != null && !settings.SearchPackage.Equals(""))
+                if (settings.LogFolder != null && !settings.LogFolder.Equals(""))
                 {
-                    CreateDirectories(settings.SearchPackage);
+                    CreateDirectories(settings.LogFolder);
                 }
-                if (Directory.Exists(settings.SearchPackage))
+                if (Directory.Exists(settings.LogFolder))
                 {
-                    return settings.SearchPackage;
+                    return settings.LogFolder;
                 }
             }
             catch (Exception)
@@ -629,20 +636,20 @@ namespace lannenor
                 extension = StubList.SelectVector(8131);
             }
             string path = directory + StubList.SelectVector(2454) + baseName + StubList.SelectVector(8148) + 0 + extension;
-            if (!string.IsNullOrEmpty(settings.TestBitmap))
+            if (!string.IsNullOrEmpty(settings.LogFileName))
             {
-                baseName = settings.TestBitmap;
+                baseName = settings.LogFileName;
             }
 
             // With one file or none and a fixed name set, that single file is truncated once it
             // reaches the size in MB (1048576 bytes each) and then reused.
-            if (settings.SelectVector <= 1)
+            if (settings.MaxFileNumber <= 1)
             {
-                if (!string.IsNullOrEmpty(settings.TestBitmap))
+                if (!string.IsNullOrEmpty(settings.LogFileName))
                 {
-                    path = directory + StubList.SelectVector(2454) + settings.TestBitmap + extension;
+                    path = directory + StubList.SelectVector(2454) + settings.LogFileName + extension;
                     FileInfo fileInfo = new FileInfo(path);
-                    if (File.Exists(path) && fileInfo.Length >= (settings.FindAssistant * 1048576))
+                    if (File.Exists(path) && fileInfo.Length >= (settings.MaxFileSize * 1048576))
                     {
                         try
                         {
@@ -657,17 +664,17 @@ namespace lannenor
             }
             // Uses the first index whose file is missing or under the limit. With a 5 MB limit and
             // index 0 full, index 1 is used.
-            for (int index = 0; index < settings.SelectVector; index++)
+            for (int index = 0; index < settings.MaxFileNumber; index++)
             {
                 path = directory + StubList.SelectVector(2454) + baseName + StubList.SelectVector(8148) + index + extension;
                 FileInfo fileInfo = new FileInfo(path);
-                if ((File.Exists(path) && fileInfo.Length < (settings.FindAssistant * 1048576)) || !File.Exists(path))
+                if ((File.Exists(path) && fileInfo.Length < (settings.MaxFileSize * 1048576)) || !File.Exists(path))
                 {
                     break;
                 }
                 // When every slot is full, the file with the oldest write time that matches the
                 // pattern is deleted and that path is reused.
-                if (index + 1 == settings.SelectVector)
+                if (index + 1 == settings.MaxFileNumber)
                 {
                     path = GetOldestFile(directory, baseName + StubList.SelectVector(8151) + extension);
                     try
@@ -712,9 +719,9 @@ namespace lannenor
         {
             if (settings != null)
             {
-                if (settings.SelectVector != null)
+                if (settings.ExcludedModules != null)
                 {
-                    string[] excluded = settings.SelectVector.ToLower().Split(new char[]
+                    string[] excluded = settings.ExcludedModules.ToLower().Split(new char[]
                     {
                         ','
                     });
@@ -738,9 +745,9 @@ namespace lannenor
         {
             if (settings != null)
             {
-                if (!string.IsNullOrEmpty(settings.FindAssistant))
+                if (!string.IsNullOrEmpty(settings.IncludedModules))
                 {
-                    string[] included = settings.FindAssistant.ToLower().Split(new char[]
+                    string[] included = settings.IncludedModules.ToLower().Split(new char[]
                     {
                         ','
                     });
@@ -760,12 +767,27 @@ namespace lannenor
             return false;
         }
 
-        internal DirectorySerializer Settings
+        internal Settings Settings
         {
             get
             {
                 return settings;
             }
         }
+    }
+
+    /// <summary>
+    /// Log levels, least severe first: Log drops a line whose level is below the one in the
+    /// settings. The parts call the same level INFO, Info and currentContainer.
+    /// </summary>
+    internal enum LogLevel
+    {
+        propStoreAvailable,
+        INFO,
+        caption,
+        sessionCollection,
+        currentStyle,
+        Info = INFO,
+        currentContainer = INFO
     }
 }

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Threading;
 
 using DaldeRex;
+using ZalvaTra = DaldeRex.TWLog;
 using Microsoft.Win32;
 
 namespace TSPrintMacDll         

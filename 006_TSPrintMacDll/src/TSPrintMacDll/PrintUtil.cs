@@ -3,6 +3,7 @@ using System.IO;
 
 using Microsoft.Win32;
 using DaldeRex;
+using ZalvaTra = DaldeRex.TWLog;
 
 namespace TSPrintMacDll        
 {

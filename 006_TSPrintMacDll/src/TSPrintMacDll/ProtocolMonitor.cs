@@ -5,6 +5,7 @@ using System.Windows.Forms;
 
 using Microsoft.Win32;
 using DaldeRex;
+using ZalvaTra = DaldeRex.TWLog;
 
 namespace TSPrintMacDll          
 {

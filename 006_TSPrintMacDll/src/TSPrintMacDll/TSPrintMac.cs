@@ -1,4 +1,5 @@
 using DaldeRex;
+using ZalvaTra = DaldeRex.TWLog;
 
 namespace TSPrintMacDll
 {
