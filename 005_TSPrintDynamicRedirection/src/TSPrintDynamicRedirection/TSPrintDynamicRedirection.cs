@@ -241,7 +241,7 @@ namespace TSPrintDynamicRedirection
                 ProcessStartInfo pStart = new ProcessStartInfo();
                 pStart.CreateNoWindow = false;
                 pStart.UseShellExecute = false;
-                pStart.FileName = "\"" + System.IO.Path.Combine(ThisAssemblyDirectory, "TSPrintDR.exe") + "\"";
+                pStart.FileName = System.IO.Path.Combine(ThisAssemblyDirectory, "TSPrintDR.exe");
                 pStart.WindowStyle = ProcessWindowStyle.Hidden;
                 pStart.Arguments = "/disconnect /session:" + sessionId;
 
@@ -271,7 +271,7 @@ namespace TSPrintDynamicRedirection
                 ProcessStartInfo pStart = new ProcessStartInfo();
                 pStart.CreateNoWindow = false;
                 pStart.UseShellExecute = false;
-                pStart.FileName = "\"" + System.IO.Path.Combine(ThisAssemblyDirectory, "TSPrintDR.exe") + "\"";
+                pStart.FileName = System.IO.Path.Combine(ThisAssemblyDirectory, "TSPrintDR.exe");
                 pStart.WindowStyle = ProcessWindowStyle.Hidden;
                 pStart.Arguments = "/connect /session:" + sessionid;
 
