@@ -90,7 +90,7 @@ namespace lannenor
 			ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication constructor -> got mutex " + text, TreeNodeStack.activeKeywords, true);
 			try
 			{
-				isPcoipSession = ResourceService.ListNode(sessionId);
+				isPcoipSession = ResourceService.IsUACOn(sessionId);
 			}
 			catch (Exception)
 			{
@@ -310,7 +310,7 @@ namespace lannenor
 						ConnectionLayout.OrderAspect.OrderAspect("Opened Citrix virtual channel TSEMF. Handle: " + writeChannel.ToString(), TreeNodeStack.activeKeywords, true);
 						int bytesWritten = 0;
 						bool num = ResourceService.LoadResource(writeChannel, new byte[0], 0, ref bytesWritten);
-						if (writeChannel == IntPtr.Zero || (!num && ServerOptions.QuoteDomain()))
+						if (writeChannel == IntPtr.Zero || (!num && ResourceService.isNewerWindows))
 						{
 							ConnectionLayout.OrderAspect.OrderAspect("Opening TSEMFD dynamic channel. Session ID: " + sessionId, TreeNodeStack.activeKeywords, true);
 							writeChannel = ResourceService.OrderAspect(sessionId, "TSEMFD", 1);

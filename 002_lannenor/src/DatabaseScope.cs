@@ -162,7 +162,7 @@ namespace lannenor
 
                 // int.Parse never fails here when called from the loop, since the regex allows
                 // digits only; an id too large for int still throws and is logged.
-                DeviceStack.ListNode(int.Parse(jobId), clientMachine);
+                AppOptions.DeleteEMFSpoolFiles(int.Parse(jobId), clientMachine);
             }
             catch (Exception ex)
             {

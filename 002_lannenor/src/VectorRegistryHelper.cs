@@ -9,13 +9,14 @@ using System.Linq;
 using ConnectionLayout;
 using Microsoft.Win32;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 
 namespace lannenor
 {
-    internal class DatabaseAttribute
+    internal class VectorRegistryHelper
     {
-        internal DatabaseAttribute(int day, string prService, string licIdentifierWin, string regkeyWin)
+        internal VectorRegistryHelper(int day, string prService, string licIdentifierWin, string regkeyWin)
         {
             tickAmount = day / 1000;
             streamName = prService;
@@ -23,7 +24,7 @@ namespace lannenor
             registryPrefix = regkeyWin;
         }
 
-        internal DatabaseAttribute(string path1, string prService, string _activationDll)
+        internal VectorRegistryHelper(string path1, string prService, string _activationDll)
         {
             streamName = path1;
             licenseFile = prService;
@@ -488,5 +489,23 @@ namespace lannenor
             return num;
         }
 
+    }
+
+    /// <summary>
+    /// The kernel32 file calls that keep the usage counter in the program's file stream.
+    /// </summary>
+    static class MenuTable
+    {
+        [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern IntPtr OrderAspect(string fileName, int access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
+
+        [DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true)]
+        public static extern bool OrderAspect(IntPtr file, StringBuilder buffer, int size, out int read, int overlapped);
+
+        [DllImport("kernel32.dll", EntryPoint = "WriteFile", SetLastError = true)]
+        public static extern bool OrderAspect(IntPtr file, StringBuilder buffer, uint size, out uint written, ref NativeOverlapped overlapped);
+
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
+        public static extern bool OrderAspect(IntPtr file);
     }
 }

@@ -13,7 +13,7 @@ namespace lannenor
     /*
      *      Wtsapi32.dll
      */
-    class AssistantManager
+    class Win32ApiP
     {
         //function names
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelOpenEx", SetLastError = true)]
@@ -44,7 +44,7 @@ namespace lannenor
         public static extern bool VDP_VirtualChannelClose(IntPtr s);
 
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSQuerySessionInformation", CharSet = CharSet.Ansi)]
-        private static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, AssistantManager.FileToken wtsInfoClass, out IntPtr ppBuffer, out int pBytesReturned);
+        private static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, Win32ApiP.FileToken wtsInfoClass, out IntPtr ppBuffer, out int pBytesReturned);
 
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSFreeMemory")]
         public static extern void WTSFreeMemory(IntPtr p);
@@ -81,6 +81,12 @@ namespace lannenor
 
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelPurgeInput")]
         public static extern bool WTSVirtualChannelPurgeInput( IntPtr wth );
+
+        [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelClose")]
+        public static extern bool WaitNamedPipe(IntPtr wth);
+
+        [DllImport("vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelClose")]
+        public static extern bool DisposeNamedPipeClient(IntPtr s);
 		
         /// <summary>
         /// Members are marshalled by their ordinal, starting at 0. Inserting or reordering entries
@@ -116,13 +122,13 @@ namespace lannenor
         /// Requires Major &gt;= 6 and Minor &gt; 1. For example, 6.2 gives true and 6.1 gives
         /// false.
         /// </summary>
-        static bool isNewerWindows = Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor > 1;
+        internal static bool isNewerWindows = Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor > 1;
 
         /// <summary>
         /// Returns true when the session's queried name starts with the expected prefix; otherwise
         /// falls back to the registry check in TestBitmap. Any exception is logged and gives false.
         /// </summary>
-        public static bool FindAssistant(int sessionId)
+        public static bool IsUACOn(int sessionId)
         {
             try
             {
@@ -165,7 +171,7 @@ namespace lannenor
         /// True only if the value name built from the session id exists under the key, which is
         /// opened read-only. A missing key leaves the list empty, so the result is false.
         /// </summary>
-        private static bool TestBitmap(int sessionId)
+        internal static bool TestBitmap(int sessionId)
         {
             try
             {
@@ -197,7 +203,7 @@ namespace lannenor
             int bytesReturned = 0;
             IntPtr pNr;
             bool bOk = VDP_VirtualChannelQuery(channelHandle, BookmarkHelper.caption, out pNr, out bytesReturned);
-            AssistantManager.lastBytesReturned = bytesReturned;
+            Win32ApiP.lastBytesReturned = bytesReturned;
             // The parameterless Win32Exception takes the last Win32 error, which SetLastError =
             // true preserves.
             if (!bOk) throw new Win32Exception();
@@ -218,7 +224,7 @@ namespace lannenor
             int bytesReturned = 0;
             IntPtr pNr;
             bool bOk = wfapiWTSVirtualChannelQuery(channelHandle, BookmarkHelper.caption, out pNr, out bytesReturned);
-            AssistantManager.lastBytesReturned = bytesReturned;
+            Win32ApiP.lastBytesReturned = bytesReturned;
             if (!bOk) throw new Win32Exception();
             FileStream fs = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(Marshal.ReadIntPtr(pNr), true), FileAccess.ReadWrite, 4096, true);
             WTSFreeMemory(pNr);
@@ -233,11 +239,41 @@ namespace lannenor
             int bytesReturned = 0;
             IntPtr pNr;
             bool bOk = WTSVirtualChannelQuery(channelHandle, BookmarkHelper.caption, out pNr, out bytesReturned);
-            AssistantManager.lastBytesReturned = bytesReturned;
+            Win32ApiP.lastBytesReturned = bytesReturned;
             if (!bOk) throw new Win32Exception();
             FileStream fs = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(Marshal.ReadIntPtr(pNr), true), FileAccess.ReadWrite, 4096, true);
             WTSFreeMemory(pNr);
             return fs;
         }
+    }
+
+    /// <summary>
+    /// Values of Windows WTS_VIRTUAL_CLASS for the channel queries: client data, file handle.
+    /// </summary>
+    public enum BookmarkHelper
+    {
+        currentContainer = 0,
+        caption = 1
+    }
+
+    /// <summary>
+    /// The channel calls under the names FileManager and ConfigLoader give them.
+    /// </summary>
+    class ResourceService : Win32ApiP
+    {
+        public static IntPtr OrderAspect(int session, string name, int flags) => WTSVirtualChannelOpenEx(session, name, flags);
+        public static IntPtr OrderAspect(IntPtr server, int session, string name) => WTSVirtualChannelOpen(server, session, name);
+        public static IntPtr ListNode(IntPtr server, int session, string name) => VDP_VirtualChannelOpen(server, session, name);
+        public static IntPtr LoadResource(IntPtr server, int session, string name) => wfapiWTSVirtualChannelOpen(server, session, name);
+        public static bool ListNode(IntPtr h, byte[] b, int s, out int written) => WTSVirtualChannelWrite(h, b, s, out written);
+        public static bool OrderAspect(IntPtr h, IntPtr b, int s, out int written) => WTSVirtualChannelWrite(h, b, s, out written);
+        public static bool OrderAspect(IntPtr h, byte[] b, int s, out int written) => VDP_VirtualChannelWrite(h, b, s, out written);
+        public static bool LoadResource(IntPtr h, byte[] b, int s, ref int written) => wfapiWTSVirtualChannelWrite(h, b, s, ref written);
+        public static bool LoadResource(IntPtr h, int timeout, byte[] b, int s, ref int read) => WTSVirtualChannelRead(h, timeout, b, s, ref read);
+        public static bool OrderAspect(IntPtr h, int timeout, byte[] b, int s, ref int read) => VDP_VirtualChannelRead(h, timeout, b, s, ref read);
+        public static bool ListNode(IntPtr h, int timeout, byte[] b, int s, ref int read) => wfapiWTSVirtualChannelRead(h, timeout, b, s, ref read);
+        public static bool LoadResource(IntPtr h) => WTSVirtualChannelClose(h);
+        public static bool OrderAspect(IntPtr h) => VDP_VirtualChannelClose(h);
+        public static bool mv(IntPtr h) => wfapiWTSVirtualChannelClose(h);
     }
 }

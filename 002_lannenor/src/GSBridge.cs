@@ -11,11 +11,11 @@ using Microsoft.Win32;
 
 namespace lannenor
 {
-    class PackageStream
+    class GSBridge
     {
         static byte[] tempByte;
 
-        public PackageStream()
+        public GSBridge()
         {
         }
 
@@ -27,7 +27,7 @@ namespace lannenor
 
         private static String clientFilter = "";
 
-        public static string reasonLength = "";
+        public static string launchIOUserPwd = "";
         
         /// <summary>
         /// Entry point for one job. The arguments are stored crosswise: the first becomes
@@ -35,13 +35,13 @@ namespace lannenor
         /// the ".1" and "Properties" names), and the third becomes directItemsFor (the PDF output
         /// path). Any exception from the conversion is logged here and not rethrown.
         /// </summary>
-        public static void OrderAspect(String BenchmarkMethod, String criticalClient, String clientFilter)
+        public static void RunGhostScriptDirectly(String BenchmarkMethod, String criticalClient, String clientFilter)
         {
-            PackageStream.criticalClient = BenchmarkMethod;
+            GSBridge.criticalClient = BenchmarkMethod;
 
             directItemsFor = clientFilter;
 
-            PackageStream.clientFilter = criticalClient;
+            GSBridge.clientFilter = criticalClient;
 
             try
             {
@@ -124,7 +124,7 @@ namespace lannenor
         /// <summary>
         /// Detects the job type from its first bytes. It reads the header options when present,
         /// then turns PostScript into PDF or copies any other job unchanged. At the end, the
-        /// options are appended to reasonLength.
+        /// options are appended to launchIOUserPwd.
         /// </summary>
         private static void BusTransition()
         {
@@ -174,26 +174,26 @@ namespace lannenor
             
             try
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Spool process started. Read bin file: " + VectorManager.nameEnabled, TreeNodeStack.activeKeywords, true);
+                ConnectionLayout.OrderAspect.OrderAspect("Spool process started. Read bin file: " + Program.envFileName, TreeNodeStack.activeKeywords, true);
 
                 // Only the first 4096 bytes are read here. The header block and the PostScript
                 // signature must sit within that prefix, or the job is treated as a plain copy.
                 // The conversion itself reads the whole file by path.
-                using (BinaryReader read = new BinaryReader(File.Open(VectorManager.nameEnabled, FileMode.Open)))
+                using (BinaryReader read = new BinaryReader(File.Open(Program.envFileName, FileMode.Open)))
                 {
                     tempByte = read.ReadBytes(4096);
                 }
                 
-                ConnectionLayout.OrderAspect.OrderAspect("Read bytes (" + tempByte.Length + ") from file : " + VectorManager.nameEnabled, TreeNodeStack.activeKeywords, true);
+                ConnectionLayout.OrderAspect.OrderAspect("Read bytes (" + tempByte.Length + ") from file : " + Program.envFileName, TreeNodeStack.activeKeywords, true);
 
             }
             catch (Exception readError)
             {
-                MessageBox.Show("Temporary File could not be created!" + VectorManager.nameEnabled + " "
-                + File.Exists(VectorManager.nameEnabled).ToString() + " " + new System.IO.FileInfo(VectorManager.nameEnabled).Length, "TSPrint Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Temporary File could not be created!" + Program.envFileName + " "
+                + File.Exists(Program.envFileName).ToString() + " " + new System.IO.FileInfo(Program.envFileName).Length, "TSPrint Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                ConnectionLayout.OrderAspect.OrderAspect("Temporary File could not be created!" + VectorManager.nameEnabled + " "
-                + File.Exists(VectorManager.nameEnabled).ToString() + " " + new System.IO.FileInfo(VectorManager.nameEnabled).Length, TreeNodeStack.activeKeywords, true);
+                ConnectionLayout.OrderAspect.OrderAspect("Temporary File could not be created!" + Program.envFileName + " "
+                + File.Exists(Program.envFileName).ToString() + " " + new System.IO.FileInfo(Program.envFileName).Length, TreeNodeStack.activeKeywords, true);
 
                 Process.GetCurrentProcess().Kill();
 
@@ -256,22 +256,22 @@ namespace lannenor
                     int.TryParse(copies, out copyNum);
 
                     // Only the tray number is kept. For example, "Tray2" becomes "2". A slot
-                    // without "Tray" leaves ToolbarEditor.ci unchanged.
+                    // without "Tray" leaves FileManager.ci unchanged.
                     if (inputSlot.Contains("Tray"))
-                        ToolbarEditor.ci = inputSlot.Replace("Tray", "");
+                        FileManager.ci = inputSlot.Replace("Tray", "");
 
-                    ToolbarEditor.cj = duplex;
+                    FileManager.cj = duplex;
 
-                    ToolbarEditor.nameMap = colorMode;
+                    FileManager.nameMap = colorMode;
 
-                    ToolbarEditor.filterSet = copies;
+                    FileManager.filterSet = copies;
 
                     // Only the exact string "1" counts as collated; any other value, including
                     // null, gives "false".
                     if (collate == "1")
-                        ToolbarEditor.valuesID = "true";
+                        FileManager.valuesID = "true";
                     else
-                        ToolbarEditor.valuesID = "false";
+                        FileManager.valuesID = "false";
 
 
                     ConnectionLayout.OrderAspect.OrderAspect("Page Size: " + pageSize, TreeNodeStack.activeKeywords, true);
@@ -298,7 +298,7 @@ namespace lannenor
 
                     ConnectionLayout.OrderAspect.OrderAspect("Orientation: " + orientation, TreeNodeStack.activeKeywords, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("MAC Tray: " + ToolbarEditor.ci, TreeNodeStack.activeKeywords, true);
+                    ConnectionLayout.OrderAspect.OrderAspect("MAC Tray: " + FileManager.ci, TreeNodeStack.activeKeywords, true);
 
                 }
                 catch(Exception e)
@@ -389,7 +389,7 @@ namespace lannenor
 
                     parameters.Add("-f");
 
-                    parameters.Add(VectorManager.nameEnabled);
+                    parameters.Add(Program.envFileName);
 
                     // The pdfmarks file is passed after the input, so it is processed after the
                     // job's own content.
@@ -399,7 +399,7 @@ namespace lannenor
 
                     ConnectionLayout.OrderAspect.OrderAspect("Out: " + directItemsFor, TreeNodeStack.activeKeywords, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("In: " + VectorManager.nameEnabled, TreeNodeStack.activeKeywords, true);
+                    ConnectionLayout.OrderAspect.OrderAspect("In: " + Program.envFileName, TreeNodeStack.activeKeywords, true);
                     
                     converter.Start(parameters.ToArray(), ref success);
 
@@ -407,7 +407,7 @@ namespace lannenor
 
                     if (success == true)
                     {
-                        tempByte = File.ReadAllBytes(VectorManager.nameEnabled);
+                        tempByte = File.ReadAllBytes(Program.envFileName);
 
                         pipedText = Encoding.UTF8.GetString(tempByte);
 
@@ -521,9 +521,9 @@ namespace lannenor
                         // is deleted first.
                         File.Delete(clientFilter);
 
-                        File.Copy(VectorManager.nameEnabled, clientFilter);
+                        File.Copy(Program.envFileName, clientFilter);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("Copy file " + VectorManager.nameEnabled + " to " + clientFilter, TreeNodeStack.activeKeywords, true);
+                        ConnectionLayout.OrderAspect.OrderAspect("Copy file " + Program.envFileName + " to " + clientFilter, TreeNodeStack.activeKeywords, true);
                     }
                     catch (Exception e)
                     {
@@ -701,7 +701,7 @@ namespace lannenor
         }
 
         /// <summary>
-        /// Appends ten '!'-separated fields to reasonLength in the order sides, orientation,
+        /// Appends ten '!'-separated fields to launchIOUserPwd in the order sides, orientation,
         /// pageSize, resolution, inputslot, colorMode, copies, paperLength, pageWidth, collate. Six
         /// empty fields follow, one per trailing "!". Null values become empty fields. For example:
         /// "2!Portrait!A4!600!Tray1!Color!1!!!1!!!!!!". The static field is never reset here, so
@@ -711,37 +711,37 @@ namespace lannenor
         {
             try
             {
-                PackageStream.reasonLength = PackageStream.reasonLength + sides;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + sides;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + orientation;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + orientation;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + pageSize;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + pageSize;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + resolution;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + resolution;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + inputslot;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + inputslot;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + colorMode;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + colorMode;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + copies;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + copies;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + paperLength;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + paperLength;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + pageWidth;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + pageWidth;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!" + collate;
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + collate;
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!";
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!";
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!";
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
                 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!";
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
                 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!";
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
 
-                PackageStream.reasonLength = PackageStream.reasonLength + "!";
+                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
                 
                 
             }
@@ -769,9 +769,9 @@ namespace lannenor
 
                 if (System.IO.File.Exists(iniPath))
                 {
-                    FunctionHelper iniUtilClass = new FunctionHelper(iniPath);
+                    FlpFile iniUtilClass = new FlpFile(iniPath);
                   
-                    string rotatePageByPage = iniUtilClass.lj("Settings", "RotatePageByPage", "");
+                    string rotatePageByPage = iniUtilClass.GetValue("Settings", "RotatePageByPage", "");
                    
                     if (rotatePageByPage != null && rotatePageByPage.Contains("True"))
                     {

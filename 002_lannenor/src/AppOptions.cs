@@ -21,7 +21,7 @@ namespace lannenor
     /// processing methods read that same file back. The temp file is opened for writing and read
     /// sharing, and read with read-write sharing, so both sides can have it open at once.
     /// </summary>
-    class DeviceStack
+    class AppOptions
     {
         private const int activeKeywords = 8;
         private bool phrase;
@@ -44,13 +44,13 @@ namespace lannenor
         private SevenZipCompressor _compressor = new SevenZipCompressor();
         private List<IconTree.OptionsService> _sentFontsToClient = new List<IconTree.OptionsService>();
 
-        public DeviceStack(string activeKeywords, bool optionsCache)
+        public AppOptions(string activeKeywords, bool optionsCache)
         {
             _printerMode = activeKeywords;
             nameMap = optionsCache;
         }
 
-        private DeviceStack()
+        private AppOptions()
         { }
 
         [DllImport("PrintHelper.dll", EntryPoint = "ReadSpoolFileFromPP")]
@@ -63,10 +63,10 @@ namespace lannenor
         {
             try
             {
-                VectorInvoker.PluginSerializer tableInfo = new VectorInvoker.PluginSerializer(this.OrderAspect);
+                NativeMethods.SpoolDataCallback tableInfo = new NativeMethods.SpoolDataCallback(this.OrderAspect);
                 StringBuilder printerName = new StringBuilder();
                 printerName.Append((string)activeKeywords);
-                VectorInvoker.OrderAspect(printerName, int.Parse((string)optionsCache), tableInfo);
+                NativeMethods.ReadSpoolFile(printerName, int.Parse((string)optionsCache), tableInfo);
             }
             catch (Exception ex)
             {
@@ -79,7 +79,7 @@ namespace lannenor
         {
             try
             {
-                ListNode(activeKeywords, optionsCache);
+                DeleteEMFSpoolFiles(activeKeywords, optionsCache);
 
                 windowInitialized = true;
 
@@ -100,7 +100,7 @@ namespace lannenor
             catch (Exception) { }
         }
 
-        public static void ListNode(int activeKeywords, string optionsCache)
+        public static void DeleteEMFSpoolFiles(int activeKeywords, string optionsCache)
         {
             try
             {
@@ -108,9 +108,9 @@ namespace lannenor
 
                 IntPtr previousQuery = IntPtr.Zero;
 
-                VectorInvoker.ServerProvider reasonLength = new VectorInvoker.ServerProvider();
+                NativeMethods.PrinterDefaults reasonLength = new NativeMethods.PrinterDefaults();
 
-                if (VectorInvoker.OrderAspect(optionsCache, out previousQuery, ref reasonLength))
+                if (NativeMethods.OpenPrinter(optionsCache, out previousQuery, ref reasonLength))
                 {
                     // Tries up to 30 times, 200 ms apart, so about 6 seconds in all. It stops
                     // early once the job size query returns 0 or less, which is taken to mean the
@@ -118,17 +118,17 @@ namespace lannenor
                     for (int i = 1; i <= 30; i++)
                     {
                         int windowInitialized = 0;
-                        VectorInvoker.OrderAspect(previousQuery, activeKeywords, 1, IntPtr.Zero, 0, out windowInitialized);
+                        NativeMethods.GetJob(previousQuery, activeKeywords, 1, IntPtr.Zero, 0, out windowInitialized);
                         if (windowInitialized <= 0)
                             break;
 
-                        bool bSetJob = VectorInvoker.OrderAspect(previousQuery, activeKeywords, 0, IntPtr.Zero, VectorInvoker.SolutionSet.nameMap);
+                        bool bSetJob = NativeMethods.SetJob(previousQuery, activeKeywords, 0, IntPtr.Zero, NativeMethods.JobControl.Delete);
                         ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> ClearPrinterJobFromQueue called (" + i + ") for job " + activeKeywords + " on " + optionsCache + ", set job delete: " + Marshal.GetLastWin32Error() + ", bSetJob: " + bSetJob.ToString() + ", jobSize: " + windowInitialized, TreeNodeStack.activeKeywords, true);
                         Thread.Sleep(200);
                     }
 
                     //remember to close printer
-                    VectorInvoker.OrderAspect(previousQuery);
+                    NativeMethods.ClosePrinter(previousQuery);
                 }
                 else
                     ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> Unable to open printer for job " + activeKeywords + " on " + optionsCache + ".", TreeNodeStack.activeKeywords, true);
@@ -156,7 +156,7 @@ namespace lannenor
         }
 
 
-        internal string OrderAspect()
+        internal string PerformNormalIOAndEnvAction()
         {
             // Blocks until the pipe reader reports the end of data, so the returned file is
             // complete.
@@ -171,7 +171,7 @@ namespace lannenor
             return _spoolFile;
         }
 
-        public void ListNode()
+        public void SetTSPrintDriverVariables()
         {
             // Only in pipe mode is the spool file created and the reader started here. The
             // processing method skips those steps when nameMap is set.
@@ -194,7 +194,7 @@ namespace lannenor
         }
 
 
-        internal void OrderAspect(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
+        internal void ProcessTSPrintRDR(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
         {
             try
             {
@@ -204,7 +204,7 @@ namespace lannenor
                 _readSpoolComplete.WaitOne();
 
 
-                reasonLength = VectorManager.mm(reasonLength);
+                reasonLength = Program.GetSafeFilename(reasonLength);
 
                 try
                 {
@@ -227,7 +227,7 @@ namespace lannenor
                     int jobID = new Random().Next(0, 100);
                     jobID = int.Parse(DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + jobID);
 
-                    byte[] userToken = Encoding.ASCII.GetBytes(ToolbarEditor.mb());
+                    byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
                     ConfigLoader.OrderAspect().RebuildXmlFile(jobID, userToken);
 
                     ConfigLoader.OrderAspect().OrderAspect(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.optionsCache);
@@ -248,16 +248,16 @@ namespace lannenor
                     switch (GetPrinterType(activeKeywords))
                     {
                         case 1:
-                            ToolbarEditor.ListNode("defaulttext", "49#6%$9$3!1#%");
-                            ToolbarEditor.mc(_spoolFile, reasonLength + ".txt");
+                            FileManager.SendCommand("defaulttext", "49#6%$9$3!1#%");
+                            FileManager.LaunchIO(_spoolFile, reasonLength + ".txt");
                             break;
                         case 2:
-                            ToolbarEditor.ListNode("printdialogtext", "49#6%$9$3!1#%");
-                            ToolbarEditor.mc(_spoolFile, reasonLength + ".txt");
+                            FileManager.SendCommand("printdialogtext", "49#6%$9$3!1#%");
+                            FileManager.LaunchIO(_spoolFile, reasonLength + ".txt");
                             break;
                         case 3:
-                            ToolbarEditor.ListNode("userdefinedtextter" + activeKeywords, "49#6%$9$3!1#%");
-                            ToolbarEditor.mc(_spoolFile, reasonLength + ".txt");
+                            FileManager.SendCommand("userdefinedtextter" + activeKeywords, "49#6%$9$3!1#%");
+                            FileManager.LaunchIO(_spoolFile, reasonLength + ".txt");
                             break;
                     }
                 }
@@ -288,7 +288,7 @@ namespace lannenor
             ConnectionLayout.OrderAspect.OrderAspect("Processing raw job completed.", TreeNodeStack.activeKeywords, true);
         }
 
-        public unsafe void ListNode(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
+        public unsafe void ProcessTSPrintEMF(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
         {
             string printerName = activeKeywords;
             ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> Printer name: " + printerName + ", Job ID: " + previousQuery + ", Document name: " + reasonLength + ", DevMode file: " + windowInitialized, TreeNodeStack.activeKeywords, true);
@@ -342,7 +342,7 @@ namespace lannenor
                 ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> loading registry settings", TreeNodeStack.activeKeywords, true);
                 LoadResource();
 
-                VectorInvoker.ActivityHelper type = VectorInvoker.ActivityHelper.optionsInitialized;
+                NativeMethods.HelperCode type = NativeMethods.HelperCode.Code0;
                 int size = 0;
                 int pageCount = 0;
 
@@ -397,7 +397,7 @@ namespace lannenor
                         ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> TSPrint Client version: " + ConfigLoader.OrderAspect().mr(), TreeNodeStack.activeKeywords, true);
 
                         //send user token
-                        byte[] userToken = Encoding.ASCII.GetBytes(ToolbarEditor.mb());
+                        byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
                         ConfigLoader.OrderAspect().RebuildXmlFile(jobID, userToken);
 
                         clientFontList = ConfigLoader.OrderAspect().ms();
@@ -438,7 +438,7 @@ namespace lannenor
 
                     // The first 4 bytes hold the record type and the next 4 hold the body length,
                     // both little-endian Int32.
-                    type = (VectorInvoker.ActivityHelper)BitConverter.ToInt32(iTypeAndSize, 0);
+                    type = (NativeMethods.HelperCode)BitConverter.ToInt32(iTypeAndSize, 0);
                     size = BitConverter.ToInt32(iTypeAndSize, 4);
                     // The record body is not fully on disk yet. Rewind to the header and try
                     // again, unless the writer has already finished, in which case the data will
@@ -462,7 +462,7 @@ namespace lannenor
                         fakeTheHeader = true;
                     }
 
-                    if (type == VectorInvoker.ActivityHelper.colorHandle)
+                    if (type == NativeMethods.HelperCode.Extended)
                     {
                         byte[] headerData = new byte[size];
                         // Reads this record's body before the reposition that follows.
@@ -478,10 +478,10 @@ namespace lannenor
                     }
 
                     // Records of this type are skipped without being read.
-                    if (type == VectorInvoker.ActivityHelper.currentUserData)
+                    if (type == NativeMethods.HelperCode.Code13)
                         _readStream.Seek(size, SeekOrigin.Current);
 
-                    if (type == VectorInvoker.ActivityHelper.childUserData)
+                    if (type == NativeMethods.HelperCode.Code12)
                     {
                         pageCount++;
 
@@ -520,7 +520,7 @@ namespace lannenor
                                 void* pathO = Marshal.StringToHGlobalAnsi(tempFileO).ToPointer();
                                 void* pathC = Marshal.StringToHGlobalAnsi(tempFileC).ToPointer();
 
-                                int fallback0 = VectorInvoker.OrderAspect(pathO, pathC, _jpegCompressionQuality, 0);
+                                int fallback0 = NativeMethods.CompressEmf(pathO, pathC, _jpegCompressionQuality, 0);
 
                                 if (fallback0 == 0)
                                 {
@@ -630,7 +630,7 @@ namespace lannenor
                         }
                     }
 
-                    if (type == VectorInvoker.ActivityHelper.reasonLength)
+                    if (type == NativeMethods.HelperCode.Code3)
                     {
                         // The read position is saved before any read. The stream is then
                         // repositioned to the same place whether or not the body was read, or
@@ -687,25 +687,25 @@ namespace lannenor
                     ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> received XPS event, printing to client XPS printer...", TreeNodeStack.activeKeywords, true);
 
                     if (optionsCache.Trim().Length > 0)
-                        ToolbarEditor.ListNode("networkprinterxps<$PN$>" + optionsCache, "49#6%$9$3!1#%");
+                        FileManager.SendCommand("networkprinterxps<$PN$>" + optionsCache, "49#6%$9$3!1#%");
                     else
                     {
                         switch (GetPrinterType(printerName))
                         {
                             case 1:
-                                ToolbarEditor.ListNode("defaultxps", "49#6%$9$3!1#%");
+                                FileManager.SendCommand("defaultxps", "49#6%$9$3!1#%");
                                 break;
                             case 2:
-                                ToolbarEditor.ListNode("adobeprintdialogxps", "49#6%$9$3!1#%");
+                                FileManager.SendCommand("adobeprintdialogxps", "49#6%$9$3!1#%");
                                 break;
                             case 3:
-                                ToolbarEditor.ListNode("userdefinedxps" + "xpsr" + printerName, "49#6%$9$3!1#%");
+                                FileManager.SendCommand("userdefinedxps" + "xpsr" + printerName, "49#6%$9$3!1#%");
                                 break;
                         }
                     }
 
-                    ToolbarEditor.ListNode("printpropertiesx", "49#6%$9$3!1#%");
-                    ToolbarEditor.mc(_spoolFile, reasonLength + ".xps");
+                    FileManager.SendCommand("printpropertiesx", "49#6%$9$3!1#%");
+                    FileManager.LaunchIO(_spoolFile, reasonLength + ".xps");
                 }
                 else
                 {
@@ -843,26 +843,26 @@ namespace lannenor
 
             IntPtr nPrinter = new IntPtr();
 
-            VectorInvoker.ServerProvider fieldData = new VectorInvoker.ServerProvider();
-            fieldData.cp = 983052;
+            NativeMethods.PrinterDefaults fieldData = new NativeMethods.PrinterDefaults();
+            fieldData.DesiredAccess = 983052;
 
-            if (VectorInvoker.OrderAspect(activeKeywords, out nPrinter, ref fieldData))
+            if (NativeMethods.OpenPrinter(activeKeywords, out nPrinter, ref fieldData))
             {
                 // Two-call pattern. The first call asks for the required size. 234 is
                 // ERROR_MORE_DATA, which is the expected result when the buffer is too small. On
                 // any failure the printer's own name is returned.
-                uint Result = VectorInvoker.OrderAspect(nPrinter, "LocalPrinterName", out pcchValueNeeded, null, 0, out pdwNeeded);
+                uint Result = NativeMethods.GetPrinterData(nPrinter, "LocalPrinterName", out pcchValueNeeded, null, 0, out pdwNeeded);
 
                 if (Result == 0u || Result == 234u)
                 {
                     byte[] pPrinterDataOut = new byte[pdwNeeded];
 
-                    Result = VectorInvoker.OrderAspect(nPrinter, "LocalPrinterName", out pcchValueNeeded, pPrinterDataOut, pdwNeeded, out pdwNeeded);
+                    Result = NativeMethods.GetPrinterData(nPrinter, "LocalPrinterName", out pcchValueNeeded, pPrinterDataOut, pdwNeeded, out pdwNeeded);
                     if (Result == 0u)
                         printerName = Encoding.Unicode.GetString(pPrinterDataOut);
                 }
 
-                VectorInvoker.OrderAspect(nPrinter);
+                NativeMethods.ClosePrinter(nPrinter);
 
                 return printerName;
             }
@@ -877,7 +877,7 @@ namespace lannenor
                 System.Drawing.Printing.PrinterSettings printSettings = new System.Drawing.Printing.PrinterSettings();
                 printSettings.PrinterName = activeKeywords;
 
-                VectorInvoker.XmlFileSerializer changeDevMode = new VectorInvoker.XmlFileSerializer();
+                NativeMethods.DevMode changeDevMode = new NativeMethods.DevMode();
 
                 //copy our DevMode structure into unmanaged memory    
                 IntPtr ptrToStruct = Marshal.AllocHGlobal(optionsCache.Length);
@@ -895,7 +895,7 @@ namespace lannenor
 
                     // Only the paper size whose RawKind matches the devmode's paper value is
                     // converted. If none matches, the devmode goes back unchanged.
-                    if (pSize.RawKind == changeDevMode.nameMap)
+                    if (pSize.RawKind == changeDevMode.PaperSize)
                     {
                         // PaperSize measures in hundredths of an inch, and the devmode fields take
                         // tenths of a millimetre. The formula divides by 1000, multiplies by 2.54,
@@ -905,12 +905,12 @@ namespace lannenor
                         double height = (double)((double)pSize.Height / 1000) * 2.54;
 
                         height = Math.Round(height, 3);
-                        changeDevMode.valuesID = (short)(height * 1000);
+                        changeDevMode.PaperLength = (short)(height * 1000);
 
                         double width = (double)((double)pSize.Width / 1000) * 2.54;
 
                         width = Math.Round(width, 3);
-                        changeDevMode.filterSet = (short)(width * 1000);
+                        changeDevMode.PaperWidth = (short)(width * 1000);
                         break;
                     }
                 }
@@ -1158,11 +1158,11 @@ namespace lannenor
 
         private bool IsJobFinished(int activeKeywords, string optionsCache)
         {
-            VectorInvoker.EditorFactory jobStatus = GetJobStatus(activeKeywords, optionsCache);
-            if (jobStatus == VectorInvoker.EditorFactory.activeLock
-               || jobStatus == VectorInvoker.EditorFactory.previousQuery
-               || jobStatus == VectorInvoker.EditorFactory.filterSet
-               || jobStatus == VectorInvoker.EditorFactory.generatorCollection)
+            NativeMethods.JobStatus jobStatus = GetJobStatus(activeKeywords, optionsCache);
+            if (jobStatus == NativeMethods.JobStatus.Deleted
+               || jobStatus == NativeMethods.JobStatus.Printed
+               || jobStatus == NativeMethods.JobStatus.Complete
+               || jobStatus == NativeMethods.JobStatus.Deleting)
                 return true;
             else
             {
@@ -1171,33 +1171,33 @@ namespace lannenor
             }
         }
 
-        private VectorInvoker.EditorFactory GetJobStatus(int activeKeywords, string optionsCache)
+        private NativeMethods.JobStatus GetJobStatus(int activeKeywords, string optionsCache)
         {
-            VectorInvoker.EditorFactory iStatus = VectorInvoker.EditorFactory.windowInitialized;
+            NativeMethods.JobStatus iStatus = NativeMethods.JobStatus.Spooling;
 
             IntPtr nPrinter = new IntPtr();
 
-            VectorInvoker.ServerProvider fieldData = new VectorInvoker.ServerProvider();
-            if (VectorInvoker.OrderAspect(optionsCache, out nPrinter, ref fieldData))
+            NativeMethods.PrinterDefaults fieldData = new NativeMethods.PrinterDefaults();
+            if (NativeMethods.OpenPrinter(optionsCache, out nPrinter, ref fieldData))
             {
                 int cbNeeded = 0;
-                VectorInvoker.OrderAspect(nPrinter, activeKeywords, 2, IntPtr.Zero, 0, out cbNeeded);
+                NativeMethods.GetJob(nPrinter, activeKeywords, 2, IntPtr.Zero, 0, out cbNeeded);
                 // The first call only returns the needed size, and the second call fills the
                 // buffer.
                 if (cbNeeded > 0)
                 {
                     IntPtr ptrData = Marshal.AllocHGlobal(cbNeeded);
-                    VectorInvoker.OrderAspect(nPrinter, activeKeywords, 2, ptrData, cbNeeded, out cbNeeded);
-                    iStatus = (VectorInvoker.EditorFactory)((VectorInvoker.ContextList)Marshal.PtrToStructure(ptrData, typeof(VectorInvoker.ContextList))).da;
+                    NativeMethods.GetJob(nPrinter, activeKeywords, 2, ptrData, cbNeeded, out cbNeeded);
+                    iStatus = (NativeMethods.JobStatus)((NativeMethods.JobInfo2)Marshal.PtrToStructure(ptrData, typeof(NativeMethods.JobInfo2))).Status;
                     Marshal.FreeHGlobal(ptrData);
                 }
                 else
                 {
                     //Job not found in printer queue.
-                    iStatus = VectorInvoker.EditorFactory.activeLock;
+                    iStatus = NativeMethods.JobStatus.Deleted;
                 }
 
-                VectorInvoker.OrderAspect(nPrinter);
+                NativeMethods.ClosePrinter(nPrinter);
             }
 
             return iStatus;
@@ -1222,8 +1222,8 @@ namespace lannenor
                 return 1;
             else
             {
-                FunctionHelper fxConfigFile = new FunctionHelper(GetPrintersFilePath());
-                string fxValue = fxConfigFile.lj("Printers", activeKeywords, "");
+                FlpFile fxConfigFile = new FlpFile(GetPrintersFilePath());
+                string fxValue = fxConfigFile.GetValue("Printers", activeKeywords, "");
 
                 switch (fxValue)
                 {
@@ -1403,7 +1403,7 @@ namespace lannenor
 
         /// <summary>
         /// Callback for the pipe reader. Same as the other callback, but the end of data also
-        /// releases _readSpoolComplete, which OrderAspect() and the raw path wait on.
+        /// releases _readSpoolComplete, which PerformNormalIOAndEnvAction() and the raw path wait on.
         /// </summary>
         private void ListNode(IntPtr activeKeywords, int optionsCache)
         {

@@ -14,9 +14,9 @@ using System.Text;
 
 namespace lannenor
 {
-	internal class ToolbarEditor
+	internal class FileManager
 	{
-		public ToolbarEditor()
+		public FileManager()
 		{
 		}
 
@@ -35,42 +35,42 @@ namespace lannenor
 
 		private static void OpenDynamicChannel()
 		{
-			if (!ServerOptions.QuoteDomain())
+			if (!ResourceService.isNewerWindows)
 			{
 				return;
 			}
 			ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel.", TreeNodeStack.activeKeywords, true);
-			ToolbarEditor.activeKeywords = ResourceService.OrderAspect(ToolbarEditor.ch, "TSPDFD", 1);
-			if (ToolbarEditor.activeKeywords == IntPtr.Zero)
+			FileManager.rdrHelperPipeHandle = ResourceService.OrderAspect(FileManager.selectedSession, "TSPDFD", 1);
+			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
 				return;
 			}
 			int num = 0;
-			if (ResourceService.ListNode(ToolbarEditor.activeKeywords, new byte[0], 0, out num))
+			if (ResourceService.ListNode(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel, handle: " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
-				ToolbarEditor.dynamicChannel = true;
+				ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
+				FileManager.dynamicChannel = true;
 				return;
 			}
-			ResourceService.LoadResource(ToolbarEditor.activeKeywords);
-			ToolbarEditor.activeKeywords = IntPtr.Zero;
+			ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
+			FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 		}
 
 		private static void ListNode()
 		{
-			ToolbarEditor.activeKeywords = ResourceService.OrderAspect(IntPtr.Zero, ToolbarEditor.ch, "TSrecv");
-			if (ToolbarEditor.activeKeywords == IntPtr.Zero)
+			FileManager.rdrHelperPipeHandle = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
+			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
 				return;
 			}
 			int num = 0;
-			if (ResourceService.ListNode(ToolbarEditor.activeKeywords, new byte[0], 0, out num))
+			if (ResourceService.ListNode(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("Opening static channel, handle: " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+				ConnectionLayout.OrderAspect.OrderAspect("Opening static channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
 				return;
 			}
-			ResourceService.LoadResource(ToolbarEditor.activeKeywords);
-			ToolbarEditor.activeKeywords = IntPtr.Zero;
+			ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
+			FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 		}
 
 		/// <summary>
@@ -80,19 +80,19 @@ namespace lannenor
 		/// </summary>
 		private static bool EnsureChannel()
 		{
-			if (ToolbarEditor.activeKeywords == IntPtr.Zero)
+			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
-				if (ToolbarEditor.windowInitialized)
+				if (FileManager.windowInitialized)
 				{
-					ToolbarEditor.activeKeywords = ResourceService.ListNode(IntPtr.Zero, ToolbarEditor.ch, "TSrecv");
-					ConnectionLayout.OrderAspect.OrderAspect("Opening PCoIP channel, handle: " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+					FileManager.rdrHelperPipeHandle = ResourceService.ListNode(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
+					ConnectionLayout.OrderAspect.OrderAspect("Opening PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
 				}
 				else
 				{
-					ToolbarEditor.OpenDynamicChannel();
-					if (ToolbarEditor.activeKeywords == IntPtr.Zero && !ToolbarEditor.dynamicChannel)
+					FileManager.OpenDynamicChannel();
+					if (FileManager.rdrHelperPipeHandle == IntPtr.Zero && !FileManager.dynamicChannel)
 					{
-						ToolbarEditor.ListNode();
+						FileManager.ListNode();
 					}
 				}
 				return true;
@@ -100,9 +100,9 @@ namespace lannenor
 			return false;
 		}
 
-		public static bool ListNode(string activeKeywords, string optionsCache)
+		public static bool SendCommand(string activeKeywords, string optionsCache)
 		{
-			if (ToolbarEditor.cl)
+			if (FileManager.cl)
 			{
 				// This runs before the caller's data, and only while cl is true, meaning on the
 				// first call only. LoadResource then clears cl.
@@ -114,11 +114,11 @@ namespace lannenor
 
 		public static bool LoadResource(string activeKeywords, string optionsCache)
 		{
-			if (ToolbarEditor.ch == -1)
+			if (FileManager.selectedSession == -1)
 			{
-				ToolbarEditor.ch = Process.GetCurrentProcess().SessionId;
+				FileManager.selectedSession = Process.GetCurrentProcess().SessionId;
 			}
-			if (ToolbarEditor.sessionMutex == null)
+			if (FileManager.sessionMutex == null)
 			{
 				MutexSecurity mutexSecurity = new MutexSecurity();
 				mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
@@ -126,55 +126,55 @@ namespace lannenor
 				// Every process in the same session uses the same global name, so it shares this
 				// mutex. The Everyone SID gets Modify and Synchronize rights, which lets processes
 				// running under other accounts wait on it too.
-				string text = "Global\\TSPRINTN_" + ToolbarEditor.ch;
-				ToolbarEditor.sessionMutex = new Mutex(false, text, out flag, mutexSecurity);
+				string text = "Global\\TSPRINTN_" + FileManager.selectedSession;
+				FileManager.sessionMutex = new Mutex(false, text, out flag, mutexSecurity);
 			}
 			try
 			{
-				ToolbarEditor.windowInitialized = ResourceService.ListNode(ToolbarEditor.ch);
+				FileManager.windowInitialized = ResourceService.IsUACOn(FileManager.selectedSession);
 			}
 			catch (Exception)
 			{
 			}
 			// Once a send has failed, every later call returns false right away for the rest of
 			// the process.
-			if (ToolbarEditor.sendFailed)
+			if (FileManager.sendFailed)
 			{
 				return false;
 			}
 			// reasonLength means file-system or alternate printing was chosen. When it is set,
 			// nothing is sent over any virtual channel.
-			if (ToolbarEditor.reasonLength)
+			if (FileManager.reasonLength)
 			{
 				ConnectionLayout.OrderAspect.OrderAspect("Using file system printing (Mac/Android/Linux).", TreeNodeStack.activeKeywords, true);
 				return true;
 			}
-			if (RegistrySettings.OrderAspect(ToolbarEditor.ch))
+			if (ResourceService.TestBitmap(FileManager.selectedSession))
 			{
-				if (ToolbarEditor.ce != null && ToolbarEditor.ce.Trim().Length > 0)
+				if (FileManager.launchIOEnvFileName != null && FileManager.launchIOEnvFileName.Trim().Length > 0)
 				{
-					VectorManager.QuoteDomain(ToolbarEditor.cg, ToolbarEditor.ce, ToolbarEditor.cf, ToolbarEditor.ci, ToolbarEditor.cj, ToolbarEditor.nameMap, ToolbarEditor.valuesID, ToolbarEditor.filterSet);
+					Program.NetworkNormalIOProcessPrinter(FileManager.launchIOEnvExecName, FileManager.launchIOEnvFileName, FileManager.launchIOEnvDocName, FileManager.ci, FileManager.cj, FileManager.nameMap, FileManager.valuesID, FileManager.filterSet);
 				}
-				ToolbarEditor.reasonLength = true;
+				FileManager.reasonLength = true;
 				return true;
 			}
-			if (ResourceStack.OrderAspect())
+			if (ResourceStack.doesPath_To_AndroidExist())
 			{
-				ResourceStack.OrderAspect(ToolbarEditor.cf, ToolbarEditor.ce);
-				ToolbarEditor.reasonLength = true;
+				ResourceStack.printToAndroid(FileManager.launchIOEnvDocName, FileManager.launchIOEnvFileName);
+				FileManager.reasonLength = true;
 				return true;
 			}
 			// The mutex is taken only on the first call, while cl is still true. After that, cl
-			// stays false for the life of the process, and the lock is held until mc or a failed
+			// stays false for the life of the process, and the lock is held until LaunchIO or a failed
 			// send releases it.
-			if (ToolbarEditor.cl)
+			if (FileManager.cl)
 			{
-				ToolbarEditor.cl = false;
+				FileManager.cl = false;
 				try
 				{
 					// Wait failures are ignored. An abandoned mutex from a crashed holder throws
 					// here, but the ownership is still acquired.
-					ToolbarEditor.sessionMutex.WaitOne();
+					FileManager.sessionMutex.WaitOne();
 				}
 				catch (Exception)
 				{
@@ -182,60 +182,60 @@ namespace lannenor
 			}
 			// The handle is saved before EnsureChannel runs so the code can tell whether a new
 			// channel was just opened. The client-update check runs only for a new handle.
-			IntPtr intPtr = ToolbarEditor.activeKeywords;
-			ToolbarEditor.EnsureChannel();
-			if (!ToolbarEditor.windowInitialized)
+			IntPtr intPtr = FileManager.rdrHelperPipeHandle;
+			FileManager.EnsureChannel();
+			if (!FileManager.windowInitialized)
 			{
 				Action<string> action;
-				if ((action = ToolbarEditor.ChannelLog.updateLog) == null)
+				if ((action = FileManager.ChannelLog.updateLog) == null)
 				{
-					action = (ToolbarEditor.ChannelLog.updateLog = new Action<string>(ToolbarEditor.ChannelLog.activeKeywords.OrderAspect));
+					action = (FileManager.ChannelLog.updateLog = new Action<string>(FileManager.ChannelLog.activeKeywords.OrderAspect));
 				}
-				if (ToolbarEditor.activeKeywords != IntPtr.Zero && intPtr != ToolbarEditor.activeKeywords)
+				if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && intPtr != FileManager.rdrHelperPipeHandle)
 				{
-					UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.activeKeywords, -1, action);
+					UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.rdrHelperPipeHandle, -1, action);
 				}
-				if (!ToolbarEditor.checkChannelOpened)
+				if (!FileManager.checkChannelOpened)
 				{
 					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel.", TreeNodeStack.activeKeywords, true);
-					if (!ToolbarEditor.dynamicChannel)
+					if (!FileManager.dynamicChannel)
 					{
-						ToolbarEditor.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, ToolbarEditor.ch, "TScheck");
+						FileManager.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
-					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel, handle: " + ToolbarEditor.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
-					ToolbarEditor.checkChannelOpened = true;
+					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel, handle: " + FileManager.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
+					FileManager.checkChannelOpened = true;
 					// A handle on the main channel with none on TScheck shows a client that is too
 					// old for the check channel, so the user is warned.
-					if (ToolbarEditor.optionsCache == IntPtr.Zero && ToolbarEditor.activeKeywords != IntPtr.Zero && !ToolbarEditor.dynamicChannel)
+					if (FileManager.optionsCache == IntPtr.Zero && FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.dynamicChannel)
 					{
 						MessageBox.Show("Because of compatibilty issues with windows 2012, you need to update tsprint client to lastest version", "TSPrint Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					}
-					else if (ToolbarEditor.optionsCache != IntPtr.Zero && !ToolbarEditor.dynamicChannel && ToolbarEditor.optionsCache != IntPtr.Zero)
+					else if (FileManager.optionsCache != IntPtr.Zero && !FileManager.dynamicChannel && FileManager.optionsCache != IntPtr.Zero)
 					{
-						UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.optionsCache, -1, action);
+						UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.optionsCache, -1, action);
 					}
 				}
 			}
-			else if (ToolbarEditor.windowInitialized && !ToolbarEditor.checkChannelOpened)
+			else if (FileManager.windowInitialized && !FileManager.checkChannelOpened)
 			{
-				ToolbarEditor.optionsCache = ResourceService.ListNode(IntPtr.Zero, ToolbarEditor.ch, "TScheck");
-				ToolbarEditor.checkChannelOpened = true;
+				FileManager.optionsCache = ResourceService.ListNode(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+				FileManager.checkChannelOpened = true;
 			}
-			if (!ToolbarEditor.windowInitialized)
+			if (!FileManager.windowInitialized)
 			{
 				try
 				{
-					ToolbarEditor.previousQuery = ResourceService.LoadResource(IntPtr.Zero, ToolbarEditor.ch, "TSPrint");
-					ConnectionLayout.OrderAspect.OrderAspect("Opening Citrix static channel, handle: " + ToolbarEditor.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
+					FileManager.previousQuery = ResourceService.LoadResource(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
+					ConnectionLayout.OrderAspect.OrderAspect("Opening Citrix static channel, handle: " + FileManager.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
 				}
 				catch (Exception)
 				{
-					ToolbarEditor.citrixChannelEnabled = false;
+					FileManager.citrixChannelEnabled = false;
 				}
 			}
 			else
 			{
-				ToolbarEditor.citrixChannelEnabled = false;
+				FileManager.citrixChannelEnabled = false;
 			}
 			bool flag2 = false;
 			try
@@ -263,40 +263,40 @@ namespace lannenor
 				gzipStream = null;
 				memoryStream.Close();
 				GC.Collect();
-				if (ToolbarEditor.windowInitialized)
+				if (FileManager.windowInitialized)
 				{
-					flag2 = ResourceService.OrderAspect(ToolbarEditor.activeKeywords, array3, array3.Length, out num);
-					ConnectionLayout.OrderAspect.OrderAspect("Write to PCoIP channel, handle: " + ToolbarEditor.activeKeywords.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+					flag2 = ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
+					ConnectionLayout.OrderAspect.OrderAspect("Write to PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
 				}
 				else
 				{
-					flag2 = ResourceService.ListNode(ToolbarEditor.activeKeywords, array3, array3.Length, out num);
-					ConnectionLayout.OrderAspect.OrderAspect("Write to RDP channel, handle: " + ToolbarEditor.activeKeywords.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+					flag2 = ResourceService.ListNode(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
+					ConnectionLayout.OrderAspect.OrderAspect("Write to RDP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
 				}
 				// On a dynamic channel the client replies after each write. The read waits up to
 				// 5000 ms, and the reply content is ignored.
-				if (ToolbarEditor.dynamicChannel)
+				if (FileManager.dynamicChannel)
 				{
 					byte[] array4 = new byte[1608];
 					int num2 = 0;
-					ResourceService.LoadResource(ToolbarEditor.activeKeywords, 5000, array4, 1608, ref num2);
+					ResourceService.LoadResource(FileManager.rdrHelperPipeHandle, 5000, array4, 1608, ref num2);
 					ConnectionLayout.OrderAspect.OrderAspect("Read from dynamic channel:  " + num2, TreeNodeStack.activeKeywords, true);
 				}
 				// The zero-length write to TScheck is sent only after a successful main write, and
 				// then the code waits for the client's reply.
-				if (flag2 && !ToolbarEditor.windowInitialized && ToolbarEditor.optionsCache != IntPtr.Zero)
+				if (flag2 && !FileManager.windowInitialized && FileManager.optionsCache != IntPtr.Zero)
 				{
 					int num3 = 0;
-					bool flag3 = ResourceService.ListNode(ToolbarEditor.optionsCache, new byte[0], 0, out num3);
+					bool flag3 = ResourceService.ListNode(FileManager.optionsCache, new byte[0], 0, out num3);
 					ConnectionLayout.OrderAspect.OrderAspect("Write to TScheck channel, success: " + flag3.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
-					if (!ToolbarEditor.dynamicChannel)
+					if (!FileManager.dynamicChannel)
 					{
 						byte[] array5 = new byte[1600];
 						int num4 = 0;
-						ResourceService.LoadResource(ToolbarEditor.optionsCache, 5000, array5, 1600, ref num4);
+						ResourceService.LoadResource(FileManager.optionsCache, 5000, array5, 1600, ref num4);
 					}
 				}
-				if (!flag2 && ToolbarEditor.citrixChannelEnabled)
+				if (!flag2 && FileManager.citrixChannelEnabled)
 				{
 					ConnectionLayout.OrderAspect.OrderAspect("Write to Citrix channel.", TreeNodeStack.activeKeywords, true);
 					flag2 = OrderAspect(array3);
@@ -307,12 +307,12 @@ namespace lannenor
 				if (!flag2)
 				{
 					new ConfigEventArgs().ShowDialog();
-					ToolbarEditor.sendFailed = true;
+					FileManager.sendFailed = true;
 					try
 					{
-						ToolbarEditor.sessionMutex.ReleaseMutex();
-						ToolbarEditor.sessionMutex.Close();
-						ToolbarEditor.sessionMutex = null;
+						FileManager.sessionMutex.ReleaseMutex();
+						FileManager.sessionMutex.Close();
+						FileManager.sessionMutex = null;
 					}
 					catch (Exception)
 					{
@@ -331,7 +331,7 @@ namespace lannenor
 				// Each ordinary send is followed by a printercustomdata message carrying this
 				// assembly's version and SHA-1. The Contains check stops that extra message from
 				// triggering itself again.
-				ListNode("printercustomdata" + mb(), "49#6%$9$3!1#%");
+				SendCommand("printercustomdata" + mb(), "49#6%$9$3!1#%");
 			}
 			return flag2;
 		}
@@ -372,7 +372,7 @@ namespace lannenor
 			// One tag is drawn per call, in the range 1000 to 99999, and it is shared by every
 			// frame of this message. The method is Synchronized, so two messages never interleave
 			// their frames on the channel.
-			byte[] array = BitConverter.GetBytes(ToolbarEditor.random.Next(1000, 100000));
+			byte[] array = BitConverter.GetBytes(FileManager.random.Next(1000, 100000));
 			bool flag = false;
 			while (num2 < activeKeywords.Length)
 			{
@@ -396,14 +396,14 @@ namespace lannenor
 				// holds the same 4-byte tag and a fixed 4-byte marker, so the client can tell
 				// which frames belong to one message.
 				num2 += 4992;
-				flag = ResourceService.LoadResource(ToolbarEditor.previousQuery, array2, array2.Length, ref num);
-				ConnectionLayout.OrderAspect.OrderAspect("Write data to Citrix, handle: " + ToolbarEditor.previousQuery.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+				flag = ResourceService.LoadResource(FileManager.previousQuery, array2, array2.Length, ref num);
+				ConnectionLayout.OrderAspect.OrderAspect("Write data to Citrix, handle: " + FileManager.previousQuery.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
 				if (num2 > activeKeywords.Length)
 				{
 					byte[] array3 = new byte[8];
 					Buffer.BlockCopy(array, 0, array3, 0, 4);
 					Buffer.BlockCopy(BitConverter.GetBytes(554795), 0, array3, 4, 4);
-					flag = ResourceService.LoadResource(ToolbarEditor.previousQuery, array3, array3.Length, ref num);
+					flag = ResourceService.LoadResource(FileManager.previousQuery, array3, array3.Length, ref num);
 				}
 			}
 			// Only the result of the last write is returned, which is the trailer's result when a
@@ -411,68 +411,68 @@ namespace lannenor
 			return flag;
 		}
 
-		public static void mc(string activeKeywords, string optionsCache)
+		public static void LaunchIO(string activeKeywords, string optionsCache)
 		{
 			try
 			{
-				ToolbarEditor.windowInitialized = ResourceService.ListNode(ToolbarEditor.ch);
+				FileManager.windowInitialized = ResourceService.IsUACOn(FileManager.selectedSession);
 			}
 			catch (Exception)
 			{
 			}
-			if (ToolbarEditor.sendFailed)
+			if (FileManager.sendFailed)
 			{
 				return;
 			}
-			if (ToolbarEditor.reasonLength)
+			if (FileManager.reasonLength)
 			{
 				return;
 			}
-			if (ToolbarEditor.sessionMutex == null)
+			if (FileManager.sessionMutex == null)
 			{
 				MutexSecurity mutexSecurity = new MutexSecurity();
 				mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
 				bool flag;
-				string text = "Global\\TSPRINTN_" + ToolbarEditor.ch;
-				ToolbarEditor.sessionMutex = new Mutex(false, text, out flag, mutexSecurity);
+				string text = "Global\\TSPRINTN_" + FileManager.selectedSession;
+				FileManager.sessionMutex = new Mutex(false, text, out flag, mutexSecurity);
 				try
 				{
-					ToolbarEditor.sessionMutex.WaitOne();
+					FileManager.sessionMutex.WaitOne();
 				}
 				catch (Exception)
 				{
 				}
 			}
-			IntPtr intPtr = ToolbarEditor.activeKeywords;
-			ToolbarEditor.EnsureChannel();
+			IntPtr intPtr = FileManager.rdrHelperPipeHandle;
+			FileManager.EnsureChannel();
 			Action<string> action;
-			if ((action = ToolbarEditor.ChannelLog.optionsCache) == null)
+			if ((action = FileManager.ChannelLog.optionsCache) == null)
 			{
-				action = (ToolbarEditor.ChannelLog.optionsCache = new Action<string>(ToolbarEditor.ChannelLog.activeKeywords.ListNode));
+				action = (FileManager.ChannelLog.optionsCache = new Action<string>(FileManager.ChannelLog.activeKeywords.ListNode));
 			}
-			if (!ToolbarEditor.windowInitialized)
+			if (!FileManager.windowInitialized)
 			{
-				if (ToolbarEditor.activeKeywords != IntPtr.Zero && intPtr != ToolbarEditor.activeKeywords)
+				if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && intPtr != FileManager.rdrHelperPipeHandle)
 				{
-					UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.activeKeywords, -1, action);
+					UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.rdrHelperPipeHandle, -1, action);
 				}
 				try
 				{
-					ToolbarEditor.previousQuery = ResourceService.LoadResource(IntPtr.Zero, ToolbarEditor.ch, "TSPrint");
-					if (ToolbarEditor.previousQuery == IntPtr.Zero)
+					FileManager.previousQuery = ResourceService.LoadResource(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
+					if (FileManager.previousQuery == IntPtr.Zero)
 					{
-						ToolbarEditor.citrixChannelEnabled = false;
+						FileManager.citrixChannelEnabled = false;
 					}
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Open Citrix TSPrint channel end, handle: " + ToolbarEditor.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Open Citrix TSPrint channel end, handle: " + FileManager.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
 				}
 				catch (Exception)
 				{
-					ToolbarEditor.citrixChannelEnabled = false;
+					FileManager.citrixChannelEnabled = false;
 				}
 			}
 			else
 			{
-				ToolbarEditor.citrixChannelEnabled = false;
+				FileManager.citrixChannelEnabled = false;
 			}
 			try
 			{
@@ -503,85 +503,85 @@ namespace lannenor
 				gzipStream = null;
 				memoryStream.Close();
 				bool flag2 = true;
-				if (ToolbarEditor.windowInitialized)
+				if (FileManager.windowInitialized)
 				{
-					flag2 = ResourceService.OrderAspect(ToolbarEditor.activeKeywords, array4, array4.Length, out num3);
+					flag2 = ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
 				}
 				else
 				{
-					flag2 = ResourceService.ListNode(ToolbarEditor.activeKeywords, array4, array4.Length, out num3);
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to RDP channel, channel: " + ToolbarEditor.activeKeywords.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
+					flag2 = ResourceService.ListNode(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
+					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to RDP channel, channel: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
 				}
-				if (ToolbarEditor.dynamicChannel)
+				if (FileManager.dynamicChannel)
 				{
 					byte[] array5 = new byte[1608];
 					int num4 = 0;
-					ResourceService.LoadResource(ToolbarEditor.activeKeywords, 5000, array5, 1608, ref num4);
+					ResourceService.LoadResource(FileManager.rdrHelperPipeHandle, 5000, array5, 1608, ref num4);
 					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Read from dynamic channel:  " + num4, TreeNodeStack.activeKeywords, true);
 				}
 				// After the file is sent over RDP, the channels are closed and their handles
 				// cleared. The next call must open fresh handles through EnsureChannel.
-				if (!ToolbarEditor.windowInitialized && num3 > 0 && !ToolbarEditor.citrixChannelEnabled)
+				if (!FileManager.windowInitialized && num3 > 0 && !FileManager.citrixChannelEnabled)
 				{
-					IntPtr intPtr2 = ToolbarEditor.optionsCache;
-					if (!ToolbarEditor.dynamicChannel && ToolbarEditor.optionsCache == IntPtr.Zero)
+					IntPtr intPtr2 = FileManager.optionsCache;
+					if (!FileManager.dynamicChannel && FileManager.optionsCache == IntPtr.Zero)
 					{
 						ConnectionLayout.OrderAspect.OrderAspect("[DATA] Reconnect TScheck channel.", TreeNodeStack.activeKeywords, true);
-						ToolbarEditor.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, ToolbarEditor.ch, "TScheck");
+						FileManager.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
 					int num5 = 0;
-					bool flag3 = ResourceService.ListNode(ToolbarEditor.optionsCache, new byte[0], 0, out num5);
+					bool flag3 = ResourceService.ListNode(FileManager.optionsCache, new byte[0], 0, out num5);
 					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Testing TScheck channel, writeSuccess: " + flag3.ToString() + ", bytesWritten: " + num5, TreeNodeStack.activeKeywords, true);
-					if (ToolbarEditor.optionsCache != IntPtr.Zero)
+					if (FileManager.optionsCache != IntPtr.Zero)
 					{
-						if (!ToolbarEditor.dynamicChannel)
+						if (!FileManager.dynamicChannel)
 						{
-							if (ToolbarEditor.optionsCache != IntPtr.Zero && ToolbarEditor.optionsCache != intPtr2)
+							if (FileManager.optionsCache != IntPtr.Zero && FileManager.optionsCache != intPtr2)
 							{
-								UniCliUpdate.TsPrint_CheckAndUpdateUnicli(ToolbarEditor.optionsCache, -1, action);
+								UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.optionsCache, -1, action);
 							}
 							byte[] array6 = new byte[1600];
 							int num6 = 0;
-							ResourceService.LoadResource(ToolbarEditor.optionsCache, 5000, array6, 1600, ref num6);
-							if (!ResourceService.LoadResource(ToolbarEditor.activeKeywords))
+							ResourceService.LoadResource(FileManager.optionsCache, 5000, array6, 1600, ref num6);
+							if (!ResourceService.LoadResource(FileManager.rdrHelperPipeHandle))
 							{
-								ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close write virtual channel " + ToolbarEditor.activeKeywords.ToString(), TreeNodeStack.activeKeywords, true);
+								ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close write virtual channel " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
 							}
-							ToolbarEditor.activeKeywords = IntPtr.Zero;
+							FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 						}
-						if (!ResourceService.LoadResource(ToolbarEditor.optionsCache))
+						if (!ResourceService.LoadResource(FileManager.optionsCache))
 						{
-							ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close check virtual channel " + ToolbarEditor.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
+							ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close check virtual channel " + FileManager.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
 						}
 						// The short sleeps after closing channels give the client time before the
 						// next open.
 						Thread.Sleep(100);
-						ToolbarEditor.optionsCache = IntPtr.Zero;
-						ToolbarEditor.checkChannelOpened = false;
+						FileManager.optionsCache = IntPtr.Zero;
+						FileManager.checkChannelOpened = false;
 					}
 				}
-				else if (ToolbarEditor.windowInitialized)
+				else if (FileManager.windowInitialized)
 				{
 					byte[] array7 = new byte[1600];
 					int num7 = 0;
-					ResourceService.OrderAspect(ToolbarEditor.optionsCache, 2000, array7, 1600, ref num7);
-					ResourceService.OrderAspect(ToolbarEditor.optionsCache);
-					ResourceService.OrderAspect(ToolbarEditor.activeKeywords);
+					ResourceService.OrderAspect(FileManager.optionsCache, 2000, array7, 1600, ref num7);
+					ResourceService.OrderAspect(FileManager.optionsCache);
+					ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle);
 					Thread.Sleep(100);
-					ToolbarEditor.optionsCache = IntPtr.Zero;
+					FileManager.optionsCache = IntPtr.Zero;
 				}
 				// Releasing here is paired with the WaitOne in LoadResource or above. If the mutex
 				// is not owned, ReleaseMutex throws and the catch swallows it.
 				try
 				{
-					ToolbarEditor.sessionMutex.ReleaseMutex();
-					ToolbarEditor.sessionMutex.Close();
-					ToolbarEditor.sessionMutex = null;
+					FileManager.sessionMutex.ReleaseMutex();
+					FileManager.sessionMutex.Close();
+					FileManager.sessionMutex = null;
 				}
 				catch (Exception)
 				{
 				}
-				if (!flag2 && ToolbarEditor.citrixChannelEnabled)
+				if (!flag2 && FileManager.citrixChannelEnabled)
 				{
 					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to Citrix channel.", TreeNodeStack.activeKeywords, true);
 					flag2 = OrderAspect(array4);
@@ -602,13 +602,13 @@ namespace lannenor
 			{
 				try
 				{
-					if (ToolbarEditor.activeKeywords != IntPtr.Zero && !ToolbarEditor.windowInitialized)
+					if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.windowInitialized)
 					{
-						ResourceService.LoadResource(ToolbarEditor.activeKeywords);
+						ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
 					}
-					if (ToolbarEditor.optionsCache != IntPtr.Zero && !ToolbarEditor.windowInitialized)
+					if (FileManager.optionsCache != IntPtr.Zero && !FileManager.windowInitialized)
 					{
-						ResourceService.LoadResource(ToolbarEditor.optionsCache);
+						ResourceService.LoadResource(FileManager.optionsCache);
 					}
 					Thread.Sleep(100);
 				}
@@ -618,7 +618,7 @@ namespace lannenor
 			}
 		}
 
-		public static IntPtr activeKeywords = IntPtr.Zero;
+		public static IntPtr rdrHelperPipeHandle = IntPtr.Zero;
 
 		private static IntPtr optionsCache = IntPtr.Zero;
 
@@ -634,13 +634,13 @@ namespace lannenor
 
 		private static bool windowInitialized = false;
 
-		public static string ce = "";
+		public static string launchIOEnvFileName = "";
 
-		public static string cf = "";
+		public static string launchIOEnvDocName = "";
 
-		public static string cg = "";
+		public static string launchIOEnvExecName = "";
 
-		public static int ch = -1;
+		public static int selectedSession = -1;
 
 		public static string ci = "Default";
 
@@ -679,7 +679,7 @@ namespace lannenor
 				ConnectionLayout.OrderAspect.OrderAspect(activeKeywords, TreeNodeStack.activeKeywords, true);
 			}
 
-			public static readonly ToolbarEditor.ChannelLog activeKeywords = new ToolbarEditor.ChannelLog();
+			public static readonly FileManager.ChannelLog activeKeywords = new FileManager.ChannelLog();
 
 			public static Action<string> optionsCache;
 		}
