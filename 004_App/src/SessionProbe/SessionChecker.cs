@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using static LocalizedStrings;
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 
 
 namespace SessionProbe
@@ -50,14 +52,14 @@ namespace SessionProbe
             // failure.
             int.TryParse(m, out port);
 
-            LogHost.n6vtKSauhs().i9XtDnxYFX(qUAtulUkV3(16) + m,
+            TWLog.Instance.Debug(qUAtulUkV3(16) + m,
                             LogLevel.INFO, true);
             try
             {
                 if (IsPCoIPSession(port))
                 {
                     channel = VirtualChannelOpen(IntPtr.Zero, port, channelName);
-                    LogHost.n6vtKSauhs().YgytVPdgvf(qUAtulUkV3(68) + channel.ToString() + qUAtulUkV3(188) + port + qUAtulUkV3(218) + channelName, LogLevel.INFO);
+                    TWLog.Instance.Log(qUAtulUkV3(68) + channel.ToString() + qUAtulUkV3(188) + port + qUAtulUkV3(218) + channelName, LogLevel.INFO);
                     if (channel != IntPtr.Zero)
                     {
                         int written;
@@ -84,13 +86,13 @@ namespace SessionProbe
                 }
                 else
                 {
-                    LogHost.n6vtKSauhs().YgytVPdgvf(qUAtulUkV3(258), LogLevel.INFO);
+                    TWLog.Instance.Log(qUAtulUkV3(258), LogLevel.INFO);
                 }
             }
             catch (Exception e)
             {
                 state = SessionState.SessionWithClient;
-                LogHost.n6vtKSauhs().YgytVPdgvf(qUAtulUkV3(342) + e.Message, LogLevel.INFO);
+                TWLog.Instance.Log(qUAtulUkV3(342) + e.Message, LogLevel.INFO);
             }
 
             return EncodeState(state);

@@ -1,3 +1,5 @@
+using lwdn5WGWS4wicF2v5P = DaldeRex;
+
 namespace App.Logging
 {
     /// <summary>
