@@ -11,7 +11,7 @@ using System.Security.Principal;
 
 namespace lannenor
 {
-    abstract class Condition
+    abstract class OptionsInfo
     {
         private static string currentContainer;
         private const string lastQuery = "0";
@@ -22,13 +22,13 @@ namespace lannenor
         private FileStream licenseStream;
         private Form savedRecord;
 
-        private Condition()
+        private OptionsInfo()
         {
         }
 
-        protected internal Condition(string productName, string fileName)
+        protected internal OptionsInfo(string productName, string fileName)
         {
-            Condition.currentContainer = productName;
+            OptionsInfo.currentContainer = productName;
             nextCancel = System.Environment.GetEnvironmentVariable(StubList.SelectVector(46862)) + StubList.SelectVector(2454) + fileName + StubList.SelectVector(46875);
         }
 
@@ -205,12 +205,12 @@ namespace lannenor
                 {
                     case Stub.caption:
                         DialogResult result =
-                            WindowContext.SelectVector(caption, containerList, MessageBoxButtons.OK, MessageBoxIcon.Warning,
+                            MessageBoxHelper.Show(caption, containerList, MessageBoxButtons.OK, MessageBoxIcon.Warning,
                                                 MessageBoxDefaultButton.Button1);
                         break;
                     case Stub.sessionCollection:
                         DialogResult resu =
-                            WindowContext.SelectVector(sessionCollection, nameInstance, MessageBoxButtons.OK, MessageBoxIcon.Error,
+                            MessageBoxHelper.Show(sessionCollection, nameInstance, MessageBoxButtons.OK, MessageBoxIcon.Error,
                                                 MessageBoxDefaultButton.Button1);
                         Application.Exit();
                         break;

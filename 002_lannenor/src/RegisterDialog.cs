@@ -13,9 +13,9 @@ namespace lannenor
     using TWUIFramework.Forms;
     using TWUIFramework.Styles;
 
-    internal class MenuStream : TwForm
+    internal class RegisterDialog : TwForm
     {
-        private Condition condition;
+        private OptionsInfo condition;
         private bool packageMode;
         private int productId;
         private IContainer components;
@@ -46,14 +46,14 @@ namespace lannenor
         private string displayResult;
         private static string selectedFileName = "";
 
-        public MenuStream()
+        public RegisterDialog()
         {
             currentResult = "";
             displayResult = "";
             this.InitializeComponent();
         }
 
-        internal MenuStream(string unused, Condition condition, int productId, bool packageMode = false)
+        internal RegisterDialog(string unused, OptionsInfo condition, int productId, bool packageMode = false)
         {
             currentResult = "";
             this.displayResult = "";
@@ -146,7 +146,7 @@ namespace lannenor
             Stub state = MemoryStack.ji;
             if (state == Stub.caption)
             {
-                TwMessageBox.Show(TemplateQueue.FindAssistant(StoreFactory.EditTemplate(this.productId), this.productId), TemplateQueue.DisposeFile(this.productId), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+                TwMessageBox.Show(TemplateQueue.FindAssistant(TSPrintServerManager.EditTemplate(this.productId), this.productId), TemplateQueue.DisposeFile(this.productId), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             }
             else if (state == Stub.sessionCollection)
             {
@@ -219,7 +219,7 @@ namespace lannenor
             bool hasError = MemoryStack.qf();
             this.debugInfoButton.Visible = false;
             this.currentResult = this.GetCurrentResult();
-            this.displayResult = StoreFactory.Change(StoreFactory.FindAssistant(), this.productId, MemoryStack.jh.Replace(StubList.SelectVector(8128), ""));
+            this.displayResult = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), this.productId, MemoryStack.jh.Replace(StubList.SelectVector(8128), ""));
             this.resultTextBox.Text = this.displayResult;
             this.FillPackageVariables();
             if (hasError)
@@ -263,13 +263,13 @@ namespace lannenor
             // A zero currentContainer id skips the invoker step entirely.
             if (MemoryStack.currentContainer.currentContainer != 0)
             {
-                StreamInvoker invoker = StoreFactory.SelectVector(this.productId, "");
+                PrintHelper invoker = TSPrintServerManager.SelectVector(this.productId, "");
                 if (invoker == null)
                 {
                     this.pageView.TitleText = TemplateQueue.ChangeContext(this.productId) + GetTitleSuffix();
                     return;
                 }
-                if (!StoreFactory.SelectVector(invoker, ref message, this.productId, ref MemoryStack.currentContainer, ref retryValue))
+                if (!TSPrintServerManager.SelectVector(invoker, ref message, this.productId, ref MemoryStack.currentContainer, ref retryValue))
                 {
                     this.pageView.TitleText = message + GetTitleSuffix();
                     return;
@@ -277,7 +277,7 @@ namespace lannenor
             }
             if (MemoryStack.currentContainer.caption)
             {
-                StreamInvoker nextInvoker = StoreFactory.SelectVector(this.productId, "");
+                PrintHelper nextInvoker = TSPrintServerManager.SelectVector(this.productId, "");
                 if (nextInvoker == null)
                 {
                     this.pageView.TitleText = TemplateQueue.ChangeContext(this.productId) + GetTitleSuffix();
@@ -285,7 +285,7 @@ namespace lannenor
                 }
                 // The return value of this call is ignored; the title always shows whatever
                 // message it produced.
-                StoreFactory.SelectVector(nextInvoker, MemoryStack.currentContainer, ref message, this.productId, ref retryValue, true);
+                TSPrintServerManager.SelectVector(nextInvoker, MemoryStack.currentContainer, ref message, this.productId, ref retryValue, true);
                 this.pageView.TitleText = message + GetTitleSuffix();
                 return;
             }
@@ -330,13 +330,13 @@ namespace lannenor
             int lastStep = 0;
             if (retryCount > 0)
             {
-                ConditionScope scope = StoreFactory.SelectVector(Process.GetCurrentProcess().SessionId.ToString(), retryCount, this.productId);
+                ConditionScope scope = TSPrintServerManager.SelectVector(Process.GetCurrentProcess().SessionId.ToString(), retryCount, this.productId);
                 string error = "";
                 // The error text is built only when the scope is not in the Connection.caption
                 // state; in that state an empty error lets the refresh go on.
-                if (scope.currentContainer != StoreFactory.Connection.caption)
+                if (scope.currentContainer != TSPrintServerManager.Connection.caption)
                 {
-                    error = StoreFactory.FindAssistant(scope, retryCount, this.productId);
+                    error = TSPrintServerManager.FindAssistant(scope, retryCount, this.productId);
                 }
                 if (!string.IsNullOrEmpty(error))
                 {
@@ -344,7 +344,7 @@ namespace lannenor
                     this.pageView.TitleText = error + this.GetTitleSuffix();
                     lastStep = scope.iw;
                     this.ShowRetryInfo(retryCount, lastStep);
-                    resetRequired = (scope.currentContainer != StoreFactory.Connection.sessionCollection);
+                    resetRequired = (scope.currentContainer != TSPrintServerManager.Connection.sessionCollection);
                     return false;
                 }
                 lastStep = scope.iw;
@@ -422,7 +422,7 @@ namespace lannenor
             }
             else
             {
-                this.displayResult = StoreFactory.Change(StoreFactory.FindAssistant(), this.productId, MemoryStack.jh.Replace(StubList.SelectVector(8128), ""));
+                this.displayResult = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), this.productId, MemoryStack.jh.Replace(StubList.SelectVector(8128), ""));
             }
             this.resultTextBox.Text = this.currentResult;
             this.FillResultVariables();
@@ -564,7 +564,7 @@ namespace lannenor
             DialogOwner dialogOwner = new DialogOwner((IntPtr)owner);
             if (dialog.ShowDialog(dialogOwner) == DialogResult.OK)
             {
-                MenuStream.selectedFileName = dialog.FileName;
+                RegisterDialog.selectedFileName = dialog.FileName;
             }
         }
 
@@ -578,7 +578,7 @@ namespace lannenor
             DialogOwner dialogOwner = new DialogOwner((IntPtr)owner);
             if (dialog.ShowDialog(dialogOwner) == DialogResult.OK)
             {
-                MenuStream.selectedFileName = dialog.FileName;
+                RegisterDialog.selectedFileName = dialog.FileName;
             }
         }
 
@@ -586,7 +586,7 @@ namespace lannenor
         {
             // Cleared before the dialog opens so a cancelled dialog leaves it empty, and a file
             // chosen on an earlier run is not applied again.
-            MenuStream.selectedFileName = "";
+            RegisterDialog.selectedFileName = "";
             Thread dialogThread = new Thread(new ParameterizedThreadStart(this.SelectResultFile));
             dialogThread.SetApartmentState(ApartmentState.STA);
             // The dialog runs on its own STA thread because OpenFileDialog needs a single-threaded
@@ -603,16 +603,16 @@ namespace lannenor
             }
             dialogThread.Join();
             string toolFolder = TemplateQueue.DeleteVector(this.productId);
-            if (!string.IsNullOrEmpty(MenuStream.selectedFileName))
+            if (!string.IsNullOrEmpty(RegisterDialog.selectedFileName))
             {
                 // The extension is compared in upper case, so the string it is matched against
                 // must be upper case too; otherwise no file would take the package path.
-                if (Path.GetExtension(MenuStream.selectedFileName).ToUpper().Equals(StubList.SelectVector(8746)))
+                if (Path.GetExtension(RegisterDialog.selectedFileName).ToUpper().Equals(StubList.SelectVector(8746)))
                 {
-                    this.ApplyPackageFile(toolFolder, MenuStream.selectedFileName);
+                    this.ApplyPackageFile(toolFolder, RegisterDialog.selectedFileName);
                     return;
                 }
-                this.ApplyResultFile(toolFolder, MenuStream.selectedFileName);
+                this.ApplyResultFile(toolFolder, RegisterDialog.selectedFileName);
 
             }
         }
@@ -648,8 +648,8 @@ namespace lannenor
                             message = string.Format(FileLayout.variableSet, this.ProductTitle);
                             // A result file being applied clears the package state, and
                             // ApplyPackageFile sets the flag back to true. The two modes are kept
-                            // mutually exclusive through StoreFactory.currentContainer.
-                            StoreFactory.currentContainer = false;
+                            // mutually exclusive through TSPrintServerManager.currentContainer.
+                            TSPrintServerManager.currentContainer = false;
                             MemoryStack.currentContainer = null;
                         }
                     }
@@ -689,22 +689,22 @@ namespace lannenor
             try
             {
                 string message = "";
-                Dictionary<string, string> entries = StoreFactory.SelectVector(fileName, ref message);
+                Dictionary<string, string> entries = TSPrintServerManager.SelectVector(fileName, ref message);
                 if (!string.IsNullOrEmpty(message))
                 {
                     TwMessageBox.Show(message, this.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
                     return;
                 }
-                ViewTable package = StoreFactory.pv(entries, ref message);
+                LicenseWrapper package = TSPrintServerManager.pv(entries, ref message);
                 // A parse failure reported through the package state uses the message filled in by
                 // pv.
-                if (package.io == ViewTable.ResourceTree.propStoreAvailable)
+                if (package.io == LicenseWrapper.ResourceTree.propStoreAvailable)
                 {
                     TwMessageBox.Show(message, this.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
                     return;
                 }
-                ViewTable.ResourceTree state = StoreFactory.ps(package, ref message, this.productId);
-                if (state == ViewTable.ResourceTree.currentContainer || state == ViewTable.ResourceTree.caption)
+                LicenseWrapper.ResourceTree state = TSPrintServerManager.ps(package, ref message, this.productId);
+                if (state == LicenseWrapper.ResourceTree.currentContainer || state == LicenseWrapper.ResourceTree.caption)
                 {
                     Process process = new Process();
                     process.StartInfo.Arguments = StubList.SelectVector(8759) + fileName + StubList.SelectVector(8816) + this.ProductTitle;
@@ -717,7 +717,7 @@ namespace lannenor
                         this.ClearVariables();
                         MemoryStack.currentContainer = package;
                         this.FillPackageVariables();
-                        StoreFactory.currentContainer = true;
+                        TSPrintServerManager.currentContainer = true;
                     }
                     // Closes whether or not the tool succeeded. The other failure branches leave
                     // the dialog open.
@@ -727,7 +727,7 @@ namespace lannenor
                 {
                     if (string.IsNullOrEmpty(message))
                     {
-                        message = StoreFactory.SelectVector(state);
+                        message = TSPrintServerManager.SelectVector(state);
                     }
                     DialogResult answer = TwMessageBox.Show(message, this.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
                 }
@@ -742,7 +742,7 @@ namespace lannenor
         {
             // Cleared first for the same reason as in SkipWithResultFile: on cancel the field
             // stays empty and nothing is applied.
-            MenuStream.selectedFileName = "";
+            RegisterDialog.selectedFileName = "";
             Thread dialogThread = new Thread(new ParameterizedThreadStart(this.SelectPackageFile));
             dialogThread.SetApartmentState(ApartmentState.STA);
             dialogThread.Start(base.Handle);
@@ -752,11 +752,11 @@ namespace lannenor
             }
             dialogThread.Join();
             string toolFolder = TemplateQueue.DeleteVector(this.productId);
-            if (!string.IsNullOrEmpty(MenuStream.selectedFileName))
+            if (!string.IsNullOrEmpty(RegisterDialog.selectedFileName))
             {
                 // Every file chosen here goes to ApplyResultFile, whatever its extension; only
                 // SkipWithResultFile branches on the extension.
-                this.ApplyResultFile(toolFolder, MenuStream.selectedFileName);
+                this.ApplyResultFile(toolFolder, RegisterDialog.selectedFileName);
             }
         }
 
@@ -831,7 +831,7 @@ namespace lannenor
         private void InitializeComponent()
         {
             this.components = new Container();
-            ComponentResourceManager resources = new ComponentResourceManager(typeof(MenuStream));
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(RegisterDialog));
             TwDefaultStyle defaultStyle = new TwDefaultStyle();
             this.pageView = new TwPageView();
             this.detailsButton = new Button();

@@ -5,9 +5,9 @@ using LicenseManagement;
 
 namespace lannenor
 {
-	internal class PartitionTable
+	internal class XmlSettingsManager
 	{
-		public PartitionTable()
+		public XmlSettingsManager()
 		{
 
 		}
@@ -16,15 +16,15 @@ namespace lannenor
 
 		#region Columns-declarations
 
-		internal static AddinEditor activeKeywords = null; //cache
+		internal static LicenseWrapper trialValidatorInMemory = null; //cache
 
-		internal static ControlList kd = null; //cache
+		internal static DomainSite kd = null; //cache
 
 		public static object ke = null;
 		public static System.Type kf = null;
 
 		public static string kg = "";
-		public static Condition kh = Condition.activeKeywords;
+		public static Stub settingsRegistryPolicyHandle = Stub.currentContainer;
 		#endregion
 
 		#region Email-headers
@@ -46,26 +46,26 @@ namespace lannenor
 			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense", TreeNodeStack.activeKeywords);
 
 			// Stays null under the ow condition, so the usage branch below cannot use it.
-			AddinEditor usageLicense = null;
+			LicenseWrapper usageLicense = null;
 
-			if (!PathService.ow(optionsCache))
+			if (!Utils.IsLicenseActivated(optionsCache))
 			{
-				usageLicense = PackageInvoker.nm();
+				usageLicense = TSPrintServerManager.GetLicenseWrapper();
 			}
 
 			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 1", TreeNodeStack.activeKeywords);
 			
-			if(!PathService.ox(optionsCache) && !PackageInvoker.ListNode(optionsCache,ref errorCode))
+			if(!Utils.IsTrialValid(optionsCache) && !TSPrintServerManager.UpdateTrialData(optionsCache,ref errorCode))
 			{
 				// Code 16 selects the ExitNode text, and any other code the Toggle text. The check
 				// then fails.
 				if(errorCode == 16)
 				{
-					PageLayout.OrderAspect(PathService.ExitNode(optionsCache) + @" Error code= " + errorCode, PartitionTable.c_ + @" Error" ,MessageBoxButtons.OK,MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+					MessageBoxHelper.Show(Utils.GetExceptionOccuredString(optionsCache) + @" Error code= " + errorCode, XmlSettingsManager.c_ + @" Error" ,MessageBoxButtons.OK,MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
 				}
 				else
 				{
-					PageLayout.OrderAspect(PathService.Toggle(optionsCache) + @" Error code= " + errorCode, PartitionTable.c_ + @" Error" ,MessageBoxButtons.OK,MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+					MessageBoxHelper.Show(Utils.GetTrialExpiredString(optionsCache) + @" Error code= " + errorCode, XmlSettingsManager.c_ + @" Error" ,MessageBoxButtons.OK,MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
 				}
 
 				return false;
@@ -73,24 +73,24 @@ namespace lannenor
 
 			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2", TreeNodeStack.activeKeywords);
 
-            ControlSerializer usageLicenseInfo = null;
+            PrintHelper usageLicenseInfo = null;
 
-            if (!PathService.ow(optionsCache))
+            if (!Utils.IsLicenseActivated(optionsCache))
             {
                 ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.1", TreeNodeStack.activeKeywords);
 
-                if (!PackageInvoker.OrderAspect(optionsCache, ref errorCode))
+                if (!TSPrintServerManager.DoesLicenseExist(optionsCache, ref errorCode))
                 {
                     ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.1.1", TreeNodeStack.activeKeywords);
 
                     // Here it is code 4 that selects the ExitNode text.
                     if (errorCode == 4)
                     {
-                        PageLayout.OrderAspect(PathService.ExitNode(optionsCache) + @" Error code= " + errorCode, PartitionTable.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+                        MessageBoxHelper.Show(Utils.GetExceptionOccuredString(optionsCache) + @" Error code= " + errorCode, XmlSettingsManager.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     }
                     else
                     {
-                        PageLayout.OrderAspect(PathService.Toggle(optionsCache) + @" Error code= " + errorCode, PartitionTable.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+                        MessageBoxHelper.Show(Utils.GetTrialExpiredString(optionsCache) + @" Error code= " + errorCode, XmlSettingsManager.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     }
 
                     return false;
@@ -98,7 +98,7 @@ namespace lannenor
 
                 ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.2.1", TreeNodeStack.activeKeywords);
 
-                usageLicenseInfo = PackageInvoker.OrderAspect(optionsCache, "");
+                usageLicenseInfo = TSPrintServerManager.GetPrintHelper(optionsCache, "");
 
                 ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.2.2", TreeNodeStack.activeKeywords);
 
@@ -106,7 +106,7 @@ namespace lannenor
                 {
                     ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.2.3 , usageLicenseInfo: ", TreeNodeStack.activeKeywords);
                     // Missing usage license info is reported with the fixed code 128.
-                    PageLayout.OrderAspect(PathService.ExitNode(optionsCache) + @" Error Code= " + 128, PartitionTable.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+                    MessageBoxHelper.Show(Utils.GetExceptionOccuredString(optionsCache) + @" Error Code= " + 128, XmlSettingsManager.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     return false;
                 }
             }
@@ -117,7 +117,7 @@ namespace lannenor
 
 			// Usage mode is never entered under the ow condition, even if a usage license is
 			// present.
-			bool usageMode = !PathService.ow(optionsCache) && PackageInvoker.OrderAspect(ref existingLicense, optionsCache);
+			bool usageMode = !Utils.IsLicenseActivated(optionsCache) && TSPrintServerManager.DoesLicenseNeedWrapper(ref existingLicense, optionsCache);
 
 			bool hasError = false;
 			string message = "";
@@ -128,35 +128,35 @@ namespace lannenor
 			{
 				if (!existingLicense)
 				{
-					if (!PackageInvoker.OrderAspect(usageLicenseInfo, usageLicense, ref message, optionsCache, ref remaining, true))
+					if (!TSPrintServerManager.GetHelperSessionInfo(usageLicenseInfo, usageLicense, ref message, optionsCache, ref remaining, true))
 					{
 						hasError = true;
 					}
 				}
 				else
 				{
-					if (!PackageInvoker.OrderAspect(usageLicenseInfo, ref message, optionsCache, ref usageLicense, ref remaining))
+					if (!TSPrintServerManager.GetHelperSessionInfo(usageLicenseInfo, ref message, optionsCache, ref usageLicense, ref remaining))
 					{
 						// The stored usage license failed, so retry once with a freshly obtained
 						// one before marking an error.
-						usageLicense = PackageInvoker.nm();
-						if (!PackageInvoker.OrderAspect(usageLicenseInfo, usageLicense, ref message, optionsCache, ref remaining, true))
+						usageLicense = TSPrintServerManager.GetLicenseWrapper();
+						if (!TSPrintServerManager.GetHelperSessionInfo(usageLicenseInfo, usageLicense, ref message, optionsCache, ref remaining, true))
 						{
 							hasError = true;
 						}
 					}
 				}
 
-				// Cache the usage license, or null when not in usage mode. og(), LoadResource()
+				// Cache the usage license, or null when not in usage mode. IsVendorFromIOHook(), LoadResource()
 				// and the printing check branch on whether this is null, so it must be set before
 				// they run.
-				PartitionTable.activeKeywords = usageLicense;
+				XmlSettingsManager.trialValidatorInMemory = usageLicense;
 			}
 			else
 			{
-				PartitionTable.activeKeywords = null;
-				ListNode(optionsCache);
-				if (!od(optionsCache))
+				XmlSettingsManager.trialValidatorInMemory = null;
+				GetTrialValidator(optionsCache);
+				if (!IsTrialValidatorInMemoryValid(optionsCache))
 				{
 					hasError = true;
 				}
@@ -166,28 +166,28 @@ namespace lannenor
 
 			bool valid = false;
 
-			if (PathService.ow(optionsCache))
+			if (Utils.IsLicenseActivated(optionsCache))
 			{
-				valid = ListNode(ref message, optionsCache);
+				valid = GetLicenseStatus(ref message, optionsCache);
 			}
 			else
 			{
-				valid = ListNode(ref message, optionsCache);
+				valid = GetLicenseStatus(ref message, optionsCache);
 			}
 
 			if (!valid)
 			{
 				//BEGIN ERROR MESSAGE HANDLER
-				if (!message.Equals(PathService.OrderStore(optionsCache)) && !message.Equals(PathService.DeleteNetwork(optionsCache)))
+				if (!message.Equals(Utils.GetLicenseActivatedString(optionsCache)) && !message.Equals(Utils.GetLicenseExpiredString(optionsCache)))
 				{
-					if (message != PathService.parentCaption)
+					if (message != Utils.guidRestartRequiredString)
 					{
 						hasError = true;
 					}
 				}
 				else
 				{
-					PageLayout.OrderAspect(message, PartitionTable.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+					MessageBoxHelper.Show(message, XmlSettingsManager.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
 					return false;
 				}
 				//END ERROR MESSAGE HANDLER
@@ -198,17 +198,17 @@ namespace lannenor
 			//all good continue
 			if (!hasError)
 			{
-				if (PathService.ow(optionsCache))
+				if (Utils.IsLicenseActivated(optionsCache))
 				{
-					if (!ListNode(optionsCache, reasonLength))
+					if (!UpdateLicenseUsageCount(optionsCache, reasonLength))
 					{
-						OrderAspect(reasonLength, optionsCache, usageMode);
+						UpdateLicenseOverUsageCount(reasonLength, optionsCache, usageMode);
 						return false;
 					}
 				}
-				else if (!OrderAspect(optionsCache, reasonLength))
+				else if (!UpdateTrialUsageCount(optionsCache, reasonLength))
 				{
-					OrderAspect(reasonLength, optionsCache, usageMode);
+					UpdateLicenseOverUsageCount(reasonLength, optionsCache, usageMode);
 					return false;
 				}
 			}
@@ -216,28 +216,28 @@ namespace lannenor
 			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 6", TreeNodeStack.activeKeywords);
 
 			//no errors so far, and expiring or expired and running trial version
-			if (!hasError && !PackageInvoker.OrderAspect(activeKeywords) && (remaining <= PathService.ko && remaining > -1))
+			if (!hasError && !TSPrintServerManager.SelectVector(activeKeywords) && (remaining <= Utils.min_rem_limit && remaining > -1))
 			{
-				int warningCount = IconSerializer.OrderAspect(optionsCache);
+				int warningCount = LicenseWarningStore.OrderAspect(optionsCache);
 
 				// The warning shows on the first pass and then every fifth one. A stored count of
 				// 0, 5 or 10 shows it, while 1 to 4 stay silent. The counter is saved after each
 				// qualifying run, so the rhythm carries over between launches.
 				if (warningCount == 0 || (warningCount % 5) == 0)
 				{
-					PageLayout.OrderAspect( PathService.SaveConfig(remaining), PartitionTable.c_ + @" Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+					MessageBoxHelper.Show( Utils.GetRemainingCountDetails(remaining), XmlSettingsManager.c_ + @" Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 				}
 				warningCount++;
-				IconSerializer.OrderAspect(optionsCache, warningCount);
+				LicenseWarningStore.OrderAspect(optionsCache, warningCount);
 			}
 
 			// This is the final gate, and every failure path here ends in the registration dialog.
 			// previousQuery is written only on success, so callers see the usage mode only when
 			// the result is true.
-			if (PackageInvoker.OrderAspect(activeKeywords) || hasError)
+			if (TSPrintServerManager.SelectVector(activeKeywords) || hasError)
 			{
 				//may have error, invalid state, load error, trial error, re-licensing error, or other timing error (e.g. clock change error)
-				OrderAspect(reasonLength, optionsCache, usageMode);
+				UpdateLicenseOverUsageCount(reasonLength, optionsCache, usageMode);
 				return false;
 			}
 			else
@@ -251,21 +251,21 @@ namespace lannenor
 		/// <summary>
 		/// check license with different product id. ex. Printing or Scanning
 		/// </summary>
-		internal static bool OrderAspect(int activeKeywords, OptionsInfo optionsCache)
+		internal static bool UpdateTrialUsageCount(int activeKeywords, OptionsInfo optionsCache)
 		{
 			string msg = "";
 			bool ret = true;
-			if(PartitionTable.og())
+			if(XmlSettingsManager.IsVendorFromIOHook())
 			{
-				PartitionTable.OrderAspect(false, false , activeKeywords, optionsCache);
-				string path = PackageInvoker.EnableSymbol(activeKeywords);
-				msg = PackageInvoker.OrderAspect(PartitionTable.kh, ref ret, path, activeKeywords);
+				XmlSettingsManager.GetLicenseHelper(false, false , activeKeywords, optionsCache);
+				string path = TSPrintServerManager.EditTemplate(activeKeywords);
+				msg = TSPrintServerManager.GetHelperPath(XmlSettingsManager.settingsRegistryPolicyHandle, ref ret, path, activeKeywords);
 			}
 			else
 			{
 				// Without a cached usage license, this passes only when kd.ListNode() reports
 				// false. kd must already be set, or this line throws.
-				bool licenseOk = PartitionTable.activeKeywords != null || !kd.ListNode();
+				bool licenseOk = XmlSettingsManager.trialValidatorInMemory != null || !kd.ListNode();
 				ret = licenseOk;
 				if(!licenseOk)
 				{
@@ -283,21 +283,21 @@ namespace lannenor
 			//no message no need to prompt the user
 			if(! string.IsNullOrEmpty(msg) )
 			{
-				PageLayout.OrderAspect(msg, PathService.EnablePath(activeKeywords), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				MessageBoxHelper.Show(msg, Utils.EnablePath(activeKeywords), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			}
 
 			return true;
 		}
 
-		internal static bool ListNode(int activeKeywords, OptionsInfo optionsCache)
+		internal static bool UpdateLicenseUsageCount(int activeKeywords, OptionsInfo optionsCache)
 		{
 			string msg = "";
 			bool ret = true;
-			if(PartitionTable.oh())
+			if(XmlSettingsManager.IsHKCUFromIOHook())
 			{
-				OrderAspect(false,false, optionsCache);
-				string path = PackageInvoker.EnableSymbol(activeKeywords);
-				msg = PackageInvoker.OrderAspect(PartitionTable.kh, ref ret, path, activeKeywords);
+				GetLicenseHelper(false,false, optionsCache);
+				string path = TSPrintServerManager.EditTemplate(activeKeywords);
+				msg = TSPrintServerManager.GetHelperPath(XmlSettingsManager.settingsRegistryPolicyHandle, ref ret, path, activeKeywords);
 			}
 			else if(!(ret = !kd.ListNode()))
 			{
@@ -312,7 +312,7 @@ namespace lannenor
 			//no message no need to prompt the user
 			if(! string.IsNullOrEmpty(msg) )
 			{
-				PageLayout.OrderAspect(msg, PathService.EnablePath(activeKeywords), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				MessageBoxHelper.Show(msg, Utils.EnablePath(activeKeywords), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			}
 
 			return true;
@@ -324,39 +324,39 @@ namespace lannenor
 			ConnectionLayout.OrderAspect.OrderAspect("SetProductVersion 1", TreeNodeStack.activeKeywords);
 			// Read the version from the product file path. GetVersionInfo throws
 			// FileNotFoundException if the path does not exist.
-			FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(PackageInvoker.EnableSymbol(activeKeywords));
+			FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(TSPrintServerManager.EditTemplate(activeKeywords));
 			ConnectionLayout.OrderAspect.OrderAspect("SetProductVersion 2", TreeNodeStack.activeKeywords);
 			kg = versionInfo.FileVersion;
 			ConnectionLayout.OrderAspect.OrderAspect("SetProductVersion 3", TreeNodeStack.activeKeywords);
 
 		}
 
-		public static bool od(int activeKeywords)
+		public static bool IsTrialValidatorInMemoryValid(int activeKeywords)
 		{
 			// kd is created on demand. If creation does not yield an object, the kd.jb checks
 			// below throw.
 			if(kd == null)
 			{
-				ListNode(activeKeywords);
+				GetTrialValidator(activeKeywords);
 			}
 
             // Under the ox condition, an og-style result of true on kd fails this check before the
             // domain types are considered.
-            if (PathService.ox(activeKeywords) && OrderAspect(kd))
+            if (Utils.IsTrialValid(activeKeywords) && OrderAspect(kd))
 			{
 				return false;
 			}
 
 			// Only these three domain types count as valid; any other value returns false.
-			if(kd.jb == PageConverter.RegistrySerializer.DomainType.filterSet)
+			if(kd.jb == MethodService.RegistrySerializer.DomainType.filterSet)
 			{
 				return true;
 			}
-			else if(kd.jb == PageConverter.RegistrySerializer.DomainType.previousQuery)
+			else if(kd.jb == MethodService.RegistrySerializer.DomainType.previousQuery)
 			{
 				return true;
 			}
-			else if(kd.jb == PageConverter.RegistrySerializer.DomainType.optionsInitialized)
+			else if(kd.jb == MethodService.RegistrySerializer.DomainType.optionsInitialized)
 			{
 				return true;
 			}
@@ -366,7 +366,7 @@ namespace lannenor
 
 		//IntelliLock integration begin
 
-		public static void ListNode(int activeKeywords)
+		public static void GetTrialValidator(int activeKeywords)
 		{
 			ConnectionLayout.OrderAspect.OrderAspect("SetIntelliLockLicense 1, productId: " + activeKeywords, TreeNodeStack.activeKeywords);
 		
@@ -381,17 +381,17 @@ namespace lannenor
 			
             // ke and kf are passed by reference and may be filled or replaced here. They are kept
             // as static state for later calls.
-            kd = PageConverter.OrderAspect(ref ke, ref kf, PackageInvoker.QuoteDomain(activeKeywords), kg, activeKeywords);
+            kd = MethodService.OrderAspect(ref ke, ref kf, TSPrintServerManager.SearchPackage(activeKeywords), kg, activeKeywords);
 
 			ConnectionLayout.OrderAspect.OrderAspect("SetIntelliLockLicense 3, productId: " + activeKeywords, TreeNodeStack.activeKeywords);
 		}
 
 		public static bool OrderAspect(string activeKeywords, int optionsCache)
 		{
-			return PageConverter.ny(ref ke, ref kf, PackageInvoker.QuoteDomain(optionsCache), activeKeywords, optionsCache);
+			return MethodService.ny(ref ke, ref kf, TSPrintServerManager.SearchPackage(optionsCache), activeKeywords, optionsCache);
 		}
 		
-		internal static ControlList of (string activeKeywords, int optionsCache)
+		internal static DomainSite of (string activeKeywords, int optionsCache)
 		{
 			// As above, load the version first so kg is not empty when passed on.
 			if(string.IsNullOrEmpty(kg))
@@ -399,7 +399,7 @@ namespace lannenor
 				OrderAspect(optionsCache);
 			}
 
-            return PageConverter.OrderAspect(ref ke, ref kf, PackageInvoker.QuoteDomain(optionsCache), kg, activeKeywords, optionsCache);
+            return MethodService.OrderAspect(ref ke, ref kf, TSPrintServerManager.SearchPackage(optionsCache), kg, activeKeywords, optionsCache);
 		}
 
 		public static int OrderAspect()
@@ -408,7 +408,7 @@ namespace lannenor
 
 			// A zero from a usage license may be a stored trial value, so fall back to kd only
 			// when no usage license is cached.
-			if(count == 0 && activeKeywords == null)  //LicenseInfo may save a zero(trial) value in it.
+			if(count == 0 && trialValidatorInMemory == null)  //LicenseInfo may save a zero(trial) value in it.
 			{
 				count = kd.OrderAspect();
 			}
@@ -434,10 +434,10 @@ namespace lannenor
 			return count;
 		}
 
-		public static bool OrderAspect(ref string activeKeywords, int optionsCache)
+		public static bool GetLatestUpdater(ref string activeKeywords, int optionsCache)
 		{
 			int count = ListNode();
-			BuilderLayout layout = PackageInvoker.OrderAspect(kd, count, optionsCache);
+			ConditionScope layout = TSPrintServerManager.SelectVector(kd, count, optionsCache);
 			// A zero in layout.activeKeywords means the check passes with no message. Otherwise
 			// the result is valid only when no message text comes back.
 			if(layout.activeKeywords == 0) 
@@ -445,42 +445,42 @@ namespace lannenor
 				return true;
 			}
 
-			activeKeywords = PackageInvoker.ListNode(layout, count, optionsCache);
+			activeKeywords = TSPrintServerManager.FindAssistant(layout, count, optionsCache);
 
 			return string.IsNullOrEmpty(activeKeywords);
 		}
 
-		public static bool ListNode(ref string activeKeywords, int optionsCache)
+		public static bool GetLicenseStatus(ref string activeKeywords, int optionsCache)
 		{
 			// The current Windows session id is the key, so the check is made per remote-desktop
 			// session.
 			string key = System.Diagnostics.Process.GetCurrentProcess().SessionId.ToString();
-			int count = PartitionTable.OrderAspect();
+			int count = XmlSettingsManager.OrderAspect();
 
-			BuilderLayout layout = PackageInvoker.OrderAspect(key, count, optionsCache);
+			ConditionScope layout = TSPrintServerManager.SelectVector(key, count, optionsCache);
 			if(layout.activeKeywords == 0) 
 			{	
 				return true;
 			}
 
-			activeKeywords = PackageInvoker.ListNode(layout, count, optionsCache);
+			activeKeywords = TSPrintServerManager.FindAssistant(layout, count, optionsCache);
 
 			return string.IsNullOrEmpty(activeKeywords);
 		}
 
-		public static bool LoadResource(ref string activeKeywords, int optionsCache)
+		public static bool GetVendorVersion(ref string activeKeywords, int optionsCache)
 		{
 			activeKeywords = "";
-			if(PartitionTable.activeKeywords == null && kd.ListNode())
+			if(XmlSettingsManager.trialValidatorInMemory == null && kd.ListNode())
 			{
 				activeKeywords = "Invalid license file";
 				return false;
 			}
 
-			return ListNode(ref activeKeywords, optionsCache);
+			return GetLicenseStatus(ref activeKeywords, optionsCache);
 		}
 
-		public static bool QuoteDomain(ref string activeKeywords, int optionsCache)
+		public static bool GetRegistryTSPrintInfo(ref string activeKeywords, int optionsCache)
 		{
 			activeKeywords = "";
 			if(kd.ListNode())
@@ -489,37 +489,37 @@ namespace lannenor
 				return false;
 			}
 
-			return ListNode(ref activeKeywords, optionsCache);
+			return GetLicenseStatus(ref activeKeywords, optionsCache);
 		}
 
 		public static int LoadResource()
 		{
 			int count = 0;
 
-			if(activeKeywords == null)
+			if(trialValidatorInMemory == null)
 			{
 				count = kd.OrderAspect();
 			}
 			else
 			{
-				count = activeKeywords.jk;
+				count = trialValidatorInMemory.jk;
 			}
 
 			return count;
 		}
 
 
-		public static bool og()
+		public static bool IsVendorFromIOHook()
 		{
-			if(activeKeywords == null)
+			if(trialValidatorInMemory == null)
 			{
 				return OrderAspect(kd);
 			}
 
-			return OrderAspect(activeKeywords);
+			return OrderAspect(trialValidatorInMemory);
 		}
 
-        public static bool OrderAspect(AddinEditor activeKeywords)
+        public static bool OrderAspect(LicenseWrapper activeKeywords)
         {
             // A usage license counts only when reasonLength is non-zero and jl is false.
             var result = activeKeywords.reasonLength != 0 && !activeKeywords.jl;
@@ -527,64 +527,64 @@ namespace lannenor
             return result;
         }
 
-        public static bool OrderAspect(ControlList activeKeywords)
+        public static bool OrderAspect(DomainSite activeKeywords)
         {
             var result = kd.ob();
             return result;
         }
 
-		public static bool oh()
+		public static bool IsHKCUFromIOHook()
 		{
             var result = kd.ob();
             return result;
 		}
 
-		public static void OrderAspect(bool activeKeywords, bool optionsCache, OptionsInfo previousQuery)
+		public static void GetLicenseHelper(bool activeKeywords, bool optionsCache, OptionsInfo previousQuery)
 		{
-			if(PartitionTable.oh())
+			if(XmlSettingsManager.IsHKCUFromIOHook())
 			{
 				string value = "";
 				string id = "";
 
-				id = PartitionTable.kd.iu;
+				id = XmlSettingsManager.kd.iu;
 
-				value = PartitionTable.kd.oa();
+				value = XmlSettingsManager.kd.oa();
 
-				PartitionTable.kh = previousQuery.OrderAspect(id, value, activeKeywords, optionsCache);
+				XmlSettingsManager.settingsRegistryPolicyHandle = previousQuery.OrderAspect(id, value, activeKeywords, optionsCache);
 			}
 		}
 
 		/// <summary>
 		/// printing license check
 		/// </summary>
-        public static void OrderAspect(bool activeKeywords, bool optionsCache, int previousQuery, OptionsInfo reasonLength)
+        public static void GetLicenseHelper(bool activeKeywords, bool optionsCache, int previousQuery, OptionsInfo reasonLength)
 		{
 
-            if (og())
+            if (IsVendorFromIOHook())
             {
                 string value = "";
                 string id = "";
 
                 // With a cached usage license, the id is built from the product id and the value
                 // is its reasonLength. Otherwise both come from kd.
-                if (PartitionTable.activeKeywords != null)
+                if (XmlSettingsManager.trialValidatorInMemory != null)
                 {
-                    id = lannenor.PackageInvoker.UncheckBookmark(lannenor.PackageInvoker.ListNode(), previousQuery, null);
-                    value = PartitionTable.activeKeywords.reasonLength.ToString();
+                    id = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), previousQuery, null);
+                    value = XmlSettingsManager.trialValidatorInMemory.reasonLength.ToString();
                 }
                 else
                 {
-                    id = PartitionTable.kd.iu;
-                    value = PartitionTable.kd.oa();
+                    id = XmlSettingsManager.kd.iu;
+                    value = XmlSettingsManager.kd.oa();
                 }
 
-                PartitionTable.kh = reasonLength.OrderAspect(id, value, activeKeywords, optionsCache);
-                ConnectionLayout.OrderAspect.OrderAspect("License check result = " + kh, TreeNodeStack.activeKeywords);
+                XmlSettingsManager.settingsRegistryPolicyHandle = reasonLength.OrderAspect(id, value, activeKeywords, optionsCache);
+                ConnectionLayout.OrderAspect.OrderAspect("License check result = " + settingsRegistryPolicyHandle, TreeNodeStack.activeKeywords);
             }
 		
 		}
 
-		public static void OrderAspect(OptionsInfo activeKeywords, int optionsCache, bool previousQuery)
+		public static void UpdateLicenseOverUsageCount(OptionsInfo activeKeywords, int optionsCache, bool previousQuery)
 		{
 			// Application.Run blocks until the registration dialog closes. It throws
 			// InvalidOperationException if a message loop is already running on this thread.

@@ -17,40 +17,40 @@ namespace lannenor
     /// revoked tickets, expiry and per-station limits. Product numbers 1 to 4 select the file names
     /// and version rules used below.
     /// </summary>
-    class StoreFactory
+    class TSPrintServerManager
     {
         public static bool currentContainer = false;
         /// <summary>
         /// Maps a licence state to its user-facing text. Any state not listed falls through to the
         /// last return, so a new state needs its own branch or it shows that default text.
         /// </summary>
-        public static string SelectVector(ViewTable.ResourceTree state)
+        public static string SelectVector(LicenseWrapper.ResourceTree state)
         {
-            if (state == ViewTable.ResourceTree.currentContainer)
+            if (state == LicenseWrapper.ResourceTree.currentContainer)
             {
                 return FileLayout.childManager;
             }
-            if (state == ViewTable.ResourceTree.caption)
+            if (state == LicenseWrapper.ResourceTree.caption)
             {
                 return FileLayout.parentUrl;
             }
-            if (state == ViewTable.ResourceTree.sessionCollection)
+            if (state == LicenseWrapper.ResourceTree.sessionCollection)
             {
                 return FileLayout.uriSet;
             }
-            if (state == ViewTable.ResourceTree.propStoreAvailable)
+            if (state == LicenseWrapper.ResourceTree.propStoreAvailable)
             {
                 return FileLayout.previousWindow;
             }
-            if (state == ViewTable.ResourceTree.colorPosition)
+            if (state == LicenseWrapper.ResourceTree.colorPosition)
             {
                 return FileLayout.addressHeader;
             }
-            if (state == ViewTable.ResourceTree.nameInstance)
+            if (state == LicenseWrapper.ResourceTree.nameInstance)
             {
                 return FileLayout.optionsCollection;
             }
-            if (state == ViewTable.ResourceTree.containerList)
+            if (state == LicenseWrapper.ResourceTree.containerList)
             {
                 return FileLayout.pathDisposed;
             }
@@ -101,7 +101,7 @@ namespace lannenor
         {
             try
             {
-                return SelectVector(product, "").ja.Substring(0, 4).ToUpper();
+                return GetPrintHelper(product, "").ja.Substring(0, 4).ToUpper();
             }
             catch (Exception e)
             {
@@ -210,7 +210,7 @@ namespace lannenor
         /// the second type is present. Returns true with found still false when neither type
         /// exists, so callers must check found and not just the result.
         /// </summary>
-        public static bool SelectVector(ref bool found, int product)
+        public static bool DoesLicenseNeedWrapper(ref bool found, int product)
         {
             found = false;
 
@@ -240,11 +240,11 @@ namespace lannenor
         /// result is true when the ticket id is revoked or already recorded. The store must load: a
         /// null result here throws.
         /// </summary>
-        internal static bool SelectVector(ViewTable license, ref string message, int product)
+        internal static bool SelectVector(LicenseWrapper license, ref string message, int product)
         {
             if (license.caption)
                 return false;
-            StreamInvoker finger = SelectVector(license.colorPosition, "");
+            PrintHelper finger = GetPrintHelper(license.colorPosition, "");
             if (finger.iy.ContainsKey(license.currentContainer))
                 return true;
             foreach (var ticket in finger.currentContainer)
@@ -260,16 +260,16 @@ namespace lannenor
         /// revocation check comes before the machine-binding check, so a revoked ticket is reported
         /// as revoked even on a different machine.
         /// </summary>
-        internal static ViewTable.ResourceTree ps(ViewTable license, ref string message, int product)
+        internal static LicenseWrapper.ResourceTree ps(LicenseWrapper license, ref string message, int product)
         {
-            if (license.io != ViewTable.ResourceTree.colorPosition)
+            if (license.io != LicenseWrapper.ResourceTree.colorPosition)
                 return license.io;
-            StreamInvoker finger = SelectVector(license.colorPosition, "");
+            PrintHelper finger = GetPrintHelper(license.colorPosition, "");
             if (finger != null && finger.iy.ContainsKey(license.currentContainer))
-                return ViewTable.ResourceTree.containerList;
+                return LicenseWrapper.ResourceTree.containerList;
             message = "";
             if (license.SearchPackage)
-                license.io = ViewTable.ResourceTree.currentContainer;
+                license.io = LicenseWrapper.ResourceTree.currentContainer;
             else
             {
                 // Binds the licence to this machine: the code must match the code rebuilt from the
@@ -278,12 +278,12 @@ namespace lannenor
                 if (SelectVector(FindAssistant(), license.ii, license.colorPosition, license.TestBitmap,
                     license.SelectVector, license.FindAssistant))
                 {
-                    license.io = ViewTable.ResourceTree.currentContainer;
+                    license.io = LicenseWrapper.ResourceTree.currentContainer;
                 }
                 else
                 {
                     message = FileLayout.messageCache;
-                    license.io = ViewTable.ResourceTree.propStoreAvailable;
+                    license.io = LicenseWrapper.ResourceTree.propStoreAvailable;
                     return license.io;
                 }
             }
@@ -293,18 +293,18 @@ namespace lannenor
             {
                 if (finger == null)
                 {
-                    license.io = ViewTable.ResourceTree.nameInstance;
+                    license.io = LicenseWrapper.ResourceTree.nameInstance;
                     message = TemplateQueue.ChangeContext(product);
                     return license.io;
                 }
                 int daysLeft = 0;
-                if (SelectVector(finger, license, ref message, product, ref daysLeft, false))
+                if (GetHelperSessionInfo(finger, license, ref message, product, ref daysLeft, false))
                 {
-                    license.io = ViewTable.ResourceTree.caption;
+                    license.io = LicenseWrapper.ResourceTree.caption;
                 }
                 else
                 {
-                    license.io = ViewTable.ResourceTree.sessionCollection;
+                    license.io = LicenseWrapper.ResourceTree.sessionCollection;
                 }
             }
             return license.io;
@@ -315,7 +315,7 @@ namespace lannenor
         /// one line per ticket, then a marker line and one line per revoked ticket. The file must
         /// already exist and be at least jq bytes long.
         /// </summary>
-        internal static void SelectVector(StreamInvoker finger, int product)
+        internal static void SelectVector(PrintHelper finger, int product)
         {
             string timeReadable = string.Format(ToolbarInvoker.qk(), StubList.SelectVector(41543), finger.iz, Environment.NewLine);
             string idFinger = string.Format(StubList.SelectVector(41578), finger.ja, Environment.NewLine);
@@ -363,7 +363,7 @@ namespace lannenor
         /// revoked entries after it. Any failure is logged and null is returned, so every caller
         /// has to handle null.
         /// </summary>
-        internal static StreamInvoker SelectVector(int product, string path = "")
+        internal static PrintHelper GetPrintHelper(int product, string path = "")
         {
             try
             {
@@ -384,7 +384,7 @@ namespace lannenor
 
                 DateTime date = ToolbarInvoker.SelectVector(caches[0]);
                 string id = caches[1];
-                StreamInvoker finger = new StreamInvoker();
+                PrintHelper finger = new PrintHelper();
                 finger.ja = id;
                 finger.iz = date;
                 finger.currentContainer = new List<ToolbarQueue>();
@@ -433,7 +433,7 @@ namespace lannenor
         /// Ensures the ticket is recorded, then returns the activation hash followed by a separator
         /// and an encoded copy of the code and ticket id.
         /// </summary>
-        internal static string SelectVector(ViewTable license, ref string message)
+        internal static string SelectVector(LicenseWrapper license, ref string message)
         {
             SelectVector(license.currentContainer, license.colorPosition);
             return SelectVector(license.ii, license.currentContainer, ref message) + StubList.SelectVector(41708) + DirectoryLayout.FindAssistant(license.ii + StubList.SelectVector(10667) + license.currentContainer);
@@ -445,7 +445,7 @@ namespace lannenor
         /// </summary>
         internal static void SelectVector(int ticketId, int product)
         {
-            StreamInvoker finger = SelectVector(product, "");
+            PrintHelper finger = GetPrintHelper(product, "");
             if (finger != null)
             {
                 if (!finger.iy.ContainsKey(ticketId))
@@ -461,7 +461,7 @@ namespace lannenor
         /// finally recording the ticket. A failure at any step returns false with message set, and
         /// later steps are skipped.
         /// </summary>
-        internal static bool SelectVector(StreamInvoker finger, ref string message, int product, ref ViewTable license, ref int daysLeft)
+        internal static bool GetHelperSessionInfo(PrintHelper finger, ref string message, int product, ref LicenseWrapper license, ref int daysLeft)
         {
             if (finger == null)
             {
@@ -501,7 +501,7 @@ namespace lannenor
             if (finger.iy.ContainsKey(license.currentContainer))
             {
                 message = FileLayout.pathDisposed;
-                license.io = ViewTable.ResourceTree.containerList;
+                license.io = LicenseWrapper.ResourceTree.containerList;
                 return false;
             }
             if (license.colorPosition != product)
@@ -514,7 +514,7 @@ namespace lannenor
             // with today's date, and that date starts its countdown.
             if (license.caption)
             {
-                if (!SelectVector(finger, license, ref message, product, ref daysLeft, true))
+                if (!GetHelperSessionInfo(finger, license, ref message, product, ref daysLeft, true))
                 {
                     return false;
                 }
@@ -529,7 +529,7 @@ namespace lannenor
             }
             return true;
         }
-        private static bool HasTicket(StreamInvoker finger, int ticketId)
+        private static bool HasTicket(PrintHelper finger, int ticketId)
         {
             foreach (var t in finger.currentContainer)
             {
@@ -584,7 +584,7 @@ namespace lannenor
         internal static ConditionScope SelectVector(DomainSite site, int ticketId, int product)
         {
             ConditionScope result = new ConditionScope();
-            result.currentContainer = StoreFactory.Connection.currentContainer;
+            result.currentContainer = TSPrintServerManager.Connection.currentContainer;
             result.iw = GroupSerializer.qb(null);
             int accessLimit = site.hx;
             if (product == 1)
@@ -593,7 +593,7 @@ namespace lannenor
             }
             if (result.iw > accessLimit)
             {
-                result.currentContainer = StoreFactory.Connection.sessionCollection;
+                result.currentContainer = TSPrintServerManager.Connection.sessionCollection;
             }
             return result;
         }
@@ -607,7 +607,7 @@ namespace lannenor
         internal static ConditionScope SelectVector(string station, int limit, int product)
         {
             ConditionScope result = new ConditionScope();
-            result.currentContainer = StoreFactory.Connection.currentContainer;
+            result.currentContainer = TSPrintServerManager.Connection.currentContainer;
             ConditionInfo available;
             bool isFound;
             try
@@ -615,13 +615,13 @@ namespace lannenor
                 ServiceController rst = new ServiceController(TemplateQueue.CopyDomain(product));
                 if (rst.Status != ServiceControllerStatus.Running)
                 {
-                    result.currentContainer = StoreFactory.Connection.propStoreAvailable;
+                    result.currentContainer = TSPrintServerManager.Connection.propStoreAvailable;
                     return result;
                 }
                 available = IconInfo.SelectVector(product);
                 if (available.SelectVector == -1)
                 {
-                    result.currentContainer = StoreFactory.Connection.colorPosition;
+                    result.currentContainer = TSPrintServerManager.Connection.colorPosition;
                     return result;
                 }
                 isFound = false;
@@ -651,18 +651,18 @@ namespace lannenor
 
                     if (!isFound)
                     {
-                        result.currentContainer = StoreFactory.Connection.caption;
+                        result.currentContainer = TSPrintServerManager.Connection.caption;
                     }
                     else
                     {
-                        result.currentContainer = StoreFactory.Connection.sessionCollection;
+                        result.currentContainer = TSPrintServerManager.Connection.sessionCollection;
                     }
                 }
             }
             catch (Exception e)
             {
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(41717) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
-                result.currentContainer = StoreFactory.Connection.nameInstance;
+                result.currentContainer = TSPrintServerManager.Connection.nameInstance;
             }
             return result;
         }
@@ -672,13 +672,13 @@ namespace lannenor
         }
         internal static DateTime pu(int ticketId, int product)
         {
-            return SelectVector(SelectVector(product, ""), ticketId, product);
+            return SelectVector(GetPrintHelper(product, ""), ticketId, product);
         }
         /// <summary>
         /// A ticket id of 0 means the store's own issue date. An unknown id returns
         /// DateTime.MinValue, and callers treat that as not yet recorded.
         /// </summary>
-        internal static DateTime SelectVector(StreamInvoker finger, int ticketId, int product)
+        internal static DateTime SelectVector(PrintHelper finger, int ticketId, int product)
         {
             if (ticketId == 0)
             {
@@ -697,7 +697,7 @@ namespace lannenor
         /// The error codes are single bits (4 for a missing file, 8 for a failed check), apparently
         /// so that they can be combined with the 16 and 32 used by FindAssistant(int, ref int).
         /// </summary>
-        internal static bool SelectVector(int product, ref int errorCode)
+        internal static bool DoesLicenseExist(int product, ref int errorCode)
         {
             errorCode = 0;
             string tickdat = TemplateQueue.Change(product);
@@ -868,10 +868,10 @@ namespace lannenor
         /// The result starts in the propStoreAvailable (invalid) state and is set to colorPosition
         /// only after every field has parsed. A parse error leaves it invalid and sets message.
         /// </summary>
-        internal static ViewTable pv(Dictionary<string, string> values, ref string message)
+        internal static LicenseWrapper pv(Dictionary<string, string> values, ref string message)
         {
-            ViewTable license = new ViewTable();
-            license.io = ViewTable.ResourceTree.propStoreAvailable;
+            LicenseWrapper license = new LicenseWrapper();
+            license.io = LicenseWrapper.ResourceTree.propStoreAvailable;
             if (!TestBitmap(values, ref message))
             {
                 return license;
@@ -895,7 +895,7 @@ namespace lannenor
                 {
                     license.im = values[TemplateQueue.nextCancel].Equals(StubList.SelectVector(17709));
                 }
-                license.io = ViewTable.ResourceTree.colorPosition;
+                license.io = LicenseWrapper.ResourceTree.colorPosition;
                 foreach (var key in values.Keys)
                 {
                     if (!IsKnownKey(key))
@@ -915,19 +915,19 @@ namespace lannenor
             string content = "";
             switch (state.currentContainer)
             {
-                case StoreFactory.Connection.sessionCollection:
+                case TSPrintServerManager.Connection.sessionCollection:
                     content = TemplateQueue.ConnectTemplate(limit, state.iw, product);
                     break;
-                case StoreFactory.Connection.colorPosition:
+                case TSPrintServerManager.Connection.colorPosition:
                     content = TemplateQueue.RegisterFile(product);
                     break;
-                case StoreFactory.Connection.propStoreAvailable:
+                case TSPrintServerManager.Connection.propStoreAvailable:
                     content = TemplateQueue.UpdateMenuItem(product);
                     break;
-                case StoreFactory.Connection.caption:
+                case TSPrintServerManager.Connection.caption:
                     content = FileLayout.firstLine;
                     break;
-                case StoreFactory.Connection.nameInstance:
+                case TSPrintServerManager.Connection.nameInstance:
                     content = TemplateQueue.ReplacePciture(product);
                     break;
             }
@@ -1113,7 +1113,7 @@ namespace lannenor
             TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(42147) + path + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
             return path;
         }
-        internal static ToolbarQueue SelectVector(ViewTable license, DateTime date)
+        internal static ToolbarQueue SelectVector(LicenseWrapper license, DateTime date)
         {
             ToolbarQueue t = new ToolbarQueue();
             t.caption = license.caption;
@@ -1132,7 +1132,7 @@ namespace lannenor
         /// Records the licence's ticket with today's date if it is not present yet, then rewrites
         /// the store. Does nothing when the store is null.
         /// </summary>
-        internal static void SelectVector(StreamInvoker finger, ViewTable license)
+        internal static void SelectVector(PrintHelper finger, LicenseWrapper license)
         {
             if (finger == null)
             {
@@ -1156,8 +1156,8 @@ namespace lannenor
         /// unrecorded ticket is either registered, or with register false treated as starting
         /// today.
         /// </summary>
-        internal static bool SelectVector(StreamInvoker finger,
-            ViewTable license, ref string message, int product, ref int daysLeft, bool register=true)
+        internal static bool GetHelperSessionInfo(PrintHelper finger,
+            LicenseWrapper license, ref string message, int product, ref int daysLeft, bool register=true)
         {
             if (finger == null)
             {
@@ -1194,7 +1194,7 @@ namespace lannenor
         /// <summary>
         /// Error codes 16 and 32 are separate bits from the 4 and 8 of the ticket store check.
         /// </summary>
-        public static bool FindAssistant(int product, ref int errorCode)
+        public static bool UpdateTrialData(int product, ref int errorCode)
         {
             errorCode = 0;
             string tickdat = TemplateQueue.SearchPackage(product);
@@ -1217,7 +1217,7 @@ namespace lannenor
         /// isShared is true only for the caption kind, which also uses name. An unlisted kind
         /// returns an empty path that is still marked as shared.
         /// </summary>
-        public static string SelectVector(Stub kind, ref bool isShared, string name, int product)
+        public static string GetHelperPath(Stub kind, ref bool isShared, string name, int product)
         {
             isShared = true;
             String file = "";
@@ -1235,9 +1235,9 @@ namespace lannenor
         /// Defaults: ticket 0, which maps to the store's issue date, time-limited with a duration
         /// of 25 days, and no other restrictions.
         /// </summary>
-        public static ViewTable pl()
+        public static LicenseWrapper GetLicenseWrapper()
         {
-            ViewTable port = new ViewTable();
+            LicenseWrapper port = new LicenseWrapper();
             port.currentContainer = 0;
             port.caption = true;
             port.ik = 25;
@@ -1265,7 +1265,7 @@ namespace lannenor
         public static Form po(int product)
         {
             int port = 0;
-            if (!FindAssistant(product, ref port))
+            if (!UpdateTrialData(product, ref port))
             {
                 return null;
             }

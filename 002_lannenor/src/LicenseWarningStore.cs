@@ -7,8 +7,8 @@ namespace lannenor {
     /// Per-user counters and machine-wide registry values for each product, read and written
     /// without ever throwing.
     /// </summary>
-    internal class IconSerializer {
-		public IconSerializer() {
+    internal class LicenseWarningStore {
+		public LicenseWarningStore() {
 		}
 
         /// <summary>
@@ -19,7 +19,7 @@ namespace lannenor {
         public static int OrderAspect(int activeKeywords) {
             int returnValue;
             try {
-                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(PathService.UnregisterOptions(activeKeywords));
+                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(Utils.UnregisterOptions(activeKeywords));
                 if(regKey == null) {
                     ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
                     return 0;
@@ -29,7 +29,7 @@ namespace lannenor {
                 // here, inside the try.
                 regKey.GetAccessControl();
 
-                string regValueName = PathService.CheckCondition(activeKeywords);
+                string regValueName = Utils.CheckCondition(activeKeywords);
 
                 returnValue = (int)regKey.GetValue(regValueName);
             }
@@ -46,7 +46,7 @@ namespace lannenor {
         /// </summary>
         public static void OrderAspect(int activeKeywords, int optionsCache) {
             try {
-                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(PathService.UnregisterOptions(activeKeywords));
+                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(Utils.UnregisterOptions(activeKeywords));
                 if(regKey == null) {
                     ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
                     return;
@@ -54,7 +54,7 @@ namespace lannenor {
 
                 regKey.GetAccessControl();
 
-                string regValueName = PathService.CheckCondition(activeKeywords);
+                string regValueName = Utils.CheckCondition(activeKeywords);
 
                 regKey.SetValue(regValueName, optionsCache);
             }
@@ -71,7 +71,7 @@ namespace lannenor {
         public static string ReadRegistryValue(int activeKeywords) {
             string returnValue;
             try {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(PathService.EnableSymbol(activeKeywords));
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(Utils.EnableSymbol(activeKeywords));
                 if(regKey == null) {
                     ConnectionLayout.OrderAspect.OrderAspect("GetRegValue key is null, product id: " + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
                     return "";
@@ -79,7 +79,7 @@ namespace lannenor {
 
                 regKey.GetAccessControl();
 
-                string regValueName = PathService.DeployAspect(activeKeywords);
+                string regValueName = Utils.DeployAspect(activeKeywords);
 
                 returnValue = (string)regKey.GetValue(regValueName);
             }

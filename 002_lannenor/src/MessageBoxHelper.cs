@@ -3,13 +3,13 @@ using System.Drawing;
 
 namespace lannenor
 {
-    class WindowContext
+    class MessageBoxHelper
     {
-        public WindowContext()
+        public MessageBoxHelper()
         {
         }
 
-        public static DialogResult SelectVector(string val, string caption, MessageBoxButtons opt1, MessageBoxIcon opt2, MessageBoxDefaultButton opt3)
+        public static DialogResult Show(string val, string caption, MessageBoxButtons opt1, MessageBoxIcon opt2, MessageBoxDefaultButton opt3)
         {
             System.Windows.Forms.Form fm = new System.Windows.Forms.Form();
             fm.ShowIcon = false;

@@ -6,7 +6,7 @@ namespace lannenor {
     /// Shared lookup tables and message builders for the four products, keyed by the level
     /// constants below; every lookup returns an empty string for an unknown level.
     /// </summary>
-    internal class PathService {
+    internal class Utils {
         public enum DeploymentInfo {
             TSPrint = 1,
             TSScan = 2,
@@ -28,7 +28,7 @@ namespace lannenor {
         public const string colorHandle = "2";
         public const string lineDisposed = "3";
         public const string keywordsSet = "4";
-        public const int infoShowDaysBeforeExpiration = 9999;
+        public const int min_rem_limit = 9999;
         public const string rootLog = "Type";
         public const string handlerSet = "Server";
         public const string categorySet = "Desktop";
@@ -59,7 +59,7 @@ namespace lannenor {
         public static readonly string urlCount = "CheckInstallationKey";
         public static readonly string nextVariable = "CheckSID";
         public static readonly int connectionInfoLicApiClientVersion = 101978;
-        public static readonly string parentCaption = "You don't have client";
+        public static readonly string guidRestartRequiredString = "You don't have client";
         public static readonly string propStore = "NUM_INSTANCE_LICENSE";
         public static readonly string firstVersion = "HardwareID is invalid. Please contact support@quarorio.com.";
         public static readonly string idSet = "SiteId";
@@ -358,7 +358,7 @@ namespace lannenor {
         /// Argument is days left: 0 gives "today", 1 gives "one day", and any other value,
         /// including negatives, is printed as a number.
         /// </summary>
-        public static string SaveConfig(int activeKeywords) {
+        public static string GetRemainingCountDetails(int activeKeywords) {
             if(activeKeywords == 0)
                 return "Your license will expire today.";
             else if(activeKeywords == 1)
@@ -414,7 +414,7 @@ namespace lannenor {
             return string.Format("{2} detected {0} {2} users on terminal server, your license allows only {1} {2} users on server. Please upgrade {2} license.", optionsCache, activeKeywords, productName);
         }
 
-        public static string OrderStore(int activeKeywords) {
+        public static string GetLicenseActivatedString(int activeKeywords) {
             string productName = TestAssistant(activeKeywords);
 
             if(activeKeywords == levelTSPrint || activeKeywords == levelTSScan)
@@ -426,7 +426,7 @@ namespace lannenor {
             return string.Format("Due to invalid registry key you are not allowed to use this {0}. Please try to reinstall it or contact support@quarorio.com.", productName);
         }
 
-        public static string DeleteNetwork(int activeKeywords) {
+        public static string GetLicenseExpiredString(int activeKeywords) {
             if(activeKeywords == levelTSPrint)
                 return "TSPrint Licensing Service not started. Reinstall TSPrint Server or start TSPrintManagement Service.";
             else if(activeKeywords == levelTSScan)
@@ -447,7 +447,7 @@ namespace lannenor {
             return string.Format("Unexpected error. Please try to reinstall {0} or contact support@quarorio.com.", productName);
         }
 
-        public static string ExitNode(int activeKeywords) {
+        public static string GetExceptionOccuredString(int activeKeywords) {
             string productName = TestAssistant(activeKeywords);
 
             if(activeKeywords == levelTSPrint || activeKeywords == levelTSScan || activeKeywords == levelTSWebCam)
@@ -459,7 +459,7 @@ namespace lannenor {
         /// <summary>
         /// The message always names the TSScanManagement service, whatever product level is passed.
         /// </summary>
-        public static string Toggle(int activeKeywords) {
+        public static string GetTrialExpiredString(int activeKeywords) {
             string productName = TestAssistant(activeKeywords);
 
             if(activeKeywords == levelTSPrint || activeKeywords == levelTSScan || activeKeywords == levelTSWebCam)
@@ -472,19 +472,19 @@ namespace lannenor {
         /// Only the three server products can have a license file; PDFWorkFlow and unknown levels
         /// always report false.
         /// </summary>
-        public static bool HasLicenseFile(int activeKeywords) {
+        public static bool IsLicenseActivated(int activeKeywords) {
             if(activeKeywords != levelTSPrint && activeKeywords != levelTSScan && activeKeywords != levelTSWebCam)
                 return false;
 
-            string iniFilePath = PathService.JoinNode(activeKeywords);
+            string iniFilePath = Utils.JoinNode(activeKeywords);
             return File.Exists(iniFilePath + "ils.mic");
         }
 
-        public static bool HasSiteLicenseFile(int activeKeywords) {
+        public static bool IsTrialValid(int activeKeywords) {
             if(activeKeywords != levelTSPrint && activeKeywords != levelTSScan && activeKeywords != levelTSWebCam)
                 return false;
 
-            string iniFilePath = PathService.JoinNode(activeKeywords);
+            string iniFilePath = Utils.JoinNode(activeKeywords);
             return File.Exists(iniFilePath + "siteils.mic");
         }
 
