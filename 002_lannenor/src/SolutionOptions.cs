@@ -4,6 +4,8 @@ namespace lannenor {
     /// </summary>
     internal enum SolutionOptions {
         UnfilteredAsString = 0,
-        FilteredAsString = 1
+        FilteredAsString = 1,
+        activeKeywords = UnfilteredAsString,
+        optionsCache = FilteredAsString
     }
 }
