@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.IO;
 using System.Text;
@@ -89,7 +91,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("ClearPrintJob -> Exception message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("ClearPrintJob -> Exception message: " + ex.Message, LogLevel.INFO, true);
             }
 
             try
@@ -104,7 +106,7 @@ namespace lannenor
         {
             try
             {
-                ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> ClearPrinterJobFromQueue called for job " + activeKeywords + " on " + optionsCache + ".", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("PrinterSpoolHandler -> ClearPrinterJobFromQueue called for job " + activeKeywords + " on " + optionsCache + ".", LogLevel.INFO, true);
 
                 IntPtr previousQuery = IntPtr.Zero;
 
@@ -123,7 +125,7 @@ namespace lannenor
                             break;
 
                         bool bSetJob = NativeMethods.SetJob(previousQuery, activeKeywords, 0, IntPtr.Zero, NativeMethods.JobControl.Delete);
-                        ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> ClearPrinterJobFromQueue called (" + i + ") for job " + activeKeywords + " on " + optionsCache + ", set job delete: " + Marshal.GetLastWin32Error() + ", bSetJob: " + bSetJob.ToString() + ", jobSize: " + windowInitialized, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("PrinterSpoolHandler -> ClearPrinterJobFromQueue called (" + i + ") for job " + activeKeywords + " on " + optionsCache + ", set job delete: " + Marshal.GetLastWin32Error() + ", bSetJob: " + bSetJob.ToString() + ", jobSize: " + windowInitialized, LogLevel.INFO, true);
                         Thread.Sleep(200);
                     }
 
@@ -131,11 +133,11 @@ namespace lannenor
                     NativeMethods.ClosePrinter(previousQuery);
                 }
                 else
-                    ConnectionLayout.OrderAspect.OrderAspect("PrinterSpoolHandler -> Unable to open printer for job " + activeKeywords + " on " + optionsCache + ".", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("PrinterSpoolHandler -> Unable to open printer for job " + activeKeywords + " on " + optionsCache + ".", LogLevel.INFO, true);
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("ClearPrinterJobFromQueue -> Exception message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("ClearPrinterJobFromQueue -> Exception message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 
@@ -185,11 +187,11 @@ namespace lannenor
 
                 windowInitialized = false;
 
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> starting native read spool thread", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> starting native read spool thread", LogLevel.INFO, true);
                 string pipeName = "\\\\.\\pipe\\tsprintpp_" + Environment.GetEnvironmentVariable("SPOOL_ID");
                 Thread readThread = new Thread(new ThreadStart(() => OrderAspect((object)pipeName)));
                 readThread.Start();
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> native read spool thread started", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> native read spool thread started", LogLevel.INFO, true);
             }
         }
 
@@ -198,7 +200,7 @@ namespace lannenor
         {
             try
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Processing raw job started.", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Processing raw job started.", LogLevel.INFO, true);
 
                 // Raw jobs are forwarded as a whole, so wait for the full spool before reading it.
                 _readSpoolComplete.WaitOne();
@@ -217,7 +219,7 @@ namespace lannenor
                 ConfigLoader.ListNode(valuesID, 3);
                 string clientVersion = ConfigLoader.OrderAspect().mr();
 
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> TSPrint Client version: " + clientVersion, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + clientVersion, LogLevel.INFO, true);
 
                 // Clients at this version or newer take the raw job as messages. Older clients
                 // receive it through the other path.
@@ -233,14 +235,14 @@ namespace lannenor
                     ConfigLoader.OrderAspect().OrderAspect(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.optionsCache);
 
                     //send job name
-                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending document name to client", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Read from printer -> sending document name to client", LogLevel.INFO, true);
                     byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
                     ConfigLoader.OrderAspect().OrderAspect(jobID, docName, SolutionOptions.optionsCache);
 
                     //send raw job to client
                     byte[] rawSpool = File.ReadAllBytes(_spoolFile);
                     ConfigLoader.OrderAspect().AllocateLine(jobID, rawSpool);
-                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sent raw job, length: " + rawSpool.Length, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Read from printer -> sent raw job, length: " + rawSpool.Length, LogLevel.INFO, true);
                 }
                 else
                 {
@@ -264,7 +266,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while processing raw job. Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while processing raw job. Message: " + ex.Message, LogLevel.INFO, true);
             }
             finally
             {
@@ -282,16 +284,16 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while deleting raw job file. Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while deleting raw job file. Message: " + ex.Message, LogLevel.INFO, true);
             }
 
-            ConnectionLayout.OrderAspect.OrderAspect("Processing raw job completed.", TreeNodeStack.activeKeywords, true);
+            TWLog.Instance.Debug("Processing raw job completed.", LogLevel.INFO, true);
         }
 
         public unsafe void ProcessTSPrintEMF(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
         {
             string printerName = activeKeywords;
-            ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> Printer name: " + printerName + ", Job ID: " + previousQuery + ", Document name: " + reasonLength + ", DevMode file: " + windowInitialized, TreeNodeStack.activeKeywords, true);
+            TWLog.Instance.Debug("Read from printer -> Printer name: " + printerName + ", Job ID: " + previousQuery + ", Document name: " + reasonLength + ", DevMode file: " + windowInitialized, LogLevel.INFO, true);
             byte[] devModeFromPrinter = new byte[0];
             int jobID;
             bool sentFirstToClient;
@@ -317,12 +319,12 @@ namespace lannenor
             {
                 this.windowInitialized = false;
 
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> starting native read spool thread", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> starting native read spool thread", LogLevel.INFO, true);
                 // The reader thread is started only after both streams exist, because its callback
                 // writes through _writeStream.
                 Thread readThread = new Thread(new ThreadStart(() => OrderAspect((object)printerName, (object)previousQuery)));
                 readThread.Start();
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> native read spool thread started", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> native read spool thread started", LogLevel.INFO, true);
             }
 
 
@@ -339,14 +341,14 @@ namespace lannenor
 
             try
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> loading registry settings", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> loading registry settings", LogLevel.INFO, true);
                 LoadResource();
 
                 NativeMethods.HelperCode type = NativeMethods.HelperCode.Code0;
                 int size = 0;
                 int pageCount = 0;
 
-                ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> started reading spool file", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read from printer -> started reading spool file", LogLevel.INFO, true);
 
                 while (true)
                 {
@@ -367,7 +369,7 @@ namespace lannenor
                         _readStream.Seek(_readStream.Position - bytesRead, SeekOrigin.Begin);
                         if (this.windowInitialized)
                         {
-                            ConnectionLayout.OrderAspect.OrderAspect("Stopping read from spool file (1). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Stopping read from spool file (1). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, LogLevel.INFO, true);
                             break;
                         }
 
@@ -382,7 +384,7 @@ namespace lannenor
                     {
                         if (OrderAspect(ref iTypeAndSize))
                         {
-                            ConnectionLayout.OrderAspect.OrderAspect("Spool file is in XPS format.", TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Spool file is in XPS format.", LogLevel.INFO, true);
                             isXPS = true;
                             break;
                         }
@@ -394,7 +396,7 @@ namespace lannenor
                     if (!sentSizeInChars)
                     {
                         ConfigLoader.ListNode(valuesID, 3);
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> TSPrint Client version: " + ConfigLoader.OrderAspect().mr(), TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + ConfigLoader.OrderAspect().mr(), LogLevel.INFO, true);
 
                         //send user token
                         byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
@@ -408,7 +410,7 @@ namespace lannenor
                         if (_printerMode.Trim().Equals("TSPrintRDR"))
                         {
                             string printerMapped = OrderAspect(printerName);
-                            ConnectionLayout.OrderAspect.OrderAspect("Print to mapped printer: " + printerMapped, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Print to mapped printer: " + printerMapped, LogLevel.INFO, true);
                             ConfigLoader.OrderAspect().OrderAspect(jobID, printerMapped, (ushort)5, SolutionOptions.activeKeywords);
                         }
                         else if (optionsCache.Trim().Length > 0)
@@ -418,16 +420,16 @@ namespace lannenor
 
 
                         //send compression settings
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending jpeg compression settings to client", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> sending jpeg compression settings to client", LogLevel.INFO, true);
                         ConfigLoader.OrderAspect().OrderAspect(jobID, phrase);
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> jpeg compression settings to client sent", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> jpeg compression settings to client sent", LogLevel.INFO, true);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending  zip compression settings to client", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> sending  zip compression settings to client", LogLevel.INFO, true);
                         ConfigLoader.OrderAspect().ListNode(jobID, _trimLeft);
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> zip compression settings to client sent", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> zip compression settings to client sent", LogLevel.INFO, true);
 
                         //send job name
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> sending document name to client", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> sending document name to client", LogLevel.INFO, true);
                         byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
                         ConfigLoader.OrderAspect().OrderAspect(jobID, docName, SolutionOptions.activeKeywords);
                     }
@@ -448,7 +450,7 @@ namespace lannenor
                         //seek back if nothing can be read and print job is not completed
                         if (this.windowInitialized)
                         {
-                            ConnectionLayout.OrderAspect.OrderAspect("Stopping read from spool file (2). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Stopping read from spool file (2). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, LogLevel.INFO, true);
                             break;
                         }
                         _readStream.Seek(_readStream.Position - bytesRead, SeekOrigin.Begin);
@@ -473,7 +475,7 @@ namespace lannenor
                     // A record type of 0 marks the end of the record stream.
                     if ((int)type == 0)
                     {
-                        ConnectionLayout.OrderAspect.OrderAspect("End of spool file, position: " + _readStream.Position + ", length: " + _readStream.Length, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("End of spool file, position: " + _readStream.Position + ", length: " + _readStream.Length, LogLevel.INFO, true);
                         break;
                     }
 
@@ -524,12 +526,12 @@ namespace lannenor
 
                                 if (fallback0 == 0)
                                 {
-                                    ConnectionLayout.OrderAspect.OrderAspect("JPEG compression, original file: " + new FileInfo(tempFileO).Length + ", compressed file: " + new FileInfo(tempFileC).Length, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("JPEG compression, original file: " + new FileInfo(tempFileO).Length + ", compressed file: " + new FileInfo(tempFileC).Length, LogLevel.INFO, true);
                                     serializedData = File.ReadAllBytes(tempFileC);
                                 }
                                 else
                                 {
-                                    ConnectionLayout.OrderAspect.OrderAspect("JPEG compression error occured: " + fallback0, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("JPEG compression error occured: " + fallback0, LogLevel.INFO, true);
                                     serializedData = File.ReadAllBytes(tempFileO);
                                 }
 
@@ -543,7 +545,7 @@ namespace lannenor
                                 }
                                 catch (Exception ex)
                                 {
-                                    ConnectionLayout.OrderAspect.OrderAspect("Exception when deleting help spool files: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("Exception when deleting help spool files: " + ex.Message, LogLevel.INFO, true);
 
                                 }
                             }
@@ -572,7 +574,7 @@ namespace lannenor
 
                                 if (!sentFileToClient)
                                 {
-                                    ConnectionLayout.OrderAspect.OrderAspect("emfdevmode sending for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("emfdevmode sending for Job ID: " + jobID, LogLevel.INFO, true);
 
                                     // Devmode source, in order of preference: the one embedded in
                                     // the spool, then the file whose path is in windowInitialized,
@@ -599,12 +601,12 @@ namespace lannenor
                                         byte[] devMode = new byte[0];
                                         ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
                                     }
-                                    ConnectionLayout.OrderAspect.OrderAspect("emfdevmode message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
 
                                     byte[] firstFile = File.ReadAllBytes(deQueuedFile);
                                     ConfigLoader.OrderAspect().ListNode(jobID, firstFile);
 
-                                    ConnectionLayout.OrderAspect.OrderAspect("emffirst message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("emffirst message sent for Job ID: " + jobID, LogLevel.INFO, true);
 
                                     sentFileToClient = true;
                                 }
@@ -613,7 +615,7 @@ namespace lannenor
                                     byte[] firstFile = File.ReadAllBytes(deQueuedFile);
                                     ConfigLoader.OrderAspect().LoadResource(jobID, firstFile);
 
-                                    ConnectionLayout.OrderAspect.OrderAspect("emf message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("emf message sent for Job ID: " + jobID, LogLevel.INFO, true);
                                 }
 
                                 try
@@ -622,7 +624,7 @@ namespace lannenor
                                 }
                                 catch (Exception ex)
                                 {
-                                    ConnectionLayout.OrderAspect.OrderAspect("Could not delete compressed EMF file (" + tempFile + "). Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("Could not delete compressed EMF file (" + tempFile + "). Message: " + ex.Message, LogLevel.INFO, true);
                                 }
 
                                 _metafileQueue.Enqueue(tempFile);
@@ -646,7 +648,7 @@ namespace lannenor
                             {
                                 if (_printerMode.Trim().Equals("TSPrintRDR") && size >= 220 && pageCount > 1)
                                 {
-                                    ConnectionLayout.OrderAspect.OrderAspect("DevMode changed -> sending to client, length: " + size, TreeNodeStack.activeKeywords, true);
+                                    TWLog.Instance.Debug("DevMode changed -> sending to client, length: " + size, LogLevel.INFO, true);
 
                                     //in TSPrintRDR mode send modified devmode values
                                     byte[] devMode = new byte[size];
@@ -659,12 +661,12 @@ namespace lannenor
                                 devModeFromPrinter = new byte[size];
                                 _readStream.Read(devModeFromPrinter, 0, devModeFromPrinter.Length);
 
-                                ConnectionLayout.OrderAspect.OrderAspect("DevMode changed -> size: " + size + " at page: " + pageCount, TreeNodeStack.activeKeywords, true);
+                                TWLog.Instance.Debug("DevMode changed -> size: " + size + " at page: " + pageCount, LogLevel.INFO, true);
                             }
                         }
                         catch (Exception ex)
                         {
-                            ConnectionLayout.OrderAspect.OrderAspect("Error reading devmode from spool file, message : " + ex.Message, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Error reading devmode from spool file, message : " + ex.Message, LogLevel.INFO, true);
                         }
 
                         _readStream.Seek(position, SeekOrigin.Begin);
@@ -684,7 +686,7 @@ namespace lannenor
                     }
                     catch (Exception) { }
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> received XPS event, printing to client XPS printer...", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Read from printer -> received XPS event, printing to client XPS printer...", LogLevel.INFO, true);
 
                     if (optionsCache.Trim().Length > 0)
                         FileManager.SendCommand("networkprinterxps<$PN$>" + optionsCache, "49#6%$9$3!1#%");
@@ -709,8 +711,8 @@ namespace lannenor
                 }
                 else
                 {
-                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> reading spool file, postition: " + _readStream.Position, TreeNodeStack.activeKeywords, true);
-                    ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> finished reading spool file, number of pages: " + pageCount, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Read from printer -> reading spool file, postition: " + _readStream.Position, LogLevel.INFO, true);
+                    TWLog.Instance.Debug("Read from printer -> finished reading spool file, number of pages: " + pageCount, LogLevel.INFO, true);
 
                     if (_metafileQueue.Count > 0)
                     {
@@ -732,19 +734,19 @@ namespace lannenor
                                     OrderAspect(printerName, ref devMode);
 
                                 ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
-                                ConnectionLayout.OrderAspect.OrderAspect("emfdevmode message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
                             }
                             else
                             {
                                 byte[] devMode = new byte[0];
                                 ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
-                                ConnectionLayout.OrderAspect.OrderAspect("emfdevmode message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                                TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
                             }
 
                             byte[] firstFile = File.ReadAllBytes(deQueuedFile);
                             ConfigLoader.OrderAspect().QuoteDomain(jobID, firstFile);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("emfsingle message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("emfsingle message sent for Job ID: " + jobID, LogLevel.INFO, true);
 
                             sentFileToClient = true;
                         }
@@ -753,7 +755,7 @@ namespace lannenor
                             byte[] lastFile = File.ReadAllBytes(deQueuedFile);
                             ConfigLoader.OrderAspect().UncheckBookmark(jobID, lastFile);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("emfcompleted message sent for Job ID: " + jobID, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("emfcompleted message sent for Job ID: " + jobID, LogLevel.INFO, true);
                         }
 
                         try
@@ -763,7 +765,7 @@ namespace lannenor
                         }
                         catch (Exception) { }
 
-                        ConnectionLayout.OrderAspect.OrderAspect("Read from printer -> method finished", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Read from printer -> method finished", LogLevel.INFO, true);
                     }
                 }
 
@@ -782,7 +784,7 @@ namespace lannenor
                     }
                     catch (Exception ex)
                     {
-                        ConnectionLayout.OrderAspect.OrderAspect("Error while copying file spool file, exception message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Error while copying file spool file, exception message: " + ex.Message, LogLevel.INFO, true);
                     }
                 }
 
@@ -798,14 +800,14 @@ namespace lannenor
                 int printJobID = int.Parse(previousQuery);
                 OrderAspect(printJobID, printerName);
 
-                ConnectionLayout.OrderAspect.OrderAspect("A client communication error occurred. Dialog begin.", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("A client communication error occurred. Dialog begin.", LogLevel.INFO, true);
                 ConfigEventArgs errorDlg = new ConfigEventArgs("A client communication error occurred. Please check if you have latest TSPrint Client installed on client machine.Please contact our support department for more help:\n\nsupport@quarorio.com");
                 errorDlg.ShowDialog();
-                ConnectionLayout.OrderAspect.OrderAspect("A client communication error occurred. Dialog end.", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("A client communication error occurred. Dialog end.", LogLevel.INFO, true);
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception in ProcessSpoolFromPrinter -> Message: " + ex.Message + "\n\nStack Trace: " + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception in ProcessSpoolFromPrinter -> Message: " + ex.Message + "\n\nStack Trace: " + ex.StackTrace, LogLevel.INFO, true);
 
                 System.Windows.Forms.MessageBox.Show(ex.ToString());
             }
@@ -923,7 +925,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while changing paper size, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while changing paper size, message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 
@@ -990,12 +992,12 @@ namespace lannenor
                                     }
                                     catch (Exception ex)
                                     {
-                                        ConnectionLayout.OrderAspect.OrderAspect("Exception while deleting temp font file, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                                        TWLog.Instance.Debug("Exception while deleting temp font file, message: " + ex.Message, LogLevel.INFO, true);
 
                                     }
                                 }
 
-                                ConnectionLayout.OrderAspect.OrderAspect("sending font to client: " + name, TreeNodeStack.activeKeywords, true);
+                                TWLog.Instance.Debug("sending font to client: " + name, LogLevel.INFO, true);
 
                                 ConfigLoader.OrderAspect().EnableSymbol(activeKeywords, fileFontsToSend);
 
@@ -1007,7 +1009,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while sending font file, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while sending font file, message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 
@@ -1166,7 +1168,7 @@ namespace lannenor
                 return true;
             else
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Stopping read from spool file. Received job status: " + jobStatus, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Stopping read from spool file. Received job status: " + jobStatus, LogLevel.INFO, true);
                 return false;
             }
         }
@@ -1357,7 +1359,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 
@@ -1375,7 +1377,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 

@@ -1,4 +1,5 @@
-using ConnectionLayout;
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -80,14 +81,14 @@ namespace lannenor
 			sessionMutex = new Mutex(initiallyOwned: false, text, out createdNew, mutexSecurity);
 			try
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication constructor -> try to get mutex " + text + ", createdNew: " + createdNew, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("ClientCommunication constructor -> try to get mutex " + text + ", createdNew: " + createdNew, LogLevel.INFO, true);
 				sessionMutex.WaitOne();
 			}
 			catch (Exception ex)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication constructor -> try to get mutex, exception:  " + ex.Message, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("ClientCommunication constructor -> try to get mutex, exception:  " + ex.Message, LogLevel.INFO, true);
 			}
-			ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication constructor -> got mutex " + text, TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("ClientCommunication constructor -> got mutex " + text, LogLevel.INFO, true);
 			try
 			{
 				isPcoipSession = ResourceService.IsUACOn(sessionId);
@@ -110,7 +111,7 @@ namespace lannenor
 				{
 					Action<string> action = delegate (string message)
 					{
-						ConnectionLayout.OrderAspect.OrderAspect(message, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug(message, LogLevel.INFO, true);
 					};
 					if (writeChannel != IntPtr.Zero)
 					{
@@ -178,7 +179,7 @@ namespace lannenor
 
 		public static void mp()
 		{
-			ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication -> UnloadInstance", TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("ClientCommunication -> UnloadInstance", LogLevel.INFO, true);
 			if (instance != null)
 			{
 				instance.ListNode();
@@ -195,12 +196,12 @@ namespace lannenor
 				{
 					sessionMutex.ReleaseMutex();
 					sessionMutex = null;
-					ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication constructor -> close global session mutex ", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("ClientCommunication constructor -> close global session mutex ", LogLevel.INFO, true);
 				}
 			}
 			catch (Exception ex)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication -> UnloadInstance, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("ClientCommunication -> UnloadInstance, message: " + ex.Message, LogLevel.INFO, true);
 			}
 		}
 
@@ -216,7 +217,7 @@ namespace lannenor
 			}
 			if (intPtr != IntPtr.Zero)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("IsDynamicChannel. Handle: " + writeChannel.ToString() + " for session id " + session, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("IsDynamicChannel. Handle: " + writeChannel.ToString() + " for session id " + session, LogLevel.INFO, true);
 				for (bool flag = ResourceService.LoadResource(intPtr); flag; flag = ResourceService.LoadResource(intPtr))
 				{
 				}
@@ -237,9 +238,9 @@ namespace lannenor
 				}
 				if (isCitrixSession)
 				{
-					ConnectionLayout.OrderAspect.OrderAspect("Citrix -> CloseVirtualChannel, _channelHandle: " + writeChannel.ToString(), TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Citrix -> CloseVirtualChannel, _channelHandle: " + writeChannel.ToString(), LogLevel.INFO, true);
 					bool flag2 = ResourceService.mv(writeChannel);
-					ConnectionLayout.OrderAspect.OrderAspect("Citrix -> CloseVirtualChannel, result: " + flag2.ToString(), TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Citrix -> CloseVirtualChannel, result: " + flag2.ToString(), LogLevel.INFO, true);
 					while (flag2)
 					{
 						flag2 = ResourceService.mv(writeChannel);
@@ -299,20 +300,20 @@ namespace lannenor
 				{
 					if (isPcoipSession)
 					{
-						ConnectionLayout.OrderAspect.OrderAspect("Opening PCoIP virtual channel TSEMF. Session: " + sessionId, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("Opening PCoIP virtual channel TSEMF. Session: " + sessionId, LogLevel.INFO, true);
 						writeChannel = ResourceService.ListNode(IntPtr.Zero, sessionId, "TSEMF");
-						ConnectionLayout.OrderAspect.OrderAspect("Opened PCoIP virtual channel TSEMF. Handle: " + writeChannel.ToString(), TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("Opened PCoIP virtual channel TSEMF. Handle: " + writeChannel.ToString(), LogLevel.INFO, true);
 					}
 					else if (isCitrixSession)
 					{
-						ConnectionLayout.OrderAspect.OrderAspect("Opening Citrix virtual channel TSEMF. Session: " + sessionId, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("Opening Citrix virtual channel TSEMF. Session: " + sessionId, LogLevel.INFO, true);
 						writeChannel = ResourceService.LoadResource(IntPtr.Zero, sessionId, "TSEMF");
-						ConnectionLayout.OrderAspect.OrderAspect("Opened Citrix virtual channel TSEMF. Handle: " + writeChannel.ToString(), TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("Opened Citrix virtual channel TSEMF. Handle: " + writeChannel.ToString(), LogLevel.INFO, true);
 						int bytesWritten = 0;
 						bool num = ResourceService.LoadResource(writeChannel, new byte[0], 0, ref bytesWritten);
 						if (writeChannel == IntPtr.Zero || (!num && ResourceService.isNewerWindows))
 						{
-							ConnectionLayout.OrderAspect.OrderAspect("Opening TSEMFD dynamic channel. Session ID: " + sessionId, TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Session ID: " + sessionId, LogLevel.INFO, true);
 							writeChannel = ResourceService.OrderAspect(sessionId, "TSEMFD", 1);
 							bytesWritten = 0;
 							if (num = ResourceService.ListNode(writeChannel, new byte[0], 0, out bytesWritten))
@@ -320,13 +321,13 @@ namespace lannenor
 								isCitrixSession = false;
 								isRdpDynamicChannel = true;
 							}
-							ConnectionLayout.OrderAspect.OrderAspect("Opening TSEMFD dynamic channel. Handle: " + writeChannel.ToString() + " for session id " + sessionId, TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Handle: " + writeChannel.ToString() + " for session id " + sessionId, LogLevel.INFO, true);
 						}
 					}
 					else
 					{
 						bool flag = false;
-						ConnectionLayout.OrderAspect.OrderAspect("Opening TSEMFD dynamic channel. Session ID: " + sessionId, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Session ID: " + sessionId, LogLevel.INFO, true);
 						try
 						{
 							writeChannel = ResourceService.OrderAspect(sessionId, "TSEMFD", 1);
@@ -337,18 +338,18 @@ namespace lannenor
 						if (writeChannel != IntPtr.Zero)
 						{
 							isRdpDynamicChannel = true;
-							ConnectionLayout.OrderAspect.OrderAspect("Opening TSEMFD dynamic channel. Handle: " + writeChannel.ToString() + " for session id " + sessionId, TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Handle: " + writeChannel.ToString() + " for session id " + sessionId, LogLevel.INFO, true);
 						}
 						else
 						{
 							writeChannel = ResourceService.OrderAspect(IntPtr.Zero, sessionId, "TSEMF");
-							ConnectionLayout.OrderAspect.OrderAspect("Opened static virtual channel TSEMF. Handle: " + writeChannel.ToString(), TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("Opened static virtual channel TSEMF. Handle: " + writeChannel.ToString(), LogLevel.INFO, true);
 							int bytesWritten = 0;
 							if (writeChannel != IntPtr.Zero)
 							{
 								flag = ResourceService.ListNode(writeChannel, new byte[0], 0, out bytesWritten);
 							}
-							ConnectionLayout.OrderAspect.OrderAspect("Opened static virtual channel TSEMF. Write result: " + flag.ToString(), TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("Opened static virtual channel TSEMF. Write result: " + flag.ToString(), LogLevel.INFO, true);
 							if (!flag)
 							{
 								writeChannel = IntPtr.Zero;
@@ -369,7 +370,7 @@ namespace lannenor
 			}
 			catch (Exception ex)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("OpenVirtualChannelWrite -> Exception trace: " + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("OpenVirtualChannelWrite -> Exception trace: " + ex.StackTrace, LogLevel.INFO, true);
 				throw new MenuItemProvider();
 			}
 		}
@@ -378,10 +379,10 @@ namespace lannenor
 		{
 			try
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("OpenVirtualChannelRead enter. _isRDPDynamicChannel: " + isRdpDynamicChannel, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("OpenVirtualChannelRead enter. _isRDPDynamicChannel: " + isRdpDynamicChannel, LogLevel.INFO, true);
 				if (!isRdpDynamicChannel)
 				{
-					ConnectionLayout.OrderAspect.OrderAspect("OpenVirtualChannelRead started.", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("OpenVirtualChannelRead started.", LogLevel.INFO, true);
 					for (int i = 0; i < openRetries; i++)
 					{
 						if (isPcoipSession)
@@ -465,7 +466,7 @@ namespace lannenor
 				Buffer.BlockCopy(data, num3, array, num2, num6 - num2);
 				num3 += num6 - num2;
 				flag = ResourceService.LoadResource(channel, array, array.Length, ref written);
-				ConnectionLayout.OrderAspect.OrderAspect("Write to Citrix virtual channel, handle: " + channel.ToString() + ", bytes written: " + written + ", result: " + flag + ", PackageFlagBytes: " + bytes, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("Write to Citrix virtual channel, handle: " + channel.ToString() + ", bytes written: " + written + ", result: " + flag + ", PackageFlagBytes: " + bytes, LogLevel.INFO, true);
 				bytesWritten += written;
 				num4++;
 				bytes = ((num5 != num4) ? BitConverter.GetBytes((ushort)3) : BitConverter.GetBytes((ushort)4));
@@ -502,14 +503,14 @@ namespace lannenor
 			{
 				flag = ResourceService.OrderAspect(writeChannel, intPtr, array.Length, out num);
 			}
-			ConnectionLayout.OrderAspect.OrderAspect("send data (MSG: " + message + ") to client ID started: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("send data (MSG: " + message + ") to client ID started: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, LogLevel.INFO, true);
 			if (!flag)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("send data (MSG: " + message + ") to client ID completed: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", GetLastWin32Error: " + Marshal.GetLastWin32Error() + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("send data (MSG: " + message + ") to client ID completed: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", GetLastWin32Error: " + Marshal.GetLastWin32Error() + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, LogLevel.INFO, true);
 			}
 			else
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("send data (MSG: " + message + ") to client ID completed: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("send data (MSG: " + message + ") to client ID completed: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, LogLevel.INFO, true);
 			}
 			if (requestResponse == 1 && flag)
 			{
@@ -540,9 +541,9 @@ namespace lannenor
 						num = BitConverter.ToInt32(array, 0);
 						array = new byte[num];
 						bytesRead = 0;
-						ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication.WaitClientResponse -> Read data from Citrix started.", TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("ClientCommunication.WaitClientResponse -> Read data from Citrix started.", LogLevel.INFO, true);
 						num2 = ResourceService.ListNode(readChannel, 10000, array, array.Length, ref bytesRead);
-						ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication.WaitClientResponse -> Read data from Citrix completed, bytesReaded: " + bytesRead + ", result: " + num2, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("ClientCommunication.WaitClientResponse -> Read data from Citrix completed, bytesReaded: " + bytesRead + ", result: " + num2, LogLevel.INFO, true);
 						response = array;
 					}
 				}
@@ -550,9 +551,9 @@ namespace lannenor
 				{
 					byte[] array2 = new byte[1608];
 					int bytesRead2 = 0;
-					ConnectionLayout.OrderAspect.OrderAspect("waiting client response on dynamic channel", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("waiting client response on dynamic channel", LogLevel.INFO, true);
 					ResourceService.LoadResource(writeChannel, 30000, array2, 1608, ref bytesRead2);
-					ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication: WaitClientResponse, bytesReaded: " + bytesRead2, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("ClientCommunication: WaitClientResponse, bytesReaded: " + bytesRead2, LogLevel.INFO, true);
 					if (readData)
 					{
 						byte[] array3 = new byte[4];
@@ -561,7 +562,7 @@ namespace lannenor
 						Array.Copy(array2, 4, array4, 0, 4);
 						int num3 = BitConverter.ToInt32(array3, 0);
 						int num4 = BitConverter.ToInt32(array4, 0);
-						ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication -> WaitClientResponse, read from dynamic channel, PackageLength: " + num3 + ", PackageFlag: " + num4, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("ClientCommunication -> WaitClientResponse, read from dynamic channel, PackageLength: " + num3 + ", PackageFlag: " + num4, LogLevel.INFO, true);
 						byte[] array5 = new byte[num3];
 						num = bytesRead2 - 8;
 						Array.Copy(array2, 8, array5, 0, num);
@@ -574,7 +575,7 @@ namespace lannenor
 								Array.Copy(array2, 4, array4, 0, 4);
 								num3 = BitConverter.ToInt32(array3, 0);
 								num4 = BitConverter.ToInt32(array4, 0);
-								ConnectionLayout.OrderAspect.OrderAspect("ClientCommunication -> WaitClientResponse, read from dynamic channel, PackageLength: " + num3 + ", PackageFlag: " + num4, TreeNodeStack.activeKeywords, true);
+								TWLog.Instance.Debug("ClientCommunication -> WaitClientResponse, read from dynamic channel, PackageLength: " + num3 + ", PackageFlag: " + num4, LogLevel.INFO, true);
 								num = bytesRead2 - 8;
 								Array.Copy(array2, 8, array5, sourceIndex, num);
 								sourceIndex += num;
@@ -593,25 +594,25 @@ namespace lannenor
 				}
 				else
 				{
-					ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse on static channel", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("WaitClientResponse on static channel", LogLevel.INFO, true);
 					byte[] array6 = new byte[1600];
 					int bytesRead3 = 0;
-					ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse on static channel", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("WaitClientResponse on static channel", LogLevel.INFO, true);
 					bool flag = ResourceService.LoadResource(readChannel, 10000, array6, 1600, ref bytesRead3);
-					ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, bytesReaded: " + bytesRead3, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead3, LogLevel.INFO, true);
 					if (bytesRead3 == 4 && flag)
 					{
 						byte[] array7 = new byte[4];
 						Array.Copy(array6, array7, 4);
 						int num5 = BitConverter.ToInt32(array7, 0);
-						ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, next PackageLength: " + num5, TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("WaitClientResponse, next PackageLength: " + num5, LogLevel.INFO, true);
 						while (num5 == 987654321 && flag)
 						{
 							num5 = 0;
 							flag = ResourceService.LoadResource(readChannel, 10000, array6, 1600, ref bytesRead3);
 							Array.Copy(array6, array7, 4);
 							num5 = BitConverter.ToInt32(array7, 0);
-							ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, bytesReaded: " + bytesRead3, TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead3, LogLevel.INFO, true);
 						}
 						if (num5 > 0)
 						{
@@ -631,7 +632,7 @@ namespace lannenor
 							{
 								throw new MenuItemProvider();
 							}
-							ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse (1), offset: " + num6, TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("WaitClientResponse (1), offset: " + num6, LogLevel.INFO, true);
 						}
 					}
 					else
@@ -642,7 +643,7 @@ namespace lannenor
 			}
 			catch (Exception ex)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, read from channel, error message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("WaitClientResponse, read from channel, error message: " + ex.Message, LogLevel.INFO, true);
 				mp();
 				throw new MenuItemProvider();
 			}
@@ -650,26 +651,26 @@ namespace lannenor
 
 		private void WaitPcoipResponse(bool readData, out byte[] response)
 		{
-			ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse on pcoip channel", TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("WaitClientResponse on pcoip channel", LogLevel.INFO, true);
 			response = new byte[0];
 			byte[] array = new byte[1600];
 			int bytesRead = 0;
-			ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse on pcoip channel", TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("WaitClientResponse on pcoip channel", LogLevel.INFO, true);
 			bool flag = ResourceService.OrderAspect(readChannel, 10000, array, 1600, ref bytesRead);
-			ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, bytesReaded: " + bytesRead, TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead, LogLevel.INFO, true);
 			if (bytesRead == 4 && flag)
 			{
 				byte[] array2 = new byte[4];
 				Array.Copy(array, array2, 4);
 				int num = BitConverter.ToInt32(array2, 0);
-				ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, next PackageLength: " + num, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("WaitClientResponse, next PackageLength: " + num, LogLevel.INFO, true);
 				while (num == 987654321 && flag)
 				{
 					num = 0;
 					flag = ResourceService.OrderAspect(readChannel, 10000, array, 1600, ref bytesRead);
 					Array.Copy(array, array2, 4);
 					num = BitConverter.ToInt32(array2, 0);
-					ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse, bytesReaded: " + bytesRead, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead, LogLevel.INFO, true);
 				}
 				if (num > 0)
 				{
@@ -689,7 +690,7 @@ namespace lannenor
 					{
 						throw new MenuItemProvider();
 					}
-					ConnectionLayout.OrderAspect.OrderAspect("WaitClientResponse (1), offset: " + num2, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("WaitClientResponse (1), offset: " + num2, LogLevel.INFO, true);
 				}
 			}
 			else

@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -126,11 +128,11 @@ namespace lannenor
                     {
                         string oiu = "" + currMatch.Groups[1];
                         string oiv = "" + currMatch.Groups[2];
-                        ConnectionLayout.OrderAspect.OrderAspect("Found printer job in ini file (Job ID: " + oiu + ", Printer: " + oiv + ")", TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Found printer job in ini file (Job ID: " + oiu + ", Printer: " + oiv + ")", LogLevel.INFO, true);
 
                         if (oiv.Contains(printerName))
                         {
-                            ConnectionLayout.OrderAspect.OrderAspect("Removing printer job (Job ID: " + oiu + ", Printer: " + oiv + ")", TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Removing printer job (Job ID: " + oiu + ", Printer: " + oiv + ")", LogLevel.INFO, true);
 
                             RemovePrinterJob(oiu, printerName);
                             // The entry is removed even if RemovePrinterJob failed, since that
@@ -158,7 +160,7 @@ namespace lannenor
         {
             try
             {
-                ConnectionLayout.OrderAspect.OrderAspect("PrintQueueHelper -> RemovePrinterJob called for job " + jobId + " on " + clientMachine, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("PrintQueueHelper -> RemovePrinterJob called for job " + jobId + " on " + clientMachine, LogLevel.INFO, true);
 
                 // int.Parse never fails here when called from the loop, since the regex allows
                 // digits only; an id too large for int still throws and is logged.
@@ -166,7 +168,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("PrintQueueHelper -> RemovePrinterJob exception: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("PrintQueueHelper -> RemovePrinterJob exception: " + ex.Message, LogLevel.INFO, true);
             }
         }
 

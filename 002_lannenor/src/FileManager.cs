@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.Runtime.CompilerServices;
 using System.Diagnostics;
@@ -39,7 +41,7 @@ namespace lannenor
 			{
 				return;
 			}
-			ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel.", TreeNodeStack.activeKeywords, true);
+			TWLog.Instance.Debug("Opening dynamic channel.", LogLevel.INFO, true);
 			FileManager.rdrHelperPipeHandle = ResourceService.OrderAspect(FileManager.selectedSession, "TSPDFD", 1);
 			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
@@ -48,7 +50,7 @@ namespace lannenor
 			int num = 0;
 			if (ResourceService.ListNode(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("Opening dynamic channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("Opening dynamic channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 				FileManager.dynamicChannel = true;
 				return;
 			}
@@ -66,7 +68,7 @@ namespace lannenor
 			int num = 0;
 			if (ResourceService.ListNode(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("Opening static channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("Opening static channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 				return;
 			}
 			ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
@@ -85,7 +87,7 @@ namespace lannenor
 				if (FileManager.windowInitialized)
 				{
 					FileManager.rdrHelperPipeHandle = ResourceService.ListNode(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
-					ConnectionLayout.OrderAspect.OrderAspect("Opening PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Opening PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 				}
 				else
 				{
@@ -146,7 +148,7 @@ namespace lannenor
 			// nothing is sent over any virtual channel.
 			if (FileManager.reasonLength)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect("Using file system printing (Mac/Android/Linux).", TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("Using file system printing (Mac/Android/Linux).", LogLevel.INFO, true);
 				return true;
 			}
 			if (ResourceService.TestBitmap(FileManager.selectedSession))
@@ -197,12 +199,12 @@ namespace lannenor
 				}
 				if (!FileManager.checkChannelOpened)
 				{
-					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel.", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Opening TScheck static channel.", LogLevel.INFO, true);
 					if (!FileManager.dynamicChannel)
 					{
 						FileManager.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
-					ConnectionLayout.OrderAspect.OrderAspect("Opening TScheck static channel, handle: " + FileManager.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Opening TScheck static channel, handle: " + FileManager.optionsCache.ToString(), LogLevel.INFO, true);
 					FileManager.checkChannelOpened = true;
 					// A handle on the main channel with none on TScheck shows a client that is too
 					// old for the check channel, so the user is warned.
@@ -226,7 +228,7 @@ namespace lannenor
 				try
 				{
 					FileManager.previousQuery = ResourceService.LoadResource(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
-					ConnectionLayout.OrderAspect.OrderAspect("Opening Citrix static channel, handle: " + FileManager.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Opening Citrix static channel, handle: " + FileManager.previousQuery.ToString(), LogLevel.INFO, true);
 				}
 				catch (Exception)
 				{
@@ -266,12 +268,12 @@ namespace lannenor
 				if (FileManager.windowInitialized)
 				{
 					flag2 = ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
-					ConnectionLayout.OrderAspect.OrderAspect("Write to PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Write to PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, LogLevel.INFO, true);
 				}
 				else
 				{
 					flag2 = ResourceService.ListNode(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
-					ConnectionLayout.OrderAspect.OrderAspect("Write to RDP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Write to RDP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, LogLevel.INFO, true);
 				}
 				// On a dynamic channel the client replies after each write. The read waits up to
 				// 5000 ms, and the reply content is ignored.
@@ -280,7 +282,7 @@ namespace lannenor
 					byte[] array4 = new byte[1608];
 					int num2 = 0;
 					ResourceService.LoadResource(FileManager.rdrHelperPipeHandle, 5000, array4, 1608, ref num2);
-					ConnectionLayout.OrderAspect.OrderAspect("Read from dynamic channel:  " + num2, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Read from dynamic channel:  " + num2, LogLevel.INFO, true);
 				}
 				// The zero-length write to TScheck is sent only after a successful main write, and
 				// then the code waits for the client's reply.
@@ -288,7 +290,7 @@ namespace lannenor
 				{
 					int num3 = 0;
 					bool flag3 = ResourceService.ListNode(FileManager.optionsCache, new byte[0], 0, out num3);
-					ConnectionLayout.OrderAspect.OrderAspect("Write to TScheck channel, success: " + flag3.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Write to TScheck channel, success: " + flag3.ToString() + ", written: " + num3, LogLevel.INFO, true);
 					if (!FileManager.dynamicChannel)
 					{
 						byte[] array5 = new byte[1600];
@@ -298,9 +300,9 @@ namespace lannenor
 				}
 				if (!flag2 && FileManager.citrixChannelEnabled)
 				{
-					ConnectionLayout.OrderAspect.OrderAspect("Write to Citrix channel.", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Write to Citrix channel.", LogLevel.INFO, true);
 					flag2 = OrderAspect(array3);
-					ConnectionLayout.OrderAspect.OrderAspect("Write to Citrix channel end.", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("Write to Citrix channel end.", LogLevel.INFO, true);
 				}
 				// Before returning false, the shared mutex is released. This lets other processes
 				// in the session continue after a failed send.
@@ -323,8 +325,8 @@ namespace lannenor
 			catch (Exception ex)
 			{
 				MessageBox.Show("Somethings gone wrong:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-				ConnectionLayout.OrderAspect.OrderAspect("Communication Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
-				ConnectionLayout.OrderAspect.OrderAspect("Communication StackTrace:" + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("Communication Message: " + ex.Message, LogLevel.INFO, true);
+				TWLog.Instance.Debug("Communication StackTrace:" + ex.StackTrace, LogLevel.INFO, true);
 			}
 			if (!activeKeywords.Contains("printercustomdata"))
 			{
@@ -397,7 +399,7 @@ namespace lannenor
 				// which frames belong to one message.
 				num2 += 4992;
 				flag = ResourceService.LoadResource(FileManager.previousQuery, array2, array2.Length, ref num);
-				ConnectionLayout.OrderAspect.OrderAspect("Write data to Citrix, handle: " + FileManager.previousQuery.ToString() + ", written: " + num, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("Write data to Citrix, handle: " + FileManager.previousQuery.ToString() + ", written: " + num, LogLevel.INFO, true);
 				if (num2 > activeKeywords.Length)
 				{
 					byte[] array3 = new byte[8];
@@ -463,7 +465,7 @@ namespace lannenor
 					{
 						FileManager.citrixChannelEnabled = false;
 					}
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Open Citrix TSPrint channel end, handle: " + FileManager.previousQuery.ToString(), TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("[DATA] Open Citrix TSPrint channel end, handle: " + FileManager.previousQuery.ToString(), LogLevel.INFO, true);
 				}
 				catch (Exception)
 				{
@@ -510,14 +512,14 @@ namespace lannenor
 				else
 				{
 					flag2 = ResourceService.ListNode(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to RDP channel, channel: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num3, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("[DATA] Write to RDP channel, channel: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num3, LogLevel.INFO, true);
 				}
 				if (FileManager.dynamicChannel)
 				{
 					byte[] array5 = new byte[1608];
 					int num4 = 0;
 					ResourceService.LoadResource(FileManager.rdrHelperPipeHandle, 5000, array5, 1608, ref num4);
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Read from dynamic channel:  " + num4, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("[DATA] Read from dynamic channel:  " + num4, LogLevel.INFO, true);
 				}
 				// After the file is sent over RDP, the channels are closed and their handles
 				// cleared. The next call must open fresh handles through EnsureChannel.
@@ -526,12 +528,12 @@ namespace lannenor
 					IntPtr intPtr2 = FileManager.optionsCache;
 					if (!FileManager.dynamicChannel && FileManager.optionsCache == IntPtr.Zero)
 					{
-						ConnectionLayout.OrderAspect.OrderAspect("[DATA] Reconnect TScheck channel.", TreeNodeStack.activeKeywords, true);
+						TWLog.Instance.Debug("[DATA] Reconnect TScheck channel.", LogLevel.INFO, true);
 						FileManager.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
 					int num5 = 0;
 					bool flag3 = ResourceService.ListNode(FileManager.optionsCache, new byte[0], 0, out num5);
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Testing TScheck channel, writeSuccess: " + flag3.ToString() + ", bytesWritten: " + num5, TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("[DATA] Testing TScheck channel, writeSuccess: " + flag3.ToString() + ", bytesWritten: " + num5, LogLevel.INFO, true);
 					if (FileManager.optionsCache != IntPtr.Zero)
 					{
 						if (!FileManager.dynamicChannel)
@@ -545,13 +547,13 @@ namespace lannenor
 							ResourceService.LoadResource(FileManager.optionsCache, 5000, array6, 1600, ref num6);
 							if (!ResourceService.LoadResource(FileManager.rdrHelperPipeHandle))
 							{
-								ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close write virtual channel " + FileManager.rdrHelperPipeHandle.ToString(), TreeNodeStack.activeKeywords, true);
+								TWLog.Instance.Debug("[DATA] Could not close write virtual channel " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 							}
 							FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 						}
 						if (!ResourceService.LoadResource(FileManager.optionsCache))
 						{
-							ConnectionLayout.OrderAspect.OrderAspect("[DATA] Could not close check virtual channel " + FileManager.optionsCache.ToString(), TreeNodeStack.activeKeywords, true);
+							TWLog.Instance.Debug("[DATA] Could not close check virtual channel " + FileManager.optionsCache.ToString(), LogLevel.INFO, true);
 						}
 						// The short sleeps after closing channels give the client time before the
 						// next open.
@@ -583,9 +585,9 @@ namespace lannenor
 				}
 				if (!flag2 && FileManager.citrixChannelEnabled)
 				{
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to Citrix channel.", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("[DATA] Write to Citrix channel.", LogLevel.INFO, true);
 					flag2 = OrderAspect(array4);
-					ConnectionLayout.OrderAspect.OrderAspect("[DATA] Write to Citrix channel end.", TreeNodeStack.activeKeywords, true);
+					TWLog.Instance.Debug("[DATA] Write to Citrix channel end.", LogLevel.INFO, true);
 				}
 				if (!flag2)
 				{
@@ -595,8 +597,8 @@ namespace lannenor
 			catch (Exception ex)
 			{
 				MessageBox.Show("Error sending data to client. Message: " + ex.Message, "TSPrint Server", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-				ConnectionLayout.OrderAspect.OrderAspect("[DATA] Message: " + ex.Message, TreeNodeStack.activeKeywords, true);
-				ConnectionLayout.OrderAspect.OrderAspect("[DATA] StackTrace:" + ex.StackTrace, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug("[DATA] Message: " + ex.Message, LogLevel.INFO, true);
+				TWLog.Instance.Debug("[DATA] StackTrace:" + ex.StackTrace, LogLevel.INFO, true);
 			}
 			finally
 			{
@@ -671,12 +673,12 @@ namespace lannenor
 
 			internal void OrderAspect(string activeKeywords)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect(activeKeywords, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug(activeKeywords, LogLevel.INFO, true);
 			}
 
 			internal void ListNode(string activeKeywords)
 			{
-				ConnectionLayout.OrderAspect.OrderAspect(activeKeywords, TreeNodeStack.activeKeywords, true);
+				TWLog.Instance.Debug(activeKeywords, LogLevel.INFO, true);
 			}
 
 			public static readonly FileManager.ChannelLog activeKeywords = new FileManager.ChannelLog();

@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.IO;
 using System.Text;
@@ -50,9 +52,9 @@ namespace lannenor
             }
             catch (Exception reasonPhrase)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Message: " + reasonPhrase.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Message: " + reasonPhrase.Message, LogLevel.INFO, true);
 
-                ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + reasonPhrase.StackTrace, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("StackTrace:" + reasonPhrase.StackTrace, LogLevel.INFO, true);
             }
 
         }
@@ -154,7 +156,7 @@ namespace lannenor
 
             int copyNum = 0;
 
-            ConnectionLayout.OrderAspect.OrderAspect("Spool process started..", TreeNodeStack.activeKeywords, true);
+            TWLog.Instance.Debug("Spool process started..", LogLevel.INFO, true);
            
             // The temporary .ps name is a random number from 10000 to 999999 in the temp folder.
             // It is used only when the marked block is stripped.
@@ -162,11 +164,11 @@ namespace lannenor
 
             int sayi = number.Next(10000, 1000000);
 
-            ConnectionLayout.OrderAspect.OrderAspect("Spool process started. Get temp path.", TreeNodeStack.activeKeywords, true);
+            TWLog.Instance.Debug("Spool process started. Get temp path.", LogLevel.INFO, true);
 
             String tempPath = Path.GetTempPath();
 
-            ConnectionLayout.OrderAspect.OrderAspect("Spool process started. Get temp path: " + tempPath, TreeNodeStack.activeKeywords, true);
+            TWLog.Instance.Debug("Spool process started. Get temp path: " + tempPath, LogLevel.INFO, true);
 
             String fileName = tempPath + sayi + ".ps";
 
@@ -174,7 +176,7 @@ namespace lannenor
             
             try
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Spool process started. Read bin file: " + Program.envFileName, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Spool process started. Read bin file: " + Program.envFileName, LogLevel.INFO, true);
 
                 // Only the first 4096 bytes are read here. The header block and the PostScript
                 // signature must sit within that prefix, or the job is treated as a plain copy.
@@ -184,7 +186,7 @@ namespace lannenor
                     tempByte = read.ReadBytes(4096);
                 }
                 
-                ConnectionLayout.OrderAspect.OrderAspect("Read bytes (" + tempByte.Length + ") from file : " + Program.envFileName, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Read bytes (" + tempByte.Length + ") from file : " + Program.envFileName, LogLevel.INFO, true);
 
             }
             catch (Exception readError)
@@ -192,8 +194,8 @@ namespace lannenor
                 MessageBox.Show("Temporary File could not be created!" + Program.envFileName + " "
                 + File.Exists(Program.envFileName).ToString() + " " + new System.IO.FileInfo(Program.envFileName).Length, "TSPrint Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                ConnectionLayout.OrderAspect.OrderAspect("Temporary File could not be created!" + Program.envFileName + " "
-                + File.Exists(Program.envFileName).ToString() + " " + new System.IO.FileInfo(Program.envFileName).Length, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Temporary File could not be created!" + Program.envFileName + " "
+                + File.Exists(Program.envFileName).ToString() + " " + new System.IO.FileInfo(Program.envFileName).Length, LogLevel.INFO, true);
 
                 Process.GetCurrentProcess().Kill();
 
@@ -274,40 +276,40 @@ namespace lannenor
                         FileManager.valuesID = "false";
 
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Page Size: " + pageSize, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Page Size: " + pageSize, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Tray: " + inputSlot, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Tray: " + inputSlot, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Duplex: " + duplex, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Duplex: " + duplex, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Resolution: " + resolution, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Resolution: " + resolution, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Paper Length: " + paperLength, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Paper Length: " + paperLength, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Page Width: " + pageWidth, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Page Width: " + pageWidth, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Collate: " + collate, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Collate: " + collate, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Color Mode: " + colorMode, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Color Mode: " + colorMode, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Scale: " + scale, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Scale: " + scale, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Copies: " + copies, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Copies: " + copies, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Username: " + username, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Username: " + username, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Orientation: " + orientation, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Orientation: " + orientation, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("MAC Tray: " + FileManager.ci, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("MAC Tray: " + FileManager.ci, LogLevel.INFO, true);
 
                 }
                 catch(Exception e)
                 {
                     LogFile("SetPrintPriperties" + e.Message);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + e.StackTrace, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO, true);
                 }
             }
             try
@@ -317,12 +319,12 @@ namespace lannenor
                 // "%!PS-Adobe-3.0" is exactly 14 characters.
                 if (pipedText.Length > 14)
                 {
-                    ConnectionLayout.OrderAspect.OrderAspect("Checking if is PS file.", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Checking if is PS file.", LogLevel.INFO, true);
 
                     if (pipedText.Substring(0, 14) == "%!PS-Adobe-3.0")
                         isTSPheader = true;
                 }
-                ConnectionLayout.OrderAspect.OrderAspect("Checking if is PS file. Result: " + isTSPheader.ToString(), TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Checking if is PS file. Result: " + isTSPheader.ToString(), LogLevel.INFO, true);
 
                 if (isTSPheader)
                 {
@@ -340,13 +342,13 @@ namespace lannenor
                     {
                         LogFile("pipedText.IndexOf(%!PS-Adobe-3.0);" + e.Message);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("Message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO, true);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + e.StackTrace, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO, true);
                     }
                     StreamWriter writer;
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Starting ps converter...", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Starting ps converter...", LogLevel.INFO, true);
                        
                     String PDFSETTINGS = "prepress";
 
@@ -395,15 +397,15 @@ namespace lannenor
                     // job's own content.
                     parameters.Add(GetPdfmarkPath("") + "pdfmarks.txt");
 
-                    ConnectionLayout.OrderAspect.OrderAspect("TSPrintConverter paramaters:", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("TSPrintConverter paramaters:", LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Out: " + directItemsFor, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Out: " + directItemsFor, LogLevel.INFO, true);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("In: " + Program.envFileName, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("In: " + Program.envFileName, LogLevel.INFO, true);
                     
                     converter.Start(parameters.ToArray(), ref success);
 
-                    ConnectionLayout.OrderAspect.OrderAspect("TSPrintConverter start executed...", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("TSPrintConverter start executed...", LogLevel.INFO, true);
 
                     if (success == true)
                     {
@@ -432,11 +434,11 @@ namespace lannenor
 
                             clientFilter = clientFilter.Replace("\"", "");
 
-                            ConnectionLayout.OrderAspect.OrderAspect("TSPrintConverter start executed (1)...", TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("TSPrintConverter start executed (1)...", LogLevel.INFO, true);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("Out: " + clientFilter + "1", TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Out: " + clientFilter + "1", LogLevel.INFO, true);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("In: " + fileName, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("In: " + fileName, LogLevel.INFO, true);
 
                             parameters.Clear();
 
@@ -454,11 +456,11 @@ namespace lannenor
 
                             converter.Start(parameters.ToArray(), ref success);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("TSPrintConverter start executed (2)...", TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("TSPrintConverter start executed (2)...", LogLevel.INFO, true);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("Out: " + directItemsFor, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Out: " + directItemsFor, LogLevel.INFO, true);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("In: " + clientFilter + "1", TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("In: " + clientFilter + "1", LogLevel.INFO, true);
 
                             parameters.Clear();
 
@@ -502,7 +504,7 @@ namespace lannenor
                         }
                     }
 
-                    ConnectionLayout.OrderAspect.OrderAspect("Deleting ps file: " + fileName, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Deleting ps file: " + fileName, LogLevel.INFO, true);
 
                     // File.Delete does not throw for a missing file, so this repeat after the
                     // branch above is harmless when the file is already gone.
@@ -523,22 +525,22 @@ namespace lannenor
 
                         File.Copy(Program.envFileName, clientFilter);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("Copy file " + Program.envFileName + " to " + clientFilter, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Copy file " + Program.envFileName + " to " + clientFilter, LogLevel.INFO, true);
                     }
                     catch (Exception e)
                     {
-                        ConnectionLayout.OrderAspect.OrderAspect("Message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO, true);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + e.StackTrace, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO, true);
                     }
                 }
 
             }
             catch (Exception e)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO, true);
 
-                ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + e.StackTrace, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO, true);
             }
         }
 
@@ -583,7 +585,7 @@ namespace lannenor
             }
             catch (Exception e)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while reading PDFQuality registry value, message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while reading PDFQuality registry value, message: " + e.Message, LogLevel.INFO, true);
             }
 
             return "prepress";
@@ -622,9 +624,9 @@ namespace lannenor
                     }
                     catch (Exception more)
                     {
-                        ConnectionLayout.OrderAspect.OrderAspect("Message: " + more.Message, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("Message: " + more.Message, LogLevel.INFO, true);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + more.StackTrace, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("StackTrace:" + more.StackTrace, LogLevel.INFO, true);
 
                     }
                 }
@@ -667,9 +669,9 @@ namespace lannenor
                         catch (Exception more)
                         {
 
-                            ConnectionLayout.OrderAspect.OrderAspect("Message: " + more.Message, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("Message: " + more.Message, LogLevel.INFO, true);
 
-                            ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + more.StackTrace, TreeNodeStack.activeKeywords, true);
+                            TWLog.Instance.Debug("StackTrace:" + more.StackTrace, LogLevel.INFO, true);
                         }
 
                     }
@@ -749,9 +751,9 @@ namespace lannenor
             {
                 LogFile("SetPrintPripertiesInside " + e.Message);
 
-                ConnectionLayout.OrderAspect.OrderAspect("Message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO, true);
 
-                ConnectionLayout.OrderAspect.OrderAspect("StackTrace:" + e.StackTrace, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO, true);
             }
 
         }
@@ -781,9 +783,9 @@ namespace lannenor
             }
             catch (Exception e)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("IsRotatePageByPage -> Message: " + e.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("IsRotatePageByPage -> Message: " + e.Message, LogLevel.INFO, true);
 
-                ConnectionLayout.OrderAspect.OrderAspect("IsRotatePageByPage -> StackTrace:" + e.StackTrace, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("IsRotatePageByPage -> StackTrace:" + e.StackTrace, LogLevel.INFO, true);
             }
 
             return false;

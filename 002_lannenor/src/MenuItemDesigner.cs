@@ -1,12 +1,11 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using ConnectionLayout;
 
 
 namespace lannenor
 {
-    internal class MenuItemDesigner : DatabaseAttribute
+    internal class MenuItemDesigner : VectorRegistryHelper
     {
         internal MenuItemDesigner(int day, string prService, string licIdentifierWin, string regkeyWin, string _licIdentifierMac) : base(day, prService, licIdentifierWin, regkeyWin)
         {

@@ -2,7 +2,8 @@ using System;
 using System.IO;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using ConnectionLayout;
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 
 namespace lannenor
 {
@@ -45,7 +46,7 @@ namespace lannenor
             }
             catch(Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Print to Android exception: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Print to Android exception: " + ex.Message, LogLevel.INFO, true);
             }
         }
 

@@ -6,7 +6,8 @@ using System.Windows.Forms;
 using System.IO;
 using System.Security.Cryptography;
 using System.Linq;
-using ConnectionLayout;
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using Microsoft.Win32;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -157,7 +158,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect(ex.Message, TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log(ex.Message, LogLevel.INFO);
                 result = false;
             }
             return result;
@@ -187,7 +188,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception code 3001, message: " + ex.Message, TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log("Exception code 3001, message: " + ex.Message, LogLevel.INFO);
             }
             return false;
         }
@@ -240,7 +241,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception code 3002, message: " + ex.Message, TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log("Exception code 3002, message: " + ex.Message, LogLevel.INFO);
                 string rout = "GetDataFromStream ex= " + ex.Message;
                 WriteDebug(rout);
             }
@@ -469,7 +470,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception code 3000, message: " + ex.Message, TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log("Exception code 3000, message: " + ex.Message, LogLevel.INFO);
             }
             return true;
         }

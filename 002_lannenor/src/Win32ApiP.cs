@@ -5,7 +5,8 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Runtime.ConstrainedExecution;
-using TreeNodeConverter;
+using TreeNodeConverter = DaldeRex.TWLog;
+using TemplateSite = DaldeRex.LogLevel;
 
 namespace lannenor
 {
@@ -162,7 +163,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-				TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(36283) + ex, TemplateSite.currentContainer, true);
+				TreeNodeConverter.Instance.Log(StubList.SelectVector(36283) + ex, TemplateSite.currentContainer, true);
             }
             return false;
         }
@@ -188,7 +189,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(36422) + ex.Message + StubList.SelectVector(36489) + sessionId, TemplateSite.currentContainer, true);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(36422) + ex.Message + StubList.SelectVector(36489) + sessionId, TemplateSite.currentContainer, true);
             }
 
             return false;
