@@ -72,9 +72,36 @@ namespace lannenor
 
 
         /// <summary>
-        /// Derives from Exception and adds no members.
+        /// The client communication error dialog: the message and an OK button.
         /// </summary>
-        class ConfigEventArgs : Exception
+        class ConfigEventArgs : Form
         {
+            public ConfigEventArgs() : this("A client communication error occurred.")
+            {
+            }
+
+            public ConfigEventArgs(string message)
+            {
+                Label label = new Label();
+                Button okButton = new Button();
+                label.Location = new System.Drawing.Point(12, 12);
+                label.MaximumSize = new System.Drawing.Size(400, 0);
+                label.AutoSize = true;
+                label.Text = message;
+                okButton.Text = "OK";
+                okButton.DialogResult = DialogResult.OK;
+                okButton.Dock = DockStyle.Bottom;
+                this.Controls.Add(label);
+                this.Controls.Add(okButton);
+                this.AcceptButton = okButton;
+                this.AutoSize = true;
+                this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+                this.FormBorderStyle = FormBorderStyle.FixedDialog;
+                this.MaximizeBox = false;
+                this.MinimizeBox = false;
+                this.StartPosition = FormStartPosition.CenterScreen;
+                this.Text = "TSPrint Error";
+                this.TopMost = true;
+            }
         }
 }

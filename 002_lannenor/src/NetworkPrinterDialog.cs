@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,7 +14,7 @@ namespace lannenor
     /// <summary>
     /// displays a window to specify user and client printer to send print job to
     /// </summary>
-    internal class MemoryLoader : Form
+    internal class NetworkPrinterDialog : Form
     {
         /// <summary>
         /// wts api functions
@@ -87,8 +89,8 @@ namespace lannenor
 
         private delegate void ClientErrorCallback(String userName, String machineName);
 
-        public string previousQuery; //selected printer name
-        public int ao; // session Id
+        public string printerName; //selected printer name
+        public int selectedSession; // session Id
 
         /// <summary>
         /// Y position, in client pixels, where DrawSeparator paints the two-pixel line between the
@@ -116,7 +118,7 @@ namespace lannenor
         /// </summary>
         private System.Collections.Hashtable sessionUsers = new System.Collections.Hashtable();
 
-        public MemoryLoader()
+        public NetworkPrinterDialog()
         {
             InitializeComponent();
             System.Windows.Forms.ImageList userImageList = new ImageList();
@@ -191,10 +193,9 @@ namespace lannenor
                 // nothing is listed or freed.
                 int retVal = WTSEnumerateSessions(hServer, 0, 1, ref pSessionInfo, ref sessionCount);
                 int dataSize = Marshal.SizeOf(typeof(SessionInfo));
-                // The pointer is narrowed to int, so this walk assumes addresses fit in 32 bits.
                 // Each entry is read at current, then current moves on by the marshalled struct
                 // size.
-                int current = (int)pSessionInfo;
+                IntPtr current = pSessionInfo;
 
                 uint bytes = 0;
 
@@ -221,7 +222,7 @@ namespace lannenor
                     for (int i = 0; i < sessionCount; i++)
                     {
                         SessionInfo si = (SessionInfo)Marshal.PtrToStructure((System.IntPtr)current, typeof(SessionInfo));
-                        current += dataSize;
+                        current = IntPtr.Add(current, dataSize);
 
                         // The four queries use the enum positions for user name, domain, session
                         // id and client name. Their results are not checked, so the buffers are
@@ -241,7 +242,7 @@ namespace lannenor
                         // printer cache key.
                         int sessionID = System.Runtime.InteropServices.Marshal.ReadInt32(clientSessionId);
 
-                        ConnectionLayout.OrderAspect.OrderAspect("userName: " + userName + ", si.pWinStationName: " + si.WinStationName + ", si.State: " + si.State, TreeNodeStack.activeKeywords, true);
+                        TWLog.Instance.Debug("userName: " + userName + ", si.pWinStationName: " + si.WinStationName + ", si.State: " + si.State, LogLevel.INFO, true);
 
                         //check for print only session
                         if (userName != null && userName.Trim().Length > 0 && !si.WinStationName.ToLower().Equals("console"))
@@ -492,7 +493,7 @@ namespace lannenor
                     object[] args = new object[] { this, sessionId, listView2.SelectedItems[0].Text, listView2.SelectedItems[0].SubItems[1].Text };
 
                     // store session id
-                    ao = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
+                    selectedSession = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
 
                     // A new thread is started for every user selection change; they run one after
                     // another because of loadLock.
@@ -527,9 +528,9 @@ namespace lannenor
             if (listView2.SelectedItems.Count > 0 && listView1.SelectedItems.Count > 0)
             {
                 //get the selected user and printer
-                ao = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
+                selectedSession = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
 
-                previousQuery = listView1.SelectedItems[0].Text;
+                printerName = listView1.SelectedItems[0].Text;
 
                 SaveSelection();
             }
@@ -564,7 +565,7 @@ namespace lannenor
 
                 // Assumes a user row is selected. The "<$$>" separator must match the pattern in
                 // LoadPreviousSelection.
-                key.SetValue(winNtUserVariable, listView2.SelectedItems[0].Text + "<$$>" + previousQuery);
+                key.SetValue(winNtUserVariable, listView2.SelectedItems[0].Text + "<$$>" + printerName);
                 key.Close();
 
 
@@ -655,9 +656,9 @@ namespace lannenor
         private void listView1_DoubleClick(object sender, EventArgs e)
         {
             //get the selected user and printer
-            ao = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
+            selectedSession = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
 
-            previousQuery = listView1.SelectedItems[0].Text;
+            printerName = listView1.SelectedItems[0].Text;
 
             SaveSelection();
 

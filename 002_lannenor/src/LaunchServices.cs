@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -8,7 +10,7 @@ namespace lannenor
     /// This class is used to move PDF file to specified location after converted using FreePDF or equivalent 
     /// converting software.  This gives flexibility of saving the converted PDF file into user providing location.
     ///</summary>
-    internal class SymbolSite
+    internal class LaunchServices
     {
         /* [Extension-INI] access */
         private string extensionText = "Extension Action";
@@ -16,7 +18,7 @@ namespace lannenor
         private string extensionExecutable = "";
         private string outputDirectory = "";
 
-        public SymbolSite()
+        public LaunchServices()
         {
             InitExtension();
         }
@@ -27,23 +29,23 @@ namespace lannenor
             {
                 //get path to this DLL
                 /* Start - [Extension-INI] access */
-                string configPath = VectorManager.ListNode("extension.ini");
+                string configPath = Program.GetFilePath("extension.ini");
 
                 if (File.Exists(configPath))
                 {
-                    FunctionHelper explorerBar = new FunctionHelper(configPath);
+                    FlpFile explorerBar = new FlpFile(configPath);
 
-                    extensionText = explorerBar.lj("Extension", "Text", "");
-                    extensionIcon = explorerBar.lj("Extension", "Icon", "");
-                    extensionExecutable = explorerBar.lj("Extension", "Executable", "");
-                    outputDirectory = explorerBar.lj("Extension", "OutputDir", "");
+                    extensionText = explorerBar.GetValue("Extension", "Text", "");
+                    extensionIcon = explorerBar.GetValue("Extension", "Icon", "");
+                    extensionExecutable = explorerBar.GetValue("Extension", "Executable", "");
+                    outputDirectory = explorerBar.GetValue("Extension", "OutputDir", "");
 
                 }
                 else
                 {
                     // Without the file every setting keeps its default, so OutputDir stays empty
-                    // and ln() returns false.
-                    ConnectionLayout.OrderAspect.OrderAspect("Extension file (" + configPath + ") does not exist.", TreeNodeStack.activeKeywords, true);
+                    // and LaunchPDFTool() returns false.
+                    TWLog.Instance.Debug("Extension file (" + configPath + ") does not exist.", LogLevel.INFO, true);
                 }
 
                 /* End [Extension-INI] */
@@ -51,7 +53,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("Exception in InitExtension, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception in InitExtension, message: " + ex.Message, LogLevel.INFO, true);
             }
 
         }
@@ -59,7 +61,7 @@ namespace lannenor
         ///<summary>
         ///Returns true when an output directory is configured
         ///</summary>
-        internal bool ln()
+        internal bool LaunchPDFTool()
         {
             try
             {
@@ -70,7 +72,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("SavePDFToFileSilent, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("SavePDFToFileSilent, message: " + ex.Message, LogLevel.INFO, true);
             }
 
             return false;
@@ -80,7 +82,7 @@ namespace lannenor
         ///<summary>
         ///Move PDF File to location specified by user
         ///</summary>
-        internal void ListNode(string sourceFile, string documentName)
+        internal void ProcessPDFJob(string sourceFile, string documentName)
         {
             try
             {
@@ -91,7 +93,7 @@ namespace lannenor
 
                     //get unique name
                     //so we do not overwrite existing .pdf
-                    string file = GetUniqueFileName(outputdir, VectorManager.mm(documentName));
+                    string file = GetUniqueFileName(outputdir, Program.GetSafeFilename(documentName));
 
                     File.Copy(sourceFile, file);
 
@@ -104,7 +106,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("SavePDFToFileSilent, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("SavePDFToFileSilent, message: " + ex.Message, LogLevel.INFO, true);
             }
 
 
@@ -166,7 +168,7 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("CheckEnvironmentVaribales, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("CheckEnvironmentVaribales, message: " + ex.Message, LogLevel.INFO, true);
             }
 
             return parsedOutputFile;
@@ -180,13 +182,13 @@ namespace lannenor
             {
                 path = ReplaceEnvironmentVariables(path);
 
-                ConnectionLayout.OrderAspect.OrderAspect("ParseOutputFile, OutputFile: " + path, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("ParseOutputFile, OutputFile: " + path, LogLevel.INFO, true);
 
                 return path;
             }
             catch (Exception ex)
             {
-                ConnectionLayout.OrderAspect.OrderAspect("ParseOutputFile, message: " + ex.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("ParseOutputFile, message: " + ex.Message, LogLevel.INFO, true);
             }
 
             // Reached only if logging itself throws; the caller then builds the path from an empty

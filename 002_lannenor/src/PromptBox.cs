@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.Diagnostics;
 using System.ComponentModel;
@@ -10,7 +12,7 @@ using System.IO;
 
 namespace lannenor
 {
-	internal class AssistantProvider : System.Windows.Forms.Form
+	internal class PromptBox : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.GroupBox serverGroupBox;
 		private System.Windows.Forms.GroupBox localGroupBox;
@@ -30,7 +32,7 @@ namespace lannenor
         private bool disableServerActions = false;
         private bool disableLocalActions = false;
 
-		public AssistantProvider(string inputFile, string outputFile)
+		public PromptBox(string inputFile, string outputFile)
 		{
 			this.inputFile = inputFile;
 			this.outputFile = outputFile;
@@ -61,13 +63,13 @@ namespace lannenor
 		{
 			try
 			{
-				string exeFullPath = VectorManager.ListNode("extension.ini");
+				string exeFullPath = Program.GetFilePath("extension.ini");
 				if (File.Exists(exeFullPath) && !this.disableLocalActions)
 				{
-					FunctionHelper ini = new FunctionHelper(exeFullPath);
-					this.title = ini.lj("Extension", "Text", "");
-					this.extensionIcon = ini.lj("Extension", "Icon", "");
-					this.extensionExecutable = ini.lj("Extension", "Executable", "");
+					FlpFile ini = new FlpFile(exeFullPath);
+					this.title = ini.GetValue("Extension", "Text", "");
+					this.extensionIcon = ini.GetValue("Extension", "Icon", "");
+					this.extensionExecutable = ini.GetValue("Extension", "Executable", "");
 					if (!this.extensionExecutable.Equals(""))
 					{
 						AddCoolButton();
@@ -75,12 +77,12 @@ namespace lannenor
 				}
 				else
 				{
-                    ConnectionLayout.OrderAspect.OrderAspect("Extension file (" + exeFullPath + ") does not exist.", TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Extension file (" + exeFullPath + ") does not exist.", LogLevel.INFO, true);
 				}
 			}
 			catch (Exception f)
 			{
-                ConnectionLayout.OrderAspect.OrderAspect("Exception in InitExtension, message: " + f.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception in InitExtension, message: " + f.Message, LogLevel.INFO, true);
 			}
 		}
 
@@ -98,12 +100,12 @@ namespace lannenor
 				}
 				catch (Exception f)
 				{
-                    ConnectionLayout.OrderAspect.OrderAspect("Exception in loading extension icon, message: " + f.Message, TreeNodeStack.activeKeywords, true);
+                    TWLog.Instance.Debug("Exception in loading extension icon, message: " + f.Message, LogLevel.INFO, true);
 				}
 			}
 			else
 			{
-                ConnectionLayout.OrderAspect.OrderAspect("Extension icon file (" + this.extensionIcon + ") does not exist.", TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Extension icon file (" + this.extensionIcon + ") does not exist.", LogLevel.INFO, true);
 			}
 
 			c.Size = new Size(125, 48);
@@ -133,7 +135,7 @@ namespace lannenor
 			try
 			{
 				DirectoryInfo di = Directory.CreateDirectory(Path.GetDirectoryName(this.inputFile) + "\\" + Path.GetRandomFileName());
-				string targetPath = di.FullName + "\\" + VectorManager.mm(VectorManager.et);
+				string targetPath = di.FullName + "\\" + Program.GetSafeFilename(Program.documentFileName);
 				File.Copy(this.inputFile, targetPath);
 
 				ProcessStartInfo psi = new ProcessStartInfo();
@@ -146,7 +148,7 @@ namespace lannenor
 	}
 			catch (Exception f)
 			{
-                ConnectionLayout.OrderAspect.OrderAspect("Exception in start process, message: " + f.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception in start process, message: " + f.Message, LogLevel.INFO, true);
 			}
 			this.Close();
 		}
@@ -161,7 +163,7 @@ namespace lannenor
 			this.TopMost = false;
 
 			DirectoryInfo di = Directory.CreateDirectory(Path.GetDirectoryName(this.inputFile) + '\\' + Path.GetRandomFileName());
-			string targetPath = di.FullName + '\\' + VectorManager.mm(VectorManager.et);
+			string targetPath = di.FullName + '\\' + Program.GetSafeFilename(Program.documentFileName);
 
 			File.Move(this.inputFile, targetPath);
 			BookmarkAttribute mapi = new BookmarkAttribute();
@@ -185,7 +187,7 @@ namespace lannenor
 				saveserverFileDialog.RestoreDirectory = true;
 				string extension = System.IO.Path.GetExtension(this.outputFile);
 				saveserverFileDialog.Filter = "File type (" + extension + ")|*" + extension;
-				saveserverFileDialog.FileName = VectorManager.mm(this.outputFile);
+				saveserverFileDialog.FileName = Program.GetSafeFilename(this.outputFile);
 				if (saveserverFileDialog.ShowDialog(this) != DialogResult.Cancel)
 				{
 					if (saveserverFileDialog.FileName != null && saveserverFileDialog.FileName.Length > 0)
@@ -203,7 +205,7 @@ namespace lannenor
 			}
 			catch (Exception f)
 			{
-                ConnectionLayout.OrderAspect.OrderAspect("Exception while open save dialog, message: " + f.Message, TreeNodeStack.activeKeywords, true);
+                TWLog.Instance.Debug("Exception while open save dialog, message: " + f.Message, LogLevel.INFO, true);
 			}
 		}
 
@@ -216,18 +218,18 @@ namespace lannenor
         private bool ValidateAddPdfLicense()
         {
             string errorMessage = "";
-            if (!VectorManager.OrderAspect(ref errorMessage))
+            if (!Program.GetVendorVersion(ref errorMessage))
             {
-                if (!errorMessage.Equals(PathService.parentCaption))
+                if (!errorMessage.Equals(Utils.guidRestartRequiredString))
                 {
-                    PageLayout.OrderAspect(errorMessage, PathService.ShowTextFile(EspRegistry.M025), MessageBoxButtons.OK,
+                    MessageBoxHelper.Show(errorMessage, Utils.ShowTextFile(Utils.levelTSPrint), MessageBoxButtons.OK,
                         MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     return false;
                 }
             }
-            else if (!errorMessage.Equals(PathService.parentCaption) && !String.IsNullOrEmpty(errorMessage))
+            else if (!errorMessage.Equals(Utils.guidRestartRequiredString) && !String.IsNullOrEmpty(errorMessage))
             {
-                PageLayout.OrderAspect(errorMessage, PathService.EnablePath(EspRegistry.M025), MessageBoxButtons.OK,
+                MessageBoxHelper.Show(errorMessage, Utils.EnablePath(Utils.levelTSPrint), MessageBoxButtons.OK,
                                 MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
             }
             return true;
@@ -235,24 +237,24 @@ namespace lannenor
 
 		private bool ValidatePDFLicense()
 		{
-            if (PathService.ow(EspRegistry.M025))
+            if (Utils.IsLicenseActivated(Utils.levelTSPrint))
             {
                 return ValidateAddPdfLicense();
             }
 
 			string errorMessage = "";
-            if (!VectorManager.ListNode(ref errorMessage))
+            if (!Program.GetLicenseInfo(ref errorMessage))
 			{
-                if (!errorMessage.Equals(PathService.parentCaption))
+                if (!errorMessage.Equals(Utils.guidRestartRequiredString))
                 {
-                    PageLayout.OrderAspect(errorMessage, PathService.ShowTextFile(EspRegistry.M025), MessageBoxButtons.OK,
+                    MessageBoxHelper.Show(errorMessage, Utils.ShowTextFile(Utils.levelTSPrint), MessageBoxButtons.OK,
                         MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     return false;
                 }
 			}
-            else if (!errorMessage.Equals(PathService.parentCaption) && !String.IsNullOrEmpty(errorMessage))
+            else if (!errorMessage.Equals(Utils.guidRestartRequiredString) && !String.IsNullOrEmpty(errorMessage))
 			{
-                PageLayout.OrderAspect(errorMessage, PathService.EnablePath(EspRegistry.M025), MessageBoxButtons.OK,
+                MessageBoxHelper.Show(errorMessage, Utils.EnablePath(Utils.levelTSPrint), MessageBoxButtons.OK,
 							MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			}
 			return true;
@@ -262,12 +264,12 @@ namespace lannenor
 		{
 			if ( this.ValidatePDFLicense() )
 			{
-				ToolbarEditor.ce = this.inputFile;
-				ToolbarEditor.cf = VectorManager.mm(VectorManager.et);
-                ToolbarEditor.cg = "TSPrintSave";
-				ToolbarEditor.ListNode("sendfile", "<SCRIPT_KEY_PLACEHOLDER>");
+				FileManager.launchIOEnvFileName = this.inputFile;
+				FileManager.launchIOEnvDocName = Program.GetSafeFilename(Program.documentFileName);
+                FileManager.launchIOEnvExecName = "TSPrintSave";
+				FileManager.SendCommand("sendfile", "<SCRIPT_KEY_PLACEHOLDER>");
 
-				ToolbarEditor.mc(this.inputFile, VectorManager.mm(VectorManager.et));
+				FileManager.LaunchIO(this.inputFile, Program.GetSafeFilename(Program.documentFileName));
 			}
 			File.Delete(this.inputFile);
 			this.Close();
@@ -277,9 +279,9 @@ namespace lannenor
 		{
 			if ( this.ValidatePDFLicense() )
 			{
-				ToolbarEditor.ListNode("mail", "<SCRIPT_KEY_PLACEHOLDER>");
+				FileManager.SendCommand("mail", "<SCRIPT_KEY_PLACEHOLDER>");
 
-				ToolbarEditor.mc(this.inputFile, VectorManager.mm(VectorManager.et));
+				FileManager.LaunchIO(this.inputFile, Program.GetSafeFilename(Program.documentFileName));
 			}
 			File.Delete(this.inputFile);
 
@@ -340,7 +342,7 @@ namespace lannenor
 		/// </summary>
 		private void InitializeComponent()
 		{
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AssistantProvider));
+			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PromptBox));
             this.serverGroupBox = new System.Windows.Forms.GroupBox();
             this.pictureBox1 = new System.Windows.Forms.PictureBox();
             this.emailServerButton = new System.Windows.Forms.Button();
