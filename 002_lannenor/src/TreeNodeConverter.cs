@@ -426,6 +426,8 @@ namespace DaldeRex
         // The names the other parts call Write and LoadParameter by.
         public void Debug(string message, LogLevel level, bool plainText) { Write(message, level, plainText); }
 
+        public void Log(string message, LogLevel level, bool plainText) { Write(message, level, plainText); }
+
         public void WriteLogEntry(string message, LogLevel level, bool plainText) { Write(message, level, plainText); }
 
         public void Initialize() { LoadParameter(); }
