@@ -18,8 +18,18 @@ namespace TWUIFramework.Controls
         public bool ConfirmButtonStyle { get; set; }
     }
 
+    /// <summary>An owner-drawn combo box that draws its items' text.</summary>
     public class TwComboBox : ComboBox
     {
+        protected override void OnDrawItem(DrawItemEventArgs e)
+        {
+            e.DrawBackground();
+            if (e.Index >= 0)
+            {
+                TextRenderer.DrawText(e.Graphics, GetItemText(Items[e.Index]), e.Font, e.Bounds, e.ForeColor, TextFormatFlags.VerticalCenter);
+            }
+            base.OnDrawItem(e);
+        }
     }
 
     public class TwTextBox : TextBox
