@@ -25,6 +25,10 @@ namespace PrintManagment.Tests
         {
             Directory.CreateDirectory(Path.Combine(root, "QuaroRio", "TSPrint Server"));
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", root);
+            // The spooler's store, with the product's two ports registered as its installer does.
+            Directory.CreateDirectory(Path.Combine(root, "spool"));
+            File.WriteAllText(Path.Combine(root, "spool", "ports.txt"), "TSPRINTPort:\nTSPrintPrt01:\n");
+            Environment.SetEnvironmentVariable("WINSPOOL_STORE", Path.Combine(root, "spool"));
         }
 
         public void Dispose()
@@ -207,6 +211,11 @@ namespace PrintManagment.Tests
             Assert.Equal("TSPrintXPS", PrintManagerForm.GetPrinterDriverName(second));
             Assert.Equal("TSPrint Printer", Function(first));
             Assert.Equal("TSPrint Network", Function(second));
+            using (PrintManagerForm window = OpenWindow())
+            {
+                Assert.Equal(new[] { first, "TSPrint Printer", "TSPrintEMF" }, Row(window, first));
+                Assert.Equal(new[] { second, "TSPrint Network", "TSPrintXPS" }, Row(window, second));
+            }
             string[] exported = File.ReadAllLines(xml);
             Assert.Contains(exported, l => l.Contains("name=\"" + second + "\"") && l.Contains("driver=\"TSPrintXPS\""));
             Assert.Contains("Printer \"" + second + "\" created...", File.ReadAllText(log));

@@ -10,6 +10,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/stat.h>
 #include <sys/wait.h>
 #include <unistd.h>
@@ -345,10 +346,25 @@ static unsigned sd_length(const unsigned char *sd)
     return end;
 }
 
+/* As the spooler does, a port registered in ports.txt (the port functions' list) is named as
+ * it was registered, whatever the case the caller wrote. */
+static void registered_port(char *port)
+{
+    char path[1024], line[WS_NAME];
+    record_path("ports.txt", path, sizeof path);
+    FILE *f = fopen(path, "r");
+    while (f && fgets(line, sizeof line, f)) {
+        line[strcspn(line, "\r\n")] = 0;
+        if (!strcasecmp(line, port)) { strcpy(port, line); break; }
+    }
+    if (f) fclose(f);
+}
+
 static void fill_info2(ws_printer *p, const PRINTER_INFO_2 *i2, int wide)
 {
     take_str(p->name, sizeof p->name, i2->pPrinterName, wide);
     take_str(p->port, sizeof p->port, i2->pPortName, wide);
+    registered_port(p->port);
     take_str(p->driver, sizeof p->driver, i2->pDriverName, wide);
     take_str(p->comment, sizeof p->comment, i2->pComment, wide);
     take_str(p->processor, sizeof p->processor, i2->pPrintProcessor, wide);
@@ -371,6 +387,7 @@ static int set_printer(intptr_t h, uint32_t level, const void *info, uint32_t co
     if (level == 5) {
         const PRINTER_INFO_5 *i5 = info;
         take_str(p.port, sizeof p.port, i5->pPortName, wide);
+        registered_port(p.port);
         p.attributes = i5->Attributes;
     } else if (level == 2) {
         char keep[WS_NAME];
