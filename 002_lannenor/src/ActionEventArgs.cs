@@ -11,7 +11,7 @@ namespace lannenor
     {
         private static readonly string genericVerifyAction = StubList.SelectVector(8169);
         [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = false)]
-        static extern IconHelper WinVerifyTrust(
+        static extern GroupLoader WinVerifyTrust(
             [In] IntPtr windowHandle, [MarshalAs(UnmanagedType.LPStruct), In] Guid actionId,
             [In] WinTrustData data);
         /// <summary>
@@ -28,7 +28,7 @@ namespace lannenor
         /// <summary>
         /// The native result is returned as-is; this method makes no judgment on it.
         /// </summary>
-        internal static IconHelper VerifyFile(string fileName)
+        internal static GroupLoader VerifyFile(string fileName)
         {
             ActionEventArgs.WinTrustData data = new ActionEventArgs.WinTrustData(fileName);
             Guid action = new Guid(ActionEventArgs.genericVerifyAction);

@@ -84,12 +84,12 @@ namespace lannenor
 
         internal static string SelectVector(string val, int org)
         {
-            return SelectVector(val, TemplateQueue.SelectVector(org), TemplateQueue.FindAssistant(org), TemplateQueue.TestBitmap(org));
+            return SelectVector(val, Utils.OrderAspect(org), Utils.ListNode(org), Utils.LoadResource(org));
         }
 
         internal static string FindAssistant(string val, int org)
         {
-            return FindAssistant(val, TemplateQueue.SelectVector(org), TemplateQueue.FindAssistant(org), TemplateQueue.TestBitmap(org));
+            return FindAssistant(val, Utils.OrderAspect(org), Utils.ListNode(org), Utils.LoadResource(org));
         }
     }
 

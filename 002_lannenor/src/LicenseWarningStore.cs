@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using Microsoft.Win32;
 using System.Security.AccessControl;
@@ -16,12 +18,12 @@ namespace lannenor {
         /// or creates it if missing, and a missing value makes the int cast throw, which is caught
         /// and returns 0.
         /// </summary>
-        public static int OrderAspect(int activeKeywords) {
+        public static int GetLicenseWarningCount(int activeKeywords) {
             int returnValue;
             try {
                 RegistryKey regKey = Registry.CurrentUser.CreateSubKey(Utils.UnregisterOptions(activeKeywords));
                 if(regKey == null) {
-                    ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                    TWLog.Instance.Log("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", LogLevel.INFO, false);
                     return 0;
                 }
 
@@ -34,7 +36,7 @@ namespace lannenor {
                 returnValue = (int)regKey.GetValue(regValueName);
             }
             catch(Exception ex) {
-                ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue ex=" + ex.Message + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                TWLog.Instance.Log("GetCurrentUserRegValue ex=" + ex.Message + activeKeywords, "Registry", LogLevel.INFO, false);
                 returnValue = 0;
             }
             return returnValue;
@@ -44,11 +46,11 @@ namespace lannenor {
         /// Stores the counter; failures are only logged, so the caller cannot tell whether the
         /// write happened.
         /// </summary>
-        public static void OrderAspect(int activeKeywords, int optionsCache) {
+        public static void UpdateLicenseWarningCount(int activeKeywords, int optionsCache) {
             try {
                 RegistryKey regKey = Registry.CurrentUser.CreateSubKey(Utils.UnregisterOptions(activeKeywords));
                 if(regKey == null) {
-                    ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                    TWLog.Instance.Log("GetCurrentUserRegValue key is null" + activeKeywords, "Registry", LogLevel.INFO, false);
                     return;
                 }
 
@@ -59,7 +61,7 @@ namespace lannenor {
                 regKey.SetValue(regValueName, optionsCache);
             }
             catch(Exception ex) {
-                ConnectionLayout.OrderAspect.OrderAspect("GetCurrentUserRegValue ex=" + ex.Message + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                TWLog.Instance.Log("GetCurrentUserRegValue ex=" + ex.Message + activeKeywords, "Registry", LogLevel.INFO, false);
             }
         }
 
@@ -73,7 +75,7 @@ namespace lannenor {
             try {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(Utils.EnableSymbol(activeKeywords));
                 if(regKey == null) {
-                    ConnectionLayout.OrderAspect.OrderAspect("GetRegValue key is null, product id: " + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                    TWLog.Instance.Log("GetRegValue key is null, product id: " + activeKeywords, "Registry", LogLevel.INFO, false);
                     return "";
                 }
 
@@ -84,7 +86,7 @@ namespace lannenor {
                 returnValue = (string)regKey.GetValue(regValueName);
             }
             catch(Exception ex) {
-                ConnectionLayout.OrderAspect.OrderAspect("GetRegValue ex=" + ex.Message + ", product id: " + activeKeywords, "Registry", TreeNodeStack.onlineLicenseOk, false);
+                TWLog.Instance.Log("GetRegValue ex=" + ex.Message + ", product id: " + activeKeywords, "Registry", LogLevel.INFO, false);
                 returnValue = "";
             }
             return returnValue;

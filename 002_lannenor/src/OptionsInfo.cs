@@ -1,3 +1,5 @@
+using TreeNodeConverter = DaldeRex.TWLog;
+using TemplateSite = DaldeRex.LogLevel;
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -20,7 +22,7 @@ namespace lannenor
         private const string optionsLength = "3";
         private const string handlerLength = "4";
         private FileStream licenseStream;
-        private Form savedRecord;
+        private LicenseRecord savedRecord;
 
         private OptionsInfo()
         {
@@ -54,12 +56,12 @@ namespace lannenor
             this.SelectVector(System.DateTime.Now, activated, failCount);
         }
 
-        private Form ReadLicenseFile()
+        private LicenseRecord ReadLicenseFile()
         {
             if (!HasWritableLicenseFile()) return null;
             try
             {
-                Form json = new Form();
+                LicenseRecord json = new LicenseRecord();
                 using (StreamReader sr = new StreamReader(new FileStream(nextCancel, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     string s = DirectoryLayout.SelectVector(sr.ReadLine().Trim(), firstLine, windowID, activeFilter);
@@ -82,7 +84,7 @@ namespace lannenor
 
         private bool HasWritableLicenseFile()
         {
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(44848) + nextCancel, TemplateSite.currentContainer);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(44848) + nextCancel, TemplateSite.currentContainer);
             if (System.IO.File.Exists(nextCancel))
                 if (this.SelectVector(nextCancel))
                     return true;
@@ -126,7 +128,7 @@ namespace lannenor
             }
             catch (Exception error)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45166) + error.Message, TemplateSite.currentContainer);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(45166) + error.Message, TemplateSite.currentContainer);
                 return false;
             }
         }
@@ -163,7 +165,7 @@ namespace lannenor
             if (OpenLicenseFile())
             {
                 EditTemplate(firstActivation: false, forceCheck: false);
-                MemoryStack.ji = checkResult;
+                XmlSettingsManager.settingsRegistryPolicyHandle = checkResult;
                 SearchPackage();
             }
             FindAssistant();
@@ -188,7 +190,7 @@ namespace lannenor
         private string messageCache = "";
         private string keywordsMap = "";
 
-        public static void TestBitmap()
+        public static void LoadResource()
         {
             try
             {
@@ -201,7 +203,7 @@ namespace lannenor
                         System.Threading.Thread.Sleep(10);
                     }
                 }
-                switch (MemoryStack.ji)
+                switch (XmlSettingsManager.settingsRegistryPolicyHandle)
                 {
                     case Stub.caption:
                         DialogResult result =
@@ -223,7 +225,7 @@ namespace lannenor
 
         internal Stub SelectVector(string firstKey, string secondKey, bool checkNow, bool forceCheck)
         {
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(44977) + firstKey + StubList.SelectVector(45024) + secondKey + StubList.SelectVector(45043) + checkNow.ToString() + StubList.SelectVector(45086) + forceCheck.ToString(), TemplateSite.currentContainer);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(44977) + firstKey + StubList.SelectVector(45024) + secondKey + StubList.SelectVector(45043) + checkNow.ToString() + StubList.SelectVector(45086) + forceCheck.ToString(), TemplateSite.currentContainer);
             parentCategory = firstKey;
             messageCache = secondKey;
             savedRecord = ReadLicenseFile();
@@ -278,7 +280,7 @@ namespace lannenor
                 keywordsMap = System.Guid.NewGuid().ToString();
                 if (!OpenLicenseFile())
                 {
-                    TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45105), TemplateSite.currentContainer);
+                    TreeNodeConverter.Instance.Log(StubList.SelectVector(45105), TemplateSite.currentContainer);
                     return Stub.colorPosition;
                 }
                 this.EditTemplate(firstActivation: true, forceCheck: forceCheck);
@@ -289,7 +291,7 @@ namespace lannenor
 
         private void EditTemplate(bool firstActivation, bool forceCheck)
         {
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45209) + firstActivation.ToString() + StubList.SelectVector(45086) + forceCheck.ToString(), TemplateSite.currentContainer);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(45209) + firstActivation.ToString() + StubList.SelectVector(45086) + forceCheck.ToString(), TemplateSite.currentContainer);
             System.Guid guid = System.Guid.NewGuid();
             string requestId = guid.ToString();
             object[] parameters =
@@ -331,7 +333,7 @@ namespace lannenor
             }
             catch (Exception error3)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45272) + error3.Message, TemplateSite.currentContainer);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(45272) + error3.Message, TemplateSite.currentContainer);
                 res = StubList.SelectVector(45269);
                 if (error3 is WebException || error3.InnerException is System.Net.Sockets.SocketException)
                 {
@@ -343,7 +345,7 @@ namespace lannenor
                 ///未啓用的授權碼
                 if (!res.Equals(StubList.SelectVector(17709)))
                 {
-                    TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45307) + res, TemplateSite.currentContainer);
+                    TreeNodeConverter.Instance.Log(StubList.SelectVector(45307) + res, TemplateSite.currentContainer);
                     checkResult = Stub.colorPosition;
                     return;
                 }
@@ -429,8 +431,8 @@ namespace lannenor
         {
             try
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45374), TemplateSite.currentContainer);
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(45419) + (string)parameters[0] + StubList.SelectVector(45472) + (string)parameters[1] + StubList.SelectVector(45493) + (string)parameters[2] + StubList.SelectVector(45514) + (string)parameters[3] + StubList.SelectVector(45539) + (string)parameters[4], TemplateSite.currentContainer);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(45374), TemplateSite.currentContainer);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(45419) + (string)parameters[0] + StubList.SelectVector(45472) + (string)parameters[1] + StubList.SelectVector(45493) + (string)parameters[2] + StubList.SelectVector(45514) + (string)parameters[3] + StubList.SelectVector(45539) + (string)parameters[4], TemplateSite.currentContainer);
                 string ac = StubList.SelectVector(45562);
                 string ad = StubList.SelectVector(45655) + (string)parameters[0] + StubList.SelectVector(46273) + (string)parameters[1] + StubList.SelectVector(46273) + (string)parameters[2] + StubList.SelectVector(46273) + (string)parameters[3] + StubList.SelectVector(46273) + (string)parameters[4] + StubList.SelectVector(46356);
                 XmlDocument xd = new XmlDocument();
@@ -462,7 +464,7 @@ namespace lannenor
                 }
                 catch (Exception e)
                 {
-                    TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(46648) + e.Message, TemplateSite.currentContainer);
+                    TreeNodeConverter.Instance.Log(StubList.SelectVector(46648) + e.Message, TemplateSite.currentContainer);
                 }
                 XmlDocument xd2 = new XmlDocument();
                 xd2.XmlResolver = null;
@@ -475,7 +477,7 @@ namespace lannenor
             }
             catch (Exception e)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(46744) + e.Message, TemplateSite.currentContainer);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(46744) + e.Message, TemplateSite.currentContainer);
             }
             return StubList.SelectVector(6136);
         }

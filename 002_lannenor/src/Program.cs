@@ -1,5 +1,8 @@
 #pragma warning disable CA1416
 
+using Logger = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
+
 using System;
 using System.IO;
 using System.Windows.Forms;

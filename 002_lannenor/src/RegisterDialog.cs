@@ -1,5 +1,7 @@
 namespace lannenor
 {
+    using TreeNodeConverter = DaldeRex.TWLog;
+    using TemplateSite = DaldeRex.LogLevel;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -62,12 +64,12 @@ namespace lannenor
             // The logging calls interleave with the MemoryStack setup, so the log records how far
             // construction got. InitializeComponent runs last, and the title is set only after the
             // controls exist.
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(10061) + this.productId, TemplateSite.currentContainer);
-            MemoryStack.SelectVector(productId);
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(10120) + this.productId, TemplateSite.currentContainer);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(10061) + this.productId, TemplateSite.currentContainer);
+            XmlSettingsManager.OrderAspect(productId);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(10120) + this.productId, TemplateSite.currentContainer);
             this.packageMode = packageMode;
-            MemoryStack.FindAssistant(this.productId);
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(10179) + this.productId, TemplateSite.currentContainer);
+            XmlSettingsManager.GetTrialValidator(this.productId);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(10179) + this.productId, TemplateSite.currentContainer);
             this.InitializeComponent();
             this.pageView.TitleText = this.GetTitleSuffix();
         }
@@ -88,9 +90,9 @@ namespace lannenor
         private string GetTitleSuffix()
         {
             string suffix = "";
-            if (TemplateQueue.qu(this.productId))
+            if (Utils.IsTrialValid(this.productId))
             {
-                if (TemplateQueue.qt(this.productId))
+                if (Utils.IsLicenseActivated(this.productId))
                 {
                     suffix = StubList.SelectVector(8083) + FileLayout.syncObjectEnabled;
                     return suffix;
@@ -98,7 +100,7 @@ namespace lannenor
                 suffix = StubList.SelectVector(8083) + FileLayout.handlerAvailable;
                 return suffix;
             }
-            else if (TemplateQueue.qt(this.productId))
+            else if (Utils.IsLicenseActivated(this.productId))
             {
                 suffix = StubList.SelectVector(8083) + FileLayout.reasonHeader;
             }
@@ -109,17 +111,17 @@ namespace lannenor
         {
             get
             {
-                return TemplateQueue.ConnectLine(this.productId);
+                return Utils.TestAssistant(this.productId);
             }
         }
 
         private string GetCurrentResult()
         {
-            if (MemoryStack.je == null)
+            if (XmlSettingsManager.kd == null)
             {
                 return "";
             }
-            return MemoryStack.je.hu;
+            return XmlSettingsManager.kd.hu;
         }
 
         /// <summary>
@@ -129,44 +131,44 @@ namespace lannenor
         /// </summary>
         private void ShowErrorState(bool requested)
         {
-            if (TemplateQueue.qu(this.productId))
+            if (Utils.IsTrialValid(this.productId))
             {
                 return;
             }
             this.debugInfoButton.Visible = true;
-            if (TemplateQueue.qt(this.productId))
+            if (Utils.IsLicenseActivated(this.productId))
             {
-                MemoryStack.SelectVector(true, requested, this.condition);
+                XmlSettingsManager.GetLicenseHelper(true, requested, this.condition);
             }
             else
             {
-                MemoryStack.SelectVector(true, requested, this.productId, this.condition);
+                XmlSettingsManager.GetLicenseHelper(true, requested, this.productId, this.condition);
             }
             this.pageView.SetHeaderBackgroundColor(Color.Red);
-            Stub state = MemoryStack.ji;
+            Stub state = XmlSettingsManager.settingsRegistryPolicyHandle;
             if (state == Stub.caption)
             {
-                TwMessageBox.Show(TemplateQueue.FindAssistant(TSPrintServerManager.EditTemplate(this.productId), this.productId), TemplateQueue.DisposeFile(this.productId), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+                TwMessageBox.Show(Utils.ListNode(TSPrintServerManager.EditTemplate(this.productId), this.productId), Utils.EnablePath(this.productId), MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             }
             else if (state == Stub.sessionCollection)
             {
-                this.pageView.TitleText = TemplateQueue.OrderView(this.productId) + GetTitleSuffix();
-                DialogResult answer = TwMessageBox.Show(TemplateQueue.ChangeMethod(this.productId), TemplateQueue.OpenDomain(this.productId), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
+                this.pageView.TitleText = Utils.ProcessMethod(this.productId) + GetTitleSuffix();
+                DialogResult answer = TwMessageBox.Show(Utils.RebuildComponent(this.productId), Utils.ShowTextFile(this.productId), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
             }
             else if (state == Stub.propStoreAvailable || state == (Stub)40)
             {
-                this.pageView.TitleText = TemplateQueue.OrderView(this.productId) + GetTitleSuffix();
+                this.pageView.TitleText = Utils.ProcessMethod(this.productId) + GetTitleSuffix();
             }
             else if (state == Stub.colorPosition || state == (Stub)48)
             {
-                this.pageView.TitleText = TemplateQueue.ViewToolbox(this.productId) + GetTitleSuffix();
+                this.pageView.TitleText = Utils.SplitPane(this.productId) + GetTitleSuffix();
             }
             else if (state == Stub.containerList)
             {
                 // In the containerList state the debug button is hidden again, after being made
                 // visible above.
                 this.debugInfoButton.Visible = false;
-                this.pageView.TitleText = TemplateQueue.JoinClient(this.productId) + GetTitleSuffix();
+                this.pageView.TitleText = Utils.CopyBitmap(this.productId) + GetTitleSuffix();
             }
         }
 
@@ -174,57 +176,57 @@ namespace lannenor
         {
             ListViewItem idItem = this.variablesListView.Items.Add(new ListViewItem(new string[]
             {
-                TemplateQueue.optionsLength,
-                MemoryStack.currentContainer.currentContainer.ToString()
+                Utils.optionsInitialized,
+                XmlSettingsManager.trialValidatorInMemory.currentContainer.ToString()
             }));
             ListViewItem nameItem = this.variablesListView.Items.Add(new ListViewItem(new string[]
             {
-                TemplateQueue.nodeInitialized,
-                MemoryStack.currentContainer.ij
+                Utils.activeLock,
+                XmlSettingsManager.trialValidatorInMemory.ij
             }));
             ListViewItem nodeItem = this.variablesListView.Items.Add(new ListViewItem(new string[]
             {
-                TemplateQueue.nextNode,
-                MemoryStack.currentContainer.sessionCollection
+                Utils.childFont,
+                XmlSettingsManager.trialValidatorInMemory.sessionCollection
             }));
             // The optional rows appear only when the flag is true or the handler count is
             // non-zero, so the list has three to five rows.
-            if (MemoryStack.currentContainer.im)
+            if (XmlSettingsManager.trialValidatorInMemory.im)
             {
                 ListViewItem cancelItem = this.variablesListView.Items.Add(new ListViewItem(new string[]
                 {
-                    TemplateQueue.nextCancel,
-                    MemoryStack.currentContainer.im.ToString()
+                    Utils.generatorCollection,
+                    XmlSettingsManager.trialValidatorInMemory.im.ToString()
                 }));
             }
-            if (MemoryStack.currentContainer.propStoreAvailable != 0)
+            if (XmlSettingsManager.trialValidatorInMemory.propStoreAvailable != 0)
             {
                 ListViewItem handlerItem = this.variablesListView.Items.Add(new ListViewItem(new string[]
                 {
-                    TemplateQueue.handlerLength,
-                    MemoryStack.currentContainer.propStoreAvailable.ToString()
+                    Utils.propStore,
+                    XmlSettingsManager.trialValidatorInMemory.propStoreAvailable.ToString()
                 }));
             }
         }
 
         /// <summary>
-        /// Package-mode counterpart of RefreshResultStatus. It reads MemoryStack.currentContainer
+        /// Package-mode counterpart of RefreshResultStatus. It reads XmlSettingsManager.trialValidatorInMemory
         /// rather than je, and the result box always shows the converted status text.
         /// </summary>
         private void RefreshPackageStatus(bool requested)
         {
             this.getErrorTypeButton.Show();
             this.ClearVariables();
-            this.latestStatusValueLabel.Text = MemoryStack.jh;
-            bool hasError = MemoryStack.qf();
+            this.latestStatusValueLabel.Text = XmlSettingsManager.kg;
+            bool hasError = !XmlSettingsManager.IsVendorFromIOHook();
             this.debugInfoButton.Visible = false;
             this.currentResult = this.GetCurrentResult();
-            this.displayResult = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), this.productId, MemoryStack.jh.Replace(StubList.SelectVector(8128), ""));
+            this.displayResult = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), this.productId, XmlSettingsManager.kg.Replace(StubList.SelectVector(8128), ""));
             this.resultTextBox.Text = this.displayResult;
             this.FillPackageVariables();
             if (hasError)
             {
-                if (TemplateQueue.qu(this.productId))
+                if (Utils.IsTrialValid(this.productId))
                 {
                     this.pageView.SetHeaderBackgroundColor(Color.Red);
                     this.pageView.TitleText = FileLayout.nextReason + GetTitleSuffix();
@@ -236,7 +238,7 @@ namespace lannenor
             if (hasError)
             {
                 this.ShowErrorState(requested);
-                if (MemoryStack.ji != Stub.currentContainer && MemoryStack.ji != Stub.caption)
+                if (XmlSettingsManager.settingsRegistryPolicyHandle != Stub.currentContainer && XmlSettingsManager.settingsRegistryPolicyHandle != Stub.caption)
                 {
                     return;
                 }
@@ -261,31 +263,31 @@ namespace lannenor
             string message = "";
             int retryValue = 0;
             // A zero currentContainer id skips the invoker step entirely.
-            if (MemoryStack.currentContainer.currentContainer != 0)
+            if (XmlSettingsManager.trialValidatorInMemory.currentContainer != 0)
             {
-                PrintHelper invoker = TSPrintServerManager.SelectVector(this.productId, "");
+                PrintHelper invoker = TSPrintServerManager.GetPrintHelper(this.productId, "");
                 if (invoker == null)
                 {
-                    this.pageView.TitleText = TemplateQueue.ChangeContext(this.productId) + GetTitleSuffix();
+                    this.pageView.TitleText = Utils.GetExceptionOccuredString(this.productId) + GetTitleSuffix();
                     return;
                 }
-                if (!TSPrintServerManager.SelectVector(invoker, ref message, this.productId, ref MemoryStack.currentContainer, ref retryValue))
+                if (!TSPrintServerManager.GetHelperSessionInfo(invoker, ref message, this.productId, ref XmlSettingsManager.trialValidatorInMemory, ref retryValue))
                 {
                     this.pageView.TitleText = message + GetTitleSuffix();
                     return;
                 }
             }
-            if (MemoryStack.currentContainer.caption)
+            if (XmlSettingsManager.trialValidatorInMemory.caption)
             {
-                PrintHelper nextInvoker = TSPrintServerManager.SelectVector(this.productId, "");
+                PrintHelper nextInvoker = TSPrintServerManager.GetPrintHelper(this.productId, "");
                 if (nextInvoker == null)
                 {
-                    this.pageView.TitleText = TemplateQueue.ChangeContext(this.productId) + GetTitleSuffix();
+                    this.pageView.TitleText = Utils.GetExceptionOccuredString(this.productId) + GetTitleSuffix();
                     return;
                 }
                 // The return value of this call is ignored; the title always shows whatever
                 // message it produced.
-                TSPrintServerManager.SelectVector(nextInvoker, MemoryStack.currentContainer, ref message, this.productId, ref retryValue, true);
+                TSPrintServerManager.GetHelperSessionInfo(nextInvoker, XmlSettingsManager.trialValidatorInMemory, ref message, this.productId, ref retryValue, true);
                 this.pageView.TitleText = message + GetTitleSuffix();
                 return;
             }
@@ -294,7 +296,7 @@ namespace lannenor
                 this.pageView.ResetHeaderBackgroundColor();
                 this.optionsButton.Enabled = true;
                 this.pageView.TitleText = FileLayout.activeLine + GetTitleSuffix();
-                if (!MemoryStack.currentContainer.ih)
+                if (!XmlSettingsManager.trialValidatorInMemory.ih)
                 {
                     this.skipButton.Hide();
                 }
@@ -304,7 +306,7 @@ namespace lannenor
 
         private void FillResultVariables()
         {
-            Dictionary<string, string> variables = MemoryStack.je.py();
+            Dictionary<string, string> variables = XmlSettingsManager.kd.py();
             foreach (string key in variables.Keys)
             {
                 // Keys starting with this prefix are kept out of the list. Each remaining key
@@ -326,7 +328,7 @@ namespace lannenor
         /// </summary>
         private bool CheckRetryState(ref bool resetRequired)
         {
-            int retryCount = MemoryStack.SelectVector();
+            int retryCount = XmlSettingsManager.OrderAspect();
             int lastStep = 0;
             if (retryCount > 0)
             {
@@ -392,20 +394,20 @@ namespace lannenor
         {
             this.getErrorTypeButton.Show();
             this.ClearVariables();
-            this.latestStatusValueLabel.Text = MemoryStack.jh;
+            this.latestStatusValueLabel.Text = XmlSettingsManager.kg;
             this.optionsButton.Enabled = false;
             bool hasError = false;
-            if (TemplateQueue.qt(this.productId))
+            if (Utils.IsLicenseActivated(this.productId))
             {
-                hasError = MemoryStack.qg();
+                hasError = !XmlSettingsManager.IsHKCUFromIOHook();
             }
             else
             {
-                hasError = MemoryStack.qf();
+                hasError = !XmlSettingsManager.IsVendorFromIOHook();
             }
             if (hasError)
             {
-                if (TemplateQueue.qu(this.productId))
+                if (Utils.IsTrialValid(this.productId))
                 {
                     this.pageView.SetHeaderBackgroundColor(Color.Red);
                     this.pageView.TitleText = FileLayout.nextReason + this.GetTitleSuffix();
@@ -416,20 +418,20 @@ namespace lannenor
             // again.
             this.debugInfoButton.Visible = false;
             this.currentResult = this.GetCurrentResult();
-            if (TemplateQueue.qt(this.productId))
+            if (Utils.IsLicenseActivated(this.productId))
             {
                 this.displayResult = this.currentResult;
             }
             else
             {
-                this.displayResult = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), this.productId, MemoryStack.jh.Replace(StubList.SelectVector(8128), ""));
+                this.displayResult = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), this.productId, XmlSettingsManager.kg.Replace(StubList.SelectVector(8128), ""));
             }
             this.resultTextBox.Text = this.currentResult;
             this.FillResultVariables();
             if (hasError)
             {
                 this.ShowErrorState(requested);
-                if (MemoryStack.ji != Stub.currentContainer && MemoryStack.ji != Stub.caption)
+                if (XmlSettingsManager.settingsRegistryPolicyHandle != Stub.currentContainer && XmlSettingsManager.settingsRegistryPolicyHandle != Stub.caption)
                 {
                     return;
                 }
@@ -438,12 +440,12 @@ namespace lannenor
             bool resetRequired = false;
             // This only writes a log line; je may be null here, and it is used without a check
             // after the retry check passes.
-            if (MemoryStack.je != null)
+            if (XmlSettingsManager.kd != null)
             {
                 string logText = StubList.SelectVector(8298);
-                logText = logText + MemoryStack.je.nextCancel.ToString() + StubList.SelectVector(8399) + MemoryStack.je.hx;
-                logText += StubList.SelectVector(8422) + MemoryStack.je.SelectVector();
-                TreeNodeConverter.SelectVector.SelectVector(logText + StubList.SelectVector(8465) + this.productId, TemplateSite.currentContainer);
+                logText = logText + XmlSettingsManager.kd.nextCancel.ToString() + StubList.SelectVector(8399) + XmlSettingsManager.kd.hx;
+                logText += StubList.SelectVector(8422) + XmlSettingsManager.kd.SelectVector();
+                TreeNodeConverter.Instance.Log(logText + StubList.SelectVector(8465) + this.productId, TemplateSite.currentContainer);
             }
             if (!this.CheckRetryState(ref resetRequired))
             {
@@ -463,10 +465,10 @@ namespace lannenor
             else
             {
                 bool succeeded = false;
-                this.pageView.TitleText = MemoryStack.je.SelectVector(this.productId, ref succeeded) + this.GetTitleSuffix();
+                this.pageView.TitleText = XmlSettingsManager.kd.SelectVector(this.productId, ref succeeded) + this.GetTitleSuffix();
                 // When FindAssistant reports true on the result, success is overridden and the
                 // childValues title replaces the one just set.
-                if (MemoryStack.je.FindAssistant())
+                if (XmlSettingsManager.kd.FindAssistant())
                 {
                     succeeded = false;
                     this.pageView.TitleText = FileLayout.childValues + GetTitleSuffix();
@@ -477,7 +479,7 @@ namespace lannenor
                     this.pageView.ResetHeaderBackgroundColor();
                     this.optionsButton.Enabled = true;
                     this.pageView.TitleText = FileLayout.activeLine + GetTitleSuffix();
-                    if (!MemoryStack.je.nextCancel)
+                    if (!XmlSettingsManager.kd.nextCancel)
                     {
                         this.skipButton.Hide();
                     }
@@ -524,7 +526,7 @@ namespace lannenor
         {
             try
             {
-                Process process = Process.Start(MemoryStack.qd(this.productId));
+                Process process = Process.Start(XmlSettingsManager.oe(this.productId));
             }
             catch (Exception)
             {
@@ -533,7 +535,7 @@ namespace lannenor
 
         private void debugInfoButton_Click(object sender, EventArgs e)
         {
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(8519) + this.packageMode.ToString(), TemplateSite.currentContainer);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(8519) + this.packageMode.ToString(), TemplateSite.currentContainer);
             if (this.packageMode)
             {
                 this.RefreshPackageStatus(true);
@@ -544,7 +546,7 @@ namespace lannenor
 
         private void skipButton_Click(object sender, EventArgs e)
         {
-            if (TemplateQueue.qt(this.productId))
+            if (Utils.IsLicenseActivated(this.productId))
             {
                 this.SkipWithPackageFile();
                 return;
@@ -554,7 +556,7 @@ namespace lannenor
 
         private void SelectResultFile(object owner)
         {
-            TemplateQueue.DeleteVector(this.productId);
+            Utils.JoinNode(this.productId);
             OpenFileDialog dialog = new OpenFileDialog();
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             dialog.InitialDirectory = desktop;
@@ -570,7 +572,7 @@ namespace lannenor
 
         private void SelectPackageFile(object owner)
         {
-            string toolFolder = TemplateQueue.DeleteVector(this.productId);
+            string toolFolder = Utils.JoinNode(this.productId);
             OpenFileDialog dialog = new OpenFileDialog();
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             dialog.InitialDirectory = desktop;
@@ -602,7 +604,7 @@ namespace lannenor
                 Thread.Sleep(100);
             }
             dialogThread.Join();
-            string toolFolder = TemplateQueue.DeleteVector(this.productId);
+            string toolFolder = Utils.JoinNode(this.productId);
             if (!string.IsNullOrEmpty(RegisterDialog.selectedFileName))
             {
                 // The extension is compared in upper case, so the string it is matched against
@@ -622,7 +624,7 @@ namespace lannenor
             string message = "";
             // A null result means the file could not be read. Only the lastQuery state, or
             // sessionCollection with activeFilter, starts the external tool.
-            DomainSite result = MemoryStack.qe(fileName, this.productId);
+            DomainSite result = XmlSettingsManager.of(fileName, this.productId);
             if (result != null)
             {
                 if (result.FindAssistant())
@@ -642,7 +644,7 @@ namespace lannenor
                         process.WaitForExit();
                         if (process.ExitCode == 0)
                         {
-                            MemoryStack.je = result;
+                            XmlSettingsManager.kd = result;
                             this.ClearVariables();
                             this.FillResultVariables();
                             message = string.Format(FileLayout.variableSet, this.ProductTitle);
@@ -650,12 +652,12 @@ namespace lannenor
                             // ApplyPackageFile sets the flag back to true. The two modes are kept
                             // mutually exclusive through TSPrintServerManager.currentContainer.
                             TSPrintServerManager.currentContainer = false;
-                            MemoryStack.currentContainer = null;
+                            XmlSettingsManager.trialValidatorInMemory = null;
                         }
                     }
                     else if (result.ib == MethodService.Window.OutlineList.caption)
                     {
-                        message = TemplateQueue.SelectVector(this.productId, FileLayout.addressInstance);
+                        message = Utils.OrderAspect(this.productId, FileLayout.addressInstance);
                     }
                     else if (result.ib == MethodService.Window.OutlineList.nameInstance)
                     {
@@ -715,7 +717,7 @@ namespace lannenor
                     {
                         TwMessageBox.Show(string.Format(FileLayout.variableSet, this.ProductTitle), this.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
                         this.ClearVariables();
-                        MemoryStack.currentContainer = package;
+                        XmlSettingsManager.trialValidatorInMemory = package;
                         this.FillPackageVariables();
                         TSPrintServerManager.currentContainer = true;
                     }
@@ -751,7 +753,7 @@ namespace lannenor
                 Thread.Sleep(100);
             }
             dialogThread.Join();
-            string toolFolder = TemplateQueue.DeleteVector(this.productId);
+            string toolFolder = Utils.JoinNode(this.productId);
             if (!string.IsNullOrEmpty(RegisterDialog.selectedFileName))
             {
                 // Every file chosen here goes to ApplyResultFile, whatever its extension; only
@@ -809,7 +811,7 @@ namespace lannenor
         {
             // The details dialog is not offered for qt products, which keep the raw result as
             // their display text.
-            if (!TemplateQueue.qt(this.productId))
+            if (!Utils.IsLicenseActivated(this.productId))
             {
                 ToolbarProvider form = new ToolbarProvider(this.displayResult, this.currentResult, this.productId);
                 DialogResult answer = form.ShowDialog();

@@ -1,7 +1,8 @@
+using TreeNodeConverter = DaldeRex.TWLog;
+using TemplateSite = DaldeRex.LogLevel;
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using TreeNodeConverter;
 
 namespace lannenor
 {

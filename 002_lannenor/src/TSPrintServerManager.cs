@@ -1,3 +1,5 @@
+using TreeNodeConverter = DaldeRex.TWLog;
+using TemplateSite = DaldeRex.LogLevel;
 using System.Collections.Generic;
 using System;
 using System.Diagnostics;
@@ -90,7 +92,7 @@ namespace lannenor
             {
                 return ToolbarInvoker.qr(allmacs[0] + StubList.SelectVector(41293)).Substring(0, 4).ToUpper();
             }
-            return TemplateQueue.currentContainer;
+            return Utils.activeKeywords;
         }
         /// <summary>
         /// Four-character prefix taken from the id line of the product's ticket store. Any failure,
@@ -105,8 +107,8 @@ namespace lannenor
             }
             catch (Exception e)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(41302) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
-                return TemplateQueue.caption;
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(41302) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
+                return Utils.optionsCache;
             }
         }
         /// <summary>
@@ -131,7 +133,7 @@ namespace lannenor
                 case 3: file = StubList.SelectVector(41445); break;
                 case 4: file = StubList.SelectVector(41476); break;
             }
-            return FileVersionInfo.GetVersionInfo(TemplateQueue.DeleteVector(product) + file);
+            return FileVersionInfo.GetVersionInfo(Utils.JoinNode(product) + file);
         }
         /// <summary>
         /// Version gate. Product 1 needs major version 2 or later. Product 2 needs 2.9 or later:
@@ -189,7 +191,7 @@ namespace lannenor
         {
             if (!pn(product))
                 return "";
-            string[] files = Directory.GetFiles(TemplateQueue.DeleteVector(product));
+            string[] files = Directory.GetFiles(Utils.JoinNode(product));
             string currval = SelectVector(files, StubList.SelectVector(41513), 100);
             if (!string.IsNullOrEmpty(currval))
                 return currval;
@@ -199,7 +201,7 @@ namespace lannenor
         {
             if (!pn(product))
                 return "";
-            string[] files = Directory.GetFiles(TemplateQueue.DeleteVector(product));
+            string[] files = Directory.GetFiles(Utils.JoinNode(product));
             string currval = SelectVector(files, StubList.SelectVector(41526), 100);
             if (!string.IsNullOrEmpty(currval))
                 return currval;
@@ -217,7 +219,7 @@ namespace lannenor
             if (!pn(product))
                 return false;
 
-            string[] files = Directory.GetFiles(TemplateQueue.DeleteVector(product));
+            string[] files = Directory.GetFiles(Utils.JoinNode(product));
             string currval = SelectVector(files, StubList.SelectVector(41513), 100);
             if (!string.IsNullOrEmpty(currval))
             {
@@ -231,7 +233,7 @@ namespace lannenor
         }
         public static bool pr(int product)
         {
-            string[] files = Directory.GetFiles(TemplateQueue.DeleteVector(product));
+            string[] files = Directory.GetFiles(Utils.JoinNode(product));
             string currval = SelectVector(files, StubList.SelectVector(41513), 100);
             return !string.IsNullOrEmpty(currval);
         }
@@ -294,7 +296,7 @@ namespace lannenor
                 if (finger == null)
                 {
                     license.io = LicenseWrapper.ResourceTree.nameInstance;
-                    message = TemplateQueue.ChangeContext(product);
+                    message = Utils.GetExceptionOccuredString(product);
                     return license.io;
                 }
                 int daysLeft = 0;
@@ -310,7 +312,7 @@ namespace lannenor
             return license.io;
         }
         /// <summary>
-        /// Rewrites the whole ticket store. The first TemplateQueue.jq bytes of the existing file
+        /// Rewrites the whole ticket store. The first Utils.limitValue bytes of the existing file
         /// are kept as its header, and the rest is replaced by the encrypted text: issue date, id,
         /// one line per ticket, then a marker line and one line per revoked ticket. The file must
         /// already exist and be at least jq bytes long.
@@ -330,12 +332,12 @@ namespace lannenor
                 isBanned = Environment.NewLine + StubList.SelectVector(41591) + Environment.NewLine;
                 foreach (var key in finger.iy.Keys)
                 {
-                    string line = string.Format(StubList.SelectVector(41600), key, TemplateQueue.lineSet, finger.iy[key]);
+                    string line = string.Format(StubList.SelectVector(41600), key, Utils.messageLength, finger.iy[key]);
                     isBanned = isBanned + line + Environment.NewLine;
                 }
             }
 
-            string t2 = TemplateQueue.Change(product);
+            string t2 = Utils.QuoteDomain(product);
             byte[] timeBytes = pp(t2);
 
             // The header is written back on its own first; the encrypted body is expected to be
@@ -348,13 +350,13 @@ namespace lannenor
         }
         /// <summary>
         /// Reads only the fixed-length header. Buffer.BlockCopy throws if the file is shorter than
-        /// TemplateQueue.jq bytes.
+        /// Utils.limitValue bytes.
         /// </summary>
         internal static byte[] pp(string path)
         {
             byte[] line = File.ReadAllBytes(path);
-            byte[] bytes = new byte[TemplateQueue.jq];
-            Buffer.BlockCopy(line, 0, bytes, 0, TemplateQueue.jq);
+            byte[] bytes = new byte[Utils.limitValue];
+            Buffer.BlockCopy(line, 0, bytes, 0, Utils.limitValue);
             return bytes;
         }
         /// <summary>
@@ -369,12 +371,12 @@ namespace lannenor
             {
                 if (string.IsNullOrEmpty(path))
                 {
-                    path = TemplateQueue.Change(product);
+                    path = Utils.QuoteDomain(product);
                 }
                 byte[] b = File.ReadAllBytes(path);
-                int store = b.Length - TemplateQueue.jq;
+                int store = b.Length - Utils.limitValue;
                 byte[] secret = new byte[store];
-                Buffer.BlockCopy(b, TemplateQueue.jq, secret, 0, store);
+                Buffer.BlockCopy(b, Utils.limitValue, secret, 0, store);
                 string ret = ToolbarInvoker.SelectVector(secret);
                 secret = new byte[1];
                 secret[0] = 0;
@@ -400,7 +402,7 @@ namespace lannenor
                         isBanned = true;
                         continue;
                     }
-                    string[] s2 = caches[i].Split(new string[] { TemplateQueue.lineSet }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] s2 = caches[i].Split(new string[] { Utils.messageLength }, StringSplitOptions.RemoveEmptyEntries);
                     if (isBanned)
                     {
                         int bannedId = int.Parse(s2[0]);
@@ -425,7 +427,7 @@ namespace lannenor
             }
             catch (Exception e)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(41641) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(41641) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
                 return null;
             }
         }
@@ -465,10 +467,10 @@ namespace lannenor
         {
             if (finger == null)
             {
-                message = TemplateQueue.ChangeContext(product);
+                message = Utils.GetExceptionOccuredString(product);
                 return false;
             }
-            string[] filePaths = Directory.GetFiles(TemplateQueue.DeleteVector(product));
+            string[] filePaths = Directory.GetFiles(Utils.JoinNode(product));
             Dictionary<string, string> data = SelectVector(SelectVector(filePaths, StubList.SelectVector(41513), 100), ref message);
             // The readers report failure only through message, so it has to be tested after each
             // call.
@@ -481,9 +483,9 @@ namespace lannenor
             {
                 return false;
             }
-            if (MemoryStack.SelectVector(license))
+            if (XmlSettingsManager.OrderAspect(license))
             {
-                if (TemplateQueue.qu(product))
+                if (Utils.IsTrialValid(product))
                 {
                     message = FileLayout.childUserData;
                     return false;
@@ -506,7 +508,7 @@ namespace lannenor
             }
             if (license.colorPosition != product)
             {
-                string mac = TemplateQueue.ConnectLine(product);
+                string mac = Utils.TestAssistant(product);
                 message = string.Format(FileLayout.firstValues, mac);
                 return false;
             }
@@ -542,12 +544,12 @@ namespace lannenor
         }
         /// <summary>
         /// Returns a formatted message for the first required key, in the order of
-        /// TemplateQueue.jy, that the licence lacks. An empty string means every required key is
+        /// Utils.pdfLicPropNamesStrings, that the licence lacks. An empty string means every required key is
         /// present.
         /// </summary>
         private static string FindMissingKey(Dictionary<string, string> values)
         {
-            var all = TemplateQueue.jy;
+            var all = Utils.pdfLicPropNamesStrings;
             foreach (var s in all)
             {
                 if (!values.ContainsKey(s))
@@ -564,16 +566,16 @@ namespace lannenor
         /// </summary>
         private static string FormatTicket(ToolbarQueue ticket)
         {
-            string part = Environment.NewLine + string.Format(StubList.SelectVector(41578), ticket.currentContainer, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41543), ticket.iv, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), ticket.ir, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), ticket.colorPosition, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), (ticket.iq ? StubList.SelectVector(17709) : StubList.SelectVector(9280)), TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), ticket.sessionCollection, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), (ticket.caption ? StubList.SelectVector(17709) : StubList.SelectVector(9280)), TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), ticket.it, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), ticket.propStoreAvailable, TemplateQueue.lineSet)
-                + string.Format(StubList.SelectVector(41578), (ticket.iu ? StubList.SelectVector(17709) : StubList.SelectVector(9280)), TemplateQueue.lineSet);
+            string part = Environment.NewLine + string.Format(StubList.SelectVector(41578), ticket.currentContainer, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41543), ticket.iv, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), ticket.ir, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), ticket.colorPosition, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), (ticket.iq ? StubList.SelectVector(17709) : StubList.SelectVector(9280)), Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), ticket.sessionCollection, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), (ticket.caption ? StubList.SelectVector(17709) : StubList.SelectVector(9280)), Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), ticket.it, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), ticket.propStoreAvailable, Utils.messageLength)
+                + string.Format(StubList.SelectVector(41578), (ticket.iu ? StubList.SelectVector(17709) : StubList.SelectVector(9280)), Utils.messageLength);
 
             return part;
         }
@@ -612,7 +614,7 @@ namespace lannenor
             bool isFound;
             try
             {
-                ServiceController rst = new ServiceController(TemplateQueue.CopyDomain(product));
+                ServiceController rst = new ServiceController(Utils.RebuildXmlFile(product));
                 if (rst.Status != ServiceControllerStatus.Running)
                 {
                     result.currentContainer = TSPrintServerManager.Connection.propStoreAvailable;
@@ -661,7 +663,7 @@ namespace lannenor
             }
             catch (Exception e)
             {
-                TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(41717) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
+                TreeNodeConverter.Instance.Log(StubList.SelectVector(41717) + e.Message + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
                 result.currentContainer = TSPrintServerManager.Connection.nameInstance;
             }
             return result;
@@ -700,7 +702,7 @@ namespace lannenor
         internal static bool DoesLicenseExist(int product, ref int errorCode)
         {
             errorCode = 0;
-            string tickdat = TemplateQueue.Change(product);
+            string tickdat = Utils.QuoteDomain(product);
             if (!File.Exists(tickdat))
             {
                 errorCode = 4;
@@ -719,7 +721,7 @@ namespace lannenor
         internal static string SearchPackage(int product)
         {
             string file = product == 1 ? StubList.SelectVector(41851) : StubList.SelectVector(41812);
-            return TemplateQueue.DeleteVector(product) + file;
+            return Utils.JoinNode(product) + file;
         }
         /// <summary>
         /// SID of the local machine account. If looking up the bare machine name throws, it retries
@@ -748,7 +750,7 @@ namespace lannenor
         /// </summary>
         private static bool ValidateNumbers(Dictionary<string, string> values, ref string message)
         {
-            foreach (var str in TemplateQueue.jz)
+            foreach (var str in Utils.mstrGeneratedLicParamNames)
             {
                 if (values.ContainsKey(str))
                 {
@@ -772,7 +774,7 @@ namespace lannenor
         /// </summary>
         private static bool ValidateFlags(Dictionary<string, string> values, ref string message)
         {
-            foreach (var str in TemplateQueue.ka)
+            foreach (var str in Utils.onlineLicenseParamNames)
             {
                 if (values.ContainsKey(str))
                 {
@@ -813,39 +815,39 @@ namespace lannenor
                 return false;
             if (!ValidateFlags(values, ref message))
                 return false;
-            bool flag1 = values.ContainsKey(TemplateQueue.handlerLength);
+            bool flag1 = values.ContainsKey(Utils.propStore);
             if (flag1)
-                if (int.Parse(values[TemplateQueue.handlerLength]) < 1)
+                if (int.Parse(values[Utils.propStore]) < 1)
                 {
-                    message = string.Format(FileLayout.versionEnabled, TemplateQueue.handlerLength);
+                    message = string.Format(FileLayout.versionEnabled, Utils.propStore);
                     return false;
                 }
-            bool flag2 = values.ContainsKey(TemplateQueue.firstLine);
+            bool flag2 = values.ContainsKey(Utils.childUserData);
             if (flag2)
-                flag2 = values[TemplateQueue.firstLine].Equals(StubList.SelectVector(17709));
+                flag2 = values[Utils.childUserData].Equals(StubList.SelectVector(17709));
             if (!flag2 && !flag1)
             {
                 // Indices up to 28 are read by the code comparison, so a code shorter than 29
                 // characters would make Substring throw there.
-                if (values[TemplateQueue.colorPosition].Length < 29)
+                if (values[Utils.windowInitialized].Length < 29)
                 {
                     message = FileLayout.sessionCount;
                     return false;
                 }
-                if (!pq(values[TemplateQueue.colorPosition]))
+                if (!pq(values[Utils.windowInitialized]))
                 {
                     message = string.Format(FileLayout.rootNode);
                     return false;
                 }
             }
-            int lgkey = int.Parse(values[TemplateQueue.propStoreAvailable]);
+            int lgkey = int.Parse(values[Utils.reasonLength]);
             bool isvalid = false;
-            foreach (var l in TemplateQueue.kh)
+            foreach (var l in Utils.productLevels)
                 if (!isvalid && lgkey == l)
                     isvalid = true;
             if (!isvalid)
             {
-                message = string.Format(FileLayout.messageLength, TemplateQueue.propStoreAvailable);
+                message = string.Format(FileLayout.messageLength, Utils.reasonLength);
                 return false;
             }
             return true;
@@ -857,9 +859,9 @@ namespace lannenor
         private static bool IsKnownKey(string key)
         {
             bool flag = new List<string>() {
-                TemplateQueue.colorPosition,TemplateQueue.optionsLength,TemplateQueue.sessionCollection,
-                TemplateQueue.containerList,TemplateQueue.lastQuery,TemplateQueue.propStoreAvailable,TemplateQueue.nodeInitialized,
-                TemplateQueue.nextNode,TemplateQueue.nameInstance,TemplateQueue.handlerLength,TemplateQueue.nextCancel
+                Utils.windowInitialized,Utils.optionsInitialized,Utils.previousQuery,
+                Utils.valuesID,Utils.filterSet,Utils.reasonLength,Utils.activeLock,
+                Utils.childFont,Utils.nameMap,Utils.propStore,Utils.generatorCollection
             }.Contains(key);
             return flag;
         }
@@ -878,22 +880,22 @@ namespace lannenor
             }
             try
             {
-                license.ii = values[TemplateQueue.colorPosition];
-                license.currentContainer = int.Parse(values[TemplateQueue.optionsLength]);
-                license.caption = values[TemplateQueue.sessionCollection].Equals(StubList.SelectVector(17709));
-                license.ih= values[TemplateQueue.containerList].Equals(StubList.SelectVector(17709));
-                license.il = int.Parse(values[TemplateQueue.lastQuery]);
-                license.colorPosition = int.Parse(values[TemplateQueue.propStoreAvailable]);
-                license.ij = values[TemplateQueue.nodeInitialized];
-                license.sessionCollection = values[TemplateQueue.nextNode];
-                license.ik = int.Parse(values[TemplateQueue.nameInstance]);
-                if (values.ContainsKey(TemplateQueue.handlerLength))
+                license.ii = values[Utils.windowInitialized];
+                license.currentContainer = int.Parse(values[Utils.optionsInitialized]);
+                license.caption = values[Utils.previousQuery].Equals(StubList.SelectVector(17709));
+                license.ih= values[Utils.valuesID].Equals(StubList.SelectVector(17709));
+                license.il = int.Parse(values[Utils.filterSet]);
+                license.colorPosition = int.Parse(values[Utils.reasonLength]);
+                license.ij = values[Utils.activeLock];
+                license.sessionCollection = values[Utils.childFont];
+                license.ik = int.Parse(values[Utils.nameMap]);
+                if (values.ContainsKey(Utils.propStore))
                 {
-                    license.propStoreAvailable = int.Parse(values[TemplateQueue.handlerLength]);
+                    license.propStoreAvailable = int.Parse(values[Utils.propStore]);
                 }
-                if (values.ContainsKey(TemplateQueue.nextCancel))
+                if (values.ContainsKey(Utils.generatorCollection))
                 {
-                    license.im = values[TemplateQueue.nextCancel].Equals(StubList.SelectVector(17709));
+                    license.im = values[Utils.generatorCollection].Equals(StubList.SelectVector(17709));
                 }
                 license.io = LicenseWrapper.ResourceTree.colorPosition;
                 foreach (var key in values.Keys)
@@ -916,19 +918,19 @@ namespace lannenor
             switch (state.currentContainer)
             {
                 case TSPrintServerManager.Connection.sessionCollection:
-                    content = TemplateQueue.ConnectTemplate(limit, state.iw, product);
+                    content = Utils.CleanServer(limit, state.iw, product);
                     break;
                 case TSPrintServerManager.Connection.colorPosition:
-                    content = TemplateQueue.RegisterFile(product);
+                    content = Utils.GetLicenseActivatedString(product);
                     break;
                 case TSPrintServerManager.Connection.propStoreAvailable:
-                    content = TemplateQueue.UpdateMenuItem(product);
+                    content = Utils.GetLicenseExpiredString(product);
                     break;
                 case TSPrintServerManager.Connection.caption:
-                    content = FileLayout.firstLine;
+                    content = Utils.guidRestartRequiredString;
                     break;
                 case TSPrintServerManager.Connection.nameInstance:
-                    content = TemplateQueue.ReplacePciture(product);
+                    content = Utils.DeleteNode(product);
                     break;
             }
             return content;
@@ -971,7 +973,7 @@ namespace lannenor
                 {
                     string fcode = SelectVector(sysmac);
                     // The no-adapter fallback tag is never accepted as a match.
-                    if (!fcode.Equals(TemplateQueue.currentContainer))
+                    if (!fcode.Equals(Utils.activeKeywords))
                     {
                         if (fcode.Equals(macCode))
                         {
@@ -1039,7 +1041,7 @@ namespace lannenor
                 string[] lines = DirectoryLayout.SelectVector(ToolbarInvoker.SelectVector(File.ReadAllBytes(path))).Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
-                    string[] s2 = line.Split(new string[] { TemplateQueue.lineSet }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] s2 = line.Split(new string[] { Utils.messageLength }, StringSplitOptions.RemoveEmptyEntries);
                     string s3 = "";
                     if (s2.Length > 1)
                     {
@@ -1061,7 +1063,7 @@ namespace lannenor
         /// </summary>
         internal static ToolbarQueue pw(string line)
         {
-            string[] ts = line.Split(new string[] { TemplateQueue.lineSet }, StringSplitOptions.RemoveEmptyEntries);
+            string[] ts = line.Split(new string[] { Utils.messageLength }, StringSplitOptions.RemoveEmptyEntries);
             ToolbarQueue t = new ToolbarQueue();
             try
             {
@@ -1108,9 +1110,9 @@ namespace lannenor
                 case 3: lic = StubList.SelectVector(41445); break;
                 case 4: lic = StubList.SelectVector(41476); break;
             }
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(42069) + product + StubList.SelectVector(42138) + lic + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
-            string path = TemplateQueue.DeleteVector(product) + lic;
-            TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(42147) + path + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(42069) + product + StubList.SelectVector(42138) + lic + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
+            string path = Utils.JoinNode(product) + lic;
+            TreeNodeConverter.Instance.Log(StubList.SelectVector(42147) + path + StubList.SelectVector(41341) + product, StubList.SelectVector(41370), TemplateSite.currentContainer, false);
             return path;
         }
         internal static ToolbarQueue SelectVector(LicenseWrapper license, DateTime date)
@@ -1161,7 +1163,7 @@ namespace lannenor
         {
             if (finger == null)
             {
-                message = TemplateQueue.ChangeContext(product);
+                message = Utils.GetExceptionOccuredString(product);
                 return false;
             }
             DateTime pubdate = SelectVector(finger, license.currentContainer, product);
@@ -1184,7 +1186,7 @@ namespace lannenor
             }
             if (DateTime.Today.CompareTo(pubdate.AddDays(license.ik)) > 0)
             {
-                message = TemplateQueue.SelectVector(product, FileLayout.colorInitialized);
+                message = Utils.OrderAspect(product, FileLayout.colorInitialized);
                 return false;
             }
             daysLeft = pubdate.AddDays(license.ik).Subtract(DateTime.Today).Days;
@@ -1197,7 +1199,7 @@ namespace lannenor
         public static bool UpdateTrialData(int product, ref int errorCode)
         {
             errorCode = 0;
-            string tickdat = TemplateQueue.SearchPackage(product);
+            string tickdat = Utils.UncheckBookmark(product);
             if (!File.Exists(tickdat))
             {
                 errorCode = 16;
@@ -1223,10 +1225,10 @@ namespace lannenor
             String file = "";
             switch (kind)
             {
-                case Stub.caption: file = TemplateQueue.FindAssistant(name, product); break;
-                case Stub.sessionCollection: file = TemplateQueue.SearchSymbol(product); isShared = false; break;
-                case Stub.colorPosition: file = TemplateQueue.ViewToolbox(product); isShared = false; break;
-                case Stub.propStoreAvailable: file = TemplateQueue.OrderView(product); isShared = false; break;
+                case Stub.caption: file = Utils.ListNode(name, product); break;
+                case Stub.sessionCollection: file = Utils.RebuildComponent(product); isShared = false; break;
+                case Stub.colorPosition: file = Utils.SplitPane(product); isShared = false; break;
+                case Stub.propStoreAvailable: file = Utils.ProcessMethod(product); isShared = false; break;
             }
             return file;
 
@@ -1262,17 +1264,17 @@ namespace lannenor
         /// writing. A line that does not match still returns an empty Form, while any exception
         /// returns null.
         /// </summary>
-        public static Form po(int product)
+        public static LicenseRecord po(int product)
         {
             int port = 0;
             if (!UpdateTrialData(product, ref port))
             {
                 return null;
             }
-            Form tticket = new Form();
+            LicenseRecord tticket = new LicenseRecord();
             try
             {
-                using (FileStream stream = new FileStream(TemplateQueue.SearchPackage(product), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream stream = new FileStream(Utils.UncheckBookmark(product), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (StreamReader sr = new StreamReader(stream))
                 {
                     string tickdat = DirectoryLayout.SelectVector(sr.ReadLine().Trim());

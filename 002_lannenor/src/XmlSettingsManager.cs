@@ -1,3 +1,5 @@
+using TWLog = DaldeRex.TWLog;
+using LogLevel = DaldeRex.LogLevel;
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -43,7 +45,7 @@ namespace lannenor
 		public static bool OrderAspect(string[] activeKeywords, int optionsCache, ref bool previousQuery, OptionsInfo reasonLength)
 		{
 			int errorCode = 0;
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense", LogLevel.INFO);
 
 			// Stays null under the ow condition, so the usage branch below cannot use it.
 			LicenseWrapper usageLicense = null;
@@ -53,7 +55,7 @@ namespace lannenor
 				usageLicense = TSPrintServerManager.GetLicenseWrapper();
 			}
 
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 1", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense 1", LogLevel.INFO);
 			
 			if(!Utils.IsTrialValid(optionsCache) && !TSPrintServerManager.UpdateTrialData(optionsCache,ref errorCode))
 			{
@@ -71,17 +73,17 @@ namespace lannenor
 				return false;
 			}
 
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense 2", LogLevel.INFO);
 
             PrintHelper usageLicenseInfo = null;
 
             if (!Utils.IsLicenseActivated(optionsCache))
             {
-                ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.1", TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log("IsValidLicense 2.1", LogLevel.INFO);
 
                 if (!TSPrintServerManager.DoesLicenseExist(optionsCache, ref errorCode))
                 {
-                    ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.1.1", TreeNodeStack.activeKeywords);
+                    TWLog.Instance.Log("IsValidLicense 2.1.1", LogLevel.INFO);
 
                     // Here it is code 4 that selects the ExitNode text.
                     if (errorCode == 4)
@@ -96,22 +98,22 @@ namespace lannenor
                     return false;
                 }
 
-                ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.2.1", TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log("IsValidLicense 2.2.1", LogLevel.INFO);
 
                 usageLicenseInfo = TSPrintServerManager.GetPrintHelper(optionsCache, "");
 
-                ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.2.2", TreeNodeStack.activeKeywords);
+                TWLog.Instance.Log("IsValidLicense 2.2.2", LogLevel.INFO);
 
                 if (usageLicenseInfo == null)
                 {
-                    ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 2.2.3 , usageLicenseInfo: ", TreeNodeStack.activeKeywords);
+                    TWLog.Instance.Log("IsValidLicense 2.2.3 , usageLicenseInfo: ", LogLevel.INFO);
                     // Missing usage license info is reported with the fixed code 128.
                     MessageBoxHelper.Show(Utils.GetExceptionOccuredString(optionsCache) + @" Error Code= " + 128, XmlSettingsManager.c_ + @" Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     return false;
                 }
             }
 
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 3", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense 3", LogLevel.INFO);
 
 			bool existingLicense = false;
 
@@ -162,7 +164,7 @@ namespace lannenor
 				}
 			}
 
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 4", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense 4", LogLevel.INFO);
 
 			bool valid = false;
 
@@ -193,7 +195,7 @@ namespace lannenor
 				//END ERROR MESSAGE HANDLER
 			}
 
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 5", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense 5", LogLevel.INFO);
 
 			//all good continue
 			if (!hasError)
@@ -213,12 +215,12 @@ namespace lannenor
 				}
 			}
 
-			ConnectionLayout.OrderAspect.OrderAspect("IsValidLicense 6", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("IsValidLicense 6", LogLevel.INFO);
 
 			//no errors so far, and expiring or expired and running trial version
 			if (!hasError && !TSPrintServerManager.SelectVector(activeKeywords) && (remaining <= Utils.min_rem_limit && remaining > -1))
 			{
-				int warningCount = LicenseWarningStore.OrderAspect(optionsCache);
+				int warningCount = LicenseWarningStore.GetLicenseWarningCount(optionsCache);
 
 				// The warning shows on the first pass and then every fifth one. A stored count of
 				// 0, 5 or 10 shows it, while 1 to 4 stay silent. The counter is saved after each
@@ -228,7 +230,7 @@ namespace lannenor
 					MessageBoxHelper.Show( Utils.GetRemainingCountDetails(remaining), XmlSettingsManager.c_ + @" Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 				}
 				warningCount++;
-				LicenseWarningStore.OrderAspect(optionsCache, warningCount);
+				LicenseWarningStore.UpdateLicenseWarningCount(optionsCache, warningCount);
 			}
 
 			// This is the final gate, and every failure path here ends in the registration dialog.
@@ -263,9 +265,9 @@ namespace lannenor
 			}
 			else
 			{
-				// Without a cached usage license, this passes only when kd.ListNode() reports
+				// Without a cached usage license, this passes only when kd.FindAssistant() reports
 				// false. kd must already be set, or this line throws.
-				bool licenseOk = XmlSettingsManager.trialValidatorInMemory != null || !kd.ListNode();
+				bool licenseOk = XmlSettingsManager.trialValidatorInMemory != null || !kd.FindAssistant();
 				ret = licenseOk;
 				if(!licenseOk)
 				{
@@ -299,7 +301,7 @@ namespace lannenor
 				string path = TSPrintServerManager.EditTemplate(activeKeywords);
 				msg = TSPrintServerManager.GetHelperPath(XmlSettingsManager.settingsRegistryPolicyHandle, ref ret, path, activeKeywords);
 			}
-			else if(!(ret = !kd.ListNode()))
+			else if(!(ret = !kd.FindAssistant()))
 			{
 				msg = "Invalid license file";
 			}
@@ -321,19 +323,19 @@ namespace lannenor
 	
 		public static void OrderAspect(int activeKeywords)
 		{
-			ConnectionLayout.OrderAspect.OrderAspect("SetProductVersion 1", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("SetProductVersion 1", LogLevel.INFO);
 			// Read the version from the product file path. GetVersionInfo throws
 			// FileNotFoundException if the path does not exist.
 			FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(TSPrintServerManager.EditTemplate(activeKeywords));
-			ConnectionLayout.OrderAspect.OrderAspect("SetProductVersion 2", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("SetProductVersion 2", LogLevel.INFO);
 			kg = versionInfo.FileVersion;
-			ConnectionLayout.OrderAspect.OrderAspect("SetProductVersion 3", TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("SetProductVersion 3", LogLevel.INFO);
 
 		}
 
 		public static bool IsTrialValidatorInMemoryValid(int activeKeywords)
 		{
-			// kd is created on demand. If creation does not yield an object, the kd.jb checks
+			// kd is created on demand. If creation does not yield an object, the kd.ib checks
 			// below throw.
 			if(kd == null)
 			{
@@ -348,15 +350,15 @@ namespace lannenor
 			}
 
 			// Only these three domain types count as valid; any other value returns false.
-			if(kd.jb == MethodService.RegistrySerializer.DomainType.filterSet)
+			if(kd.ib == MethodService.Window.OutlineList.lastQuery)
 			{
 				return true;
 			}
-			else if(kd.jb == MethodService.RegistrySerializer.DomainType.previousQuery)
+			else if(kd.ib == MethodService.Window.OutlineList.sessionCollection)
 			{
 				return true;
 			}
-			else if(kd.jb == MethodService.RegistrySerializer.DomainType.optionsInitialized)
+			else if(kd.ib == MethodService.Window.OutlineList.optionsLength)
 			{
 				return true;
 			}
@@ -368,7 +370,7 @@ namespace lannenor
 
 		public static void GetTrialValidator(int activeKeywords)
 		{
-			ConnectionLayout.OrderAspect.OrderAspect("SetIntelliLockLicense 1, productId: " + activeKeywords, TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("SetIntelliLockLicense 1, productId: " + activeKeywords, LogLevel.INFO);
 		
 			// The file version must be known before the license object is built, because kg is
 			// passed into it.
@@ -377,13 +379,13 @@ namespace lannenor
 				OrderAspect(activeKeywords);
 			}
 
-			ConnectionLayout.OrderAspect.OrderAspect("SetIntelliLockLicense 2, productId: " + activeKeywords, TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("SetIntelliLockLicense 2, productId: " + activeKeywords, LogLevel.INFO);
 			
             // ke and kf are passed by reference and may be filled or replaced here. They are kept
             // as static state for later calls.
             kd = MethodService.OrderAspect(ref ke, ref kf, TSPrintServerManager.SearchPackage(activeKeywords), kg, activeKeywords);
 
-			ConnectionLayout.OrderAspect.OrderAspect("SetIntelliLockLicense 3, productId: " + activeKeywords, TreeNodeStack.activeKeywords);
+			TWLog.Instance.Log("SetIntelliLockLicense 3, productId: " + activeKeywords, LogLevel.INFO);
 		}
 
 		public static bool OrderAspect(string activeKeywords, int optionsCache)
@@ -410,7 +412,7 @@ namespace lannenor
 			// when no usage license is cached.
 			if(count == 0 && trialValidatorInMemory == null)  //LicenseInfo may save a zero(trial) value in it.
 			{
-				count = kd.OrderAspect();
+				count = kd.SelectVector();
 			}
 
 			if(count == 0)
@@ -424,7 +426,7 @@ namespace lannenor
 
 		public static int ListNode()
 		{
-			int count = kd.OrderAspect();
+			int count = kd.SelectVector();
 
 			if(count == 0) 
 			{
@@ -440,7 +442,7 @@ namespace lannenor
 			ConditionScope layout = TSPrintServerManager.SelectVector(kd, count, optionsCache);
 			// A zero in layout.activeKeywords means the check passes with no message. Otherwise
 			// the result is valid only when no message text comes back.
-			if(layout.activeKeywords == 0) 
+			if((int)layout.currentContainer == 0) 
 			{
 				return true;
 			}
@@ -458,7 +460,7 @@ namespace lannenor
 			int count = XmlSettingsManager.OrderAspect();
 
 			ConditionScope layout = TSPrintServerManager.SelectVector(key, count, optionsCache);
-			if(layout.activeKeywords == 0) 
+			if((int)layout.currentContainer == 0) 
 			{	
 				return true;
 			}
@@ -471,7 +473,7 @@ namespace lannenor
 		public static bool GetVendorVersion(ref string activeKeywords, int optionsCache)
 		{
 			activeKeywords = "";
-			if(XmlSettingsManager.trialValidatorInMemory == null && kd.ListNode())
+			if(XmlSettingsManager.trialValidatorInMemory == null && kd.FindAssistant())
 			{
 				activeKeywords = "Invalid license file";
 				return false;
@@ -483,7 +485,7 @@ namespace lannenor
 		public static bool GetRegistryTSPrintInfo(ref string activeKeywords, int optionsCache)
 		{
 			activeKeywords = "";
-			if(kd.ListNode())
+			if(kd.FindAssistant())
 			{
 				activeKeywords = "Invalid license file";
 				return false;
@@ -498,7 +500,7 @@ namespace lannenor
 
 			if(trialValidatorInMemory == null)
 			{
-				count = kd.OrderAspect();
+				count = kd.SelectVector();
 			}
 			else
 			{
@@ -522,7 +524,7 @@ namespace lannenor
         public static bool OrderAspect(LicenseWrapper activeKeywords)
         {
             // A usage license counts only when reasonLength is non-zero and jl is false.
-            var result = activeKeywords.reasonLength != 0 && !activeKeywords.jl;
+            var result = activeKeywords.propStoreAvailable != 0 && !activeKeywords.jl;
 
             return result;
         }
@@ -550,7 +552,7 @@ namespace lannenor
 
 				value = XmlSettingsManager.kd.oa();
 
-				XmlSettingsManager.settingsRegistryPolicyHandle = previousQuery.OrderAspect(id, value, activeKeywords, optionsCache);
+				XmlSettingsManager.settingsRegistryPolicyHandle = previousQuery.SelectVector(id, value, activeKeywords, optionsCache);
 			}
 		}
 
@@ -570,7 +572,7 @@ namespace lannenor
                 if (XmlSettingsManager.trialValidatorInMemory != null)
                 {
                     id = TSPrintServerManager.Change(TSPrintServerManager.FindAssistant(), previousQuery, null);
-                    value = XmlSettingsManager.trialValidatorInMemory.reasonLength.ToString();
+                    value = XmlSettingsManager.trialValidatorInMemory.propStoreAvailable.ToString();
                 }
                 else
                 {
@@ -578,8 +580,8 @@ namespace lannenor
                     value = XmlSettingsManager.kd.oa();
                 }
 
-                XmlSettingsManager.settingsRegistryPolicyHandle = reasonLength.OrderAspect(id, value, activeKeywords, optionsCache);
-                ConnectionLayout.OrderAspect.OrderAspect("License check result = " + settingsRegistryPolicyHandle, TreeNodeStack.activeKeywords);
+                XmlSettingsManager.settingsRegistryPolicyHandle = reasonLength.SelectVector(id, value, activeKeywords, optionsCache);
+                TWLog.Instance.Log("License check result = " + settingsRegistryPolicyHandle, LogLevel.INFO);
             }
 		
 		}
@@ -588,7 +590,7 @@ namespace lannenor
 		{
 			// Application.Run blocks until the registration dialog closes. It throws
 			// InvalidOperationException if a message loop is already running on this thread.
-			Application.Run(new RegisterDialog("", optionsCache, activeKeywords, previousQuery));
+			Application.Run(new RegisterDialog("", activeKeywords, optionsCache, previousQuery));
 		}
 
 		//IntelliLock integration end

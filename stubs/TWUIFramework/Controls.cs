@@ -54,6 +54,16 @@ namespace TWUIFramework.Controls
         public string LoadingText { get; set; }
         public bool ShowLoadingBar { get; set; }
         public bool SubHeaderVisible { get; set; }
+
+        public void SetHeaderBackgroundColor(Color color)
+        {
+            title.BackColor = color;
+        }
+
+        public void ResetHeaderBackgroundColor()
+        {
+            title.ResetBackColor();
+        }
     }
 
     /// <summary>Makes a small flat button that raises the menu-button event of its list.</summary>

@@ -7,6 +7,7 @@ namespace TWUIFramework.Forms
     public class TwForm : Form
     {
         public Panel ContainterForm { get; } = new Panel { Dock = DockStyle.Fill };
+        public TWUIFramework.Controls.TwLanguageComponent LanguageComponent { get; set; }
 
         public TwForm()
         {
@@ -19,6 +20,11 @@ namespace TWUIFramework.Forms
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
             return MessageBox.Show(text, caption, buttons, icon);
+        }
+
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
+        {
+            return MessageBox.Show(text, caption, buttons, icon, defaultButton);
         }
     }
 }
@@ -40,6 +46,10 @@ namespace TwLanguage
     public static class LanguageManager
     {
         public static void TranslateControls(System.Windows.Forms.Control control)
+        {
+        }
+
+        public static void TranslateConstantClass(System.Type constants)
         {
         }
     }
