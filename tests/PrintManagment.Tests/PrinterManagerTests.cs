@@ -220,5 +220,43 @@ namespace PrintManagment.Tests
             Assert.Contains(exported, l => l.Contains("name=\"" + second + "\"") && l.Contains("driver=\"TSPrintXPS\""));
             Assert.Contains("Printer \"" + second + "\" created...", File.ReadAllText(log));
         }
+
+        [Fact]
+        public void EditorLeavesAnotherPrinterOfTheSameNameAlone()
+        {
+            string other = Printer("pm14other");
+            PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintDRV", "");
+            using (PrintManagerForm window = OpenWindow())
+            {
+                string caption = null;
+                WhenOpen(f => f is Editor, editor =>
+                {
+                    WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
+                    Edit(editor, other, "TSPrint PDF", "TSPrintXPS");
+                    editor.Close();
+                });
+                ClickMenu(window, "Add");
+                Assert.Equal("Printer Editor", caption);
+                Assert.Equal("TSPrintDRV", PrintManagerForm.GetPrinterDriverName(other));
+                Assert.Equal("", Function(other));
+            }
+        }
+
+        [Fact]
+        public void ImportSkipsPrintersThatExistOrHaveNoUsers()
+        {
+            string existing = Printer("pm16existing"), nousers = Printer("pm16nousers");
+            PrintManagerForm.CreatePrinters(Sddl, existing, "TSPRINTPort:", "TSPrintDRV", "TSPrint Default");
+            string xml = Path.Combine(root, "printers.xml");
+            File.WriteAllText(xml, "<printers><printer name=\"" + existing + "\" driver=\"TSPrintEMF\" function=\"TSPrint PDF\"><ual><string>KEE7O1NXUkM7OzsjIyNFdmVyeW9uZSMjIyk=</string></ual></printer>"
+                + "<printer name=\"" + nousers + "\" driver=\"TSPrintEMF\" function=\"TSPrint PDF\"><ual /></printer></printers>");
+
+            new ImportExport(Path.Combine(root, "importexport.log")).ImportPrinters(xml);
+
+            Assert.Equal("TSPrintDRV", PrintManagerForm.GetPrinterDriverName(existing));
+            Assert.Equal("", Function(existing));
+            Assert.Equal("", PrintManagerForm.GetPrinterDriverName(nousers));
+            Assert.Equal("", Function(nousers));
+        }
     }
 }
