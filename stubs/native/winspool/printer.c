@@ -197,19 +197,19 @@ int ws_list(char (*names)[WS_NAME], int max)
 }
 
 /* ---- handles: small integers, since callers keep them in an Int32 ---- */
-#define MAX_HANDLES 1024
-static char handles[MAX_HANDLES][WS_NAME];
+#define MAX_HANDLES 65536
+static char *handles[MAX_HANDLES];
 static int open_handle(const char *name)
 {
     for (int i = 1; i < MAX_HANDLES; i++)
-        if (!handles[i][0]) { snprintf(handles[i], WS_NAME, "%s", name); return i; }
+        if (!handles[i]) { handles[i] = strdup(name); return i; }
     return 0;
 }
 
 const char *ws_handle_name(intptr_t h)
 {
     unsigned i = (uint32_t)h;
-    return i > 0 && i < MAX_HANDLES && handles[i][0] ? handles[i] : NULL;
+    return i > 0 && i < MAX_HANDLES ? handles[i] : NULL;
 }
 
 /* ---- exports ---- */
@@ -230,7 +230,8 @@ int ClosePrinter(intptr_t h)
 {
     const char *name = ws_handle_name(h);
     if (!name) { errno = ERROR_INVALID_HANDLE; return 0; }
-    handles[(uint32_t)h][0] = 0;
+    free(handles[(uint32_t)h]);
+    handles[(uint32_t)h] = NULL;
     return 1;
 }
 
