@@ -2,7 +2,8 @@
  * program it stands for is not here; the message, with each attached file's bytes, is written as
  * one MIME message (<n>.eml) into the outbox folder named by MAPI_OUTBOX (default /tmp/mapi-outbox),
  * as a mail program's outbox would hold it. Returns SUCCESS_SUCCESS (0), or MAPI_E_FAILURE (2)
- * when the message or an attachment cannot be written or read. */
+ * when the message or an attachment cannot be written or read. Windows paths ('\\') are read
+ * as '/' paths, as MONO_IOMAP does for the managed side. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -46,7 +47,10 @@ uint32_t MAPISendMail(uintptr_t session, uintptr_t hwnd, MapiMessage *m, uint32_
     int failed = 0;
     for (uint32_t i = 0; i < m->nFileCount; i++) {
         MapiFileDesc *f = &m->lpFiles[i];
-        FILE *in = fopen(f->lpszPathName, "rb");
+        char name[4096];
+        snprintf(name, sizeof name, "%s", f->lpszPathName ? f->lpszPathName : "");
+        for (char *c = name; *c; c++) if (*c == '\\') *c = '/';
+        FILE *in = fopen(name, "rb");
         if (!in) { failed = 1; continue; }
         fseek(in, 0, SEEK_END); long len = ftell(in); fseek(in, 0, SEEK_SET);
         unsigned char *data = malloc(len > 0 ? len : 1);
