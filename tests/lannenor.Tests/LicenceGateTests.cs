@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace lannenor.Tests
+{
+    public class LicenceGateTests
+    {
+        // Closes each window the code opens and records its type and title.
+        static List<string> CloseWindowsWhile(Action run)
+        {
+            var seen = new List<string>();
+            using (var closer = new System.Threading.Timer(_ =>
+            {
+                var forms = new List<Form>();
+                foreach (Form form in Application.OpenForms) forms.Add(form);
+                foreach (Form form in forms)
+                {
+                    lock (seen) seen.Add(form.GetType().Name + ":" + form.Text);
+                    form.BeginInvoke(new Action(form.Close));
+                }
+            }, null, 1000, 500))
+            {
+                run();
+            }
+            return seen;
+        }
+
+        [Fact]
+        public void SpoolerJobIsRefusedAtTheGateAndCleared()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lannenor-gate");
+            string jobs = Path.Combine(dir, "jobs", "lannenor gate");
+            Directory.CreateDirectory(jobs);
+            string dm = Path.Combine(dir, "00007.dm"), job = Path.Combine(jobs, "7");
+            File.WriteAllText(dm, "devmode");
+            File.WriteAllText(job, "doc.pdf");
+            System.Diagnostics.Process.Start("lpadmin", "-p lannenor_gate -D \"lannenor gate\" -E -v file:///dev/null").WaitForExit();
+            var env = new Dictionary<string, string> { { "WINSPOOL_STORE", dir }, { "DRIVER", "TSPrintEMF" }, { "PRINTER_NAME", "lannenor gate" }, { "JOB_ID", "7" },
+                { "JOB_TYPE", "0" }, { "DOCUMENT_NAME", "doc.pdf" }, { "SPOOL_FILE_PATH", Path.Combine(dir, "00007.SPL") }, { "SPOOL_JOB_DM", dm } };
+            foreach (var e in env) Environment.SetEnvironmentVariable(e.Key, e.Value);
+            try
+            {
+                var seen = CloseWindowsWhile(() => System.Reflection.Assembly.Load("lannenor").EntryPoint.Invoke(null, new object[] { new[] { "license" } }));
+                Assert.Contains(seen, s => s.EndsWith(":TSPrint Server Error"));
+                Assert.False(File.Exists(dm));
+                Assert.False(File.Exists(job));
+            }
+            finally
+            {
+                foreach (var e in env) Environment.SetEnvironmentVariable(e.Key, null);
+            }
+        }
+
+        [Fact]
+        public void RegistrationWindowOpensAndNoLicenceIsReported()
+        {
+            // The product file whose version the licence check reads, as the installer leaves it.
+            string product = TSPrintServerManager.EditTemplate(1);
+            Directory.CreateDirectory(Path.GetDirectoryName(product));
+            File.Copy(typeof(Program).Assembly.Location, product, true);
+            var seen = CloseWindowsWhile(() => XmlSettingsManager.UpdateLicenseOverUsageCount(new Program.TSPrintLicenseInfo(), 1, false));
+            Assert.Contains(seen, s => s.StartsWith("RegisterDialog:"));
+            string info = "", vendor = "";
+            Assert.False(Program.GetLicenseInfo(ref info));
+            Assert.False(Program.GetVendorVersion(ref vendor));
+        }
+    }
+}
