@@ -84,9 +84,8 @@ namespace lannenor
             {
                 Label label = new Label();
                 Button okButton = new Button();
-                label.Location = new System.Drawing.Point(12, 12);
-                label.MaximumSize = new System.Drawing.Size(400, 0);
-                label.AutoSize = true;
+                label.Dock = DockStyle.Fill;
+                label.Padding = new Padding(12);
                 label.Text = message;
                 okButton.Text = "OK";
                 okButton.DialogResult = DialogResult.OK;
@@ -94,8 +93,7 @@ namespace lannenor
                 this.Controls.Add(label);
                 this.Controls.Add(okButton);
                 this.AcceptButton = okButton;
-                this.AutoSize = true;
-                this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+                this.ClientSize = new System.Drawing.Size(440, 160);
                 this.FormBorderStyle = FormBorderStyle.FixedDialog;
                 this.MaximizeBox = false;
                 this.MinimizeBox = false;
