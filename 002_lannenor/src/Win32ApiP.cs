@@ -86,7 +86,7 @@ namespace lannenor
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelClose")]
         public static extern bool WaitNamedPipe(IntPtr wth);
 
-        [DllImport("vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelClose")]
+        [DllImport("wfapi.dll", EntryPoint = "WFVirtualChannelClose", SetLastError = true)]
         public static extern bool DisposeNamedPipeClient(IntPtr s);
 		
         /// <summary>
