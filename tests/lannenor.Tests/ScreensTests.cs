@@ -94,7 +94,7 @@ namespace lannenor.Tests
             typeof(Program).GetMethod("NormalIO", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { printer, new string[0] });
         }
 
-        [Fact(Skip = "a network job crashes in FileManager's channel close (COORD, H-002b)")]
+        [Fact]
         public void Job8_PickerListsSessionsLoadsTheChosenClientsPrintersAndSendsTheJobThere()
         {
             var picker = new NetworkPrinterDialog();
