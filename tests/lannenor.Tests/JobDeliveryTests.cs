@@ -9,6 +9,10 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
+// The jobs reset Program's and FileManager's statics (a job is a process of its own), so no other
+// test of this assembly runs beside them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace lannenor.Tests
 {
     // Jobs behind the licence gate (issues 9 and 12), started where Program.Main would hand them on,
@@ -38,7 +42,8 @@ namespace lannenor.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", null);
-            if (Directory.Exists("/tsclient")) Directory.Delete("/tsclient", true);
+            foreach (string folder in new[] { "/tsclient/TSPrintDrive", "/tsclient/Android" })
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
 
         // A job runs in a process of its own: the statics start fresh, as Main finds them.
@@ -142,19 +147,35 @@ namespace lannenor.Tests
             Assert.True(seen.Any(s => s.Contains("Invalid command line option specified")), string.Join("|", seen));
             Assert.Empty(Received());
 
-            string file = Job(Pdf);
+            // RunCommand ends with Application.Exit, which would end this process's later dialogs:
+            // the commands run in an application domain of their own.
+            AppDomain domain = AppDomain.CreateDomain("commands", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(RunCommands);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void RunCommands()
+        {
+            var test = new JobDeliveryTests();
+            string file = test.Job(Pdf);
             foreach (var c in new[] { Tuple.Create("send", "sendfile"), Tuple.Create("open", "openfile"),
                 Tuple.Create("printdialog", "adobeprintdialogpassword"), Tuple.Create("mail", "mail") })
             {
                 NewProcess();
-                NormalIO("TSPrint Default", Job(Pdf), "", c.Item1, file);
-                var got = Received();
+                NormalIO("TSPrint Default", test.Job(Pdf), "", c.Item1, file);
+                var got = test.Received();
                 Assert.Equal(new[] { Key + c.Item2, Path.GetFileName(file) }, got.Select(m => m.Item1));
                 Assert.Equal(Pdf, got[1].Item2);
             }
             NewProcess();
-            NormalIO("TSPrint Default", Job(Pdf), "", "options");
-            Assert.Equal(new[] { Key + "clientoptions" }, Received().Select(m => m.Item1));
+            NormalIO("TSPrint Default", test.Job(Pdf), "", "options");
+            Assert.Equal(new[] { Key + "clientoptions" }, test.Received().Select(m => m.Item1));
         }
 
         [Fact]
@@ -176,7 +197,8 @@ namespace lannenor.Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(StubList.SelectVector(36338));
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StubList.SelectVector(36338), true))
+                    key.DeleteValue(StubList.SelectVector(36409) + Session);
             }
         }
 
