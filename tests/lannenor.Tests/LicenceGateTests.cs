@@ -7,8 +7,32 @@ using Xunit;
 
 namespace lannenor.Tests
 {
-    public class LicenceGateTests
+    // Main runs in a process of its own: each test starts from the statics Main finds there, installs
+    // into a folder of its own, and puts back the environment it changes.
+    public class LicenceGateTests : IDisposable
     {
+        static readonly string Dir = Path.Combine(Path.GetTempPath(), "lannenor-gate");
+        readonly Dictionary<string, string> saved = new Dictionary<string, string>();
+
+        public LicenceGateTests()
+        {
+            foreach (Type t in new[] { typeof(Program), typeof(FileManager), typeof(XmlSettingsManager) }) t.TypeInitializer.Invoke(null, null);
+            if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
+            SetEnvironment("ProgramFiles(x86)", Path.Combine(Dir, "pf"));
+        }
+
+        void SetEnvironment(string name, string value)
+        {
+            if (!saved.ContainsKey(name)) saved[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        public void Dispose()
+        {
+            foreach (var e in saved) Environment.SetEnvironmentVariable(e.Key, e.Value);
+            Directory.Delete(Dir, true);
+        }
+
         // Closes each window the code opens and records its type and title.
         static List<string> CloseWindowsWhile(Action run)
         {
@@ -32,7 +56,7 @@ namespace lannenor.Tests
         [Fact]
         public void SpoolerJobIsRefusedAtTheGateAndCleared()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "lannenor-gate");
+            string dir = Dir;
             string jobs = Path.Combine(dir, "jobs", "lannenor gate");
             Directory.CreateDirectory(jobs);
             string dm = Path.Combine(dir, "00007.dm"), job = Path.Combine(jobs, "7");
@@ -41,7 +65,8 @@ namespace lannenor.Tests
             System.Diagnostics.Process.Start("lpadmin", "-p lannenor_gate -D \"lannenor gate\" -E -v file:///dev/null").WaitForExit();
             var env = new Dictionary<string, string> { { "WINSPOOL_STORE", dir }, { "DRIVER", "TSPrintEMF" }, { "PRINTER_NAME", "lannenor gate" }, { "JOB_ID", "7" },
                 { "JOB_TYPE", "0" }, { "DOCUMENT_NAME", "doc.pdf" }, { "SPOOL_FILE_PATH", Path.Combine(dir, "00007.SPL") }, { "SPOOL_JOB_DM", dm } };
-            foreach (var e in env) Environment.SetEnvironmentVariable(e.Key, e.Value);
+            foreach (var e in env) SetEnvironment(e.Key, e.Value);
+            SetEnvironment("TSPRINT_DOCNAME", null); // Main exports the document name
             try
             {
                 var seen = CloseWindowsWhile(() => System.Reflection.Assembly.Load("lannenor").EntryPoint.Invoke(null, new object[] { new[] { "license" } }));
@@ -51,7 +76,7 @@ namespace lannenor.Tests
             }
             finally
             {
-                foreach (var e in env) Environment.SetEnvironmentVariable(e.Key, null);
+                System.Diagnostics.Process.Start("lpadmin", "-x lannenor_gate").WaitForExit();
             }
         }
 
