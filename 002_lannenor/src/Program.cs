@@ -21,7 +21,7 @@ namespace lannenor
         public const String DefaultCommand = "default";
         public const String PrintDialogCommand = "printdialog";
         public const String EmptyCommand = "";
-        private const String CommandKey = "YOUR_COMMAND_KEY";
+        private const String CommandKey = "49#6%$9$3!1#%";
         private static PrinterMode printerMode;
         public static bool reservedFlag1 = false;
         public static bool reservedFlag2 = false;

@@ -20,7 +20,7 @@ namespace lannenor.Tests
     [Collection("jobs")]
     public class JobDeliveryTests : IDisposable
     {
-        const string Key = "YOUR_COMMAND_KEY";
+        internal const string Key = "49#6%$9$3!1#%";
         static readonly string Root = Path.Combine(Path.GetTempPath(), "lannenor-jobs");
         static readonly string Install = Path.Combine(Root, "pf", "QuaroRio", "TSPrint Server");
         static readonly int Session = Process.GetCurrentProcess().SessionId;
@@ -395,7 +395,7 @@ namespace lannenor.Tests
             options.ProcessTSPrintRDR(Printer, "", "9", "report", "", "", Session);
             var files = Directory.GetFiles(Path.Combine(Client, "received", "TSPDFD"), "*.hdr").OrderBy(f => f)
                 .Select(f => File.ReadAllText(f)).Where(t => !t.Contains("printercustomdata")).ToList();
-            Assert.Equal(new[] { "49#6%$9$3!1#%defaulttext", "report.txt" }, files);
+            Assert.Equal(new[] { JobDeliveryTests.Key + "defaulttext", "report.txt" }, files);
             Assert.Equal(raw, File.ReadAllBytes(Directory.GetFiles(Path.Combine(Client, "received", "TSPDFD"), "*.dat").Single()));
         }
     }
