@@ -86,7 +86,7 @@ namespace lannenor
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelClose")]
         public static extern bool WaitNamedPipe(IntPtr wth);
 
-        [DllImport("wfapi.dll", EntryPoint = "WFVirtualChannelClose", SetLastError = true)]
+        [DllImport("vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelClose")]
         public static extern bool DisposeNamedPipeClient(IntPtr s);
 		
         /// <summary>

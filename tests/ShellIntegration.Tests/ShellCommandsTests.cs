@@ -26,15 +26,18 @@ namespace ShellIntegration.Tests
 
         // The probe command ends the process with Environment.Exit, so it runs as its own process,
         // from the build folder where the native stand-in lies; the shell sees the code modulo 256.
+        // Sessions 3 and 4 are PCoIP (vmware-rds winstations), only 3 has a client; 7 is RDP.
         [Theory]
         [InlineData("7", 0)]
         [InlineData("3", 1)]
         [InlineData("4", 2)]
         public void ProbeExitsWithTheEncodedStateOfTheSession(string session, int state)
         {
+            string sessions = Path.Combine(Path.GetTempPath(), "shell-probe");
+            Directory.CreateDirectory(Path.Combine(sessions, "3"));
+            File.WriteAllText(Path.Combine(sessions, "sessions.txt"), "3 vmware-rds#1 alice WORK PC1\n4 vmware-rds#2 bob WORK\n7 RDP-Tcp#1 carol WORK PC3\n");
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShellIntegration.exe") + "\" \"" + qUAtulUkV3(446) + "\" " + session) { UseShellExecute = false };
-            start.EnvironmentVariables["VDP_SESSIONS"] = "3,4";
-            start.EnvironmentVariables["VDP_CLIENTS"] = "3";
+            start.EnvironmentVariables["WTS_STUB_DIR"] = sessions;
             using (Process probe = Process.Start(start))
             {
                 probe.WaitForExit();

@@ -59,10 +59,15 @@ namespace TSPrintDynamicRedirection.Tests
             channel.UnloadInstance();
         }
 
-        [Fact]
-        public void SentPagesAreStoredOnTheClient()
+        // An RDP session, and a PCoIP one (a vmware-rds winstation: channels through vdp_rdpvcbridge).
+        [Theory]
+        [InlineData("RDP-Tcp#1")]
+        [InlineData("vmware-rds#1")]
+        public void SentPagesAreStoredOnTheClient(string winstation)
         {
+            File.WriteAllText(Path.Combine(dir, "sessions.txt"), "2 " + winstation + " alice WORK PC1\n");
             var channel = new ClientCommunication(2);
+            Assert.Equal("2.6.1.0", channel.GetClientVersion());
             channel.SetDocumentName(7, Encoding.ASCII.GetBytes("report.pdf"));
             channel.SendEMFFirst(7, new byte[] { 10, 11 });
             channel.SendEMFLast(7, new byte[] { 12 });
