@@ -91,16 +91,19 @@ static void *open_handle(const char *path)
 {
     void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
     void *(*klass)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
-    void *(*method)(void *, const char *, int, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name_flags");
+    void *(*desc)(const char *, int) = dlsym(RTLD_DEFAULT, "mono_method_desc_new");
+    void *(*method)(void *, void *) = dlsym(RTLD_DEFAULT, "mono_method_desc_search_in_class");
     void *(*domain)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
     void *(*string)(void *, const char *) = dlsym(RTLD_DEFAULT, "mono_string_new");
     void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
     void *(*unbox)(void *) = dlsym(RTLD_DEFAULT, "mono_object_unbox");
     int mode = 4, access = 3, share = 3, options = 0, error = 0;       /* OpenOrCreate, ReadWrite */
     void *args[6] = { NULL, &mode, &access, &share, &options, &error }, *open_method, *result, *exc = NULL;
-    if (!corlib || !klass || !method || !domain || !string || !invoke || !unbox)
+    if (!corlib || !klass || !desc || !method || !domain || !string || !invoke || !unbox)
         return (void *)(long)open(path, O_RDWR | O_CREAT, 0666);
-    open_method = method(klass(corlib(), "System.IO", "MonoIO"), "Open", 6, 6);   /* the public (string) one */
+    open_method = method(desc("System.IO.MonoIO:Open(string,System.IO.FileMode,System.IO.FileAccess,"
+                              "System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)", 1),
+                         klass(corlib(), "System.IO", "MonoIO"));
     args[0] = string(domain(), path);
     result = open_method ? invoke(open_method, NULL, args, &exc) : NULL;
     return result && !exc && !error ? *(void **)unbox(result) : (void *)-1L;
