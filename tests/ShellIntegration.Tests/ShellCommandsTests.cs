@@ -84,6 +84,19 @@ namespace ShellIntegration.Tests
         }
 
         [Fact]
+        public void RemoveLeavesALongerEntryThatStartsWithTheName()
+        {
+            string value = "before;" + qUAtulUkV3(534) + "entry";
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(qUAtulUkV3(540)))
+            {
+                key.SetValue(qUAtulUkV3(660), value);
+            }
+
+            Main(qUAtulUkV3(712), "entr");
+            Assert.Equal(value, Registry.LocalMachine.OpenSubKey(qUAtulUkV3(540)).GetValue(qUAtulUkV3(660)));
+        }
+
+        [Fact]
         public void NoArgumentsExitsAtOnce()
         {
             Main();

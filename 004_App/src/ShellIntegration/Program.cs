@@ -54,23 +54,24 @@ namespace ShellIntegration
                 return;
             }
 
-            // The entry is a prefix plus args[1], matched as a plain substring of the machine-wide
-            // value.
+            // The entry is a prefix plus args[1], matched whole in the machine-wide value: it ends
+            // at the value's end or where the next entry's prefix begins.
             String classId = qUAtulUkV3(534) + args[1];
             var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(qUAtulUkV3(540), true);
             string originalPath = (string)key.GetValue(qUAtulUkV3(660));
+            string entries = originalPath + qUAtulUkV3(534);
             
             // The entry is appended only if the value does not already contain it, so running the
             // add twice adds it once.
-            if (args[0] == qUAtulUkV3(694) && !originalPath.Contains(classId))
+            if (args[0] == qUAtulUkV3(694) && !entries.Contains(classId + qUAtulUkV3(534)))
             {
                 key.SetValue(qUAtulUkV3(660), originalPath + classId);
             }
-            if (args[0] == qUAtulUkV3(712) && originalPath.Contains(classId))
+            if (args[0] == qUAtulUkV3(712) && entries.Contains(classId + qUAtulUkV3(534)))
             {
-                // Replace removes every occurrence of the entry, not just the last one appended.
-                string newPath = originalPath.Replace(classId, @"");
-                key.SetValue(qUAtulUkV3(660), newPath);
+                // Replace removes the entry wherever it stands whole, not just the last one appended.
+                string newPath = entries.Replace(classId + qUAtulUkV3(534), qUAtulUkV3(534));
+                key.SetValue(qUAtulUkV3(660), newPath.Substring(0, newPath.Length - qUAtulUkV3(534).Length));
             }
         }
     }
