@@ -61,7 +61,8 @@ namespace TSPrintMacDll
             ZalvaTra.Instance.Debug("printJobCreatedFilePath: " + printJobCreatedFilePath, LogLevel.INFO,true);
 
             // Old files are removed first so the reader never sees a stale "DONE" marker next to
-            // new data.
+            // new data. A failure here or in the writes below is logged and handed to the caller,
+            // so a job that did not reach the share is not taken as delivered.
             try
             {
                 if (File.Exists(printJobFilePath))
@@ -75,6 +76,7 @@ namespace TSPrintMacDll
                 ZalvaTra.Instance.Debug("Message: " + p.Message, LogLevel.INFO,true);
                 ZalvaTra.Instance.Debug("InnerException: " + p.InnerException, LogLevel.INFO,true);
                 ZalvaTra.Instance.Debug("StackTrace:" + p.StackTrace, LogLevel.INFO,true);
+                throw;
             }
 
 
@@ -91,6 +93,7 @@ namespace TSPrintMacDll
                 ZalvaTra.Instance.Debug("InnerException: " + n.InnerException, LogLevel.INFO,true);
                 ZalvaTra.Instance.Debug("Message: " + n.Message, LogLevel.INFO,true);
                 ZalvaTra.Instance.Debug("StackTrace:" + n.StackTrace, LogLevel.INFO,true);
+                throw;
             }
 
         }
