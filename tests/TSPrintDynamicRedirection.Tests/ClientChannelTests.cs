@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -119,6 +120,23 @@ namespace TSPrintDynamicRedirection.Tests
             UniCliUpdate.WTSVirtualChannelClose(channel);
             using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\QuaroRio\UniCli\2\TSPrint"))
                 Assert.Equal("NOT_UNICLI", key.GetValue("MainLibPath"));
+        }
+
+        // A machine without the vendor's key yet: a registry of its own (MONO_REGISTRY_PATH, so in a
+        // process of its own), holding HKLM\SOFTWARE as Windows spells it.
+        [Fact]
+        public void ClientThatDoesNotAnswerBeforeTheVendorKeyExistsIsNoFailure()
+        {
+            string registry = Path.Combine(dir, "registry");
+            Directory.CreateDirectory(Path.Combine(registry, "LocalMachine", "SOFTWARE", "Microsoft"));
+            var start = new ProcessStartInfo("csharp", "-r:TSPrintDynamicRedirection.exe -e \"print(TSUniCli.UniCliUpdate.TsPrint_CheckAndUpdateUnicli(IntPtr.Zero, 2));\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            using (var process = Process.Start(start))
+            {
+                Assert.Equal("True", process.StandardOutput.ReadToEnd().Trim());
+                process.WaitForExit();
+            }
         }
     }
 }

@@ -76,7 +76,7 @@ namespace TSPrintDynamicRedirection
             this.ServiceName = "TSPrint Dynamic Redirection";
            
             this.EventLog.Source = ServiceName;
-            this.EventLog.Log = "Application TSPrint Dynamic Redirection";
+            this.EventLog.Log = "Application";
             this.CanHandlePowerEvent = true;
             this.CanHandleSessionChangeEvent = true;
             this.CanPauseAndContinue = true;
@@ -192,7 +192,7 @@ namespace TSPrintDynamicRedirection
                         {
                             try
                             {
-                                regkey.DeleteSubKey("TSPrint");
+                                regkey.DeleteSubKey("TSPrint", false);
                                 regkey.Close();
                             }
                             catch(Exception ex)
@@ -451,7 +451,7 @@ namespace TSPrintDynamicRedirection
                 sec = key.GetAccessControl();
                 System.Security.AccessControl.RegistryAccessRule regRule = new System.Security.AccessControl.RegistryAccessRule(
                 account.ToString(), // Everyone
-                System.Security.AccessControl.RegistryRights.FullControl, // What rights should be applied
+                System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.CreateSubKey, // What rights should be applied
                 System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, // Allowing everyone to see and create sub keys
                 System.Security.AccessControl.PropagationFlags.None, // We want to set all entries in this directory
                 System.Security.AccessControl.AccessControlType.Allow); // Allow

@@ -89,7 +89,7 @@ namespace TSUniCli
         /// <summary>
         /// Full update loop. Each round asks the native updater what to send, writes it, then waits
         /// for one reply and reports it back. The loop ends when the updater has nothing to send, a
-        /// write fails, or an answer is rejected.
+        /// write or read fails, a reply is shorter than its header, or an answer is rejected.
         /// </summary>
         public static bool Do(IntPtr chHandle, string productName, int sessionId = -1, Action<string> logWrite = null, bool showGui = false)
         {
@@ -99,7 +99,7 @@ namespace TSUniCli
 
             string confFilePath = ConfigFileDir(productName);
 
-            // The returned updater handle is never passed to UniCliClose here.
+            // The returned updater handle is passed to UniCliClose at the end.
             IntPtr updater = UniCliInitializeByFile(confFilePath, DaldeRex.TWLog.Instance.Settings.IsLoggingEnabled, sessionId);
 
             // Replies larger than 2000 bytes cannot be received in one read.
@@ -132,6 +132,7 @@ namespace TSUniCli
                 // The read waits up to 300000 ms, which is 5 minutes, for the client's reply.
                 bRes = WTSVirtualChannelRead(channelHandle, 300000, mem_buffer, packet_size, ref bytes_readed);
                 if (logWrite != null) logWrite("Read from channel result: " + bRes.ToString() + ", error: " + Marshal.GetLastWin32Error());
+                if (!bRes) break;
                 Marshal.Copy(mem_buffer, buff, 0, bytes_readed.ToInt32());
 
                 // A reply starting with "UNICLI" is passed as-is; any other reply is assumed to
@@ -146,7 +147,7 @@ namespace TSUniCli
                     IntPtr head_size = mem_buffer + 4;
                     IntPtr pdu_pointer = mem_buffer + SIZEOF_PDU_HEADDER;
                     IntPtr last_data_size = new IntPtr(bytes_readed.ToInt32() - SIZEOF_PDU_HEADDER);
-                    if (!UniCliReportAnswer(updater, pdu_pointer, last_data_size)) break;
+                    if (last_data_size.ToInt32() < 0 || !UniCliReportAnswer(updater, pdu_pointer, last_data_size)) break;
                 }
             }
 
@@ -167,8 +168,9 @@ namespace TSUniCli
             if (!res && logWrite != null)
                 logWrite("Problem!\n" + errorMsg);
             
-            // Only the packet buffer is freed here.
             Marshal.FreeHGlobal(mem_buffer);
+            Marshal.FreeHGlobal(errStr);
+            UniCliClose(updater);
             return res;
         }
 
@@ -211,9 +213,9 @@ namespace TSUniCli
             if (mainLibPath == "NOT_UNICLI") return true;
 
             var up = new UniCliOverrideProc(mainLibPath);
-            // 21 + 500 + 500 bytes matches the marshalled struct size: 21 tag bytes plus two
-            // 250-char Unicode fields.
-            IntPtr mem_buff = Marshal.AllocHGlobal(21 + 500 + 500);
+            // The marshalled struct size: 21 tag bytes, one byte of padding that aligns the two
+            // 250-char Unicode fields, and those fields' 500 bytes each (1022 bytes).
+            IntPtr mem_buff = Marshal.AllocHGlobal(Marshal.SizeOf(up));
             // fDeleteOld is true on a freshly allocated and uninitialised buffer.
             Marshal.StructureToPtr(up, mem_buff, true);
             IntPtr bytesWritten = IntPtr.Zero;
@@ -294,9 +296,10 @@ namespace TSUniCli
         {
             int curSessionId = sessionId < 0 ? Process.GetCurrentProcess().SessionId : sessionId;
 
-            RegistryKey UnicliKey = CreateSubKey(Registry.LocalMachine, "SOFTWARE", "QuaroRio", "UniCli", curSessionId.ToString(), productName);
+            RegistryKey UnicliKey = null;
             try
             {
+                UnicliKey = CreateSubKey(Registry.LocalMachine, "SOFTWARE", "QuaroRio", "UniCli", curSessionId.ToString(), productName);
                 if (UnicliKey == null)
                     return false;
                 UnicliKey.SetValue("MainLibPath", "NOT_UNICLI", RegistryValueKind.String);

@@ -74,11 +74,11 @@ namespace printManagement
             int strLen;
             string winstationName = "";
 
-            if (WTSQuerySessionInformation(System.IntPtr.Zero, sessionId, WtsInfoClass.WTSWinStationName, out buffer, out strLen) && strLen > 1)
+            if (WTSQuerySessionInformation(System.IntPtr.Zero, sessionId, WtsInfoClass.WTSWinStationName, out buffer, out strLen))
             {
                 winstationName = Marshal.PtrToStringAnsi(buffer);
                 WTSFreeMemory(buffer);
-                if (winstationName != null && winstationName.ToLower().StartsWith("ica"))
+                if (strLen > 1 && winstationName != null && winstationName.ToLower().StartsWith("ica"))
                 {
                     return true;
                 }
@@ -628,7 +628,7 @@ namespace printManagement
                         receivedData.Dispose();
                         if (dataBytes.Length != expectedLength)
                         {
-                            Array.Resize(ref dataBytes, expectedLength);
+                            throw new ClientCommunicationException();
                         }
 
                         returnedData = dataBytes;

@@ -6,10 +6,9 @@ namespace printManagement
     internal partial class WtsApi32
     {
         /// <summary>
-        /// This is true for 6.2 and later and for any 6.x with a minor version above 1, but false
-        /// for 7.0 or 10.0, whose minor version is 0.
+        /// This is true for 6.2 (Windows 8 / Server 2012) and every later version, 10.0 included.
         /// </summary>
-        private static bool IsWin2012 = Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor > 1;
+        private static bool IsWin2012 = Environment.OSVersion.Version >= new Version(6, 2);
 
         /// <summary>
         /// The numeric values are passed straight to WTSQuerySessionInformation and must keep their

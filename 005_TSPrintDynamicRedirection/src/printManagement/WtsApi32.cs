@@ -18,16 +18,16 @@ namespace printManagement
                 IntPtr ppBuffer;
                 int pBytesReturned;
                 string wtsStationName = "";
-                // Requiring more than one returned byte skips the empty-string case, so the buffer
-                // is freed only on the path that reads it.
-                if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WtsInfoClass.WTSWinStationName, out ppBuffer, out pBytesReturned) && pBytesReturned > 1)
+                // Every buffer the query returns is freed, the one of an empty name (one byte) too;
+                // only a name of more than one byte is looked at.
+                if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WtsInfoClass.WTSWinStationName, out ppBuffer, out pBytesReturned))
                 {
                     // The station name is read as ANSI before the buffer is handed back to
                     // WTSFreeMemory, because the pointer is invalid after that call.
                     wtsStationName = Marshal.PtrToStringAnsi(ppBuffer);
                     WTSFreeMemory(ppBuffer);
 
-                    if (wtsStationName != null && wtsStationName.ToLower().StartsWith("vmware-rds"))
+                    if (pBytesReturned > 1 && wtsStationName != null && wtsStationName.ToLower().StartsWith("vmware-rds"))
                         return true;
                 }
             }
