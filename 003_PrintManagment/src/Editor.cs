@@ -198,20 +198,24 @@ namespace PrintManagment
                 flag = false;
                 TwMessageBox.Show("Please enter printer name", "Printer Editor", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
-            // An existing printer is deleted only if it belongs to the product; it is removed
-            // before creation so the new one can take the name. Any other printer with that name
-            // blocks the save. The delete runs even when the name check above has already failed.
+            // An existing printer is deleted only if it belongs to the product and the name check
+            // above passed; it is removed before creation so the new one can take the name. Any
+            // other printer with that name blocks the save.
             if (num2 == 1)
             {
                 if (PrintManagerForm.istwprinters(prnName))
                 {
-                    PrintSpoolerAPI.DeletePrinter(zero);
+                    if (flag)
+                    {
+                        PrintSpoolerAPI.DeletePrinter(zero);
+                    }
                 }
                 else
                 {
                     TwMessageBox.Show("Printer allready exist", "Printer Editor", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     flag = false;
                 }
+                PrintSpoolerAPI.ClosePrinter(zero);
             }
             if (flag)
             {

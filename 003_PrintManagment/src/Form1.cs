@@ -74,23 +74,28 @@ namespace PrintManagment
 
                     // A printer counts as one of this server's only when its port is one of the
                     // two TSPrint ports and its driver is not TSPrintRDR. Port names are compared
-                    // exactly, including case.
-                    if (newPrinter.pPortName == "TSPRINTPort:" 
-                        || newPrinter.pPortName == "TSPrintPrt01:")
+                    // ignoring case, as the spooler does.
+                    if (string.Equals(newPrinter.pPortName, "TSPRINTPort:", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(newPrinter.pPortName, "TSPrintPrt01:", StringComparison.OrdinalIgnoreCase))
                     {
 
                         if (!newPrinter.pDriverName.Equals("TSPrintRDR"))
                         {
+                            Marshal.FreeHGlobal(printerinfoout);
+                            PrintSpoolerAPI.ClosePrinter(hPrinter);
                             return true;
                         }
                     }
 
+                    Marshal.FreeHGlobal(printerinfoout);
+                    PrintSpoolerAPI.ClosePrinter(hPrinter);
                     return false;
 
                 }
                 Marshal.FreeHGlobal(printerinfoout);
             }
 
+            PrintSpoolerAPI.ClosePrinter(hPrinter);
             return false;
 
 
@@ -120,6 +125,8 @@ namespace PrintManagment
                     PrintSpoolerAPI.PRINTER_INFO_2 newPrinter = new PrintSpoolerAPI.PRINTER_INFO_2();
                     newPrinter = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(printerinfoout, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
 
+                    Marshal.FreeHGlobal(printerinfoout);
+                    PrintSpoolerAPI.ClosePrinter(hPrinter);
                     return newPrinter.pDriverName;
 
                 }
@@ -127,6 +134,7 @@ namespace PrintManagment
             }
 
 
+            PrintSpoolerAPI.ClosePrinter(hPrinter);
             return "";
 
         }
@@ -174,12 +182,15 @@ namespace PrintManagment
                         }                        
                     }
 
+                    Marshal.FreeHGlobal(printerinfoout);
+                    PrintSpoolerAPI.ClosePrinter(hPrinter);
                     return list; 
                     
                 }
                 Marshal.FreeHGlobal(printerinfoout);
             }
 
+            PrintSpoolerAPI.ClosePrinter(hPrinter);
             return new ArrayList(); 
         }
 
@@ -467,6 +478,7 @@ namespace PrintManagment
                     dCreateHPrinter.DesiredAccess = 0x000F000C;
                     PrintSpoolerAPI.OpenPrinter(printername, out hprinter, ref dCreateHPrinter);
                     PrintSpoolerAPI.DeletePrinter(hprinter);
+                    PrintSpoolerAPI.ClosePrinter(hprinter);
                     // After deleting, the list is rebuilt and the users pane is cleared, because
                     // it showed the deleted printer's accounts.
                     ReadPrinter();
@@ -511,7 +523,7 @@ namespace PrintManagment
             }
         }
 
-        internal static void CreatePrinter(string printerName, string printerDriver, string printerFunction)
+        internal static bool CreatePrinter(string printerName, string printerDriver, string printerFunction)
         {
             try
             {
@@ -563,6 +575,7 @@ namespace PrintManagment
                 if (hPrinter == 0)
                 {
                     int getlasterr = PrintSpoolerAPI.GetLastError();
+                    return false;
                 }
 
                 PrintSpoolerAPI.ClosePrinter(hPrinter);
@@ -576,10 +589,11 @@ namespace PrintManagment
                             new IniPdfwriter.IniFile(Create.installdir("printers.txt"));
 
                 iniFile.IniWriteValue("Printers", printerName, printerFunction);
+                return true;
             }
             catch (Exception ex)
             {
-
+                return false;
             }
 
         }

@@ -124,7 +124,9 @@ namespace PrintManagment
 				printerInfo.pSecurityDescriptor = pSecurityDescriptor;
 				// Level 2 matches the PRINTER_INFO_2 passed; a non-zero return is a handle to the
 				// new printer.
-				if(PrintSpoolerAPI.AddPrinter("", 2, ref printerInfo) != 0)
+				int newPrinterHandle = PrintSpoolerAPI.AddPrinter("", 2, ref printerInfo);
+				SecurityAPI.LocalFree(pSecurityDescriptor);
+				if(newPrinterHandle != 0)
 				{
 					success = true;
 					Log("Printer \"" + printerName + "\" created...");
@@ -134,7 +136,7 @@ namespace PrintManagment
 					Log("Create Printer \"" + printerName + "\" failed...");
 				}
 
-				PrintSpoolerAPI.ClosePrinter(printerHandle);
+				PrintSpoolerAPI.ClosePrinter(newPrinterHandle);
 			}
 			else
 			{

@@ -129,6 +129,7 @@ namespace PrintManagment
 					IntPtr printerHandle = IntPtr.Zero;
 					PrintSpoolerAPI.OpenPrinter(selectedPrinterName, out printerHandle, ref defaults);
 					PrintSpoolerAPI.DeletePrinter(printerHandle);
+					PrintSpoolerAPI.ClosePrinter(printerHandle);
 
 					ReadPrinter();
 					usersListBox.ClearAll();
@@ -280,11 +281,14 @@ namespace PrintManagment
 							list.Add(match.Groups[1].Value);
 						}
 					}
+					Marshal.FreeHGlobal(pAddr);
+					PrintSpoolerAPI.ClosePrinter(hPrinter);
 					return list;
 				}
 				// Take care of cleanup.
 				Marshal.FreeHGlobal(pAddr);
 			}
+			PrintSpoolerAPI.ClosePrinter(hPrinter);
 			return new ArrayList();
 		}
 
@@ -308,11 +312,14 @@ namespace PrintManagment
 				if (PrintSpoolerAPI.GetPrinter(hPrinter, 2, pAddr, dwBytesNeeded, out dwBytesNeeded))
 				{
 					PrintSpoolerAPI.PRINTER_INFO_2 pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pAddr, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
+					Marshal.FreeHGlobal(pAddr);
+					PrintSpoolerAPI.ClosePrinter(hPrinter);
 					return pi2.pDriverName;
 				}
 				// Take care of cleanup.
 				Marshal.FreeHGlobal(pAddr);
 			}
+			PrintSpoolerAPI.ClosePrinter(hPrinter);
 			return "";
 		}
 
@@ -342,13 +349,14 @@ namespace PrintManagment
 					PrintSpoolerAPI.PRINTER_INFO_2 pi2 = new  PrintSpoolerAPI.PRINTER_INFO_2();
 					pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pAddr, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
 					// Only printers on the two product ports count, and the TSPrintRDR driver is
-					// excluded even there. Port names are compared case-sensitively, so a printer
-					// whose port is reported as "TSPRINTport:" (the spelling CreatePrinter uses)
-					// is not matched.
-					if (pi2.pPortName == "TSPRINTPort:" || (pi2.pPortName == "TSPrintPrt01:"))
+					// excluded even there. Port names are compared ignoring case, as the spooler
+					// does, so "TSPRINTport:" (the spelling CreatePrinter uses) is matched too.
+					if (string.Equals(pi2.pPortName, "TSPRINTPort:", StringComparison.OrdinalIgnoreCase) || string.Equals(pi2.pPortName, "TSPrintPrt01:", StringComparison.OrdinalIgnoreCase))
 					{
 						if (!pi2.pDriverName.Equals("TSPrintRDR"))
 						{
+							Marshal.FreeHGlobal(pAddr);
+							PrintSpoolerAPI.ClosePrinter(hPrinter);
 							return true;
 						}
 					}
@@ -357,6 +365,7 @@ namespace PrintManagment
 				// Take care of cleanup.
 				Marshal.FreeHGlobal(pAddr);
 			}
+			PrintSpoolerAPI.ClosePrinter(hPrinter);
 			return false;
 		}
 
@@ -454,10 +463,9 @@ namespace PrintManagment
 
         /// <summary>
         /// Creates a printer with the default descriptor, applies default properties, then records
-        /// its function in printers.txt. Any exception is swallowed, so the caller gets no sign
-        /// that a step failed.
+        /// its function in printers.txt. Returns false when AddPrinter fails or a step throws.
         /// </summary>
-        internal static void CreatePrinter(string printerName, string printerDriver, string printerFunction)
+        internal static bool CreatePrinter(string printerName, string printerDriver, string printerFunction)
 		{
 			try
 			{
@@ -492,22 +500,23 @@ namespace PrintManagment
 					pSetuparguments1.pComment = "TSPrint Network";
 				}
 
-				// AddPrinter returns 0 on failure. The handle it returns is closed either way.
+				// AddPrinter returns 0 on failure, which stops here; a handle it returns is closed.
 				int flResult = PrintSpoolerAPI.AddPrinter("", 2, ref pSetuparguments1);
 				if (flResult == 0)
 				{
 					int error = PrintSpoolerAPI.GetLastError();
+					return false;
 				}
 				PrintSpoolerAPI.ClosePrinter(flResult);                
 
 				PrinterProperties.SetDefaultPrinterProperties(printerName, printerDriver, "");
                 
-				// printers.txt is written only after AddPrinter is attempted; a failed add still
-				// leaves a line in the file.
+				// printers.txt is written only after AddPrinter succeeded.
 				IniFile tsprintingSettings = new IniFile(GetInstallDir(@"printers.txt"));
 				tsprintingSettings.IniWriteValue("Printers", printerName, printerFunction);
+				return true;
 			}
-			catch (Exception) { }
+			catch (Exception) { return false; }
 		}        
 	}
 
@@ -543,8 +552,8 @@ namespace PrintManagment
 		//https://msdn.microsoft.com/en-us/library/windows/desktop/dd183539(v=vs.85).aspx
 		public struct PRINTER_DEFAULTS
 		{
-			public uint pDatatype;
-			public uint pDevMode;
+			public IntPtr pDatatype;
+			public IntPtr pDevMode;
 			public uint DesiredAccess;
 		}
 

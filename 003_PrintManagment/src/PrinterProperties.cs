@@ -72,8 +72,8 @@ namespace PrintManagment
 			{
 				IntPtr printerHandle;
 				PRINTER_DEFAULTS defaults = new PRINTER_DEFAULTS();
-				defaults.pDatatype = 0;
-				defaults.pDevMode = 0;
+				defaults.pDatatype = IntPtr.Zero;
+				defaults.pDevMode = IntPtr.Zero;
 				// 0xF000C combines full standard rights with printer administer and use access,
 				// which SetPrinter needs to change attributes.
 				defaults.DesiredAccess = 0xF000C;
@@ -113,6 +113,8 @@ namespace PrintManagment
 						// Command 0 applies the structure's settings instead of running a printer
 						// control command such as pause or purge.
 						SetPrinter(printerHandle, dwLevel, dwBuf, 0);
+						Marshal.DestroyStructure(dwBuf, typeof(PRINTER_INFO_5));
+						Marshal.FreeHGlobal(dwBuf);
 					}
 					Marshal.FreeHGlobal(phPrinter);
 				

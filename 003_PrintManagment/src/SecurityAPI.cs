@@ -23,7 +23,7 @@ namespace PrintManagment
         private static extern bool ConvertSecurityDescriptorToStringSecurityDescriptor(IntPtr SecurityDescriptor, int RequestedStringSDRevision, int SecurityInformation, out IntPtr StringSecurityDescriptor, out int StringSecurityDescriptorLen);
 
         [DllImport("kernel32.dll")]
-        private static extern IntPtr LocalFree(IntPtr hMem);
+        internal static extern IntPtr LocalFree(IntPtr hMem);
 
         /// <summary>
         /// The DACL of a security descriptor as SDDL; empty when there is none.

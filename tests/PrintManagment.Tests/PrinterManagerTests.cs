@@ -112,6 +112,16 @@ namespace PrintManagment.Tests
             return new IniPdfwriter.IniFile(PrintManagerForm.GetInstallDir("printers.txt")).IniReadValue("Printers", printer);
         }
 
+        /// <summary>The handle an open gets; the stand-in gives the lowest free one, so a handle left open moves it on.</summary>
+        private static IntPtr OpenAndClose(string printer)
+        {
+            IntPtr handle;
+            PrintSpoolerAPI.PRINTER_DEFAULTS defaults = new PrintSpoolerAPI.PRINTER_DEFAULTS();
+            PrintSpoolerAPI.OpenPrinter(printer, out handle, ref defaults);
+            PrintSpoolerAPI.ClosePrinter(handle);
+            return handle;
+        }
+
         [Fact]
         public void Job13_WindowListsProductPrintersWithFunctionDriverAndUsers()
         {
@@ -132,6 +142,30 @@ namespace PrintManagment.Tests
                 Select(window, text);
                 Assert.Equal(new[] { @"BUILTIN\Administrators", @"BUILTIN\Users" }, Field<TwListBox>(window, "usersListBox").Items);
             }
+        }
+
+        [Fact]
+        public void WindowListsPrintersOnAProductPortInAnyCaseAndLeavesNoPrinterOpen()
+        {
+            // The installer registered the port as CreatePrinter spells it.
+            File.WriteAllText(Path.Combine(root, "spool", "ports.txt"), "TSPRINTport:\nTSPrintPrt01:\n");
+            string printer = Printer("pm13case");
+            Assert.True(PrintManagerForm.CreatePrinter(printer, "TSPrintDRV", "TSPrint Default"));
+            IntPtr handle = OpenAndClose(printer);
+            using (PrintManagerForm window = OpenWindow())
+            {
+                Assert.Equal(new[] { printer, "TSPrint Default", "TSPrintDRV" }, Row(window, printer));
+            }
+            Assert.Equal(handle, OpenAndClose(printer));
+        }
+
+        [Fact]
+        public void CreatePrinterOverAnExistingNameFailsAndRecordsNothing()
+        {
+            string other = Printer("pm13taken");
+            PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintDRV", "");
+            Assert.False(PrintManagerForm.CreatePrinter(other, "TSPrintEMF", "TSPrint PDF"));
+            Assert.Equal("", Function(other));
         }
 
         [Fact]
@@ -239,6 +273,27 @@ namespace PrintManagment.Tests
                 Assert.Equal("Printer Editor", caption);
                 Assert.Equal("TSPrintDRV", PrintManagerForm.GetPrinterDriverName(other));
                 Assert.Equal("", Function(other));
+            }
+        }
+
+        [Fact]
+        public void EditorKeepsThePrinterWhenItsNameIsCleared()
+        {
+            string printer = Printer("pm14keep");
+            PrintManagerForm.CreatePrinters(Sddl, printer, "TSPRINTPort:", "TSPrintXPS", "TSPrint PDF");
+            using (PrintManagerForm window = OpenWindow())
+            {
+                Select(window, printer);
+                string caption = null;
+                WhenOpen(f => f is Editor, editor =>
+                {
+                    WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
+                    Edit(editor, "", "TSPrint PDF", "TSPrintXPS");
+                    editor.Close();
+                });
+                ClickMenu(window, "Settings");
+                Assert.Equal("Printer Editor", caption);
+                Assert.Equal("TSPrintXPS", PrintManagerForm.GetPrinterDriverName(printer));
             }
         }
 
