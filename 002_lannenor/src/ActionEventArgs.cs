@@ -67,13 +67,16 @@ namespace lannenor
                 // holds a pointer to it.
                 fileInfo = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
                 Marshal.StructureToPtr(file, fileInfo, false);
+                // The copy points to the file info's path string, so this object frees it.
+                GC.SuppressFinalize(file);
             }
             /// <summary>
-            /// Memory is freed only when the finalizer runs, so it stays valid for the whole native
-            /// call while data is still referenced.
+            /// Memory, the path string with it, is freed only when the finalizer runs, so it stays
+            /// valid for the whole native call while data is still referenced.
             /// </summary>
             ~WinTrustData()
             {
+                Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(fileInfo, (int)Marshal.OffsetOf(typeof(WinTrustFileInfo), "filePath")));
                 Marshal.FreeCoTaskMem(fileInfo);
             }
         }

@@ -91,7 +91,7 @@ namespace lannenor
             {
                 // data points past the 8-byte record header (type and size), so subtracting 8
                 // gives the record start.
-                recordStart = data.ToInt32() - 8;
+                recordStart = data.ToInt64() - 8;
             }
 
             if (recordType == EmfPlusRecordType.EmfEof)

@@ -398,9 +398,9 @@ namespace lannenor
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(25209), TemplateSite.currentContainer, true);
 
                 // Unlike the equality checks above, the first value is matched with Contains here.
-                // diskList is only built for the new print mode, so this branch relies on
-                // newPrintMode having been set.
-                if (windowID != null
+                // diskList is only built for the new print mode; without it the run takes the
+                // branch below.
+                if (diskList != null && windowID != null
                     && (windowID.Contains(StubList.SelectVector(18051))
                     || windowID.Equals(StubList.SelectVector(13918))))
                 {
@@ -428,10 +428,8 @@ namespace lannenor
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(25268) + dg, TemplateSite.currentContainer, true);
                     try
                     {
-                        // windowID is dereferenced without a null check here, so a null windowID
-                        // with a non-null handlerLength throws NullReferenceException, which the
-                        // outer catch logs.
-                        if (handlerLength != null && windowID.Contains(StubList.SelectVector(24040)))
+                        // windowID may be null here when arguments are given.
+                        if (handlerLength != null && windowID != null && windowID.Contains(StubList.SelectVector(24040)))
                         {
                             TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(25313), TemplateSite.currentContainer, true);
                             XmlFileToken.SelectVector(StubList.SelectVector(25370) + om(StubList.SelectVector(2562)) + StubList.SelectVector(25377), dg, StubList.SelectVector(8759) + dg + StubList.SelectVector(8759));
@@ -774,10 +772,8 @@ namespace lannenor
 
                     if (args[0].ToLower().Contains(StubList.SelectVector(26395)))
                     {
-                        // Substring(9) is applied to mode, not to args[0]. It throws
-                        // ArgumentOutOfRangeException when mode has fewer than 9 characters, and
-                        // the outer catch logs that.
-                        nextNode = mode.Substring(9);
+                        // The text after the first 9 characters of the argument is the value.
+                        nextNode = args[0].Substring(9);
                     }
 
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(26414)) == 0)

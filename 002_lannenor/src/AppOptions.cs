@@ -634,10 +634,10 @@ namespace lannenor
 
                     if (type == NativeMethods.HelperCode.Code3)
                     {
-                        // The read position is saved before any read. The stream is then
-                        // repositioned to the same place whether or not the body was read, or
-                        // whether reading it threw.
-                        long position = _readStream.Position + 8 + size; //+8 to skip header data
+                        // The end of the body is saved before any read (the 8-byte header is
+                        // already read). The stream is then repositioned to the same place
+                        // whether or not the body was read, or whether reading it threw.
+                        long position = _readStream.Position + size;
                         try
                         {
                             // The first devmode record is kept and used for the first page. A

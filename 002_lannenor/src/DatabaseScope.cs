@@ -108,7 +108,7 @@ namespace lannenor
                     {
                         // Iterate through 
 
-                        oi.Append((char)Marshal.ReadByte((IntPtr)((uint)iq + it)));
+                        oi.Append((char)Marshal.ReadByte((IntPtr)(iq.ToInt64() + it)));
                     }
                 }
                 finally

@@ -638,9 +638,9 @@ namespace lannenor
 								if (blockType == ContextFactory.BitmapHelper.propStoreAvailable)
 								{
 									// The target is computed before reading so the stream lands
-									// after this block whatever the branches below consume; it
-									// adds 8 to the position that already sits past the header.
-									long pos = readStream.Position + 8L + blockLength;
+									// after this block whatever the branches below consume; the
+									// position already sits past the header.
+									long pos = readStream.Position + blockLength;
 									try
 									{
 										// Because && binds tighter than ||, a null buffer always

@@ -120,7 +120,8 @@ namespace lannenor
 			{
 				FileManager.selectedSession = Process.GetCurrentProcess().SessionId;
 			}
-			if (FileManager.sessionMutex == null)
+			bool newMutex = FileManager.sessionMutex == null;
+			if (newMutex)
 			{
 				MutexSecurity mutexSecurity = new MutexSecurity();
 				mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
@@ -166,10 +167,10 @@ namespace lannenor
 				FileManager.reasonLength = true;
 				return true;
 			}
-			// The mutex is taken only on the first call, while cl is still true. After that, cl
-			// stays false for the life of the process, and the lock is held until LaunchIO or a failed
-			// send releases it.
-			if (FileManager.cl)
+			// The mutex is taken on the first call, while cl is still true, and again on the call
+			// that made a new one after LaunchIO or a failed send released the last. cl stays false
+			// for the life of the process.
+			if (FileManager.cl || newMutex)
 			{
 				FileManager.cl = false;
 				try
@@ -384,23 +385,21 @@ namespace lannenor
 				int num3 = 4996;
 				int num4 = activeKeywords.Length - num2;
 				byte[] array2 = new byte[4996];
-				if (num4 < 4996)
+				if (num4 < 4992)
 				{
-					num3 = num4;
-					// The last frame is sized to the remaining byte count num4, yet it still
-					// reserves 4 bytes for the tag. Only num4 - 4 payload bytes are copied into
-					// it, while num2 still advances by the full 4992.
-					array2 = new byte[num4];
+					num3 = num4 + 4;
+					// The last frame holds the tag and the remaining num4 payload bytes.
+					array2 = new byte[num4 + 4];
 				}
 				Buffer.BlockCopy(array, 0, array2, 0, 4);
 				Buffer.BlockCopy(activeKeywords, num2, array2, 4, num3 - 4);
-				// When num2 passes the payload length, the trailer frame below is sent. That frame
+				// When num2 reaches the payload length, the trailer frame below is sent. That frame
 				// holds the same 4-byte tag and a fixed 4-byte marker, so the client can tell
 				// which frames belong to one message.
 				num2 += 4992;
 				flag = ResourceService.LoadResource(FileManager.previousQuery, array2, array2.Length, ref num);
 				TWLog.Instance.Debug("Write data to Citrix, handle: " + FileManager.previousQuery.ToString() + ", written: " + num, LogLevel.INFO, true);
-				if (num2 > activeKeywords.Length)
+				if (num2 >= activeKeywords.Length)
 				{
 					byte[] array3 = new byte[8];
 					Buffer.BlockCopy(array, 0, array3, 0, 4);
@@ -571,6 +570,7 @@ namespace lannenor
 					ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle);
 					Thread.Sleep(100);
 					FileManager.optionsCache = IntPtr.Zero;
+					FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 				}
 				// Releasing here is paired with the WaitOne in LoadResource or above. If the mutex
 				// is not owned, ReleaseMutex throws and the catch swallows it.
@@ -607,10 +607,13 @@ namespace lannenor
 					if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.windowInitialized)
 					{
 						ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
+						FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 					}
 					if (FileManager.optionsCache != IntPtr.Zero && !FileManager.windowInitialized)
 					{
 						ResourceService.LoadResource(FileManager.optionsCache);
+						FileManager.optionsCache = IntPtr.Zero;
+						FileManager.checkChannelOpened = false;
 					}
 					Thread.Sleep(100);
 				}

@@ -378,9 +378,8 @@ namespace lannenor
                     parameters.Add("-dCompatibilityLevel=1.3");
 
                     // Separate copies are requested only for an uncollated job of more than one
-                    // copy. collate is null when no header was read, and Trim then throws into the
-                    // outer catch.
-                    if (copyNum > 1 && collate.Trim().Equals("0"))
+                    // copy. collate is null when the header has no Collate entry.
+                    if (copyNum > 1 && collate != null && collate.Trim().Equals("0"))
                     {
                          parameters.Add("-dDoNumCopies");
                     }
@@ -411,7 +410,8 @@ namespace lannenor
                     {
                         tempByte = File.ReadAllBytes(Program.envFileName);
 
-                        pipedText = Encoding.UTF8.GetString(tempByte);
+                        // One character a byte, so binary data comes back unchanged when written.
+                        pipedText = Encoding.GetEncoding(28591).GetString(tempByte);
 
                         // When this marker is present, a fixed 584-character span starting 23
                         // characters before it is cut out. The result is then converted to
@@ -424,9 +424,9 @@ namespace lannenor
 
                             pipedText = pipedText.Remove(indexOfCloseDict - 23, 584);
 
-                            // The edited text is re-encoded as UTF-8 by StreamWriter. This file is
+                            // The edited text is written back one byte a character. This file is
                             // the input to the pswrite pass.
-                            writer = new StreamWriter(fileName);
+                            writer = new StreamWriter(fileName, false, Encoding.GetEncoding(28591));
 
                             writer.Write(pipedText);
 
@@ -479,7 +479,7 @@ namespace lannenor
 
                             parameters.Add("-q");
 
-                            if (copyNum > 1 && collate.Trim().Equals("0"))
+                            if (copyNum > 1 && collate != null && collate.Trim().Equals("0"))
                             {
                                 parameters.Add("-dDoNumCopies");
                             }

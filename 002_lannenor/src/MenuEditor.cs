@@ -15,7 +15,7 @@ namespace lannenor
         private System.Drawing.Graphics.EnumerateMetafileProc emfcallback;
         private byte[] emfbytes;
         private int DIBOffset;
-        private int emfBase;
+        private long emfBase;
         private IntPtr DIBStart = IntPtr.Zero;
         private List<byte> RecordBytes = new List<byte>();
         private List<byte> Other = new List<byte>();
@@ -55,8 +55,8 @@ namespace lannenor
                 // The callback data pointer sits 8 bytes past the record start (type and size
                 // fields), so subtracting 8 gives the address of the header record; later record
                 // offsets are measured from it.
-                this.emfBase = data.ToInt32() - 8;
-                DIBStart = (IntPtr)(data.ToInt32() - 8);
+                this.emfBase = data.ToInt64() - 8;
+                DIBStart = (IntPtr)(data.ToInt64() - 8);
             }
 
             switch (recordType)
@@ -95,7 +95,7 @@ namespace lannenor
                 }
                 // Offset of this record's data within emfbytes, relying on GDI+ handing out
                 // pointers into one contiguous copy of the metafile.
-                int num = data.ToInt32() - this.emfBase;
+                int num = (int)(data.ToInt64() - this.emfBase);
                 byte[] dibheader = new byte[dataSize - DIBHeaderSize];
                 // Keeps the record's fixed fields plus 18 more bytes, so the rebuilt file header
                 // can later be swapped back for the original bytes.

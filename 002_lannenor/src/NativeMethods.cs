@@ -72,12 +72,13 @@ namespace lannenor
         #region Nested Class DevMode
         /// <summary>
         /// Pack = 1 and the field order must match the native layout exactly. One moved or resized
-        /// field shifts every field after it.
+        /// field shifts every field after it. The spooler's devmode is the Unicode one: each name
+        /// is 32 UTF-16 characters (64 bytes), 220 bytes in all.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
         public class DevMode
         {
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
             public string DeviceName;
             public short SpecVersion;
             public short DriverVersion;
@@ -97,7 +98,7 @@ namespace lannenor
             public short YResolution;
             public short TTOption;
             public short Collate;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
             public string FormName;
             public short LogPixels;
             public Int32 BitsPerPel;
@@ -234,7 +235,7 @@ namespace lannenor
             public short Milliseconds;
         };
 
-        [ StructLayout( LayoutKind.Sequential, CharSet = CharSet.Auto ) ]
+        [ StructLayout( LayoutKind.Sequential, CharSet = CharSet.Ansi ) ]
         public struct JobInfo1
         {
             public int JobId;

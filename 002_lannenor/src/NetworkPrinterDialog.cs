@@ -462,8 +462,8 @@ namespace lannenor
                     this.ShowPrinters(printers);
                 }
 
-                // Called from the worker thread, not through Invoke.
-                btnOK.Select();
+                // On the UI thread through the owner control, as the list is.
+                ((Control)args[0]).Invoke(new MethodInvoker(btnOK.Select));
 
                 // Skipped when anything above throws into the outer catch, which leaves the lock
                 // unsignalled so later loads block forever in WaitOne.

@@ -425,21 +425,21 @@ namespace lannenor
                 int num4 = 0x1384;
                 int num5 = currentContainer.Length - startIndex;
                 destinationArray = new byte[0x1384];
-                // When fewer than 4996 bytes remain, the chunk shrinks to the remaining length,
-                // and the 4-byte id still takes the first bytes of it.
-                if (num5 < 0x1384)
+                // When fewer than 4992 bytes remain, the chunk shrinks to the 4-byte id and the
+                // remaining bytes.
+                if (num5 < 0x1380)
                 {
-                    num4 = num5;
-                    destinationArray = new byte[num5];
+                    num4 = num5 + 4;
+                    destinationArray = new byte[num5 + 4];
                 }
                 Buffer.BlockCopy(bytes, 0, destinationArray, 0, 4);
                 Buffer.BlockCopy(currentContainer, startIndex, destinationArray, 4, num4 - 4);
                 startIndex += 0x1380;
                 flag = AssistantManager.TestBitmap(sessionCollection, destinationArray, destinationArray.Length, ref windowWidth);
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(22926) + sessionCollection.ToString() + StubList.SelectVector(22469) + windowWidth, TemplateSite.currentContainer, true);
-                // Once the offset passes the end, an 8-byte trailer follows: the same id plus a
+                // Once the offset reaches the end, an 8-byte trailer follows: the same id plus a
                 // fixed marker that tells the receiver this transfer is complete.
-                if (startIndex > currentContainer.Length)
+                if (startIndex >= currentContainer.Length)
                 {
                     byte[] sourceArray = new byte[8];
                     Buffer.BlockCopy(bytes, 0, sourceArray, 0, 4);
@@ -660,6 +660,7 @@ namespace lannenor
                     bool flag13 = AssistantManager.SelectVector(PackageHelper.currentContainer);
                     Thread.Sleep(100);
                     PackageHelper.caption = IntPtr.Zero;
+                    PackageHelper.currentContainer = IntPtr.Zero;
                 }
                 // The mutex is released before the fallback send, so another process can start its
                 // job while this one retries on the session channel.
@@ -700,10 +701,13 @@ namespace lannenor
                     if ((PackageHelper.currentContainer != IntPtr.Zero) && !colorPosition)
                     {
                         AssistantManager.TestBitmap(PackageHelper.currentContainer);
+                        PackageHelper.currentContainer = IntPtr.Zero;
                     }
                     if ((PackageHelper.caption != IntPtr.Zero) && !colorPosition)
                     {
                         AssistantManager.TestBitmap(PackageHelper.caption);
+                        PackageHelper.caption = IntPtr.Zero;
+                        secondaryChannelOpened = false;
                     }
                     Thread.Sleep(100);
                 }

@@ -134,7 +134,7 @@ namespace lannenor
                     envDriver.Equals("TSPrintDRV") || envDriver.Equals("TSPrintXPS")))
                 {
                     // AppOptions is only created for spooler jobs. The EMF/RDR branch further down
-                    // dereferences tempOptions, so it relies on this.
+                    // is taken only with it; other jobs go on with their file.
                     if (isSpoolerJob == true)
                     {
                         tempOptions = new AppOptions(envDriver, isSpoolerJob);
@@ -431,7 +431,7 @@ namespace lannenor
 
                 Logger.Instance.WriteLogEntry("Main method start. Got mutex.", LogLevel.Info, true);
 
-                if ((envDriver != null) && (envDriver.Contains("TSPrintEMF") || envDriver.Equals("TSPrintRDR")))
+                if ((tempOptions != null) && (envDriver.Contains("TSPrintEMF") || envDriver.Equals("TSPrintRDR")))
                 {
                     // Spool job type "0" takes the EMF path; any other value takes the RDR path.
                     if ((spoolJobType != null) && spoolJobType.Trim().Equals("0"))

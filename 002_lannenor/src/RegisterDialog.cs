@@ -306,6 +306,10 @@ namespace lannenor
 
         private void FillResultVariables()
         {
+            if (XmlSettingsManager.kd == null)
+            {
+                return;
+            }
             Dictionary<string, string> variables = XmlSettingsManager.kd.py();
             foreach (string key in variables.Keys)
             {

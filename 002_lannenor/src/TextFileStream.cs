@@ -28,7 +28,7 @@ namespace lannenor
 
         int imageQuality;
 
-        int leng;
+        long leng;
         public TextFileStream()
         {
         }
@@ -86,8 +86,8 @@ namespace lannenor
             //remember where the header starts so the record offsets can be worked out
             if (recordType == EmfPlusRecordType.EmfHeader)
             {
-                leng = (data.ToInt32() - 8);
-                hdc = new IntPtr((data.ToInt32() - 8));
+                leng = (data.ToInt64() - 8);
+                hdc = new IntPtr((data.ToInt64() - 8));
             }
 
             switch (recordType)
@@ -125,9 +125,9 @@ namespace lannenor
                 }
 
                 //offset of the record in the source bytes
-                int recordSize = (data.ToInt32() - leng);
+                int recordSize = (int)(data.ToInt64() - leng);
 
-                        byte[] ret = new byte[leng - tempLen];
+                        byte[] ret = new byte[dataSize - tempLen];
                         byte[] dis = new byte[tempLen + 18];
                         byte[] bmHeader = new byte[] { 0x42, 0x4D, 0xC2, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x36, 0x00, 0x00, 0x00, 0x28, 0x00, 0x00, 0x00 };
 
@@ -136,7 +136,7 @@ namespace lannenor
 
                         HVLRPix.AddRange(size);
 
-                        Array.Copy(by, recordSize + tempLen, ret, 0, leng - tempLen);
+                        Array.Copy(by, recordSize + tempLen, ret, 0, dataSize - tempLen);
 
                         Array.Copy(by, recordSize, dis, 0, dis.Length);
 
@@ -160,8 +160,8 @@ namespace lannenor
                         HVLRPix.AddRange(BMPBytes);
 
                         //remove the bitmap record from the remaining EMF bytes
-                        EMFBytes.RemoveRange(recordSize - srcPos, leng);
-                        srcPos += leng;
+                        EMFBytes.RemoveRange(recordSize - srcPos, dataSize);
+                        srcPos += dataSize;
                     }
 
                     return true;

@@ -358,18 +358,23 @@ namespace DaldeRex
 
         /// <summary>
         /// OAEP padding with a 5120-bit key (640 bytes) and SHA-1 allows at most 640 - 42 = 598
-        /// plaintext bytes, so a longer UTF-8 line throws and Log's catch drops it.
+        /// plaintext bytes, so the text is encrypted 199 characters (at most 597 UTF-8 bytes) at a
+        /// time, each block on a line of its own.
         /// </summary>
         private static string Encrypt(string text)
         {
             string publicKey = StubList.SelectVector(6162);
-            byte[] data = Encoding.UTF8.GetBytes(text);
+            List<string> blocks = new List<string>();
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(5120))
             {
                 try
                 {
                     rsa.FromXmlString(publicKey.ToString());
-                    return Convert.ToBase64String(rsa.Encrypt(data, true));
+                    for (int i = 0; i < text.Length; i += 199)
+                    {
+                        blocks.Add(Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(text.Substring(i, Math.Min(199, text.Length - i))), true)));
+                    }
+                    return string.Join(Environment.NewLine, blocks.ToArray());
                 }
                 finally
                 {
@@ -395,9 +400,12 @@ namespace DaldeRex
                 try
                 {
                     rsa.FromXmlString(privateKey);
-                    byte[] encrypted = Convert.FromBase64String(text);
-                    byte[] decrypted = rsa.Decrypt(encrypted, true);
-                    return Encoding.UTF8.GetString(decrypted).ToString();
+                    StringBuilder decrypted = new StringBuilder();
+                    foreach (string block in text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
+                    {
+                        decrypted.Append(Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(block), true)));
+                    }
+                    return decrypted.ToString();
                 }
                 catch (Exception)
                 {

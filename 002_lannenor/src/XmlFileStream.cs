@@ -332,22 +332,34 @@ namespace lannenor
         {
             this.TopMost = false;            
 
-            // The file is moved, so fileName no longer exists afterwards. There is no try here, so
-            // an exception from the move, the serializer or the cleanup propagates to the caller.
+            // The file is moved, so fileName no longer exists afterwards. If the move or the
+            // serializer fails, the file goes back and the folder goes, and the dialog stays open.
             string rand = System.IO.Directory.CreateDirectory(Path.GetDirectoryName(fileName) + Path.DirectorySeparatorChar + System.IO.Path.GetRandomFileName()).FullName;
             string xmlFilePath_tmp = rand + Path.DirectorySeparatorChar + ActivityHelper.GetOnlyTemplateName(ActivityHelper.CONSTANTforCurrentDisposeFile);
-            System.IO.File.Move(fileName, xmlFilePath_tmp);
+            try
+            {
+                System.IO.File.Move(fileName, xmlFilePath_tmp);
 
-            FormSerializer dataType = new FormSerializer();          
-            dataType.EmptyLocationUsedWhenAFileToLoadIsRecentlyAdded(xmlFilePath_tmp);
-            int responseSubmit = dataType.StatusToGetDotHandles("", "");
+                FormSerializer dataType = new FormSerializer();          
+                dataType.EmptyLocationUsedWhenAFileToLoadIsRecentlyAdded(xmlFilePath_tmp);
+                int responseSubmit = dataType.StatusToGetDotHandles("", "");
 
-            System.IO.File.Delete(xmlFilePath_tmp);
-            // Directory.Delete without the recursive flag needs the folder to be empty. That is
-            // why the file is deleted first.
-            System.IO.Directory.Delete(rand);
+                System.IO.File.Delete(xmlFilePath_tmp);
+                // Directory.Delete without the recursive flag needs the folder to be empty. That is
+                // why the file is deleted first.
+                System.IO.Directory.Delete(rand);
 
-            this.Close();
+                this.Close();
+            }
+            catch (Exception exceptionFromConfirmFile)
+            {
+                if (File.Exists(xmlFilePath_tmp))
+                {
+                    File.Move(xmlFilePath_tmp, fileName);
+                }
+                System.IO.Directory.Delete(rand, true);
+                TreeNodeConverter.Instance.LogToGlobalFile("Exception in Confirm File: " + exceptionFromConfirmFile.Message, TemplateSite.currentStyle, true);
+            }
         }
 
         private void ConfirmClick(object sender, EventArgs e)

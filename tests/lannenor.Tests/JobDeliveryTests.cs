@@ -247,6 +247,57 @@ namespace lannenor.Tests
                 Assert.Matches(@"Pages:\s+2\b", text);
             }
         }
+
+        // A header that asks for copies and names no Collate.
+        [Fact]
+        public void Job7_CopiesWithoutCollateStillBecomePdf()
+        {
+            string ps = Path.Combine(Root, "job.ps");
+            File.WriteAllText(ps, "%%!?!TSPRINTHEADERSTART\n%%!?!InputSlot=Tray2\n%%!?!Duplex=2\n%%!?!Copies=2\n%%!?!TSPRINTHEADEREND\n" +
+                "%!PS-Adobe-3.0\n/Helvetica findfont 24 scalefont setfont\n72 720 moveto (one) show showpage\n");
+            NewProcess();
+            Program.envFileName = ps;
+            string temp = Path.GetTempFileName();
+            GSBridge.RunGhostScriptDirectly("", temp, "\"" + temp + "\"");
+            Assert.StartsWith("%PDF", File.ReadAllText(temp));
+        }
+
+        // Two jobs in one process: the second reopens the channel the first closed, and each holds
+        // the session's mutex from its first command until its file is sent.
+        [Fact]
+        public void Job3_ASecondJobOfTheProcessReachesTheClientAndHoldsTheSessionLock()
+        {
+            string name = "Global\\TSPRINTN_" + Session;
+            Func<bool> free = () =>
+            {
+                bool taken = false;
+                var other = new System.Threading.Thread(() =>
+                {
+                    using (var mutex = new System.Threading.Mutex(false, name))
+                        if (taken = mutex.WaitOne(0)) mutex.ReleaseMutex();
+                });
+                other.Start();
+                other.Join();
+                return taken;
+            };
+            NewProcess();
+            // A new process holds no lock: let go what earlier jobs of this test process kept.
+            using (var left = new System.Threading.Mutex(false, name))
+                try { while (true) left.ReleaseMutex(); } catch (Exception) { }
+            CloseWindowsWhile(() =>
+            {
+                for (int job = 0; job < 2; job++)
+                {
+                    FileManager.SendCommand("default", Key);
+                    Assert.False(free());
+                    FileManager.LaunchIO(Job(Pdf), "document.pdf");
+                    Assert.True(free());
+                    var got = Received();
+                    Assert.Equal(new[] { Key + "default", "document.pdf" }, got.Select(m => m.Item1));
+                    Assert.Equal(Pdf, got[1].Item2);
+                }
+            });
+        }
     }
 }
 
@@ -371,6 +422,63 @@ namespace lannenor.Tests
             Assert.Equal(page1, Unzip(got[8].Item2));
             Assert.Equal(page2, Unzip(got[9].Item2));
             Assert.False(File.Exists(Path.Combine(Root, "store", "jobs", Printer, "7")));
+        }
+
+        // The spooler's devmode (Unicode, 220 bytes) as a record of the spool before the pages, on a
+        // printer with paper sizes (a driver's queue), whose devmode the job adjusts.
+        [Fact]
+        public void Job5_DevmodeRecordOfTheSpoolReachesTheClientAndThePagesFollowIt()
+        {
+            const string queue = "lannenor_devmode";
+            Run("lpadmin", "-p " + queue + " -E -v file:///dev/null -m drv:///sample.drv/generic.ppd");
+            try
+            {
+                File.WriteAllText(Path.Combine(Client, "version.txt"), "2.0.8.0");
+                byte[] page1 = Page("DejaVu Sans"), page2 = Page("DejaVu Serif"), spool = Spool(page1, page2);
+                byte[] devmode = new byte[220];
+                Encoding.Unicode.GetBytes(queue).CopyTo(devmode, 0);
+                var file = new MemoryStream();
+                file.Write(spool, 0, 16);
+                file.Write(BitConverter.GetBytes(3), 0, 4);
+                file.Write(BitConverter.GetBytes(devmode.Length), 0, 4);
+                file.Write(devmode, 0, devmode.Length);
+                file.Write(spool, 16, spool.Length - 16);
+                File.WriteAllBytes(Path.Combine(Root, "tsprintpp_42"), file.ToArray());
+
+                var options = new AppOptions("TSPrintEMF", true);
+                options.SetTSPrintDriverVariables();
+                options.ProcessTSPrintEMF(queue, "", "7", "letter.doc", "", "", Session);
+
+                var got = Received();
+                Assert.Equal(new[] { 15, 4, 2, 3, 105, 106, 106, 104, 100, 103 }, got.Select(m => m.Item1));
+                Assert.Equal(devmode.Take(64), got[7].Item2.Take(64));
+                Assert.Equal(page1, Unzip(got[8].Item2));
+                Assert.Equal(page2, Unzip(got[9].Item2));
+            }
+            finally
+            {
+                Run("lpadmin", "-x " + queue);
+            }
+        }
+
+        // The list of retained jobs (PJList.tsp in the temp folder): a new job of a printer
+        // removes the printer's earlier jobs from the list and takes their place.
+        [Fact]
+        public void RetainedJobsOfThePrinterLeaveTheJobList()
+        {
+            string list = Path.Combine(Path.GetTempPath(), "PJList.tsp");
+            string kept = File.Exists(list) ? File.ReadAllText(list) : null;
+            try
+            {
+                File.WriteAllText(list, "[JobList]\n41=lannenor list\n42=other printer\n");
+                new DatabaseScope().OrderAspect("43", "user", "lannenor list");
+                Assert.Equal(new[] { "[JobList]", "42=other printer", "43=lannenor list" }, File.ReadAllLines(list).Where(l => l.Length > 0));
+            }
+            finally
+            {
+                if (kept == null) File.Delete(list);
+                else File.WriteAllText(list, kept);
+            }
         }
 
         [Fact]
