@@ -72,6 +72,8 @@ namespace lannenor
             }
             catch (Exception ex)
             {
+                _gotReadSpoolComplete.Set();
+                windowInitialized = true;
                 System.Windows.Forms.MessageBox.Show(ex.ToString());
             }
         }
@@ -523,6 +525,8 @@ namespace lannenor
                                 void* pathC = Marshal.StringToHGlobalAnsi(tempFileC).ToPointer();
 
                                 int fallback0 = NativeMethods.CompressEmf(pathO, pathC, _jpegCompressionQuality, 0);
+                                Marshal.FreeHGlobal((IntPtr)pathO);
+                                Marshal.FreeHGlobal((IntPtr)pathC);
 
                                 if (fallback0 == 0)
                                 {

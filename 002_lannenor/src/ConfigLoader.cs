@@ -314,6 +314,7 @@ namespace lannenor
 						if (writeChannel == IntPtr.Zero || (!num && ResourceService.isNewerWindows))
 						{
 							TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Session ID: " + sessionId, LogLevel.INFO, true);
+							ResourceService.mv(writeChannel);
 							writeChannel = ResourceService.OrderAspect(sessionId, "TSEMFD", 1);
 							bytesWritten = 0;
 							if (num = ResourceService.ListNode(writeChannel, new byte[0], 0, out bytesWritten))
@@ -352,6 +353,7 @@ namespace lannenor
 							TWLog.Instance.Debug("Opened static virtual channel TSEMF. Write result: " + flag.ToString(), LogLevel.INFO, true);
 							if (!flag)
 							{
+								ResourceService.LoadResource(writeChannel);
 								writeChannel = IntPtr.Zero;
 							}
 						}
@@ -413,6 +415,7 @@ namespace lannenor
 			catch (Exception)
 			{
 				mp();
+				ListNode();
 				writeChannel = IntPtr.Zero;
 				throw new MenuItemProvider();
 			}

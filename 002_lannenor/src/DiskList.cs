@@ -70,6 +70,8 @@ namespace lannenor
 			}
 			catch(Exception ee)
 			{
+				writeEnded.Set();
+				spoolEnded = true;
 				MessageBox.Show(ee.ToString());
 			}
 		}
@@ -519,6 +521,8 @@ namespace lannenor
 											// any other value falls back to the unconverted page
 											// so the job still prints.
 											int ret = ContextFactory.SelectVector(inBuf, outBuf, writeBytesNum, 0);
+											Marshal.FreeHGlobal((IntPtr)inBuf);
+											Marshal.FreeHGlobal((IntPtr)outBuf);
 
 											if (ret == 0)
 											{

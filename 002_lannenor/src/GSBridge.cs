@@ -350,7 +350,7 @@ namespace lannenor
 
                     TWLog.Instance.Debug("Starting ps converter...", LogLevel.INFO, true);
                        
-                    String PDFSETTINGS = "prepress";
+                    String PDFSETTINGS = OrderAlternatesPromotion();
 
                     TSPrintConverter.DocumentConverter converter = new TSPrintConverter.DocumentConverter();
 

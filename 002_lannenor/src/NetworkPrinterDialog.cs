@@ -285,6 +285,8 @@ namespace lannenor
 
                         WTSFreeMemory(pClientName);
                         WTSFreeMemory(clientDomain);
+                        WTSFreeMemory(clientSessionId);
+                        WTSFreeMemory(sessionState);
                     }
 
                     WTSFreeMemory(pSessionInfo);
@@ -464,15 +466,23 @@ namespace lannenor
 
                 // On the UI thread through the owner control, as the list is.
                 ((Control)args[0]).Invoke(new MethodInvoker(btnOK.Select));
-
-                // Skipped when anything above throws into the outer catch, which leaves the lock
-                // unsignalled so later loads block forever in WaitOne.
-                loadLock.Set();
             }
 
             catch (Exception)
             {
                 //ignore.
+            }
+            finally
+            {
+                // Signalled however the load ends, so later loads do not block forever in WaitOne;
+                // once the dialog has closed the lock is gone.
+                try
+                {
+                    loadLock.Set();
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -498,6 +508,7 @@ namespace lannenor
                     // A new thread is started for every user selection change; they run one after
                     // another because of loadLock.
                     Thread loaderThread = new Thread(new ParameterizedThreadStart(LoadPrintersWorker));
+                    loaderThread.IsBackground = true;
 
                     loaderThread.Start(args);
 

@@ -171,6 +171,18 @@ namespace lannenor
                 mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
                 string mutexName = StubList.SelectVector(21400) + cr;
                 sessionMutex = new Mutex(false, mutexName, out flag, mutexSecurity);
+                // Once the first wait below has run (cv false), a file job has since released and
+                // dropped the mutex, so the new one is waited on here.
+                if (!cv)
+                {
+                    try
+                    {
+                        sessionMutex.WaitOne();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
             }
             try
             {
@@ -228,8 +240,9 @@ namespace lannenor
                 return true;
             }
             #endregion
-            // cv makes this call wait on the mutex only once per process, so a nested call from
-            // this same method cannot block on it a second time.
+            // cv makes this call wait on the mutex here only once per process, so a nested call from
+            // this same method cannot block on it a second time; a mutex made anew after a file job
+            // is waited on where it is made.
             if (cv)
             {
                 cv = false;

@@ -924,16 +924,16 @@ namespace lannenor
                 Util.Trace.trace("Request code = " + requestCode + ", reservedLength = " + reservedLength + ", responseType = " + responseType + ", APIcallResult = " + didSucceed.ToString() + ", actualBytesWritten = " + bytesWritten + ", single pipe = " + isHelperProcessChecked3264.ToString());
             }
 
+            // Freed before the reply is read and the failure check, so the buffer is released on
+            // every path that leaves after the write, a failed read included.
+            Marshal.FreeHGlobal(packetBuffer);
+
             // The reply is read only when one is expected and the write succeeded, so that a
             // failed write never waits on a read timeout.
             if (responseType == 1 & didSucceed)
             {
                 this.ReadData(isReply, out responseData);
             }
-
-            // Freed after the reply is read, but before the failure check, so the buffer is
-            // released on every path that returns from the write.
-            Marshal.FreeHGlobal(packetBuffer);
 
             if (!didSucceed || bytesWritten == 0)
             {

@@ -64,7 +64,7 @@ namespace lannenor
 			try
 			{
 				string exeFullPath = Program.GetFilePath("extension.ini");
-				if (File.Exists(exeFullPath) && !this.disableLocalActions)
+				if (File.Exists(exeFullPath) && !this.disableServerActions)
 				{
 					FlpFile ini = new FlpFile(exeFullPath);
 					this.title = ini.GetValue("Extension", "Text", "");
@@ -298,9 +298,12 @@ namespace lannenor
 			if (key == null)
 				return false;
 
-			if ((string)key.GetValue("DisableEmail") == "1")
-				return true;
-			return false;
+			using (key)
+			{
+				if ((string)key.GetValue("DisableEmail") == "1")
+					return true;
+				return false;
+			}
 		}
 
         private void DisableByRegistry()

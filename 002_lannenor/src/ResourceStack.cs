@@ -34,7 +34,7 @@ namespace lannenor
                     string newName = name;
                     int count = 1;
 
-                    while (File.Exists(ANDROID_TEMP_PATH + newName + ".tmp") || File.Exists(ANDROID_TEMP_PATH_RECIEVED + newName + ".pdf"))
+                    while (File.Exists(ANDROID_TEMP_PATH + newName + ".tmp") || File.Exists(ANDROID_TEMP_PATH + newName + ".tm0") || File.Exists(ANDROID_TEMP_PATH_RECIEVED + newName + ".pdf"))
                     {
                         newName = name + "_" + count;
                         count++;

@@ -45,19 +45,24 @@ namespace DaldeRex
 
         private Settings settings = new Settings();
 
+        private static readonly object instanceLock = new object();
+
         /// <summary>
-        /// The null check runs outside any lock, so two threads making the first call together can
-        /// each build an instance and each load the settings.
+        /// The null check runs under a lock, so two threads making the first call together share
+        /// one instance.
         /// </summary>
         public static TWLog Instance
         {
             get
             {
-                if (instance == null)
+                lock (instanceLock)
                 {
-                    instance = new TWLog();
+                    if (instance == null)
+                    {
+                        instance = new TWLog();
+                    }
+                    return instance;
                 }
-                return instance;
             }
         }
 

@@ -156,6 +156,10 @@ namespace lannenor
                             }
                         }
                     }
+                    else
+                    {
+                        WTSFreeMemory(pContainer);
+                    }
                 }
                 // Reached when the query fails or the name does not match, so the registry
                 // decides.

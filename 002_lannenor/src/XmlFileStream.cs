@@ -532,11 +532,14 @@ namespace lannenor
             {
                 return false;
             }
-            else if ((string)myKey.GetValue(StubList.GetString(35183)) == StubList.GetString(17709))
+            using (myKey)
             {
-                return true;
+                if ((string)myKey.GetValue(StubList.GetString(35183)) == StubList.GetString(17709))
+                {
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         /// <summary>

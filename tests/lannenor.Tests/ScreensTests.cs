@@ -145,6 +145,23 @@ namespace lannenor.Tests
             Assert.False(File.Exists(spool) || File.Exists(dm));
         }
 
+        // The owner control the worker shows its list through has no window, so showing the list
+        // throws; the load lock is signalled all the same, and the next load does not block.
+        [Fact]
+        public void Job8_PrinterLoadThatEndsInAnExceptionStillReleasesTheLoadLock()
+        {
+            NetworkPrinterDialog picker = null;
+            var ui = new System.Threading.Thread(() => { picker = new NetworkPrinterDialog(); IntPtr handle = picker.Handle; });
+            ui.Start();
+            ui.Join();
+
+            typeof(NetworkPrinterDialog).GetMethod("LoadPrintersWorker", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(picker, new object[] { new object[] { new Control(), 2, "alice", "PC-ALICE" } });
+
+            var loadLock = (System.Threading.EventWaitHandle)typeof(NetworkPrinterDialog).GetField("loadLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(picker);
+            Assert.True(loadLock.WaitOne(0));
+        }
+
         [Fact]
         public void Job9_PdfJobGoesToTheOutputFolderOrThroughThePdfScreen()
         {
