@@ -133,11 +133,11 @@ namespace lannenor
 		public static bool OrderAspect(int session)
 		{
 			IntPtr buffer;
-			if (WTSQuerySessionInformation(IntPtr.Zero, session, ConditionEditor.valuesID, out buffer, out int bytesReturned) && bytesReturned > 1)
+			if (WTSQuerySessionInformation(IntPtr.Zero, session, ConditionEditor.valuesID, out buffer, out int bytesReturned))
 			{
 				string text = Marshal.PtrToStringAnsi(buffer);
 				WTSFreeMemory(buffer);
-				if (text != null && text.ToLower().StartsWith("ica"))
+				if (bytesReturned > 1 && text != null && text.ToLower().StartsWith("ica"))
 				{
 					return true;
 				}
