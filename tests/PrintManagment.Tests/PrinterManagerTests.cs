@@ -107,6 +107,21 @@ namespace PrintManagment.Tests
             Field<TwButton>(editor, "applyButton").PerformClick();
         }
 
+        /// <summary>Opens the editor from the menu and applies values it refuses; the refusal box
+        /// is closed and its caption returned.</summary>
+        private static string EditRefused(Form window, string menu, string name, string function, string driver)
+        {
+            string caption = null;
+            WhenOpen(f => f is Editor, editor =>
+            {
+                WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
+                Edit(editor, name, function, driver);
+                editor.Close();
+            });
+            ClickMenu(window, menu);
+            return caption;
+        }
+
         private string Function(string printer)
         {
             return new IniPdfwriter.IniFile(PrintManagerForm.GetInstallDir("printers.txt")).IniReadValue("Printers", printer);
@@ -187,15 +202,7 @@ namespace PrintManagment.Tests
                 Assert.Equal("Windows Driver", Function(printer));
 
                 int count = Field<TwListViewEx>(window, "printerDriverFunctionList").Items.Count;
-                string caption = null;
-                WhenOpen(f => f is Editor, editor =>
-                {
-                    WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
-                    Edit(editor, "", "TSPrint Default", "TSPrintEMF");
-                    editor.Close();
-                });
-                ClickMenu(window, "Add");
-                Assert.Equal("Printer Editor", caption);
+                Assert.Equal("Printer Editor", EditRefused(window, "Add", "", "TSPrint Default", "TSPrintEMF"));
                 Assert.Equal(count, Field<TwListViewEx>(window, "printerDriverFunctionList").Items.Count);
             }
         }
@@ -262,15 +269,7 @@ namespace PrintManagment.Tests
             PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintDRV", "");
             using (PrintManagerForm window = OpenWindow())
             {
-                string caption = null;
-                WhenOpen(f => f is Editor, editor =>
-                {
-                    WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
-                    Edit(editor, other, "TSPrint PDF", "TSPrintXPS");
-                    editor.Close();
-                });
-                ClickMenu(window, "Add");
-                Assert.Equal("Printer Editor", caption);
+                Assert.Equal("Printer Editor", EditRefused(window, "Add", other, "TSPrint PDF", "TSPrintXPS"));
                 Assert.Equal("TSPrintDRV", PrintManagerForm.GetPrinterDriverName(other));
                 Assert.Equal("", Function(other));
             }
@@ -284,15 +283,7 @@ namespace PrintManagment.Tests
             using (PrintManagerForm window = OpenWindow())
             {
                 Select(window, printer);
-                string caption = null;
-                WhenOpen(f => f is Editor, editor =>
-                {
-                    WhenOpen(f => !(f is Editor) && !(f is PrintManagerForm), box => { caption = box.Text; box.DialogResult = DialogResult.OK; });
-                    Edit(editor, "", "TSPrint PDF", "TSPrintXPS");
-                    editor.Close();
-                });
-                ClickMenu(window, "Settings");
-                Assert.Equal("Printer Editor", caption);
+                Assert.Equal("Printer Editor", EditRefused(window, "Settings", "", "TSPrint PDF", "TSPrintXPS"));
                 Assert.Equal("TSPrintXPS", PrintManagerForm.GetPrinterDriverName(printer));
             }
         }
