@@ -161,7 +161,8 @@ namespace lannenor
             {
                 cr = System.Diagnostics.Process.GetCurrentProcess().SessionId;
             }
-            if (sessionMutex == null)
+            bool newMutex = sessionMutex == null;
+            if (newMutex)
             {
                 bool flag;
                 // The named mutex is per session, and the world SID gets Modify and Synchronize
@@ -171,18 +172,6 @@ namespace lannenor
                 mutexSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
                 string mutexName = StubList.SelectVector(21400) + cr;
                 sessionMutex = new Mutex(false, mutexName, out flag, mutexSecurity);
-                // Once the first wait below has run (cv false), a file job has since released and
-                // dropped the mutex, so the new one is waited on here.
-                if (!cv)
-                {
-                    try
-                    {
-                        sessionMutex.WaitOne();
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
             }
             try
             {
@@ -240,10 +229,10 @@ namespace lannenor
                 return true;
             }
             #endregion
-            // cv makes this call wait on the mutex here only once per process, so a nested call from
-            // this same method cannot block on it a second time; a mutex made anew after a file job
-            // is waited on where it is made.
-            if (cv)
+            // The mutex is waited on by the first call of the process, while cv is still true, so a
+            // nested call from this same method cannot block on it a second time, and again by the
+            // call that made a new one after a file job released and dropped the last.
+            if (cv || newMutex)
             {
                 cv = false;
                 try
