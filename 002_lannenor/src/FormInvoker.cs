@@ -102,7 +102,7 @@ namespace lannenor
             return FormInvoker.FindInstallFolder() + StubList.SelectVector(10551);
         }
 
-        internal static bool nq()
+        internal static bool HasInstallFolder()
         {
             // False when neither the registry nor any default folder yields a usable folder.
             if (FormInvoker.FindInstallFolder().Length == 0)

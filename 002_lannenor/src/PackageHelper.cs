@@ -189,7 +189,7 @@ namespace lannenor
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21433), TemplateSite.currentContainer, true);
                 return true;
             }
-            if (FormInvoker.nq())
+            if (FormInvoker.HasInstallFolder())
             {
                 FormInvoker.SelectVector(cp, co);
                 propStoreAvailable = true;
