@@ -67,7 +67,7 @@ namespace lannenor
         {
             try
             {
-                TestBitmap();
+                LogEnvironmentInfo();
 
                 //记录程序退出时间
                 AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
@@ -432,7 +432,7 @@ namespace lannenor
                         if (handlerLength != null && windowID != null && windowID.Contains(StubList.SelectVector(24040)))
                         {
                             TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(25313), TemplateSite.currentContainer, true);
-                            XmlFileToken.SelectVector(StubList.SelectVector(25370) + om(StubList.SelectVector(2562)) + StubList.SelectVector(25377), dg, StubList.SelectVector(8759) + dg + StubList.SelectVector(8759));
+                            XmlFileToken.SelectVector(StubList.SelectVector(25370) + GetFilePath(StubList.SelectVector(2562)) + StubList.SelectVector(25377), dg, StubList.SelectVector(8759) + dg + StubList.SelectVector(8759));
                             TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(25394), TemplateSite.currentContainer, true);
                         }
                         else if (handlerLength != null)
@@ -535,7 +535,7 @@ namespace lannenor
         {
             if (mode != null)
             {
-                EditorSite config = new EditorSite(om(StubList.SelectVector(25779)));
+                EditorSite config = new EditorSite(GetFilePath(StubList.SelectVector(25779)));
 
                 string configuredMode = config.nd(StubList.SelectVector(17620), mode, StubList.SelectVector(2562));
                 if (configuredMode != null)
@@ -593,10 +593,10 @@ namespace lannenor
         }
 
         /// <summary>
-        /// These lines are written to the log at startup by TestBitmap: product version, command
+        /// These lines are written to the log at startup by LogEnvironmentInfo: product version, command
         /// line, OS version, user name and CLR version.
         /// </summary>
-        public static List<string> oi()
+        public static List<string> Info()
         {
             FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             return new List<string>()
@@ -605,9 +605,9 @@ namespace lannenor
             };
         }
 
-        public static void TestBitmap()
+        public static void LogEnvironmentInfo()
         {
-            foreach (var message in oi())
+            foreach (var message in Info())
             {
                 TreeNodeConverter.SelectVector.SelectVector(message, TemplateSite.currentContainer, true);
             }
@@ -708,7 +708,7 @@ namespace lannenor
             try
             {
                 nodeInitialized = mode;
-                EditorSite config = new EditorSite(om(StubList.SelectVector(25779)));
+                EditorSite config = new EditorSite(GetFilePath(StubList.SelectVector(25779)));
 
                 string configuredMode = config.nd(StubList.SelectVector(17620), mode, StubList.SelectVector(2562));
 
@@ -828,7 +828,7 @@ namespace lannenor
                     {
                         db = args[1];
                     }
-                    EditTemplate();
+                    RunCommand();
                     return;
                 }
 
@@ -845,8 +845,8 @@ namespace lannenor
                 {
                     // The name is taken from the same environment variable that the main flow
                     // reads into parentUrl. Characters that are illegal in file names or paths are
-                    // replaced first, through oh.
-                    df = oh(Environment.GetEnvironmentVariable(StubList.SelectVector(23957)));
+                    // replaced first, through GetSafeFilename.
+                    df = GetSafeFilename(Environment.GetEnvironmentVariable(StubList.SelectVector(23957)));
                 }
 
                 // A df that starts with this marker gets the default prefix in front. A null or
@@ -870,7 +870,7 @@ namespace lannenor
                 df = df.Replace(StubList.SelectVector(10658), StubList.SelectVector(2562));
                 de = df + StubList.SelectVector(10658);
 
-                string templateKey = SearchPackage();
+                string templateKey = GetUserPassword();
 
                 string path = dg;
                 string fileName = path.Substring(path.LastIndexOf('\\') + 1);
@@ -1095,11 +1095,12 @@ namespace lannenor
         }
 
         /// <summary>
-        /// Registration is judged only by whether the marker file exists under the path from om.
+        /// Registration is judged only by whether the marker file exists under the path from
+        /// GetFilePath.
         /// </summary>
         static bool IsNotRegistered()
         {
-            if (File.Exists(om(StubList.SelectVector(27186))))
+            if (File.Exists(GetFilePath(StubList.SelectVector(27186))))
             {
                 return false;
             }
@@ -1321,7 +1322,7 @@ namespace lannenor
         /// The flags are checked in a fixed order, and only the first one that is set takes effect.
         /// containerList does not call ExitApplication.
         /// </summary>
-        public static void EditTemplate()
+        public static void RunCommand()
         {
             if (da)
             {
@@ -1366,9 +1367,9 @@ namespace lannenor
         /// Each character that is invalid in file names or paths is replaced by the substitute
         /// string. Trim runs first, so a null argument throws NullReferenceException.
         /// </summary>
-        public static string oh(string currentContainer)
+        public static string GetSafeFilename(string fileName)
         {
-            string result = currentContainer.Trim();
+            string result = fileName.Trim();
             string invalidChars = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
             for (int j = 0; j < invalidChars.Length; j++)
             {
@@ -1377,7 +1378,7 @@ namespace lannenor
             }
             return result;
         }
-        public static string SearchPackage()
+        public static string GetUserPassword()
         {
             return XmlFileToken.propStoreAvailable;
         }
@@ -1386,14 +1387,14 @@ namespace lannenor
         /// This builds a path under the base directory taken from an environment variable. If that
         /// variable is unset, it uses the Program Files folder instead.
         /// </summary>
-        public static string om(string currentContainer)
+        public static string GetFilePath(string fileName)
         {
             string basePath = Environment.GetEnvironmentVariable(StubList.SelectVector(2223));
             if (basePath == null)
             {
-                return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + StubList.SelectVector(20714) + currentContainer;
+                return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + StubList.SelectVector(20714) + fileName;
             }
-            return basePath + StubList.SelectVector(20714) + currentContainer;
+            return basePath + StubList.SelectVector(20714) + fileName;
 
         }
 

@@ -219,7 +219,7 @@ namespace lannenor
 				// before it is read in one piece.
 				spoolReceived.WaitOne();
 
-				compareCmd = ActivityHelper.oh(compareCmd);
+				compareCmd = ActivityHelper.GetSafeFilename(compareCmd);
 
 				try
 				{
