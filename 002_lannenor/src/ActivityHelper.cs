@@ -23,19 +23,19 @@ namespace lannenor
         public const string sessionCollection = "";
         public static bool cy = false;
         public static bool cz = false;
-        public static bool da = false;
-        public static bool propStoreAvailable = false;
-        public static bool colorPosition = false;
-        public static bool nameInstance = false;
-        public static bool containerList = false;
-        public static bool lastQuery = false;
+        public static bool sendFile = false;
+        public static bool printDialog = false;
+        public static bool sendMail = false;
+        public static bool openFile = false;
+        public static bool showOptions = false;
+        public static bool showLicense = false;
         public static string db = StubList.SelectVector(2562);
         public static string dc = StubList.SelectVector(2562);
         public static string de = null;
         public static string df = null;
         public static string dg = null;
         public static string nodeInitialized = StubList.SelectVector(2562);
-        public static string nextNode = StubList.SelectVector(2562);
+        public static string commandPassword = StubList.SelectVector(2562);
         static ViewQueue viewMode;
         static string addressHeader;
         public static string optionsLength = StubList.SelectVector(2562);
@@ -763,37 +763,37 @@ namespace lannenor
                 {
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(26363)) == 0)
                     {
-                        da = true;
+                        sendFile = true;
                     }
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(26372)) == 0)
                     {
-                        propStoreAvailable = true;
+                        printDialog = true;
                     }
 
                     if (args[0].ToLower().Contains(StubList.SelectVector(26395)))
                     {
                         // The text after the first 9 characters of the argument is the value.
-                        nextNode = args[0].Substring(9);
+                        commandPassword = args[0].Substring(9);
                     }
 
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(26414)) == 0)
                     {
-                        colorPosition = true;
+                        sendMail = true;
                     }
 
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(26423)) == 0)
                     {
-                        nameInstance = true;
+                        openFile = true;
                     }
 
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(26432)) == 0)
                     {
-                        containerList = true;
+                        showOptions = true;
                     }
 
                     if (args[0].ToLower().CompareTo(StubList.SelectVector(25804)) == 0)
                     {
-                        lastQuery = true;
+                        showLicense = true;
                     }
                 }
 
@@ -819,12 +819,12 @@ namespace lannenor
                     }
                 }
 
-                // Every flag except containerList and lastQuery reads args[1] as the document
+                // Every flag except showOptions and showLicense reads args[1] as the document
                 // path, so these modes require at least two arguments. EditTemplate then runs
                 // instead of the normal print path.
-                if (da || nameInstance || containerList || lastQuery || colorPosition || propStoreAvailable)
+                if (sendFile || openFile || showOptions || showLicense || sendMail || printDialog)
                 {
-                    if (!containerList && !lastQuery)
+                    if (!showOptions && !showLicense)
                     {
                         db = args[1];
                     }
@@ -1320,11 +1320,11 @@ namespace lannenor
 
         /// <summary>
         /// The flags are checked in a fixed order, and only the first one that is set takes effect.
-        /// containerList does not call ExitApplication.
+        /// showOptions does not call ExitApplication.
         /// </summary>
         public static void RunCommand()
         {
-            if (da)
+            if (sendFile)
             {
                 PackageHelper.co = db;
                 PackageHelper.cp = Path.GetFileName(db);
@@ -1333,7 +1333,7 @@ namespace lannenor
                 PackageHelper.oe(db, Path.GetFileName(db));
                 ExitApplication();
             }
-            else if (nameInstance)
+            else if (openFile)
             {
                 PackageHelper.co = db;
                 PackageHelper.cp = Path.GetFileName(db);
@@ -1342,17 +1342,17 @@ namespace lannenor
                 PackageHelper.oe(db, Path.GetFileName(db));
                 ExitApplication();
             }
-            else if (propStoreAvailable)
+            else if (printDialog)
             {
-                PackageHelper.FindAssistant(StubList.SelectVector(27959) + nextNode, StubList.SelectVector(12966));
+                PackageHelper.FindAssistant(StubList.SelectVector(27959) + commandPassword, StubList.SelectVector(12966));
                 PackageHelper.oe(db, Path.GetFileName(db));
                 ExitApplication();
             }
-            else if (containerList)
+            else if (showOptions)
             {
                 PackageHelper.FindAssistant(StubList.SelectVector(28008), StubList.SelectVector(12966));
             }
-            else if (colorPosition)
+            else if (sendMail)
             {
                 PackageHelper.FindAssistant(StubList.SelectVector(26414), StubList.SelectVector(12966));
                 PackageHelper.oe(db, Path.GetFileName(db));
