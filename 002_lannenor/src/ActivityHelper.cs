@@ -923,18 +923,18 @@ namespace lannenor
                         PackageHelper.cq = StubList.SelectVector(26794);
                         PackageHelper.FindAssistant(StubList.SelectVector(26823) + previousWindow, StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else if (isZip)
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(15801) + previousWindow, StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(26864) + previousWindow, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                 }
                 else if (viewMode == ViewQueue.currentContainer)
@@ -946,18 +946,18 @@ namespace lannenor
                         PackageHelper.cq = StubList.SelectVector(26794);
                         PackageHelper.FindAssistant(StubList.SelectVector(20474), StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else if (isZip)
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(15848), StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(12943), StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
 
                     File.Delete(dg);
@@ -971,18 +971,18 @@ namespace lannenor
                         PackageHelper.cq = StubList.SelectVector(26913);
                         PackageHelper.FindAssistant(StubList.SelectVector(26942), StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else if (isZip)
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(15869), StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(13002), StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
 
                     File.Delete(dg);
@@ -1008,13 +1008,13 @@ namespace lannenor
                         PackageHelper.cq = StubList.SelectVector(27085);
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(27114) + nodeInitialized, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else if (isZip)
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(15945) + templateKey, StubList.SelectVector(12966));
                         PackageHelper.FindAssistant(StubList.SelectVector(15908) + nodeInitialized, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else
                     {
@@ -1022,7 +1022,7 @@ namespace lannenor
                         PackageHelper.cp = de;
                         PackageHelper.cq = StubList.SelectVector(27151);
                         PackageHelper.FindAssistant(StubList.SelectVector(13033) + nodeInitialized, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                 }
                 else if (viewMode == ViewQueue.colorPosition)
@@ -1030,12 +1030,12 @@ namespace lannenor
                     if (!isOther)
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(27114) + nodeInitialized, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     else
                     {
                         PackageHelper.FindAssistant(StubList.SelectVector(13033) + nodeInitialized, StubList.SelectVector(12966));
-                        PackageHelper.oe(dg, de);
+                        PackageHelper.LaunchIO(dg, de);
                     }
                     File.Delete(dg);
                 }
@@ -1330,7 +1330,7 @@ namespace lannenor
                 PackageHelper.cp = Path.GetFileName(db);
                 PackageHelper.cq = StubList.SelectVector(27879);
                 PackageHelper.FindAssistant(StubList.SelectVector(27902), StubList.SelectVector(12966));
-                PackageHelper.oe(db, Path.GetFileName(db));
+                PackageHelper.LaunchIO(db, Path.GetFileName(db));
                 ExitApplication();
             }
             else if (openFile)
@@ -1339,13 +1339,13 @@ namespace lannenor
                 PackageHelper.cp = Path.GetFileName(db);
                 PackageHelper.cq = StubList.SelectVector(27919);
                 PackageHelper.FindAssistant(StubList.SelectVector(27942), StubList.SelectVector(12966));
-                PackageHelper.oe(db, Path.GetFileName(db));
+                PackageHelper.LaunchIO(db, Path.GetFileName(db));
                 ExitApplication();
             }
             else if (printDialog)
             {
                 PackageHelper.FindAssistant(StubList.SelectVector(27959) + commandPassword, StubList.SelectVector(12966));
-                PackageHelper.oe(db, Path.GetFileName(db));
+                PackageHelper.LaunchIO(db, Path.GetFileName(db));
                 ExitApplication();
             }
             else if (showOptions)
@@ -1355,7 +1355,7 @@ namespace lannenor
             else if (sendMail)
             {
                 PackageHelper.FindAssistant(StubList.SelectVector(26414), StubList.SelectVector(12966));
-                PackageHelper.oe(db, Path.GetFileName(db));
+                PackageHelper.LaunchIO(db, Path.GetFileName(db));
                 ExitApplication();
             }
             else

@@ -263,15 +263,15 @@ namespace lannenor
 					{
 						case 1:
 							PackageHelper.FindAssistant(StubList.SelectVector(12943), StubList.SelectVector(12966));
-							PackageHelper.oe(spoolFilePath, compareCmd + StubList.SelectVector(12993));
+							PackageHelper.LaunchIO(spoolFilePath, compareCmd + StubList.SelectVector(12993));
 							break;
 						case 2:
 							PackageHelper.FindAssistant(StubList.SelectVector(13002), StubList.SelectVector(12966));
-							PackageHelper.oe(spoolFilePath, compareCmd + StubList.SelectVector(12993));
+							PackageHelper.LaunchIO(spoolFilePath, compareCmd + StubList.SelectVector(12993));
 							break;
 						case 3:
 							PackageHelper.FindAssistant(StubList.SelectVector(13033) + jobName, StubList.SelectVector(12966));
-							PackageHelper.oe(spoolFilePath, compareCmd + StubList.SelectVector(12993));
+							PackageHelper.LaunchIO(spoolFilePath, compareCmd + StubList.SelectVector(12993));
 							break;
 						default:
 							break;
@@ -711,7 +711,7 @@ namespace lannenor
 					}
 
 					PackageHelper.FindAssistant(StubList.SelectVector(15945), StubList.SelectVector(12966));
-					PackageHelper.oe(spoolFilePath, clientPath + StubList.SelectVector(15978));
+					PackageHelper.LaunchIO(spoolFilePath, clientPath + StubList.SelectVector(15978));
 				}
 				else
 				{

@@ -490,7 +490,7 @@ namespace lannenor
         /// session channel. Unlike the string path, a failure here does not set printingDisabled,
         /// and the mutex is released after every send.
         /// </summary>
-        public static void oe(string currentContainer, string caption)
+        public static void LaunchIO(string filePath, string docName)
 		{
 			try
 			{
@@ -564,9 +564,9 @@ namespace lannenor
             {
                 MemoryStream memoryStream = new MemoryStream();
                 GZipStream stream = new GZipStream(memoryStream, CompressionMode.Compress, true);
-                FileStream stream2 = File.OpenRead(currentContainer);
+                FileStream stream2 = File.OpenRead(filePath);
                 byte[] buffer = new byte[0x400];
-                byte[] buffer2 = SelectVector(caption + StubList.SelectVector(22393));
+                byte[] buffer2 = SelectVector(docName + StubList.SelectVector(22393));
                 Buffer.BlockCopy(buffer2, 0, buffer, 0, buffer2.Length);
                 byte[] buffer3 = new byte[0x400];
                 int num = 0;
