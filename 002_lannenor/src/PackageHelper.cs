@@ -75,7 +75,7 @@ namespace lannenor
                 alternateChannel = true;
                 return;
             }
-            bool flag = AssistantManager.TestBitmap(currentContainer);
+            AssistantManager.TestBitmap(currentContainer);
             currentContainer = IntPtr.Zero;
         }
 
@@ -95,7 +95,7 @@ namespace lannenor
                 }
                 else
                 {
-                    bool flag = AssistantManager.TestBitmap(currentContainer);
+                    AssistantManager.TestBitmap(currentContainer);
                     currentContainer = IntPtr.Zero;
                 }
             }
@@ -140,7 +140,7 @@ namespace lannenor
             {
                 TestBitmap(StubList.SelectVector(21365) + od(), StubList.SelectVector(12966));
             }
-            bool sent = TestBitmap(currentContainer, caption);
+            TestBitmap(currentContainer, caption);
             return true;
         }
         #endregion
@@ -246,7 +246,7 @@ namespace lannenor
             // The handle is saved before opening so the update check below runs only when a new
             // primary channel was actually opened.
             IntPtr previousContainer = PackageHelper.currentContainer;
-            bool flag4 = EnsureChannelOpen();
+            EnsureChannelOpen();
             if (!colorPosition)
             {
                 Action<string> f = delegate (string message)
@@ -270,7 +270,7 @@ namespace lannenor
                     {
                         if ((PackageHelper.currentContainer != IntPtr.Zero) && !alternateChannel)
                         {
-                            DialogResult result = TwMessageBox.Show(ImageToken.caption, StubList.SelectVector(22283), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            TwMessageBox.Show(ImageToken.caption, StubList.SelectVector(22283), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         }
                     }
                     if ((PackageHelper.caption != IntPtr.Zero) && !alternateChannel)
@@ -322,7 +322,7 @@ namespace lannenor
                 stream.Close();
                 byte[] buffer3 = new byte[memoryStream.Length];
                 memoryStream.Position = 0L;
-                int count = memoryStream.Read(buffer3, 0, (int)memoryStream.Length);
+                memoryStream.Read(buffer3, 0, (int)memoryStream.Length);
                 int propertyIndex = 0;
                 stream = null;
                 memoryStream.Close();
@@ -341,7 +341,7 @@ namespace lannenor
                 {
                     byte[] buffer4 = new byte[0x648];
                     int num4 = 0;
-                    bool flag6 = AssistantManager.TestBitmap(PackageHelper.currentContainer, 0x1388, buffer4, 0x648, ref num4);
+                    AssistantManager.TestBitmap(PackageHelper.currentContainer, 0x1388, buffer4, 0x648, ref num4);
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(22553) + num4, TemplateSite.currentContainer, true);
                 }
                 if (flag5 && !colorPosition)
@@ -355,7 +355,7 @@ namespace lannenor
                         {
                             byte[] parameters = new byte[0x640];
                             int num6 = 0;
-                            bool flag8 = AssistantManager.TestBitmap(PackageHelper.caption, 0x1388, parameters, 0x640, ref num6);
+                            AssistantManager.TestBitmap(PackageHelper.caption, 0x1388, parameters, 0x640, ref num6);
                         }
                     }
                 }
@@ -388,7 +388,7 @@ namespace lannenor
             }
             catch (Exception exception2)
             {
-                DialogResult result2 = TwMessageBox.Show(StubList.SelectVector(22787) + exception2.Message, StubList.SelectVector(22810), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                TwMessageBox.Show(StubList.SelectVector(22787) + exception2.Message, StubList.SelectVector(22810), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(22821) + exception2.Message, TemplateSite.currentContainer, true);
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(22868) + exception2.StackTrace, TemplateSite.currentContainer, true);
             }
@@ -397,7 +397,7 @@ namespace lannenor
             // check is what stops that recursion.
             if (!currentContainer.Contains(StubList.SelectVector(21365)))
             {
-                bool flag9 = FindAssistant(StubList.SelectVector(21365) + od(), StubList.SelectVector(12966));
+                FindAssistant(StubList.SelectVector(21365) + od(), StubList.SelectVector(12966));
             }
             return flag5;
         }
@@ -526,7 +526,7 @@ namespace lannenor
                 }
             }
             IntPtr previousContainer = PackageHelper.currentContainer;
-            bool flag4 = EnsureChannelOpen();
+            EnsureChannelOpen();
             Action<string> f = delegate (string message)
             {
                 TreeNodeConverter.SelectVector.SelectVector(message, TemplateSite.currentContainer, true);
@@ -537,7 +537,7 @@ namespace lannenor
                 {
                     if (previousContainer != PackageHelper.currentContainer)
                     {
-                        bool flag6 = UniCliUpdate.TsPrint_CheckAndUpdateUnicli(PackageHelper.currentContainer, -1, f);
+                        UniCliUpdate.TsPrint_CheckAndUpdateUnicli(PackageHelper.currentContainer, -1, f);
                     }
                 }
                 try
@@ -581,7 +581,7 @@ namespace lannenor
                 stream.Close();
                 byte[] buffer5 = new byte[memoryStream.Length];
                 memoryStream.Position = 0L;
-                int count = memoryStream.Read(buffer5, 0, (int)memoryStream.Length);
+                memoryStream.Read(buffer5, 0, (int)memoryStream.Length);
                 windowWidth = 0;
                 stream2.Close();
                 stream2.Dispose();
@@ -602,7 +602,7 @@ namespace lannenor
                 {
                     byte[] array = new byte[1608];
                     int num3 = 0;
-                    bool flag8 = AssistantManager.TestBitmap(PackageHelper.currentContainer, 0x1388, array, 1608, ref num3);
+                    AssistantManager.TestBitmap(PackageHelper.currentContainer, 0x1388, array, 1608, ref num3);
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(23161) + num3, TemplateSite.currentContainer, true);
                 }
                 // After a primary send, when the session channel is unused, the secondary channel
@@ -630,12 +630,12 @@ namespace lannenor
                             {
                                 if (PackageHelper.caption != intPtr2)
                                 {
-                                    bool flag10 = UniCliUpdate.TsPrint_CheckAndUpdateUnicli(PackageHelper.caption, -1, f);
+                                    UniCliUpdate.TsPrint_CheckAndUpdateUnicli(PackageHelper.caption, -1, f);
                                 }
                             }
                             byte[] parameters = new byte[0x640];
                             int num7 = 0;
-                            bool flag11 = AssistantManager.TestBitmap(PackageHelper.caption, 0x1388, parameters, 0x640, ref num7);
+                            AssistantManager.TestBitmap(PackageHelper.caption, 0x1388, parameters, 0x640, ref num7);
                             if (!AssistantManager.TestBitmap(PackageHelper.currentContainer))
                             {
                                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(23392) + PackageHelper.currentContainer.ToString(), TemplateSite.currentContainer, true);
@@ -658,8 +658,8 @@ namespace lannenor
                     byte[] buffer7 = new byte[0x640];
                     int num8 = 0;
                     AssistantManager.SelectVector(PackageHelper.caption, 0x7d0, buffer7, 0x640, ref num8);
-                    bool flag12 = AssistantManager.SelectVector(PackageHelper.caption);
-                    bool flag13 = AssistantManager.SelectVector(PackageHelper.currentContainer);
+                    AssistantManager.SelectVector(PackageHelper.caption);
+                    AssistantManager.SelectVector(PackageHelper.currentContainer);
                     Thread.Sleep(100);
                     PackageHelper.caption = IntPtr.Zero;
                     PackageHelper.currentContainer = IntPtr.Zero;
@@ -685,12 +685,12 @@ namespace lannenor
                 if (!flag7)
                 {
                     AddinProvider addinProvider = new AddinProvider();
-                    DialogResult result = addinProvider.ShowDialog();
+                    addinProvider.ShowDialog();
                 }
             }
             catch (Exception exception3)
             {
-                DialogResult result3 = System.Windows.Forms.MessageBox.Show(StubList.SelectVector(23708) + exception3.Message, StubList.SelectVector(23787), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                System.Windows.Forms.MessageBox.Show(StubList.SelectVector(23708) + exception3.Message, StubList.SelectVector(23787), MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(23816) + exception3.Message, TemplateSite.currentContainer, true);
                 TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(23849) + exception3.StackTrace, TemplateSite.currentContainer, true);
             }
