@@ -34,7 +34,7 @@ namespace lannenor
         public static string containerList = "";
         public static string lastQuery = "";
         private static Mutex sessionMutex = null;
-        public static bool cv = true;
+        public static bool firstCall = true;
         private static Random random = new Random();
         private static bool alternateChannel = false;
         
@@ -131,12 +131,12 @@ namespace lannenor
 
         #region IntelliLock
         /// <summary>
-        /// Optionally sends the version and checksum string first while cv is still true, then
-        /// sends the given payload. It always returns true, whatever the send result.
+        /// Optionally sends the version and checksum string first while firstCall is still true,
+        /// then sends the given payload. It always returns true, whatever the send result.
         /// </summary>
         public static bool FindAssistant(string currentContainer, string caption)
         {
-            if (cv)
+            if (firstCall)
             {
                 TestBitmap(StubList.SelectVector(21365) + od(), StubList.SelectVector(12966));
             }
@@ -229,12 +229,12 @@ namespace lannenor
                 return true;
             }
             #endregion
-            // The mutex is waited on by the first call of the process, while cv is still true, so a
-            // nested call from this same method cannot block on it a second time, and again by the
-            // call that made a new one after a file job released and dropped the last.
-            if (cv || newMutex)
+            // The mutex is waited on by the first call of the process, while firstCall is still
+            // true, so a nested call from this same method cannot block on it a second time, and
+            // again by the call that made a new one after a file job released and dropped the last.
+            if (firstCall || newMutex)
             {
-                cv = false;
+                firstCall = false;
                 try
                 {
                     sessionMutex.WaitOne();
