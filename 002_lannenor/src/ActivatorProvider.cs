@@ -43,7 +43,7 @@ namespace lannenor
                 graphics.EnumerateMetafile(metafile, destPoint, this.metafileCallback);
                 // The result is not checked, so a timeout still returns whatever fonts were
                 // collected.
-                bool signaled = enumerationDone.WaitOne(MaxTimeout, false);
+                enumerationDone.WaitOne(MaxTimeout, false);
                 ms.Close();
             }
             catch (Exception ex)
@@ -162,9 +162,6 @@ namespace lannenor
                 // The face name is 64 bytes at +32, which is 32 UTF-16 characters.
                 byte[] buffer13 = new byte[64];
                 Marshal.Copy(new IntPtr(data.ToInt64() + 32), buffer13, 0, 64);
-
-                long buffer14 = data.ToInt64();
-                long buffer15 = recordStart;
 
                 byte[] buffer16 = new byte[2];
                 buffer16[0] = 0;
