@@ -65,16 +65,16 @@ namespace lannenor
                     MessageBox.Show(StubList.SelectVector(1525));
                     break;
                 case System.Drawing.Imaging.EmfPlusRecordType.EmfMaskBlt:
-                    DialogResult result = MessageBox.Show(StubList.SelectVector(1588));
+                    MessageBox.Show(StubList.SelectVector(1588));
                     break;
                 case System.Drawing.Imaging.EmfPlusRecordType.EmfPlgBlt:
                     MessageBox.Show(StubList.SelectVector(1645));
                     break;
                 case System.Drawing.Imaging.EmfPlusRecordType.EmfSetDIBitsToDevice:
-                    DialogResult res = MessageBox.Show(StubList.SelectVector(1700));
+                    MessageBox.Show(StubList.SelectVector(1700));
                     break;
                 case System.Drawing.Imaging.EmfPlusRecordType.EmfTransparentBlt:
-                    DialogResult re = MessageBox.Show(StubList.SelectVector(1777));
+                    MessageBox.Show(StubList.SelectVector(1777));
                     break;
             }
 
@@ -90,7 +90,7 @@ namespace lannenor
                         DIBHeaderSize = 86;
                         break;
                     default:
-                        DialogResult result = MessageBox.Show(StubList.SelectVector(1848));
+                        MessageBox.Show(StubList.SelectVector(1848));
                         break;
                 }
                 // Offset of this record's data within emfbytes, relying on GDI+ handing out
@@ -103,7 +103,7 @@ namespace lannenor
                 byte[] emfheader = new byte[] { 0x42, 0x4d, 0xc2, 1, 0, 0, 0, 0, 0, 0, 0x36, 0, 0, 0, 40, 0, 0, 0 };
                 byte[] countOfBytes = BitConverter.GetBytes(num + DIBHeaderSize);
                 RecordBytes.AddRange(countOfBytes);
-                Array.Copy(emfbytes, (int)(num + DIBHeaderSize), dibheader, 0, (int)(dataSize - DIBHeaderSize));
+                Array.Copy(emfbytes, num + DIBHeaderSize, dibheader, 0, dataSize - DIBHeaderSize);
                 Array.Copy(emfbytes, num, bmpheaderlocator, 0, bmpheaderlocator.Length);
                 Array.Copy(emfheader, dibheader, 0x12);
                 System.Drawing.Image dibimage = LoadImage(dibheader);
