@@ -11,7 +11,7 @@ namespace lannenor
     internal class MenuEditor
     {
         private System.Drawing.Imaging.Metafile myEmf;
-        private int DIBCaption;
+        private int jpegQuality;
         private System.Drawing.Graphics.EnumerateMetafileProc emfcallback;
         private byte[] emfbytes;
         private int DIBOffset;
@@ -24,12 +24,12 @@ namespace lannenor
         {
         }
 
-        public byte[] SelectVector(byte[] currentContainer, int caption)
+        public byte[] SelectVector(byte[] srcMetafile, int imageQuality)
         {
-            DIBCaption = caption;
-            System.IO.MemoryStream stream = new System.IO.MemoryStream(currentContainer);
+            jpegQuality = imageQuality;
+            System.IO.MemoryStream stream = new System.IO.MemoryStream(srcMetafile);
             myEmf = new System.Drawing.Imaging.Metafile(stream);
-            emfbytes = currentContainer;
+            emfbytes = srcMetafile;
             Other.AddRange(emfbytes);
             emfcallback = new System.Drawing.Graphics.EnumerateMetafileProc(MetafileCallback);
             System.Drawing.Graphics grpx = System.Drawing.Graphics.FromImage(new Bitmap(10, 10));
@@ -107,7 +107,7 @@ namespace lannenor
                 Array.Copy(emfbytes, num, bmpheaderlocator, 0, bmpheaderlocator.Length);
                 Array.Copy(emfheader, dibheader, 0x12);
                 System.Drawing.Image dibimage = LoadImage(dibheader);
-                byte[] encodedBmp = EncodeJpeg(dibimage, DIBCaption);
+                byte[] encodedBmp = EncodeJpeg(dibimage, jpegQuality);
                 byte[] buffer7 = BitConverter.GetBytes(encodedBmp.Length + bmpheaderlocator.Length);
                 byte[] buffer8 = BitConverter.GetBytes(DIBHeaderSize);
 
@@ -232,10 +232,10 @@ namespace lannenor
         /// <summary>
         /// Removes repeated strings while keeping the order of first occurrence.
         /// </summary>
-        public string[] FindAssistant(string[] currentContainer)
+        public string[] GetDistinctTypes(string[] typeString)
         {
             ArrayList list = new ArrayList();
-            foreach (string str in currentContainer)
+            foreach (string str in typeString)
             {
                 if (!list.Contains(str))
                 {
