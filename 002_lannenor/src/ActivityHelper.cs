@@ -516,7 +516,7 @@ namespace lannenor
                     if (module.ModuleName.StartsWith(StubList.SelectVector(25748)))
                     {
 
-                        bool freed = FreeLibrary(module.BaseAddress);
+                        FreeLibrary(module.BaseAddress);
                         Thread.Sleep(50);
                     }
                 }
