@@ -28,7 +28,7 @@ namespace lannenor
         public static string cp = "";
         public static string cq = "";
         public static int cr = -1;
-        public static string cs = StubList.SelectVector(17904);
+        public static string tray = StubList.SelectVector(17904);
         public static string ct = StubList.SelectVector(17864);
         public static string nameInstance = StubList.SelectVector(23886);
         public static string containerList = "";
@@ -208,7 +208,7 @@ namespace lannenor
                     {
                         Printer_Action = cq,
                         Title = cp,
-                        Tray = cs,
+                        Tray = tray,
                         Collate = containerList,
                         ColorMode = nameInstance,
                         Copies = lastQuery,
@@ -216,7 +216,7 @@ namespace lannenor
                     };
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21589) + cq, TemplateSite.currentContainer, true);
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21646) + cp, TemplateSite.currentContainer, true);
-                    TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21701) + cs, TemplateSite.currentContainer, true);
+                    TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21701) + tray, TemplateSite.currentContainer, true);
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21754) + containerList, TemplateSite.currentContainer, true);
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21813) + nameInstance, TemplateSite.currentContainer, true);
                     TreeNodeConverter.SelectVector.SelectVector(StubList.SelectVector(21876) + lastQuery, TemplateSite.currentContainer, true);
