@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Threading;
 
 using DaldeRex;
-using ZalvaTra = DaldeRex.TWLog;
 using Microsoft.Win32;
 
 namespace TSPrintMacDll         
@@ -42,21 +41,21 @@ namespace TSPrintMacDll
             {
                 string pdfstring = "";
 
-                ZalvaTra.Instance.Debug("URL? " + tsPrintOpenUrl, LogLevel.INFO,true);
+                TWLog.Instance.Debug("URL? " + tsPrintOpenUrl, LogLevel.INFO,true);
                 // Only an action starting with TSPrintOpenUrl sends FileName as a URL. Every other
                 // action reads FileName as a local file and embeds it as Base64.
                 if (!setting.Printer_Action.StartsWith(tsPrintOpenUrl))
                 {
-                    ZalvaTra.Instance.Debug("PrintToMac", LogLevel.INFO, true);
+                    TWLog.Instance.Debug("PrintToMac", LogLevel.INFO, true);
 
-                    ZalvaTra.Instance.Debug("File  " + setting.FileName, LogLevel.INFO, true);
+                    TWLog.Instance.Debug("File  " + setting.FileName, LogLevel.INFO, true);
                     // FileMode.Open throws if the file is missing. The catch below then logs the
                     // error and nothing is sent.
                     BinaryReader reader = new BinaryReader(File.Open(setting.FileName, FileMode.Open));
-                    ZalvaTra.Instance.Debug("PrintToMac 1 ", LogLevel.INFO, true);
+                    TWLog.Instance.Debug("PrintToMac 1 ", LogLevel.INFO, true);
                     byte[] buffer = PrintUtil.ReadAllBytes(reader);
                     reader.Close();
-                    ZalvaTra.Instance.Debug("PrintToMac 2 ", LogLevel.INFO, true);
+                    TWLog.Instance.Debug("PrintToMac 2 ", LogLevel.INFO, true);
 
                     string envPrinter = Environment.GetEnvironmentVariable(envVariablePrinter);
                     if (setting.Printer_Action.StartsWith(userDefinedPDF))
@@ -64,7 +63,7 @@ namespace TSPrintMacDll
 
                         // The log line prints the literal "Data" where the record carries the
                         // Base64 payload, which keeps document contents out of the log.
-                        ZalvaTra.Instance.Debug("PrintToMac " + userDefinedPDF + "*1!1!1!*" + envPrinter + "*1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!Data" + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies, LogLevel.INFO, true);
+                        TWLog.Instance.Debug("PrintToMac " + userDefinedPDF + "*1!1!1!*" + envPrinter + "*1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!Data" + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies, LogLevel.INFO, true);
                         // The field order and the exact delimiter spellings ("*1!1!1!*",
                         // "*!1!1!1!*", "*!1!1!1!", "1!1!1!", "1!1!1!*") are the format the Mac
                         // side parses. Changing either one breaks decoding.
@@ -73,7 +72,7 @@ namespace TSPrintMacDll
                     else if (setting.Printer_Action.StartsWith(userDefinedDriver))
                     {
                         
-                        ZalvaTra.Instance.Debug("PrintToMac userDefinedDriver", LogLevel.INFO, true);
+                        TWLog.Instance.Debug("PrintToMac userDefinedDriver", LogLevel.INFO, true);
 
                         // This call also flips the ClipSeparator registry value on every call, so
                         // two jobs in a row use different separators.
@@ -87,13 +86,13 @@ namespace TSPrintMacDll
                     }
                     else
                     {
-                        ZalvaTra.Instance.Debug("PrintToMac " + setting.Printer_Action + "1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!Data" + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies, LogLevel.INFO, true);
+                        TWLog.Instance.Debug("PrintToMac " + setting.Printer_Action + "1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!Data" + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies, LogLevel.INFO, true);
                         pdfstring = setting.Printer_Action + "1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!" + Convert.ToBase64String(buffer) + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies;
                     }
                 }
                 else // Print PDF URL through internet
                 {
-                    ZalvaTra.Instance.Debug("PrintToMacURL " + setting.Printer_Action + "1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!Data" + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies, LogLevel.INFO, true);
+                    TWLog.Instance.Debug("PrintToMacURL " + setting.Printer_Action + "1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!Data" + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies, LogLevel.INFO, true);
                     // In the URL case FileName sits in the slot where the other branches put the
                     // Base64 data.
                     pdfstring = setting.Printer_Action + "1!1!1!*" + setting.Tray + "*!1!1!1!*" + setting.Duplex + "*!1!1!1!*" + setting.ColorMode + "*!1!1!1!" + setting.Title + "1!1!1!" + setting.FileName + "1!1!1!" + setting.Collate + "1!1!1!*" + setting.Copies;
@@ -116,7 +115,7 @@ namespace TSPrintMacDll
                     Clipboard.SetDataObject(pdfstring, true, 2, 100);
                 }
 
-                ZalvaTra.Instance.Debug("PrintToMac " + RedirectedPath, LogLevel.INFO, true);
+                TWLog.Instance.Debug("PrintToMac " + RedirectedPath, LogLevel.INFO, true);
 
                 // If the registry has no ClipDelay key, delay stays 0 but CheckRegDelay still
                 // returns true, so Thread.Sleep(0) runs.
@@ -126,8 +125,8 @@ namespace TSPrintMacDll
             }
             catch (Exception p)
             {
-                 ZalvaTra.Instance.Debug("Message: " + p.Message, LogLevel.INFO, true);
-                 ZalvaTra.Instance.Debug("StackTrace:" +p.StackTrace, LogLevel.INFO, true);
+                 TWLog.Instance.Debug("Message: " + p.Message, LogLevel.INFO, true);
+                 TWLog.Instance.Debug("StackTrace:" +p.StackTrace, LogLevel.INFO, true);
             }
         }
 

@@ -3,7 +3,6 @@ using System.IO;
 
 using Microsoft.Win32;
 using DaldeRex;
-using ZalvaTra = DaldeRex.TWLog;
 
 namespace TSPrintMacDll        
 {
@@ -32,7 +31,7 @@ namespace TSPrintMacDll
             }
             catch (Exception e)
             {
-                ZalvaTra.Instance.Debug("Exception in CheckRegDelay -> " + e.Message + " -> " + e.StackTrace, LogLevel.INFO,true);
+                TWLog.Instance.Debug("Exception in CheckRegDelay -> " + e.Message + " -> " + e.StackTrace, LogLevel.INFO,true);
             }
             return false;
 
@@ -89,7 +88,7 @@ namespace TSPrintMacDll
             }
             catch (Exception e)
             {
-                ZalvaTra.Instance.Debug("Exception in GetMACHeaderSeparator -> " + e.Message + " -> " + e.StackTrace, LogLevel.INFO,true);
+                TWLog.Instance.Debug("Exception in GetMACHeaderSeparator -> " + e.Message + " -> " + e.StackTrace, LogLevel.INFO,true);
             }
             return repl;
         }

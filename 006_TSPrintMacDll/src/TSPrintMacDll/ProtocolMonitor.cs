@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 using Microsoft.Win32;
 using DaldeRex;
-using ZalvaTra = DaldeRex.TWLog;
 
 namespace TSPrintMacDll          
 {
@@ -25,7 +24,7 @@ namespace TSPrintMacDll
             bool TSDataDriveParallels = Directory.Exists(@"\\tsclient\Drives\TSDataDrive");
             bool TSPrintDriveParallels = Directory.Exists(@"\\tsclient\Drives\TSPrintDrive");
 
-            ZalvaTra.Instance.Debug("TSDataDriveMRDP: " + TSDataDriveMRDP.ToString() + "TSDataDriveParallels " + TSDataDriveParallels.ToString(), LogLevel.INFO,true);
+            TWLog.Instance.Debug("TSDataDriveMRDP: " + TSDataDriveMRDP.ToString() + "TSDataDriveParallels " + TSDataDriveParallels.ToString(), LogLevel.INFO,true);
 
             // Precedence is Parallels data drive, RDP data drive, RDP print drive, then Parallels
             // print drive. Two of the probe results are not logged.
@@ -39,7 +38,7 @@ namespace TSPrintMacDll
                 return @"\\tsclient\Drives\TSPrintDrive";
             else
             {
-                ZalvaTra.Instance.Debug("Redirected folder does not exist: ", LogLevel.INFO,true);
+                TWLog.Instance.Debug("Redirected folder does not exist: ", LogLevel.INFO,true);
                 // This text must stay equal to Print.rdpFolderError, because callers test for it
                 // by substring.
                 return "Redirected folder does not exist";
@@ -56,9 +55,9 @@ namespace TSPrintMacDll
             printJobFilePath = ProtocolMonitor.RedirectFolderExist() + @"\" + "pjob.data";
             printJobCreatedFilePath = ProtocolMonitor.RedirectFolderExist() + @"\" + "pjobd.data";
 
-            ZalvaTra.Instance.Debug("DataToSharedMacFolder: ", LogLevel.INFO,true);
-            ZalvaTra.Instance.Debug("printJobFilePath: " + printJobFilePath, LogLevel.INFO,true);
-            ZalvaTra.Instance.Debug("printJobCreatedFilePath: " + printJobCreatedFilePath, LogLevel.INFO,true);
+            TWLog.Instance.Debug("DataToSharedMacFolder: ", LogLevel.INFO,true);
+            TWLog.Instance.Debug("printJobFilePath: " + printJobFilePath, LogLevel.INFO,true);
+            TWLog.Instance.Debug("printJobCreatedFilePath: " + printJobCreatedFilePath, LogLevel.INFO,true);
 
             // Old files are removed first so the reader never sees a stale "DONE" marker next to
             // new data. A failure here or in the writes below is logged and handed to the caller,
@@ -73,16 +72,16 @@ namespace TSPrintMacDll
             }
             catch (Exception p)
             {
-                ZalvaTra.Instance.Debug("Message: " + p.Message, LogLevel.INFO,true);
-                ZalvaTra.Instance.Debug("InnerException: " + p.InnerException, LogLevel.INFO,true);
-                ZalvaTra.Instance.Debug("StackTrace:" + p.StackTrace, LogLevel.INFO,true);
+                TWLog.Instance.Debug("Message: " + p.Message, LogLevel.INFO,true);
+                TWLog.Instance.Debug("InnerException: " + p.InnerException, LogLevel.INFO,true);
+                TWLog.Instance.Debug("StackTrace:" + p.StackTrace, LogLevel.INFO,true);
                 throw;
             }
 
 
             try
             {
-                ZalvaTra.Instance.Debug("WriteAllText: lenght" + pdfstring.Length, LogLevel.INFO,true);
+                TWLog.Instance.Debug("WriteAllText: lenght" + pdfstring.Length, LogLevel.INFO,true);
                 File.WriteAllText(printJobFilePath, pdfstring);
                 // The marker is written only after the data file, so its presence signals that
                 // pjob.data is complete.
@@ -90,9 +89,9 @@ namespace TSPrintMacDll
             }
             catch (Exception n)
             {
-                ZalvaTra.Instance.Debug("InnerException: " + n.InnerException, LogLevel.INFO,true);
-                ZalvaTra.Instance.Debug("Message: " + n.Message, LogLevel.INFO,true);
-                ZalvaTra.Instance.Debug("StackTrace:" + n.StackTrace, LogLevel.INFO,true);
+                TWLog.Instance.Debug("InnerException: " + n.InnerException, LogLevel.INFO,true);
+                TWLog.Instance.Debug("Message: " + n.Message, LogLevel.INFO,true);
+                TWLog.Instance.Debug("StackTrace:" + n.StackTrace, LogLevel.INFO,true);
                 throw;
             }
 

@@ -1,5 +1,4 @@
 using DaldeRex;
-using ZalvaTra = DaldeRex.TWLog;
 
 namespace TSPrintMacDll
 {
@@ -10,7 +9,7 @@ namespace TSPrintMacDll
         /// </summary>
         public TSPrintMac()
         {
-            ZalvaTra.Instance.Initialize();
+            TWLog.Instance.Initialize();
         }
 
         public void PrintMAC(string printData, PrintSettings settings)
