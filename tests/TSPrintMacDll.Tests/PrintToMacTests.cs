@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TSPrintMacDll.Tests
 {
-    // Job 22: TSPrintMac.PrintMAC hands a job to the Mac/Linux client. Run under MONO_IOMAP=all,
+    // TSPrintMac.PrintMAC hands a job to the Mac/Linux client. Run under MONO_IOMAP=all,
     // where \\tsclient\TSPrintDrive is the folder /tsclient/TSPrintDrive, and under Xvfb.
     public class PrintToMacTests : IDisposable
     {
