@@ -76,13 +76,13 @@ namespace TSPrintMacDll
 
                         // This call also flips the ClipSeparator registry value on every call, so
                         // two jobs in a row use different separators.
-                        string repl = PrintUtil.GetMACHeaderSeparator();
+                        string separator = PrintUtil.GetMACHeaderSeparator();
 
                         // This branch reads TSPRINT_PRINTER, not PRINTER_NAME. The record here
                         // carries only the printer name and the data, with no tray, duplex, colour
                         // or copies.
                         envPrinter = Environment.GetEnvironmentVariable("TSPRINT_PRINTER");
-                        pdfstring = userDefinedDriver + "1!1!1!*" + envPrinter + "*" + repl+ Convert.ToBase64String(buffer);
+                        pdfstring = userDefinedDriver + "1!1!1!*" + envPrinter + "*" + separator+ Convert.ToBase64String(buffer);
                     }
                     else
                     {

@@ -59,7 +59,7 @@ namespace TSPrintMacDll
         /// </summary>
         public static string GetMACHeaderSeparator()
         {
-            string repl = "1!1!1!";
+            string separator = "1!1!1!";
             try
             {
                 RegistryKey regKey = Registry.CurrentUser.OpenSubKey("Software\\QuaroRio\\TSPrint", true);
@@ -67,7 +67,7 @@ namespace TSPrintMacDll
                 {
                     if ((string)regKey.GetValue("ClipSeparator") == "1")
                     {
-                        repl = "1!1!1!1!1!1!";
+                        separator = "1!1!1!1!1!1!";
                         regKey.SetValue("ClipSeparator", "0");
                     }
                     else
@@ -90,7 +90,7 @@ namespace TSPrintMacDll
             {
                 TWLog.Instance.Debug("Exception in GetMACHeaderSeparator -> " + e.Message + " -> " + e.StackTrace, LogLevel.INFO,true);
             }
-            return repl;
+            return separator;
         }
     }
 
