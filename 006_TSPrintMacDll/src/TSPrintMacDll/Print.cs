@@ -123,10 +123,10 @@ namespace TSPrintMacDll
                 if (PrintUtil.CheckRegDelay(ref delay))
                     Thread.Sleep (delay);
             }
-            catch (Exception p)
+            catch (Exception e)
             {
-                 TWLog.Instance.Debug("Message: " + p.Message, LogLevel.INFO, true);
-                 TWLog.Instance.Debug("StackTrace:" +p.StackTrace, LogLevel.INFO, true);
+                 TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO, true);
+                 TWLog.Instance.Debug("StackTrace:" +e.StackTrace, LogLevel.INFO, true);
             }
         }
 

@@ -70,11 +70,11 @@ namespace TSPrintMacDll
                 if (File.Exists(printJobCreatedFilePath))
                     File.Delete(printJobCreatedFilePath);
             }
-            catch (Exception p)
+            catch (Exception e)
             {
-                TWLog.Instance.Debug("Message: " + p.Message, LogLevel.INFO,true);
-                TWLog.Instance.Debug("InnerException: " + p.InnerException, LogLevel.INFO,true);
-                TWLog.Instance.Debug("StackTrace:" + p.StackTrace, LogLevel.INFO,true);
+                TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO,true);
+                TWLog.Instance.Debug("InnerException: " + e.InnerException, LogLevel.INFO,true);
+                TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO,true);
                 throw;
             }
 
@@ -87,11 +87,11 @@ namespace TSPrintMacDll
                 // pjob.data is complete.
                 File.WriteAllText(printJobCreatedFilePath, "DONE");
             }
-            catch (Exception n)
+            catch (Exception e)
             {
-                TWLog.Instance.Debug("InnerException: " + n.InnerException, LogLevel.INFO,true);
-                TWLog.Instance.Debug("Message: " + n.Message, LogLevel.INFO,true);
-                TWLog.Instance.Debug("StackTrace:" + n.StackTrace, LogLevel.INFO,true);
+                TWLog.Instance.Debug("InnerException: " + e.InnerException, LogLevel.INFO,true);
+                TWLog.Instance.Debug("Message: " + e.Message, LogLevel.INFO,true);
+                TWLog.Instance.Debug("StackTrace:" + e.StackTrace, LogLevel.INFO,true);
                 throw;
             }
 
