@@ -24,7 +24,7 @@ namespace TSPrintMacDll
             bool TSDataDriveParallels = Directory.Exists(@"\\tsclient\Drives\TSDataDrive");
             bool TSPrintDriveParallels = Directory.Exists(@"\\tsclient\Drives\TSPrintDrive");
 
-            TWLog.Instance.Debug("TSDataDriveMRDP: " + TSDataDriveMRDP.ToString() + "TSDataDriveParallels " + TSDataDriveParallels.ToString(), LogLevel.INFO,true);
+            TWLog.Instance.Debug("TSDataDriveMRDP: " + TSDataDriveMRDP + "TSDataDriveParallels " + TSDataDriveParallels, LogLevel.INFO,true);
 
             // Precedence is Parallels data drive, RDP data drive, RDP print drive, then Parallels
             // print drive. Two of the probe results are not logged.
