@@ -1,5 +1,3 @@
-using lwdn5WGWS4wicF2v5P = DaldeRex;
-
 namespace App.Logging
 {
     /// <summary>
@@ -8,7 +6,7 @@ namespace App.Logging
     /// </summary>
     class LoggerSettings
     {
-        lwdn5WGWS4wicF2v5P.LogLevel _LogLevel;
+        DaldeRex.LogLevel _LogLevel;
 
         private int _MaxFileNumber;
         private int _MaxFileSize;
@@ -148,11 +146,11 @@ namespace App.Logging
             }
         }
 
-        public lwdn5WGWS4wicF2v5P.LogLevel GetLogLevel()
+        public DaldeRex.LogLevel GetLogLevel()
         {
             return _LogLevel;
         }
-        public void SetLogLevel(lwdn5WGWS4wicF2v5P.LogLevel m)
+        public void SetLogLevel(DaldeRex.LogLevel m)
         {
             _LogLevel = m;
         }
@@ -188,7 +186,7 @@ namespace App.Logging
         /// </summary>
         public LoggerSettings()
         {
-            _LogLevel = lwdn5WGWS4wicF2v5P.LogLevel.INFO;
+            _LogLevel = DaldeRex.LogLevel.INFO;
             _MaxFileNumber = 1;
             _MaxFileSize = 5;
             _Crypted = true;
