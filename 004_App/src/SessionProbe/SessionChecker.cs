@@ -36,11 +36,10 @@ namespace SessionProbe
         /// </summary>
         private static int EncodeState(SessionState m)
         {
-            var tru = m;
             Random rnd = new Random();
             var cal = rnd.Next(2, 9);
-            var fal = (int)tru * cal + System.DateTime.Today.Day + cal;
-            return int.Parse(cal + @"" + fal + @"");
+            var fal = (int)m * cal + DateTime.Today.Day + cal;
+            return int.Parse(cal + "" + fal);
         }
         public static int ProbeSession(string m)
         {
