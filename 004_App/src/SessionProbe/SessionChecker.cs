@@ -34,12 +34,12 @@ namespace SessionProbe
         /// 316. The multiplier is a single digit from 2 to 8, so the first digit always recovers
         /// it.
         /// </summary>
-        private static int EncodeState(SessionState m)
+        private static int EncodeState(SessionState state)
         {
             Random rnd = new Random();
-            var cal = rnd.Next(2, 9);
-            var fal = (int)m * cal + DateTime.Today.Day + cal;
-            return int.Parse(cal + "" + fal);
+            var multiplier = rnd.Next(2, 9);
+            var encoded = (int)state * multiplier + DateTime.Today.Day + multiplier;
+            return int.Parse(multiplier + "" + encoded);
         }
         public static int ProbeSession(string m)
         {
