@@ -10,17 +10,17 @@ namespace SessionProbe
     internal class SessionChecker
     {
         [DllImport(@"vdp_rdpvcbridge.dll", EntryPoint = "VDP_IsPCoIPSession", SetLastError = true)]
-        static extern bool IsPCoIPSession(int port);
+        static extern bool IsPCoIPSession(int sessionId);
 
         [DllImport("vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelOpen", SetLastError = true)]
-        public static extern IntPtr VirtualChannelOpen(IntPtr hWnd, int port,
-                                        [MarshalAs(UnmanagedType.LPStr)] string test);
+        public static extern IntPtr VirtualChannelOpen(IntPtr hWnd, int sessionId,
+                                        [MarshalAs(UnmanagedType.LPStr)] string channelName);
 
         [DllImport(@"vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelWrite", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         internal static extern bool VirtualChannelWrite(IntPtr vc, byte[] buffer, int len, out int written);
 
         [DllImport(@"vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelRead", SetLastError = true)]
-        public static extern bool VirtualChannelRead(IntPtr vc, int port, byte[] Buffer, int size, out int txt);
+        public static extern bool VirtualChannelRead(IntPtr vc, int timeout, byte[] buffer, int size, out int bytesRead);
 
         [DllImport(@"vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelClose")]
         public static extern bool VirtualChannelClose(IntPtr vc);
