@@ -41,24 +41,24 @@ namespace SessionProbe
             var encoded = (int)state * multiplier + DateTime.Today.Day + multiplier;
             return int.Parse(multiplier + "" + encoded);
         }
-        public static int ProbeSession(string m)
+        public static int ProbeSession(string session)
         {
             var channel = IntPtr.Zero;
             var state = SessionState.NoSession;
             string channelName = qUAtulUkV3(0);
-            int port = -1;
-            // If the argument does not parse, port becomes 0, not -1, because TryParse writes 0 on
-            // failure.
-            int.TryParse(m, out port);
+            int sessionId = -1;
+            // If the argument does not parse, sessionId becomes 0, not -1, because TryParse writes 0
+            // on failure.
+            int.TryParse(session, out sessionId);
 
-            TWLog.Instance.Debug(qUAtulUkV3(16) + m,
+            TWLog.Instance.Debug(qUAtulUkV3(16) + session,
                             LogLevel.INFO, true);
             try
             {
-                if (IsPCoIPSession(port))
+                if (IsPCoIPSession(sessionId))
                 {
-                    channel = VirtualChannelOpen(IntPtr.Zero, port, channelName);
-                    TWLog.Instance.Log(qUAtulUkV3(68) + channel.ToString() + qUAtulUkV3(188) + port + qUAtulUkV3(218) + channelName, LogLevel.INFO);
+                    channel = VirtualChannelOpen(IntPtr.Zero, sessionId, channelName);
+                    TWLog.Instance.Log(qUAtulUkV3(68) + channel.ToString() + qUAtulUkV3(188) + sessionId + qUAtulUkV3(218) + channelName, LogLevel.INFO);
                     if (channel != IntPtr.Zero)
                     {
                         int written;
