@@ -32,8 +32,8 @@ namespace ShellIntegration
             {
                 try
                 {
-                    String sourceClassName = @args[1];
-                    String outFilePath = @args[2];
+                    String sourceClassName = args[1];
+                    String outFilePath = args[2];
                     // The output file gets one of two fixed strings, and the marker itself is
                     // written when it is found. Any failure (missing file, no description,
                     // unwritable path) is swallowed and leaves no file.
