@@ -32,12 +32,12 @@ namespace ShellIntegration
             {
                 try
                 {
-                    String sourceClassName = args[1];
+                    String exePath = args[1];
                     String outFilePath = args[2];
                     // The output file gets one of two fixed strings, and the marker itself is
                     // written when it is found. Any failure (missing file, no description,
                     // unwritable path) is swallowed and leaves no file.
-                    if (FileVersionInfo.GetVersionInfo(sourceClassName).FileDescription.Contains(qUAtulUkV3(494)))
+                    if (FileVersionInfo.GetVersionInfo(exePath).FileDescription.Contains(qUAtulUkV3(494)))
                     {
                         File.WriteAllText(outFilePath, qUAtulUkV3(494));
                     }
