@@ -32,8 +32,8 @@ namespace App.IniConfig
             var sb = new StringBuilder(1024);
             // A count of 0 means the key is missing or empty, and both cases yield defaultValue.
             // Longer values are cut to 1023 characters.
-            int ll = GetPrivateProfileString(section, key, "", sb, 1024, _Path);
-            if (ll > 0)
+            int length = GetPrivateProfileString(section, key, "", sb, 1024, _Path);
+            if (length > 0)
             {
                 return sb.ToString();
             }
