@@ -35,13 +35,13 @@ namespace RegistryMigration
             // created.
             if (XIqtkZDKsu(4))
             {
-                foreach (string v in fromKey.GetValueNames())
+                foreach (string name in fromKey.GetValueNames())
                 {
-                    object o = fromKey.GetValue(v);
+                    object data = fromKey.GetValue(name);
                     // Passing the original kind keeps types such as expandable strings and binary
                     // data instead of letting SetValue infer one.
-                    RegistryValueKind t = fromKey.GetValueKind(v);
-                    toKey.SetValue(v, o, t);
+                    RegistryValueKind kind = fromKey.GetValueKind(name);
+                    toKey.SetValue(name, data, kind);
                 }
                 foreach (string sub in fromKey.GetSubKeyNames())
                 {
