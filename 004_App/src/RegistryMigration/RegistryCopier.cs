@@ -6,22 +6,21 @@ namespace RegistryMigration
 {
     class RegistryCopier
     {
-        public bool CopyAndDeleteKey(RegistryKey toKey, string fromRoute, string toRoute)
+        public bool CopyAndDeleteKey(RegistryKey rootKey, string fromRoute, string toRoute)
         {
-            // The source is removed only after CopyKey returns. Because toKey is also the parent
-            // of the source, both routes are under the same root key.
-            CopyKey(toKey, fromRoute, toRoute);
+            // The source is removed only after CopyKey returns. Both routes are under rootKey.
+            CopyKey(rootKey, fromRoute, toRoute);
 
             /* AFTER DUPLICATE KEY, DELETE SOURCE */
-            toKey.DeleteSubKeyTree(fromRoute);
+            rootKey.DeleteSubKeyTree(fromRoute);
             return true;
         }
-        public bool CopyKey(RegistryKey toKey, string fromRoute, string toRoute)
+        public bool CopyKey(RegistryKey rootKey, string fromRoute, string toRoute)
         {
             // CreateSubKey opens the destination if it already exists, so the copy merges into it.
             // Values with the same name are overwritten.
-            RegistryKey toTargetKey = toKey.CreateSubKey(toRoute, RegistryKeyPermissionCheck.ReadWriteSubTree);
-            RegistryKey fromTargetKey = toKey.OpenSubKey(fromRoute, RegistryKeyPermissionCheck.ReadWriteSubTree,
+            RegistryKey toTargetKey = rootKey.CreateSubKey(toRoute, RegistryKeyPermissionCheck.ReadWriteSubTree);
+            RegistryKey fromTargetKey = rootKey.OpenSubKey(fromRoute, RegistryKeyPermissionCheck.ReadWriteSubTree,
             RegistryRights.FullControl);
 
             /* COPY VALUE RECURSIVELY */
