@@ -68,9 +68,9 @@ namespace App.Logging
             return _LogFileName;
         }
 
-        public void SetLogFileName(string m)
+        public void SetLogFileName(string value)
         {
-            _LogFileName = m;
+            _LogFileName = value;
         }
 
         public string GetLogFolder()
@@ -78,9 +78,9 @@ namespace App.Logging
             return _LogFolder;
         }
 
-        public void SetLogFolder(string m)
+        public void SetLogFolder(string value)
         {
-            _LogFolder = m;
+            _LogFolder = value;
         }
 
         public bool GetConsole()
@@ -88,9 +88,9 @@ namespace App.Logging
             return _Console;
         }
 
-        public void SetConsole(bool m)
+        public void SetConsole(bool value)
         {
-            _Console = m;
+            _Console = value;
         }
 
         public bool GetIsValidKey()
@@ -98,9 +98,9 @@ namespace App.Logging
             return _isValidKey;
         }
 
-        public void SetIsValidKey(bool m)
+        public void SetIsValidKey(bool value)
         {
-            _isValidKey = m;
+            _isValidKey = value;
         }
 
         /// <summary>
@@ -116,9 +116,9 @@ namespace App.Logging
         /// <summary>
         /// Passing true clears _Crypted, since the flag is stored inverted.
         /// </summary>
-        public void SetDecrypted(bool m)
+        public void SetDecrypted(bool value)
         {
-            _Crypted = !m;
+            _Crypted = !value;
         }
 
 
@@ -150,9 +150,9 @@ namespace App.Logging
         {
             return _LogLevel;
         }
-        public void SetLogLevel(DaldeRex.LogLevel m)
+        public void SetLogLevel(DaldeRex.LogLevel value)
         {
-            _LogLevel = m;
+            _LogLevel = value;
         }
 
         private string _PrivateKeyLocation;
@@ -162,9 +162,9 @@ namespace App.Logging
             return _PrivateKeyLocation;
         }
 
-        public void SetPrivateKeyLocation(string m)
+        public void SetPrivateKeyLocation(string value)
         {
-            _PrivateKeyLocation = m;
+            _PrivateKeyLocation = value;
         }
 
         public bool GetIsLoggingEnabled()
@@ -175,9 +175,9 @@ namespace App.Logging
         /// <summary>
         /// Internal, unlike the other setters, so only this assembly can switch logging on.
         /// </summary>
-        internal void SetIsLoggingEnabled(bool m)
+        internal void SetIsLoggingEnabled(bool value)
         {
-            _IsLoggingEnabled = m;
+            _IsLoggingEnabled = value;
         }
 
         /// <summary>
