@@ -26,9 +26,9 @@ namespace App.RegistryStorage
             return hive;
         }
 
-        public void SetHive(RegistryHive m)
+        public void SetHive(RegistryHive hive)
         {
-            hive = m;
+            this.hive = hive;
         }
 
         public string GetPath()
@@ -36,9 +36,9 @@ namespace App.RegistryStorage
             return path;
         }
 
-        public void SetPath(string m)
+        public void SetPath(string path)
         {
-            path = m;
+            this.path = path;
         }
 
         public string GetValue()
@@ -46,9 +46,9 @@ namespace App.RegistryStorage
             return value;
         }
 
-        public void SetValue(string m)
+        public void SetValue(string value)
         {
-            value = m;
+            this.value = value;
         }
     }
 }
