@@ -138,9 +138,9 @@ namespace PrintManagment.Tests
         }
 
         [Fact]
-        public void Job13_WindowListsProductPrintersWithFunctionDriverAndUsers()
+        public void WindowListsProductPrintersWithFunctionDriverAndUsers()
         {
-            string pdf = Printer("pm13pdf"), text = Printer("pm13text"), other = Printer("pm13other");
+            string pdf = Printer("pmpdf"), text = Printer("pmtext"), other = Printer("pmother");
             PrintManagerForm.CreatePrinters(Sddl, pdf, "TSPRINTPort:", "TSPrintXPS", "TSPrint PDF");
             PrintManagerForm.CreatePrinters(Sddl.Replace("S-1-1-0", "BU"), text, "TSPrintPrt01:", "Generic / Text Only", "TSPrint TEXT");
             PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintXPS", "");
@@ -164,7 +164,7 @@ namespace PrintManagment.Tests
         {
             // The installer registered the port as CreatePrinter spells it.
             File.WriteAllText(Path.Combine(root, "spool", "ports.txt"), "TSPRINTport:\nTSPrintPrt01:\n");
-            string printer = Printer("pm13case");
+            string printer = Printer("pmcase");
             Assert.True(PrintManagerForm.CreatePrinter(printer, "TSPrintDRV", "TSPrint Default"));
             IntPtr handle = OpenAndClose(printer);
             using (PrintManagerForm window = OpenWindow())
@@ -177,16 +177,16 @@ namespace PrintManagment.Tests
         [Fact]
         public void CreatePrinterOverAnExistingNameFailsAndRecordsNothing()
         {
-            string other = Printer("pm13taken");
+            string other = Printer("pmtaken");
             PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintDRV", "");
             Assert.False(PrintManagerForm.CreatePrinter(other, "TSPrintEMF", "TSPrint PDF"));
             Assert.Equal("", Function(other));
         }
 
         [Fact]
-        public void Job14_EditorCreatesAndRecreatesPrintersAndRefusesAnEmptyName()
+        public void EditorCreatesAndRecreatesPrintersAndRefusesAnEmptyName()
         {
-            string printer = Printer("pm14");
+            string printer = Printer("pmedit");
             using (PrintManagerForm window = OpenWindow())
             {
                 WhenOpen(f => f is Editor, editor => Edit(editor, printer, "TSPrint PDF", "TSPrintXPS"));
@@ -208,9 +208,9 @@ namespace PrintManagment.Tests
         }
 
         [Fact]
-        public void Job15_RemoveAsksThenDeletesThePrinter()
+        public void RemoveAsksThenDeletesThePrinter()
         {
-            string keep = Printer("pm15keep"), remove = Printer("pm15remove");
+            string keep = Printer("pmkeep"), remove = Printer("pmremove");
             PrintManagerForm.CreatePrinters(Sddl, keep, "TSPRINTPort:", "TSPrintDRV", "TSPrint Default");
             PrintManagerForm.CreatePrinters(Sddl, remove, "TSPRINTPort:", "TSPrintDRV", "TSPrint Default");
             using (PrintManagerForm window = OpenWindow())
@@ -231,9 +231,9 @@ namespace PrintManagment.Tests
         }
 
         [Fact]
-        public void Job16_ExportedPrintersAreImportedBackOnAnEmptySpooler()
+        public void ExportedPrintersAreImportedBackOnAnEmptySpooler()
         {
-            string first = Printer("pm16first"), second = Printer("pm16second");
+            string first = Printer("pmfirst"), second = Printer("pmsecond");
             PrintManagerForm.CreatePrinters(Sddl, first, "TSPRINTPort:", "TSPrintEMF", "TSPrint Printer");
             PrintManagerForm.CreatePrinters(Sddl.Replace("S-1-1-0", "BU"), second, "TSPRINTPort:", "TSPrintXPS", "TSPrint Network");
             IniPdfwriter.IniFile ini = new IniPdfwriter.IniFile(PrintManagerForm.GetInstallDir("printers.txt"));
@@ -265,7 +265,7 @@ namespace PrintManagment.Tests
         [Fact]
         public void EditorLeavesAnotherPrinterOfTheSameNameAlone()
         {
-            string other = Printer("pm14other");
+            string other = Printer("pmsame");
             PrintManagerForm.CreatePrinters(Sddl, other, "LPT1:", "TSPrintDRV", "");
             using (PrintManagerForm window = OpenWindow())
             {
@@ -278,7 +278,7 @@ namespace PrintManagment.Tests
         [Fact]
         public void EditorKeepsThePrinterWhenItsNameIsCleared()
         {
-            string printer = Printer("pm14keep");
+            string printer = Printer("pmcleared");
             PrintManagerForm.CreatePrinters(Sddl, printer, "TSPRINTPort:", "TSPrintXPS", "TSPrint PDF");
             using (PrintManagerForm window = OpenWindow())
             {
@@ -291,7 +291,7 @@ namespace PrintManagment.Tests
         [Fact]
         public void ImportSkipsPrintersThatExistOrHaveNoUsers()
         {
-            string existing = Printer("pm16existing"), nousers = Printer("pm16nousers");
+            string existing = Printer("pmexisting"), nousers = Printer("pmnousers");
             PrintManagerForm.CreatePrinters(Sddl, existing, "TSPRINTPort:", "TSPrintDRV", "TSPrint Default");
             string xml = Path.Combine(root, "printers.xml");
             File.WriteAllText(xml, "<printers><printer name=\"" + existing + "\" driver=\"TSPrintEMF\" function=\"TSPrint PDF\"><ual><string>KEE7O1NXUkM7OzsjIyNFdmVyeW9uZSMjIyk=</string></ual></printer>"
