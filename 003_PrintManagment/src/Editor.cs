@@ -33,7 +33,7 @@ namespace PrintManagment
         private TwListBox usersListBox;
 
         [DllImport("winspool.drv", CharSet=CharSet.Auto, SetLastError=true)]
-        private static extern bool EnumPrinterDrivers(string pName, string pEnvironment, uint level, IntPtr pDriverInfo, uint cdBuf, ref uint pcbNeeded, ref uint pcRetruned);
+        private static extern bool EnumPrinterDrivers(string pName, string pEnvironment, uint level, IntPtr pDriverInfo, uint cbBuf, ref uint pcbNeeded, ref uint pcReturned);
 
         public Editor()
         {
@@ -60,39 +60,39 @@ namespace PrintManagment
 
         private void AddUser()
         {
-            ADObjectPickerClass classType = new ADObjectPickerClass();
-            classType.DownLevelFilterFlags = 0x801fffff;
-            classType.UplevelFilterFlags_Both = 0x3fa;
-            classType.InvokeDialog(Form.ActiveForm.Handle.ToInt32());
-            foreach (IADObjectInfo info in (IADObjectColl) classType.ADObjectsColl)
+            ADObjectPickerClass picker = new ADObjectPickerClass();
+            picker.DownLevelFilterFlags = 0x801fffff;
+            picker.UplevelFilterFlags_Both = 0x3fa;
+            picker.InvokeDialog(Form.ActiveForm.Handle.ToInt32());
+            foreach (IADObjectInfo info in (IADObjectColl) picker.ADObjectsColl)
             {
-                string str = "";
+                string domain = "";
                 string name = "";
                 string aDPath = "";
                 if (info.ADPath.Length > 8)
                 {
                     aDPath = info.ADPath.Substring(8);
                 }
-                string[] strArray = aDPath.Split(new char[] { '/' });
-                if (strArray.Length == 2)
+                string[] parts = aDPath.Split(new char[] { '/' });
+                if (parts.Length == 2)
                 {
-                    str = strArray[0];
-                    name = strArray[1];
+                    domain = parts[0];
+                    name = parts[1];
                 }
-                else if (strArray.Length == 3)
+                else if (parts.Length == 3)
                 {
-                    str = strArray[1];
-                    name = strArray[2];
+                    domain = parts[1];
+                    name = parts[2];
                 }
                 else
                 {
-                    str = Environment.MachineName;
+                    domain = Environment.MachineName;
                     name = info.Name;
                 }
                 List<string> items = new List<string>(usersListBox.Items);
-                if (!items.Contains(str + @"\" + name))
+                if (!items.Contains(domain + @"\" + name))
                 {
-                    usersListBox.AddItem(str + @"\" + name);
+                    usersListBox.AddItem(domain + @"\" + name);
                 }
             }
         }
@@ -102,27 +102,27 @@ namespace PrintManagment
             // Starting SDDL DACL: Builtin Administrators get printer manage rights plus full
             // rights on jobs they create; the ACEs for each listed account are appended to this
             // string.
-            string str = "D:(A;;LCSWSDRCWDWO;;;BA)(A;OIIO;RPWPSDRCWDWO;;;BA)";
+            string sddl = "D:(A;;LCSWSDRCWDWO;;;BA)(A;OIIO;RPWPSDRCWDWO;;;BA)";
             // Each entry is "DOMAIN\name" or a bare name. An entry that cannot be translated to a
             // SID on either try is skipped, so the printer is still created without it.
-            foreach (string str3 in this.usersListBox.Items)
+            foreach (string entry in this.usersListBox.Items)
             {
-                string[] strArray = str3.Split(new char[] { '\\' });
+                string[] parts = entry.Split(new char[] { '\\' });
                 SecurityIdentifier identifier = null;
                 NTAccount account = null;
                 // An entry for this machine is looked up by the account name alone, without the
                 // machine prefix.
-                if (Environment.MachineName == strArray[0])
+                if (Environment.MachineName == parts[0])
                 {
-                    account = new NTAccount(@"", strArray[1]);
+                    account = new NTAccount(@"", parts[1]);
                 }
-                else if (strArray.Length == 1)
+                else if (parts.Length == 1)
                 {
-                    account = new NTAccount(strArray[0]);
+                    account = new NTAccount(parts[0]);
                 }
                 else
                 {
-                    account = new NTAccount(strArray[0], strArray[1]);
+                    account = new NTAccount(parts[0], parts[1]);
                 }
                 try
                 {
@@ -131,7 +131,7 @@ namespace PrintManagment
                 catch (Exception)
                 {
                     // Fallback: the first segment alone is retried as the account name.
-                    account = new NTAccount(strArray[0]);
+                    account = new NTAccount(parts[0]);
                     try
                     {
                         identifier = (SecurityIdentifier) account.Translate(typeof(SecurityIdentifier));
@@ -141,43 +141,43 @@ namespace PrintManagment
                         continue;
                     }
                 }
-                string str4 = identifier.ToString();
-                string str5 = str;
+                string sid = identifier.ToString();
+                string str5 = sddl;
                 // Per account: print and read permissions on the printer, read control inherited
                 // by containers, and manage rights on the jobs it submits.
-                str = str5 + "(A;;SWRC;;;" + str4 + ")(A;CIIO;RC;;;" + str4 + ")(A;OIIO;RPWPSDRCWDWO;;;" + str4 + ")";
+                sddl = str5 + "(A;;SWRC;;;" + sid + ")(A;CIIO;RC;;;" + sid + ")(A;OIIO;RPWPSDRCWDWO;;;" + sid + ")";
             }
             // Every function except "TSPrint TEXT" and "Windows Driver" keeps the default port,
             // including "TSPrint Network", which has no branch of its own.
-            string str6 = @"TSPRINTPort:";
+            string port = @"TSPRINTPort:";
             if (this.tsprintFunctionComboBox.Text == "TSPrint Printer")
             {
-                str6 = @"TSPRINTPort:";
+                port = @"TSPRINTPort:";
             }
             else if (this.tsprintFunctionComboBox.Text == "TSPrint Default")
             {
-                str6 = @"TSPRINTPort:";
+                port = @"TSPRINTPort:";
             }
             else if (this.tsprintFunctionComboBox.Text == "TSPrint PDF")
             {
-                str6 = @"TSPRINTPort:";
+                port = @"TSPRINTPort:";
             }
             else if (this.tsprintFunctionComboBox.Text == "TSPrint User Defined")
             {
-                str6 = @"TSPRINTPort:";
+                port = @"TSPRINTPort:";
             }
             else if (this.tsprintFunctionComboBox.Text == "TSPrint TEXT")
             {
-                str6 = @"TSPrintPrt01:";
+                port = @"TSPrintPrt01:";
             }
             else if (this.tsprintFunctionComboBox.Text == "Windows Driver")
             {
-                str6 = @"TSPrintPrt01:";
+                port = @"TSPrintPrt01:";
             }
-            IntPtr zero = IntPtr.Zero;
-            PrintSpoolerAPI.PRINTER_DEFAULTS pDefault = new PrintSpoolerAPI.PRINTER_DEFAULTS();
+            IntPtr printerHandle = IntPtr.Zero;
+            PrintSpoolerAPI.PRINTER_DEFAULTS defaults = new PrintSpoolerAPI.PRINTER_DEFAULTS();
             // Full-control access to the printer, so that DeletePrinter can run on this handle.
-            pDefault.DesiredAccess = 0xf000c;
+            defaults.DesiredAccess = 0xf000c;
             string prnName = "";
             // When editing, the existing printer is opened under its original name, even if the
             // text box was renamed.
@@ -191,37 +191,37 @@ namespace PrintManagment
             }
             // The return value is compared with 1, so only a successful open counts as "printer
             // exists".
-            int num2 = PrintSpoolerAPI.OpenPrinter(prnName, out zero, ref pDefault);
-            bool flag = true;
+            int openResult = PrintSpoolerAPI.OpenPrinter(prnName, out printerHandle, ref defaults);
+            bool canSave = true;
             if (this.printerNameTextBox.Text == "")
             {
-                flag = false;
+                canSave = false;
                 TwMessageBox.Show("Please enter printer name", "Printer Editor", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
             // An existing printer is deleted only if it belongs to the product and the name check
             // above passed; it is removed before creation so the new one can take the name. Any
             // other printer with that name blocks the save.
-            if (num2 == 1)
+            if (openResult == 1)
             {
                 if (PrintManagerForm.istwprinters(prnName))
                 {
-                    if (flag)
+                    if (canSave)
                     {
-                        PrintSpoolerAPI.DeletePrinter(zero);
+                        PrintSpoolerAPI.DeletePrinter(printerHandle);
                     }
                 }
                 else
                 {
                     TwMessageBox.Show("Printer allready exist", "Printer Editor", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    flag = false;
+                    canSave = false;
                 }
-                PrintSpoolerAPI.ClosePrinter(zero);
+                PrintSpoolerAPI.ClosePrinter(printerHandle);
             }
-            if (flag)
+            if (canSave)
             {
                 // Creation, property defaults and the printers.txt entry always use the text box
                 // name, not the original name.
-                PrintManagerForm.CreatePrinters(str, this.printerNameTextBox.Text, str6, this.printerDriverComboBox.Text, this.tsprintFunctionComboBox.Text);
+                PrintManagerForm.CreatePrinters(sddl, this.printerNameTextBox.Text, port, this.printerDriverComboBox.Text, this.tsprintFunctionComboBox.Text);
                 PrinterProperties.SetDefaultPrinterProperties(this.printerNameTextBox.Text, this.printerDriverComboBox.Text, this.tsprintFunctionComboBox.Text);
                 IniFile file = new IniFile(PrintManagerForm.GetInstallDir("printers.txt"));
                 file.IniWriteValue("Printers", this.printerNameTextBox.Text, this.tsprintFunctionComboBox.Text);
@@ -242,9 +242,9 @@ namespace PrintManagment
         /// </summary>
         private DRIVER_INFO_2[] GetInstalledPrinterDrivers()
         {
-            uint num2 = 0;
-            uint num4 = 0;
-            if (EnumPrinterDrivers(null, null, 2, IntPtr.Zero, 0, ref num2, ref num4))
+            uint bytesNeeded = 0;
+            uint driverCount = 0;
+            if (EnumPrinterDrivers(null, null, 2, IntPtr.Zero, 0, ref bytesNeeded, ref driverCount))
             {
                 throw new Exception("EnumPrinters should fail!");
             }
@@ -253,24 +253,24 @@ namespace PrintManagment
             {
                 throw new Win32Exception(lastWin32Error);
             }
-            // The buffer holds num4 DRIVER_INFO_2 records back to back, followed by the strings
+            // The buffer holds the DRIVER_INFO_2 records back to back, followed by the strings
             // they point to. Each record is marshalled by stepping the size of the struct.
-            IntPtr pDriverInfo = Marshal.AllocHGlobal((int) num2);
-            if (EnumPrinterDrivers(null, null, 2, pDriverInfo, num2, ref num2, ref num4))
+            IntPtr pDriverInfo = Marshal.AllocHGlobal((int) bytesNeeded);
+            if (EnumPrinterDrivers(null, null, 2, pDriverInfo, bytesNeeded, ref bytesNeeded, ref driverCount))
             {
-                DRIVER_INFO_2[] driver_info_2Array = new DRIVER_INFO_2[num4];
+                DRIVER_INFO_2[] drivers = new DRIVER_INFO_2[driverCount];
                 long ptr = pDriverInfo.ToInt64();
                 Type structureType = typeof(DRIVER_INFO_2);
-                int num3 = Marshal.SizeOf(structureType);
-                for (int i = 0; i <= (num4 - 1L); i++)
+                int driverInfoSize = Marshal.SizeOf(structureType);
+                for (int i = 0; i <= (driverCount - 1L); i++)
                 {
-                    driver_info_2Array[i] = (DRIVER_INFO_2) Marshal.PtrToStructure(new IntPtr(ptr), structureType);
-                    ptr += num3;
+                    drivers[i] = (DRIVER_INFO_2) Marshal.PtrToStructure(new IntPtr(ptr), structureType);
+                    ptr += driverInfoSize;
                 }
                 // The strings are copied into managed strings before this point, so the buffer can
                 // be freed.
                 Marshal.FreeHGlobal(pDriverInfo);
-                return driver_info_2Array;
+                return drivers;
             }
             throw new Win32Exception(Marshal.GetLastWin32Error());
         }
@@ -456,11 +456,11 @@ namespace PrintManagment
             }
             else if (this.tsprintFunctionComboBox.Text == "Windows Driver")
             {
-                DRIVER_INFO_2[] driver_info_2Array = this.GetInstalledPrinterDrivers();
+                DRIVER_INFO_2[] drivers = this.GetInstalledPrinterDrivers();
                 this.printerDriverComboBox.Enabled = true;
-                foreach (DRIVER_INFO_2 driver_info_ in driver_info_2Array)
+                foreach (DRIVER_INFO_2 driver in drivers)
                 {
-                    this.printerDriverComboBox.Items.Add(driver_info_.pName);
+                    this.printerDriverComboBox.Items.Add(driver.pName);
                 }
                 // Throws if no drivers are installed, because index 0 does not exist in an empty
                 // list.
