@@ -142,10 +142,9 @@ namespace PrintManagment
                     }
                 }
                 string sid = identifier.ToString();
-                string str5 = sddl;
                 // Per account: print and read permissions on the printer, read control inherited
                 // by containers, and manage rights on the jobs it submits.
-                sddl = str5 + "(A;;SWRC;;;" + sid + ")(A;CIIO;RC;;;" + sid + ")(A;OIIO;RPWPSDRCWDWO;;;" + sid + ")";
+                sddl += "(A;;SWRC;;;" + sid + ")(A;CIIO;RC;;;" + sid + ")(A;OIIO;RPWPSDRCWDWO;;;" + sid + ")";
             }
             // Every function except "TSPrint TEXT" and "Windows Driver" keeps the default port,
             // including "TSPrint Network", which has no branch of its own.
