@@ -202,7 +202,7 @@ namespace PrintManagment
             // other printer with that name blocks the save.
             if (openResult == 1)
             {
-                if (PrintManagerForm.istwprinters(prnName))
+                if (PrintManagerForm.IsTwPrinter(prnName))
                 {
                     if (canSave)
                     {

@@ -149,7 +149,7 @@ namespace PrintManagment
 				}
 
 				//ok this is the sid records
-				foreach (string sidString in userss(selectedPrinterName))
+				foreach (string sidString in GetPrinterUserSids(selectedPrinterName))
 				{
 					// SIDs that cannot be translated to an account name are skipped, so the list
 					// shows only resolvable users and groups.
@@ -242,7 +242,7 @@ namespace PrintManagment
 		/// Returns an empty list when the first GetPrinter reports no size or the second call
 		/// fails.
 		/// </summary>
-		ArrayList userss(String printername)
+		ArrayList GetPrinterUserSids(String printername)
 		{
 			IntPtr hPrinter;
 			PrintSpoolerAPI.PRINTER_DEFAULTS pd = new PrintSpoolerAPI.PRINTER_DEFAULTS();
@@ -327,7 +327,7 @@ namespace PrintManagment
 		/// True when the printer sits on a product port and does not use the TSPrintRDR driver.
 		/// ReadPrinter relies on this to decide which installed printers to show.
 		/// </summary>
-		public static bool istwprinters(string printername)
+		public static bool IsTwPrinter(string printername)
 		{
 			IntPtr hPrinter;
 			PrintSpoolerAPI.PRINTER_DEFAULTS pd = new PrintSpoolerAPI.PRINTER_DEFAULTS();
@@ -370,8 +370,8 @@ namespace PrintManagment
 		}
 
 		/// <summary>
-		/// Rebuilds the list from every installed printer. Each printer is opened three times, once
-		/// by GetPrinterDriverName and twice by istwprinters.
+		/// Rebuilds the list from every installed printer. Each printer is opened twice, once by
+		/// GetPrinterDriverName and once by IsTwPrinter.
 		/// </summary>
 		public void ReadPrinter()
 		{
@@ -384,7 +384,7 @@ namespace PrintManagment
 			{
 				string driver = GetPrinterDriverName(printer);
 
-				if (istwprinters(printer))
+				if (IsTwPrinter(printer))
 				{
 					// The function is read from the [Printers] section of printers.txt, keyed by
 					// printer name. The second argument of each ListViewItem is its image index.
@@ -473,7 +473,7 @@ namespace PrintManagment
 				IntPtr mem = new IntPtr();
 				// Default security descriptor for new printers. BA gets full printer and document
 				// control. S-1-1-0 gets print rights plus inherited rights over its own jobs.
-				// userss later lists the trustee SIDs parsed from a descriptor like this one.
+				// GetPrinterUserSids later lists the trustee SIDs parsed from a descriptor like this one.
 				string sid = "D:(A;;LCSWSDRCWDWO;;;BA)(A;OIIO;RPWPSDRCWDWO;;;BA)(A;;SWRC;;;S-1-1-0)(A;CIIO;RC;;;S-1-1-0)(A;OIIO;RPWPSDRCWDWO;;;S-1-1-0)";
 				int size = 0;
 				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sid, SecurityAPI.SDDL_REVISION_1, out mem, out size);
