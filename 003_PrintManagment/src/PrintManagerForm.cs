@@ -194,12 +194,12 @@ namespace PrintManagment
 		/// Like CreatePrinter, but the caller supplies the SDDL descriptor string and the port, and
 		/// nothing is written to printers.txt.
 		/// </summary>
-		public static void CreatePrinters(string sid, string printername, string port, string driver, string function)
+		public static void CreatePrinters(string sddl, string printername, string port, string driver, string function)
 		{
 			PrintSpoolerAPI.PRINTER_INFO_2 pSetuparguments1 = new PrintSpoolerAPI.PRINTER_INFO_2();
 			IntPtr mem = new IntPtr();
 			int size = 0;
-			SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sid, SecurityAPI.SDDL_REVISION_1, out mem, out size);
+			SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, SecurityAPI.SDDL_REVISION_1, out mem, out size);
 			// The struct is zeroed before filling, so any field not set below is passed to
 			// AddPrinter as zero or null.
 			PrintSpoolerAPI.ZeroMemory(ref pSetuparguments1, Marshal.SizeOf(pSetuparguments1));
@@ -474,9 +474,9 @@ namespace PrintManagment
 				// Default security descriptor for new printers. BA gets full printer and document
 				// control. S-1-1-0 gets print rights plus inherited rights over its own jobs.
 				// GetPrinterUserSids later lists the trustee SIDs parsed from a descriptor like this one.
-				string sid = "D:(A;;LCSWSDRCWDWO;;;BA)(A;OIIO;RPWPSDRCWDWO;;;BA)(A;;SWRC;;;S-1-1-0)(A;CIIO;RC;;;S-1-1-0)(A;OIIO;RPWPSDRCWDWO;;;S-1-1-0)";
+				string sddl = "D:(A;;LCSWSDRCWDWO;;;BA)(A;OIIO;RPWPSDRCWDWO;;;BA)(A;;SWRC;;;S-1-1-0)(A;CIIO;RC;;;S-1-1-0)(A;OIIO;RPWPSDRCWDWO;;;S-1-1-0)";
 				int size = 0;
-				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sid, SecurityAPI.SDDL_REVISION_1, out mem, out size);
+				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, SecurityAPI.SDDL_REVISION_1, out mem, out size);
 				PrintSpoolerAPI.ZeroMemory(ref pSetuparguments1, Marshal.SizeOf(pSetuparguments1));
 
 				pSetuparguments1.pPrinterName = printerName;
