@@ -487,7 +487,7 @@ namespace PrintManagment
             string environmentVariable = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
             if (environmentVariable == null)
             {
-                return (Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + @"\TerminalWorks\TSPrint Server\" + file);
+                return (Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\TerminalWorks\TSPrint Server\" + file);
             }
             return (environmentVariable + @"\TerminalWorks\TSPrint Server\" + file);
         }

@@ -222,7 +222,7 @@ namespace PrintManagment
 					f = new NTAccount(userAndDomain);
 				}
 
-				userSID = ((SecurityIdentifier)f.Translate(typeof(SecurityIdentifier))).ToString();
+				userSID = f.Translate(typeof(SecurityIdentifier)).ToString();
 			}
 			catch( Exception ex ) {
 				Log(ex.Message);
@@ -297,8 +297,7 @@ namespace PrintManagment
 						IntPtr pPrinterEnumAddress = Marshal.AllocHGlobal(dwNeeded);
 						if (PrintSpoolerAPI.GetPrinter(printerHandle, 2, pPrinterEnumAddress, dwNeeded, out dwNeeded))
 						{
-							var pi2 = new PrintSpoolerAPI.PRINTER_INFO_2();
-							pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pPrinterEnumAddress, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
+							var pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pPrinterEnumAddress, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
 
 							printerData.Driver = pi2.pDriverName;
 							string test = SecurityAPI.ConvertSDToStringSD(pi2.pSecurityDescriptor, 1);
@@ -326,7 +325,7 @@ namespace PrintManagment
             if (InstallDir == null)
             {
                 return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)
-                    .ToString() + "\\QuaroRio\\TSPrint Server\\" + file;
+                    + "\\QuaroRio\\TSPrint Server\\" + file;
             }
             else
             {

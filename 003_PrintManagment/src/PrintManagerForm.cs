@@ -185,7 +185,7 @@ namespace PrintManagment
 			string programFilesPath = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
 			if (programFilesPath == null)
 			{
-				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString() + @"\QuaroRio\TSPrint Server\" + file;
+				return Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\QuaroRio\TSPrint Server\" + file;
 			}
 			return programFilesPath + @"\QuaroRio\TSPrint Server\" + file;
 		}
@@ -346,8 +346,7 @@ namespace PrintManagment
 				// you're interested in.
 				if (PrintSpoolerAPI.GetPrinter(hPrinter, 2, pAddr, dwBytesNeeded, out dwBytesNeeded))
 				{
-					PrintSpoolerAPI.PRINTER_INFO_2 pi2 = new  PrintSpoolerAPI.PRINTER_INFO_2();
-					pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pAddr, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
+					PrintSpoolerAPI.PRINTER_INFO_2 pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pAddr, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
 					// Only printers on the two product ports count, and the TSPrintRDR driver is
 					// excluded even there. Port names are compared ignoring case, as the spooler
 					// does, so "TSPRINTport:" (the spelling CreatePrinter uses) is matched too.
@@ -457,7 +456,7 @@ namespace PrintManagment
 			if(printerHandle != IntPtr.Zero)
 			{
 				PrintSpoolerAPI.DeletePrinter(printerHandle);                
-				PrintSpoolerAPI.ClosePrinter((int)printerHandle);
+				PrintSpoolerAPI.ClosePrinter(printerHandle);
 			}
         }
 

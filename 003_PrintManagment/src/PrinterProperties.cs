@@ -90,8 +90,7 @@ namespace PrintManagment
 					if (GetPrinter(printerHandle, 5, phPrinter, dwNeeded, ref dwNeeded))
 					{
 						//Inspect PRINTER_INFO_5 structure
-						PRINTER_INFO_5 pi5 = new PRINTER_INFO_5();
-						pi5 = (PRINTER_INFO_5)Marshal.PtrToStructure(phPrinter, typeof(PRINTER_INFO_5));
+						PRINTER_INFO_5 pi5 = (PRINTER_INFO_5)Marshal.PtrToStructure(phPrinter, typeof(PRINTER_INFO_5));
 				
 						PRINTER_ATTRIBUTES attributes = pi5.Attributes;
 						attributes |= PRINTER_ATTRIBUTES.PRINTER_ATTRIBUTE_DO_COMPLETE_FIRST;
