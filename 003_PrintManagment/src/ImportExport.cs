@@ -94,9 +94,8 @@ namespace PrintManagment
 				PrintSpoolerAPI.PRINTER_INFO_2 printerInfo = new PrintSpoolerAPI.PRINTER_INFO_2();
 				IntPtr pSecurityDescriptor = IntPtr.Zero;
 				int dwSecurity = 0;
-				// Revision 1 is SDDL_REVISION_1. The resulting descriptor is assigned to the new
-				// printer as its access rules.
-				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(GenerateSecurityDescriptorString(usersList), 1, out pSecurityDescriptor, out dwSecurity);
+				// The resulting descriptor is assigned to the new printer as its access rules.
+				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(GenerateSecurityDescriptorString(usersList), SecurityAPI.SDDL_REVISION_1, out pSecurityDescriptor, out dwSecurity);
 				PrintSpoolerAPI.ZeroMemory(ref printerInfo, Marshal.SizeOf(printerInfo));
 				printerInfo.pPrinterName = printerName;
 				printerInfo.pDriverName = printerDriver;
@@ -300,7 +299,7 @@ namespace PrintManagment
 							var pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pPrinterEnumAddress, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
 
 							printerData.Driver = pi2.pDriverName;
-							string test = SecurityAPI.ConvertSDToStringSD(pi2.pSecurityDescriptor, 1);
+							string test = SecurityAPI.ConvertSDToStringSD(pi2.pSecurityDescriptor, SecurityAPI.SDDL_REVISION_1);
 							printerData.UsersList = SecurityAPI.ConvertSIDsToNames(test);
 							printerData.IsValid = true;
 							printers.PrinterDataList.Add(printerData);

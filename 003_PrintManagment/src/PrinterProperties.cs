@@ -87,7 +87,7 @@ namespace PrintManagment
 				if (dwNeeded > 0)
 				{
 					IntPtr phPrinter = Marshal.AllocHGlobal((int)dwNeeded);
-					if (GetPrinter(printerHandle, 5, phPrinter, dwNeeded, ref dwNeeded))
+					if (GetPrinter(printerHandle, dwLevel, phPrinter, dwNeeded, ref dwNeeded))
 					{
 						//Inspect PRINTER_INFO_5 structure
 						PRINTER_INFO_5 pi5 = (PRINTER_INFO_5)Marshal.PtrToStructure(phPrinter, typeof(PRINTER_INFO_5));
