@@ -177,14 +177,14 @@ namespace PrintManagment
 
 				if (match.Success)
 				{
-					var manyValue = match.Groups[1].Value; // ex. abc\xyz or abc
-					var newValue = "###" + manyValue + "###";
-					var sid = GetUserSID(manyValue);
+					var account = match.Groups[1].Value; // ex. abc\xyz or abc
+					var placeholder = "###" + account + "###";
+					var sid = GetUserSID(account);
 					// An account that cannot be resolved drops its whole ACE instead of leaving an
 					// unresolved placeholder in the DACL.
 					if(!sid.Equals(""))
 					{
-						decodedString = decodedString.Replace(newValue, sid);
+						decodedString = decodedString.Replace(placeholder, sid);
 					}
 					else
 					{
@@ -210,18 +210,18 @@ namespace PrintManagment
 			string userSID = "";
 			try
 			{
-				NTAccount f;
+				NTAccount account;
 				if (userAndDomain.Contains("\\"))
 				{
-					string[] accounttSplit = userAndDomain.Split('\\');
-					f = new NTAccount(accounttSplit[0], accounttSplit[1]);
+					string[] accountParts = userAndDomain.Split('\\');
+					account = new NTAccount(accountParts[0], accountParts[1]);
 				}
 				else
 				{
-					f = new NTAccount(userAndDomain);
+					account = new NTAccount(userAndDomain);
 				}
 
-				userSID = f.Translate(typeof(SecurityIdentifier)).ToString();
+				userSID = account.Translate(typeof(SecurityIdentifier)).ToString();
 			}
 			catch( Exception ex ) {
 				Log(ex.Message);
@@ -299,8 +299,8 @@ namespace PrintManagment
 							var pi2 = (PrintSpoolerAPI.PRINTER_INFO_2)Marshal.PtrToStructure(pPrinterEnumAddress, typeof(PrintSpoolerAPI.PRINTER_INFO_2));
 
 							printerData.Driver = pi2.pDriverName;
-							string test = SecurityAPI.ConvertSDToStringSD(pi2.pSecurityDescriptor, SecurityAPI.SDDL_REVISION_1);
-							printerData.UsersList = SecurityAPI.ConvertSIDsToNames(test);
+							string sddl = SecurityAPI.ConvertSDToStringSD(pi2.pSecurityDescriptor, SecurityAPI.SDDL_REVISION_1);
+							printerData.UsersList = SecurityAPI.ConvertSIDsToNames(sddl);
 							printerData.IsValid = true;
 							printers.PrinterDataList.Add(printerData);
 							Log("Export printer \"" + printerData.Name + "\"");
