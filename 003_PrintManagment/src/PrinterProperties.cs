@@ -86,11 +86,11 @@ namespace PrintManagment
 				GetPrinter(printerHandle, dwLevel, IntPtr.Zero, 0, ref dwNeeded);
 				if (dwNeeded > 0)
 				{
-					IntPtr phPrinter = Marshal.AllocHGlobal((int)dwNeeded);
-					if (GetPrinter(printerHandle, dwLevel, phPrinter, dwNeeded, ref dwNeeded))
+					IntPtr pPrinterInfo = Marshal.AllocHGlobal((int)dwNeeded);
+					if (GetPrinter(printerHandle, dwLevel, pPrinterInfo, dwNeeded, ref dwNeeded))
 					{
 						//Inspect PRINTER_INFO_5 structure
-						PRINTER_INFO_5 pi5 = (PRINTER_INFO_5)Marshal.PtrToStructure(phPrinter, typeof(PRINTER_INFO_5));
+						PRINTER_INFO_5 pi5 = (PRINTER_INFO_5)Marshal.PtrToStructure(pPrinterInfo, typeof(PRINTER_INFO_5));
 				
 						PRINTER_ATTRIBUTES attributes = pi5.Attributes;
 						attributes |= PRINTER_ATTRIBUTES.PRINTER_ATTRIBUTE_DO_COMPLETE_FIRST;
@@ -107,15 +107,15 @@ namespace PrintManagment
 
 						// This buffer receives the edited PRINTER_INFO_5 and is sized like the one
 						// read back.
-						IntPtr dwBuf = Marshal.AllocHGlobal((int)dwNeeded);
-						Marshal.StructureToPtr(pi5, dwBuf, false);
+						IntPtr pEditedPrinterInfo = Marshal.AllocHGlobal((int)dwNeeded);
+						Marshal.StructureToPtr(pi5, pEditedPrinterInfo, false);
 						// Command 0 applies the structure's settings instead of running a printer
 						// control command such as pause or purge.
-						SetPrinter(printerHandle, dwLevel, dwBuf, 0);
-						Marshal.DestroyStructure(dwBuf, typeof(PRINTER_INFO_5));
-						Marshal.FreeHGlobal(dwBuf);
+						SetPrinter(printerHandle, dwLevel, pEditedPrinterInfo, 0);
+						Marshal.DestroyStructure(pEditedPrinterInfo, typeof(PRINTER_INFO_5));
+						Marshal.FreeHGlobal(pEditedPrinterInfo);
 					}
-					Marshal.FreeHGlobal(phPrinter);
+					Marshal.FreeHGlobal(pPrinterInfo);
 				
 				}
 				ClosePrinter(printerHandle);
