@@ -196,45 +196,45 @@ namespace PrintManagment
 		/// </summary>
 		public static void CreatePrinters(string sddl, string printername, string port, string driver, string function)
 		{
-			PrintSpoolerAPI.PRINTER_INFO_2 pSetuparguments1 = new PrintSpoolerAPI.PRINTER_INFO_2();
-			IntPtr mem = new IntPtr();
+			PrintSpoolerAPI.PRINTER_INFO_2 printerInfo = new PrintSpoolerAPI.PRINTER_INFO_2();
+			IntPtr pSecurityDescriptor = new IntPtr();
 			int size = 0;
-			SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, SecurityAPI.SDDL_REVISION_1, out mem, out size);
+			SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, SecurityAPI.SDDL_REVISION_1, out pSecurityDescriptor, out size);
 			// The struct is zeroed before filling, so any field not set below is passed to
 			// AddPrinter as zero or null.
-			PrintSpoolerAPI.ZeroMemory(ref pSetuparguments1, Marshal.SizeOf(pSetuparguments1));
+			PrintSpoolerAPI.ZeroMemory(ref printerInfo, Marshal.SizeOf(printerInfo));
 
-			pSetuparguments1.pPrinterName = printername;
-			pSetuparguments1.pPortName = port;
-			pSetuparguments1.pDriverName = driver;
+			printerInfo.pPrinterName = printername;
+			printerInfo.pPortName = port;
+			printerInfo.pDriverName = driver;
 
 			// Drivers containing TSPrintDRV or TSPrintXPS are marked raw-only. Those drivers and
 			// TSPrintEMF get the tsprintpp processor; all others get winprint.
 			if (driver.Contains("TSPrintDRV") || driver.Contains("TSPrintXPS"))
 			{
-				pSetuparguments1.Attributes |= PrintSpoolerAPI.PRINTER_ATTRIBUTES.PRINTER_ATTRIBUTE_RAW_ONLY;
+				printerInfo.Attributes |= PrintSpoolerAPI.PRINTER_ATTRIBUTES.PRINTER_ATTRIBUTE_RAW_ONLY;
 			}
 
 			if (driver.Contains("TSPrintDRV") || driver.Contains("TSPrintXPS") || driver.Contains("TSPrintEMF"))
 			{
-				pSetuparguments1.pPrintProcessor = "tsprintpp";
+				printerInfo.pPrintProcessor = "tsprintpp";
 			} else {
-				pSetuparguments1.pPrintProcessor = "winprint";
+				printerInfo.pPrintProcessor = "winprint";
 			}			
 
-			pSetuparguments1.pSecurityDescriptor = mem;
+			printerInfo.pSecurityDescriptor = pSecurityDescriptor;
 
 			if (function.Contains("TSPrint Network"))
 			{
-				pSetuparguments1.pComment = "TSPrint Network";
+				printerInfo.pComment = "TSPrint Network";
 			}
 
-			int flResult = PrintSpoolerAPI.AddPrinter("", 2, ref pSetuparguments1);
-			if (flResult == 0)
+			int newPrinterHandle = PrintSpoolerAPI.AddPrinter("", 2, ref printerInfo);
+			if (newPrinterHandle == 0)
 			{
 				int error = PrintSpoolerAPI.GetLastError();
 			}
-			PrintSpoolerAPI.ClosePrinter(flResult);
+			PrintSpoolerAPI.ClosePrinter(newPrinterHandle);
 		}
 
 		/// <summary>
@@ -468,45 +468,45 @@ namespace PrintManagment
 		{
 			try
 			{
-				PrintSpoolerAPI.PRINTER_INFO_2 pSetuparguments1 = new PrintSpoolerAPI.PRINTER_INFO_2();
-				IntPtr mem = new IntPtr();
+				PrintSpoolerAPI.PRINTER_INFO_2 printerInfo = new PrintSpoolerAPI.PRINTER_INFO_2();
+				IntPtr pSecurityDescriptor = new IntPtr();
 				// Default security descriptor for new printers. BA gets full printer and document
 				// control. S-1-1-0 gets print rights plus inherited rights over its own jobs.
 				// GetPrinterUserSids later lists the trustee SIDs parsed from a descriptor like this one.
 				string sddl = "D:(A;;LCSWSDRCWDWO;;;BA)(A;OIIO;RPWPSDRCWDWO;;;BA)(A;;SWRC;;;S-1-1-0)(A;CIIO;RC;;;S-1-1-0)(A;OIIO;RPWPSDRCWDWO;;;S-1-1-0)";
 				int size = 0;
-				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, SecurityAPI.SDDL_REVISION_1, out mem, out size);
-				PrintSpoolerAPI.ZeroMemory(ref pSetuparguments1, Marshal.SizeOf(pSetuparguments1));
+				SecurityAPI.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl, SecurityAPI.SDDL_REVISION_1, out pSecurityDescriptor, out size);
+				PrintSpoolerAPI.ZeroMemory(ref printerInfo, Marshal.SizeOf(printerInfo));
 
-				pSetuparguments1.pPrinterName = printerName;
+				printerInfo.pPrinterName = printerName;
 
 				// The "Windows Driver" function uses the TSPrintPrt01 port and the stock winprint
 				// processor. Every other function goes through the TSPRINT port and the tsprintpp
 				// processor.
 				if (printerFunction.Contains("Windows Driver"))
 				{
-					pSetuparguments1.pPortName = "TSPrintPrt01:";
-					pSetuparguments1.pPrintProcessor = "winprint";
+					printerInfo.pPortName = "TSPrintPrt01:";
+					printerInfo.pPrintProcessor = "winprint";
 				} else {
-					pSetuparguments1.pPortName = "TSPRINTport:";
-					pSetuparguments1.pPrintProcessor = "tsprintpp";
+					printerInfo.pPortName = "TSPRINTport:";
+					printerInfo.pPrintProcessor = "tsprintpp";
 				}
 
-				pSetuparguments1.pDriverName = printerDriver;
-				pSetuparguments1.pSecurityDescriptor = mem;
+				printerInfo.pDriverName = printerDriver;
+				printerInfo.pSecurityDescriptor = pSecurityDescriptor;
 				if (printerFunction.Contains("TSPrint Network"))
 				{
-					pSetuparguments1.pComment = "TSPrint Network";
+					printerInfo.pComment = "TSPrint Network";
 				}
 
 				// AddPrinter returns 0 on failure, which stops here; a handle it returns is closed.
-				int flResult = PrintSpoolerAPI.AddPrinter("", 2, ref pSetuparguments1);
-				if (flResult == 0)
+				int newPrinterHandle = PrintSpoolerAPI.AddPrinter("", 2, ref printerInfo);
+				if (newPrinterHandle == 0)
 				{
 					int error = PrintSpoolerAPI.GetLastError();
 					return false;
 				}
-				PrintSpoolerAPI.ClosePrinter(flResult);                
+				PrintSpoolerAPI.ClosePrinter(newPrinterHandle);                
 
 				PrinterProperties.SetDefaultPrinterProperties(printerName, printerDriver, "");
                 
