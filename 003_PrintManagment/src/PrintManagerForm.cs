@@ -64,11 +64,11 @@ namespace PrintManagment
 				String type = iniSettings.IniReadValue("Printers", selectedPrinterName);
 
 				// The editor gets the users currently shown for the selected printer.
-				ListViewItem[] users_ = new ListViewItem[usersListBox.Items.Length];
+				ListViewItem[] users = new ListViewItem[usersListBox.Items.Length];
 				int count = 0;
 				foreach (String item in usersListBox.Items)
 				{
-					users_[count] = new ListViewItem(item);
+					users[count] = new ListViewItem(item);
 					count++;
 				}
 
@@ -79,7 +79,7 @@ namespace PrintManagment
 					type = "TSPrint User Defined";
                 }
 
-				Editor edit = new Editor(selectedPrinterName, users_, type);
+				Editor edit = new Editor(selectedPrinterName, users, type);
 				if (edit.ShowDialog() == DialogResult.OK)
 				{
 					ReadPrinter();
@@ -91,16 +91,16 @@ namespace PrintManagment
 		private void AddNewPrinter()
 		{
 
-			ListView t = new ListView();
+			ListView list = new ListView();
 			// S-1-1-0 is translated to its local account name so the editor shows a readable
 			// default user for a new printer.
 			var sid = new SecurityIdentifier(@"S-1-1-0"); // well-known SID
 			var user = sid.Translate(typeof(NTAccount)).ToString();
-			t.Items.Add(user);
-			ListViewItem[] users_ = new ListViewItem[1];
-			t.Items.CopyTo(users_, 0);
+			list.Items.Add(user);
+			ListViewItem[] users = new ListViewItem[1];
+			list.Items.CopyTo(users, 0);
 			
-			Editor edit = new Editor("", users_, "TSPrint Default");
+			Editor edit = new Editor("", users, "TSPrint Default");
 			if (edit.ShowDialog() == DialogResult.OK)
 			{
 				this.printerDriverFunctionList.Items.Clear();
