@@ -13,7 +13,7 @@ using Xunit;
 namespace TSPrintDynamicRedirection.Tests
 {
     /// <summary>
-    /// Job 21: ClientCommunication and UniCliUpdate over the wtsapi32 stand-in and its client.
+    /// ClientCommunication and UniCliUpdate over the wtsapi32 stand-in and its client.
     /// Session 2 has a client (not a UniCli one unless a test says so), session 3 has none; the
     /// server holds a UniCli component update.
     /// </summary>

@@ -13,7 +13,7 @@ using Xunit;
 namespace TSPrintDynamicRedirection.Tests
 {
     /// <summary>
-    /// Jobs 18-20: the service's installer, start and stop, and session changes, over the
+    /// The service's installer, start and stop, and session changes, over the
     /// wtsapi32 and winspool stand-ins (printers in CUPS). Session 2 has a client with one
     /// redirected printer.
     /// </summary>
