@@ -43,7 +43,7 @@ namespace printManagement
         /// Holds the byte count from the most recent handle query of any of the three channel
         /// kinds, and is shared across calls and threads.
         /// </summary>
-        private static int len2 = 0;
+        private static int lastQueryByteCount = 0;
         /// <summary>
         /// The query returns a pointer to a handle, not the handle itself, so ReadIntPtr
         /// dereferences it before the buffer is freed. The returned stream owns the handle and
@@ -54,7 +54,7 @@ namespace printManagement
             int len = 0;
             IntPtr data;
             bool bResult = VDP_VirtualChannelQuery(channelHandle, WtsVirtualClass.WTSVirtualFileHandle, out data, out len);
-            len2 = len;
+            lastQueryByteCount = len;
             if (!bResult)
             {
                 // Win32Exception with no arguments takes the last Win32 error, which SetLastError
@@ -75,7 +75,7 @@ namespace printManagement
             int len = 0;
             IntPtr data;
             bool bResult = WFVirtualChannelQuery(channelHandle, WtsVirtualClass.WTSVirtualFileHandle, out data, out len);
-            len2 = len;
+            lastQueryByteCount = len;
             if (!bResult)
             {
                 throw new Win32Exception();
@@ -94,7 +94,7 @@ namespace printManagement
             int len = 0;
             IntPtr data;
             bool bResult = WTSVirtualChannelQuery(channelHandle, WtsVirtualClass.WTSVirtualFileHandle, out data, out len);
-            len2 = len;
+            lastQueryByteCount = len;
             if (!bResult)
             {
                 throw new Win32Exception();
