@@ -699,63 +699,63 @@ namespace printManagement
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 104, 1, DevModeBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_DEVMODE, 1, DevModeBytes, false, out dummy);
         }
 
         public void SendEMFFirst(int JobID, byte[] EMFFirstBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 100, 0, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_FIRST, 0, EMFFirstBytes, false, out dummy);
         }
 
         public void SendEMFMiddle(int JobID, byte[] EMFFirstBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 102, 0, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_MIDDLE, 0, EMFFirstBytes, false, out dummy);
         }
 
         public void SendEMFSingle(int JobID, byte[] EMFFirstBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 101, 1, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_SINGLE, 1, EMFFirstBytes, false, out dummy);
         }
 
         public void SendEMFLast(int JobID, byte[] EMFFirstBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 103, 1, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_LAST, 1, EMFFirstBytes, false, out dummy);
         }
 
         public void SendJobFont(int JobID, byte[] FontData)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 106, 1, FontData, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_FONT, 1, FontData, false, out dummy);
         }
 
         public void SetJpegCompression(int JobID, bool UseJpegCompression)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 2, 1, BitConverter.GetBytes(UseJpegCompression), false, out dummy);
+            SendDataToClient(JobID, Messages.JPEG_COMPRESSION, 1, BitConverter.GetBytes(UseJpegCompression), false, out dummy);
         }
 
         public void SetZipCompression(int JobID, bool UseZipCompression)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 3, 1, BitConverter.GetBytes(UseZipCompression), false, out dummy);
+            SendDataToClient(JobID, Messages.ZIP_COMPRESSION, 1, BitConverter.GetBytes(UseZipCompression), false, out dummy);
         }
 
         public void SetDocumentName(int JobID, byte[] FilenameByteArray)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, 105, 1, FilenameByteArray, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_DOC_NAME, 1, FilenameByteArray, false, out dummy);
         }
 
         public void SetPrinterFunction(int JobID, string printerName, ushort printerFunction)
@@ -771,7 +771,7 @@ namespace printManagement
 
             byte[] dummy;
 
-            SendDataToClient(JobID, 4, 1, sendData, false, out dummy);
+            SendDataToClient(JobID, Messages.PRINTER_FUNCTION, 1, sendData, false, out dummy);
         }
 
         public byte[] GetPrinterDefaultDevMode(string printerName)
@@ -796,7 +796,7 @@ namespace printManagement
                 //Copies the InArray2Bytes to InArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  InArray2Bytes.Length
                 System.Buffer.BlockCopy(InArray2Bytes, 0, InArray2FieldLengthBytes, 4, InArray2Bytes.Length);
 
-                SendDataToClient(0, 10, 1, (byte[])InArray2FieldLengthBytes, true, out DevModeBytes);
+                SendDataToClient(0, Messages.GET_PRINTER_DEFDEVMODE, 1, (byte[])InArray2FieldLengthBytes, true, out DevModeBytes);
                 if (DevModeBytes == null || DevModeBytes.Length == 0)
                 {
                     return new byte[0];
@@ -835,7 +835,7 @@ namespace printManagement
                 //Copies the InArray2Bytes to InArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  InArray2Bytes.Length
                 System.Buffer.BlockCopy(InArray2Bytes, 0, InArray2FieldLengthBytes, 4, InArray2Bytes.Length);
 
-                SendDataToClient(0, 9, 1, (byte[])InArray2FieldLengthBytes, true, out DevModeBytes);
+                SendDataToClient(0, Messages.GET_PRINTER_CAPABILITIES, 1, (byte[])InArray2FieldLengthBytes, true, out DevModeBytes);
                 if (DevModeBytes == null || DevModeBytes.Length == 0)
                 {
                     return new byte[0];
@@ -858,7 +858,7 @@ namespace printManagement
 
             byte[] PrinterBytes;
 
-            SendDataToClient(0, 5, 1, new byte[0], true, out PrinterBytes);
+            SendDataToClient(0, Messages.GET_PRINTER_LIST, 1, new byte[0], true, out PrinterBytes);
 
             string printerListData = System.Text.Encoding.ASCII.GetString(PrinterBytes);
 
@@ -886,7 +886,7 @@ namespace printManagement
 
             byte[] PrinterBytes;
 
-            SendDataToClient(0, 6, 1, new byte[0], true, out PrinterBytes);
+            SendDataToClient(0, Messages.GET_PRINTER_LIST_UNICODE, 1, new byte[0], true, out PrinterBytes);
 
             string printerListData = System.Text.Encoding.Unicode.GetString(PrinterBytes);
 
@@ -931,7 +931,7 @@ namespace printManagement
                 //Copies the inArray2Bytes to inArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  inArray2Bytes.Length
                 System.Buffer.BlockCopy(inArray2Bytes, 0, inArray2FieldLengthBytes, 4, inArray2Bytes.Length);
 
-                SendDataToClient(0, 20, 1, (byte[])inArray2FieldLengthBytes, true, out startData);
+                SendDataToClient(0, Messages.PRINTER_REDIRECTION_ASYNC, 1, (byte[])inArray2FieldLengthBytes, true, out startData);
                 if (System.Text.Encoding.ASCII.GetString(startData).Contains("MESSAGE_NOT_SUPPORTED"))
                 {
                     DaldeRex.TWLog.Instance.Debug("Async printer redirection is not supported.", DaldeRex.LogLevel.INFO, true);
@@ -947,7 +947,7 @@ namespace printManagement
             DaldeRex.TWLog.Instance.Debug("Get next printer async", DaldeRex.LogLevel.INFO, true);
             byte[] dataBytes;
 
-            SendDataToClient(0, 21, 1, new byte[0], true, out dataBytes);
+            SendDataToClient(0, Messages.PRINTER_NEXT_ASYNC, 1, new byte[0], true, out dataBytes);
 
             string dataContent = System.Text.Encoding.Unicode.GetString(dataBytes);
 
@@ -981,7 +981,7 @@ namespace printManagement
 
             byte[] PrinterBytes;
 
-            SendDataToClient(0, 14, 1, new byte[0], true, out PrinterBytes);
+            SendDataToClient(0, Messages.GET_PRINTER_LIST_RDR, 1, new byte[0], true, out PrinterBytes);
 
             string printerListData = System.Text.Encoding.Unicode.GetString(PrinterBytes);
             if (printerListData.Contains("MESSAGE_NOT_SUPPORTED"))
@@ -1007,7 +1007,7 @@ namespace printManagement
         {
             byte[] returnBytes;
 
-            SendDataToClient(0, 1, 1, new byte[0], true, out returnBytes);
+            SendDataToClient(0, Messages.GET_VERSION, 1, new byte[0], true, out returnBytes);
 
             return System.Text.Encoding.ASCII.GetString(returnBytes);
         }
@@ -1016,7 +1016,7 @@ namespace printManagement
         {
             byte[] returnBytes;
 
-            SendDataToClient(0, 8, 1, new byte[0], true, out returnBytes);
+            SendDataToClient(0, Messages.GET_CLIENT_FONT_LIST, 1, new byte[0], true, out returnBytes);
 
             return System.Text.Encoding.ASCII.GetString(returnBytes);
         }
