@@ -435,13 +435,13 @@ namespace printManagement
             //monitor package flag
             int flag = 1;
             //build flag for write
-            byte[] writeFlagBytes = BitConverter.GetBytes((ushort)1);
+            byte[] writeFlagBytes = BitConverter.GetBytes(CitrixPackageFlag.Only);
 
             //check if we have more than 1 package, if yes, change flag to first package
             if (packageCount > 1)
             {
                 //set (first) package flag
-                writeFlagBytes = BitConverter.GetBytes((ushort)2);
+                writeFlagBytes = BitConverter.GetBytes(CitrixPackageFlag.First);
             }
 
             //send all packages
@@ -480,12 +480,12 @@ namespace printManagement
                 if (packageCount == flag)
                 {
                     //last package
-                    writeFlagBytes = BitConverter.GetBytes((ushort)4);
+                    writeFlagBytes = BitConverter.GetBytes(CitrixPackageFlag.Last);
                 }
                 else
                 {
                     //middle package
-                    writeFlagBytes = BitConverter.GetBytes((ushort)3);
+                    writeFlagBytes = BitConverter.GetBytes(CitrixPackageFlag.Middle);
                 }
             }
 
