@@ -582,7 +582,7 @@ namespace TSPrintDynamicRedirection
         {
             string userName = (string)((List<object>)parameters)[0];
             int sessionid = (int)((List<object>)parameters)[1];
-            Mutex mutex = GetMutex((object)sessionid);
+            Mutex mutex = GetMutex(sessionid);
 
             try
             {
@@ -604,7 +604,7 @@ namespace TSPrintDynamicRedirection
                     {
                         try
                         {
-                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication((int)sessionid);
+                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication(sessionid);
                             localPrinters = c1.GetPrinters_Unicode();
                             if (localPrinters != null)
                                 if (localPrinters.Count > 0)
@@ -615,7 +615,7 @@ namespace TSPrintDynamicRedirection
 
 
 
-                                    string printerName = GetWindowsFriendlyPrinterName(localPrinters[0], (int)sessionid);
+                                    string printerName = GetWindowsFriendlyPrinterName(localPrinters[0], sessionid);
                                      
                                     if (StorePrinterDevMode(printerName, ref deviceMode) && StorePrinterCapablities(printerName, ref printerCaps))
                                     {
@@ -628,7 +628,7 @@ namespace TSPrintDynamicRedirection
                         }
                         catch (System.Exception ex)
                         {
-                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "MapLocalPrinters communication exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
+                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "MapLocalPrinters communication exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
                         }
 
                       
@@ -640,7 +640,7 @@ namespace TSPrintDynamicRedirection
 
                         try
                         {
-                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication((int)sessionid);
+                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication(sessionid);
                             localPrinters = c1.GetPrinters_Unicode();
                             foreach (string printerName in localPrinters)
                             {
@@ -648,7 +648,7 @@ namespace TSPrintDynamicRedirection
                                 byte[] printerCaps = c1.GetPrinterCapabilities(printerName);
                                 
                                 
-                                string winPrinterName = GetWindowsFriendlyPrinterName(printerName, (int)sessionid);
+                                string winPrinterName = GetWindowsFriendlyPrinterName(printerName, sessionid);
                                 if (StorePrinterDevMode(winPrinterName, ref deviceMode) )
                                 {
                                     if (StorePrinterCapablities(winPrinterName, ref printerCaps))
@@ -662,7 +662,7 @@ namespace TSPrintDynamicRedirection
                         }
                         catch (System.Exception ex)
                         {
-                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "MapLocalPrinters communication exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
+                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "MapLocalPrinters communication exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
                         }
                       
                     }
@@ -671,14 +671,14 @@ namespace TSPrintDynamicRedirection
                         firstPrinter = false;
                         try
                         {
-                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication((int)sessionid);
+                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication(sessionid);
                             localPrinters = c1.GetClientRedirectedPrinters();
                             foreach (string printerName in localPrinters)
                             {
                                 byte[] deviceMode = c1.GetPrinterDefaultDevMode(printerName);
                                 byte[] printerCaps = c1.GetPrinterCapabilities(printerName);
                                
-                                string winPrinterName = GetWindowsFriendlyPrinterName(printerName, (int)sessionid);
+                                string winPrinterName = GetWindowsFriendlyPrinterName(printerName, sessionid);
                                 if (StorePrinterDevMode(winPrinterName, ref deviceMode) )
                                 {
                                     if (StorePrinterCapablities(winPrinterName, ref printerCaps))
@@ -694,7 +694,7 @@ namespace TSPrintDynamicRedirection
                         }
                         catch (System.Exception ex)
                         {
-                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "MapLocalPrinters communication exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
+                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "MapLocalPrinters communication exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
                         }
                     }
 
@@ -702,10 +702,10 @@ namespace TSPrintDynamicRedirection
                     {
                         if (localPrinters != null && localPrinters.Count > 0)
                         {
-                            string printerName = GetWindowsFriendlyPrinterName(localPrinters[0], (int)sessionid);
+                            string printerName = GetWindowsFriendlyPrinterName(localPrinters[0], sessionid);
                             if (localPrintersToUse.Contains(printerName))
                             {
-                                PrinterAPI.AddRedirectedPrinter(localPrinters[0], printerName, ref sprinters, "TSPrintRDR", (int)sessionid);
+                                PrinterAPI.AddRedirectedPrinter(localPrinters[0], printerName, ref sprinters, "TSPrintRDR", sessionid);
                                 defaultPrinter.Append(printerName);
                                 
                             }
@@ -718,23 +718,23 @@ namespace TSPrintDynamicRedirection
                         bool logDetails = rType == "Redirect All Printers";
 
                         if (logDetails && localPrinters != null)
-                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "MapLocalPrinters localPrinters Count: " + localPrinters.Count, DaldeRex.LogLevel.INFO, true);
+                            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "MapLocalPrinters localPrinters Count: " + localPrinters.Count, DaldeRex.LogLevel.INFO, true);
 
                         foreach (string lpr in localPrinters)
                         {
-                            string printerName = GetWindowsFriendlyPrinterName(lpr, (int)sessionid);
+                            string printerName = GetWindowsFriendlyPrinterName(lpr, sessionid);
                           
                             if (_isServiceStop || !_activeConnections.Contains(sessionid.ToString()))
                             {
                                 if (logDetails)
-                                    DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "RemovePrinterData: " + printerName, DaldeRex.LogLevel.INFO, true);
+                                    DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "RemovePrinterData: " + printerName, DaldeRex.LogLevel.INFO, true);
                                 RemovePrinterData(printerName);
                                 continue;
                             }
 
                             if (localPrintersToUse.Contains(printerName))
                             {
-                                PrinterAPI.AddRedirectedPrinter(lpr, printerName, ref sprinters, "TSPrintRDR", (int)sessionid);
+                                PrinterAPI.AddRedirectedPrinter(lpr, printerName, ref sprinters, "TSPrintRDR", sessionid);
                                 if (!firstPrinter)
                                 {
                                     defaultPrinter.Append(printerName);
@@ -743,7 +743,7 @@ namespace TSPrintDynamicRedirection
                             }
 						
 						  if (logDetails)
-						      DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "RemovePrinterData: " + printerName, DaldeRex.LogLevel.INFO, true);
+						      DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "RemovePrinterData: " + printerName, DaldeRex.LogLevel.INFO, true);
                             RemovePrinterData(printerName);
                         }
                     }
@@ -752,24 +752,24 @@ namespace TSPrintDynamicRedirection
             StringBuilder uName2 = new StringBuilder(userName);
                     if (GetDynamicRedirectionLocalDefault() && !_isServiceStop && _activeConnections.Contains(sessionid.ToString()))
                     {
-                       DaldeRex.TWLog.Instance.Debug("Set Default Printer -> " + defaultPrinter + ", user: " + uName2 + ", id: " + (int)sessionid, DaldeRex.LogLevel.INFO, true);
-                        SetDefaultPrinterExt(defaultPrinter, uName2, (int)sessionid);
+                       DaldeRex.TWLog.Instance.Debug("Set Default Printer -> " + defaultPrinter + ", user: " + uName2 + ", id: " + sessionid, DaldeRex.LogLevel.INFO, true);
+                        SetDefaultPrinterExt(defaultPrinter, uName2, sessionid);
                     }
 
             }
             catch (Exception ex)
             {
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " +
                                         "Exception -> message: " + ex.Message, DaldeRex.LogLevel.INFO, true);
             }
 
-                ReleaseMutex(mutex, (object)sessionid);
+                ReleaseMutex(mutex, sessionid);
 
 
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " +
                                        "Exit  thread", DaldeRex.LogLevel.INFO, true);
 
-            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionid + "] " + "", DaldeRex.LogLevel.INFO, true);
+            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionid + "] " + "", DaldeRex.LogLevel.INFO, true);
         }
 
         private void RemovePrinterData(string regKeyName)

@@ -796,7 +796,7 @@ namespace printManagement
                 //Copies the InArray2Bytes to InArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  InArray2Bytes.Length
                 System.Buffer.BlockCopy(InArray2Bytes, 0, InArray2FieldLengthBytes, 4, InArray2Bytes.Length);
 
-                SendDataToClient(0, Messages.GET_PRINTER_DEFDEVMODE, 1, (byte[])InArray2FieldLengthBytes, true, out DevModeBytes);
+                SendDataToClient(0, Messages.GET_PRINTER_DEFDEVMODE, 1, InArray2FieldLengthBytes, true, out DevModeBytes);
                 if (DevModeBytes == null || DevModeBytes.Length == 0)
                 {
                     return new byte[0];
@@ -835,7 +835,7 @@ namespace printManagement
                 //Copies the InArray2Bytes to InArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  InArray2Bytes.Length
                 System.Buffer.BlockCopy(InArray2Bytes, 0, InArray2FieldLengthBytes, 4, InArray2Bytes.Length);
 
-                SendDataToClient(0, Messages.GET_PRINTER_CAPABILITIES, 1, (byte[])InArray2FieldLengthBytes, true, out DevModeBytes);
+                SendDataToClient(0, Messages.GET_PRINTER_CAPABILITIES, 1, InArray2FieldLengthBytes, true, out DevModeBytes);
                 if (DevModeBytes == null || DevModeBytes.Length == 0)
                 {
                     return new byte[0];
@@ -931,7 +931,7 @@ namespace printManagement
                 //Copies the inArray2Bytes to inArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  inArray2Bytes.Length
                 System.Buffer.BlockCopy(inArray2Bytes, 0, inArray2FieldLengthBytes, 4, inArray2Bytes.Length);
 
-                SendDataToClient(0, Messages.PRINTER_REDIRECTION_ASYNC, 1, (byte[])inArray2FieldLengthBytes, true, out startData);
+                SendDataToClient(0, Messages.PRINTER_REDIRECTION_ASYNC, 1, inArray2FieldLengthBytes, true, out startData);
                 if (System.Text.Encoding.ASCII.GetString(startData).Contains("MESSAGE_NOT_SUPPORTED"))
                 {
                     DaldeRex.TWLog.Instance.Debug("Async printer redirection is not supported.", DaldeRex.LogLevel.INFO, true);
