@@ -596,7 +596,7 @@ namespace TSPrintDynamicRedirection
 
 
 
-                    List<string> sprinters = PrinterAPI.GetServerPrinterPorts();
+                    List<string> serverPorts = PrinterAPI.GetServerPrinterPorts();
 
                     string rType = GetDynamicRedirectionType();
 
@@ -705,7 +705,7 @@ namespace TSPrintDynamicRedirection
                             string printerName = GetWindowsFriendlyPrinterName(localPrinters[0], sessionid);
                             if (localPrintersToUse.Contains(printerName))
                             {
-                                PrinterAPI.AddRedirectedPrinter(localPrinters[0], printerName, ref sprinters, "TSPrintRDR", sessionid);
+                                PrinterAPI.AddRedirectedPrinter(localPrinters[0], printerName, ref serverPorts, "TSPrintRDR", sessionid);
                                 defaultPrinter.Append(printerName);
                                 
                             }
@@ -734,7 +734,7 @@ namespace TSPrintDynamicRedirection
 
                             if (localPrintersToUse.Contains(printerName))
                             {
-                                PrinterAPI.AddRedirectedPrinter(lpr, printerName, ref sprinters, "TSPrintRDR", sessionid);
+                                PrinterAPI.AddRedirectedPrinter(lpr, printerName, ref serverPorts, "TSPrintRDR", sessionid);
                                 if (!firstPrinter)
                                 {
                                     defaultPrinter.Append(printerName);
@@ -749,11 +749,11 @@ namespace TSPrintDynamicRedirection
                     }
 
 
-            StringBuilder uName2 = new StringBuilder(userName);
+            StringBuilder userNameBuffer = new StringBuilder(userName);
                     if (GetDynamicRedirectionLocalDefault() && !_isServiceStop && _activeConnections.Contains(sessionid.ToString()))
                     {
-                       DaldeRex.TWLog.Instance.Debug("Set Default Printer -> " + defaultPrinter + ", user: " + uName2 + ", id: " + sessionid, DaldeRex.LogLevel.INFO, true);
-                        SetDefaultPrinterExt(defaultPrinter, uName2, sessionid);
+                       DaldeRex.TWLog.Instance.Debug("Set Default Printer -> " + defaultPrinter + ", user: " + userNameBuffer + ", id: " + sessionid, DaldeRex.LogLevel.INFO, true);
+                        SetDefaultPrinterExt(defaultPrinter, userNameBuffer, sessionid);
                     }
 
             }
