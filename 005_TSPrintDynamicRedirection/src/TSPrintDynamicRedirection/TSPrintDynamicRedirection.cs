@@ -867,16 +867,16 @@ namespace TSPrintDynamicRedirection
             return key;
         } 
 
-        private bool StorePrinterCapablities(string orgPrinterName, ref byte[] printerCaps)
+        private bool StorePrinterCapablities(string printerName, ref byte[] printerCaps)
         {
-            if (orgPrinterName != null && !orgPrinterName.Equals(""))
+            if (printerName != null && !printerName.Equals(""))
             {
                 if (printerCaps != null)
                 {
                     if (printerCaps.Length > 0)
                     {
                         RegistryKey key;
-                        key = CreateTempRegKeys(orgPrinterName);
+                        key = CreateTempRegKeys(printerName);
                         key.SetValue("CAPS", printerCaps);
 
                         key.Close();
@@ -889,16 +889,16 @@ namespace TSPrintDynamicRedirection
             return false;
         }
 
-        private bool StorePrinterDevMode(string orgPrinterName, ref byte[] printerDevMode)
+        private bool StorePrinterDevMode(string printerName, ref byte[] printerDevMode)
         {
-            if (orgPrinterName != null && !orgPrinterName.Equals(""))
+            if (printerName != null && !printerName.Equals(""))
             {
                 if (printerDevMode != null)
                 {
                     if (printerDevMode.Length > 0)
                     {
                         RegistryKey key;
-                        key = CreateTempRegKeys(orgPrinterName);
+                        key = CreateTempRegKeys(printerName);
                         key.SetValue("DEVMODE", printerDevMode);
 
                         key.Close();
