@@ -709,25 +709,25 @@ namespace printManagement
             SendDataToClient(JobID, Messages.EMF_FIRST, 0, EMFFirstBytes, false, out dummy);
         }
 
-        public void SendEMFMiddle(int JobID, byte[] EMFFirstBytes)
+        public void SendEMFMiddle(int JobID, byte[] EMFMiddleBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, Messages.EMF_MIDDLE, 0, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_MIDDLE, 0, EMFMiddleBytes, false, out dummy);
         }
 
-        public void SendEMFSingle(int JobID, byte[] EMFFirstBytes)
+        public void SendEMFSingle(int JobID, byte[] EMFSingleBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, Messages.EMF_SINGLE, 1, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_SINGLE, 1, EMFSingleBytes, false, out dummy);
         }
 
-        public void SendEMFLast(int JobID, byte[] EMFFirstBytes)
+        public void SendEMFLast(int JobID, byte[] EMFLastBytes)
         {
             byte[] dummy;
 
-            SendDataToClient(JobID, Messages.EMF_LAST, 1, EMFFirstBytes, false, out dummy);
+            SendDataToClient(JobID, Messages.EMF_LAST, 1, EMFLastBytes, false, out dummy);
         }
 
         public void SendJobFont(int JobID, byte[] FontData)
@@ -815,7 +815,7 @@ namespace printManagement
 
         public byte[] GetPrinterCapabilities(string printerName)
         {
-            byte[] DevModeBytes;
+            byte[] CapabilitiesBytes;
 
             {// convert to InputArray structure
 
@@ -835,21 +835,21 @@ namespace printManagement
                 //Copies the InArray2Bytes to InArray2FieldLengthBytes, starting at input array 0 and output array 4, since 4 bytes were already copied before; and having a length of  InArray2Bytes.Length
                 System.Buffer.BlockCopy(InArray2Bytes, 0, InArray2FieldLengthBytes, 4, InArray2Bytes.Length);
 
-                SendDataToClient(0, Messages.GET_PRINTER_CAPABILITIES, 1, InArray2FieldLengthBytes, true, out DevModeBytes);
-                if (DevModeBytes == null || DevModeBytes.Length == 0)
+                SendDataToClient(0, Messages.GET_PRINTER_CAPABILITIES, 1, InArray2FieldLengthBytes, true, out CapabilitiesBytes);
+                if (CapabilitiesBytes == null || CapabilitiesBytes.Length == 0)
                 {
                     return new byte[0];
                 }
 
-                if (Encoding.Unicode.GetString(DevModeBytes).Contains("MESSAGE_NOT_SUPPORTED"))
+                if (Encoding.Unicode.GetString(CapabilitiesBytes).Contains("MESSAGE_NOT_SUPPORTED"))
                 {
                     return new byte[0];
                 }
 
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + System.Diagnostics.Process.GetCurrentProcess().SessionId + "] " + printerName + ": caps len: " + DevModeBytes.Length, DaldeRex.LogLevel.INFO, true);
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + System.Diagnostics.Process.GetCurrentProcess().SessionId + "] " + printerName + ": caps len: " + CapabilitiesBytes.Length, DaldeRex.LogLevel.INFO, true);
             }
 
-            return DevModeBytes;
+            return CapabilitiesBytes;
         }
 
         public List<string> GetPrinters()
