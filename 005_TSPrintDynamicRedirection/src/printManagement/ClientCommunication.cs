@@ -424,7 +424,7 @@ namespace printManagement
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public static bool SendDataCitrix(IntPtr _channelHandle, byte[] data, ref int bytesWriten)
+        public static bool SendDataCitrix(IntPtr channelHandle, byte[] data, ref int bytesWriten)
         {
             //maximum WFE SDK 8.2 packet size
             int MaxDataLen = 2044;
@@ -470,7 +470,7 @@ namespace printManagement
                 totalDone += writingLength - taggedSize;
 
                 //write buffer
-                result = WtsApi32.WFVirtualChannelWrite(_channelHandle, writeDataBuffer, writeDataBuffer.Length, ref done);
+                result = WtsApi32.WFVirtualChannelWrite(channelHandle, writeDataBuffer, writeDataBuffer.Length, ref done);
 
                 //update total bytes written
                 bytesWriten += done;
