@@ -122,10 +122,10 @@ namespace printManagement
         public static extern IntPtr WFVirtualChannelOpen(IntPtr serverHandle, int sessionId, string virtualName);
 
         /// <summary>
-        /// Despite the parameter name, this closes the handle returned by WFVirtualChannelOpen.
+        /// Closes the handle returned by WFVirtualChannelOpen.
         /// </summary>
         [DllImport("wfapi.dll", SetLastError = true, EntryPoint = "WFVirtualChannelClose")]
-        public static extern bool WFVirtualChannelClose(IntPtr serverHandle);
+        public static extern bool WFVirtualChannelClose(IntPtr channelHandle);
         
 
         //VM. Read from Virtual channel.
