@@ -97,7 +97,7 @@ namespace TSUniCli
 
             IntPtr channelHandle = chHandle;
 
-            string confFilePath = ConfigFileDir(productName);
+            string confFilePath = ConfigFilePath(productName);
 
             // The returned updater handle is passed to UniCliClose at the end.
             IntPtr updater = UniCliInitializeByFile(confFilePath, DaldeRex.TWLog.Instance.Settings.IsLoggingEnabled, sessionId);
@@ -179,7 +179,7 @@ namespace TSUniCli
         /// Program Files. For example, product "TSPrint" ends in "\TerminalWorks\TSPrint
         /// Server\clientInstall\config.txt".
         /// </summary>
-        private static string ConfigFileDir(string productName)
+        private static string ConfigFilePath(string productName)
         {
             var env = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
             if (env == null) env = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString();
