@@ -95,8 +95,6 @@ namespace TSUniCli
         {
             if (logWrite != null) logWrite("UniCliUpdate.Do");
 
-            IntPtr channelHandle = chHandle;
-
             string confFilePath = ConfigFilePath(productName);
 
             // The returned updater handle is passed to UniCliClose at the end.
@@ -114,7 +112,7 @@ namespace TSUniCli
                 if (!bRes) break;
 
                 IntPtr bytesWritten = IntPtr.Zero;
-                bRes = WTSVirtualChannelWrite(channelHandle, data, data_size, ref bytesWritten);
+                bRes = WTSVirtualChannelWrite(chHandle, data, data_size, ref bytesWritten);
                 if (logWrite != null) logWrite("Write to channel result: " + bRes.ToString() + ", bytesWritten: " + bytesWritten.ToInt32() + ", error: " + Marshal.GetLastWin32Error());
 
                 // A zero-byte write is treated as a failure even when the call reports success.
@@ -127,13 +125,10 @@ namespace TSUniCli
                 }
 
                 IntPtr bytes_readed = IntPtr.Zero;
-                byte[] buff = new byte[packet_size.ToInt32()];
-                Marshal.Copy(mem_buffer, buff, 0, packet_size.ToInt32());
                 // The read waits up to 300000 ms, which is 5 minutes, for the client's reply.
-                bRes = WTSVirtualChannelRead(channelHandle, 300000, mem_buffer, packet_size, ref bytes_readed);
+                bRes = WTSVirtualChannelRead(chHandle, 300000, mem_buffer, packet_size, ref bytes_readed);
                 if (logWrite != null) logWrite("Read from channel result: " + bRes.ToString() + ", error: " + Marshal.GetLastWin32Error());
                 if (!bRes) break;
-                Marshal.Copy(mem_buffer, buff, 0, bytes_readed.ToInt32());
 
                 // A reply starting with "UNICLI" is passed as-is; any other reply is assumed to
                 // carry the 8-byte PDU header. For example, a 108-byte read gives 100 bytes of
@@ -144,7 +139,6 @@ namespace TSUniCli
                 }
                 else
                 {
-                    IntPtr head_size = mem_buffer + 4;
                     IntPtr pdu_pointer = mem_buffer + SIZEOF_PDU_HEADDER;
                     IntPtr last_data_size = new IntPtr(bytes_readed.ToInt32() - SIZEOF_PDU_HEADDER);
                     if (last_data_size.ToInt32() < 0 || !UniCliReportAnswer(updater, pdu_pointer, last_data_size)) break;
