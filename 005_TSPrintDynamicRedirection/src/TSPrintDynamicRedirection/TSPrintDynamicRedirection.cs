@@ -264,7 +264,6 @@ namespace TSPrintDynamicRedirection
             try
             {
 
-                string userName = (string)((List<object>)parameters)[0];
                 int sessionid = (int)((List<object>)parameters)[1];
 
 
@@ -389,9 +388,6 @@ namespace TSPrintDynamicRedirection
         protected override void OnStart(string[] args)
         {  
             DaldeRex.TWLog.Instance.Settings.IsDebug = true;
-
-            Process currentProcess = Process.GetCurrentProcess();
-            string arguments = "CurrentProcess.StartInfo.UserName: " + currentProcess.StartInfo.UserName + "   CurrentProcess.SessionId.ToString(): " + currentProcess.SessionId;
 
             DaldeRex.TWLog.Instance.Debug("Service is starting...", DaldeRex.LogLevel.INFO, true);
 
