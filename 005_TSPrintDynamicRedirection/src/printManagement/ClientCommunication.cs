@@ -502,18 +502,18 @@ namespace printManagement
 
             ReturnedData = new byte[0];
 
-            byte[] aIntByte = BitConverter.GetBytes(ID);
-            byte[] aInt16Byte1 = BitConverter.GetBytes(Message);
-            byte[] aIntByteData = BitConverter.GetBytes(SendData.Length);
-            byte[] aInt16Byte2 = BitConverter.GetBytes(RequestResponse);
+            byte[] idBytes = BitConverter.GetBytes(ID);
+            byte[] messageBytes = BitConverter.GetBytes(Message);
+            byte[] dataLengthBytes = BitConverter.GetBytes(SendData.Length);
+            byte[] requestResponseBytes = BitConverter.GetBytes(RequestResponse);
 
 
-            byte[] DataToSend = new byte[aIntByte.Length + SendData.Length + aIntByteData.Length + aInt16Byte1.Length + aInt16Byte2.Length];
+            byte[] DataToSend = new byte[idBytes.Length + SendData.Length + dataLengthBytes.Length + messageBytes.Length + requestResponseBytes.Length];
 
-            System.Buffer.BlockCopy(aIntByte, 0, DataToSend, 0, 4);
-            System.Buffer.BlockCopy(aInt16Byte1, 0, DataToSend, 4, 2);
-            System.Buffer.BlockCopy(aIntByteData, 0, DataToSend, 6, 4);
-            System.Buffer.BlockCopy(aInt16Byte2, 0, DataToSend, 10, 2);
+            System.Buffer.BlockCopy(idBytes, 0, DataToSend, 0, 4);
+            System.Buffer.BlockCopy(messageBytes, 0, DataToSend, 4, 2);
+            System.Buffer.BlockCopy(dataLengthBytes, 0, DataToSend, 6, 4);
+            System.Buffer.BlockCopy(requestResponseBytes, 0, DataToSend, 10, 2);
             System.Buffer.BlockCopy(SendData, 0, DataToSend, 12, SendData.Length);
 
             IntPtr ptrBuffer = Marshal.AllocHGlobal(DataToSend.Length);
@@ -643,9 +643,9 @@ namespace printManagement
 
                     if ((bytesReaded == 4) & readStatus)
                     {
-                        byte[] aIntByte = new byte[4];
-                        Array.Copy(Data, aIntByte, 4);
-                        int iTotalBytes = BitConverter.ToInt32(aIntByte, 0);
+                        byte[] totalLengthBytes = new byte[4];
+                        Array.Copy(Data, totalLengthBytes, 4);
+                        int iTotalBytes = BitConverter.ToInt32(totalLengthBytes, 0);
 
                         if (iTotalBytes > 0)
                         {
