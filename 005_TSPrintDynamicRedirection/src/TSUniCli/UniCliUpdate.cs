@@ -176,7 +176,7 @@ namespace TSUniCli
         private static string ConfigFilePath(string productName)
         {
             var env = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
-            if (env == null) env = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToString();
+            if (env == null) env = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
             return env + @"\TerminalWorks\" + productName + @" Server\clientInstall\config.txt";
         }
@@ -265,10 +265,10 @@ namespace TSUniCli
                 RegistryKey tmp;
                 // The first level is opened read-only and deeper levels are opened writable;
                 // created keys are always writable.
-                bool writeble = (subkey != subkeys[0]) ? true : false;
+                bool writable = subkey != subkeys[0];
                 if(new System.Collections.Generic.List<string>(curKey.GetSubKeyNames()).Contains(subkey))
                 {
-                    tmp = curKey.OpenSubKey(subkey, writeble);
+                    tmp = curKey.OpenSubKey(subkey, writable);
                 }
                 else
                 {
