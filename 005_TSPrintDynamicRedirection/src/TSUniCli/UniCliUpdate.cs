@@ -14,7 +14,7 @@ namespace TSUniCli
     public class UniCliUpdate
     {
         /// <summary>
-        /// 3 is passed nowhere in the shown code; the open calls use literal flags instead.
+        /// Passed nowhere: the channel opens give their flags as numbers.
         /// </summary>
         const int DVC_FLAG_ONLY = 3;
         /// <summary>
