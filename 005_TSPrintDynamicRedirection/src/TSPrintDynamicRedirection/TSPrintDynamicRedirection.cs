@@ -506,17 +506,17 @@ namespace TSPrintDynamicRedirection
             try
             {
                 mutex = new System.Threading.Mutex(false, "Global\\tsprintsrv_" + sessionId);
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                               "Try to get mutex -> Global\\tsprintsrv_" + sessionId, DaldeRex.LogLevel.INFO, true);
                 mutex.WaitOne(900000, false);
             }
             catch (Exception ex)
             {
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "GetMutex -> Exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
             }
 
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "Got mutex -> Global\\tsprintsrv_" + sessionId, DaldeRex.LogLevel.INFO, true);
 
             return mutex;
@@ -527,17 +527,17 @@ namespace TSPrintDynamicRedirection
 
             try
             {
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "Try to release mutex ->Global\\tsprintsrv_" + sessionId, DaldeRex.LogLevel.INFO, true);
 
                 mutex.ReleaseMutex();
             }
             catch (Exception ex)
             {
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "ReleaseMutex -> Exception: " + ex.Message, DaldeRex.LogLevel.INFO, true);
             }
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "Mutex released ->Global\\tsprintsrv_" + sessionId, DaldeRex.LogLevel.INFO, true);
 
         }
@@ -909,26 +909,26 @@ namespace TSPrintDynamicRedirection
 
         internal void UnMapLocalPrinters(object sessionId)
         {
-            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                     "UnMapLocalPrinters started for session: " + sessionId, DaldeRex.LogLevel.INFO, true);
 
             
 
             Mutex mutex = GetMutex(sessionId);
 
-            DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+            DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "UnMapLocalPrinters got mutex for session: " + sessionId, DaldeRex.LogLevel.INFO, true);
             
             try
             {
                 PrinterAPI.DeleteRedirectedPrinter((int)sessionId);
 
-                DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "UnMapLocalPrinters completed for session: " + sessionId, DaldeRex.LogLevel.INFO, true);
             }
             catch (Exception ex)
             {
-                 DaldeRex.TWLog.Instance.Debug("[SESSION=" + (Int32)sessionId + "] " +
+                 DaldeRex.TWLog.Instance.Debug("[SESSION=" + sessionId + "] " +
                                         "Exception -> message: " + ex.Message, DaldeRex.LogLevel.INFO, true);
             }
             ReleaseMutex(mutex, sessionId);
