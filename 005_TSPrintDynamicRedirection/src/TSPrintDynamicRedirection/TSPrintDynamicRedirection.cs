@@ -964,7 +964,7 @@ namespace TSPrintDynamicRedirection
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message.ToString());
+                Console.WriteLine(ex.Message);
             }
 
             return false;
@@ -995,7 +995,7 @@ namespace TSPrintDynamicRedirection
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message.ToString());
+                Console.WriteLine(ex.Message);
             }
 
             return false;
@@ -1028,7 +1028,7 @@ namespace TSPrintDynamicRedirection
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message.ToString());
+                Console.WriteLine(ex.Message);
             }
 
             return "Use Client Settings";
