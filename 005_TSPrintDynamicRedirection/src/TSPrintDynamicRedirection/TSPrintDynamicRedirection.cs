@@ -600,13 +600,13 @@ namespace TSPrintDynamicRedirection
                     {
                         try
                         {
-                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication(sessionid);
-                            localPrinters = c1.GetPrinters_Unicode();
+                            printManagement.ClientCommunication client = new printManagement.ClientCommunication(sessionid);
+                            localPrinters = client.GetPrinters_Unicode();
                             if (localPrinters != null)
                                 if (localPrinters.Count > 0)
                                 {
-                                    byte[] deviceMode = c1.GetPrinterDefaultDevMode(localPrinters[0]);
-                                    byte[] printerCaps = c1.GetPrinterCapabilities(localPrinters[0]);
+                                    byte[] deviceMode = client.GetPrinterDefaultDevMode(localPrinters[0]);
+                                    byte[] printerCaps = client.GetPrinterCapabilities(localPrinters[0]);
                                     
 
 
@@ -619,8 +619,8 @@ namespace TSPrintDynamicRedirection
                                     }
                                 }
                                 
-                            c1.UnloadInstance();
-                            c1 = null;
+                            client.UnloadInstance();
+                            client = null;
                         }
                         catch (System.Exception ex)
                         {
@@ -636,12 +636,12 @@ namespace TSPrintDynamicRedirection
 
                         try
                         {
-                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication(sessionid);
-                            localPrinters = c1.GetPrinters_Unicode();
+                            printManagement.ClientCommunication client = new printManagement.ClientCommunication(sessionid);
+                            localPrinters = client.GetPrinters_Unicode();
                             foreach (string printerName in localPrinters)
                             {
-                                byte[] deviceMode = c1.GetPrinterDefaultDevMode(printerName);
-                                byte[] printerCaps = c1.GetPrinterCapabilities(printerName);
+                                byte[] deviceMode = client.GetPrinterDefaultDevMode(printerName);
+                                byte[] printerCaps = client.GetPrinterCapabilities(printerName);
                                 
                                 
                                 string winPrinterName = GetWindowsFriendlyPrinterName(printerName, sessionid);
@@ -653,8 +653,8 @@ namespace TSPrintDynamicRedirection
                                     }
                                 }
                             }
-                            c1.UnloadInstance();
-                            c1 = null;
+                            client.UnloadInstance();
+                            client = null;
                         }
                         catch (System.Exception ex)
                         {
@@ -667,12 +667,12 @@ namespace TSPrintDynamicRedirection
                         firstPrinter = false;
                         try
                         {
-                            printManagement.ClientCommunication c1 = new printManagement.ClientCommunication(sessionid);
-                            localPrinters = c1.GetClientRedirectedPrinters();
+                            printManagement.ClientCommunication client = new printManagement.ClientCommunication(sessionid);
+                            localPrinters = client.GetClientRedirectedPrinters();
                             foreach (string printerName in localPrinters)
                             {
-                                byte[] deviceMode = c1.GetPrinterDefaultDevMode(printerName);
-                                byte[] printerCaps = c1.GetPrinterCapabilities(printerName);
+                                byte[] deviceMode = client.GetPrinterDefaultDevMode(printerName);
+                                byte[] printerCaps = client.GetPrinterCapabilities(printerName);
                                
                                 string winPrinterName = GetWindowsFriendlyPrinterName(printerName, sessionid);
                                 if (StorePrinterDevMode(winPrinterName, ref deviceMode) )
@@ -685,8 +685,8 @@ namespace TSPrintDynamicRedirection
 
 
                             }
-                            c1.UnloadInstance();
-                            c1 = null;
+                            client.UnloadInstance();
+                            client = null;
                         }
                         catch (System.Exception ex)
                         {
