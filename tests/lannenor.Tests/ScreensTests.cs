@@ -10,7 +10,7 @@ using Xunit;
 
 namespace lannenor.Tests
 {
-    // The two screens Program.cs opens (issue 10), behind the licence gate: the network printer
+    // The two screens Program.cs opens, behind the licence gate: the network printer
     // picker over the wtsapi32 stand-in and its stand-in clients, and the PDF job's screens.
     [Collection("jobs")]
     public class ScreensTests : IDisposable
@@ -95,7 +95,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job8_PickerListsSessionsLoadsTheChosenClientsPrintersAndSendsTheJobThere()
+        public void PickerListsSessionsLoadsTheChosenClientsPrintersAndSendsTheJobThere()
         {
             var picker = new NetworkPrinterDialog();
             picker.Text = "Print";
@@ -148,7 +148,7 @@ namespace lannenor.Tests
         // The owner control the worker shows its list through has no window, so showing the list
         // throws; the load lock is signalled all the same, and the next load does not block.
         [Fact]
-        public void Job8_PrinterLoadThatEndsInAnExceptionStillReleasesTheLoadLock()
+        public void PrinterLoadThatEndsInAnExceptionStillReleasesTheLoadLock()
         {
             NetworkPrinterDialog picker = null;
             var ui = new System.Threading.Thread(() => { picker = new NetworkPrinterDialog(); IntPtr handle = picker.Handle; });
@@ -163,7 +163,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job9_PdfJobGoesToTheOutputFolderOrThroughThePdfScreen()
+        public void PdfJobGoesToTheOutputFolderOrThroughThePdfScreen()
         {
             // extension.ini names an output folder: each PDF job is moved there under a unique name.
             string output = Path.Combine(Root, "out");
