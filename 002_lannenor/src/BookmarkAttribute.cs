@@ -6,8 +6,8 @@ namespace lannenor
 {
     /// <summary>
     /// Sends files by e-mail through Simple MAPI, as the PDF screen's server "Send E-mail" calls
-    /// it: li(path) attaches a file, OrderAspect(subject, body) opens the mail program's new
-    /// message window with the attachments.
+    /// it: AddAttachment(path) attaches a file, SendMailPopup(subject, body) opens the mail
+    /// program's new message window with the attachments.
     /// </summary>
     internal class BookmarkAttribute
     {
@@ -47,12 +47,12 @@ namespace lannenor
 
         private List<string> attachments = new List<string>();
 
-        public void li(string path)
+        public void AddAttachment(string path)
         {
             attachments.Add(path);
         }
 
-        public int OrderAspect(string subject, string body)
+        public int SendMailPopup(string subject, string body)
         {
             MapiMessage message = new MapiMessage();
             message.lpszSubject = subject;

@@ -168,8 +168,8 @@ namespace lannenor
 			File.Move(this.inputFile, targetPath);
 			BookmarkAttribute mapi = new BookmarkAttribute();
 
-			mapi.li(targetPath);
-			mapi.OrderAspect("", "");
+			mapi.AddAttachment(targetPath);
+			mapi.SendMailPopup("", "");
 
 			File.Delete(targetPath);
 			Directory.Delete(di.FullName);
