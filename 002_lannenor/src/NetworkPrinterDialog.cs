@@ -113,8 +113,8 @@ namespace lannenor
         /// </summary>
         private EventWaitHandle loadLock = new AutoResetEvent(true);
         /// <summary>
-        /// Keyed by session id. Hashtable.Add throws on a duplicate key, so calling lm a second
-        /// time on the same form would fail on the first session already listed.
+        /// Keyed by session id. Hashtable.Add throws on a duplicate key, so calling ListUsers a
+        /// second time on the same form would fail on the first session already listed.
         /// </summary>
         private System.Collections.Hashtable sessionUsers = new System.Collections.Hashtable();
 
@@ -141,8 +141,9 @@ namespace lannenor
             //adding line under listview1
             this.Paint += new PaintEventHandler(DrawSeparator);
 
-            // Must run before lm (called from OnFormLoad), because lm and ShowPrinters compare
-            // against previousUser and previousPrinter to restore the last choice.
+            // Must run before ListUsers (called from OnFormLoad), because ListUsers and
+            // ShowPrinters compare against previousUser and previousPrinter to restore the last
+            // choice.
             LoadPreviousSelection();
             // No user is selected yet at this point, so this always leaves the Print button
             // disabled.
@@ -158,14 +159,13 @@ namespace lannenor
             g.DrawLine(Pens.White, new Point(listView2.Left, this.lineY + 1), new Point(listView2.Width + listView2.Margin.Left * 2, this.lineY + 1));
         }
         // Creates a handle to the RD Session Host server.
-        public IntPtr ListNode(string serverName)
+        public IntPtr OpenServer(string serverName)
         {
-            IntPtr handle = WTSOpenServer(serverName);
-            return handle;
+            return WTSOpenServer(serverName);
         }
 
         // Frees memory used for the server handle.
-        public void LoadResource(IntPtr serverHandle)
+        public void CloseServer(IntPtr serverHandle)
         {
             WTSCloseServer(serverHandle);
         }
@@ -175,10 +175,9 @@ namespace lannenor
         /// are not the console station, and are in the first or second connect state. The handle is
         /// closed in finally even when enumeration fails.
         /// </summary>
-        public void lm(string serverName)
+        public void ListUsers(string serverName)
         {
-            IntPtr hServer = IntPtr.Zero;
-            hServer = ListNode(serverName);
+            IntPtr hServer = OpenServer(serverName);
             try
             {
                 IntPtr pSessionInfo = IntPtr.Zero;
@@ -314,13 +313,13 @@ namespace lannenor
             }
             finally
             {
-                LoadResource(hServer);
+                CloseServer(hServer);
             }
         }
    
         private void OnFormLoad(object sender, EventArgs e)
         {
-            lm(SystemInformation.ComputerName);
+            ListUsers(SystemInformation.ComputerName);
             btnOK.Select();
         }
 
@@ -497,7 +496,8 @@ namespace lannenor
 
                 if (listView2.SelectedItems.Count > 0)
                 {
-                    // Column 3 holds the session id written by lm as text; it is parsed back here.
+                    // Column 3 holds the session id written by ListUsers as text; it is parsed
+                    // back here.
                     int sessionId = int.Parse(listView2.SelectedItems[0].SubItems[3].Text);
 
                     object[] args = new object[] { this, sessionId, listView2.SelectedItems[0].Text, listView2.SelectedItems[0].SubItems[1].Text };
