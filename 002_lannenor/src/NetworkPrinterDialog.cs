@@ -36,7 +36,7 @@ namespace lannenor
         static extern void WTSFreeMemory(IntPtr pMemory);
 
         [DllImport("Wtsapi32.dll")]
-        static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, ImageType wtsInfoClass,
+        static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, WTS_INFO_CLASS wtsInfoClass,
                                 out IntPtr ppBuffer, out UInt32 pBytesReturned);
 
         private struct SessionInfo
@@ -44,42 +44,42 @@ namespace lannenor
             public int SessionId;
             [MarshalAs(UnmanagedType.LPStr)]
             public String WinStationName;
-            public DockingPaneToken State;
+            public WTS_CONNECTSTATE_CLASS State;
         }
 
-        public enum DockingPaneToken
+        public enum WTS_CONNECTSTATE_CLASS
         {
-            activeKeywords,
-            optionsCache,
-            previousQuery,
-            reasonLength,
-            windowInitialized,
-            nameMap,
-            valuesID,
-            filterSet,
-            activeLock,
-            childFont
+            WTSActive,
+            WTSConnected,
+            WTSConnectQuery,
+            WTSShadow,
+            WTSDisconnected,
+            WTSIdle,
+            WTSListen,
+            WTSReset,
+            WTSDown,
+            WTSInit
         };
 
-        public enum ImageType
+        public enum WTS_INFO_CLASS
         {
-            activeKeywords, // WTSInitialProgram,
-            optionsCache, // WTSApplicationName,
-            previousQuery, // WTSWorkingDirectory,
-            reasonLength, // WTSOEMId,
-            windowInitialized, // WTSSessionId,
-            nameMap, // WTSUserName,
-            valuesID, // WTSWinStationName,
-            filterSet, // WTSDomainName,
-            activeLock, // WTSConnectState,
-            childFont, // WTSClientBuildNumber,
-            optionsInitialized, // WTSClientName,
-            nameEnabled, // WTSClientDirectory,
-            generatorCollection, // WTSClientProductId,
-            childUserData, // WTSClientHardwareId,
-            outputMap, // WTSClientAddress,
-            urlCount, // WTSClientDisplay,
-            nextVariable, // WTSClientProtocolType
+            WTSInitialProgram,
+            WTSApplicationName,
+            WTSWorkingDirectory,
+            WTSOEMId,
+            WTSSessionId,
+            WTSUserName,
+            WTSWinStationName,
+            WTSDomainName,
+            WTSConnectState,
+            WTSClientBuildNumber,
+            WTSClientName,
+            WTSClientDirectory,
+            WTSClientProductId,
+            WTSClientHardwareId,
+            WTSClientAddress,
+            WTSClientDisplay,
+            WTSClientProtocolType,
         }
 
         /// <summary>
@@ -226,10 +226,10 @@ namespace lannenor
                         // The four queries use the enum positions for user name, domain, session
                         // id and client name. Their results are not checked, so the buffers are
                         // read even when a query fails.
-                        WTSQuerySessionInformation(hServer, si.SessionId, ImageType.nameMap, out pClientName, out bytes);
-                        WTSQuerySessionInformation(hServer, si.SessionId, ImageType.filterSet, out clientDomain, out bytes);
-                        WTSQuerySessionInformation(hServer, si.SessionId, ImageType.windowInitialized, out clientSessionId, out bytes);
-                        WTSQuerySessionInformation(hServer, si.SessionId, ImageType.optionsInitialized, out sessionState, out bytes);
+                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSUserName, out pClientName, out bytes);
+                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSDomainName, out clientDomain, out bytes);
+                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSSessionId, out clientSessionId, out bytes);
+                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSClientName, out sessionState, out bytes);
 
                         string userName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pClientName);
                         string domainName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(clientDomain);
@@ -246,7 +246,7 @@ namespace lannenor
                         //check for print only session
                         if (userName != null && userName.Trim().Length > 0 && !si.WinStationName.ToLower().Equals("console"))
                         {
-                            if ((si.State == DockingPaneToken.activeKeywords || si.State == DockingPaneToken.optionsCache))
+                            if ((si.State == WTS_CONNECTSTATE_CLASS.WTSActive || si.State == WTS_CONNECTSTATE_CLASS.WTSConnected))
                             {
                                 ListViewItem lvItem = new ListViewItem();
                                 lvItem.Text = userName;
