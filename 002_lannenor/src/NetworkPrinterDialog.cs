@@ -181,10 +181,10 @@ namespace lannenor
             try
             {
                 IntPtr pSessionInfo = IntPtr.Zero;
-                IntPtr pClientName = IntPtr.Zero;
+                IntPtr pUserName = IntPtr.Zero;
                 IntPtr clientDomain = IntPtr.Zero;
                 IntPtr clientSessionId = IntPtr.Zero;
-                IntPtr sessionState = IntPtr.Zero;
+                IntPtr pClientName = IntPtr.Zero;
 
                 int sessionCount = 0;
 
@@ -226,16 +226,16 @@ namespace lannenor
                         // The four queries use the enum positions for user name, domain, session
                         // id and client name. Their results are not checked, so the buffers are
                         // read even when a query fails.
-                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSUserName, out pClientName, out bytes);
+                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSUserName, out pUserName, out bytes);
                         WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSDomainName, out clientDomain, out bytes);
                         WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSSessionId, out clientSessionId, out bytes);
-                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSClientName, out sessionState, out bytes);
+                        WTSQuerySessionInformation(hServer, si.SessionId, WTS_INFO_CLASS.WTSClientName, out pClientName, out bytes);
 
-                        string userName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pClientName);
+                        string userName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pUserName);
                         string domainName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(clientDomain);
                         // The client name buffer is read as the station name shown in the "Client
                         // Name" column.
-                        string stationName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(sessionState);
+                        string stationName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pClientName);
                         // The session id is read from its returned buffer rather than taken from
                         // si.SessionId; this value is the one shown in the list and used as the
                         // printer cache key.
@@ -282,10 +282,10 @@ namespace lannenor
                             }
                         }
 
-                        WTSFreeMemory(pClientName);
+                        WTSFreeMemory(pUserName);
                         WTSFreeMemory(clientDomain);
                         WTSFreeMemory(clientSessionId);
-                        WTSFreeMemory(sessionState);
+                        WTSFreeMemory(pClientName);
                     }
 
                     WTSFreeMemory(pSessionInfo);
