@@ -617,17 +617,17 @@ namespace lannenor
                 {
                     // The first group is greedy, so splitting happens at the last "<$$>". For
                     // example "bob<$$>HP<$$>2" gives user "bob<$$>HP" and printer "2".
-                    System.Text.RegularExpressions.Regex ra = new System.Text.RegularExpressions.Regex(@"(?<user>.+)<\$\$>(?<doctype>.+)");
+                    System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"(?<user>.+)<\$\$>(?<printer>.+)");
 
-                    System.Text.RegularExpressions.Match im = ra.Match(prevStr);
+                    System.Text.RegularExpressions.Match match = regex.Match(prevStr);
 
                     // A Regex match always has three groups (the whole match and the two named
                     // ones), even when it fails, so a failed match sets both values to empty
                     // strings.
-                    if (im.Groups.Count >= 3)
+                    if (match.Groups.Count >= 3)
                     {
-                        previousUser = im.Groups["user"].Value;
-                        previousPrinter = im.Groups["doctype"].Value;
+                        previousUser = match.Groups["user"].Value;
+                        previousPrinter = match.Groups["printer"].Value;
 
                     }
                 }
