@@ -220,7 +220,7 @@ namespace lannenor
 
                     for (int i = 0; i < sessionCount; i++)
                     {
-                        SessionInfo si = (SessionInfo)Marshal.PtrToStructure((System.IntPtr)current, typeof(SessionInfo));
+                        SessionInfo si = (SessionInfo)Marshal.PtrToStructure(current, typeof(SessionInfo));
                         current = IntPtr.Add(current, dataSize);
 
                         // The four queries use the enum positions for user name, domain, session
