@@ -534,8 +534,8 @@ namespace lannenor
 
         private void btnOK_Click(object sender, EventArgs e)
         {
-            // With no selection, DialogResult is still OK, but ao and previousQuery keep whatever
-            // values they had before.
+            // With no selection, DialogResult is still OK, but selectedSession and printerName
+            // keep whatever values they had before.
             if (listView2.SelectedItems.Count > 0 && listView1.SelectedItems.Count > 0)
             {
                 //get the selected user and printer
