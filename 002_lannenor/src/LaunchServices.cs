@@ -44,7 +44,7 @@ namespace lannenor
                 else
                 {
                     // Without the file every setting keeps its default, so OutputDir stays empty
-                    // and LaunchPDFTool() returns false.
+                    // and HasOutputDirectory() returns false.
                     TWLog.Instance.Debug("Extension file (" + configPath + ") does not exist.", LogLevel.INFO, true);
                 }
 
@@ -61,7 +61,7 @@ namespace lannenor
         ///<summary>
         ///Returns true when an output directory is configured
         ///</summary>
-        internal bool LaunchPDFTool()
+        internal bool HasOutputDirectory()
         {
             try
             {

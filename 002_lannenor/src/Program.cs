@@ -1064,7 +1064,7 @@ namespace lannenor
                     {
                         LaunchServices launchServices = new LaunchServices();
 
-                        if (launchServices.LaunchPDFTool() == true)
+                        if (launchServices.HasOutputDirectory() == true)
                         {
                             launchServices.ProcessPDFJob(tempFileName, documentFileName);
                         }
