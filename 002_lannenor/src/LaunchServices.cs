@@ -33,12 +33,12 @@ namespace lannenor
 
                 if (File.Exists(configPath))
                 {
-                    FlpFile explorerBar = new FlpFile(configPath);
+                    FlpFile ini = new FlpFile(configPath);
 
-                    extensionText = explorerBar.GetValue("Extension", "Text", "");
-                    extensionIcon = explorerBar.GetValue("Extension", "Icon", "");
-                    extensionExecutable = explorerBar.GetValue("Extension", "Executable", "");
-                    outputDirectory = explorerBar.GetValue("Extension", "OutputDir", "");
+                    extensionText = ini.GetValue("Extension", "Text", "");
+                    extensionIcon = ini.GetValue("Extension", "Icon", "");
+                    extensionExecutable = ini.GetValue("Extension", "Executable", "");
+                    outputDirectory = ini.GetValue("Extension", "OutputDir", "");
 
                 }
                 else
@@ -156,11 +156,11 @@ namespace lannenor
                 // Replace with null removes the text, so the segment ends up empty.
                 System.Text.RegularExpressions.Regex expr = new System.Text.RegularExpressions.Regex(@"(?<value>(\%)([^\%])+\%)+", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-                for (System.Text.RegularExpressions.Match im = expr.Match(path); im.Success; im = im.NextMatch())
+                for (System.Text.RegularExpressions.Match match = expr.Match(path); match.Success; match = match.NextMatch())
                 {
-                    string envVar = Environment.GetEnvironmentVariable(im.Value.Replace("%", ""));
+                    string envVar = Environment.GetEnvironmentVariable(match.Value.Replace("%", ""));
 
-                    parsedOutputFile = parsedOutputFile.Replace(im.Value, envVar);
+                    parsedOutputFile = parsedOutputFile.Replace(match.Value, envVar);
 
                 }
 
