@@ -63,21 +63,21 @@ namespace lannenor
 		{
 			try
 			{
-				string exeFullPath = Program.GetFilePath("extension.ini");
-				if (File.Exists(exeFullPath) && !this.disableServerActions)
+				string iniPath = Program.GetFilePath("extension.ini");
+				if (File.Exists(iniPath) && !this.disableServerActions)
 				{
-					FlpFile ini = new FlpFile(exeFullPath);
+					FlpFile ini = new FlpFile(iniPath);
 					this.title = ini.GetValue("Extension", "Text", "");
 					this.extensionIcon = ini.GetValue("Extension", "Icon", "");
 					this.extensionExecutable = ini.GetValue("Extension", "Executable", "");
 					if (!this.extensionExecutable.Equals(""))
 					{
-						AddCoolButton();
+						AddExtensionButton();
 					}
 				}
 				else
 				{
-                    TWLog.Instance.Debug("Extension file (" + exeFullPath + ") does not exist.", LogLevel.INFO, true);
+                    TWLog.Instance.Debug("Extension file (" + iniPath + ") does not exist.", LogLevel.INFO, true);
 				}
 			}
 			catch (Exception f)
@@ -86,7 +86,7 @@ namespace lannenor
 			}
 		}
 
-		private void AddCoolButton()
+		private void AddExtensionButton()
 		{
 			Button c = new Button();
 			this.serverGroupBox.Controls.Add(c);
@@ -288,7 +288,7 @@ namespace lannenor
 			this.Close();
 		}
 
-		private void AssistantForm_Load(object sender, EventArgs e)
+		private void PDFForm_Load(object sender, EventArgs e)
 		{
 		} 
 
@@ -481,7 +481,7 @@ namespace lannenor
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "TSPrint PDF Utils";
             this.TopMost = true;
-            this.Load += new System.EventHandler(this.AssistantForm_Load);
+            this.Load += new System.EventHandler(this.PDFForm_Load);
             this.serverGroupBox.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             this.localGroupBox.ResumeLayout(false);
