@@ -9,7 +9,7 @@ namespace lannenor
         {
         }
 
-        public static DialogResult Show(string val, string caption, MessageBoxButtons opt1, MessageBoxIcon opt2, MessageBoxDefaultButton opt3)
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
         {
             System.Windows.Forms.Form fm = new System.Windows.Forms.Form();
             fm.ShowIcon = false;
@@ -21,7 +21,7 @@ namespace lannenor
             fm.Focus();
             fm.BringToFront();
             fm.TopMost = true;
-            DialogResult res = MessageBox.Show(fm, val, caption, opt1, opt2, opt3);
+            DialogResult res = MessageBox.Show(fm, text, caption, buttons, icon, defaultButton);
             fm.Dispose();
             return res;
         }
