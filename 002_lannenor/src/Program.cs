@@ -548,11 +548,11 @@ namespace lannenor
             {
                 ProcessModuleCollection processModules = Process.GetCurrentProcess().Modules;
 
-                foreach (ProcessModule printerHandle in processModules)
+                foreach (ProcessModule module in processModules)
                 {
-                    if (printerHandle.ModuleName.StartsWith("vdp_rdpvcbridge"))
+                    if (module.ModuleName.StartsWith("vdp_rdpvcbridge"))
                     {
-                        FreeLibrary(printerHandle.BaseAddress);
+                        FreeLibrary(module.BaseAddress);
 
                         Thread.Sleep(50);
                     }
@@ -633,9 +633,9 @@ namespace lannenor
 
         public static void LogEnvironmentInfo()
         {
-            foreach (String optionset in Info())
+            foreach (String line in Info())
             {
-                Logger.Instance.WriteLogEntry(optionset, LogLevel.Info, true);
+                Logger.Instance.WriteLogEntry(line, LogLevel.Info, true);
             }
         }
 
