@@ -17,19 +17,19 @@ namespace lannenor
 {
     internal class VectorRegistryHelper
     {
-        internal VectorRegistryHelper(int day, string prService, string licIdentifierWin, string regkeyWin)
+        internal VectorRegistryHelper(int day, string streamName, string licIdentifierWin, string regkeyWin)
         {
             tickAmount = day / 1000;
-            streamName = prService;
+            this.streamName = streamName;
             licenseFile = licIdentifierWin;
             registryPrefix = regkeyWin;
         }
 
-        internal VectorRegistryHelper(string path1, string prService, string _activationDll)
+        internal VectorRegistryHelper(string streamName, string licenseFile, string registryPrefix)
         {
-            streamName = path1;
-            licenseFile = prService;
-            registryPrefix = _activationDll;
+            this.streamName = streamName;
+            this.licenseFile = licenseFile;
+            this.registryPrefix = registryPrefix;
         }
 
         /// Amount added to the usage counter on each update.
