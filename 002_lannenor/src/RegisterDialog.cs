@@ -502,7 +502,7 @@ namespace lannenor
         }
 
 
-        private void MenuStream_Load(object sender, EventArgs e)
+        private void RegisterDialog_Load(object sender, EventArgs e)
         {
             // Translation happens before the refresh, so the FileLayout texts used in titles are
             // already localised.
@@ -1104,7 +1104,7 @@ namespace lannenor
             base.Name = "PdcCrt";
             base.ShowIcon = false;
             this.Text = " Program";
-            base.Load += new EventHandler(this.MenuStream_Load);
+            base.Load += new EventHandler(this.RegisterDialog_Load);
             this.ContainterForm.ResumeLayout(false);
             this.ContainterForm.PerformLayout();
             this.pageView.ResumeLayout(false);
