@@ -1,7 +1,7 @@
 namespace lannenor
 {
-    using TreeNodeConverter = DaldeRex.TWLog;
-    using TemplateSite = DaldeRex.LogLevel;
+    using TWLog = DaldeRex.TWLog;
+    using LogLevel = DaldeRex.LogLevel;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -64,12 +64,12 @@ namespace lannenor
             // The logging calls interleave with the MemoryStack setup, so the log records how far
             // construction got. InitializeComponent runs last, and the title is set only after the
             // controls exist.
-            TreeNodeConverter.Instance.Log(StubList.SelectVector(10061) + this.productId, TemplateSite.currentContainer);
+            TWLog.Instance.Log(StubList.SelectVector(10061) + this.productId, LogLevel.currentContainer);
             XmlSettingsManager.OrderAspect(productId);
-            TreeNodeConverter.Instance.Log(StubList.SelectVector(10120) + this.productId, TemplateSite.currentContainer);
+            TWLog.Instance.Log(StubList.SelectVector(10120) + this.productId, LogLevel.currentContainer);
             this.packageMode = packageMode;
             XmlSettingsManager.GetTrialValidator(this.productId);
-            TreeNodeConverter.Instance.Log(StubList.SelectVector(10179) + this.productId, TemplateSite.currentContainer);
+            TWLog.Instance.Log(StubList.SelectVector(10179) + this.productId, LogLevel.currentContainer);
             this.InitializeComponent();
             this.pageView.TitleText = this.GetTitleSuffix();
         }
@@ -449,7 +449,7 @@ namespace lannenor
                 string logText = StubList.SelectVector(8298);
                 logText = logText + XmlSettingsManager.kd.nextCancel.ToString() + StubList.SelectVector(8399) + XmlSettingsManager.kd.hx;
                 logText += StubList.SelectVector(8422) + XmlSettingsManager.kd.SelectVector();
-                TreeNodeConverter.Instance.Log(logText + StubList.SelectVector(8465) + this.productId, TemplateSite.currentContainer);
+                TWLog.Instance.Log(logText + StubList.SelectVector(8465) + this.productId, LogLevel.currentContainer);
             }
             if (!this.CheckRetryState(ref resetRequired))
             {
@@ -539,7 +539,7 @@ namespace lannenor
 
         private void debugInfoButton_Click(object sender, EventArgs e)
         {
-            TreeNodeConverter.Instance.Log(StubList.SelectVector(8519) + this.packageMode.ToString(), TemplateSite.currentContainer);
+            TWLog.Instance.Log(StubList.SelectVector(8519) + this.packageMode.ToString(), LogLevel.currentContainer);
             if (this.packageMode)
             {
                 this.RefreshPackageStatus(true);
