@@ -530,7 +530,7 @@ namespace lannenor
         {
             try
             {
-                Process process = Process.Start(XmlSettingsManager.oe(this.productId));
+                Process.Start(XmlSettingsManager.oe(this.productId));
             }
             catch (Exception)
             {
@@ -769,7 +769,7 @@ namespace lannenor
         private void copyButton_Click(object sender, EventArgs e)
         {
             SymbolStream form = new SymbolStream(this.productId);
-            DialogResult answer = form.ShowDialog();
+            form.ShowDialog();
         }
 
         private void copyResultButton_Click(object sender, EventArgs e)
@@ -805,10 +805,10 @@ namespace lannenor
             if (ToolbarInvoker.EditTemplate())
             {
                 BitmapOptions form = new BitmapOptions(this.productId, this.ProductTitle);
-                DialogResult answer = form.ShowDialog();
+                form.ShowDialog();
                 return;
             }
-            DialogResult warning = TwMessageBox.Show(FileLayout.pathList, this.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+            TwMessageBox.Show(FileLayout.pathList, this.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
         }
 
         private void detailsButton_Click(object sender, EventArgs e)
@@ -818,7 +818,7 @@ namespace lannenor
             if (!Utils.IsLicenseActivated(this.productId))
             {
                 ToolbarProvider form = new ToolbarProvider(this.displayResult, this.currentResult, this.productId);
-                DialogResult answer = form.ShowDialog();
+                form.ShowDialog();
             }
         }
 
