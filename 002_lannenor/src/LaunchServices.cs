@@ -120,24 +120,24 @@ namespace lannenor
             fileName = fileName.Replace(".pdf", "");
 
             //get document name
-            string oldName = directory + @"\" + fileName + ".pdf";
+            string uniqueName = directory + @"\" + fileName + ".pdf";
 
             //if it exists, add a number
             for (int n = 1; n < 1000; n++)
             {
                 //not exist
-                if (!File.Exists(oldName))
+                if (!File.Exists(uniqueName))
                 {
                     break;
                 }
                 //exists, add a number
                 else
                 {
-                    oldName = directory + @"\" + fileName + "_" + n + ".pdf";
+                    uniqueName = directory + @"\" + fileName + "_" + n + ".pdf";
                 }
             }
 
-            return oldName;
+            return uniqueName;
         }
 
         ///<summary>
