@@ -84,10 +84,10 @@ namespace lannenor.Tests
         public void RegistrationWindowOpensAndNoLicenceIsReported()
         {
             // The product file whose version the licence check reads, as the installer leaves it.
-            string product = TSPrintServerManager.EditTemplate(1);
+            string product = TSPrintServerManager.EditTemplate(Utils.levelTSPrint);
             Directory.CreateDirectory(Path.GetDirectoryName(product));
             File.Copy(typeof(Program).Assembly.Location, product, true);
-            var seen = CloseWindowsWhile(() => XmlSettingsManager.UpdateLicenseOverUsageCount(new Program.TSPrintLicenseInfo(), 1, false));
+            var seen = CloseWindowsWhile(() => XmlSettingsManager.UpdateLicenseOverUsageCount(new Program.TSPrintLicenseInfo(), Utils.levelTSPrint, false));
             Assert.Contains(seen, s => s.StartsWith("RegisterDialog:"));
             string info = "", vendor = "";
             Assert.False(Program.GetLicenseInfo(ref info));

@@ -194,8 +194,8 @@ namespace lannenor.Tests
             // The client-side Save: through the PDF licence check, which refuses here (with the
             // product file in place and the licence state that Main's gate leaves), so the client
             // gets nothing and the job is cleared.
-            File.WriteAllText(TSPrintServerManager.EditTemplate(1), "");
-            XmlSettingsManager.GetTrialValidator(1);
+            File.WriteAllText(TSPrintServerManager.EditTemplate(Utils.levelTSPrint), "");
+            XmlSettingsManager.GetTrialValidator(Utils.levelTSPrint);
             job = Job("d.tmp", "fourth");
             string refusal = null;
             Drive(() => NormalIO("TSPrint PDF", job),
