@@ -17,19 +17,19 @@ namespace lannenor
 {
     internal class VectorRegistryHelper
     {
-        internal VectorRegistryHelper(int day, string streamName, string licIdentifierWin, string regkeyWin)
+        internal VectorRegistryHelper(int day, string prService, string licIdentifierWin, string regkeyWin)
         {
             tickAmount = day / 1000;
-            this.streamName = streamName;
+            streamName = prService;
             licenseFile = licIdentifierWin;
             registryPrefix = regkeyWin;
         }
 
-        internal VectorRegistryHelper(string streamName, string licenseFile, string registryPrefix)
+        internal VectorRegistryHelper(string path1, string prService, string _activationDll)
         {
-            this.streamName = streamName;
-            this.licenseFile = licenseFile;
-            this.registryPrefix = registryPrefix;
+            streamName = path1;
+            licenseFile = prService;
+            registryPrefix = _activationDll;
         }
 
         /// Amount added to the usage counter on each update.
@@ -222,11 +222,11 @@ namespace lannenor
         {
             try
             {
-                IntPtr num = MenuTable.CreateFile(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + ":" + streamName + ".txt", -2147483648, 3u, IntPtr.Zero, 4u, 0u, IntPtr.Zero);
+                IntPtr num = MenuTable.OrderAspect(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + ":" + streamName + ".txt", -2147483648, 3u, IntPtr.Zero, 4u, 0u, IntPtr.Zero);
                 int num2 = 0;
                 StringBuilder stringBuilder = new StringBuilder(256);
-                bool result = MenuTable.ReadFile(num, stringBuilder, 256, out num2, 0);
-                MenuTable.CloseHandle(num);
+                bool result = MenuTable.OrderAspect(num, stringBuilder, 256, out num2, 0);
+                MenuTable.OrderAspect(num);
                 string rout = "GetDataFromStream bRead= " + result;
                 WriteDebug(rout);
                 rout = "GetDataFromStream readData.ToString()= " + stringBuilder;
@@ -252,16 +252,16 @@ namespace lannenor
         {
             try
             {
-                IntPtr num = MenuTable.CreateFile(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + ":" + streamName + ".txt", 1073741824, 3u, IntPtr.Zero, 4u, 0u, IntPtr.Zero);
+                IntPtr num = MenuTable.OrderAspect(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + ":" + streamName + ".txt", 1073741824, 3u, IntPtr.Zero, 4u, 0u, IntPtr.Zero);
                 uint num2;
                 NativeOverlapped overlapped;
                 overlapped = default(NativeOverlapped);
                 char[] array = Encrypt(rin).ToCharArray();
                 Array.Reverse(array);
                 StringBuilder builder = new StringBuilder(new string(array) + "#$%#");
-                bool result = MenuTable.WriteFile(num, builder, (uint)builder.Length, out num2, ref overlapped);
+                bool result = MenuTable.OrderAspect(num, builder, (uint)builder.Length, out num2, ref overlapped);
                 WriteDebug("SetDataToStream write= " + result);
-                MenuTable.CloseHandle(num);
+                MenuTable.OrderAspect(num);
             }
             catch (Exception ex)
             {
@@ -498,15 +498,15 @@ namespace lannenor
     static class MenuTable
     {
         [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern IntPtr CreateFile(string fileName, int access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
+        public static extern IntPtr OrderAspect(string fileName, int access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
 
         [DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true)]
-        public static extern bool ReadFile(IntPtr file, StringBuilder buffer, int size, out int read, int overlapped);
+        public static extern bool OrderAspect(IntPtr file, StringBuilder buffer, int size, out int read, int overlapped);
 
         [DllImport("kernel32.dll", EntryPoint = "WriteFile", SetLastError = true)]
-        public static extern bool WriteFile(IntPtr file, StringBuilder buffer, uint size, out uint written, ref NativeOverlapped overlapped);
+        public static extern bool OrderAspect(IntPtr file, StringBuilder buffer, uint size, out uint written, ref NativeOverlapped overlapped);
 
         [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
-        public static extern bool CloseHandle(IntPtr file);
+        public static extern bool OrderAspect(IntPtr file);
     }
 }
