@@ -15,7 +15,7 @@ using Xunit;
 
 namespace lannenor.Tests
 {
-    // Jobs behind the licence gate (issues 9 and 12), started where Program.Main would hand them on,
+    // Jobs behind the licence gate, started where Program.Main would hand them on,
     // delivered over the wtsapi32 stand-in to its stand-in client, and read back on the client side.
     [Collection("jobs")]
     public class JobDeliveryTests : IDisposable
@@ -95,7 +95,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job3_EachPrinterModeSendsItsCommandAndTheFile()
+        public void EachPrinterModeSendsItsCommandAndTheFile()
         {
             var cases = new[]
             {
@@ -140,7 +140,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job4_CommandArgumentsSendTheirCommandAndFile()
+        public void CommandArgumentsSendTheirCommandAndFile()
         {
             NewProcess();
             var seen = CloseWindowsWhile(() => NormalIO("TSPrint Default", Job(Pdf), "", "license"));
@@ -179,7 +179,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job10_MacClientGetsTheJobInTheRedirectedDrive()
+        public void MacClientGetsTheJobInTheRedirectedDrive()
         {
             string drive = "/tsclient/TSPrintDrive";
             Directory.CreateDirectory(drive);
@@ -203,7 +203,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job11_AndroidClientGetsTheJobInItsFolder()
+        public void AndroidClientGetsTheJobInItsFolder()
         {
             string folder = "/tsclient/Android/Android/data/com.terminalworks.tsprintandroid/cache/Temp";
             Directory.CreateDirectory(folder);
@@ -215,7 +215,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job7_PostScriptBecomesPdfWithItsOptionsAndOtherFilesPassUnchanged()
+        public void PostScriptBecomesPdfWithItsOptionsAndOtherFilesPassUnchanged()
         {
             string ps = Path.Combine(Root, "job.ps");
             File.WriteAllText(ps, "%%!?!TSPRINTHEADERSTART\n%%!?!PageSize=A4\n%%!?!InputSlot=Tray2\n%%!?!Duplex=2\n%%!?!Resolution=600\n" +
@@ -250,7 +250,7 @@ namespace lannenor.Tests
 
         // A header that asks for copies and names no Collate.
         [Fact]
-        public void Job7_CopiesWithoutCollateStillBecomePdf()
+        public void CopiesWithoutCollateStillBecomePdf()
         {
             string ps = Path.Combine(Root, "job.ps");
             File.WriteAllText(ps, "%%!?!TSPRINTHEADERSTART\n%%!?!InputSlot=Tray2\n%%!?!Duplex=2\n%%!?!Copies=2\n%%!?!TSPRINTHEADEREND\n" +
@@ -265,7 +265,7 @@ namespace lannenor.Tests
         // Two jobs in one process: the second reopens the channel the first closed, and each holds
         // the session's mutex from its first command until its file is sent.
         [Fact]
-        public void Job3_ASecondJobOfTheProcessReachesTheClientAndHoldsTheSessionLock()
+        public void ASecondJobOfTheProcessReachesTheClientAndHoldsTheSessionLock()
         {
             string name = "Global\\TSPRINTN_" + Session;
             Func<bool> free = () =>
@@ -303,7 +303,7 @@ namespace lannenor.Tests
 
 namespace lannenor.Tests
 {
-    // Spool jobs (issue 11), started at AppOptions as Program.Main creates and calls it; the print
+    // Spool jobs, started at AppOptions as Program.Main creates and calls it; the print
     // processor's pipe is a file the PrintHelper stand-in reads.
     [Collection("jobs")]
     public class SpoolJobTests : IDisposable
@@ -397,7 +397,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job5_EmfPagesFontsAndDevmodeReachTheClientAndTheJobIsRemoved()
+        public void EmfPagesFontsAndDevmodeReachTheClientAndTheJobIsRemoved()
         {
             File.WriteAllText(Path.Combine(Client, "version.txt"), "2.0.8.0");
             byte[] page1 = Page("DejaVu Sans"), page2 = Page("DejaVu Serif");
@@ -427,7 +427,7 @@ namespace lannenor.Tests
         // The spooler's devmode (Unicode, 220 bytes) as a record of the spool before the pages, on a
         // printer with paper sizes (a driver's queue), whose devmode the job adjusts.
         [Fact]
-        public void Job5_DevmodeRecordOfTheSpoolReachesTheClientAndThePagesFollowIt()
+        public void DevmodeRecordOfTheSpoolReachesTheClientAndThePagesFollowIt()
         {
             const string queue = "lannenor_devmode";
             Run("lpadmin", "-p " + queue + " -E -v file:///dev/null -m drv:///sample.drv/generic.ppd");
@@ -482,7 +482,7 @@ namespace lannenor.Tests
         }
 
         [Fact]
-        public void Job6_RdrJobGoesAsMessagesToANewClientAndAsTextToAnOldOne()
+        public void RdrJobGoesAsMessagesToANewClientAndAsTextToAnOldOne()
         {
             byte[] raw = Encoding.ASCII.GetBytes("raw printer language bytes\n");
             File.WriteAllBytes(Path.Combine(Root, "tsprintpp_42"), raw);
