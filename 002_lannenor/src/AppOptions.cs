@@ -218,8 +218,8 @@ namespace lannenor
                 catch (Exception) { }
 
 
-                ConfigLoader.ListNode(valuesID, 3);
-                string clientVersion = ConfigLoader.OrderAspect().mr();
+                ConfigLoader.LoadInstance(valuesID, 3);
+                string clientVersion = ConfigLoader.GetInstance().GetClientVersion();
 
                 TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + clientVersion, LogLevel.INFO, true);
 
@@ -232,18 +232,18 @@ namespace lannenor
                     jobID = int.Parse(DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + jobID);
 
                     byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
-                    ConfigLoader.OrderAspect().RebuildXmlFile(jobID, userToken);
+                    ConfigLoader.GetInstance().SendUserToken(jobID, userToken);
 
-                    ConfigLoader.OrderAspect().OrderAspect(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.optionsCache);
+                    ConfigLoader.GetInstance().SetPrinterFunction(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.RawJob);
 
                     //send job name
                     TWLog.Instance.Debug("Read from printer -> sending document name to client", LogLevel.INFO, true);
                     byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
-                    ConfigLoader.OrderAspect().OrderAspect(jobID, docName, SolutionOptions.optionsCache);
+                    ConfigLoader.GetInstance().SetDocumentName(jobID, docName, SolutionOptions.RawJob);
 
                     //send raw job to client
                     byte[] rawSpool = File.ReadAllBytes(_spoolFile);
-                    ConfigLoader.OrderAspect().AllocateLine(jobID, rawSpool);
+                    ConfigLoader.GetInstance().SendRawJob(jobID, rawSpool);
                     TWLog.Instance.Debug("Read from printer -> sent raw job, length: " + rawSpool.Length, LogLevel.INFO, true);
                 }
                 else
@@ -275,7 +275,7 @@ namespace lannenor
                 try
                 {
                     // The client session is ended even when sending failed.
-                    ConfigLoader.mp();
+                    ConfigLoader.UnloadInstance();
                 }
                 catch (Exception) { }
             }
@@ -397,14 +397,14 @@ namespace lannenor
                     // jobID.
                     if (!sentSizeInChars)
                     {
-                        ConfigLoader.ListNode(valuesID, 3);
-                        TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + ConfigLoader.OrderAspect().mr(), LogLevel.INFO, true);
+                        ConfigLoader.LoadInstance(valuesID, 3);
+                        TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + ConfigLoader.GetInstance().GetClientVersion(), LogLevel.INFO, true);
 
                         //send user token
                         byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
-                        ConfigLoader.OrderAspect().RebuildXmlFile(jobID, userToken);
+                        ConfigLoader.GetInstance().SendUserToken(jobID, userToken);
 
-                        clientFontList = ConfigLoader.OrderAspect().ms();
+                        clientFontList = ConfigLoader.GetInstance().GetClientFontList();
 
                         // In this printer mode the job goes to the client printer named in the
                         // printer's LocalPrinterName data, using type 5. A non-empty optionsCache
@@ -413,27 +413,27 @@ namespace lannenor
                         {
                             string printerMapped = OrderAspect(printerName);
                             TWLog.Instance.Debug("Print to mapped printer: " + printerMapped, LogLevel.INFO, true);
-                            ConfigLoader.OrderAspect().OrderAspect(jobID, printerMapped, (ushort)5, SolutionOptions.activeKeywords);
+                            ConfigLoader.GetInstance().SetPrinterFunction(jobID, printerMapped, (ushort)5, SolutionOptions.EmfJob);
                         }
                         else if (optionsCache.Trim().Length > 0)
-                            ConfigLoader.OrderAspect().OrderAspect(jobID, optionsCache, (ushort)4, SolutionOptions.activeKeywords);
+                            ConfigLoader.GetInstance().SetPrinterFunction(jobID, optionsCache, (ushort)4, SolutionOptions.EmfJob);
                         else
-                            ConfigLoader.OrderAspect().OrderAspect(jobID, printerName, GetPrinterType(printerName), SolutionOptions.activeKeywords);
+                            ConfigLoader.GetInstance().SetPrinterFunction(jobID, printerName, GetPrinterType(printerName), SolutionOptions.EmfJob);
 
 
                         //send compression settings
                         TWLog.Instance.Debug("Read from printer -> sending jpeg compression settings to client", LogLevel.INFO, true);
-                        ConfigLoader.OrderAspect().OrderAspect(jobID, phrase);
+                        ConfigLoader.GetInstance().SetJpegCompression(jobID, phrase);
                         TWLog.Instance.Debug("Read from printer -> jpeg compression settings to client sent", LogLevel.INFO, true);
 
                         TWLog.Instance.Debug("Read from printer -> sending  zip compression settings to client", LogLevel.INFO, true);
-                        ConfigLoader.OrderAspect().ListNode(jobID, _trimLeft);
+                        ConfigLoader.GetInstance().SetZipCompression(jobID, _trimLeft);
                         TWLog.Instance.Debug("Read from printer -> zip compression settings to client sent", LogLevel.INFO, true);
 
                         //send job name
                         TWLog.Instance.Debug("Read from printer -> sending document name to client", LogLevel.INFO, true);
                         byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
-                        ConfigLoader.OrderAspect().OrderAspect(jobID, docName, SolutionOptions.activeKeywords);
+                        ConfigLoader.GetInstance().SetDocumentName(jobID, docName, SolutionOptions.EmfJob);
                     }
 
                     sentSizeInChars = true;
@@ -590,7 +590,7 @@ namespace lannenor
                                         if (!_printerMode.Trim().Equals("TSPrintRDR"))
                                             OrderAspect(printerName, ref devModeFromPrinter);
 
-                                        ConfigLoader.OrderAspect().OrderAspect(jobID, devModeFromPrinter);
+                                        ConfigLoader.GetInstance().SendDevMode(jobID, devModeFromPrinter);
                                     }
                                     else if (File.Exists(windowInitialized))
                                     {
@@ -598,17 +598,17 @@ namespace lannenor
                                         if (!_printerMode.Trim().Equals("TSPrintRDR"))
                                             OrderAspect(printerName, ref devMode);
 
-                                        ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                        ConfigLoader.GetInstance().SendDevMode(jobID, devMode);
                                     }
                                     else
                                     {
                                         byte[] devMode = new byte[0];
-                                        ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                        ConfigLoader.GetInstance().SendDevMode(jobID, devMode);
                                     }
                                     TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
 
                                     byte[] firstFile = File.ReadAllBytes(deQueuedFile);
-                                    ConfigLoader.OrderAspect().ListNode(jobID, firstFile);
+                                    ConfigLoader.GetInstance().SendEMFFirst(jobID, firstFile);
 
                                     TWLog.Instance.Debug("emffirst message sent for Job ID: " + jobID, LogLevel.INFO, true);
 
@@ -617,7 +617,7 @@ namespace lannenor
                                 else
                                 {
                                     byte[] firstFile = File.ReadAllBytes(deQueuedFile);
-                                    ConfigLoader.OrderAspect().LoadResource(jobID, firstFile);
+                                    ConfigLoader.GetInstance().SendEMFMiddle(jobID, firstFile);
 
                                     TWLog.Instance.Debug("emf message sent for Job ID: " + jobID, LogLevel.INFO, true);
                                 }
@@ -657,7 +657,7 @@ namespace lannenor
                                     //in TSPrintRDR mode send modified devmode values
                                     byte[] devMode = new byte[size];
                                     _readStream.Read(devMode, 0, size);
-                                    ConfigLoader.OrderAspect().OrderAspect(jobID, devMode, pageCount);
+                                    ConfigLoader.GetInstance().SendDevModeChange(jobID, devMode, pageCount);
                                 }
                             }
                             else
@@ -729,7 +729,7 @@ namespace lannenor
                                 if (!_printerMode.Trim().Equals("TSPrintRDR"))
                                     OrderAspect(printerName, ref devModeFromPrinter);
 
-                                ConfigLoader.OrderAspect().OrderAspect(jobID, devModeFromPrinter);
+                                ConfigLoader.GetInstance().SendDevMode(jobID, devModeFromPrinter);
                             }
                             else if (File.Exists(windowInitialized))
                             {
@@ -737,18 +737,18 @@ namespace lannenor
                                 if (!_printerMode.Trim().Equals("TSPrintRDR"))
                                     OrderAspect(printerName, ref devMode);
 
-                                ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                ConfigLoader.GetInstance().SendDevMode(jobID, devMode);
                                 TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
                             }
                             else
                             {
                                 byte[] devMode = new byte[0];
-                                ConfigLoader.OrderAspect().OrderAspect(jobID, devMode);
+                                ConfigLoader.GetInstance().SendDevMode(jobID, devMode);
                                 TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
                             }
 
                             byte[] firstFile = File.ReadAllBytes(deQueuedFile);
-                            ConfigLoader.OrderAspect().QuoteDomain(jobID, firstFile);
+                            ConfigLoader.GetInstance().SendEMFSingle(jobID, firstFile);
 
                             TWLog.Instance.Debug("emfsingle message sent for Job ID: " + jobID, LogLevel.INFO, true);
 
@@ -757,7 +757,7 @@ namespace lannenor
                         else
                         {
                             byte[] lastFile = File.ReadAllBytes(deQueuedFile);
-                            ConfigLoader.OrderAspect().UncheckBookmark(jobID, lastFile);
+                            ConfigLoader.GetInstance().SendEMFLast(jobID, lastFile);
 
                             TWLog.Instance.Debug("emfcompleted message sent for Job ID: " + jobID, LogLevel.INFO, true);
                         }
@@ -829,7 +829,7 @@ namespace lannenor
 
                 try
                 {
-                    ConfigLoader.mp();
+                    ConfigLoader.UnloadInstance();
                 }
                 catch (Exception) { }
                 try
@@ -1003,7 +1003,7 @@ namespace lannenor
 
                                 TWLog.Instance.Debug("sending font to client: " + name, LogLevel.INFO, true);
 
-                                ConfigLoader.OrderAspect().EnableSymbol(activeKeywords, fileFontsToSend);
+                                ConfigLoader.GetInstance().SendJobFont(activeKeywords, fileFontsToSend);
 
                                 _sentFontsToClient.Add(fd);
                             }

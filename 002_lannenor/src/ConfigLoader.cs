@@ -23,7 +23,7 @@ namespace lannenor
 			reasonLength,
 			windowInitialized,
 			nameMap,
-			valuesID,
+			WTSWinStationName,
 			filterSet,
 			activeLock,
 			childFont,
@@ -98,7 +98,7 @@ namespace lannenor
 			}
 			try
 			{
-				isCitrixSession = OrderAspect(sessionId) && !IsDynamicChannel(sessionId);
+				isCitrixSession = IsCitrixSession(sessionId) && !IsDynamicChannel(sessionId);
 			}
 			catch (Exception)
 			{
@@ -125,15 +125,15 @@ namespace lannenor
 			}
 			catch (Exception)
 			{
-				mp();
+				UnloadInstance();
 				throw new MenuItemProvider();
 			}
 		}
 
-		public static bool OrderAspect(int session)
+		public static bool IsCitrixSession(int session)
 		{
 			IntPtr buffer;
-			if (WTSQuerySessionInformation(IntPtr.Zero, session, ConditionEditor.valuesID, out buffer, out int bytesReturned))
+			if (WTSQuerySessionInformation(IntPtr.Zero, session, ConditionEditor.WTSWinStationName, out buffer, out int bytesReturned))
 			{
 				string text = Marshal.PtrToStringAnsi(buffer);
 				WTSFreeMemory(buffer);
@@ -145,7 +145,7 @@ namespace lannenor
 			return false;
 		}
 
-		public static ConfigLoader OrderAspect()
+		public static ConfigLoader GetInstance()
 		{
 			if (instance == null)
 			{
@@ -166,24 +166,24 @@ namespace lannenor
 			return instance;
 		}
 
-		public static ConfigLoader ListNode(int session, int retries)
+		public static ConfigLoader LoadInstance(int session, int retries)
 		{
 			openRetries = retries;
-			mp();
+			UnloadInstance();
 			if (sessionId != session)
 			{
 				sessionId = session;
 			}
-			return OrderAspect();
+			return GetInstance();
 		}
 
-		public static void mp()
+		public static void UnloadInstance()
 		{
 			TWLog.Instance.Debug("ClientCommunication -> UnloadInstance", LogLevel.INFO, true);
 			if (instance != null)
 			{
-				instance.ListNode();
-				instance.LoadResource();
+				instance.CloseWriteChannel();
+				instance.CloseReadChannel();
 				instance = null;
 				isPcoipSession = false;
 				isCitrixSession = false;
@@ -226,7 +226,7 @@ namespace lannenor
 			return false;
 		}
 
-		public void ListNode()
+		public void CloseWriteChannel()
 		{
 			try
 			{
@@ -261,7 +261,7 @@ namespace lannenor
 			}
 		}
 
-		public void LoadResource()
+		public void CloseReadChannel()
 		{
 			try
 			{
@@ -407,15 +407,15 @@ namespace lannenor
 					}
 					if (readChannel == IntPtr.Zero)
 					{
-						mp();
+						UnloadInstance();
 						throw new MenuItemProvider();
 					}
 				}
 			}
 			catch (Exception)
 			{
-				mp();
-				ListNode();
+				UnloadInstance();
+				CloseWriteChannel();
 				writeChannel = IntPtr.Zero;
 				throw new MenuItemProvider();
 			}
@@ -443,7 +443,7 @@ namespace lannenor
 		}
 
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		public static bool OrderAspect(IntPtr channel, byte[] data, ref int bytesWritten)
+		public static bool SendDataCitrix(IntPtr channel, byte[] data, ref int bytesWritten)
 		{
 			int num = 2044;
 			int num2 = 2;
@@ -500,7 +500,7 @@ namespace lannenor
 			}
 			else if (isCitrixSession)
 			{
-				flag = OrderAspect(writeChannel, array, ref num);
+				flag = SendDataCitrix(writeChannel, array, ref num);
 			}
 			else
 			{
@@ -522,7 +522,7 @@ namespace lannenor
 			Marshal.FreeHGlobal(intPtr);
 			if (!flag || num == 0)
 			{
-				mp();
+				UnloadInstance();
 				throw new MenuItemProvider();
 			}
 			return true;
@@ -647,7 +647,7 @@ namespace lannenor
 			catch (Exception ex)
 			{
 				TWLog.Instance.Debug("WaitClientResponse, read from channel, error message: " + ex.Message, LogLevel.INFO, true);
-				mp();
+				UnloadInstance();
 				throw new MenuItemProvider();
 			}
 		}
@@ -702,9 +702,9 @@ namespace lannenor
 			}
 		}
 
-		internal void OrderAspect(int clientId, byte[] data, int value)
+		internal void SendDevModeChange(int clientId, byte[] data, int pageCount)
 		{
-			byte[] bytes = BitConverter.GetBytes(value);
+			byte[] bytes = BitConverter.GetBytes(pageCount);
 			byte[] bytes2 = BitConverter.GetBytes(data.Length);
 			byte[] array = new byte[data.Length + bytes2.Length + bytes.Length];
 			Buffer.BlockCopy(bytes2, 0, array, 0, 4);
@@ -713,49 +713,49 @@ namespace lannenor
 			SendToClient(clientId, 107, 1, array, readData: false, out byte[] _);
 		}
 
-		public void OrderAspect(int clientId, byte[] data)
+		public void SendDevMode(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 104, 1, data, readData: false, out byte[] _);
 		}
 
-		public void ListNode(int clientId, byte[] data)
+		public void SendEMFFirst(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 100, 0, data, readData: false, out byte[] _);
 		}
 
-		public void LoadResource(int clientId, byte[] data)
+		public void SendEMFMiddle(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 102, 0, data, readData: false, out byte[] _);
 		}
 
-		public void QuoteDomain(int clientId, byte[] data)
+		public void SendEMFSingle(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 101, 1, data, readData: false, out byte[] _);
 		}
 
-		public void UncheckBookmark(int clientId, byte[] data)
+		public void SendEMFLast(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 103, 1, data, readData: false, out byte[] _);
 		}
 
-		public void EnableSymbol(int clientId, byte[] data)
+		public void SendJobFont(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 106, 1, data, readData: false, out byte[] _);
 		}
 
-		public void OrderAspect(int clientId, bool value)
+		public void SetJpegCompression(int clientId, bool value)
 		{
 			SendToClient(clientId, 2, 1, BitConverter.GetBytes(value), readData: false, out byte[] _);
 		}
 
-		public void ListNode(int clientId, bool value)
+		public void SetZipCompression(int clientId, bool value)
 		{
 			SendToClient(clientId, 3, 1, BitConverter.GetBytes(value), readData: false, out byte[] _);
 		}
 
-		public void OrderAspect(int clientId, byte[] data, SolutionOptions options = SolutionOptions.activeKeywords)
+		public void SetDocumentName(int clientId, byte[] data, SolutionOptions options = SolutionOptions.EmfJob)
 		{
-			if (options == SolutionOptions.optionsCache)
+			if (options == SolutionOptions.RawJob)
 			{
 				SendToClient(clientId, 201, 1, data, readData: false, out byte[] _);
 			}
@@ -765,17 +765,17 @@ namespace lannenor
 			}
 		}
 
-		public void RebuildXmlFile(int clientId, byte[] data)
+		public void SendUserToken(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 15, 1, data, readData: false, out byte[] _);
 		}
 
-		internal void AllocateLine(int clientId, byte[] data)
+		internal void SendRawJob(int clientId, byte[] data)
 		{
 			SendToClient(clientId, 200, 1, data, readData: false, out byte[] _);
 		}
 
-		public void OrderAspect(int clientId, string text, ushort value, SolutionOptions options = SolutionOptions.activeKeywords)
+		public void SetPrinterFunction(int clientId, string text, ushort value, SolutionOptions options = SolutionOptions.EmfJob)
 		{
 			byte[] bytes = BitConverter.GetBytes(value);
 			byte[] bytes2 = Encoding.UTF8.GetBytes(text);
@@ -784,7 +784,7 @@ namespace lannenor
 			Buffer.BlockCopy(bytes, 0, array, 0, 2);
 			Buffer.BlockCopy(bytes3, 0, array, 2, 4);
 			Buffer.BlockCopy(bytes2, 0, array, 6, bytes2.Length);
-			if (options == SolutionOptions.optionsCache)
+			if (options == SolutionOptions.RawJob)
 			{
 				SendToClient(clientId, 202, 1, array, readData: false, out byte[] _);
 			}
@@ -799,11 +799,11 @@ namespace lannenor
 			SendToClient(clientId, 7, 0, BitConverter.GetBytes(clientId), readData: false, out byte[] _);
 		}
 
-		public List<string> mq()
+		public List<string> GetPrinters()
 		{
 			try
 			{
-				if (new Version(mr()) >= new Version("2.0.7.5"))
+				if (new Version(GetClientVersion()) >= new Version("2.0.7.5"))
 				{
 					return GetPrinterNames(Encoding.Unicode);
 				}
@@ -840,13 +840,13 @@ namespace lannenor
 			return list;
 		}
 
-		public string mr()
+		public string GetClientVersion()
 		{
 			SendToClient(0, 1, 1, new byte[0], readData: true, out byte[] array);
 			return Encoding.ASCII.GetString(array);
 		}
 
-		internal string ms()
+		internal string GetClientFontList()
 		{
 			SendToClient(0, 8, 1, new byte[0], readData: true, out byte[] array);
 			return Encoding.ASCII.GetString(array);

@@ -425,7 +425,7 @@ namespace lannenor
 
                     if (getPrinters)
                     {
-                        printers = ConfigLoader.ListNode((Int32)args[1], 1).mq();
+                        printers = ConfigLoader.LoadInstance((Int32)args[1], 1).GetPrinters();
 
                         // Hashtable.Add throws if the key is already there. That happens when a
                         // cached empty list is fetched again; the throw lands in the generic
@@ -433,7 +433,7 @@ namespace lannenor
                         // one.
                         installedPrinters.Add((int)args[1], printers);
 
-                        ConfigLoader.mp();
+                        ConfigLoader.UnloadInstance();
                     }
                 }
                 catch (MenuItemProvider)
@@ -524,7 +524,7 @@ namespace lannenor
         private void btnCancel_Click(object sender, EventArgs e)
         {
             // Also called from OnFormClosed, so cancelling runs it twice.
-            ConfigLoader.mp();
+            ConfigLoader.UnloadInstance();
 
             DialogResult = DialogResult.Cancel;
 
@@ -693,7 +693,7 @@ namespace lannenor
 
             }
 
-            ConfigLoader.mp();
+            ConfigLoader.UnloadInstance();
         }
 
         private void OnFormClosing(object sender, FormClosingEventArgs e)

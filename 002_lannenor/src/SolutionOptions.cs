@@ -1,11 +1,9 @@
 namespace lannenor {
     /// <summary>
-    /// Tells whether strings are returned with or without filtering.
+    /// Tells whether a message belongs to an EMF job or to a raw (TSPrintRDR) job.
     /// </summary>
     internal enum SolutionOptions {
-        UnfilteredAsString = 0,
-        FilteredAsString = 1,
-        activeKeywords = UnfilteredAsString,
-        optionsCache = FilteredAsString
+        EmfJob = 0,
+        RawJob = 1
     }
 }
