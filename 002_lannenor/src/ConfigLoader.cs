@@ -91,7 +91,7 @@ namespace lannenor
 			TWLog.Instance.Debug("ClientCommunication constructor -> got mutex " + text, LogLevel.INFO, true);
 			try
 			{
-				isPcoipSession = ResourceService.IsUACOn(sessionId);
+				isPcoipSession = Win32ApiP.IsPCoIPSession(sessionId);
 			}
 			catch (Exception)
 			{
@@ -210,7 +210,7 @@ namespace lannenor
 			IntPtr intPtr = IntPtr.Zero;
 			try
 			{
-				intPtr = ResourceService.OrderAspect(session, "TSEMFD", 1);
+				intPtr = Win32ApiP.WTSVirtualChannelOpenEx(session, "TSEMFD", 1);
 			}
 			catch (Exception)
 			{
@@ -218,7 +218,7 @@ namespace lannenor
 			if (intPtr != IntPtr.Zero)
 			{
 				TWLog.Instance.Debug("IsDynamicChannel. Handle: " + writeChannel.ToString() + " for session id " + session, LogLevel.INFO, true);
-				for (bool flag = ResourceService.LoadResource(intPtr); flag; flag = ResourceService.LoadResource(intPtr))
+				for (bool flag = Win32ApiP.WTSVirtualChannelClose(intPtr); flag; flag = Win32ApiP.WTSVirtualChannelClose(intPtr))
 				{
 				}
 				return true;
@@ -232,23 +232,23 @@ namespace lannenor
 			{
 				if (isPcoipSession)
 				{
-					for (bool flag = ResourceService.OrderAspect(writeChannel); flag; flag = ResourceService.OrderAspect(writeChannel))
+					for (bool flag = Win32ApiP.VDP_VirtualChannelClose(writeChannel); flag; flag = Win32ApiP.VDP_VirtualChannelClose(writeChannel))
 					{
 					}
 				}
 				if (isCitrixSession)
 				{
 					TWLog.Instance.Debug("Citrix -> CloseVirtualChannel, _channelHandle: " + writeChannel.ToString(), LogLevel.INFO, true);
-					bool flag2 = ResourceService.mv(writeChannel);
+					bool flag2 = Win32ApiP.wfapiWTSVirtualChannelClose(writeChannel);
 					TWLog.Instance.Debug("Citrix -> CloseVirtualChannel, result: " + flag2.ToString(), LogLevel.INFO, true);
 					while (flag2)
 					{
-						flag2 = ResourceService.mv(writeChannel);
+						flag2 = Win32ApiP.wfapiWTSVirtualChannelClose(writeChannel);
 					}
 				}
 				else
 				{
-					for (bool flag3 = ResourceService.LoadResource(writeChannel); flag3; flag3 = ResourceService.LoadResource(writeChannel))
+					for (bool flag3 = Win32ApiP.WTSVirtualChannelClose(writeChannel); flag3; flag3 = Win32ApiP.WTSVirtualChannelClose(writeChannel))
 					{
 					}
 				}
@@ -267,19 +267,19 @@ namespace lannenor
 			{
 				if (isPcoipSession)
 				{
-					for (bool flag = ResourceService.OrderAspect(readChannel); flag; flag = ResourceService.OrderAspect(readChannel))
+					for (bool flag = Win32ApiP.VDP_VirtualChannelClose(readChannel); flag; flag = Win32ApiP.VDP_VirtualChannelClose(readChannel))
 					{
 					}
 				}
 				if (isCitrixSession)
 				{
-					for (bool flag2 = ResourceService.mv(readChannel); flag2; flag2 = ResourceService.mv(readChannel))
+					for (bool flag2 = Win32ApiP.wfapiWTSVirtualChannelClose(readChannel); flag2; flag2 = Win32ApiP.wfapiWTSVirtualChannelClose(readChannel))
 					{
 					}
 				}
 				else
 				{
-					for (bool flag3 = ResourceService.LoadResource(readChannel); flag3; flag3 = ResourceService.LoadResource(readChannel))
+					for (bool flag3 = Win32ApiP.WTSVirtualChannelClose(readChannel); flag3; flag3 = Win32ApiP.WTSVirtualChannelClose(readChannel))
 					{
 					}
 				}
@@ -301,23 +301,23 @@ namespace lannenor
 					if (isPcoipSession)
 					{
 						TWLog.Instance.Debug("Opening PCoIP virtual channel TSEMF. Session: " + sessionId, LogLevel.INFO, true);
-						writeChannel = ResourceService.ListNode(IntPtr.Zero, sessionId, "TSEMF");
+						writeChannel = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, sessionId, "TSEMF");
 						TWLog.Instance.Debug("Opened PCoIP virtual channel TSEMF. Handle: " + writeChannel.ToString(), LogLevel.INFO, true);
 					}
 					else if (isCitrixSession)
 					{
 						TWLog.Instance.Debug("Opening Citrix virtual channel TSEMF. Session: " + sessionId, LogLevel.INFO, true);
-						writeChannel = ResourceService.LoadResource(IntPtr.Zero, sessionId, "TSEMF");
+						writeChannel = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, sessionId, "TSEMF");
 						TWLog.Instance.Debug("Opened Citrix virtual channel TSEMF. Handle: " + writeChannel.ToString(), LogLevel.INFO, true);
 						int bytesWritten = 0;
-						bool num = ResourceService.LoadResource(writeChannel, new byte[0], 0, ref bytesWritten);
-						if (writeChannel == IntPtr.Zero || (!num && ResourceService.isNewerWindows))
+						bool num = Win32ApiP.wfapiWTSVirtualChannelWrite(writeChannel, new byte[0], 0, ref bytesWritten);
+						if (writeChannel == IntPtr.Zero || (!num && Win32ApiP.isNewerWindows))
 						{
 							TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Session ID: " + sessionId, LogLevel.INFO, true);
-							ResourceService.mv(writeChannel);
-							writeChannel = ResourceService.OrderAspect(sessionId, "TSEMFD", 1);
+							Win32ApiP.wfapiWTSVirtualChannelClose(writeChannel);
+							writeChannel = Win32ApiP.WTSVirtualChannelOpenEx(sessionId, "TSEMFD", 1);
 							bytesWritten = 0;
-							if (num = ResourceService.ListNode(writeChannel, new byte[0], 0, out bytesWritten))
+							if (num = Win32ApiP.WTSVirtualChannelWrite(writeChannel, new byte[0], 0, out bytesWritten))
 							{
 								isCitrixSession = false;
 								isRdpDynamicChannel = true;
@@ -331,7 +331,7 @@ namespace lannenor
 						TWLog.Instance.Debug("Opening TSEMFD dynamic channel. Session ID: " + sessionId, LogLevel.INFO, true);
 						try
 						{
-							writeChannel = ResourceService.OrderAspect(sessionId, "TSEMFD", 1);
+							writeChannel = Win32ApiP.WTSVirtualChannelOpenEx(sessionId, "TSEMFD", 1);
 						}
 						catch (Exception)
 						{
@@ -343,17 +343,17 @@ namespace lannenor
 						}
 						else
 						{
-							writeChannel = ResourceService.OrderAspect(IntPtr.Zero, sessionId, "TSEMF");
+							writeChannel = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, sessionId, "TSEMF");
 							TWLog.Instance.Debug("Opened static virtual channel TSEMF. Handle: " + writeChannel.ToString(), LogLevel.INFO, true);
 							int bytesWritten = 0;
 							if (writeChannel != IntPtr.Zero)
 							{
-								flag = ResourceService.ListNode(writeChannel, new byte[0], 0, out bytesWritten);
+								flag = Win32ApiP.WTSVirtualChannelWrite(writeChannel, new byte[0], 0, out bytesWritten);
 							}
 							TWLog.Instance.Debug("Opened static virtual channel TSEMF. Write result: " + flag.ToString(), LogLevel.INFO, true);
 							if (!flag)
 							{
-								ResourceService.LoadResource(writeChannel);
+								Win32ApiP.WTSVirtualChannelClose(writeChannel);
 								writeChannel = IntPtr.Zero;
 							}
 						}
@@ -389,15 +389,15 @@ namespace lannenor
 					{
 						if (isPcoipSession)
 						{
-							readChannel = ResourceService.ListNode(IntPtr.Zero, sessionId, "TScheck");
+							readChannel = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, sessionId, "TScheck");
 						}
 						else if (isCitrixSession)
 						{
-							readChannel = ResourceService.LoadResource(IntPtr.Zero, sessionId, "TScheck");
+							readChannel = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, sessionId, "TScheck");
 						}
 						else
 						{
-							readChannel = ResourceService.OrderAspect(IntPtr.Zero, sessionId, "TScheck");
+							readChannel = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, sessionId, "TScheck");
 						}
 						if (readChannel != IntPtr.Zero)
 						{
@@ -468,7 +468,7 @@ namespace lannenor
 				Buffer.BlockCopy(bytes, 0, array, 0, num2);
 				Buffer.BlockCopy(data, num3, array, num2, num6 - num2);
 				num3 += num6 - num2;
-				flag = ResourceService.LoadResource(channel, array, array.Length, ref written);
+				flag = Win32ApiP.wfapiWTSVirtualChannelWrite(channel, array, array.Length, ref written);
 				TWLog.Instance.Debug("Write to Citrix virtual channel, handle: " + channel.ToString() + ", bytes written: " + written + ", result: " + flag + ", PackageFlagBytes: " + bytes, LogLevel.INFO, true);
 				bytesWritten += written;
 				num4++;
@@ -496,7 +496,7 @@ namespace lannenor
 			Marshal.Copy(array, 0, intPtr, array.Length);
 			if (isPcoipSession)
 			{
-				flag = ResourceService.OrderAspect(writeChannel, array, array.Length, out num);
+				flag = Win32ApiP.VDP_VirtualChannelWrite(writeChannel, array, array.Length, out num);
 			}
 			else if (isCitrixSession)
 			{
@@ -504,7 +504,7 @@ namespace lannenor
 			}
 			else
 			{
-				flag = ResourceService.OrderAspect(writeChannel, intPtr, array.Length, out num);
+				flag = Win32ApiP.WTSVirtualChannelWrite(writeChannel, intPtr, array.Length, out num);
 			}
 			TWLog.Instance.Debug("send data (MSG: " + message + ") to client ID started: " + clientId + ", RequestResponse: " + requestResponse + ", bWrittenToClient: " + flag + ", bytesWritten: " + num + ", _isRDPDynamicChannel: " + isRdpDynamicChannel, LogLevel.INFO, true);
 			if (!flag)
@@ -538,14 +538,14 @@ namespace lannenor
 				{
 					byte[] array = new byte[4];
 					int bytesRead = 0;
-					bool num2 = ResourceService.ListNode(readChannel, 10000, array, array.Length, ref bytesRead);
+					bool num2 = Win32ApiP.wfapiWTSVirtualChannelRead(readChannel, 10000, array, array.Length, ref bytesRead);
 					if (readData)
 					{
 						num = BitConverter.ToInt32(array, 0);
 						array = new byte[num];
 						bytesRead = 0;
 						TWLog.Instance.Debug("ClientCommunication.WaitClientResponse -> Read data from Citrix started.", LogLevel.INFO, true);
-						num2 = ResourceService.ListNode(readChannel, 10000, array, array.Length, ref bytesRead);
+						num2 = Win32ApiP.wfapiWTSVirtualChannelRead(readChannel, 10000, array, array.Length, ref bytesRead);
 						TWLog.Instance.Debug("ClientCommunication.WaitClientResponse -> Read data from Citrix completed, bytesReaded: " + bytesRead + ", result: " + num2, LogLevel.INFO, true);
 						response = array;
 					}
@@ -555,7 +555,7 @@ namespace lannenor
 					byte[] array2 = new byte[1608];
 					int bytesRead2 = 0;
 					TWLog.Instance.Debug("waiting client response on dynamic channel", LogLevel.INFO, true);
-					ResourceService.LoadResource(writeChannel, 30000, array2, 1608, ref bytesRead2);
+					Win32ApiP.WTSVirtualChannelRead(writeChannel, 30000, array2, 1608, ref bytesRead2);
 					TWLog.Instance.Debug("ClientCommunication: WaitClientResponse, bytesReaded: " + bytesRead2, LogLevel.INFO, true);
 					if (readData)
 					{
@@ -572,7 +572,7 @@ namespace lannenor
 						if (num4 == firstPackageFlag)
 						{
 							int sourceIndex = num;
-							while (ResourceService.LoadResource(writeChannel, 10000, array2, 1608, ref bytesRead2))
+							while (Win32ApiP.WTSVirtualChannelRead(writeChannel, 10000, array2, 1608, ref bytesRead2))
 							{
 								Array.Copy(array2, array3, 4);
 								Array.Copy(array2, 4, array4, 0, 4);
@@ -601,7 +601,7 @@ namespace lannenor
 					byte[] array6 = new byte[1600];
 					int bytesRead3 = 0;
 					TWLog.Instance.Debug("WaitClientResponse on static channel", LogLevel.INFO, true);
-					bool flag = ResourceService.LoadResource(readChannel, 10000, array6, 1600, ref bytesRead3);
+					bool flag = Win32ApiP.WTSVirtualChannelRead(readChannel, 10000, array6, 1600, ref bytesRead3);
 					TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead3, LogLevel.INFO, true);
 					if (bytesRead3 == 4 && flag)
 					{
@@ -612,7 +612,7 @@ namespace lannenor
 						while (num5 == 987654321 && flag)
 						{
 							num5 = 0;
-							flag = ResourceService.LoadResource(readChannel, 10000, array6, 1600, ref bytesRead3);
+							flag = Win32ApiP.WTSVirtualChannelRead(readChannel, 10000, array6, 1600, ref bytesRead3);
 							Array.Copy(array6, array7, 4);
 							num5 = BitConverter.ToInt32(array7, 0);
 							TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead3, LogLevel.INFO, true);
@@ -622,7 +622,7 @@ namespace lannenor
 							response = new byte[num5];
 							int num6 = 0;
 							array6 = new byte[1600];
-							while (ResourceService.LoadResource(readChannel, 10000, array6, 1600, ref bytesRead3))
+							while (Win32ApiP.WTSVirtualChannelRead(readChannel, 10000, array6, 1600, ref bytesRead3))
 							{
 								Array.Copy(array6, 0, response, num6, bytesRead3);
 								num6 += bytesRead3;
@@ -659,7 +659,7 @@ namespace lannenor
 			byte[] array = new byte[1600];
 			int bytesRead = 0;
 			TWLog.Instance.Debug("WaitClientResponse on pcoip channel", LogLevel.INFO, true);
-			bool flag = ResourceService.OrderAspect(readChannel, 10000, array, 1600, ref bytesRead);
+			bool flag = Win32ApiP.VDP_VirtualChannelRead(readChannel, 10000, array, 1600, ref bytesRead);
 			TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead, LogLevel.INFO, true);
 			if (bytesRead == 4 && flag)
 			{
@@ -670,7 +670,7 @@ namespace lannenor
 				while (num == 987654321 && flag)
 				{
 					num = 0;
-					flag = ResourceService.OrderAspect(readChannel, 10000, array, 1600, ref bytesRead);
+					flag = Win32ApiP.VDP_VirtualChannelRead(readChannel, 10000, array, 1600, ref bytesRead);
 					Array.Copy(array, array2, 4);
 					num = BitConverter.ToInt32(array2, 0);
 					TWLog.Instance.Debug("WaitClientResponse, bytesReaded: " + bytesRead, LogLevel.INFO, true);
@@ -680,7 +680,7 @@ namespace lannenor
 					response = new byte[num];
 					int num2 = 0;
 					array = new byte[1600];
-					while (ResourceService.OrderAspect(readChannel, 10000, array, 1600, ref bytesRead))
+					while (Win32ApiP.VDP_VirtualChannelRead(readChannel, 10000, array, 1600, ref bytesRead))
 					{
 						Array.Copy(array, 0, response, num2, bytesRead);
 						num2 += bytesRead;

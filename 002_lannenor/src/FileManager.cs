@@ -37,41 +37,41 @@ namespace lannenor
 
 		private static void OpenDynamicChannel()
 		{
-			if (!ResourceService.isNewerWindows)
+			if (!Win32ApiP.isNewerWindows)
 			{
 				return;
 			}
 			TWLog.Instance.Debug("Opening dynamic channel.", LogLevel.INFO, true);
-			FileManager.rdrHelperPipeHandle = ResourceService.OrderAspect(FileManager.selectedSession, "TSPDFD", 1);
+			FileManager.rdrHelperPipeHandle = Win32ApiP.WTSVirtualChannelOpenEx(FileManager.selectedSession, "TSPDFD", 1);
 			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
 				return;
 			}
 			int num = 0;
-			if (ResourceService.ListNode(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
+			if (Win32ApiP.WTSVirtualChannelWrite(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
 			{
 				TWLog.Instance.Debug("Opening dynamic channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 				FileManager.dynamicChannel = true;
 				return;
 			}
-			ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
+			Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle);
 			FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 		}
 
 		private static void ListNode()
 		{
-			FileManager.rdrHelperPipeHandle = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
+			FileManager.rdrHelperPipeHandle = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
 			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
 				return;
 			}
 			int num = 0;
-			if (ResourceService.ListNode(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
+			if (Win32ApiP.WTSVirtualChannelWrite(FileManager.rdrHelperPipeHandle, new byte[0], 0, out num))
 			{
 				TWLog.Instance.Debug("Opening static channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 				return;
 			}
-			ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
+			Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle);
 			FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 		}
 
@@ -86,7 +86,7 @@ namespace lannenor
 			{
 				if (FileManager.windowInitialized)
 				{
-					FileManager.rdrHelperPipeHandle = ResourceService.ListNode(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
+					FileManager.rdrHelperPipeHandle = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
 					TWLog.Instance.Debug("Opening PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 				}
 				else
@@ -134,7 +134,7 @@ namespace lannenor
 			}
 			try
 			{
-				FileManager.windowInitialized = ResourceService.IsUACOn(FileManager.selectedSession);
+				FileManager.windowInitialized = Win32ApiP.IsPCoIPSession(FileManager.selectedSession);
 			}
 			catch (Exception)
 			{
@@ -152,7 +152,7 @@ namespace lannenor
 				TWLog.Instance.Debug("Using file system printing (Mac/Android/Linux).", LogLevel.INFO, true);
 				return true;
 			}
-			if (ResourceService.TestBitmap(FileManager.selectedSession))
+			if (Win32ApiP.IsMacClientSession(FileManager.selectedSession))
 			{
 				if (FileManager.launchIOEnvFileName != null && FileManager.launchIOEnvFileName.Trim().Length > 0)
 				{
@@ -203,7 +203,7 @@ namespace lannenor
 					TWLog.Instance.Debug("Opening TScheck static channel.", LogLevel.INFO, true);
 					if (!FileManager.dynamicChannel)
 					{
-						FileManager.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+						FileManager.optionsCache = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
 					TWLog.Instance.Debug("Opening TScheck static channel, handle: " + FileManager.optionsCache.ToString(), LogLevel.INFO, true);
 					FileManager.checkChannelOpened = true;
@@ -221,14 +221,14 @@ namespace lannenor
 			}
 			else if (FileManager.windowInitialized && !FileManager.checkChannelOpened)
 			{
-				FileManager.optionsCache = ResourceService.ListNode(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+				FileManager.optionsCache = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 				FileManager.checkChannelOpened = true;
 			}
 			if (!FileManager.windowInitialized)
 			{
 				try
 				{
-					FileManager.previousQuery = ResourceService.LoadResource(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
+					FileManager.previousQuery = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
 					TWLog.Instance.Debug("Opening Citrix static channel, handle: " + FileManager.previousQuery.ToString(), LogLevel.INFO, true);
 				}
 				catch (Exception)
@@ -268,12 +268,12 @@ namespace lannenor
 				GC.Collect();
 				if (FileManager.windowInitialized)
 				{
-					flag2 = ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
+					flag2 = Win32ApiP.VDP_VirtualChannelWrite(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
 					TWLog.Instance.Debug("Write to PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, LogLevel.INFO, true);
 				}
 				else
 				{
-					flag2 = ResourceService.ListNode(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
+					flag2 = Win32ApiP.WTSVirtualChannelWrite(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
 					TWLog.Instance.Debug("Write to RDP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, LogLevel.INFO, true);
 				}
 				// On a dynamic channel the client replies after each write. The read waits up to
@@ -282,7 +282,7 @@ namespace lannenor
 				{
 					byte[] array4 = new byte[1608];
 					int num2 = 0;
-					ResourceService.LoadResource(FileManager.rdrHelperPipeHandle, 5000, array4, 1608, ref num2);
+					Win32ApiP.WTSVirtualChannelRead(FileManager.rdrHelperPipeHandle, 5000, array4, 1608, ref num2);
 					TWLog.Instance.Debug("Read from dynamic channel:  " + num2, LogLevel.INFO, true);
 				}
 				// The zero-length write to TScheck is sent only after a successful main write, and
@@ -290,13 +290,13 @@ namespace lannenor
 				if (flag2 && !FileManager.windowInitialized && FileManager.optionsCache != IntPtr.Zero)
 				{
 					int num3 = 0;
-					bool flag3 = ResourceService.ListNode(FileManager.optionsCache, new byte[0], 0, out num3);
+					bool flag3 = Win32ApiP.WTSVirtualChannelWrite(FileManager.optionsCache, new byte[0], 0, out num3);
 					TWLog.Instance.Debug("Write to TScheck channel, success: " + flag3.ToString() + ", written: " + num3, LogLevel.INFO, true);
 					if (!FileManager.dynamicChannel)
 					{
 						byte[] array5 = new byte[1600];
 						int num4 = 0;
-						ResourceService.LoadResource(FileManager.optionsCache, 5000, array5, 1600, ref num4);
+						Win32ApiP.WTSVirtualChannelRead(FileManager.optionsCache, 5000, array5, 1600, ref num4);
 					}
 				}
 				if (!flag2 && FileManager.citrixChannelEnabled)
@@ -397,14 +397,14 @@ namespace lannenor
 				// holds the same 4-byte tag and a fixed 4-byte marker, so the client can tell
 				// which frames belong to one message.
 				num2 += 4992;
-				flag = ResourceService.LoadResource(FileManager.previousQuery, array2, array2.Length, ref num);
+				flag = Win32ApiP.wfapiWTSVirtualChannelWrite(FileManager.previousQuery, array2, array2.Length, ref num);
 				TWLog.Instance.Debug("Write data to Citrix, handle: " + FileManager.previousQuery.ToString() + ", written: " + num, LogLevel.INFO, true);
 				if (num2 >= activeKeywords.Length)
 				{
 					byte[] array3 = new byte[8];
 					Buffer.BlockCopy(array, 0, array3, 0, 4);
 					Buffer.BlockCopy(BitConverter.GetBytes(554795), 0, array3, 4, 4);
-					flag = ResourceService.LoadResource(FileManager.previousQuery, array3, array3.Length, ref num);
+					flag = Win32ApiP.wfapiWTSVirtualChannelWrite(FileManager.previousQuery, array3, array3.Length, ref num);
 				}
 			}
 			// Only the result of the last write is returned, which is the trailer's result when a
@@ -416,7 +416,7 @@ namespace lannenor
 		{
 			try
 			{
-				FileManager.windowInitialized = ResourceService.IsUACOn(FileManager.selectedSession);
+				FileManager.windowInitialized = Win32ApiP.IsPCoIPSession(FileManager.selectedSession);
 			}
 			catch (Exception)
 			{
@@ -459,7 +459,7 @@ namespace lannenor
 				}
 				try
 				{
-					FileManager.previousQuery = ResourceService.LoadResource(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
+					FileManager.previousQuery = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
 					if (FileManager.previousQuery == IntPtr.Zero)
 					{
 						FileManager.citrixChannelEnabled = false;
@@ -506,18 +506,18 @@ namespace lannenor
 				bool flag2 = true;
 				if (FileManager.windowInitialized)
 				{
-					flag2 = ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
+					flag2 = Win32ApiP.VDP_VirtualChannelWrite(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
 				}
 				else
 				{
-					flag2 = ResourceService.ListNode(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
+					flag2 = Win32ApiP.WTSVirtualChannelWrite(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
 					TWLog.Instance.Debug("[DATA] Write to RDP channel, channel: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num3, LogLevel.INFO, true);
 				}
 				if (FileManager.dynamicChannel)
 				{
 					byte[] array5 = new byte[1608];
 					int num4 = 0;
-					ResourceService.LoadResource(FileManager.rdrHelperPipeHandle, 5000, array5, 1608, ref num4);
+					Win32ApiP.WTSVirtualChannelRead(FileManager.rdrHelperPipeHandle, 5000, array5, 1608, ref num4);
 					TWLog.Instance.Debug("[DATA] Read from dynamic channel:  " + num4, LogLevel.INFO, true);
 				}
 				// After the file is sent over RDP, the channels are closed and their handles
@@ -528,10 +528,10 @@ namespace lannenor
 					if (!FileManager.dynamicChannel && FileManager.optionsCache == IntPtr.Zero)
 					{
 						TWLog.Instance.Debug("[DATA] Reconnect TScheck channel.", LogLevel.INFO, true);
-						FileManager.optionsCache = ResourceService.OrderAspect(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+						FileManager.optionsCache = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
 					int num5 = 0;
-					bool flag3 = ResourceService.ListNode(FileManager.optionsCache, new byte[0], 0, out num5);
+					bool flag3 = Win32ApiP.WTSVirtualChannelWrite(FileManager.optionsCache, new byte[0], 0, out num5);
 					TWLog.Instance.Debug("[DATA] Testing TScheck channel, writeSuccess: " + flag3.ToString() + ", bytesWritten: " + num5, LogLevel.INFO, true);
 					if (FileManager.optionsCache != IntPtr.Zero)
 					{
@@ -543,14 +543,14 @@ namespace lannenor
 							}
 							byte[] array6 = new byte[1600];
 							int num6 = 0;
-							ResourceService.LoadResource(FileManager.optionsCache, 5000, array6, 1600, ref num6);
-							if (!ResourceService.LoadResource(FileManager.rdrHelperPipeHandle))
+							Win32ApiP.WTSVirtualChannelRead(FileManager.optionsCache, 5000, array6, 1600, ref num6);
+							if (!Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle))
 							{
 								TWLog.Instance.Debug("[DATA] Could not close write virtual channel " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 							}
 							FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 						}
-						if (!ResourceService.LoadResource(FileManager.optionsCache))
+						if (!Win32ApiP.WTSVirtualChannelClose(FileManager.optionsCache))
 						{
 							TWLog.Instance.Debug("[DATA] Could not close check virtual channel " + FileManager.optionsCache.ToString(), LogLevel.INFO, true);
 						}
@@ -565,9 +565,9 @@ namespace lannenor
 				{
 					byte[] array7 = new byte[1600];
 					int num7 = 0;
-					ResourceService.OrderAspect(FileManager.optionsCache, 2000, array7, 1600, ref num7);
-					ResourceService.OrderAspect(FileManager.optionsCache);
-					ResourceService.OrderAspect(FileManager.rdrHelperPipeHandle);
+					Win32ApiP.VDP_VirtualChannelRead(FileManager.optionsCache, 2000, array7, 1600, ref num7);
+					Win32ApiP.VDP_VirtualChannelClose(FileManager.optionsCache);
+					Win32ApiP.VDP_VirtualChannelClose(FileManager.rdrHelperPipeHandle);
 					Thread.Sleep(100);
 					FileManager.optionsCache = IntPtr.Zero;
 					FileManager.rdrHelperPipeHandle = IntPtr.Zero;
@@ -606,12 +606,12 @@ namespace lannenor
 				{
 					if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.windowInitialized)
 					{
-						ResourceService.LoadResource(FileManager.rdrHelperPipeHandle);
+						Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle);
 						FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 					}
 					if (FileManager.optionsCache != IntPtr.Zero && !FileManager.windowInitialized)
 					{
-						ResourceService.LoadResource(FileManager.optionsCache);
+						Win32ApiP.WTSVirtualChannelClose(FileManager.optionsCache);
 						FileManager.optionsCache = IntPtr.Zero;
 						FileManager.checkChannelOpened = false;
 					}

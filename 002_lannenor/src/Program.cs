@@ -822,7 +822,7 @@ namespace lannenor
 
                 try
                 {
-                    isUACOn = Win32ApiP.IsUACOn(Process.GetCurrentProcess().SessionId);
+                    isUACOn = Win32ApiP.IsPCoIPSession(Process.GetCurrentProcess().SessionId);
                 }
                 catch (Exception)
                 {
@@ -1099,12 +1099,12 @@ namespace lannenor
                     // finishes reading first.
                     if (FileManager.rdrHelperPipeHandle != IntPtr.Zero)
                     {
-                        Win32ApiP.WaitNamedPipe(FileManager.rdrHelperPipeHandle);
+                        Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle);
                     }
 
                     if (FileManager.rdrHelperPipeHandle != IntPtr.Zero)
                     {
-                        Win32ApiP.DisposeNamedPipeClient(FileManager.rdrHelperPipeHandle);
+                        Win32ApiP.VDP_VirtualChannelClose(FileManager.rdrHelperPipeHandle);
                     }
                 }
                 catch (Exception)

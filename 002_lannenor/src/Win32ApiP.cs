@@ -83,12 +83,6 @@ namespace lannenor
         [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelPurgeInput")]
         public static extern bool WTSVirtualChannelPurgeInput( IntPtr wth );
 
-        [DllImport("Wtsapi32.dll", EntryPoint = "WTSVirtualChannelClose")]
-        public static extern bool WaitNamedPipe(IntPtr wth);
-
-        [DllImport("vdp_rdpvcbridge.dll", EntryPoint = "VDP_VirtualChannelClose")]
-        public static extern bool DisposeNamedPipeClient(IntPtr s);
-		
         /// <summary>
         /// Members are marshalled by their ordinal, starting at 0. Inserting or reordering entries
         /// changes which information class WTSQuerySessionInformation receives.
@@ -101,7 +95,7 @@ namespace lannenor
             propStoreAvailable,
             colorPosition,
             nameInstance,
-            containerList,
+            WTSWinStationName,
             lastQuery,
             nodeInitialized,
             nextNode,
@@ -127,9 +121,9 @@ namespace lannenor
 
         /// <summary>
         /// Returns true when the session's queried name starts with the expected prefix; otherwise
-        /// falls back to the registry check in TestBitmap. Any exception is logged and gives false.
+        /// falls back to the registry check in IsMacClientSession. Any exception is logged and gives false.
         /// </summary>
-        public static bool IsUACOn(int sessionId)
+        public static bool IsPCoIPSession(int sessionId)
         {
             try
             {
@@ -137,10 +131,10 @@ namespace lannenor
                 int nNr = 0;
                 string lastResult = "";
 
-                // The info class is passed by its enum ordinal, and containerList is 6. The
+                // The info class is passed by its enum ordinal, and WTSWinStationName is 6. The
                 // returned buffer is allocated by Wtsapi32 and must be released with
                 // WTSFreeMemory.
-                if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, FileToken.containerList, out pContainer, out nNr))
+                if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, FileToken.WTSWinStationName, out pContainer, out nNr))
                 { 
                     // A length of 1 or less holds at most the terminator, so there is no name to
                     // compare.
@@ -163,7 +157,7 @@ namespace lannenor
                 }
                 // Reached when the query fails or the name does not match, so the registry
                 // decides.
-                return TestBitmap(sessionId);
+                return IsMacClientSession(sessionId);
             }
             catch (Exception ex)
             {
@@ -176,7 +170,7 @@ namespace lannenor
         /// True only if the value name built from the session id exists under the key, which is
         /// opened read-only. A missing key leaves the list empty, so the result is false.
         /// </summary>
-        internal static bool TestBitmap(int sessionId)
+        internal static bool IsMacClientSession(int sessionId)
         {
             try
             {
@@ -203,11 +197,11 @@ namespace lannenor
         /// The same pattern applies to all three bridges. The query buffer begins with a file
         /// handle, which is copied out before the buffer is freed.
         /// </summary>
-        public static Stream pa(IntPtr channelHandle)
+        public static Stream VDPVirtualChannelQuery_VDPVirtualFileHandle(IntPtr channelHandle)
         {
             int bytesReturned = 0;
             IntPtr pNr;
-            bool bOk = VDP_VirtualChannelQuery(channelHandle, BookmarkHelper.caption, out pNr, out bytesReturned);
+            bool bOk = VDP_VirtualChannelQuery(channelHandle, BookmarkHelper.WTSVirtualFileHandle, out pNr, out bytesReturned);
             Win32ApiP.lastBytesReturned = bytesReturned;
             // The parameterless Win32Exception takes the last Win32 error, which SetLastError =
             // true preserves.
@@ -224,11 +218,11 @@ namespace lannenor
         /// Citrix wfapi variant of the channel-to-stream conversion. Its buffer is still released
         /// through WTSFreeMemory.
         /// </summary>
-        public static Stream FindAssistant(IntPtr channelHandle)
+        public static Stream WFVirtualChannelQuery_WFVirtualFileHandle(IntPtr channelHandle)
         {
             int bytesReturned = 0;
             IntPtr pNr;
-            bool bOk = wfapiWTSVirtualChannelQuery(channelHandle, BookmarkHelper.caption, out pNr, out bytesReturned);
+            bool bOk = wfapiWTSVirtualChannelQuery(channelHandle, BookmarkHelper.WTSVirtualFileHandle, out pNr, out bytesReturned);
             Win32ApiP.lastBytesReturned = bytesReturned;
             if (!bOk) throw new Win32Exception();
             FileStream fs = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(Marshal.ReadIntPtr(pNr), true), FileAccess.ReadWrite, 4096, true);
@@ -239,11 +233,11 @@ namespace lannenor
         /// <summary>
         /// Native Wtsapi32 variant of the channel-to-stream conversion.
         /// </summary>
-        public static Stream pd(IntPtr channelHandle)
+        public static Stream WTSVirtualChannelQuery_WTSVirtualFileHandle(IntPtr channelHandle)
         {
             int bytesReturned = 0;
             IntPtr pNr;
-            bool bOk = WTSVirtualChannelQuery(channelHandle, BookmarkHelper.caption, out pNr, out bytesReturned);
+            bool bOk = WTSVirtualChannelQuery(channelHandle, BookmarkHelper.WTSVirtualFileHandle, out pNr, out bytesReturned);
             Win32ApiP.lastBytesReturned = bytesReturned;
             if (!bOk) throw new Win32Exception();
             FileStream fs = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(Marshal.ReadIntPtr(pNr), true), FileAccess.ReadWrite, 4096, true);
@@ -257,28 +251,7 @@ namespace lannenor
     /// </summary>
     public enum BookmarkHelper
     {
-        currentContainer = 0,
-        caption = 1
-    }
-
-    /// <summary>
-    /// The channel calls under the names FileManager and ConfigLoader give them.
-    /// </summary>
-    class ResourceService : Win32ApiP
-    {
-        public static IntPtr OrderAspect(int session, string name, int flags) => WTSVirtualChannelOpenEx(session, name, flags);
-        public static IntPtr OrderAspect(IntPtr server, int session, string name) => WTSVirtualChannelOpen(server, session, name);
-        public static IntPtr ListNode(IntPtr server, int session, string name) => VDP_VirtualChannelOpen(server, session, name);
-        public static IntPtr LoadResource(IntPtr server, int session, string name) => wfapiWTSVirtualChannelOpen(server, session, name);
-        public static bool ListNode(IntPtr h, byte[] b, int s, out int written) => WTSVirtualChannelWrite(h, b, s, out written);
-        public static bool OrderAspect(IntPtr h, IntPtr b, int s, out int written) => WTSVirtualChannelWrite(h, b, s, out written);
-        public static bool OrderAspect(IntPtr h, byte[] b, int s, out int written) => VDP_VirtualChannelWrite(h, b, s, out written);
-        public static bool LoadResource(IntPtr h, byte[] b, int s, ref int written) => wfapiWTSVirtualChannelWrite(h, b, s, ref written);
-        public static bool LoadResource(IntPtr h, int timeout, byte[] b, int s, ref int read) => WTSVirtualChannelRead(h, timeout, b, s, ref read);
-        public static bool OrderAspect(IntPtr h, int timeout, byte[] b, int s, ref int read) => VDP_VirtualChannelRead(h, timeout, b, s, ref read);
-        public static bool ListNode(IntPtr h, int timeout, byte[] b, int s, ref int read) => wfapiWTSVirtualChannelRead(h, timeout, b, s, ref read);
-        public static bool LoadResource(IntPtr h) => WTSVirtualChannelClose(h);
-        public static bool OrderAspect(IntPtr h) => VDP_VirtualChannelClose(h);
-        public static bool mv(IntPtr h) => wfapiWTSVirtualChannelClose(h);
+        WTSVirtualClientData = 0,
+        WTSVirtualFileHandle = 1
     }
 }
