@@ -231,7 +231,7 @@ namespace lannenor
                     int jobID = new Random().Next(0, 100);
                     jobID = int.Parse(DateTime.Now.Second.ToString() + DateTime.Now.Millisecond.ToString() + jobID);
 
-                    byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
+                    byte[] userToken = Encoding.ASCII.GetBytes(FileManager.GetVersionAndHash());
                     ConfigLoader.GetInstance().SendUserToken(jobID, userToken);
 
                     ConfigLoader.GetInstance().SetPrinterFunction(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.RawJob);
@@ -401,7 +401,7 @@ namespace lannenor
                         TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + ConfigLoader.GetInstance().GetClientVersion(), LogLevel.INFO, true);
 
                         //send user token
-                        byte[] userToken = Encoding.ASCII.GetBytes(FileManager.mb());
+                        byte[] userToken = Encoding.ASCII.GetBytes(FileManager.GetVersionAndHash());
                         ConfigLoader.GetInstance().SendUserToken(jobID, userToken);
 
                         clientFontList = ConfigLoader.GetInstance().GetClientFontList();

@@ -25,7 +25,7 @@ namespace lannenor
 		/// <summary>
 		/// Uses ProgramFiles(x86) when it exists, otherwise the ProgramFiles folder.
 		/// </summary>
-		public static String OrderAspect()
+		public static String GetInstallFolder()
 		{
 			String text = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
 			if (text == null)
@@ -58,7 +58,7 @@ namespace lannenor
 			FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 		}
 
-		private static void ListNode()
+		private static void OpenStaticChannel()
 		{
 			FileManager.rdrHelperPipeHandle = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
 			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
@@ -76,7 +76,7 @@ namespace lannenor
 		}
 
 		/// <summary>
-		/// This method tries the PCoIP channel when windowInitialized is set. Otherwise it tries
+		/// This method tries the PCoIP channel when isPcoipSession is set. Otherwise it tries
 		/// the dynamic channel first and the static one second. It returns true only when no handle
 		/// was open on entry; nothing in this file reads the result.
 		/// </summary>
@@ -84,7 +84,7 @@ namespace lannenor
 		{
 			if (FileManager.rdrHelperPipeHandle == IntPtr.Zero)
 			{
-				if (FileManager.windowInitialized)
+				if (FileManager.isPcoipSession)
 				{
 					FileManager.rdrHelperPipeHandle = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSrecv");
 					TWLog.Instance.Debug("Opening PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
@@ -94,7 +94,7 @@ namespace lannenor
 					FileManager.OpenDynamicChannel();
 					if (FileManager.rdrHelperPipeHandle == IntPtr.Zero && !FileManager.dynamicChannel)
 					{
-						FileManager.ListNode();
+						FileManager.OpenStaticChannel();
 					}
 				}
 				return true;
@@ -102,19 +102,19 @@ namespace lannenor
 			return false;
 		}
 
-		public static bool SendCommand(string activeKeywords, string optionsCache)
+		public static bool SendCommand(string command, string prefix)
 		{
-			if (FileManager.cl)
+			if (FileManager.firstCall)
 			{
-				// This runs before the caller's data, and only while cl is true, meaning on the
-				// first call only. LoadResource then clears cl.
-				LoadResource("printercustomdata" + mb(), "49#6%$9$3!1#%");
+				// This runs before the caller's data, and only while firstCall is true, meaning on the
+				// first call only. SendToClient then clears firstCall.
+				SendToClient("printercustomdata" + GetVersionAndHash(), "49#6%$9$3!1#%");
 			}
-			LoadResource(activeKeywords, optionsCache);
+			SendToClient(command, prefix);
 			return true;
 		}
 
-		public static bool LoadResource(string activeKeywords, string optionsCache)
+		public static bool SendToClient(string command, string prefix)
 		{
 			if (FileManager.selectedSession == -1)
 			{
@@ -134,7 +134,7 @@ namespace lannenor
 			}
 			try
 			{
-				FileManager.windowInitialized = Win32ApiP.IsPCoIPSession(FileManager.selectedSession);
+				FileManager.isPcoipSession = Win32ApiP.IsPCoIPSession(FileManager.selectedSession);
 			}
 			catch (Exception)
 			{
@@ -145,9 +145,9 @@ namespace lannenor
 			{
 				return false;
 			}
-			// reasonLength means file-system or alternate printing was chosen. When it is set,
+			// fileSystemPrinting means file-system or alternate printing was chosen. When it is set,
 			// nothing is sent over any virtual channel.
-			if (FileManager.reasonLength)
+			if (FileManager.fileSystemPrinting)
 			{
 				TWLog.Instance.Debug("Using file system printing (Mac/Android/Linux).", LogLevel.INFO, true);
 				return true;
@@ -156,23 +156,23 @@ namespace lannenor
 			{
 				if (FileManager.launchIOEnvFileName != null && FileManager.launchIOEnvFileName.Trim().Length > 0)
 				{
-					Program.NetworkNormalIOProcessPrinter(FileManager.launchIOEnvExecName, FileManager.launchIOEnvFileName, FileManager.launchIOEnvDocName, FileManager.ci, FileManager.cj, FileManager.nameMap, FileManager.valuesID, FileManager.filterSet);
+					Program.NetworkNormalIOProcessPrinter(FileManager.launchIOEnvExecName, FileManager.launchIOEnvFileName, FileManager.launchIOEnvDocName, FileManager.tray, FileManager.duplex, FileManager.colorMode, FileManager.collate, FileManager.copies);
 				}
-				FileManager.reasonLength = true;
+				FileManager.fileSystemPrinting = true;
 				return true;
 			}
 			if (ResourceStack.doesPath_To_AndroidExist())
 			{
 				ResourceStack.printToAndroid(FileManager.launchIOEnvDocName, FileManager.launchIOEnvFileName);
-				FileManager.reasonLength = true;
+				FileManager.fileSystemPrinting = true;
 				return true;
 			}
-			// The mutex is taken on the first call, while cl is still true, and again on the call
-			// that made a new one after LaunchIO or a failed send released the last. cl stays false
+			// The mutex is taken on the first call, while firstCall is still true, and again on the call
+			// that made a new one after LaunchIO or a failed send released the last. firstCall stays false
 			// for the life of the process.
-			if (FileManager.cl || newMutex)
+			if (FileManager.firstCall || newMutex)
 			{
-				FileManager.cl = false;
+				FileManager.firstCall = false;
 				try
 				{
 					// Wait failures are ignored. An abandoned mutex from a crashed holder throws
@@ -187,12 +187,12 @@ namespace lannenor
 			// channel was just opened. The client-update check runs only for a new handle.
 			IntPtr intPtr = FileManager.rdrHelperPipeHandle;
 			FileManager.EnsureChannel();
-			if (!FileManager.windowInitialized)
+			if (!FileManager.isPcoipSession)
 			{
 				Action<string> action;
 				if ((action = FileManager.ChannelLog.updateLog) == null)
 				{
-					action = (FileManager.ChannelLog.updateLog = new Action<string>(FileManager.ChannelLog.activeKeywords.OrderAspect));
+					action = (FileManager.ChannelLog.updateLog = new Action<string>(FileManager.ChannelLog.Instance.LogSend));
 				}
 				if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && intPtr != FileManager.rdrHelperPipeHandle)
 				{
@@ -203,33 +203,33 @@ namespace lannenor
 					TWLog.Instance.Debug("Opening TScheck static channel.", LogLevel.INFO, true);
 					if (!FileManager.dynamicChannel)
 					{
-						FileManager.optionsCache = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+						FileManager.checkChannelHandle = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
-					TWLog.Instance.Debug("Opening TScheck static channel, handle: " + FileManager.optionsCache.ToString(), LogLevel.INFO, true);
+					TWLog.Instance.Debug("Opening TScheck static channel, handle: " + FileManager.checkChannelHandle.ToString(), LogLevel.INFO, true);
 					FileManager.checkChannelOpened = true;
 					// A handle on the main channel with none on TScheck shows a client that is too
 					// old for the check channel, so the user is warned.
-					if (FileManager.optionsCache == IntPtr.Zero && FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.dynamicChannel)
+					if (FileManager.checkChannelHandle == IntPtr.Zero && FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.dynamicChannel)
 					{
 						MessageBox.Show("Because of compatibilty issues with windows 2012, you need to update tsprint client to lastest version", "TSPrint Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					}
-					else if (FileManager.optionsCache != IntPtr.Zero && !FileManager.dynamicChannel && FileManager.optionsCache != IntPtr.Zero)
+					else if (FileManager.checkChannelHandle != IntPtr.Zero && !FileManager.dynamicChannel && FileManager.checkChannelHandle != IntPtr.Zero)
 					{
-						UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.optionsCache, -1, action);
+						UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.checkChannelHandle, -1, action);
 					}
 				}
 			}
-			else if (FileManager.windowInitialized && !FileManager.checkChannelOpened)
+			else if (FileManager.isPcoipSession && !FileManager.checkChannelOpened)
 			{
-				FileManager.optionsCache = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+				FileManager.checkChannelHandle = Win32ApiP.VDP_VirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 				FileManager.checkChannelOpened = true;
 			}
-			if (!FileManager.windowInitialized)
+			if (!FileManager.isPcoipSession)
 			{
 				try
 				{
-					FileManager.previousQuery = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
-					TWLog.Instance.Debug("Opening Citrix static channel, handle: " + FileManager.previousQuery.ToString(), LogLevel.INFO, true);
+					FileManager.citrixChannelHandle = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
+					TWLog.Instance.Debug("Opening Citrix static channel, handle: " + FileManager.citrixChannelHandle.ToString(), LogLevel.INFO, true);
 				}
 				catch (Exception)
 				{
@@ -243,7 +243,7 @@ namespace lannenor
 			bool flag2 = false;
 			try
 			{
-				string text2 = optionsCache + activeKeywords;
+				string text2 = prefix + command;
 				MemoryStream memoryStream = new MemoryStream();
 				GZipStream gzipStream = new GZipStream(memoryStream, CompressionMode.Compress, true);
 				// The header is always padded to a fixed 1024 bytes, with the text in front and
@@ -253,7 +253,7 @@ namespace lannenor
 				// The header text is the second argument followed by the first, then the "x!2#$"
 				// terminator, so the receiver can find where the text ends inside the zero
 				// padding.
-				byte[] array2 = OrderAspect(text2 + "x!2#$");
+				byte[] array2 = GetUtf8Bytes(text2 + "x!2#$");
 				Array.Copy(array2, array, array2.Length);
 				gzipStream.Write(array, 0, array.Length);
 				gzipStream.Close();
@@ -266,7 +266,7 @@ namespace lannenor
 				gzipStream = null;
 				memoryStream.Close();
 				GC.Collect();
-				if (FileManager.windowInitialized)
+				if (FileManager.isPcoipSession)
 				{
 					flag2 = Win32ApiP.VDP_VirtualChannelWrite(FileManager.rdrHelperPipeHandle, array3, array3.Length, out num);
 					TWLog.Instance.Debug("Write to PCoIP channel, handle: " + FileManager.rdrHelperPipeHandle.ToString() + ", written: " + num, LogLevel.INFO, true);
@@ -287,22 +287,22 @@ namespace lannenor
 				}
 				// The zero-length write to TScheck is sent only after a successful main write, and
 				// then the code waits for the client's reply.
-				if (flag2 && !FileManager.windowInitialized && FileManager.optionsCache != IntPtr.Zero)
+				if (flag2 && !FileManager.isPcoipSession && FileManager.checkChannelHandle != IntPtr.Zero)
 				{
 					int num3 = 0;
-					bool flag3 = Win32ApiP.WTSVirtualChannelWrite(FileManager.optionsCache, new byte[0], 0, out num3);
+					bool flag3 = Win32ApiP.WTSVirtualChannelWrite(FileManager.checkChannelHandle, new byte[0], 0, out num3);
 					TWLog.Instance.Debug("Write to TScheck channel, success: " + flag3.ToString() + ", written: " + num3, LogLevel.INFO, true);
 					if (!FileManager.dynamicChannel)
 					{
 						byte[] array5 = new byte[1600];
 						int num4 = 0;
-						Win32ApiP.WTSVirtualChannelRead(FileManager.optionsCache, 5000, array5, 1600, ref num4);
+						Win32ApiP.WTSVirtualChannelRead(FileManager.checkChannelHandle, 5000, array5, 1600, ref num4);
 					}
 				}
 				if (!flag2 && FileManager.citrixChannelEnabled)
 				{
 					TWLog.Instance.Debug("Write to Citrix channel.", LogLevel.INFO, true);
-					flag2 = OrderAspect(array3);
+					flag2 = SendDataCitrix(array3);
 					TWLog.Instance.Debug("Write to Citrix channel end.", LogLevel.INFO, true);
 				}
 				// Before returning false, the shared mutex is released. This lets other processes
@@ -329,12 +329,12 @@ namespace lannenor
 				TWLog.Instance.Debug("Communication Message: " + ex.Message, LogLevel.INFO, true);
 				TWLog.Instance.Debug("Communication StackTrace:" + ex.StackTrace, LogLevel.INFO, true);
 			}
-			if (!activeKeywords.Contains("printercustomdata"))
+			if (!command.Contains("printercustomdata"))
 			{
 				// Each ordinary send is followed by a printercustomdata message carrying this
 				// assembly's version and SHA-1. The Contains check stops that extra message from
 				// triggering itself again.
-				SendCommand("printercustomdata" + mb(), "49#6%$9$3!1#%");
+				SendCommand("printercustomdata" + GetVersionAndHash(), "49#6%$9$3!1#%");
 			}
 			return flag2;
 		}
@@ -343,7 +343,7 @@ namespace lannenor
 		/// Returns the assembly version and its file's SHA-1 in hex, joined by "###". Any failure
 		/// gives "Error".
 		/// </summary>
-		internal static string mb()
+		internal static string GetVersionAndHash()
 		{
 			try
 			{
@@ -362,13 +362,13 @@ namespace lannenor
 			return "Error";
 		}
 
-		public static byte[] OrderAspect(string activeKeywords)
+		public static byte[] GetUtf8Bytes(string text)
 		{
-			return new UTF8Encoding().GetBytes(activeKeywords);
+			return new UTF8Encoding().GetBytes(text);
 		}
 
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		public static bool OrderAspect(byte[] activeKeywords)
+		public static bool SendDataCitrix(byte[] data)
 		{
 			int num = 0;
 			int num2 = 0;
@@ -377,13 +377,13 @@ namespace lannenor
 			// their frames on the channel.
 			byte[] array = BitConverter.GetBytes(FileManager.random.Next(1000, 100000));
 			bool flag = false;
-			while (num2 < activeKeywords.Length)
+			while (num2 < data.Length)
 			{
 				// Citrix sends go out in frames of at most 4996 bytes: a 4-byte random message
 				// tag, then up to 4992 payload bytes. For a 10000-byte payload the frames carry
 				// payload offsets 0, 4992 and 9984.
 				int num3 = 4996;
-				int num4 = activeKeywords.Length - num2;
+				int num4 = data.Length - num2;
 				byte[] array2 = new byte[4996];
 				if (num4 < 4992)
 				{
@@ -392,19 +392,19 @@ namespace lannenor
 					array2 = new byte[num4 + 4];
 				}
 				Buffer.BlockCopy(array, 0, array2, 0, 4);
-				Buffer.BlockCopy(activeKeywords, num2, array2, 4, num3 - 4);
+				Buffer.BlockCopy(data, num2, array2, 4, num3 - 4);
 				// When num2 reaches the payload length, the trailer frame below is sent. That frame
 				// holds the same 4-byte tag and a fixed 4-byte marker, so the client can tell
 				// which frames belong to one message.
 				num2 += 4992;
-				flag = Win32ApiP.wfapiWTSVirtualChannelWrite(FileManager.previousQuery, array2, array2.Length, ref num);
-				TWLog.Instance.Debug("Write data to Citrix, handle: " + FileManager.previousQuery.ToString() + ", written: " + num, LogLevel.INFO, true);
-				if (num2 >= activeKeywords.Length)
+				flag = Win32ApiP.wfapiWTSVirtualChannelWrite(FileManager.citrixChannelHandle, array2, array2.Length, ref num);
+				TWLog.Instance.Debug("Write data to Citrix, handle: " + FileManager.citrixChannelHandle.ToString() + ", written: " + num, LogLevel.INFO, true);
+				if (num2 >= data.Length)
 				{
 					byte[] array3 = new byte[8];
 					Buffer.BlockCopy(array, 0, array3, 0, 4);
 					Buffer.BlockCopy(BitConverter.GetBytes(554795), 0, array3, 4, 4);
-					flag = Win32ApiP.wfapiWTSVirtualChannelWrite(FileManager.previousQuery, array3, array3.Length, ref num);
+					flag = Win32ApiP.wfapiWTSVirtualChannelWrite(FileManager.citrixChannelHandle, array3, array3.Length, ref num);
 				}
 			}
 			// Only the result of the last write is returned, which is the trailer's result when a
@@ -412,11 +412,11 @@ namespace lannenor
 			return flag;
 		}
 
-		public static void LaunchIO(string activeKeywords, string optionsCache)
+		public static void LaunchIO(string filePath, string fileName)
 		{
 			try
 			{
-				FileManager.windowInitialized = Win32ApiP.IsPCoIPSession(FileManager.selectedSession);
+				FileManager.isPcoipSession = Win32ApiP.IsPCoIPSession(FileManager.selectedSession);
 			}
 			catch (Exception)
 			{
@@ -425,7 +425,7 @@ namespace lannenor
 			{
 				return;
 			}
-			if (FileManager.reasonLength)
+			if (FileManager.fileSystemPrinting)
 			{
 				return;
 			}
@@ -447,11 +447,11 @@ namespace lannenor
 			IntPtr intPtr = FileManager.rdrHelperPipeHandle;
 			FileManager.EnsureChannel();
 			Action<string> action;
-			if ((action = FileManager.ChannelLog.optionsCache) == null)
+			if ((action = FileManager.ChannelLog.launchIOLog) == null)
 			{
-				action = (FileManager.ChannelLog.optionsCache = new Action<string>(FileManager.ChannelLog.activeKeywords.ListNode));
+				action = (FileManager.ChannelLog.launchIOLog = new Action<string>(FileManager.ChannelLog.Instance.LogLaunchIO));
 			}
-			if (!FileManager.windowInitialized)
+			if (!FileManager.isPcoipSession)
 			{
 				if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && intPtr != FileManager.rdrHelperPipeHandle)
 				{
@@ -459,12 +459,12 @@ namespace lannenor
 				}
 				try
 				{
-					FileManager.previousQuery = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
-					if (FileManager.previousQuery == IntPtr.Zero)
+					FileManager.citrixChannelHandle = Win32ApiP.wfapiWTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TSPrint");
+					if (FileManager.citrixChannelHandle == IntPtr.Zero)
 					{
 						FileManager.citrixChannelEnabled = false;
 					}
-					TWLog.Instance.Debug("[DATA] Open Citrix TSPrint channel end, handle: " + FileManager.previousQuery.ToString(), LogLevel.INFO, true);
+					TWLog.Instance.Debug("[DATA] Open Citrix TSPrint channel end, handle: " + FileManager.citrixChannelHandle.ToString(), LogLevel.INFO, true);
 				}
 				catch (Exception)
 				{
@@ -479,12 +479,12 @@ namespace lannenor
 			{
 				MemoryStream memoryStream = new MemoryStream();
 				GZipStream gzipStream = new GZipStream(memoryStream, CompressionMode.Compress, true);
-				FileStream fileStream = File.OpenRead(activeKeywords);
+				FileStream fileStream = File.OpenRead(filePath);
 				byte[] array = new byte[1024];
 				// This file send uses the same 1024-byte header layout as the text send. Here the
-				// header carries only optionsCache, and the file bytes follow it inside the same
+				// header carries only fileName, and the file bytes follow it inside the same
 				// gzip stream.
-				byte[] array2 = OrderAspect(optionsCache + "x!2#$");
+				byte[] array2 = GetUtf8Bytes(fileName + "x!2#$");
 				Array.Copy(array2, array, array2.Length);
 				byte[] array3 = new byte[1024];
 				int num2 = 0;
@@ -504,7 +504,7 @@ namespace lannenor
 				gzipStream = null;
 				memoryStream.Close();
 				bool flag2 = true;
-				if (FileManager.windowInitialized)
+				if (FileManager.isPcoipSession)
 				{
 					flag2 = Win32ApiP.VDP_VirtualChannelWrite(FileManager.rdrHelperPipeHandle, array4, array4.Length, out num3);
 				}
@@ -522,57 +522,57 @@ namespace lannenor
 				}
 				// After the file is sent over RDP, the channels are closed and their handles
 				// cleared. The next call must open fresh handles through EnsureChannel.
-				if (!FileManager.windowInitialized && num3 > 0 && !FileManager.citrixChannelEnabled)
+				if (!FileManager.isPcoipSession && num3 > 0 && !FileManager.citrixChannelEnabled)
 				{
-					IntPtr intPtr2 = FileManager.optionsCache;
-					if (!FileManager.dynamicChannel && FileManager.optionsCache == IntPtr.Zero)
+					IntPtr intPtr2 = FileManager.checkChannelHandle;
+					if (!FileManager.dynamicChannel && FileManager.checkChannelHandle == IntPtr.Zero)
 					{
 						TWLog.Instance.Debug("[DATA] Reconnect TScheck channel.", LogLevel.INFO, true);
-						FileManager.optionsCache = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
+						FileManager.checkChannelHandle = Win32ApiP.WTSVirtualChannelOpen(IntPtr.Zero, FileManager.selectedSession, "TScheck");
 					}
 					int num5 = 0;
-					bool flag3 = Win32ApiP.WTSVirtualChannelWrite(FileManager.optionsCache, new byte[0], 0, out num5);
+					bool flag3 = Win32ApiP.WTSVirtualChannelWrite(FileManager.checkChannelHandle, new byte[0], 0, out num5);
 					TWLog.Instance.Debug("[DATA] Testing TScheck channel, writeSuccess: " + flag3.ToString() + ", bytesWritten: " + num5, LogLevel.INFO, true);
-					if (FileManager.optionsCache != IntPtr.Zero)
+					if (FileManager.checkChannelHandle != IntPtr.Zero)
 					{
 						if (!FileManager.dynamicChannel)
 						{
-							if (FileManager.optionsCache != IntPtr.Zero && FileManager.optionsCache != intPtr2)
+							if (FileManager.checkChannelHandle != IntPtr.Zero && FileManager.checkChannelHandle != intPtr2)
 							{
-								UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.optionsCache, -1, action);
+								UniCliUpdate.TsPrint_CheckAndUpdateUnicli(FileManager.checkChannelHandle, -1, action);
 							}
 							byte[] array6 = new byte[1600];
 							int num6 = 0;
-							Win32ApiP.WTSVirtualChannelRead(FileManager.optionsCache, 5000, array6, 1600, ref num6);
+							Win32ApiP.WTSVirtualChannelRead(FileManager.checkChannelHandle, 5000, array6, 1600, ref num6);
 							if (!Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle))
 							{
 								TWLog.Instance.Debug("[DATA] Could not close write virtual channel " + FileManager.rdrHelperPipeHandle.ToString(), LogLevel.INFO, true);
 							}
 							FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 						}
-						if (!Win32ApiP.WTSVirtualChannelClose(FileManager.optionsCache))
+						if (!Win32ApiP.WTSVirtualChannelClose(FileManager.checkChannelHandle))
 						{
-							TWLog.Instance.Debug("[DATA] Could not close check virtual channel " + FileManager.optionsCache.ToString(), LogLevel.INFO, true);
+							TWLog.Instance.Debug("[DATA] Could not close check virtual channel " + FileManager.checkChannelHandle.ToString(), LogLevel.INFO, true);
 						}
 						// The short sleeps after closing channels give the client time before the
 						// next open.
 						Thread.Sleep(100);
-						FileManager.optionsCache = IntPtr.Zero;
+						FileManager.checkChannelHandle = IntPtr.Zero;
 						FileManager.checkChannelOpened = false;
 					}
 				}
-				else if (FileManager.windowInitialized)
+				else if (FileManager.isPcoipSession)
 				{
 					byte[] array7 = new byte[1600];
 					int num7 = 0;
-					Win32ApiP.VDP_VirtualChannelRead(FileManager.optionsCache, 2000, array7, 1600, ref num7);
-					Win32ApiP.VDP_VirtualChannelClose(FileManager.optionsCache);
+					Win32ApiP.VDP_VirtualChannelRead(FileManager.checkChannelHandle, 2000, array7, 1600, ref num7);
+					Win32ApiP.VDP_VirtualChannelClose(FileManager.checkChannelHandle);
 					Win32ApiP.VDP_VirtualChannelClose(FileManager.rdrHelperPipeHandle);
 					Thread.Sleep(100);
-					FileManager.optionsCache = IntPtr.Zero;
+					FileManager.checkChannelHandle = IntPtr.Zero;
 					FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 				}
-				// Releasing here is paired with the WaitOne in LoadResource or above. If the mutex
+				// Releasing here is paired with the WaitOne in SendToClient or above. If the mutex
 				// is not owned, ReleaseMutex throws and the catch swallows it.
 				try
 				{
@@ -586,7 +586,7 @@ namespace lannenor
 				if (!flag2 && FileManager.citrixChannelEnabled)
 				{
 					TWLog.Instance.Debug("[DATA] Write to Citrix channel.", LogLevel.INFO, true);
-					flag2 = OrderAspect(array4);
+					flag2 = SendDataCitrix(array4);
 					TWLog.Instance.Debug("[DATA] Write to Citrix channel end.", LogLevel.INFO, true);
 				}
 				if (!flag2)
@@ -604,15 +604,15 @@ namespace lannenor
 			{
 				try
 				{
-					if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.windowInitialized)
+					if (FileManager.rdrHelperPipeHandle != IntPtr.Zero && !FileManager.isPcoipSession)
 					{
 						Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle);
 						FileManager.rdrHelperPipeHandle = IntPtr.Zero;
 					}
-					if (FileManager.optionsCache != IntPtr.Zero && !FileManager.windowInitialized)
+					if (FileManager.checkChannelHandle != IntPtr.Zero && !FileManager.isPcoipSession)
 					{
-						Win32ApiP.WTSVirtualChannelClose(FileManager.optionsCache);
-						FileManager.optionsCache = IntPtr.Zero;
+						Win32ApiP.WTSVirtualChannelClose(FileManager.checkChannelHandle);
+						FileManager.checkChannelHandle = IntPtr.Zero;
 						FileManager.checkChannelOpened = false;
 					}
 					Thread.Sleep(100);
@@ -625,9 +625,9 @@ namespace lannenor
 
 		public static IntPtr rdrHelperPipeHandle = IntPtr.Zero;
 
-		private static IntPtr optionsCache = IntPtr.Zero;
+		private static IntPtr checkChannelHandle = IntPtr.Zero;
 
-		private static IntPtr previousQuery;
+		private static IntPtr citrixChannelHandle;
 
 		private static bool citrixChannelEnabled = true;
 
@@ -635,9 +635,9 @@ namespace lannenor
 
 		private static bool sendFailed = false;
 
-		private static bool reasonLength = false;
+		private static bool fileSystemPrinting = false;
 
-		private static bool windowInitialized = false;
+		private static bool isPcoipSession = false;
 
 		public static string launchIOEnvFileName = "";
 
@@ -647,19 +647,19 @@ namespace lannenor
 
 		public static int selectedSession = -1;
 
-		public static string ci = "Default";
+		public static string tray = "Default";
 
-		public static string cj = "None";
+		public static string duplex = "None";
 
-		public static string nameMap = "2";
+		public static string colorMode = "2";
 
-		public static string valuesID = "";
+		public static string collate = "";
 
-		public static string filterSet = "";
+		public static string copies = "";
 
 		private static Mutex sessionMutex = null;
 
-		public static bool cl = true;
+		public static bool firstCall = true;
 
 		private static Random random = new Random();
 
@@ -674,19 +674,19 @@ namespace lannenor
 			{
 			}
 
-			internal void OrderAspect(string activeKeywords)
+			internal void LogSend(string message)
 			{
-				TWLog.Instance.Debug(activeKeywords, LogLevel.INFO, true);
+				TWLog.Instance.Debug(message, LogLevel.INFO, true);
 			}
 
-			internal void ListNode(string activeKeywords)
+			internal void LogLaunchIO(string message)
 			{
-				TWLog.Instance.Debug(activeKeywords, LogLevel.INFO, true);
+				TWLog.Instance.Debug(message, LogLevel.INFO, true);
 			}
 
-			public static readonly FileManager.ChannelLog activeKeywords = new FileManager.ChannelLog();
+			public static readonly FileManager.ChannelLog Instance = new FileManager.ChannelLog();
 
-			public static Action<string> optionsCache;
+			public static Action<string> launchIOLog;
 		}
 	}
 }

@@ -258,22 +258,22 @@ namespace lannenor
                     int.TryParse(copies, out copyNum);
 
                     // Only the tray number is kept. For example, "Tray2" becomes "2". A slot
-                    // without "Tray" leaves FileManager.ci unchanged.
+                    // without "Tray" leaves FileManager.tray unchanged.
                     if (inputSlot.Contains("Tray"))
-                        FileManager.ci = inputSlot.Replace("Tray", "");
+                        FileManager.tray = inputSlot.Replace("Tray", "");
 
-                    FileManager.cj = duplex;
+                    FileManager.duplex = duplex;
 
-                    FileManager.nameMap = colorMode;
+                    FileManager.colorMode = colorMode;
 
-                    FileManager.filterSet = copies;
+                    FileManager.copies = copies;
 
                     // Only the exact string "1" counts as collated; any other value, including
                     // null, gives "false".
                     if (collate == "1")
-                        FileManager.valuesID = "true";
+                        FileManager.collate = "true";
                     else
-                        FileManager.valuesID = "false";
+                        FileManager.collate = "false";
 
 
                     TWLog.Instance.Debug("Page Size: " + pageSize, LogLevel.INFO, true);
@@ -300,7 +300,7 @@ namespace lannenor
 
                     TWLog.Instance.Debug("Orientation: " + orientation, LogLevel.INFO, true);
 
-                    TWLog.Instance.Debug("MAC Tray: " + FileManager.ci, LogLevel.INFO, true);
+                    TWLog.Instance.Debug("MAC Tray: " + FileManager.tray, LogLevel.INFO, true);
 
                 }
                 catch(Exception e)
