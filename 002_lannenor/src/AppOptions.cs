@@ -26,11 +26,11 @@ namespace lannenor
     class AppOptions
     {
         private const int activeKeywords = 8;
-        private bool phrase;
+        private bool _jpegCompression;
         private bool _keepEmfFile;
-        private bool reasonLength;
-        private bool windowInitialized;
-        private bool nameMap;
+        private bool _saveSpoolCopy;
+        private bool _spoolReadCompleted;
+        private bool _isSpoolerJob;
         private FileStream _writeStream;
         private FileStream _readStream;
         private Queue _metafileQueue = new Queue();
@@ -46,46 +46,46 @@ namespace lannenor
         private SevenZipCompressor _compressor = new SevenZipCompressor();
         private List<IconTree.OptionsService> _sentFontsToClient = new List<IconTree.OptionsService>();
 
-        public AppOptions(string activeKeywords, bool optionsCache)
+        public AppOptions(string printerMode, bool isSpoolerJob)
         {
-            _printerMode = activeKeywords;
-            nameMap = optionsCache;
+            _printerMode = printerMode;
+            _isSpoolerJob = isSpoolerJob;
         }
 
         private AppOptions()
         { }
 
         [DllImport("PrintHelper.dll", EntryPoint = "ReadSpoolFileFromPP")]
-        public static extern void OrderAspect(StringBuilder activeKeywords, PackageTable optionsCache);
+        public static extern void ReadSpoolFileFromPP(StringBuilder pipeName, PackageTable callback);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void PackageTable(IntPtr value, int size);
 
-        private void OrderAspect(object activeKeywords, object optionsCache)
+        private void ReadSpoolFromPrinter(object printer, object jobId)
         {
             try
             {
-                NativeMethods.SpoolDataCallback tableInfo = new NativeMethods.SpoolDataCallback(this.OrderAspect);
+                NativeMethods.SpoolDataCallback tableInfo = new NativeMethods.SpoolDataCallback(this.SpoolDataReceived);
                 StringBuilder printerName = new StringBuilder();
-                printerName.Append((string)activeKeywords);
-                NativeMethods.ReadSpoolFile(printerName, int.Parse((string)optionsCache), tableInfo);
+                printerName.Append((string)printer);
+                NativeMethods.ReadSpoolFile(printerName, int.Parse((string)jobId), tableInfo);
             }
             catch (Exception ex)
             {
                 _gotReadSpoolComplete.Set();
-                windowInitialized = true;
+                _spoolReadCompleted = true;
                 System.Windows.Forms.MessageBox.Show(ex.ToString());
             }
         }
 
         //synchronous method
-        private void OrderAspect(int activeKeywords, string optionsCache)
+        private void ClearPrintJob(int jobId, string printerName)
         {
             try
             {
-                DeleteEMFSpoolFiles(activeKeywords, optionsCache);
+                DeleteEMFSpoolFiles(jobId, printerName);
 
-                windowInitialized = true;
+                _spoolReadCompleted = true;
 
                 _writeStream.Close();
                 _readStream.Close();
@@ -104,38 +104,38 @@ namespace lannenor
             catch (Exception) { }
         }
 
-        public static void DeleteEMFSpoolFiles(int activeKeywords, string optionsCache)
+        public static void DeleteEMFSpoolFiles(int jobId, string printerName)
         {
             try
             {
-                TWLog.Instance.Debug("PrinterSpoolHandler -> ClearPrinterJobFromQueue called for job " + activeKeywords + " on " + optionsCache + ".", LogLevel.INFO, true);
+                TWLog.Instance.Debug("PrinterSpoolHandler -> ClearPrinterJobFromQueue called for job " + jobId + " on " + printerName + ".", LogLevel.INFO, true);
 
-                IntPtr previousQuery = IntPtr.Zero;
+                IntPtr printerHandle = IntPtr.Zero;
 
-                NativeMethods.PrinterDefaults reasonLength = new NativeMethods.PrinterDefaults();
+                NativeMethods.PrinterDefaults defaults = new NativeMethods.PrinterDefaults();
 
-                if (NativeMethods.OpenPrinter(optionsCache, out previousQuery, ref reasonLength))
+                if (NativeMethods.OpenPrinter(printerName, out printerHandle, ref defaults))
                 {
                     // Tries up to 30 times, 200 ms apart, so about 6 seconds in all. It stops
                     // early once the job size query returns 0 or less, which is taken to mean the
                     // job has left the queue.
                     for (int i = 1; i <= 30; i++)
                     {
-                        int windowInitialized = 0;
-                        NativeMethods.GetJob(previousQuery, activeKeywords, 1, IntPtr.Zero, 0, out windowInitialized);
-                        if (windowInitialized <= 0)
+                        int jobSize = 0;
+                        NativeMethods.GetJob(printerHandle, jobId, 1, IntPtr.Zero, 0, out jobSize);
+                        if (jobSize <= 0)
                             break;
 
-                        bool bSetJob = NativeMethods.SetJob(previousQuery, activeKeywords, 0, IntPtr.Zero, NativeMethods.JobControl.Delete);
-                        TWLog.Instance.Debug("PrinterSpoolHandler -> ClearPrinterJobFromQueue called (" + i + ") for job " + activeKeywords + " on " + optionsCache + ", set job delete: " + Marshal.GetLastWin32Error() + ", bSetJob: " + bSetJob.ToString() + ", jobSize: " + windowInitialized, LogLevel.INFO, true);
+                        bool bSetJob = NativeMethods.SetJob(printerHandle, jobId, 0, IntPtr.Zero, NativeMethods.JobControl.Delete);
+                        TWLog.Instance.Debug("PrinterSpoolHandler -> ClearPrinterJobFromQueue called (" + i + ") for job " + jobId + " on " + printerName + ", set job delete: " + Marshal.GetLastWin32Error() + ", bSetJob: " + bSetJob.ToString() + ", jobSize: " + jobSize, LogLevel.INFO, true);
                         Thread.Sleep(200);
                     }
 
                     //remember to close printer
-                    NativeMethods.ClosePrinter(previousQuery);
+                    NativeMethods.ClosePrinter(printerHandle);
                 }
                 else
-                    TWLog.Instance.Debug("PrinterSpoolHandler -> Unable to open printer for job " + activeKeywords + " on " + optionsCache + ".", LogLevel.INFO, true);
+                    TWLog.Instance.Debug("PrinterSpoolHandler -> Unable to open printer for job " + jobId + " on " + printerName + ".", LogLevel.INFO, true);
             }
             catch (Exception ex)
             {
@@ -143,15 +143,15 @@ namespace lannenor
             }
         }
 
-        private void OrderAspect(object activeKeywords)
+        private void ReadSpoolFromPipe(object pipeName)
         {
             try
             {
-                PackageTable tableInfo = new PackageTable(this.ListNode);//callback;
+                PackageTable tableInfo = new PackageTable(this.PipeDataReceived);//callback;
 
                 StringBuilder printerName = new StringBuilder();
-                printerName.Append((string)activeKeywords);
-                OrderAspect(printerName, tableInfo);
+                printerName.Append((string)pipeName);
+                ReadSpoolFileFromPP(printerName, tableInfo);
             }
             catch (Exception ex)
             {
@@ -178,8 +178,8 @@ namespace lannenor
         public void SetTSPrintDriverVariables()
         {
             // Only in pipe mode is the spool file created and the reader started here. The
-            // processing method skips those steps when nameMap is set.
-            if (nameMap)
+            // processing method skips those steps when _isSpoolerJob is set.
+            if (_isSpoolerJob)
             {
                 string tempFile = Guid.NewGuid().ToString();
                 // A GUID name keeps concurrent jobs from sharing a spool file.
@@ -187,18 +187,18 @@ namespace lannenor
 
                 _writeStream = new FileStream(_spoolFile, FileMode.Append, FileAccess.Write, FileShare.Read);
 
-                windowInitialized = false;
+                _spoolReadCompleted = false;
 
                 TWLog.Instance.Debug("Read from printer -> starting native read spool thread", LogLevel.INFO, true);
                 string pipeName = "\\\\.\\pipe\\tsprintpp_" + Environment.GetEnvironmentVariable("SPOOL_ID");
-                Thread readThread = new Thread(new ThreadStart(() => OrderAspect((object)pipeName)));
+                Thread readThread = new Thread(new ThreadStart(() => ReadSpoolFromPipe((object)pipeName)));
                 readThread.Start();
                 TWLog.Instance.Debug("Read from printer -> native read spool thread started", LogLevel.INFO, true);
             }
         }
 
 
-        internal void ProcessTSPrintRDR(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
+        internal void ProcessTSPrintRDR(string printerName, string networkPrinterName, string jobId, string documentName, string devModeFile, string spoolFilePath, int sessionId)
         {
             try
             {
@@ -208,7 +208,7 @@ namespace lannenor
                 _readSpoolComplete.WaitOne();
 
 
-                reasonLength = Program.GetSafeFilename(reasonLength);
+                documentName = Program.GetSafeFilename(documentName);
 
                 try
                 {
@@ -218,7 +218,7 @@ namespace lannenor
                 catch (Exception) { }
 
 
-                ConfigLoader.LoadInstance(valuesID, 3);
+                ConfigLoader.LoadInstance(sessionId, 3);
                 string clientVersion = ConfigLoader.GetInstance().GetClientVersion();
 
                 TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + clientVersion, LogLevel.INFO, true);
@@ -234,11 +234,11 @@ namespace lannenor
                     byte[] userToken = Encoding.ASCII.GetBytes(FileManager.GetVersionAndHash());
                     ConfigLoader.GetInstance().SendUserToken(jobID, userToken);
 
-                    ConfigLoader.GetInstance().SetPrinterFunction(jobID, activeKeywords, GetPrinterType(activeKeywords), SolutionOptions.RawJob);
+                    ConfigLoader.GetInstance().SetPrinterFunction(jobID, printerName, GetPrinterType(printerName), SolutionOptions.RawJob);
 
                     //send job name
                     TWLog.Instance.Debug("Read from printer -> sending document name to client", LogLevel.INFO, true);
-                    byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
+                    byte[] docName = Encoding.ASCII.GetBytes(documentName);
                     ConfigLoader.GetInstance().SetDocumentName(jobID, docName, SolutionOptions.RawJob);
 
                     //send raw job to client
@@ -249,19 +249,19 @@ namespace lannenor
                 else
                 {
                     //client version 2.0.7.8 and older - compatibility
-                    switch (GetPrinterType(activeKeywords))
+                    switch (GetPrinterType(printerName))
                     {
                         case 1:
                             FileManager.SendCommand("defaulttext", "49#6%$9$3!1#%");
-                            FileManager.LaunchIO(_spoolFile, reasonLength + ".txt");
+                            FileManager.LaunchIO(_spoolFile, documentName + ".txt");
                             break;
                         case 2:
                             FileManager.SendCommand("printdialogtext", "49#6%$9$3!1#%");
-                            FileManager.LaunchIO(_spoolFile, reasonLength + ".txt");
+                            FileManager.LaunchIO(_spoolFile, documentName + ".txt");
                             break;
                         case 3:
-                            FileManager.SendCommand("userdefinedtextter" + activeKeywords, "49#6%$9$3!1#%");
-                            FileManager.LaunchIO(_spoolFile, reasonLength + ".txt");
+                            FileManager.SendCommand("userdefinedtextter" + printerName, "49#6%$9$3!1#%");
+                            FileManager.LaunchIO(_spoolFile, documentName + ".txt");
                             break;
                     }
                 }
@@ -292,10 +292,9 @@ namespace lannenor
             TWLog.Instance.Debug("Processing raw job completed.", LogLevel.INFO, true);
         }
 
-        public unsafe void ProcessTSPrintEMF(string activeKeywords, string optionsCache, string previousQuery, string reasonLength, string windowInitialized, string nameMap, int valuesID)
+        public unsafe void ProcessTSPrintEMF(string printerName, string networkPrinterName, string jobId, string documentName, string devModeFile, string spoolFilePath, int sessionId)
         {
-            string printerName = activeKeywords;
-            TWLog.Instance.Debug("Read from printer -> Printer name: " + printerName + ", Job ID: " + previousQuery + ", Document name: " + reasonLength + ", DevMode file: " + windowInitialized, LogLevel.INFO, true);
+            TWLog.Instance.Debug("Read from printer -> Printer name: " + printerName + ", Job ID: " + jobId + ", Document name: " + documentName + ", DevMode file: " + devModeFile, LogLevel.INFO, true);
             byte[] devModeFromPrinter = new byte[0];
             int jobID;
             bool sentFirstToClient;
@@ -303,7 +302,7 @@ namespace lannenor
             bool isXPS;
             bool sentSizeInChars;
             string clientFontList;
-            if (!this.nameMap)
+            if (!this._isSpoolerJob)
             {
                 string tempFile = Guid.NewGuid().ToString();
                 _spoolFile = Path.GetTempPath() + "\\" + tempFile + ".tsp";
@@ -317,14 +316,14 @@ namespace lannenor
             _readStream = new FileStream(_spoolFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
 
-            if (!this.nameMap)
+            if (!this._isSpoolerJob)
             {
-                this.windowInitialized = false;
+                this._spoolReadCompleted = false;
 
                 TWLog.Instance.Debug("Read from printer -> starting native read spool thread", LogLevel.INFO, true);
                 // The reader thread is started only after both streams exist, because its callback
                 // writes through _writeStream.
-                Thread readThread = new Thread(new ThreadStart(() => OrderAspect((object)printerName, (object)previousQuery)));
+                Thread readThread = new Thread(new ThreadStart(() => ReadSpoolFromPrinter((object)printerName, (object)jobId)));
                 readThread.Start();
                 TWLog.Instance.Debug("Read from printer -> native read spool thread started", LogLevel.INFO, true);
             }
@@ -344,7 +343,7 @@ namespace lannenor
             try
             {
                 TWLog.Instance.Debug("Read from printer -> loading registry settings", LogLevel.INFO, true);
-                LoadResource();
+                LoadRegistrySettings();
 
                 NativeMethods.HelperCode type = NativeMethods.HelperCode.Code0;
                 int size = 0;
@@ -357,7 +356,7 @@ namespace lannenor
                     // The loop may only stop when every written byte has been consumed and the
                     // writer has signalled the end of data. Until then, reaching end of file just
                     // means the writer has not caught up yet.
-                    if (_readStream.Position >= _readStream.Length && this.windowInitialized)
+                    if (_readStream.Position >= _readStream.Length && this._spoolReadCompleted)
                         break;
 
                     byte[] iTypeAndSize = new byte[8];
@@ -369,7 +368,7 @@ namespace lannenor
                     if (bytesRead < 8)
                     {
                         _readStream.Seek(_readStream.Position - bytesRead, SeekOrigin.Begin);
-                        if (this.windowInitialized)
+                        if (this._spoolReadCompleted)
                         {
                             TWLog.Instance.Debug("Stopping read from spool file (1). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, LogLevel.INFO, true);
                             break;
@@ -384,7 +383,7 @@ namespace lannenor
                     // setup messages below are sent only once, before the first record is handled.
                     if (!sentSizeInChars)
                     {
-                        if (OrderAspect(ref iTypeAndSize))
+                        if (IsXps(ref iTypeAndSize))
                         {
                             TWLog.Instance.Debug("Spool file is in XPS format.", LogLevel.INFO, true);
                             isXPS = true;
@@ -397,7 +396,7 @@ namespace lannenor
                     // jobID.
                     if (!sentSizeInChars)
                     {
-                        ConfigLoader.LoadInstance(valuesID, 3);
+                        ConfigLoader.LoadInstance(sessionId, 3);
                         TWLog.Instance.Debug("Read from printer -> TSPrint Client version: " + ConfigLoader.GetInstance().GetClientVersion(), LogLevel.INFO, true);
 
                         //send user token
@@ -407,23 +406,23 @@ namespace lannenor
                         clientFontList = ConfigLoader.GetInstance().GetClientFontList();
 
                         // In this printer mode the job goes to the client printer named in the
-                        // printer's LocalPrinterName data, using type 5. A non-empty optionsCache
+                        // printer's LocalPrinterName data, using type 5. A non-empty networkPrinterName
                         // selects type 4. Otherwise the type comes from GetPrinterType.
                         if (_printerMode.Trim().Equals("TSPrintRDR"))
                         {
-                            string printerMapped = OrderAspect(printerName);
+                            string printerMapped = GetLocalPrinterName(printerName);
                             TWLog.Instance.Debug("Print to mapped printer: " + printerMapped, LogLevel.INFO, true);
                             ConfigLoader.GetInstance().SetPrinterFunction(jobID, printerMapped, (ushort)5, SolutionOptions.EmfJob);
                         }
-                        else if (optionsCache.Trim().Length > 0)
-                            ConfigLoader.GetInstance().SetPrinterFunction(jobID, optionsCache, (ushort)4, SolutionOptions.EmfJob);
+                        else if (networkPrinterName.Trim().Length > 0)
+                            ConfigLoader.GetInstance().SetPrinterFunction(jobID, networkPrinterName, (ushort)4, SolutionOptions.EmfJob);
                         else
                             ConfigLoader.GetInstance().SetPrinterFunction(jobID, printerName, GetPrinterType(printerName), SolutionOptions.EmfJob);
 
 
                         //send compression settings
                         TWLog.Instance.Debug("Read from printer -> sending jpeg compression settings to client", LogLevel.INFO, true);
-                        ConfigLoader.GetInstance().SetJpegCompression(jobID, phrase);
+                        ConfigLoader.GetInstance().SetJpegCompression(jobID, _jpegCompression);
                         TWLog.Instance.Debug("Read from printer -> jpeg compression settings to client sent", LogLevel.INFO, true);
 
                         TWLog.Instance.Debug("Read from printer -> sending  zip compression settings to client", LogLevel.INFO, true);
@@ -432,7 +431,7 @@ namespace lannenor
 
                         //send job name
                         TWLog.Instance.Debug("Read from printer -> sending document name to client", LogLevel.INFO, true);
-                        byte[] docName = Encoding.ASCII.GetBytes(reasonLength);
+                        byte[] docName = Encoding.ASCII.GetBytes(documentName);
                         ConfigLoader.GetInstance().SetDocumentName(jobID, docName, SolutionOptions.EmfJob);
                     }
 
@@ -450,7 +449,7 @@ namespace lannenor
                     if (_readStream.Length - _readStream.Position < size)
                     {
                         //seek back if nothing can be read and print job is not completed
-                        if (this.windowInitialized)
+                        if (this._spoolReadCompleted)
                         {
                             TWLog.Instance.Debug("Stopping read from spool file (2). _readStream.Length - _readStream.Position: " + (_readStream.Length - _readStream.Position) + ", iSize: " + size + ", iType: " + type, LogLevel.INFO, true);
                             break;
@@ -499,11 +498,11 @@ namespace lannenor
                             byte[] serializedData = emfFile;
 
                             PackageService unSerializer = new PackageService();
-                            Hashtable fonts = unSerializer.OrderAspect(ref serializedData);
+                            Hashtable fonts = unSerializer.GetFonts(ref serializedData);
 
                             // Fonts used by the page are sent before the page itself, so they are
                             // already on the client when the page arrives.
-                            OrderAspect(jobID, clientFontList, fonts);
+                            SendFonts(jobID, clientFontList, fonts);
 
                             if (_keepEmfFile)
                             {
@@ -513,7 +512,7 @@ namespace lannenor
                             // If the native JPEG step returns anything but 0, the original
                             // uncompressed page is sent instead, so a compression failure never
                             // drops a page.
-                            if (phrase)
+                            if (_jpegCompression)
                             {
                                 //JpegCompressionQuality
                                 string tempFileO = Path.GetTempPath() + "\\" + emfName + ".emf";
@@ -557,9 +556,9 @@ namespace lannenor
                             string tempFile = Path.GetTempPath() + "\\" + emfName + ".emfc";
 
                             if (_trimLeft)
-                                OrderAspect(tempFile, serializedData, _zipCompressionLevel, _zipCompressionType);
+                                CompressToFile(tempFile, serializedData, _zipCompressionLevel, _zipCompressionType);
                             else
-                                ListNode(tempFile, serializedData);
+                                WriteToFile(tempFile, serializedData);
 
                             // Pages go out one step behind. Each compressed page is queued and
                             // only sent once the next page exists. That way the first page can
@@ -581,22 +580,22 @@ namespace lannenor
                                     TWLog.Instance.Debug("emfdevmode sending for Job ID: " + jobID, LogLevel.INFO, true);
 
                                     // Devmode source, in order of preference: the one embedded in
-                                    // the spool, then the file whose path is in windowInitialized,
+                                    // the spool, then the file whose path is in devModeFile,
                                     // then an empty array. An empty message is still sent so the
                                     // client always receives a devmode message before the first
                                     // page.
                                     if (devModeFromPrinter != null && devModeFromPrinter.Length > 0)
                                     {
                                         if (!_printerMode.Trim().Equals("TSPrintRDR"))
-                                            OrderAspect(printerName, ref devModeFromPrinter);
+                                            SetPaperSize(printerName, ref devModeFromPrinter);
 
                                         ConfigLoader.GetInstance().SendDevMode(jobID, devModeFromPrinter);
                                     }
-                                    else if (File.Exists(windowInitialized))
+                                    else if (File.Exists(devModeFile))
                                     {
-                                        byte[] devMode = File.ReadAllBytes(windowInitialized);
+                                        byte[] devMode = File.ReadAllBytes(devModeFile);
                                         if (!_printerMode.Trim().Equals("TSPrintRDR"))
-                                            OrderAspect(printerName, ref devMode);
+                                            SetPaperSize(printerName, ref devMode);
 
                                         ConfigLoader.GetInstance().SendDevMode(jobID, devMode);
                                     }
@@ -692,8 +691,8 @@ namespace lannenor
 
                     TWLog.Instance.Debug("Read from printer -> received XPS event, printing to client XPS printer...", LogLevel.INFO, true);
 
-                    if (optionsCache.Trim().Length > 0)
-                        FileManager.SendCommand("networkprinterxps<$PN$>" + optionsCache, "49#6%$9$3!1#%");
+                    if (networkPrinterName.Trim().Length > 0)
+                        FileManager.SendCommand("networkprinterxps<$PN$>" + networkPrinterName, "49#6%$9$3!1#%");
                     else
                     {
                         switch (GetPrinterType(printerName))
@@ -711,7 +710,7 @@ namespace lannenor
                     }
 
                     FileManager.SendCommand("printpropertiesx", "49#6%$9$3!1#%");
-                    FileManager.LaunchIO(_spoolFile, reasonLength + ".xps");
+                    FileManager.LaunchIO(_spoolFile, documentName + ".xps");
                 }
                 else
                 {
@@ -727,15 +726,15 @@ namespace lannenor
                             if (devModeFromPrinter != null && devModeFromPrinter.Length > 0)
                             {
                                 if (!_printerMode.Trim().Equals("TSPrintRDR"))
-                                    OrderAspect(printerName, ref devModeFromPrinter);
+                                    SetPaperSize(printerName, ref devModeFromPrinter);
 
                                 ConfigLoader.GetInstance().SendDevMode(jobID, devModeFromPrinter);
                             }
-                            else if (File.Exists(windowInitialized))
+                            else if (File.Exists(devModeFile))
                             {
-                                byte[] devMode = File.ReadAllBytes(windowInitialized);
+                                byte[] devMode = File.ReadAllBytes(devModeFile);
                                 if (!_printerMode.Trim().Equals("TSPrintRDR"))
-                                    OrderAspect(printerName, ref devMode);
+                                    SetPaperSize(printerName, ref devMode);
 
                                 ConfigLoader.GetInstance().SendDevMode(jobID, devMode);
                                 TWLog.Instance.Debug("emfdevmode message sent for Job ID: " + jobID, LogLevel.INFO, true);
@@ -774,7 +773,7 @@ namespace lannenor
                 }
 
                 //save job to disk
-                if (this.reasonLength)
+                if (this._saveSpoolCopy)
                 {
                     try
                     {
@@ -793,16 +792,16 @@ namespace lannenor
                 }
 
                 // Runs after the job has been forwarded, whether it went out as EMF or as XPS.
-                // previousQuery must be an integer job ID, or int.Parse throws.
-                int printJobID = int.Parse(previousQuery);
-                OrderAspect(printJobID, printerName);
+                // jobId must be an integer job ID, or int.Parse throws.
+                int printJobID = int.Parse(jobId);
+                ClearPrintJob(printJobID, printerName);
             }
             catch (MenuItemProvider)
             {
                 // The job is also removed from the local queue on a client communication error, so
                 // it does not stay stuck in the queue.
-                int printJobID = int.Parse(previousQuery);
-                OrderAspect(printJobID, printerName);
+                int printJobID = int.Parse(jobId);
+                ClearPrintJob(printJobID, printerName);
 
                 TWLog.Instance.Debug("A client communication error occurred. Dialog begin.", LogLevel.INFO, true);
                 ConfigEventArgs errorDlg = new ConfigEventArgs("A client communication error occurred. Please check if you have latest TSPrint Client installed on client machine.Please contact our support department for more help:\n\nsupport@quarorio.com");
@@ -840,9 +839,9 @@ namespace lannenor
             }
         }
 
-        private string OrderAspect(string activeKeywords)
+        private string GetLocalPrinterName(string printer)
         {
-            string printerName = activeKeywords;
+            string printerName = printer;
 
             uint pdwNeeded = 0;
             uint pcchValueNeeded = 0;
@@ -852,7 +851,7 @@ namespace lannenor
             NativeMethods.PrinterDefaults fieldData = new NativeMethods.PrinterDefaults();
             fieldData.DesiredAccess = 983052;
 
-            if (NativeMethods.OpenPrinter(activeKeywords, out nPrinter, ref fieldData))
+            if (NativeMethods.OpenPrinter(printer, out nPrinter, ref fieldData))
             {
                 // Two-call pattern. The first call asks for the required size. 234 is
                 // ERROR_MORE_DATA, which is the expected result when the buffer is too small. On
@@ -876,18 +875,18 @@ namespace lannenor
             return printerName;
         }
 
-        private void OrderAspect(string activeKeywords, ref byte[] optionsCache)
+        private void SetPaperSize(string printerName, ref byte[] devMode)
         {
             try
             {
                 System.Drawing.Printing.PrinterSettings printSettings = new System.Drawing.Printing.PrinterSettings();
-                printSettings.PrinterName = activeKeywords;
+                printSettings.PrinterName = printerName;
 
                 NativeMethods.DevMode changeDevMode = new NativeMethods.DevMode();
 
                 //copy our DevMode structure into unmanaged memory    
-                IntPtr ptrToStruct = Marshal.AllocHGlobal(optionsCache.Length);
-                Marshal.Copy(optionsCache, 0, ptrToStruct, optionsCache.Length);
+                IntPtr ptrToStruct = Marshal.AllocHGlobal(devMode.Length);
+                Marshal.Copy(devMode, 0, ptrToStruct, devMode.Length);
                 // The devmode bytes must be at least as large as the structure for this copy to be
                 // valid. The same buffer length is reused when writing the structure back.
                 Marshal.PtrToStructure(ptrToStruct, changeDevMode);
@@ -922,9 +921,9 @@ namespace lannenor
                 }
 
                 //Transfer structure to unmanged buffer
-                ptrToStruct = Marshal.AllocHGlobal(optionsCache.Length);
+                ptrToStruct = Marshal.AllocHGlobal(devMode.Length);
                 Marshal.StructureToPtr(changeDevMode, ptrToStruct, true);
-                Marshal.Copy(ptrToStruct, optionsCache, 0, optionsCache.Length);
+                Marshal.Copy(ptrToStruct, devMode, 0, devMode.Length);
                 Marshal.FreeHGlobal(ptrToStruct);
             }
             catch (Exception ex)
@@ -933,45 +932,45 @@ namespace lannenor
             }
         }
 
-        private byte[] OrderAspect(IconTree.OptionsService activeKeywords)
+        private byte[] FontToBytes(IconTree.OptionsService font)
         {
-            int size = Marshal.SizeOf(activeKeywords);
+            int size = Marshal.SizeOf(font);
             byte[] arr = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(activeKeywords, ptr, true);
+            Marshal.StructureToPtr(font, ptr, true);
             Marshal.Copy(ptr, arr, 0, size);
             Marshal.FreeHGlobal(ptr);
             return arr;
         }
 
-        private void OrderAspect(int activeKeywords, string optionsCache, Hashtable previousQuery)
+        private void SendFonts(int jobId, string clientFontList, Hashtable fonts)
         {
             try
             {
-                IEnumerator enumerator = previousQuery.Keys.GetEnumerator();
+                IEnumerator enumerator = fonts.Keys.GetEnumerator();
                 while (enumerator.MoveNext())
                 {
                     string name = (string)enumerator.Current;
-                    IconTree.OptionsService fd = (IconTree.OptionsService)previousQuery[name];
+                    IconTree.OptionsService fd = (IconTree.OptionsService)fonts[name];
 
                     //font already sent to client
-                    if (OrderAspect(name, fd, optionsCache))
+                    if (IsFontOnClient(name, fd, clientFontList))
                         continue;
 
                     //send only fonts installed on this machine
                     if (IsFontInstalled(name))
                     {
-                        if (!LoadResource(fd))
+                        if (!IsFontSent(fd))
                         {
                             byte[] fontFile = new byte[0];
-                            IconTree.OrderAspect(name, ref fontFile, fd);
+                            IconTree.ReadFontFile(name, ref fontFile, fd);
 
-                            string base64 = OrderAspect(fontFile);
+                            string base64 = GetMD5(fontFile);
 
                             //only send if this font has not been sent already
-                            if (!OrderAspect(base64, optionsCache))
+                            if (!IsHashInFontList(base64, clientFontList))
                             {
-                                byte[] fdBytes = this.OrderAspect(fd);
+                                byte[] fdBytes = this.FontToBytes(fd);
 
                                 byte[] fdSize = BitConverter.GetBytes(fdBytes.Length);
 
@@ -986,7 +985,7 @@ namespace lannenor
                                 {
                                     string tmpFileFont = Path.GetTempPath() + "\\" + Guid.NewGuid() + ".tmp";
 
-                                    this.OrderAspect(tmpFileFont, fileFontsToSend, _zipCompressionLevel, _zipCompressionType);
+                                    this.CompressToFile(tmpFileFont, fileFontsToSend, _zipCompressionLevel, _zipCompressionType);
 
                                     fileFontsToSend = File.ReadAllBytes(tmpFileFont);
 
@@ -1003,7 +1002,7 @@ namespace lannenor
 
                                 TWLog.Instance.Debug("sending font to client: " + name, LogLevel.INFO, true);
 
-                                ConfigLoader.GetInstance().SendJobFont(activeKeywords, fileFontsToSend);
+                                ConfigLoader.GetInstance().SendJobFont(jobId, fileFontsToSend);
 
                                 _sentFontsToClient.Add(fd);
                             }
@@ -1017,9 +1016,9 @@ namespace lannenor
             }
         }
 
-        private bool OrderAspect(string activeKeywords, string optionsCache)
+        private bool IsHashInFontList(string hash, string clientFontList)
         {
-            if (optionsCache.Contains("[FH]" + activeKeywords))
+            if (clientFontList.Contains("[FH]" + hash))
                 return true;
             else
                 return false;
@@ -1028,40 +1027,40 @@ namespace lannenor
         /// <summary>
         /// Returns an uppercase hex MD5 with no dashes, or "" for null.
         /// </summary>
-        private static string OrderAspect(byte[] activeKeywords)
+        private static string GetMD5(byte[] data)
         {
-            if (activeKeywords != null)
+            if (data != null)
             {
                 using (var md5 = MD5.Create())
                 {
-                    return ListNode(md5.ComputeHash(activeKeywords));
+                    return ToHex(md5.ComputeHash(data));
                 }
             }
             else
                 return "";
         }
 
-        private static string ListNode(byte[] activeKeywords)
+        private static string ToHex(byte[] bytes)
         {
-            return BitConverter.ToString(activeKeywords).Replace("-", "");
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
 
-        private bool OrderAspect(string activeKeywords, IconTree.OptionsService optionsCache, string previousQuery)
+        private bool IsFontOnClient(string name, IconTree.OptionsService font, string clientFontList)
         {
             string webFonts = "";
             // The client list is the name list, optionally followed by "[FID_LIST]" and the
             // structure list. Only the part before the marker is used for the name match.
-            if (previousQuery.Contains("[FID_LIST]"))
+            if (clientFontList.Contains("[FID_LIST]"))
             {
-                string[] tmp = Regex.Split(previousQuery, "\\[FID_LIST\\]");
+                string[] tmp = Regex.Split(clientFontList, "\\[FID_LIST\\]");
 
-                previousQuery = tmp[0];
+                clientFontList = tmp[0];
                 webFonts = tmp[1];
             }
 
-            if (!ListNode(activeKeywords, previousQuery))
+            if (!IsNameInList(name, clientFontList))
             {
-                if (!ListNode(activeKeywords, optionsCache, webFonts))
+                if (!IsFontStructInList(name, font, webFonts))
                     return false;
             }
 
@@ -1069,13 +1068,13 @@ namespace lannenor
         }
 
         //compare OptionsService structurs
-        private bool ListNode(string activeKeywords, IconTree.OptionsService optionsCache, string previousQuery)
+        private bool IsFontStructInList(string name, IconTree.OptionsService font, string fontList)
         {
             Regex regex = new Regex("\\[FID\\]");
 
             // Each [FID] entry starts with a Base64 structure, which may be followed by "[FH]" and
-            // a hash. Fonts match on the fu name, fp and windowInitialized fields.
-            string[] tmp = regex.Split(previousQuery);
+            // a hash. Fonts match on the lfFaceName, lfWeight and lfItalic fields.
+            string[] tmp = regex.Split(fontList);
 
             foreach (string fontService in tmp)
             {
@@ -1085,7 +1084,7 @@ namespace lannenor
                     string[] tmp1 = regex1.Split(fontService);
                     string ss = tmp1[0];
                     IconTree.OptionsService myFontStruct = ToFontStruct(Convert.FromBase64String(ss));
-                    if (myFontStruct.fu.Equals(activeKeywords) && myFontStruct.fp == optionsCache.fp && myFontStruct.windowInitialized == optionsCache.windowInitialized)
+                    if (myFontStruct.lfFaceName.Equals(name) && myFontStruct.lfWeight == font.lfWeight && myFontStruct.lfItalic == font.lfItalic)
                         return true;
                 }
             }
@@ -1093,7 +1092,7 @@ namespace lannenor
             return false;
         }
 
-        private static IconTree.OptionsService ToFontStruct(byte[] activeKeywords)
+        private static IconTree.OptionsService ToFontStruct(byte[] data)
         {
             IconTree.OptionsService myFontStruct1 = new IconTree.OptionsService();
 
@@ -1102,38 +1101,38 @@ namespace lannenor
 
             // Copies exactly the structure size from the input, so the decoded Base64 must be at
             // least that long.
-            Marshal.Copy(activeKeywords, 0, iPtrFontData, iFontDataSize);
+            Marshal.Copy(data, 0, iPtrFontData, iFontDataSize);
             myFontStruct1 = (IconTree.OptionsService)Marshal.PtrToStructure(iPtrFontData, myFontStruct1.GetType());
 
             Marshal.FreeHGlobal(iPtrFontData);
             return myFontStruct1;
         }
 
-        private bool ListNode(string activeKeywords, string optionsCache)
+        private bool IsNameInList(string name, string list)
         {
             // The name match is case-insensitive against every comma-separated entry.
-            string[] files = Regex.Split(optionsCache, ",");
+            string[] files = Regex.Split(list, ",");
 
             foreach (string s in files)
             {
-                if (s.ToLower().Equals(activeKeywords.ToLower()))
+                if (s.ToLower().Equals(name.ToLower()))
                     return true;
             }
 
             return false;
         }
 
-        private bool LoadResource(IconTree.OptionsService activeKeywords)
+        private bool IsFontSent(IconTree.OptionsService font)
         {
             // List.Contains compares the structures by value, so an identical font structure is
             // sent only once per instance.
-            if (_sentFontsToClient.Contains(activeKeywords))
+            if (_sentFontsToClient.Contains(font))
                 return true;
             else
                 return false;
         }
 
-        private bool IsFontInstalled(string activeKeywords)
+        private bool IsFontInstalled(string name)
         {
             InstalledFontCollection installedFonts = new InstalledFontCollection();
             FontFamily[] systemFonts = installedFonts.Families;
@@ -1141,7 +1140,7 @@ namespace lannenor
             foreach (FontFamily ff in systemFonts)
             {
                 // The family name comparison is exact and case-sensitive.
-                if (ff.Name.Equals(activeKeywords))
+                if (ff.Name.Equals(name))
                     return true;
             }
 
@@ -1154,17 +1153,17 @@ namespace lannenor
         /// typed records. The buffer must hold at least four bytes. The only caller passes the
         /// 8-byte record header.
         /// </summary>
-        private bool OrderAspect(ref byte[] activeKeywords)
+        private bool IsXps(ref byte[] header)
         {
-            if (activeKeywords[0] == 0x50 && activeKeywords[1] == 0x4B && activeKeywords[2] == 0x03 && activeKeywords[3] == 0x04)
+            if (header[0] == 0x50 && header[1] == 0x4B && header[2] == 0x03 && header[3] == 0x04)
                 return true;
             else
                 return false;
         }
 
-        private bool IsJobFinished(int activeKeywords, string optionsCache)
+        private bool IsJobFinished(int jobId, string printerName)
         {
-            NativeMethods.JobStatus jobStatus = GetJobStatus(activeKeywords, optionsCache);
+            NativeMethods.JobStatus jobStatus = GetJobStatus(jobId, printerName);
             if (jobStatus == NativeMethods.JobStatus.Deleted
                || jobStatus == NativeMethods.JobStatus.Printed
                || jobStatus == NativeMethods.JobStatus.Complete
@@ -1177,23 +1176,23 @@ namespace lannenor
             }
         }
 
-        private NativeMethods.JobStatus GetJobStatus(int activeKeywords, string optionsCache)
+        private NativeMethods.JobStatus GetJobStatus(int jobId, string printerName)
         {
             NativeMethods.JobStatus iStatus = NativeMethods.JobStatus.Spooling;
 
             IntPtr nPrinter = new IntPtr();
 
             NativeMethods.PrinterDefaults fieldData = new NativeMethods.PrinterDefaults();
-            if (NativeMethods.OpenPrinter(optionsCache, out nPrinter, ref fieldData))
+            if (NativeMethods.OpenPrinter(printerName, out nPrinter, ref fieldData))
             {
                 int cbNeeded = 0;
-                NativeMethods.GetJob(nPrinter, activeKeywords, 2, IntPtr.Zero, 0, out cbNeeded);
+                NativeMethods.GetJob(nPrinter, jobId, 2, IntPtr.Zero, 0, out cbNeeded);
                 // The first call only returns the needed size, and the second call fills the
                 // buffer.
                 if (cbNeeded > 0)
                 {
                     IntPtr ptrData = Marshal.AllocHGlobal(cbNeeded);
-                    NativeMethods.GetJob(nPrinter, activeKeywords, 2, ptrData, cbNeeded, out cbNeeded);
+                    NativeMethods.GetJob(nPrinter, jobId, 2, ptrData, cbNeeded, out cbNeeded);
                     iStatus = (NativeMethods.JobStatus)((NativeMethods.JobInfo2)Marshal.PtrToStructure(ptrData, typeof(NativeMethods.JobInfo2))).Status;
                     Marshal.FreeHGlobal(ptrData);
                 }
@@ -1220,16 +1219,16 @@ namespace lannenor
                 return programFilePath + "\\QuaroRio\\TSPrint Server\\printers.txt";
         }
 
-        private ushort GetPrinterType(string activeKeywords)
+        private ushort GetPrinterType(string printerName)
         {
-            if (activeKeywords == "TSPrint Printer")
+            if (printerName == "TSPrint Printer")
                 return 2;
-            else if (activeKeywords == "TSPrint Default")
+            else if (printerName == "TSPrint Default")
                 return 1;
             else
             {
                 FlpFile fxConfigFile = new FlpFile(GetPrintersFilePath());
-                string fxValue = fxConfigFile.GetValue("Printers", activeKeywords, "");
+                string fxValue = fxConfigFile.GetValue("Printers", printerName, "");
 
                 switch (fxValue)
                 {
@@ -1250,7 +1249,7 @@ namespace lannenor
         /// Registry overrides. When ZipCompression is missing or has another value, the current
         /// setting (default on) is kept. Other flags default to off.
         /// </summary>
-        private void LoadResource()
+        private void LoadRegistrySettings()
         {
             RegistryKey registryData = Registry.LocalMachine.OpenSubKey("Software\\QuaroRio\\TSPrint", false);
 
@@ -1258,15 +1257,15 @@ namespace lannenor
             {
                 //Check JpegCompression
                 if ((string)registryData.GetValue("JpegCompression") == "1")
-                    phrase = true;
+                    _jpegCompression = true;
                 else
-                    phrase = false;
+                    _jpegCompression = false;
 
                 //Check LoggingEnabled
                 if ((string)registryData.GetValue("LoggingEnabled") == "True")
-                    reasonLength = true;
+                    _saveSpoolCopy = true;
                 else
-                    reasonLength = false;
+                    _saveSpoolCopy = false;
 
                 //Check ZipCompression
                 if ((string)registryData.GetValue("ZipCompression") == "1")
@@ -1301,28 +1300,28 @@ namespace lannenor
 
 
 
-        private void OrderAspect(string activeKeywords, byte[] optionsCache, string previousQuery, string reasonLength)
+        private void CompressToFile(string filePath, byte[] data, string level, string method)
         {
             try
             {
-                Stream inMemStream = new MemoryStream(optionsCache);
+                Stream inMemStream = new MemoryStream(data);
 
                 // Unknown level names fall back to Fast, and unknown method names fall back to
                 // Lzma.
-                if (previousQuery == "Fast")
+                if (level == "Fast")
                     _compressor.CompressionLevel = SevenZip.CompressionLevel.Fast;
-                else if (previousQuery == "High")
+                else if (level == "High")
                     _compressor.CompressionLevel = SevenZip.CompressionLevel.High;
-                else if (previousQuery == "Low")
+                else if (level == "Low")
                     _compressor.CompressionLevel = SevenZip.CompressionLevel.Low;
-                else if (previousQuery == "None")
+                else if (level == "None")
                     _compressor.CompressionLevel = SevenZip.CompressionLevel.None;
-                else if (previousQuery == "Ultra")
+                else if (level == "Ultra")
                     _compressor.CompressionLevel = SevenZip.CompressionLevel.Ultra;
                 else
                     _compressor.CompressionLevel = SevenZip.CompressionLevel.Fast;
 
-                switch (reasonLength)
+                switch (method)
                 {
                     case "Copy":
                         _compressor.CompressionMethod = SevenZip.CompressionMethod.Copy;
@@ -1355,7 +1354,7 @@ namespace lannenor
 
                 // Append mode adds to any existing file at this path. Callers pass fresh GUID file
                 // names.
-                using (Stream fileStream = new FileStream(activeKeywords, FileMode.Append))
+                using (Stream fileStream = new FileStream(filePath, FileMode.Append))
                 {
                     _compressor.CompressStream(inMemStream, fileStream);
                 }
@@ -1363,25 +1362,25 @@ namespace lannenor
             }
             catch (Exception ex)
             {
-                TWLog.Instance.Debug("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, LogLevel.INFO, true);
+                TWLog.Instance.Debug("Exception while compressing file (" + filePath + "). Message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 
         /// <summary>
         /// The uncompressed path writes the bytes as they are, appending like the compressed path.
         /// </summary>
-        private void ListNode(string activeKeywords, byte[] optionsCache)
+        private void WriteToFile(string filePath, byte[] data)
         {
             try
             {
-                using (Stream fileStream = new FileStream(activeKeywords, FileMode.Append))
+                using (Stream fileStream = new FileStream(filePath, FileMode.Append))
                 {
-                    fileStream.Write(optionsCache, 0, optionsCache.Length);
+                    fileStream.Write(data, 0, data.Length);
                 }
             }
             catch (Exception ex)
             {
-                TWLog.Instance.Debug("Exception while compressing file (" + activeKeywords + "). Message: " + ex.Message, LogLevel.INFO, true);
+                TWLog.Instance.Debug("Exception while compressing file (" + filePath + "). Message: " + ex.Message, LogLevel.INFO, true);
             }
         }
 
@@ -1389,21 +1388,21 @@ namespace lannenor
         /// Callback for the per-job reader. A positive size appends that many bytes to the spool
         /// file. A negative size marks the end of data. A size of zero is ignored.
         /// </summary>
-        private void OrderAspect(IntPtr activeKeywords, int optionsCache)
+        private void SpoolDataReceived(IntPtr data, int size)
         {
-            if (optionsCache > 0)
+            if (size > 0)
             {
-                byte[] resultBuffer = new byte[optionsCache];
-                Marshal.Copy(activeKeywords, resultBuffer, 0, optionsCache);
+                byte[] resultBuffer = new byte[size];
+                Marshal.Copy(data, resultBuffer, 0, size);
                 _writeStream.Write(resultBuffer, 0, resultBuffer.Length);
                 _writeStream.Flush();
             }
-            else if (optionsCache < 0)
+            else if (size < 0)
             {
                 // The flag must be set so that the read loop, seeing a completed writer, ends at
                 // end of file instead of waiting.
                 _gotReadSpoolComplete.Set();
-                windowInitialized = true;
+                _spoolReadCompleted = true;
             }
         }
 
@@ -1411,21 +1410,21 @@ namespace lannenor
         /// Callback for the pipe reader. Same as the other callback, but the end of data also
         /// releases _readSpoolComplete, which PerformNormalIOAndEnvAction() and the raw path wait on.
         /// </summary>
-        private void ListNode(IntPtr activeKeywords, int optionsCache)
+        private void PipeDataReceived(IntPtr data, int size)
         {
-            if (optionsCache > 0)
+            if (size > 0)
             {
-                byte[] t = new byte[optionsCache];
-                Marshal.Copy(activeKeywords, t, 0, optionsCache);
+                byte[] t = new byte[size];
+                Marshal.Copy(data, t, 0, size);
                 _writeStream.Write(t, 0, t.Length);
                 _writeStream.Flush();
             }
 
-            if (optionsCache < 0)
+            if (size < 0)
             {
                 _readSpoolComplete.Set();
                 _gotReadSpoolComplete.Set();
-                windowInitialized = true;
+                _spoolReadCompleted = true;
             }
         }
     }

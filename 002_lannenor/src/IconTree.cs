@@ -10,8 +10,7 @@ namespace lannenor
     class IconTree
     {
         /// <summary>
-        /// The LOGFONTW of the page's font record: fu is the face name, fp the weight and
-        /// windowInitialized the italic flag.
+        /// The LOGFONTW of the page's font record.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct OptionsService
@@ -20,8 +19,8 @@ namespace lannenor
             public int lfWidth;
             public int lfEscapement;
             public int lfOrientation;
-            public int fp;
-            public byte windowInitialized;
+            public int lfWeight;
+            public byte lfItalic;
             public byte lfUnderline;
             public byte lfStrikeOut;
             public byte lfCharSet;
@@ -30,16 +29,16 @@ namespace lannenor
             public byte lfQuality;
             public byte lfPitchAndFamily;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-            public string fu;
+            public string lfFaceName;
         }
 
         /// <summary>
         /// Reads the file of the installed font that this machine's font configuration gives for
         /// the name.
         /// </summary>
-        public static void OrderAspect(string name, ref byte[] fontFile, OptionsService font)
+        public static void ReadFontFile(string name, ref byte[] fontFile, OptionsService font)
         {
-            ProcessStartInfo start = new ProcessStartInfo("fc-match", "-f \"%{file}\" \"" + name + ":weight=" + (font.fp >= 700 ? "bold" : "regular") + (font.windowInitialized != 0 ? ":slant=italic" : "") + "\"")
+            ProcessStartInfo start = new ProcessStartInfo("fc-match", "-f \"%{file}\" \"" + name + ":weight=" + (font.lfWeight >= 700 ? "bold" : "regular") + (font.lfItalic != 0 ? ":slant=italic" : "") + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true

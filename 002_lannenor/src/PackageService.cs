@@ -11,7 +11,7 @@ namespace lannenor
     {
         private const int EMR_EXTCREATEFONTINDIRECTW = 82;
 
-        public Hashtable OrderAspect(ref byte[] emf)
+        public Hashtable GetFonts(ref byte[] emf)
         {
             Hashtable fonts = new Hashtable();
             int size = Marshal.SizeOf(typeof(IconTree.OptionsService));
@@ -30,9 +30,9 @@ namespace lannenor
                     Marshal.Copy(emf, offset + 12, buffer, size);
                     IconTree.OptionsService font = (IconTree.OptionsService)Marshal.PtrToStructure(buffer, typeof(IconTree.OptionsService));
                     Marshal.FreeHGlobal(buffer);
-                    if (!fonts.ContainsKey(font.fu))
+                    if (!fonts.ContainsKey(font.lfFaceName))
                     {
-                        fonts.Add(font.fu, font);
+                        fonts.Add(font.lfFaceName, font);
                     }
                 }
                 offset += length;
