@@ -23,31 +23,30 @@ namespace lannenor
 
         private static char[] complete = new char[200];
 
-        private static String directItemsFor = "";
+        private static String pdfOutputFile = "";
 
-        private static String criticalClient = "";
+        private static String gsIncludePath = "";
 
-        private static String clientFilter = "";
+        private static String targetFile = "";
 
         public static string launchIOUserPwd = "";
         
         /// <summary>
-        /// Entry point for one job. The arguments are stored crosswise: the first becomes
-        /// criticalClient, the second becomes clientFilter (the plain-copy target and the base for
-        /// the ".1" and "Properties" names), and the third becomes directItemsFor (the PDF output
-        /// path). Any exception from the conversion is logged here and not rethrown.
+        /// Entry point for one job. The arguments are stored as gsIncludePath, targetFile (the
+        /// plain-copy target and the base for the ".1" and "Properties" names) and pdfOutputFile
+        /// (the PDF output path). Any exception from the conversion is logged here and not rethrown.
         /// </summary>
-        public static void RunGhostScriptDirectly(String BenchmarkMethod, String criticalClient, String clientFilter)
+        public static void RunGhostScriptDirectly(String gsIncludePath, String targetFile, String pdfOutputFile)
         {
-            GSBridge.criticalClient = BenchmarkMethod;
+            GSBridge.gsIncludePath = gsIncludePath;
 
-            directItemsFor = clientFilter;
+            GSBridge.pdfOutputFile = pdfOutputFile;
 
-            GSBridge.clientFilter = criticalClient;
+            GSBridge.targetFile = targetFile;
 
             try
             {
-                BusTransition();
+                ConvertJob();
 
             }
             catch (Exception reasonPhrase)
@@ -63,7 +62,7 @@ namespace lannenor
         /// Reads the stream to its end into an array of exactly the bytes read, and always closes
         /// the stream, even on failure. An empty stream gives a zero-length array.
         /// </summary>
-        public static byte[] OrderAspect(Stream BenchmarkMethod)
+        public static byte[] ReadToEnd(Stream BenchmarkMethod)
         {
             try
             {
@@ -128,7 +127,7 @@ namespace lannenor
         /// then turns PostScript into PDF or copies any other job unchanged. At the end, the
         /// options are appended to launchIOUserPwd.
         /// </summary>
-        private static void BusTransition()
+        private static void ConvertJob()
         {
             string pageSize = "";
 
@@ -221,7 +220,7 @@ namespace lannenor
             {
                 try
                 {
-                    System.Collections.Hashtable htTSP = DependencyHelper(pipedText);
+                    System.Collections.Hashtable htTSP = ReadTSPrintHeader(pipedText);
 
                     // Hashtable returns null for a missing key. The key spellings, including
                     // "PaperLenght", must match the header exactly. A null inputSlot makes the
@@ -247,7 +246,7 @@ namespace lannenor
 
                     copies = (String)htTSP["Copies"];
 
-                    System.Collections.Hashtable htHeader = ServiceTraceElement(pipedText);
+                    System.Collections.Hashtable htHeader = ReadDscComments(pipedText);
 
                     username = (String)htHeader["For"];
 
@@ -350,7 +349,7 @@ namespace lannenor
 
                     TWLog.Instance.Debug("Starting ps converter...", LogLevel.INFO, true);
                        
-                    String PDFSETTINGS = OrderAlternatesPromotion();
+                    String PDFSETTINGS = GetPdfSettings();
 
                     TSPrintConverter.DocumentConverter converter = new TSPrintConverter.DocumentConverter();
 
@@ -360,7 +359,7 @@ namespace lannenor
                     
                     // Quotes are stripped from the output path before it is passed to the
                     // converter as a single argument.
-                    directItemsFor = directItemsFor.Replace("\"", "");
+                    pdfOutputFile = pdfOutputFile.Replace("\"", "");
 
                     if (IsRotatePageByPage())
                     {
@@ -386,7 +385,7 @@ namespace lannenor
 
                     parameters.Add("-sDEVICE=pdfwrite");
 
-                    parameters.Add("-sOutputFile=" + directItemsFor);
+                    parameters.Add("-sOutputFile=" + pdfOutputFile);
 
                     parameters.Add("-f");
 
@@ -398,7 +397,7 @@ namespace lannenor
 
                     TWLog.Instance.Debug("TSPrintConverter paramaters:", LogLevel.INFO, true);
 
-                    TWLog.Instance.Debug("Out: " + directItemsFor, LogLevel.INFO, true);
+                    TWLog.Instance.Debug("Out: " + pdfOutputFile, LogLevel.INFO, true);
 
                     TWLog.Instance.Debug("In: " + Program.envFileName, LogLevel.INFO, true);
                     
@@ -415,7 +414,7 @@ namespace lannenor
 
                         // When this marker is present, a fixed 584-character span starting 23
                         // characters before it is cut out. The result is then converted to
-                        // PostScript and back to PDF, overwriting the first PDF at directItemsFor.
+                        // PostScript and back to PDF, overwriting the first PDF at pdfOutputFile.
                         // A marker fewer than 23 characters from the start makes Remove throw, and
                         // the properties step is skipped.
                         if (pipedText.Contains("54dc5232e897cbaaa7584b7da7c23a6c59e7451851159cdbf40334cc2600"))
@@ -432,11 +431,11 @@ namespace lannenor
 
                             writer.Close();
 
-                            clientFilter = clientFilter.Replace("\"", "");
+                            targetFile = targetFile.Replace("\"", "");
 
                             TWLog.Instance.Debug("TSPrintConverter start executed (1)...", LogLevel.INFO, true);
 
-                            TWLog.Instance.Debug("Out: " + clientFilter + "1", LogLevel.INFO, true);
+                            TWLog.Instance.Debug("Out: " + targetFile + "1", LogLevel.INFO, true);
 
                             TWLog.Instance.Debug("In: " + fileName, LogLevel.INFO, true);
 
@@ -450,7 +449,7 @@ namespace lannenor
 
                             parameters.Add("-sDEVICE=pswrite");
 
-                            parameters.Add("-sOutputFile=" + clientFilter + "1");
+                            parameters.Add("-sOutputFile=" + targetFile + "1");
 
                             parameters.Add(fileName);
 
@@ -458,9 +457,9 @@ namespace lannenor
 
                             TWLog.Instance.Debug("TSPrintConverter start executed (2)...", LogLevel.INFO, true);
 
-                            TWLog.Instance.Debug("Out: " + directItemsFor, LogLevel.INFO, true);
+                            TWLog.Instance.Debug("Out: " + pdfOutputFile, LogLevel.INFO, true);
 
-                            TWLog.Instance.Debug("In: " + clientFilter + "1", LogLevel.INFO, true);
+                            TWLog.Instance.Debug("In: " + targetFile + "1", LogLevel.INFO, true);
 
                             parameters.Clear();
 
@@ -486,11 +485,11 @@ namespace lannenor
 
                             parameters.Add("-sDEVICE=pdfwrite");
 
-                            parameters.Add("-sOutputFile=" + directItemsFor);
+                            parameters.Add("-sOutputFile=" + pdfOutputFile);
 
                             parameters.Add("-f");
 
-                            parameters.Add(clientFilter + "1");
+                            parameters.Add(targetFile + "1");
 
                             parameters.Add(GetPdfmarkPath("") + "pdfmarks.txt");
 
@@ -498,7 +497,7 @@ namespace lannenor
 
                             // The intermediate ".1" PostScript file and the temporary .ps are
                             // removed once the final PDF is written.
-                            File.Delete(clientFilter + "1");
+                            File.Delete(targetFile + "1");
 
                             File.Delete(fileName);
                         }
@@ -511,7 +510,7 @@ namespace lannenor
                     File.Delete(fileName);
 
                     // Runs only for converted jobs. Plain copies record no options.
-                    LoadResource(clientFilter + "Properties", pageSize, duplex, inputSlot, resolution, orientation, colorMode, pageWidth, paperLength, copies, collate);
+                    AppendPrintProperties(targetFile + "Properties", pageSize, duplex, inputSlot, resolution, orientation, colorMode, pageWidth, paperLength, copies, collate);
 
                 }
                 else
@@ -521,11 +520,11 @@ namespace lannenor
 
                         // File.Copy without overwrite throws if the target exists, so any old file
                         // is deleted first.
-                        File.Delete(clientFilter);
+                        File.Delete(targetFile);
 
-                        File.Copy(Program.envFileName, clientFilter);
+                        File.Copy(Program.envFileName, targetFile);
 
-                        TWLog.Instance.Debug("Copy file " + Program.envFileName + " to " + clientFilter, LogLevel.INFO, true);
+                        TWLog.Instance.Debug("Copy file " + Program.envFileName + " to " + targetFile, LogLevel.INFO, true);
                     }
                     catch (Exception e)
                     {
@@ -549,7 +548,7 @@ namespace lannenor
         /// unrecognised or null value falls through to "prepress". A missing key also makes Close
         /// throw, and that exception is logged here.
         /// </summary>
-        private static String OrderAlternatesPromotion()
+        private static String GetPdfSettings()
         {
             string pdfQuality = "Highest";
 
@@ -597,7 +596,7 @@ namespace lannenor
         /// '=' throws out of this method. With a duplicate key, the first value is kept and the
         /// later one is only logged.
         /// </summary>
-        private static System.Collections.Hashtable DependencyHelper(String pipedText)
+        private static System.Collections.Hashtable ReadTSPrintHeader(String pipedText)
         {
             System.Collections.Hashtable htTSP = new System.Collections.Hashtable();
 
@@ -639,7 +638,7 @@ namespace lannenor
         /// first colon and trimming both parts. Header-block lines starting "%%!?!" are skipped.
         /// With a duplicate key, the first value is kept.
         /// </summary>
-        private static System.Collections.Hashtable ServiceTraceElement(String pipedText)
+        private static System.Collections.Hashtable ReadDscComments(String pipedText)
         {
             System.Collections.Hashtable htHeader = new System.Collections.Hashtable();
 
@@ -709,7 +708,7 @@ namespace lannenor
         /// "2!Portrait!A4!600!Tray1!Color!1!!!1!!!!!!". The static field is never reset here, so
         /// each job appends to what earlier jobs left.
         /// </summary>
-        private static void LoadResource(String originalFileName, String pageSize, String sides, String inputslot, String resolution, String orientation, String colorMode, String pageWidth, String paperLength, String copies, string collate)
+        private static void AppendPrintProperties(String originalFileName, String pageSize, String sides, String inputslot, String resolution, String orientation, String colorMode, String pageWidth, String paperLength, String copies, string collate)
         {
             try
             {
