@@ -481,10 +481,10 @@ namespace lannenor
                     }
 
                     // Records of this type are skipped without being read.
-                    if (type == NativeMethods.HelperCode.Code13)
+                    if (type == NativeMethods.HelperCode.MetafileExt)
                         _readStream.Seek(size, SeekOrigin.Current);
 
-                    if (type == NativeMethods.HelperCode.Code12)
+                    if (type == NativeMethods.HelperCode.MetafileData)
                     {
                         pageCount++;
 
@@ -635,7 +635,7 @@ namespace lannenor
                         }
                     }
 
-                    if (type == NativeMethods.HelperCode.Code3)
+                    if (type == NativeMethods.HelperCode.DevMode)
                     {
                         // The end of the body is saved before any read (the 8-byte header is
                         // already read). The stream is then repositioned to the same place
