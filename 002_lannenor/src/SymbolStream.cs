@@ -24,11 +24,11 @@ namespace lannenor
         /// </summary>
         public SymbolStream(int id)
         {
-            SelectVector();
+            InitializeComponent();
 
         }
 
-        private void SelectVector(object sender, EventArgs e)
+        private void twButtonOk_Click(object sender, EventArgs e)
         {
             this.Close();
         }
@@ -37,7 +37,7 @@ namespace lannenor
         /// Runs on Load, after the designer code, so the controls exist. Items are added before
         /// translation so the translation pass sees the complete form.
         /// </summary>
-        private void FindAssistant(object sender, EventArgs e)
+        private void SymbolStream_Load(object sender, EventArgs e)
         {
             foreach (string q in IconInfo.SelectVector(this.listId).currentContainer)
             {
@@ -73,7 +73,7 @@ namespace lannenor
         /// Designer layout. Layout is suspended on the container, the page view and the form, and
         /// resumed in the reverse order at the end so that positions are applied once.
         /// </summary>
-        private void SelectVector()
+        private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SymbolStream));
@@ -142,7 +142,7 @@ namespace lannenor
             this.twButtonOk.Text = StubList.SelectVector(36994);
             this.twButtonOk.UseVisualStyleBackColor = false;
             // The OK button only closes the dialog.
-            this.twButtonOk.Click += new System.EventHandler(this.SelectVector);
+            this.twButtonOk.Click += new System.EventHandler(this.twButtonOk_Click);
             // 
             // twLanguageComponent1
             // 
@@ -161,7 +161,7 @@ namespace lannenor
             this.ShowIcon = false;
             this.Text = StubList.SelectVector(36940);
             // Filling the list is deferred to Load rather than done in the constructor.
-            this.Load += new System.EventHandler(this.FindAssistant);
+            this.Load += new System.EventHandler(this.SymbolStream_Load);
             this.ContainterForm.ResumeLayout(false);
             this.twPageViewRdpConnections.ResumeLayout(false);
             this.ResumeLayout(false);
