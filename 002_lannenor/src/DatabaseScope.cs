@@ -80,7 +80,7 @@ namespace lannenor
         /// </summary>
         /// <param name="jobId">print job Id</param>
         /// <param name="printerName">printer name</param>
-        public void OrderAspect(string jobId, string printerName)
+        public void WriteJob(string jobId, string printerName)
         {
            // Writing null as the value deletes the key from the section.
            WritePrivateProfileString(JobListSection, jobId, printerName, this.jobListFile);
@@ -89,7 +89,7 @@ namespace lannenor
         ///<summary>
         /// Entry point for removing printer jobs which have been retained due to use of unsupported OS
         ///</summary>
-        public void OrderAspect(string jobId, string userName, string printerName)
+        public void RemoveRetainedJobs(string jobId, string userName, string printerName)
         {
             try
             {
@@ -137,14 +137,14 @@ namespace lannenor
                             RemovePrinterJob(oiu, printerName);
                             // The entry is removed even if RemovePrinterJob failed, since that
                             // method catches and logs its own errors.
-                            OrderAspect(oiu, null);
+                            WriteJob(oiu, null);
 
                         }
                     }
                 }
 
                 //remove the printer job form TSPrint port
-                OrderAspect(jobId, printerName);
+                WriteJob(jobId, printerName);
             }
             catch (Exception)
             {
@@ -175,9 +175,9 @@ namespace lannenor
         ///<summary>
         ///removes a printer job from the job list file
         ///</summary>
-        internal void ListNode(string jobId)
+        internal void RemoveJob(string jobId)
         {
-            OrderAspect(jobId, null);
+            WriteJob(jobId, null);
         }
     }
 }

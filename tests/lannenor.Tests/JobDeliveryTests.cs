@@ -471,7 +471,7 @@ namespace lannenor.Tests
             try
             {
                 File.WriteAllText(list, "[JobList]\n41=lannenor list\n42=other printer\n");
-                new DatabaseScope().OrderAspect("43", "user", "lannenor list");
+                new DatabaseScope().RemoveRetainedJobs("43", "user", "lannenor list");
                 Assert.Equal(new[] { "[JobList]", "42=other printer", "43=lannenor list" }, File.ReadAllLines(list).Where(l => l.Length > 0));
             }
             finally
