@@ -35,7 +35,7 @@ namespace lannenor
         private FileStream _readStream;
         private Queue _metafileQueue = new Queue();
 
-        private bool _trimLeft = true;
+        private bool _zipCompression = true;
         private string _zipCompressionLevel = "Fast";
         private string _zipCompressionType = "Lzma";
         private int _jpegCompressionQuality = 50;
@@ -426,7 +426,7 @@ namespace lannenor
                         TWLog.Instance.Debug("Read from printer -> jpeg compression settings to client sent", LogLevel.INFO, true);
 
                         TWLog.Instance.Debug("Read from printer -> sending  zip compression settings to client", LogLevel.INFO, true);
-                        ConfigLoader.GetInstance().SetZipCompression(jobID, _trimLeft);
+                        ConfigLoader.GetInstance().SetZipCompression(jobID, _zipCompression);
                         TWLog.Instance.Debug("Read from printer -> zip compression settings to client sent", LogLevel.INFO, true);
 
                         //send job name
@@ -555,7 +555,7 @@ namespace lannenor
 
                             string tempFile = Path.GetTempPath() + "\\" + emfName + ".emfc";
 
-                            if (_trimLeft)
+                            if (_zipCompression)
                                 CompressToFile(tempFile, serializedData, _zipCompressionLevel, _zipCompressionType);
                             else
                                 WriteToFile(tempFile, serializedData);
@@ -981,7 +981,7 @@ namespace lannenor
                                 System.Buffer.BlockCopy(fdBytes, 0, fileFontsToSend, 4, fdBytes.Length);
                                 System.Buffer.BlockCopy(fontFile, 0, fileFontsToSend, fdBytes.Length + 4, fontFile.Length);
 
-                                if (_trimLeft)
+                                if (_zipCompression)
                                 {
                                     string tmpFileFont = Path.GetTempPath() + "\\" + Guid.NewGuid() + ".tmp";
 
@@ -1269,9 +1269,9 @@ namespace lannenor
 
                 //Check ZipCompression
                 if ((string)registryData.GetValue("ZipCompression") == "1")
-                    _trimLeft = true;
+                    _zipCompression = true;
                 else if ((string)registryData.GetValue("ZipCompression") == "0")
-                    _trimLeft = false;
+                    _zipCompression = false;
 
                 //check for _keepEmfFile
                 if ((string)registryData.GetValue("KeepEMF") == "1")
