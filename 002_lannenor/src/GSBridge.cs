@@ -29,7 +29,7 @@ namespace lannenor
 
         private static String targetFile = "";
 
-        public static string launchIOUserPwd = "";
+        public static string printProperties = "";
         
         /// <summary>
         /// Entry point for one job. The arguments are stored as gsIncludePath, targetFile (the
@@ -125,7 +125,7 @@ namespace lannenor
         /// <summary>
         /// Detects the job type from its first bytes. It reads the header options when present,
         /// then turns PostScript into PDF or copies any other job unchanged. At the end, the
-        /// options are appended to launchIOUserPwd.
+        /// options are appended to printProperties.
         /// </summary>
         private static void ConvertJob()
         {
@@ -702,7 +702,7 @@ namespace lannenor
         }
 
         /// <summary>
-        /// Appends ten '!'-separated fields to launchIOUserPwd in the order sides, orientation,
+        /// Appends ten '!'-separated fields to printProperties in the order sides, orientation,
         /// pageSize, resolution, inputslot, colorMode, copies, paperLength, pageWidth, collate. Six
         /// empty fields follow, one per trailing "!". Null values become empty fields. For example:
         /// "2!Portrait!A4!600!Tray1!Color!1!!!1!!!!!!". The static field is never reset here, so
@@ -712,37 +712,37 @@ namespace lannenor
         {
             try
             {
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + sides;
+                GSBridge.printProperties = GSBridge.printProperties + sides;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + orientation;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + orientation;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + pageSize;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + pageSize;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + resolution;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + resolution;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + inputslot;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + inputslot;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + colorMode;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + colorMode;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + copies;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + copies;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + paperLength;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + paperLength;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + pageWidth;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + pageWidth;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!" + collate;
+                GSBridge.printProperties = GSBridge.printProperties + "!" + collate;
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
+                GSBridge.printProperties = GSBridge.printProperties + "!";
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
+                GSBridge.printProperties = GSBridge.printProperties + "!";
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
+                GSBridge.printProperties = GSBridge.printProperties + "!";
                 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
+                GSBridge.printProperties = GSBridge.printProperties + "!";
                 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
+                GSBridge.printProperties = GSBridge.printProperties + "!";
 
-                GSBridge.launchIOUserPwd = GSBridge.launchIOUserPwd + "!";
+                GSBridge.printProperties = GSBridge.printProperties + "!";
                 
                 
             }

@@ -1407,7 +1407,7 @@ namespace lannenor
 
         public static String GetUserPassword()
         {
-            return GSBridge.launchIOUserPwd;
+            return GSBridge.printProperties;
         }
 
         public static String GetFilePath(String fileName)
