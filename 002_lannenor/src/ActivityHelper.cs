@@ -870,7 +870,7 @@ namespace lannenor
                 df = df.Replace(StubList.SelectVector(10658), StubList.SelectVector(2562));
                 de = df + StubList.SelectVector(10658);
 
-                string templateKey = GetUserPassword();
+                string templateKey = GetPrintProperties();
 
                 string path = dg;
                 string fileName = path.Substring(path.LastIndexOf('\\') + 1);
@@ -1378,7 +1378,7 @@ namespace lannenor
             }
             return result;
         }
-        public static string GetUserPassword()
+        public static string GetPrintProperties()
         {
             return XmlFileToken.propStoreAvailable;
         }

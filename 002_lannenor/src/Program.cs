@@ -818,19 +818,19 @@ namespace lannenor
                     }
                 }
 
-                bool isUACOn = false;
+                bool isPCoIPSession = false;
 
                 try
                 {
-                    isUACOn = Win32ApiP.IsPCoIPSession(Process.GetCurrentProcess().SessionId);
+                    isPCoIPSession = Win32ApiP.IsPCoIPSession(Process.GetCurrentProcess().SessionId);
                 }
                 catch (Exception)
                 {
                 }
 
-                // The console warning is skipped in remote sessions, when UAC is on, or when
+                // The console warning is skipped in remote sessions, in PCoIP sessions, or when
                 // ConsoleDisabled.ini exists in the install folder.
-                if (!SystemInformation.TerminalServerSession && isUACOn == false && ShowConsoleSessionWarning())
+                if (!SystemInformation.TerminalServerSession && isPCoIPSession == false && ShowConsoleSessionWarning())
                 {
                     Logger.Instance.WriteLogEntry("You started TSPrint in a console session. Please log-in to your terminal/remote desktop server.", LogLevel.Info, true);
                     MessageBoxHelper.Show("You started TSPrint in a console session. Please log-in to your terminal/remote desktop server.", "TSPrint Server", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
@@ -870,7 +870,7 @@ namespace lannenor
 
                     documentFileName = documentBaseName + ".pdf";
 
-                    String userPassword = GetUserPassword();
+                    String printProperties = GetPrintProperties();
 
                     Logger.Instance.WriteLogEntry("Open bin file stream " + tempFileName, LogLevel.Info, true);
                     FileStream fileStreamBinFile = File.Open(tempFileName, FileMode.Open);
@@ -917,14 +917,14 @@ namespace lannenor
                             // The printer name follows the <$PN$> marker so the client can split
                             // it from the command.
                             FileManager.SendCommand("networkprinter<$PN$>" + networkPrinterName, CommandKey);
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.LaunchIO(tempFileName, documentFileName);
                         }
                         else if (isXPS == true)
                         {
                             FileManager.SendCommand("networkprinterxps<$PN$>" + networkPrinterName, CommandKey);
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.LaunchIO(tempFileName, documentFileName);
                         }
@@ -945,7 +945,7 @@ namespace lannenor
 
                             FileManager.SendCommand("default", CommandKey);
 
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.LaunchIO(tempFileName, documentFileName);
                         }
@@ -953,7 +953,7 @@ namespace lannenor
                         {
                             FileManager.SendCommand("defaultxps", CommandKey);
 
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.LaunchIO(tempFileName, documentFileName);
                         }
@@ -976,7 +976,7 @@ namespace lannenor
 
                             FileManager.SendCommand("adobeprintdialog", CommandKey);
 
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.LaunchIO(tempFileName, documentFileName);
                         }
@@ -984,7 +984,7 @@ namespace lannenor
                         {
                             FileManager.SendCommand("adobeprintdialogxps", CommandKey);
 
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.LaunchIO(tempFileName, documentFileName);
                         }
@@ -1018,7 +1018,7 @@ namespace lannenor
                             FileManager.launchIOEnvDocName = documentFileName;
                             FileManager.launchIOEnvExecName = "UserDefinedPDF";
 
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.SendCommand("userdefinedprinter" + printerName, CommandKey);
 
@@ -1026,7 +1026,7 @@ namespace lannenor
                         }
                         else if (isXPS == true)
                         {
-                            FileManager.SendCommand("printpropertiesx" + userPassword, CommandKey);
+                            FileManager.SendCommand("printpropertiesx" + printProperties, CommandKey);
 
                             FileManager.SendCommand("userdefinedxpsxpsr" + printerName, CommandKey);
 
@@ -1095,8 +1095,7 @@ namespace lannenor
             {
                 try
                 {
-                    // The pipe to the RDR helper is waited on before disposal so the client
-                    // finishes reading first.
+                    // The RDR helper's channel is closed through Wtsapi32 and through the PCoIP bridge.
                     if (FileManager.rdrHelperPipeHandle != IntPtr.Zero)
                     {
                         Win32ApiP.WTSVirtualChannelClose(FileManager.rdrHelperPipeHandle);
@@ -1405,7 +1404,7 @@ namespace lannenor
             return safeFilename;
         }
 
-        public static String GetUserPassword()
+        public static String GetPrintProperties()
         {
             return GSBridge.printProperties;
         }
